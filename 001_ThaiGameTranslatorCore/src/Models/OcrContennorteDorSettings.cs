@@ -1,0 +1,16 @@
+namespace ThaiGameTranslator.Core.Models;
+
+/// <summary>
+/// Image-preparation switches for one content profile, plus the key used in log lines.
+/// </summary>
+public sealed record OcrContennorteDorSettings(
+    OcrContennorteDor Profile,
+    int Scale,
+    bool UseGrayscale,
+    bool AdaptiveThreshold,
+    bool Sharpen,
+    bool ContrastBoost,
+    bool PreserveColor,
+    bool UseBubbleSegmenter,
+    bool UseMangaEngine,
+    string LogKey);

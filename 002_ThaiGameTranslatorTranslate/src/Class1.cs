@@ -1,0 +1,8 @@
+namespace ThaiGameTranslator.Translate;
+
+/// <summary>
+/// Empty placeholder type; it declares no members and the shown code never references it.
+/// </summary>
+public class Class1
+{
+}

@@ -1,0 +1,9 @@
+namespace ThaiGameTranslator.Mac.Services.Capture;
+
+public enum CaptureTargetKind
+{
+    AutoScreen,
+    Display,
+    Window,
+    BrowsedGame
+}

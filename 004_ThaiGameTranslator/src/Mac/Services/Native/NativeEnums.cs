@@ -1,0 +1,14 @@
+namespace ThaiGameTranslator.Mac.Services.Native;
+
+public enum MacAudioSourceKind
+{
+    System,
+    Application,
+    Microphone
+}
+
+public enum NativeOcrLevel
+{
+    Accurate,
+    Fast
+}

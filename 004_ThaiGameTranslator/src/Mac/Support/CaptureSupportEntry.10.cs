@@ -1,0 +1,5 @@
+namespace ThaiGameTranslator.Mac.Support;
+
+public sealed partial class CaptureSupportEntry : ISupportEntry
+{
+}

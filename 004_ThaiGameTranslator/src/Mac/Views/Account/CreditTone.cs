@@ -1,0 +1,8 @@
+namespace ThaiGameTranslator.Mac.Views.Account;
+
+public enum CreditTone
+{
+    Accent,
+    Low,
+    Muted
+}
