@@ -47,7 +47,15 @@ public enum LogCategory
     BrowserBridge,
     VersionCheck,
     ThaiPolish,
-    TextAnalysis
+    TextAnalysis,
+    OcrArtifacts,
+    OverlayNoisy,
+    MascotVerbose,
+    PerfVerbose,
+    Polling,
+    Basic,
+    General,
+    State
 }
 
 /// <summary>
