@@ -201,7 +201,7 @@ public enum BrowserRectSpace
 }
 
 /// <summary>A rectangle together with the coordinate space it is expressed in.</summary>
-public interface IBrowserRect
+public partial interface IBrowserRect
 {
     /// <summary>
     /// The four values are meaningful only together with Space; compare two rectangles only after

@@ -1,4 +1,3 @@
-using ThaiGameTranslator.Core.Ui;
 
 namespace ThaiGameTranslator.Core.Models;
 

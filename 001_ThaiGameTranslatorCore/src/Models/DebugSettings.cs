@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ThaiGameTranslator.Core.Ocr.BrowserOcr;
-using ThaiGameTranslator.Core.Ocr.ScreenRead;
 
 namespace ThaiGameTranslator.Core.Models;
 

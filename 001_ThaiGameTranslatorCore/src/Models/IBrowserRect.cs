@@ -6,17 +6,8 @@ namespace ThaiGameTranslator.Core.Models;
 /// in the right space before applying them. Implementations are records so they get
 /// structural equality + with-expressions for free.
 /// </summary>
-public interface IBrowserRect
+public partial interface IBrowserRect
 {
-    /// <summary>
-    /// Coordinates are in the space named by Space; mixing rects from different spaces without
-    /// converting gives wrong positions.
-    /// </summary>
-    int X { get; }
-    int Y { get; }
-    int Width { get; }
-    int Height { get; }
-    BrowserRectSpace Space { get; }
     bool IsValid { get; }
 }
 

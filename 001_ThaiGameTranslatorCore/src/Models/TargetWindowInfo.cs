@@ -1,5 +1,4 @@
 using System;
-using ThaiGameTranslator.Core.Services.WindowCapture;
 namespace ThaiGameTranslator.Core.Models;
 
 public sealed class TargetWindowInfo

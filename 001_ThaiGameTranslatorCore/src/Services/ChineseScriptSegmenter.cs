@@ -154,17 +154,3 @@ public static class ChineseScriptSegmenter
     public static bool IsWordScript(ChineseScript s) =>
         s == ChineseScript.Han || s == ChineseScript.Latin || s == ChineseScript.Digit || s == ChineseScript.Bopomofo;
 }
-
-/// <summary>
-/// Member order has no meaning. All code compares script values by name, not by number.
-/// </summary>
-public enum ChineseScript
-{
-    Han,
-    Latin,
-    Digit,
-    Bopomofo,
-    Punctuation,
-    Space,
-    Other,
-}

@@ -1,5 +1,4 @@
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Interop;
 
 namespace ThaiGameTranslator.Core.Services;
 

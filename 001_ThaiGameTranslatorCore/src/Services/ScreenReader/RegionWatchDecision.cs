@@ -1,4 +1,3 @@
-using ThaiGameTranslator.Core.Services.Translation;
 
 namespace ThaiGameTranslator.Core.Services.ScreenReader;
 
