@@ -24,7 +24,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
         private static readonly Regex InlineTagRegex =
             new("\\[[^\\]]*\\]", RegexOptions.Compiled);
 
-        private static readonly Regex TagOpenRegex =
+        internal static readonly Regex TagOpenRegex =
             new("^\\[(?<name>[A-Za-z_][\\w-]*)(?<rest>[^\\]]*)\\]\\s*$", RegexOptions.Compiled);
 
         public enum SourceEncoding
@@ -43,7 +43,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
 
         public sealed record DecodedSource(string Text, SourceEncoding Encoding);
 
-        private sealed record DecodedLine(
+        internal sealed record DecodedLine(
             int LineNumber,
             int ByteOffset,
             string Text);
@@ -267,7 +267,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
 
         // -------- helpers --------
 
-        private static IReadOnlyList<DecodedLine> SplitLinesKeepingOffsets(string text)
+        internal static IReadOnlyList<DecodedLine> SplitLinesKeepingOffsets(string text)
         {
             var outList = new List<DecodedLine>();
             if (text.Length == 0) return outList;
@@ -296,7 +296,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
             return outList;
         }
 
-        private static bool StartsWithTagName(string trimmed, string tagName)
+        internal static bool StartsWithTagName(string trimmed, string tagName)
         {
             // [tag ...] or [tag] - require the next char to be whitespace or ']' so
             // [macro_extra ...] doesn't match [macro.
@@ -312,7 +312,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
             return next == ']' || next == ' ' || next == '\t';
         }
 
-        private static (string visible, string trailing) SplitTrailingInlineTags(string line)
+        internal static (string visible, string trailing) SplitTrailingInlineTags(string line)
         {
             // Text not ending in ']' has no trailing tags.
             if (line.Length == 0 || line[^1] != ']') return (line, string.Empty);
@@ -340,7 +340,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
             return (visible, tags);
         }
 
-        private static int NextOccurrence(Dictionary<string, int> dict, string key)
+        internal static int NextOccurrence(Dictionary<string, int> dict, string key)
         {
             // Counts start at 1 for the first time a text is seen.
             if (dict.TryGetValue(key, out int n))
@@ -352,7 +352,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
             return 1;
         }
 
-        private static ScanSegment BuildSegment(
+        internal static ScanSegment BuildSegment(
             string filePath,
             int lineNumber,
             string sourceText,
@@ -382,23 +382,23 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
             var (anchorBefore, anchorAfter) = AnchorContext(decoded.Text, byteOffset, originalLine.Length);
 
             return new ScanSegment(
-                Id: segmentId,
-                SourceFilePath: filePath,
+                SegmentId: segmentId,
+                FilePath: filePath,
                 LineNumber: lineNumber,
                 SourceText: sourceText,
-                SourceTextHash: sourceHash,
-                ByteLength: sourceText.Length,
+                SourceHash: sourceHash,
+                CharCount: sourceText.Length,
                 Context: new ScanSegmentContext(
-                    Speaker: speaker,
-                    SourceFile: filePath,
+                    Speaker: speaker ?? string.Empty,
+                    File: filePath,
                     Line: lineNumber),
                 ReplaceMode: replaceMode,
-                AnchorContextBefore: anchorBefore,
-                AnchorContextAfter: anchorAfter,
+                AnchorBeforeHash: anchorBefore,
+                AnchorAfterHash: anchorAfter,
                 OriginalLineText: originalLine,
                 Type: type,
-                Occurrence: occurrence,
-                LineTextHash: lineHash,
+                OccurrenceIndex: occurrence,
+                RawLineHash: lineHash,
                 Prefix: prefix ?? string.Empty,
                 Suffix: suffix ?? string.Empty);
         }

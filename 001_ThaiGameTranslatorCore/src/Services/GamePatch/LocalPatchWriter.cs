@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ThaiGameTranslator.Core.Services.GamePatch.ScanArtifacts.PatchMapWriter;
+using static ThaiGameTranslator.Core.Services.GamePatch.ScanArtifacts.PatchMapWriter;
 
 namespace ThaiGameTranslator.Core.Services.GamePatch;
 

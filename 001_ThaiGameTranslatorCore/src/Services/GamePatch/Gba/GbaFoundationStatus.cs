@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using ThaiGameTranslator.Core.Services.GamePatch.DataClass;
-using ThaiGameTranslator.Core.Services.GamePatch.Gba.Models;
 using ThaiGameTranslator.Core.Services.GamePatch.Models;
 
 namespace ThaiGameTranslator.Core.Services.GamePatch.Gba;

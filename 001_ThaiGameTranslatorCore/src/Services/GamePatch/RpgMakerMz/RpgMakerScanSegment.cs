@@ -1,7 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using ThaiGameTranslator.Core.Services.GamePatch.Engines;
-using ThaiGameTranslator.Core.Services.GamePatch.Fitting;
 using ThaiGameTranslator.Core.Services.GamePatch.Models;
 
 namespace ThaiGameTranslator.Core.Services.GamePatch.RpgMakerMz;
