@@ -141,16 +141,16 @@ public sealed class AppSettings
    public bool ScreenReaderShowFrame { get; set; } = true;
 
    [JsonPropertyName("lazy_dom_mode")]
-   public LazyDomMode LazyDomMode { get; set; } = LazyDomMode.Fast;
+   public LazyDomMode LazyDomMode { get; set; } = LazyDomMode.Manual;
 
    [JsonPropertyName("ocr_acceleration")]
    public OcrAccelerationMode OcrAcceleration { get; set; } = OcrAccelerationMode.Auto;
 
    [JsonPropertyName("ocr_execution_strategy")]
-   public OcrExecutionStrategy OcrExecutionStrategy { get; set; } = OcrExecutionStrategy.Auto;
+   public OcrExecutionStrategy OcrExecutionStrategy { get; set; } = OcrExecutionStrategy.Periodic;
 
    [JsonPropertyName("ocr_content_profile")]
-   public OcrContennorteDor OcrContennorteDor { get; set; } = OcrContennorteDor.Manga;
+   public OcrContennorteDor OcrContennorteDor { get; set; } = OcrContennorteDor.MangaBubble;
 
    /// <summary>
    /// Keyed by enum; how the keys are written depends on the serializer options used to save
@@ -160,7 +160,7 @@ public sealed class AppSettings
    public Dictionary<BrowserKind, BrowserExtensionPromptPreference> BrowserPromptPreferences { get; set; } = new();
 
    [JsonPropertyName("sidecar_transport")]
-   public OcrSidecarTransport SidecarTransport { get; set; } = OcrSidecarTransport.JsonLines;
+   public OcrSidecarTransport SidecarTransport { get; set; } = OcrSidecarTransport.TempFile;
 
    // Text Analysis (Advanced)
    [JsonPropertyName("text_analysis")]
@@ -223,10 +223,10 @@ public sealed class AppSettings
    public int? MascotPosY { get; set; }
 
    [JsonPropertyName("gameplay_mascot_mode")]
-   public GameplayMascotMode GameplayMascotMode { get; set; } = GameplayMascotMode.Auto;
+   public GameplayMascotMode GameplayMascotMode { get; set; } = GameplayMascotMode.Compact;
 
    [JsonPropertyName("gameplay_mascot_behavior")]
-   public GameplayMascotBehavior GameplayMascotBehavior { get; set; } = GameplayMascotBehavior.MicrophoneGuaranteed;
+   public GameplayMascotBehavior GameplayMascotBehavior { get; set; } = GameplayMascotBehavior.Transient;
 
    [JsonPropertyName("gameplay_mascot_always_visible")]
    public bool GameplayMascotAlwaysVisible { get; set; } = false;

@@ -20,10 +20,10 @@ public static class BillingRates
     /// </summary>
     public static BillingUsageType ClassifyTranslationMode(TranslationMode mode) => mode switch
     {
-        TranslationMode.Free => BillingUsageType.Free,
+        TranslationMode.GeneralFree => BillingUsageType.Free,
         TranslationMode.HookText => BillingUsageType.HookText,
-        TranslationMode.OcrGame => BillingUsageType.OcrGame,
-        TranslationMode.PatchGame or TranslationMode.RpgMakerPatchApplied => BillingUsageType.PatchGame,
+        TranslationMode.Fast or TranslationMode.Smart or TranslationMode.CloudFast or TranslationMode.CloudSmart => BillingUsageType.OcrGame,
+        TranslationMode.GameFilePatch => BillingUsageType.PatchGame,
         _ => BillingUsageType.OcrGame,
     };
 

@@ -44,6 +44,7 @@ public sealed record WebTextBlockSummary
     [JsonPropertyName("japanese_char_count")] public int JapaneseCharCount { get; init; }
     [JsonPropertyName("chinese_char_count")] public int ChineseCharCount { get; init; }
     [JsonPropertyName("hangul_char_count")] public int HangulCharCount { get; init; }
+    [JsonPropertyName("link_density")] public double LinkDensity { get; init; }
 }
 
 /// <summary>How a page should be read (DOM text or OCR) and why.</summary>

@@ -102,9 +102,9 @@ public sealed class ChineseHeuristicAnalyzer : ITextAnalyzer
                         Surface: text.Substring(i, 1),
                         Start: i,
                         End: i + 1,
-                        Lemma: null,
+                        BaseForm: null,
                         Reading: null,
-                        Gloss: null,
+                        Romanization: null,
                         Pos: "HAN",
                         Confidence: 0.3));
                 }
@@ -117,9 +117,9 @@ public sealed class ChineseHeuristicAnalyzer : ITextAnalyzer
                 Surface: surface,
                 Start: run.Start,
                 End: run.End,
-                Lemma: null,
+                BaseForm: null,
                 Reading: null,
-                Gloss: null,
+                Romanization: null,
                 Pos: PosForScript(run.Script),
                 Confidence: ConfidenceForScript(run.Script)));
         }

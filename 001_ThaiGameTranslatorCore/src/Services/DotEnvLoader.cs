@@ -88,13 +88,13 @@ public static class DotEnvLoader
                 // loaded false with path set to the missing file instead of null.
                 logger?.Info($"[dotenv] not_found searched={JoinSearched(searched)}");
                 return new DotEnvLoadResult(
-                    path: resolved,
-                    loaded: false,
-                    loadedCount: 0,
-                    skippedCount: 0,
-                    loadedKeys: Array.Empty<string>(),
-                    warnings: warnings,
-                    searched: searched);
+                    FilePath: resolved,
+                    FileExists: false,
+                    LoadedCount: 0,
+                    SkippedCount: 0,
+                    LoadedKeys: Array.Empty<string>(),
+                    Warnings: warnings,
+                    SearchedPaths: searched);
             }
         }
 
@@ -117,13 +117,13 @@ public static class DotEnvLoader
 
         logger?.Info($"[dotenv] not_found searched={JoinSearched(searched)}");
         return new DotEnvLoadResult(
-            path: null,
-            loaded: false,
-            loadedCount: 0,
-            skippedCount: 0,
-            loadedKeys: Array.Empty<string>(),
-            warnings: warnings,
-            searched: searched);
+            FilePath: null,
+            FileExists: false,
+            LoadedCount: 0,
+            SkippedCount: 0,
+            LoadedKeys: Array.Empty<string>(),
+            Warnings: warnings,
+            SearchedPaths: searched);
     }
 
     /// <summary>
@@ -139,7 +139,7 @@ public static class DotEnvLoader
         if (!File.Exists(path))
         {
             logger?.Warn($"[dotenv] file_missing path={path}");
-            return new DotEnvLoadResult(path, loaded: false, 0, 0, Array.Empty<string>(), warnings, searched);
+            return new DotEnvLoadResult(path, FileExists: false, 0, 0, Array.Empty<string>(), warnings, searched);
         }
         return LoadFileCore(path, overrideExisting, logger, searched, warnings);
     }
@@ -229,7 +229,7 @@ public static class DotEnvLoader
             $"skippedCount={skippedCount} keys={string.Join(",", loadedKeys)}");
         // loaded true means the file was found, not that any key was applied; check loadedCount
         // for that.
-        return new DotEnvLoadResult(path, loaded: true, loadedKeys.Count, skippedCount, loadedKeys, warnings, searched);
+        return new DotEnvLoadResult(path, FileExists: true, loadedKeys.Count, skippedCount, loadedKeys, warnings, searched);
     }
 
     /// <summary>

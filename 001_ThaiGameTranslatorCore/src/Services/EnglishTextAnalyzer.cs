@@ -65,16 +65,16 @@ public sealed class EnglishTextAnalyzer : ITextAnalyzer
         var cacheKey = BuildLemmaCacheKey(tokens, normalized);
 
         return new TextAnalysisResult(
-            normalizedText: normalized,
-            sourceLang: src,
-            tokens: tokens,
-            cacheKey: cacheKey,
-            confidence: 1.0,
-            provider: Provider,
-            warning: null,
-            glossaryMatches: System.Array.Empty<GlossaryMatch>(),
-            dictionaryHints: System.Array.Empty<DictionaryHint>(),
-            processingMs: 0,
+            NormalizedText: normalized,
+            DetectedLang: src,
+            Tokens: tokens,
+            CacheKeyText: cacheKey,
+            Confidence: 1.0,
+            AnalyzerProvider: Provider,
+            CorrectedText: null,
+            GlossaryMatches: System.Array.Empty<GlossaryMatch>(),
+            DictionaryHints: System.Array.Empty<DictionaryHint>(),
+            AnalysisMs: 0,
             false,
             Capability,
             Quality,
@@ -131,14 +131,14 @@ public sealed class EnglishTextAnalyzer : ITextAnalyzer
                 var surface = text.Substring(start, end - start);
                 var (baseForm, confidence) = EnglishLemmatizer.LemmaWithConfidence(surface);
                 tokens.Add(new AnalyzedToken(
-                    surface: surface,
-                    start: start,
-                    end: end,
-                    baseForm: baseForm,
-                    normalized: null,
-                    reading: null,
-                    partOfSpeech: "WORD",
-                    confidence: confidence));
+                    Surface: surface,
+                    Start: start,
+                    End: end,
+                    BaseForm: baseForm,
+                    Reading: null,
+                    Romanization: null,
+                    Pos: "WORD",
+                    Confidence: confidence));
             }
         }
         return tokens;

@@ -166,8 +166,8 @@ public static class GlossaryMatcher
             result.Add(new GlossaryMatch(
                     Surface: c.Entry.Surface,
                     ForcedTranslation: c.Entry.ForcedTranslation,
-                    CharStart: c.CharStart,
-                    CharEnd: c.CharEnd,
+                    Start: c.CharStart,
+                    End: c.CharEnd,
                     Source: c.Entry.Source,
                     Confidence: ConfidenceForPriority(c.Entry.Priority)));
         }

@@ -82,18 +82,18 @@ public sealed class JapaneseHeuristicAnalyzer : ITextAnalyzer
         var tokens = BuildTokens(norm);
 
         return new TextAnalysisResult(
-            OriginalText: norm,
+            NormalizedText: norm,
             DetectedLang: sourceLang,
             Tokens: tokens,
-            // CanonicalText = normalised input; this analyzer resolves no names.
-            CanonicalText: norm,
+            // The cache key is the normalised input; this analyzer resolves no names.
+            CacheKeyText: norm,
             Confidence: 1.0,
-            Provider: Provider,
-            PaddlexSimilarityMethod: null,
-            ProtectedSpans: Array.Empty<GlossaryMatch>(),
-            Uncertain: Array.Empty<DictionaryHint>(),
-            DetectionMs: 0,
-            CacheHit: false,
+            AnalyzerProvider: Provider,
+            CorrectedText: null,
+            GlossaryMatches: Array.Empty<GlossaryMatch>(),
+            DictionaryHints: Array.Empty<DictionaryHint>(),
+            AnalysisMs: 0,
+            AnalyzerCacheHit: false,
             Capability: Capability,
             Quality: Quality,
             IsHeuristic: IsHeuristic,
@@ -126,9 +126,9 @@ public sealed class JapaneseHeuristicAnalyzer : ITextAnalyzer
                 Start: run.Start,
                 End: run.End,
                 Reading: null,
-                Pos: null,
-                Lemma: null,
-                Extra: PosForScript(run.Script),
+                Romanization: null,
+                BaseForm: null,
+                Pos: PosForScript(run.Script),
                 Confidence: HeuristicConfidence(run.Script)));
         }
 

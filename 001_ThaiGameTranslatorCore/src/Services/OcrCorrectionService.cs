@@ -115,10 +115,10 @@ public static class OcrCorrectionService
         working = ApplyConfusionTable(working, confusionTable, confusionConfidenceFloor, reasons);
 
         return new OcrCorrectionResult(
-            originalText: text,
-            correctedText: working,
-            reasons: reasons,
-            glossaryHints: glossaryHints ?? Array.Empty<GlossaryMatch>());
+            OriginalText: text,
+            CorrectedText: working,
+            Reasons: reasons,
+            GlossaryHints: glossaryHints ?? Array.Empty<GlossaryMatch>());
     }
 
     // ----- helpers ------------------------------------------------------
@@ -174,11 +174,11 @@ public static class OcrCorrectionService
         // The whole text before and after is recorded, not each changed line, so one reason covers
         // every line that was trimmed.
         reasons.Add(new OcrCorrectionReason(
-            kind: "whitespace_normalized",
-            original: text,
-            replacement: result,
-            confidence: 1.0,
-            note: "trailing whitespace per line"));
+            Kind: "whitespace_normalized",
+            OriginalFragment: text,
+            CorrectedFragment: result,
+            Confidence: 1.0,
+            Note: "trailing whitespace per line"));
         return result;
     }
 
@@ -223,11 +223,11 @@ public static class OcrCorrectionService
 
         var result = string.Join('\n', kept);
         reasons.Add(new OcrCorrectionReason(
-            kind: "duplicate_line_removed",
-            original: text,
-            replacement: result,
-            confidence: 0.9,
-            note: $"removed {dropped} adjacent duplicate line(s)"));
+            Kind: "duplicate_line_removed",
+            OriginalFragment: text,
+            CorrectedFragment: result,
+            Confidence: 0.9,
+            Note: $"removed {dropped} adjacent duplicate line(s)"));
         return result;
     }
 
@@ -300,11 +300,11 @@ public static class OcrCorrectionService
             {
                 sb.Append(entry.Corrected);
                 reasons.Add(new OcrCorrectionReason(
-                    kind: "ocr_confusion_fixed",
-                    original: word,
-                    replacement: entry.Corrected,
-                    confidence: entry.Confidence,
-                    note: entry.Note ?? "confusion table match"));
+                    Kind: "ocr_confusion_fixed",
+                    OriginalFragment: word,
+                    CorrectedFragment: entry.Corrected,
+                    Confidence: entry.Confidence,
+                    Note: entry.Note ?? "confusion table match"));
                 anyReplaced = true;
             }
             else
@@ -376,11 +376,11 @@ public static class OcrCorrectionService
 
         var result = string.Join('\n', kept);
         reasons.Add(new OcrCorrectionReason(
-            kind: "blank_lines_collapsed",
-            original: text,
-            replacement: result,
-            confidence: 1.0,
-            note: $"collapsed {collapsed} extra blank line(s)"));
+            Kind: "blank_lines_collapsed",
+            OriginalFragment: text,
+            CorrectedFragment: result,
+            Confidence: 1.0,
+            Note: $"collapsed {collapsed} extra blank line(s)"));
         return result;
     }
 }

@@ -306,7 +306,7 @@ public static class OcrExecutionStrategyDefaults
                 PostTriggerDelayMs: 150,
                 EnabledTriggers: Models.OcrTriggerEvent.AllBriefDefaults,
                 RequireForegroundWindow: true,
-                AllowBackgroundResume: true),
+                KeepOverlayUntilDismissed: true),
 
             Models.OcrExecutionStrategy.AnalyzeImageUpdate => new Models.OcrExecutionStrategyOptions(
                 Strategy: Models.OcrExecutionStrategy.AnalyzeImageUpdate,
@@ -315,7 +315,7 @@ public static class OcrExecutionStrategyDefaults
                 PostTriggerDelayMs: 150,
                 EnabledTriggers: Models.OcrTriggerEvent.AllBriefDefaults,
                 RequireForegroundWindow: true,
-                AllowBackgroundResume: true),
+                KeepOverlayUntilDismissed: true),
 
             Models.OcrExecutionStrategy.TriggerWaitStability => new Models.OcrExecutionStrategyOptions(
                 Strategy: Models.OcrExecutionStrategy.TriggerWaitStability,
@@ -324,7 +324,7 @@ public static class OcrExecutionStrategyDefaults
                 PostTriggerDelayMs: 150,
                 EnabledTriggers: Models.OcrTriggerEvent.AllBriefDefaults,
                 RequireForegroundWindow: true,
-                AllowBackgroundResume: true),
+                KeepOverlayUntilDismissed: true),
 
             Models.OcrExecutionStrategy.ManualOneShot => new Models.OcrExecutionStrategyOptions(
                 Strategy: Models.OcrExecutionStrategy.ManualOneShot,
@@ -333,7 +333,7 @@ public static class OcrExecutionStrategyDefaults
                 PostTriggerDelayMs: 150,
                 EnabledTriggers: Models.OcrTriggerEvent.AllBriefDefaults,
                 RequireForegroundWindow: true,
-                AllowBackgroundResume: true),
+                KeepOverlayUntilDismissed: true),
 
             _ => For(Models.OcrExecutionStrategy.Periodic),
         };

@@ -37,7 +37,7 @@ public static class RealtimeRegionGate
     /// a Generic game on the Screen OCR / OCR Overlay paths.
     /// </summary>
     public static bool IsSelectedRegionMode(TranslationSourceMode mode) =>
-        mode == TranslationSourceMode.ScreenOcr ||
+        mode == TranslationSourceMode.ScreenReader ||
         mode == TranslationSourceMode.FixedWindowFrame;
 
     /// <summary>

@@ -129,19 +129,19 @@ public sealed class GamePatchScanner
             $"appAsarHash={appAsarHash[..10]}…");
 
         return new GameScanResult(
-            IsTyranoScript: true,
-            EngineType: "TyranoScript",
-            GameRuntime: "Electron",
-            GameTitle: title,
-            NormalisedTitle: normalised,
+            PatchModeSupported: true,
+            Engine: "TyranoScript",
+            Runtime: "Electron",
+            DetectedTitle: title,
+            GameKey: normalised,
             AppAsarHash: appAsarHash,
             FileListHash: fileListHash,
             ParserVersion: "tyrano-ks-v3",
             ScenarioFileCount: scenarioFiles.Count,
-            SegmentCount: totalSegs,
-            BillableChars: billableChars,
+            TranslatableSegmentCount: totalSegs,
+            TotalSourceChars: billableChars,
             ScenarioFiles: scenarioFiles,
-            RawFileCharCount: rawChars);
+            RawFileCharsTotal: rawChars);
     }
 
     /// <summary>
@@ -369,19 +369,19 @@ public sealed class GamePatchScanner
                             $"appAsarHash={appAsarHash[..10]}…");
 
             return new GameScanResult(
-                IsTyranoScript: true,
-                EngineType: "TyranoScript",
-                GameRuntime: "Electron",
-                GameTitle: title,
-                NormalisedTitle: NormaliseTitle(title),
+                PatchModeSupported: true,
+                Engine: "TyranoScript",
+                Runtime: "Electron",
+                DetectedTitle: title,
+                GameKey: NormaliseTitle(title),
                 AppAsarHash: appAsarHash,
                 FileListHash: fileListHash,
                 ParserVersion: "tyrano-ks-v3-fallback",
                 ScenarioFileCount: files.Count,
-                SegmentCount: totalSegs,
-                BillableChars: billableChars,
+                TranslatableSegmentCount: totalSegs,
+                TotalSourceChars: billableChars,
                 ScenarioFiles: files,
-                RawFileCharCount: rawChars);
+                RawFileCharsTotal: rawChars);
         }
         finally
         {

@@ -800,6 +800,20 @@ public sealed partial class GameTranslationCapabilityDetector
         return IsFpacArchive(script) && IsFpacArchive(table);
     }
 
+    /// <summary>A file that starts with the "FPAC" archive signature.</summary>
+    private static bool IsFpacArchive(string path)
+    {
+        try
+        {
+            if (!File.Exists(path)) return false;
+            using var fs = File.OpenRead(path);
+            Span<byte> magic = stackalloc byte[4];
+            return fs.Read(magic) == 4 && magic.SequenceEqual("FPAC"u8);
+        }
+        catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
+    }
+
     private static bool IsPokemonLeafGreenBpgeRom(string path)
     {
         try
@@ -1011,12 +1025,12 @@ public sealed partial class GameTranslationCapabilityDetector
             {
                 var fontsDir = Path.Combine(root, "fonts");
                 return new RpgMakerMzLayout(
-                    gameRoot: root,
-                    dataDir: dataDir,
-                    jsDir: jsDir,
-                    pluginsJs: pluginsJs,
-                    fontsDir: Directory.Exists(fontsDir) ? fontsDir : null,
-                    mode: root == gameFolder ? "unpacked_root" : "www_wrapped");
+                    GameRoot: root,
+                    DataDir: dataDir,
+                    JsDir: jsDir,
+                    PluginsFile: pluginsJs,
+                    FontsDir: Directory.Exists(fontsDir) ? fontsDir : null!,
+                    DetectedFrom: root == gameFolder ? "unpacked_root" : "www_wrapped");
             }
         }
 

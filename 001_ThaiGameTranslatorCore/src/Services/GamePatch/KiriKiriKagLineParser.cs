@@ -33,7 +33,8 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
             Utf8Bom,
             Utf16LeBom,
             Utf16BeBom,
-            ShiftJis
+            ShiftJis,
+            Unknown
         }
 
         public sealed record ParseOptions(bool TranslateSpeakerNames = true)

@@ -192,7 +192,7 @@ public static class FfmpegArgsBuilder
             $"[{maskIn}:v]scale={src.Width}:{src.Height}:flags=bicubic,crop={cw}:{ch}:{cx}:{cy}," +
             $"scale={outW}:{outH}:flags=bicubic,gblur=sigma={N(Math.Max(0.01, req.MaskFeatherSigma * outH / 1080.0))},format=gbrp[{label}];";
 
-        bool useMask = !string.IsNullOrWhiteSpace(req.MaskPath) && req.Background != VideoBackgroundMode.Original;
+        bool useMask = !string.IsNullOrWhiteSpace(req.MaskPath) && req.Background != VideoBackgroundMode.Keep;
         bool behind = useMask && req.TextBehind;
 
         // ---- พื้นหลัง (ขาว / เบลอ) + ซับ ----------------------------------------

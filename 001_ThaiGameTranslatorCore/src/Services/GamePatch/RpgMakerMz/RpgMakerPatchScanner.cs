@@ -186,9 +186,9 @@ public sealed class RpgMakerPatchScanner
                 // "Items:[5].description". Ids from different files therefore never collide.
                 var pointer = $"[{index}].{field}";
                 output.Add(new RpgMakerScanSegment(
-                    ProjectPath: path,
-                    ProjectRelativePath: "data/" + fileName,
-                    JsonPathPointer: pointer,
+                    FilePath: path,
+                    RelativeFilePath: "data/" + fileName,
+                    JsonPath: pointer,
                     SegmentId: stem + ":" + pointer,
                     SourceText: text,
                     SourceHash: Sha256Hex(text),
@@ -222,9 +222,9 @@ public sealed class RpgMakerPatchScanner
             var text = el.GetString();
             if (string.IsNullOrWhiteSpace(text)) return;
             output.Add(new RpgMakerScanSegment(
-                ProjectPath: path,
-                ProjectRelativePath: "data/System.json",
-                JsonPathPointer: jsonPath,
+                FilePath: path,
+                RelativeFilePath: "data/System.json",
+                JsonPath: jsonPath,
                 SegmentId: "System:" + jsonPath,
                 SourceText: text,
                 SourceHash: Sha256Hex(text),
@@ -463,9 +463,9 @@ public sealed class RpgMakerPatchScanner
                         // ones, so they match positions in the file.
                         var pointer = $"{jsonPathPrefix}[{cmdIdx}].parameters[{pidx}]";
                         output.Add(new RpgMakerScanSegment(
-                            ProjectPath: filePath,
-                            ProjectRelativePath: relPath,
-                            JsonPathPointer: pointer,
+                            FilePath: filePath,
+                            RelativeFilePath: relPath,
+                            JsonPath: pointer,
                             SegmentId: fileStem + ":" + pointer,
                             SourceText: text,
                             SourceHash: Sha256Hex(text),
@@ -499,9 +499,9 @@ public sealed class RpgMakerPatchScanner
                     // holds choice strings here; any later parameters are never read.
                     var pointer = $"{jsonPathPrefix}[{cmdIdx}].parameters[0][{cidx}]";
                     output.Add(new RpgMakerScanSegment(
-                        ProjectPath: filePath,
-                        ProjectRelativePath: relPath,
-                        JsonPathPointer: pointer,
+                        FilePath: filePath,
+                        RelativeFilePath: relPath,
+                        JsonPath: pointer,
                         SegmentId: fileStem + ":" + pointer,
                         SourceText: text,
                         SourceHash: Sha256Hex(text),
