@@ -14,7 +14,9 @@ public enum TranslationSource
     AiMock,
     LocalDictionary,
     InvalidIdentity,
-    Error
+    Error,
+    SkipGlossaryTerm,
+    SkipCodeOrPath
 }
 
 /// <summary>

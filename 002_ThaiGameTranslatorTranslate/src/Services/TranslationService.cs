@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Translate.Models;
-using ThaiGameTranslator.Translate.Pipeline;
 
 namespace ThaiGameTranslator.Translate.Services;
 
@@ -190,12 +189,11 @@ public sealed class TranslationService : ITranslationService
                 var aiRequest = new AiTranslationRequest(
                     SourceText:    source,
                     Style:         style,
-                    Glossary:      glossary,
+                    TermGlossary:  glossary,
                     SourceLang:    sourceLangResolved,
                     TargetLang:    target,
                     RubyPairs:     request.RubyPairs,
-                    Preview:       request.IsPreview,
-                    IsDescription: false,
+                    IsPreview:     request.IsPreview,
                     IsBrowserDom:  request.IsBrowserDom,
                     DomRequestId:  request.DomRequestId);
 
