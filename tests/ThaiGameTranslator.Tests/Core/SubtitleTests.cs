@@ -68,4 +68,26 @@ public class SubtitleTests
         // Past maxLines the rest folds into the last line instead of being dropped.
         Assert.Equal("one two\nthree four five six", SubtitleLineWrapper.WrapToText(cue, 11, 2));
     }
+
+    [Fact]
+    public void Project_file_carries_cues_and_voice_clips_to_the_voice_folder()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-project-").FullName;
+        var wav = Path.Combine(dir, "rec-1.wav");
+        File.WriteAllBytes(wav, [1, 2, 3]);
+        var cue = new SubtitleCue { StartSec = 1, EndSec = 2, Text = "สวัสดี", VoiceAudioPath = wav, VoiceSource = "rec" };
+        var project = new VideoProject { Name = "clip", Source = new VideoSourceInfo(1280, 720, 30, 12, true), Tracks = [Track(cue)] };
+        var file = Path.Combine(dir, "clip" + VideoProjectStore.Extension);
+
+        VideoProjectStore.Save(project, file, "1.0");
+        var voiceDir = Directory.CreateDirectory(Path.Combine(dir, "voice-out")).FullName;
+        var loaded = VideoProjectStore.Load(file, name => name == "clip" ? voiceDir : throw new ArgumentException(name));
+
+        var back = Assert.Single(Assert.Single(loaded.BurnTracks).Cues);
+        Assert.Equal(("สวัสดี", 1.0, "rec"), (back.Text, back.StartSec, back.VoiceSource));
+        Assert.Equal(Path.Combine(voiceDir, "rec-1.wav"), back.VoiceAudioPath);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(back.VoiceAudioPath!));
+        Assert.Equal(1280, loaded.Source!.Width);
+        Assert.Equal(wav, cue.VoiceAudioPath);
+    }
 }

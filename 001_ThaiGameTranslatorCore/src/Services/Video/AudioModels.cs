@@ -15,10 +15,5 @@ public sealed class AudioFadePoint
     public double Volume { get; set; } = 1.0;
 }
 
-/// <summary>คลิปเสียงพากย์ที่วางบนไทม์ไลน์ (เวลาในคลิปต้นฉบับ)</summary>
-public sealed class VoiceClip
-{
-    public string Path { get; set; } = string.Empty;
-    public double StartSec { get; set; }
-    public double Volume { get; set; } = 1.0;
-}
+/// <summary>คลิปเสียงพากย์ที่วางบนไทม์ไลน์ (เวลาในคลิปต้นฉบับ, ระดับเสียง 0–2)</summary>
+public sealed record VoiceClip(string Path, double StartSec, double Volume);

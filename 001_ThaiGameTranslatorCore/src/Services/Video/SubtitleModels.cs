@@ -23,6 +23,14 @@ public sealed class SubtitleCue
     /// <summary>แอนิเมชันเฉพาะท่อนนี้ (null = ตามทั้งคลิป/พรีเซ็ต)</summary>
     public SubtitleAnimation? FxAnimation { get; set; }
 
+    /// <summary>เสียงพากย์ของท่อนนี้ (null = ไม่มี)</summary>
+    public string? VoiceAudioPath { get; set; }
+
+    /// <summary>"rec" = อัดเอง, "tts" = เสียงสังเคราะห์</summary>
+    public string? VoiceSource { get; set; }
+
+    public double VoiceVolume { get; set; } = 1.0;
+
     public double DurationSec => EndSec - StartSec;
 }
 
@@ -39,6 +47,10 @@ public sealed class SubtitleTrack
     public bool Burn { get; set; }
 
     public List<SubtitleCue> Cues { get; set; } = [];
+
+    /// <summary>ความคืบหน้าการแปลแทร็กนี้ (%) ระหว่างแปล — null = ไม่ได้แปลอยู่</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int? TranslateProgress { get; set; }
 }
 
 /// <summary>ตัวเลือกการรวมคำเป็นท่อนของ <see cref="SubtitleCueBuilder.Build"/></summary>
