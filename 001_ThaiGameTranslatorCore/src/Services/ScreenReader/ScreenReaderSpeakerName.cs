@@ -19,13 +19,10 @@ public static class ScreenReaderSpeakerName
     /// <summary>The name without brackets, colons and surrounding spaces; "" when nothing is left.</summary>
     public static string Normalize(string? raw) => (raw ?? string.Empty).Trim().Trim(Decorations).Trim();
 
+    /// <summary>The name (null when the read has none) and the dialogue without it, one row a line.</summary>
     public static (string? Name, string Body) SplitNameAndBody(string? text)
-        => SplitNameAndBody(text?.Split('\n'));
-
-    /// <summary>The name (null when the read has none) and the dialogue without it.</summary>
-    public static (string? Name, string Body) SplitNameAndBody(IReadOnlyList<string>? lines)
     {
-        var rows = lines?.Select(l => l.Trim()).Where(l => l.Length > 0).ToList() ?? [];
+        var rows = (text ?? string.Empty).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         if (rows.Count == 0) return (null, string.Empty);
 
         var inline = InlineName.Match(rows[0]);
