@@ -84,4 +84,25 @@ public class DocumentTests
         var page = Assert.Single(result.Pages);
         Assert.Contains("Hello PDF world", page.Text);
     }
+
+    [Fact]
+    public void Rtf_and_subtitle_outputs_read_back_as_the_same_blocks()
+    {
+        var dir = TempDir();
+        var scan = new DocScanResult { SourceFile = Path.Combine(dir, "talk.srt"), Format = "srt" };
+        scan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = "สวัสดี {ครับ}", StartSec = 1, EndSec = 2.5 });
+        scan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = "line two", StartSec = 3, EndSec = 4 });
+
+        foreach (var (format, read) in new (DocOutputFormat, Func<string, DocReadOptions, DocScanResult>)[]
+                 { (DocOutputFormat.Srt, SrtDocumentReader.Read), (DocOutputFormat.Vtt, VttDocumentReader.Read), (DocOutputFormat.Sbv, SbvDocumentReader.Read) })
+        {
+            var written = DocumentOutputWriter.Write(scan, translated: true, 0m, format: format);
+            var back = read(written.TextFilePath, new DocReadOptions());
+            Assert.Equal(scan.Blocks.Select(b => (b.Text, b.StartSec, b.EndSec)), back.Blocks.Select(b => (b.Text, b.StartSec, b.EndSec)));
+        }
+
+        var rtf = DocumentOutputWriter.Write(scan, translated: false, 0m, format: DocOutputFormat.Rtf);
+        Assert.Equal(new[] { "สวัสดี {ครับ}", "line two" },
+            RtfDocumentReader.Read(rtf.TextFilePath, new DocReadOptions()).Blocks.Select(b => b.Text));
+    }
 }
