@@ -86,7 +86,7 @@ public class DocumentTests
     }
 
     [Fact]
-    public void Rtf_and_subtitle_outputs_read_back_as_the_same_blocks()
+    public void Rtf_epub_and_subtitle_outputs_read_back_as_the_same_blocks()
     {
         var dir = TempDir();
         var scan = new DocScanResult { SourceFile = Path.Combine(dir, "talk.srt"), Format = "srt" };
@@ -104,5 +104,8 @@ public class DocumentTests
         var rtf = DocumentOutputWriter.Write(scan, translated: false, 0m, format: DocOutputFormat.Rtf);
         Assert.Equal(new[] { "สวัสดี {ครับ}", "line two" },
             RtfDocumentReader.Read(rtf.TextFilePath, new DocReadOptions()).Blocks.Select(b => b.Text));
+        var epub = DocumentOutputWriter.Write(scan, translated: false, 0m, format: DocOutputFormat.Epub);
+        Assert.Equal(new[] { "สวัสดี {ครับ}", "line two" },
+            EpubDocumentReader.Read(epub.TextFilePath, new DocReadOptions()).Blocks.Select(b => b.Text));
     }
 }
