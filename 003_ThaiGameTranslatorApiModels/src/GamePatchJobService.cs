@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using ThaiGameTranslator.Api.Models;
-using ThaiGameTranslator.LlmOrchestrator.Language;
 
 namespace ThaiGameTranslator.Api.Models;
 
