@@ -5,7 +5,9 @@ namespace ThaiGameTranslator.Api.Models;
 public enum VoiceSessionSource
 {
     SystemAudio,
-    Microphone
+    Microphone,
+    /// <summary>The desktop's own sound: the same source as SystemAudio.</summary>
+    Desktop = SystemAudio
 }
 
 /// <summary>
