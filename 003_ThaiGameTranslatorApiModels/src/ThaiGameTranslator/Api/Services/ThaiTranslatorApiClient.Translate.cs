@@ -14,6 +14,10 @@ public sealed partial class ThaiTranslatorApiClient
     public Task<TranslateLookupResponse> TranslateLookupAsync(TranslateLookupRequest request, CancellationToken ct = default)
         => PostAsync<TranslateLookupResponse>("translate/lookup", request, ct);
 
+    /// <summary>GET packs/manifest: the translation-memory packs to download (each entry's url is fetched raw).</summary>
+    public Task<PacksManifest> GetPacksManifestAsync(CancellationToken ct = default)
+        => GetAsync<PacksManifest>("packs/manifest", ct);
+
     public Task<PostProcessApiResponse> PostProcessAsync(PostProcessApiRequest request, CancellationToken ct = default)
         => PostAsync<PostProcessApiResponse>("translate/post-process", request, ct);
 

@@ -156,7 +156,10 @@ public sealed partial class ThaiTranslatorApiClient : IDisposable
                 if (auth && !refreshed && resp.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     refreshed = true;
-                    if (await TryRefreshNowAsync(ct).ConfigureAwait(false)
+                    // A token stored since this request was sent (another call refreshed) is
+                    // used without a second refresh.
+                    var stored = await TokenStore.GetAccessTokenAsync(ct).ConfigureAwait(false);
+                    if ((stored != token || await TryRefreshNowAsync(ct).ConfigureAwait(false))
                         && await TokenStore.GetAccessTokenAsync(ct).ConfigureAwait(false) is { Length: > 0 } fresh)
                     {
                         resp.Dispose();
