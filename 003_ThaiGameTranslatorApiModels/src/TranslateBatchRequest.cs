@@ -16,7 +16,7 @@ public sealed record TranslateBatchRequest(
     [property: JsonPropertyName("items")] IReadOnlyList<TranslateBatchItemRequest> Items,
     [property: JsonPropertyName("source_lang")] string? SourceLang = null,
     [property: JsonPropertyName("game_id")] string? GameId = null,
-    [property: JsonPropertyName("mode"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? BackendMode = null,
+    [property: JsonPropertyName("mode"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Mode = null,
     [property: JsonPropertyName("source_kind"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? SourceKind = null,
     [property: JsonPropertyName("capture_method"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? CaptureMethod = null,
     [property: JsonPropertyName("origin"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Origin = null,
@@ -30,12 +30,11 @@ public sealed record TranslateBatchRequest(
     [property: JsonPropertyName("is_game_window"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? IsGameWindow = null,
     [property: JsonPropertyName("is_live_game_translation"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? IsLiveGameTranslation = null,
     [property: JsonPropertyName("dom_request_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? DomRequestId = null,
-    [property: JsonPropertyName("context_hint")] string? ContextHint = null,
+    [property: JsonPropertyName("context_hint"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ContextHint = null,
     [property: JsonPropertyName("include_unchanged"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? IncludeUnchanged = null,
     [property: JsonPropertyName("use_translation_memory"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? UseTranslationMemory = null,
     [property: JsonPropertyName("persist_server_cache"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? PersistServerCache = null,
     [property: JsonPropertyName("persist_text_records"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? PersistTextRecords = null,
     [property: JsonPropertyName("fallback_providers"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? FallbackProviders = null,
     [property: JsonPropertyName("source_metadata"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? SourceMetadata = null,
-    [property: JsonPropertyName("auto_detect_source_language"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? AutoDetectSourceLanguage = null,
-    [property: JsonPropertyName("edge_request_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? EdgeRequestId = null);
+    [property: JsonPropertyName("auto_detect_source_language"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? AutoDetectSourceLanguage = null);

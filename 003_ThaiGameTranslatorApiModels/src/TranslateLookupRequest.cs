@@ -22,5 +22,5 @@ public sealed record TranslateLookupItemRequest(
     [property: JsonPropertyName("client_id")] string ClientId,
     [property: JsonPropertyName("source_text")] string SourceText,
     [property: JsonPropertyName("source_lang")] string? SourceLang = null,
-    [property: JsonPropertyName("normalized_source_text")] string? NormalizedText = null,
+    [property: JsonPropertyName("normalized_source_text")] string? NormalizedSourceText = null,
     [property: JsonPropertyName("context_hint")] string? ContextHint = null);

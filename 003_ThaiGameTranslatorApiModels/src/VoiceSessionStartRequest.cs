@@ -5,9 +5,7 @@ namespace ThaiGameTranslator.Api.Models;
 public enum VoiceSessionSource
 {
     SystemAudio,
-    Microphone,
-    /// <summary>The desktop's own sound: the same source as SystemAudio.</summary>
-    Desktop = SystemAudio
+    Microphone
 }
 
 /// <summary>
