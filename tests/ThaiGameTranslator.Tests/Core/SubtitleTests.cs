@@ -67,6 +67,11 @@ public class SubtitleTests
         Assert.Equal("one two\nthree four\nfive six", SubtitleLineWrapper.WrapToText(cue, 11, 3));
         // Past maxLines the rest folds into the last line instead of being dropped.
         Assert.Equal("one two\nthree four five six", SubtitleLineWrapper.WrapToText(cue, 11, 2));
+
+        // Thai has no spaces: ICU's word breaker gives the word edges the wrapper breaks at.
+        var thai = SubtitleCueBuilder.Tokenize("วันนี้เรามาทดสอบอากาศ");
+        Assert.Contains("ทดสอบ", thai);
+        Assert.Equal("วันนี้เรามาทดสอบอากาศ", string.Concat(thai));
     }
 
     [Fact]
