@@ -1,12 +1,5 @@
 namespace ThaiGameTranslator.App.Services;
 
-public enum AddonButtonKind
-{
-    Buy,
-    UpgradeFirst,
-    PlanTooLow,
-}
-
 /// <summary>
 /// Add-on purchase gating — mirrors `thaigametranslator-backend/src/lib/add-on-usage-access.ts`.
 /// </summary>

@@ -47,11 +47,3 @@ public enum OcrCorrectionStatus
     Pending,
     Rejected
 }
-
-public enum PlanCardActionKind
-{
-    None,
-    Upgrade,
-    ScheduleChange,
-    RevertPendingChange
-}

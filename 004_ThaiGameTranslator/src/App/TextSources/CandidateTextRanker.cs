@@ -201,7 +201,7 @@ public sealed class CandidateTextRanker
         {
             var analysis = Ocr.Services.TextScriptDetector.Analyze(t);
             // CJK and Latin bonuses are exclusive; mixed text gets only the +0.30.
-            if (analysis.HasJapanese || analysis.HasCjk || analysis.HasKorean)
+            if (analysis.HasKana || analysis.HasCjk || analysis.HasKorean)
             {
                 score += 0.30;
                 reasons.Add("script:JP/CJK/KR +0.30");

@@ -12,20 +12,6 @@ public interface ILanguageDetectionService
     Task<LanguageDetectionResult> DetectAsync(string text, CancellationToken ct = default);
 }
 
-public enum OcrCorrectionConfidence
-{
-    Low,
-    Medium,
-    High
-}
-
-public enum OcrCorrectionContext
-{
-    MangaNaturalEnglish,
-    TechnicalIdentifier,
-    BrowserDom
-}
-
 public enum ScriptKind
 {
     Unknown,
