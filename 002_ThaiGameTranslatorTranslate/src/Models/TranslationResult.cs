@@ -16,7 +16,11 @@ public enum TranslationSource
     InvalidIdentity,
     Error,
     SkipGlossaryTerm,
-    SkipCodeOrPath
+    SkipCodeOrPath,
+    Fallback,
+    Untranslated,
+    PTA,
+    YijuPTA
 }
 
 /// <summary>

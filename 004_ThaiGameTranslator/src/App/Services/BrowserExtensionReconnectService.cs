@@ -29,7 +29,7 @@ namespace ThaiGameTranslator.App.Services
     /// </item>
     /// <item>
     ///   <description>
-    ///   Restart itself on any state change other than Connected and NeverConnected
+    ///   Restart itself on any state change other than Connected and InstalledNotConnected
     ///   while no loop is running.
     ///   </description>
     /// </item>
@@ -261,7 +261,7 @@ namespace ThaiGameTranslator.App.Services
             }
             // A service that has never connected does not start retrying on its own; the first
             // loop must come from an explicit EnsureStarted.
-            if (snap.State == BrowserExtensionState.NeverConnected)
+            if (snap.State == BrowserExtensionState.InstalledNotConnected)
             {
                 return;
             }

@@ -179,13 +179,13 @@ public sealed class OcrTranslationPipeline
             cloudItems.Add(new CloudTranslationItem(
                 ClientId: $"ocr-{ci}",
                 SourceText: key,
-                Text: key,
-                DetectedLanguageCode: det?.LanguageCode,
-                DetectedLanguageConfidence: det?.Confidence,
-                DetectedLanguageIsAmbiguous: det?.IsAmbiguous,
-                Source: "debug_capture_ocr",
-                DetectedConfidence: detectedConf,
-                RusHint: true,
+                NormalizedSourceText: key,
+                SourceLang: det?.LanguageCode,
+                SourceLangConfidence: det?.Confidence,
+                IsSourceLangAmbiguous: det?.IsAmbiguous,
+                TextSourceType: "debug_capture_ocr",
+                OcrConfidence: detectedConf,
+                IsTranslatable: true,
                 ContextHint: InferDebugContextHint(key)));
         }
 
@@ -271,7 +271,7 @@ public sealed class OcrTranslationPipeline
             {
                 // On failure the region shows its own source text, marked as Mock.
                 translatedText = region.Text;
-                src = TranslationSource.Mock;
+                src = TranslationSource.AiMock;
             }
 
             output[idx] = new TranslatedOcrRegion
@@ -310,7 +310,7 @@ public sealed class OcrTranslationPipeline
                 TranslatedText: item.SourceText,
                 Provider: "timeout",
                 Cache: "none",
-                FromCache: false));
+                SaveLocal: false));
         }
         return list;
     }
@@ -338,8 +338,8 @@ public sealed class OcrTranslationPipeline
                 return await _cloud.TranslateBatchAsync(
                     items,
                     styleId: styleId,
-                    timeout: DebugCaptureChunkTimeout,
-                    externalCancellation: ct).ConfigureAwait(false);
+                    perChunkTimeout: DebugCaptureChunkTimeout,
+                    ct: ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -369,7 +369,7 @@ public sealed class OcrTranslationPipeline
                         TranslatedText: itemSafe.SourceText,
                         Provider: "timeout",
                         Cache: "none",
-                        FromCache: false));
+                        SaveLocal: false));
                 }
                 return combined;
             }
@@ -382,8 +382,8 @@ public sealed class OcrTranslationPipeline
                 var chunkResults = await _cloud.TranslateBatchAsync(
                     chunk,
                     styleId: styleId,
-                    timeout: DebugCaptureChunkTimeout,
-                    externalCancellation: ct).ConfigureAwait(false);
+                    perChunkTimeout: DebugCaptureChunkTimeout,
+                    ct: ct).ConfigureAwait(false);
                 // Results are appended in response order. The caller looks them up by ClientId, so
                 // order only matters for the count.
                 combined.AddRange(chunkResults);
@@ -404,7 +404,7 @@ public sealed class OcrTranslationPipeline
                         TranslatedText: itemSafe.SourceText,
                         Provider: "timeout",
                         Cache: "none",
-                        FromCache: false));
+                        SaveLocal: false));
                 }
                 return combined;
             }
@@ -454,7 +454,7 @@ public sealed class OcrTranslationPipeline
         TranslatedText = string.Empty,
         X = region.X, Y = region.Y, Width = region.Width, Height = region.Height,
         Confidence = region.Confidence,
-        TranslationSource = TranslationSource.Mock,
+        TranslationSource = TranslationSource.AiMock,
         StyleId = styleId,
         IsSkipped = true,
         SkipReason = decision.Reason,
@@ -535,11 +535,11 @@ public sealed class OcrTranslationPipeline
     internal static string MapEnumToLabel(TranslationSource src) => src switch
     {
         TranslationSource.LocalDictionary => "LocalDictionary",
-        TranslationSource.Cache => "LocalMemory",
-        TranslationSource.LockedTerm => "LockedTerm",
-        TranslationSource.Glossary => "LockedTerm",
-        TranslationSource.Cloud => "Cloud",
-        TranslationSource.Mock => "Mock",
+        TranslationSource.Memory => "LocalMemory",
+        TranslationSource.ExactLockedTerm => "LockedTerm",
+        TranslationSource.TermReplacement => "LockedTerm",
+        TranslationSource.Ai => "Cloud",
+        TranslationSource.AiMock => "Mock",
         TranslationSource.InvalidIdentity => "InvalidIdentity",
         TranslationSource.Error => "Error",
         _ => string.Empty
@@ -548,17 +548,17 @@ public sealed class OcrTranslationPipeline
     internal static TranslationSource MapSource(string? provider, string? cache)
     {
         // A missing result counts as Mock, matching the "-" text shown for it.
-        if (provider is null) return TranslationSource.Mock;
+        if (provider is null) return TranslationSource.AiMock;
 
         if (provider == "local_dictionary") return TranslationSource.LocalDictionary;
 
         // Local memory entries, including "local:Pack:" and "local:Cloud:", all count as Cache
         // here even though their labels differ.
-        if (provider.StartsWith("local:", StringComparison.Ordinal)) return TranslationSource.Cache;
-        if (provider == "locked_term") return TranslationSource.LockedTerm;
+        if (provider.StartsWith("local:", StringComparison.Ordinal)) return TranslationSource.Memory;
+        if (provider == "locked_term") return TranslationSource.ExactLockedTerm;
 
         // Server cache layers (redis/mongo).
-        if (provider == "cache" || cache is "redis" or "mongo") return TranslationSource.Cache;
+        if (provider == "cache" || cache is "redis" or "mongo") return TranslationSource.Memory;
 
         // Identity / error states must NEVER map to a normal translation source.
         if (provider == "invalid_identity") return TranslationSource.InvalidIdentity;
@@ -573,11 +573,11 @@ public sealed class OcrTranslationPipeline
         // Skip / fallback should never count as a successful translation — return
         // Mock. The skip marker is checked BEFORE the cloud fallback so a "skip"
         // result cannot collapse into Cloud.
-        if (provider == "skip") return TranslationSource.Mock;
-        if (provider is "fallback" or "missing" or "empty") return TranslationSource.Mock;
+        if (provider == "skip") return TranslationSource.AiMock;
+        if (provider is "fallback" or "missing" or "empty") return TranslationSource.AiMock;
 
         // Anything not matched above is treated as a cloud translation, including unknown markers
         // and "cloud_limit_skipped" and "pending".
-        return TranslationSource.Cloud;
+        return TranslationSource.Ai;
     }
 }

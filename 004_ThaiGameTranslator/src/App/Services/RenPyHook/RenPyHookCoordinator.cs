@@ -314,8 +314,8 @@ public sealed class RenPyHookCoordinator : IDisposable
             // in-memory hook keep reaching the listener. The listener reports whether that reuse
             // succeeded.
             var (port, token, reused) = _listener.Start(
-                preferPort: previousSession?.Port,
-                preferToken: previousSession?.Token);
+                preferredPort: previousSession?.Port,
+                preferredToken: previousSession?.Token);
 
             var result = RenPyHookInstaller.Install(gameFolder, port, token);
             if (!result.Ok)
