@@ -284,7 +284,7 @@ public sealed class BrowserBridgeServer : IDisposable
         {
             ConnectionStateService?.PublishInstalledNotConnected(
                 bridgeUrl: string.Empty,
-                lastExtensionId: _lastPairedExtensionId,
+                extensionId: _lastPairedExtensionId,
                 reason: "bridge_stopped");
         }
         catch { }
@@ -352,8 +352,8 @@ public sealed class BrowserBridgeServer : IDisposable
                 : "status_hit";
             svc.PublishConnected(
                 bridgeUrl: expected,
-                lastExtensionId: extensionId,
-                lastExtensionVersion: extensionVersion,
+                extensionId: extensionId,
+                version: extensionVersion,
                 reason: reason);
         }
         catch { }
@@ -384,7 +384,7 @@ public sealed class BrowserBridgeServer : IDisposable
         }
         _commandTypes[commandId] = "extract_text";
         _logger?.Invoke($"BrowserBridge: command queued id={commandId} type=extract_text " +
-                        $"rect={rect.Format()} " +
+                        $"rect=({rect.X},{rect.Y} {rect.Width}x{rect.Height}) " +
                         $"context={context?.Format() ?? "(legacy, no context)"}");
         return commandId;
     }
@@ -1848,13 +1848,11 @@ public sealed class BrowserBridgeServer : IDisposable
                     BlockId: req.BlockId,
                     Ok: false,
                     RefinedText: null,
-                    Diff: null,
-                    ConfidencePct: 0,
-                    AutoApplied: false,
+                    Provider: null,
+                    CreditsUsed: 0,
+                    CacheHit: false,
                     ErrorCode: "not_yet_implemented",
-                    ErrorMessage: "Refine pipeline not yet wired — extension UI scaffolding only.",
-                    Mode: null,
-                    Issue: null);
+                    Message: "Refine pipeline not yet wired — extension UI scaffolding only.");
             }
         }
         catch (OperationCanceledException) { throw; }
@@ -1865,13 +1863,11 @@ public sealed class BrowserBridgeServer : IDisposable
                 BlockId: req.BlockId,
                 Ok: false,
                 RefinedText: null,
-                Diff: null,
-                ConfidencePct: 0,
-                AutoApplied: false,
+                Provider: null,
+                CreditsUsed: 0,
+                CacheHit: false,
                 ErrorCode: "provider_error",
-                ErrorMessage: $"{ex.GetType().Name}: {ex.Message}",
-                Mode: null,
-                Issue: null);
+                Message: $"{ex.GetType().Name}: {ex.Message}");
         }
 
         var payload = JsonSerializer.Serialize(result);
@@ -2158,8 +2154,8 @@ public sealed class BrowserBridgeServer : IDisposable
         {
             ConnectionStateService?.PublishConnected(
                 bridgeUrl: this.BridgeUrl,
-                lastExtensionId: req.ExtensionId,
-                lastExtensionVersion: null,
+                extensionId: req.ExtensionId,
+                version: null,
                 reason: "auto_paired");
         }
         catch { }
