@@ -10,6 +10,9 @@ public sealed class GamePatchBackendAssetEntryDto
     [JsonPropertyName("id")]
     public string? Id { get; set; }
 
+    [JsonPropertyName("engine")]
+    public string? Engine { get; set; }
+
     [JsonPropertyName("installMode")]
     public string? InstallMode { get; set; }
 

@@ -29,4 +29,12 @@ public sealed record TranslateBatchRequest(
     [property: JsonPropertyName("race_providers"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? RaceProviders = null,
     [property: JsonPropertyName("is_game_window"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? IsGameWindow = null,
     [property: JsonPropertyName("is_live_game_translation"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? IsLiveGameTranslation = null,
-    [property: JsonPropertyName("dom_request_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? DomRequestId = null);
+    [property: JsonPropertyName("dom_request_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? DomRequestId = null,
+    [property: JsonPropertyName("context_hint"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ContextHint = null,
+    [property: JsonPropertyName("include_unchanged"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? IncludeUnchanged = null,
+    [property: JsonPropertyName("use_translation_memory"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? UseTranslationMemory = null,
+    [property: JsonPropertyName("persist_server_cache"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? PersistServerCache = null,
+    [property: JsonPropertyName("persist_text_records"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? PersistTextRecords = null,
+    [property: JsonPropertyName("fallback_providers"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? FallbackProviders = null,
+    [property: JsonPropertyName("source_metadata"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? SourceMetadata = null,
+    [property: JsonPropertyName("auto_detect_source_language"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? AutoDetectSourceLanguage = null);

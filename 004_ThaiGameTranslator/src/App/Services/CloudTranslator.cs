@@ -319,7 +319,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
         if (string.IsNullOrEmpty(request.SourceText))
         {
             // Empty input succeeds with empty output and never calls the server.
-            return new AiTranslationResult(string.Empty, true);
+            return new AiTranslationResult(string.Empty, true, null);
         }
 
         // Local dictionary hit: zero-latency, zero-API-cost. Catches stable
@@ -330,7 +330,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
             && IsThaiTarget(request.TargetLang)
             && _commonDict.TryLookup(request.SourceText, out string? localHit))
         {
-            return new AiTranslationResult(localHit!, true);
+            return new AiTranslationResult(localHit!, true, null);
         }
 
         // Browser DOM localized-ruby flows can attach a low-confidence kana
@@ -412,8 +412,8 @@ public sealed class CloudTranslator : IAiTranslationProvider
                     SourceText: request.SourceText,
                     SourceLang: null,
                     SourceLangConfidence: null,
-                    NormalizedText: null,
-                    TextSourceType: null,
+                    NormalizedSourceText: null,
+                    TextSource: null,
                     OcrConfidence: null,
                     IsTranslatable: null,
                     SkipReason: null,
@@ -421,7 +421,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
                     RubyPairs: rubyPairs),
             },
             SourceLang: request.SourceLang,
-            BackendMode: ResolveBackendMode(),
+            Mode: ResolveBackendMode(),
             SourceKind: sourceKindWire,
             CaptureMethod: captureMethodWire,
             Origin: originWire,
@@ -435,7 +435,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
             FallbackProviders: providerHintOrderWire,
             SourceMetadata: liveGameRegion ? true : null,
             AutoDetectSourceLanguage: liveGameRegion ? true : null,
-            EdgeRequestId: browserDom ? request.DomRequestId : null);
+            DomRequestId: browserDom ? request.DomRequestId : null);
 
         try
         {
@@ -461,7 +461,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
                 _logger?.Warn($"cloud single-item identity returned for: \"{item.SourceText}\"");
                 return new AiTranslationResult(string.Empty, false, "TRANSLATION_UNCHANGED");
             }
-            return new AiTranslationResult(item.TranslatedText, true);
+            return new AiTranslationResult(item.TranslatedText, true, null);
         }
         catch (ApiException ex)
         {
@@ -492,7 +492,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
                 ClientId: item.ClientId,
                 SourceText: item.SourceText,
                 SourceLang: item.SourceLang,
-                NormalizedText: item.NormalizedSourceText,
+                NormalizedSourceText: item.NormalizedSourceText,
                 ContextHint: item.ContextHint));
         }
         if (requestItems.Count == 0) return Array.Empty<CloudTranslationLookupResult>();
@@ -906,8 +906,8 @@ public sealed class CloudTranslator : IAiTranslationProvider
                 {
                     importRows.Add(new PackImportRow(
                         StyleId: styleId,
-                        Original: r.SourceText,
-                        Translated: r.TranslatedText,
+                        SourceText: r.SourceText,
+                        TranslatedText: r.TranslatedText,
                         SourceType: $"Cloud:{r.Provider}"));
                 }
             }
@@ -1066,8 +1066,8 @@ public sealed class CloudTranslator : IAiTranslationProvider
                 SourceText: m.SourceText,
                 SourceLang: m.SourceLang,                    // Thai | EN | null, per-item from Mac detection
                 SourceLangConfidence: m.SourceLangConfidence,
-                NormalizedText: m.NormalizedSourceText,
-                TextSourceType: m.TextSourceType,
+                NormalizedSourceText: m.NormalizedSourceText,
+                TextSource: m.TextSourceType,
                 OcrConfidence: m.OcrConfidence,
                 IsTranslatable: m.IsTranslatable,
                 SkipReason: m.SkipReason,
@@ -1079,7 +1079,7 @@ public sealed class CloudTranslator : IAiTranslationProvider
             // uses the batch value as the canonical hint and falls back to per-item
             // when the batch is null (mixed-script chunks).
             SourceLang: batchSourceLang,
-            BackendMode: resolvedBackendMode,
+            Mode: resolvedBackendMode,
             SourceKind: chunkSourceKindWire,
             CaptureMethod: chunkCaptureMethodWire,
             Origin: originWire,
