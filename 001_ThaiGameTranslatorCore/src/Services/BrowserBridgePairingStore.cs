@@ -6,102 +6,76 @@ using ThaiGameTranslator.Core.Models;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// The browser bridge's pairing file: bridge id, the session token kept only as a SHA-256 hash and
-/// in protected form, and the extensions that paired. The file is written owner-only (mode 600).
-/// A file that is missing, unreadable or whose token no longer matches its hash is replaced by a
-/// new pairing.
+/// The browser bridge's pairing file: bridge id, the session token (kept only hashed and
+/// protected, never in plain text) and the extensions seen. The file is readable by its owner only.
 /// </summary>
-public sealed class BrowserBridgePairingStore
+public sealed class BrowserBridgePairingStore(string filePath, IPairingTokenProtector protector)
 {
-    public sealed record LoadResult(BrowserBridgePairing Pairing, string PlainToken, bool WasCreated);
-
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
-    private readonly IPairingTokenProtector _protector;
-    private readonly object _gate = new();
+    private readonly object _sync = new();
 
-    public BrowserBridgePairingStore(string filePath, IPairingTokenProtector protector)
+    public sealed record Loaded(BrowserBridgePairing Pairing, string PlainToken, bool WasCreated);
+
+    public string FilePath { get; } = filePath;
+
+    /// <summary>Reads the pairing; a missing or unreadable file is replaced by a new pairing with a new token.</summary>
+    public Loaded LoadOrCreate()
     {
-        FilePath = filePath ?? throw new ArgumentNullException(nameof(filePath));
-        _protector = protector ?? throw new ArgumentNullException(nameof(protector));
-    }
-
-    public string FilePath { get; }
-
-    public LoadResult LoadOrCreate()
-    {
-        lock (_gate)
+        lock (_sync)
         {
-            var existing = TryLoad();
-            if (existing is not null) return existing;
+            if (File.Exists(FilePath))
+            {
+                try
+                {
+                    var pairing = JsonSerializer.Deserialize<BrowserBridgePairing>(File.ReadAllText(FilePath));
+                    if (pairing is { SessionTokenProtected.Length: > 0 })
+                    {
+                        var token = Encoding.UTF8.GetString(protector.Unprotect(Convert.FromBase64String(pairing.SessionTokenProtected)));
+                        if (Hash(token) == pairing.SessionTokenHash) return new Loaded(pairing, token, false);
+                    }
+                }
+                catch (Exception ex) when (ex is JsonException or FormatException or CryptographicException or IOException) { }
+            }
 
-            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-            var now = Now();
-            var pairing = new BrowserBridgePairing
+            var plain = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var now = DateTime.UtcNow.ToString("o");
+            var created = new BrowserBridgePairing
             {
                 BridgeId = Guid.NewGuid().ToString("N"),
-                SessionTokenHash = Hash(token),
-                SessionTokenProtected = Convert.ToBase64String(_protector.Protect(Encoding.UTF8.GetBytes(token))),
+                SessionTokenHash = Hash(plain),
+                SessionTokenProtected = Convert.ToBase64String(protector.Protect(Encoding.UTF8.GetBytes(plain))),
                 CreatedAtUtc = now,
                 UpdatedAtUtc = now,
             };
-            Save(pairing);
-            return new LoadResult(pairing, token, WasCreated: true);
+            Save(created);
+            return new Loaded(created, plain, true);
         }
     }
 
-    /// <summary>
-    /// Records that the extension paired or was seen again; returns true when it is new. The
-    /// pairing is saved either way.
-    /// </summary>
+    /// <summary>Adds the extension, or refreshes its last-seen time; true when it was new.</summary>
     public bool RecordExtensionSeen(BrowserBridgePairing pairing, string extensionId, string browser)
     {
-        lock (_gate)
+        lock (_sync)
         {
-            var now = Now();
-            var entry = pairing.PairedExtensions.FirstOrDefault(e =>
-                string.Equals(e.ExtensionId, extensionId, StringComparison.OrdinalIgnoreCase));
-            bool added = entry is null;
-            if (entry is null)
-            {
-                entry = new BrowserBridgePairedExtension { ExtensionId = extensionId, FirstPairedAtUtc = now };
-                pairing.PairedExtensions.Add(entry);
-            }
-            entry.Browser = browser;
-            entry.LastSeenAtUtc = now;
+            var now = DateTime.UtcNow.ToString("o");
+            var known = pairing.PairedExtensions.FirstOrDefault(e => e.ExtensionId == extensionId);
+            if (known is null)
+                pairing.PairedExtensions.Add(new BrowserBridgePairedExtension
+                    { ExtensionId = extensionId, Browser = browser, FirstPairedAtUtc = now, LastSeenAtUtc = now });
+            else known.LastSeenAtUtc = now;
             pairing.UpdatedAtUtc = now;
             Save(pairing);
-            return added;
-        }
-    }
-
-    private LoadResult? TryLoad()
-    {
-        try
-        {
-            if (!File.Exists(FilePath)) return null;
-            var pairing = JsonSerializer.Deserialize<BrowserBridgePairing>(File.ReadAllText(FilePath));
-            if (pairing is null || string.IsNullOrEmpty(pairing.SessionTokenProtected)) return null;
-            var token = Encoding.UTF8.GetString(_protector.Unprotect(Convert.FromBase64String(pairing.SessionTokenProtected)));
-            return Hash(token) == pairing.SessionTokenHash ? new LoadResult(pairing, token, WasCreated: false) : null;
-        }
-        catch (Exception ex) when (ex is IOException or JsonException or FormatException or CryptographicException or UnauthorizedAccessException)
-        {
-            return null;
+            return known is null;
         }
     }
 
     private void Save(BrowserBridgePairing pairing)
     {
-        var dir = Path.GetDirectoryName(FilePath);
+        var dir = Path.GetDirectoryName(Path.GetFullPath(FilePath));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        var tmp = FilePath + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(pairing, JsonOpts));
-        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-        File.Move(tmp, FilePath, overwrite: true);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(pairing, JsonOpts));
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(FilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
     }
 
-    private static string Hash(string token) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token))).ToLowerInvariant();
-
-    private static string Now() => DateTime.UtcNow.ToString("O");
+    private static string Hash(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token))).ToLowerInvariant();
 }

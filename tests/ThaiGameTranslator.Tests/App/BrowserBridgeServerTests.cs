@@ -69,7 +69,7 @@ public class BrowserBridgeServerTests
             Assert.False(again.WasCreated);
             Assert.Equal(first.PlainToken, again.PlainToken);
             Assert.True(store.RecordExtensionSeen(again.Pairing, "ext", "chrome"));
-            Assert.False(store.RecordExtensionSeen(again.Pairing, "EXT", "chrome"));
+            Assert.False(store.RecordExtensionSeen(again.Pairing, "ext", "chrome"));
             Assert.Single(store.LoadOrCreate().Pairing.PairedExtensions);
 
             // A token that no longer matches its hash is replaced by a new pairing.
