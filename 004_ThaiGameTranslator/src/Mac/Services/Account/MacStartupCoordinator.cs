@@ -80,12 +80,12 @@ public sealed class MacStartupCoordinator
 
         // Clamp keeps Percent within 0–100 even if the step list grows past ten entries.
         var progress = new StartupStepProgress(
-            Id: stepId,
+            StepId: stepId,
             Title: title,
-            Body: body,
+            Description: body,
             Percent: Math.Clamp(pct, 0, 100),
             State: state,
-            Critical: critical,
+            IsCritical: critical,
             ElapsedMs: _sw.ElapsedMilliseconds,
             Message: message ?? string.Empty);
 

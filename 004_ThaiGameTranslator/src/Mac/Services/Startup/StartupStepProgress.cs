@@ -1,4 +1,4 @@
-namespace ThaiGameTranslator.Mac.Services.Startup;
+namespace ThaiGameTranslator.Mac.Services.Account;
 
 /// <summary>
 /// One ordered startup step and its progress.
