@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ThaiGameTranslator.Core.Capture;
 
 namespace ThaiGameTranslator.Mac.Services;
 

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Avalonia.Threading;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Mac.Utilities;
 using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Api.Exceptions;
 using ThaiGameTranslator.Api.Models;

@@ -1057,7 +1057,7 @@ public sealed class CaptureRunController : IDisposable
         _ctx.Shell.SetStatus(decision.Title + " — " + decision.Body);
         _ctx.Shell.AppendPanel(ShellPanelTab.Error, $"{decision.Code}: {decision.Title} — {decision.Body}");
         IAccountUi? account = _ctx.Get<IAccountUi>();
-        if (account is not null && decision.Action == CreditGateErrorAction.ShowTopUp)
+        if (account is not null && decision.Action == CreditGateErrorAction.ShowTopup)
         {
             if (await _ctx.Shell.ConfirmAsync(decision.Title, decision.Body, "เติมเครดิต", "ปิด"))
                 await account.ShowTopUpAsync();

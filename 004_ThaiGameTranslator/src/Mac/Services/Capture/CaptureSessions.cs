@@ -2,9 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Threading;
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Mac.Services.Network;
 using ThaiGameTranslator.Mac.Services.Overlay;
-using ThaiGameTranslator.Mac.Services.Strings;
 
 namespace ThaiGameTranslator.Mac.Services.Capture;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using ThaiGameTranslator.Mac.Services.OverlayPlatform;
 
 namespace ThaiGameTranslator.Mac.Services.Capture;
 
