@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Avalonia.Threading;
 using ThaiGameTranslator.Api;
 using ThaiGameTranslator.Mac.Services.Shell;
+using ThaiGameTranslator.Mac.Services.Download;
 
 namespace ThaiGameTranslator.Mac.Services.Account;
 

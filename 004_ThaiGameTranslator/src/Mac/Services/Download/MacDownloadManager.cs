@@ -1,6 +1,6 @@
-namespace ThaiGameTranslator.Mac.Services.Download;
+using ThaiGameTranslator.Mac.Services.Account;
 
-public enum MacDownloadStatus { Queued, Downloading, Paused, Verifying, Ready, Failed, Cancelled }
+namespace ThaiGameTranslator.Mac.Services.Download;
 
 /// <summary>One download's live state.</summary>
 public sealed class MacDownloadTask

@@ -122,7 +122,9 @@ public enum VoiceAlertKind
     /// rather than parsing the user-facing title or body, so adding a member means adding a mapping
     /// for it in the shell.
     /// </summary>
-    Error
+    Error,
+    InsufficientCredits,
+    Permission
 }
 
 /// <summary>Shell alert raised by the voice session controller.</summary>

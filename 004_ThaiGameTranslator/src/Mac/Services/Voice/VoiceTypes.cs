@@ -40,13 +40,6 @@ public interface ISuppressibleAudioSource : IAudioFrameSource, IDisposable
     bool SuppressFrames { get; set; }
 }
 
-public enum VoiceAlertKind
-{
-    Info,
-    InsufficientCredits,
-    Permission
-}
-
 public enum VoiceSessionKind
 {
     Audio,
