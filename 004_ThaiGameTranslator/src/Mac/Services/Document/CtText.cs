@@ -178,6 +178,7 @@ internal static class DocNative
     public const uint kCGImageAlphaPremultipliedLast = 1, kCGImageAlphaNoneSkipLast = 5;
     public const uint kCGBitmapByteOrder32Big = 16384;
     public const int kCGPDFMediaBox = 0, kCGPDFCropBox = 1;
+    public const int kCGInterpolationHigh = 3;
     public const uint kCTParagraphStyleSpecifierAlignment = 0;
     public const byte kCTTextAlignmentLeft = 0, kCTTextAlignmentCenter = 2;
     public const int kCTFontManagerScopeProcess = 1;

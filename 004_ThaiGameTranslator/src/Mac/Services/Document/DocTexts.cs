@@ -139,9 +139,9 @@ namespace ThaiGameTranslator.Mac.Services.Document
 
         public static string ReadingModeLabel(DocReadingMode mode) => mode switch
         {
-            DocReadingMode.Manga => "มังงะ (อ่านขวา→ซ้าย)",
-            DocReadingMode.Webtoon => "เว็บตูน (อ่านบน→ล่าง)",
-            DocReadingMode.Comic => "คอมิก (อ่านซ้าย→ขวา)",
+            DocReadingMode.MangaRtl => "มังงะ (อ่านขวา→ซ้าย)",
+            DocReadingMode.WebtoonTtb => "เว็บตูน (อ่านบน→ล่าง)",
+            DocReadingMode.ComicLtr => "คอมิก (อ่านซ้าย→ขวา)",
             _ => "เอกสารทั่วไป",
         };
 

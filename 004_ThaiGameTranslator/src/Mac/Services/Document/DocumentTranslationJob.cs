@@ -113,11 +113,11 @@ public sealed class DocumentTranslationJob
                             null, true, null, "document_translation", null);
                     }).ToList();
                     var res = await _api.TranslateBatchAsync(new TranslateBatchRequest(
-                        send, targetLang, sourceLang, styleId, _deviceId, null,
+                        styleId, targetLang, _deviceId, send, sourceLang, null,
                         null, "document_translation", null), ct);
                     // GroupBy plus First keeps ToDictionary from throwing when the service returns
                     // the same ClientId twice.
-                    var byCid = res.Results
+                    var byCid = res.Items
                         .GroupBy(r => r.ClientId!).ToDictionary(g => g.Key, g => g.First());
                     for (int i = 0; i < pending.Count; i++)
                     {
@@ -127,7 +127,7 @@ public sealed class DocumentTranslationJob
                         // A missing, failed or blank result leaves the units unchanged and adds
                         // nothing to translatedLines or translatedChars. That work is refunded
                         // when the job closes.
-                        bool groupOk = r is { Success: true } && !string.IsNullOrWhiteSpace(r.TranslatedText);
+                        bool groupOk = r is { Error: null } && !string.IsNullOrWhiteSpace(r.TranslatedText);
                         if (groupOk)
                         {
                             string translated = r!.TranslatedText;
@@ -183,9 +183,10 @@ public sealed class DocumentTranslationJob
 
             var done = await _api.GamePatchLocalCompleteAsync(jobId, new LocalPatchCompleteRequest(
                 TranslatedLines: translatedLines,
-                TranslatedSourceChars: translatedChars,
-                FailureSummary: $"document:{scan.Format} units={translatedLines}/{units.Count}",
-                SourceTranslateChars: estimatedChars), CancellationToken.None);
+                TranslatedChars: translatedChars,
+                DurationMs: null,
+                ResultSummary: $"document:{scan.Format} units={translatedLines}/{units.Count}",
+                SourceTotalChars: estimatedChars), CancellationToken.None);
             var completedId = jobId;
             // jobId is cleared once the job is completed, so a later throw cannot reach the catch
             // and cancel a job that is already closed.

@@ -205,7 +205,7 @@ internal sealed class CgBitmap : System.IDisposable
         {
             // An opaque bitmap skips the alpha channel. Otherwise it uses premultiplied RGBA, with
             // byte order big-endian 32-bit in either case.
-            var info = (uint)((opaque ? DocNative.AlphaNoneSkipLast : DocNative.AlphaPremultipliedLast) | DocNative.ByteOrder32Big);
+            var info = (uint)((opaque ? DocNative.kCGImageAlphaNoneSkipLast : DocNative.kCGImageAlphaPremultipliedLast) | DocNative.kCGBitmapByteOrder32Big);
             // Passing 0 for bytes per row lets CoreGraphics choose the stride. Because of this,
             // CopyPixels reads the actual stride back rather than assuming width*4.
             var ctx = DocNative.CGBitmapContextCreate(nint.Zero, width, height, 8, 0, space, info);
@@ -292,7 +292,7 @@ internal static class MacImageIO
         }
     }
 
-    public static (int Width, int Height)? PixelSize(byte[] bytes)
+    public static (int W, int H)? PixelSize(byte[] bytes)
     {
         var image = Decode(bytes);
         if (image == nint.Zero) return null;
@@ -385,7 +385,7 @@ internal static class MacImageIO
     public static CloudPrepared PrepareForCloud(byte[] imageBytes)
     {
         var size = PixelSize(imageBytes) ?? throw new System.IO.InvalidDataException("อ่านรูปไม่ได้");
-        var maxSide = System.Math.Max(size.Width, size.Height);
+        var maxSide = System.Math.Max(size.W, size.H);
         // Only the first two signature bytes are checked. Anything else that passes through
         // unchanged is labelled jpeg.
         var isPng = imageBytes.Length > 4 && imageBytes[0] == 0x89 && imageBytes[1] == 0x50;

@@ -36,7 +36,7 @@ internal static class MacMangaOverlayRenderer
         var targets = Targets(regions);
         if (targets.Count == 0) return null;
 
-        using var bm = MacImageIO.Redraw(imageBytes, outlines: false);
+        using var bm = MacImageIO.Redraw(imageBytes, overWhite: false);
         var (rgba, stride) = bm.CopyPixels();
         var w = bm.Width;
         var h = bm.Height;
@@ -60,7 +60,7 @@ internal static class MacMangaOverlayRenderer
             // frame.
             DocNative.CGContextAddPath(ctx, path);
             DocNative.CGContextClip(ctx);
-            using var text = CtText.Create(p.Text, fontFamily, p.FontSize, filled: true, r: 0, g: 0, b: 0);
+            using var text = CtText.Create(p.Text, fontFamily, p.FontSize, center: true, r: 0, g: 0, b: 0);
             if (text is not null)
             {
                 // Two extra pixels of height give the last line's descenders room before the clip
@@ -84,7 +84,7 @@ internal static class MacMangaOverlayRenderer
     {
         var targets = Targets(regions);
         if (targets.Count == 0) return new List<RegionLayout>();
-        using var bm = MacImageIO.Redraw(imageBytes, outlines: false);
+        using var bm = MacImageIO.Redraw(imageBytes, overWhite: false);
         var (rgba, stride) = bm.CopyPixels();
         return LayoutCore(targets, fontFamily, rgba, stride, bm.Width, bm.Height);
     }
@@ -224,7 +224,7 @@ internal static class MacMangaOverlayRenderer
 
         for (var fontPx = System.Math.Floor(start); fontPx >= MinFontPx; fontPx -= 1)
         {
-            using var probe = CtText.Create(text, fontFamily, fontPx, filled: true, r: 0, g: 0, b: 0);
+            using var probe = CtText.Create(text, fontFamily, fontPx, center: true, r: 0, g: 0, b: 0);
             // When the text object cannot be created, the search stops and the last fallback is
             // returned.
             if (probe is null) break;

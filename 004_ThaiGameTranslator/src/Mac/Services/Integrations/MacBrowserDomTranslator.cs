@@ -173,14 +173,14 @@ public sealed class MacBrowserDomTranslator : IDisposable
     {
         if (!_server.IsRunning || !_server.IsExtensionConnected)
         {
-            return new DomRouteResult(Translated: false, FallbackReason: "extension_not_connected", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "extension_not_connected", Blocks: 0, StartCancelled: false);
         }
 
         var textMode = _host.Settings.BrowserTextMode;
         if (textMode == BrowserTextMode.AiOcrRegion)
         {
             _log("[mac-bridge] BrowserAutoRouter: selected AiOcrRegion reason=user_pinned_ocr_only");
-            return new DomRouteResult(Translated: false, FallbackReason: "user_pinned_ocr_only", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "user_pinned_ocr_only", Blocks: 0, StartCancelled: false);
         }
 
         // Tell the user we're talking to their browser BEFORE the probe: on a heavy page
@@ -239,11 +239,11 @@ public sealed class MacBrowserDomTranslator : IDisposable
             {
                 Status?.Invoke("Extension ไม่ตอบกลับ — ยกเลิกการเริ่มแปล");
                 _log("[mac-bridge] BrowserAutoRouter: aborting Start reason=probe_timeout_dom_only");
-                return new DomRouteResult(Translated: false, FallbackReason: "probe_timeout_dom_only", ExtractedBlocks: 0, UserAborted: true);
+                return new DomRouteResult(Accepted: false, Reason: "probe_timeout_dom_only", Blocks: 0, StartCancelled: true);
             }
             _log("[mac-bridge] BrowserAutoRouter: falling back to AiOcrRegion reason=probe_timeout_auto");
             Status?.Invoke("Extension ไม่ตอบกลับ — ใช้ OCR แทน");
-            return new DomRouteResult(Translated: false, FallbackReason: "probe_timeout", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "probe_timeout", Blocks: 0, StartCancelled: false);
         }
 
         // Reached only if the second probe also says unsupported_url. After the first probe this
@@ -255,10 +255,10 @@ public sealed class MacBrowserDomTranslator : IDisposable
             {
                 Status?.Invoke("ไม่พบหน้าเว็บที่รองรับใน Browser — ยกเลิกการเริ่มแปล");
                 _log("[mac-bridge] BrowserAutoRouter: aborting Start reason=probe_unsupported_url_after_retry_dom_only");
-                return new DomRouteResult(Translated: false, FallbackReason: "probe_unsupported_url_after_retry_dom_only", ExtractedBlocks: 0, UserAborted: true);
+                return new DomRouteResult(Accepted: false, Reason: "probe_unsupported_url_after_retry_dom_only", Blocks: 0, StartCancelled: true);
             }
             _log("[mac-bridge] BrowserAutoRouter: fallback=AiOcrRegion reason=probe_unsupported_url_after_retry");
-            return new DomRouteResult(Translated: false, FallbackReason: "probe_unsupported_url_after_retry", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "probe_unsupported_url_after_retry", Blocks: 0, StartCancelled: false);
         }
 
         // Checked after the retry branches, so a retry that returns another non-OK reason lands
@@ -270,10 +270,10 @@ public sealed class MacBrowserDomTranslator : IDisposable
             if (textMode == BrowserTextMode.DomOnly)
             {
                 Status?.Invoke("Extension ไม่ตอบกลับ — ยกเลิกการเริ่มแปล");
-                return new DomRouteResult(Translated: false, FallbackReason: "probe_failed_dom_only", ExtractedBlocks: 0, UserAborted: true);
+                return new DomRouteResult(Accepted: false, Reason: "probe_failed_dom_only", Blocks: 0, StartCancelled: true);
             }
             Status?.Invoke("Extension ไม่ตอบกลับ — ใช้ OCR แทน");
-            return new DomRouteResult(Translated: false, FallbackReason: "probe_failed", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "probe_failed", Blocks: 0, StartCancelled: false);
         }
 
         _log($"[mac-bridge] BrowserAutoRouter: probe received pageKind={probe.PageKind} recommended={probe.RecommendedSourceMode} " +
@@ -292,7 +292,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         if (MangaPageDetector.IsMangaPage(probe.Title ?? windowTitle, probe.Url, mangaHost, mangaPath))
         {
             _log("[mac-bridge] BrowserAutoRouter: selected AiOcrRegion reason=manga_url_signal domain=" + (mangaHost ?? "?"));
-            return new DomRouteResult(Translated: false, FallbackReason: "manga_url_signal", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "manga_url_signal", Blocks: 0, StartCancelled: false);
         }
 
         // Summary authority + shared classification policy. Short timeout + fail-open to
@@ -344,7 +344,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
 
         if (mode is not (BrowserSourceMode.FullPageText or BrowserSourceMode.VisibleText or BrowserSourceMode.ReaderMode))
         {
-            return new DomRouteResult(Translated: false, FallbackReason: "router_selected_ocr", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "router_selected_ocr", Blocks: 0, StartCancelled: false);
         }
 
         Status?.Invoke("กำลังอ่านข้อความจากหน้าเว็บ...");
@@ -361,7 +361,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         if (dom is null)
         {
             _log($"[mac-bridge] BrowserDomFullPage: extract_full_page timeout id={extractId} after 5s");
-            return new DomRouteResult(Translated: false, FallbackReason: "extract_timeout", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "extract_timeout", Blocks: 0, StartCancelled: false);
         }
 
         // Quality gate — don't waste credits on a thin result; outside DOM-only mode
@@ -378,7 +378,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         if (!qualityVerdict.Accept && textMode != BrowserTextMode.DomOnly)
         {
             Status?.Invoke("ข้อความในหน้าเว็บน้อยเกินไป — ใช้ OCR แทน");
-            return new DomRouteResult(Translated: false, FallbackReason: "dom_quality_" + qualityVerdict.Reason, ExtractedBlocks: blockCount, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "dom_quality_" + qualityVerdict.Reason, Blocks: blockCount, StartCancelled: false);
         }
 
         // The op is begun only after every early return, so a fallback result never leaves an
@@ -401,7 +401,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         // AttachTask runs after Task.Run. Until then StopAsync sees no worker and reports the
         // "extraction" phase.
         _ops.AttachTask(op, worker);
-        return new DomRouteResult(Translated: true, FallbackReason: "dom_" + mode, ExtractedBlocks: blockCount, UserAborted: false);
+        return new DomRouteResult(Accepted: true, Reason: "dom_" + mode, Blocks: blockCount, StartCancelled: false);
     }
 
     /// <summary>Raises the picked browser window, then activates the browser by pid or,

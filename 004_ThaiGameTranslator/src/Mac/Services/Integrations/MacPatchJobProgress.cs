@@ -131,8 +131,7 @@ namespace ThaiGameTranslator.Mac.Services.Integrations
         public string ShellLine2 => HeaderPillLine1 != "แปลไฟล์เกม" ? $"{HeaderPillLine1} • {HeaderPillLine2}" : HeaderPillLine2;
 
         /// <summary>
-        /// HasPatchManifest is derived from PatchManifestId being present. AssetsPath is always
-        /// null because this type holds none.
+        /// TjpAvailable is derived from PatchManifestId being present.
         /// </summary>
         public GamePatchActiveJobSummary ToSummary() => new(
             JobId: JobId,
@@ -148,10 +147,9 @@ namespace ThaiGameTranslator.Mac.Services.Integrations
             EtaSeconds: EtaSeconds,
             Message: Message,
             PatchManifestId: PatchManifestId,
-            HasPatchManifest: PatchManifestId is not null,
+            TjpAvailable: PatchManifestId is not null,
             RequiresInstallConfirmation: RequiresInstallConfirmation,
             ErrorMessage: ErrorMessage,
-            AssetsPath: null,
             RefundedCredits: RefundedCredits,
             DataReadiness: DataReadiness,
             NextAction: NextAction);

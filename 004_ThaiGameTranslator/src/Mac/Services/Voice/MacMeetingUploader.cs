@@ -56,7 +56,8 @@ public sealed class MacMeetingUploader
     /// marker is deleted; on failure the WAV and its marker are left for
     /// <see cref="RecoverOrphansAsync"/>.
     /// </summary>
-    public async Task UploadAsync(string audioPath, string? title, string sourceLang, bool pollToCompletion = true)
+    public async Task UploadAsync(string audioPath, string? title, string sourceLang, bool pollToCompletion = true,
+        bool deleteOnSuccess = false)
     {
         long durationMs = 0;
         try
@@ -206,6 +207,9 @@ public sealed class MacMeetingUploader
                                 File.Delete(markerPath);
                         }
                         catch { }
+                        // The recording is dropped only once the server holds the finished meeting.
+                        if (deleteOnSuccess)
+                            try { File.Delete(audioPath); } catch { }
                         LastCompleted = detail;
                         _log($"[mac-voice] [meeting] completed id={createdResp.Id} creditsCharged={detail.CreditsCharged} durationMs={detail.DurationMs}");
                         SetStatus("บันทึกการประชุมเสร็จสิ้น ✓ (ดูผลในประวัติด้านล่าง)");
