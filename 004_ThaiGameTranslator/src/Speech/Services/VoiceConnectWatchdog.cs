@@ -44,6 +44,12 @@ public sealed class VoiceConnectWatchdog : IDisposable {
         get { lock (_gate) return $"opens={_opens} short_drops={_shortDrops} bridge_ready={_bridgeReadies} hello_bridge_false={_bridgeWaits}"; }
     }
 
+    /// <summary>A connect attempt or an open socket was seen.</summary>
+    public bool ReachedSocket { get { lock (_gate) return _connectingAt is not null || _opens > 0; } }
+
+    /// <summary>The session became healthy at least once.</summary>
+    public bool EverConnected { get { lock (_gate) return _connectedAt is not null; } }
+
     /// <summary>
     /// Status-card sentence for a connect attempt that never came up, including
     /// a WebSocket that opened but whose backend bridge never became ready.

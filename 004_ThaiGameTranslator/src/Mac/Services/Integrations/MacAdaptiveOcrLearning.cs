@@ -183,20 +183,19 @@ public sealed class MacAdaptiveOcrLearning
                 return new LearnOutcome(false, null, "not_aligned:" + alignment.Reason);
             }
 
-            // SourceLanguage is fixed to "th" and AgentSuspected to true for every cloud-learned
-            // pair, whatever the local Lang is.
+            // The target is fixed to "th" for every cloud-learned pair; sensitive pages returned
+            // above, so nothing recorded here is sensitive.
             var phraseRecord = await PhraseStore.TryRecordAsync(new OcrCorrectionMemoryService.Input(
-                RawBefore: local.RawText,
-                ConfidenceBefore: local.Confidence,
-                CorrectedAfter: cloudText,
-                ConfidenceAfter: cloudConfidence,
-                AgentSuspected: true,
-                Lang: local.Lang,
-                SourceLanguage: "th",
+                RawLocalOcrText: local.RawText,
+                ConfidenceLocal: local.Confidence,
+                CloudVisionText: cloudText,
+                ConfidenceCloud: cloudConfidence,
+                CloudOk: true,
+                SourceLang: local.Lang,
+                TargetLang: "th",
                 ContentType: local.ContentType,
-                FromSafetyNet: false,
-                SiteOrigin: local.SiteOrigin,
-                PageTitle: null), ct).ConfigureAwait(false);
+                IsSensitive: false,
+                SiteOrigin: local.SiteOrigin), ct).ConfigureAwait(false);
 
             // Token store: per-token pairs from the same local/cloud texts.
             var tokenRecords = await TokenStore.TryRecordPairsAsync(

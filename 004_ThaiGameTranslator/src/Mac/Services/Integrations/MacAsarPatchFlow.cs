@@ -311,7 +311,7 @@ public sealed class MacAsarPatchFlow
             // The token only stops a scan that has not started yet. A running scan is not
             // interrupted.
             _scan = await Task.Run(
-                () => new GamePatchScanner(log: _log).Scan(
+                () => new GamePatchScanner(logger: _log).Scan(
                     scanFolder, new KsScenarioParser.ParseOptions(TranslateSpeakerNames)),
                 ct);
         }
@@ -512,7 +512,7 @@ public sealed class MacAsarPatchFlow
         Core.Services.GamePatch.Models.SegmentType.SpeakerName => "speaker_name",
         Core.Services.GamePatch.Models.SegmentType.ChoiceText => "choice_text",
         Core.Services.GamePatch.Models.SegmentType.VisibleUiText => "visible_ui_text",
-        Core.Services.GamePatch.Models.SegmentType.BodyDialogue => "dialogue",
+        Core.Services.GamePatch.Models.SegmentType.Dialogue => "dialogue",
         _ => "narration",
     };
 
@@ -882,11 +882,11 @@ public sealed class MacAsarPatchFlow
                 .ConfigureAwait(false);
         }
 
-        var svc = new AsarPatchService(log: _log);
+        var svc = new AsarPatchService(logger: _log);
 
         // Fail-fast BEFORE downloading the patch: if the game can't be patched at
         // all, say so up front instead of after the whole job + download.
-        var write = MacAsarWriteCheck.Check(asar, _gameFolder!, quarantineReproductionWriteOk: true);
+        var write = MacAsarWriteCheck.Check(asar, _gameFolder!, checkInUse: true);
         _log($"[patch-install] asar_write_check problem={write.Problem} {write.Detail}");
         if (!write.Ok)
         {
@@ -947,7 +947,7 @@ public sealed class MacAsarPatchFlow
         }
 
         var result = await Task.Run(() => svc.Apply(asar, read.Manifest, read.Patches,
-            progress: p => Status(p.ThaiMessage, p.EngMessage, busy: true)), ct).ConfigureAwait(false);
+            onProgress: p => Status(p.ThaiMessage, p.EngMessage, busy: true)), ct).ConfigureAwait(false);
 
         if (!result.Success)
         {
@@ -992,7 +992,7 @@ public sealed class MacAsarPatchFlow
             return true; // no asar → caller's own path produces the right not-found error
         }
 
-        var check = MacAsarWriteCheck.Check(asar, _gameFolder!, quarantineReproductionWriteOk: false);
+        var check = MacAsarWriteCheck.Check(asar, _gameFolder!, checkInUse: false);
         _log($"[patch-preflight] engine=asar when={when} asar_write_check problem={check.Problem} {check.Detail}");
         if (check.Ok)
         {
@@ -1078,7 +1078,7 @@ public sealed class MacAsarPatchFlow
         }
         else
         {
-            var svc = new PatchRestoreService(log: _log);
+            var svc = new PatchRestoreService(logger: _log);
             // Restores from the newest backup of this asar and reports through the same status
             // channel as a run.
             var r = svc.RestoreLatest(asar);

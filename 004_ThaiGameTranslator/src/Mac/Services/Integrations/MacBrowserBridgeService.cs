@@ -146,7 +146,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
             ct => { State.DecayIfStale(); return Task.CompletedTask; },
             _log,
             showDebugLogs: false,
-            tickInterval: TimeSpan.FromMilliseconds(2000));
+            interval: TimeSpan.FromMilliseconds(2000));
 
         Relays = new MacBrowserRelayHandlers(host, _log);
         // Browser batches snapshot the page target language at schedule time
@@ -524,7 +524,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
             // on another monitor.
             var windowId = PickedWindowId(target);
             var result = await Dom
-                .TranslateActiveTabAsync(title, MacBrowserApps.DisplayName(bundleId) is { Length: > 0 } dn ? dn : appName, ct, bundleId, browserProcessId: pid, windowId: windowId)
+                .TranslateActiveTabAsync(title, MacBrowserApps.DisplayName(bundleId) is { Length: > 0 } dn ? dn : appName, ct, bundleId, browserPid: pid, windowId: windowId)
                 .ConfigureAwait(false);
             LastStartCancelled = result.StartCancelled;
             _log($"[mac-bridge] TryTranslateTab: accepted={result.Accepted} reason={result.Reason} blocks={result.Blocks} startCancelled={result.StartCancelled}");
@@ -556,7 +556,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         if (globalBox.Width < 1 || globalBox.Height < 1)
         {
             return new BrowserRegionTextResult(false, "invalid_selection_rect",
-                Array.Empty<BrowserRegionTextBlock>());
+                Array.Empty<BrowserRegionTextBlock>(), string.Empty);
         }
 
         // A missing or non-positive scale falls back to 2, the Retina factor; e.g. a 100x50 point
@@ -571,7 +571,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
             Y = (int)Math.Round(globalBox.Y * scale),
             Width = (int)Math.Round(globalBox.Width * scale),
             Height = (int)Math.Round(globalBox.Height * scale),
-            CoordinateSpace = BrowserRectSpace.Device,
+            CoordinateSpace = BrowserRectSpace.Screen,
         };
 
         var extractContext = new BrowserExtractContext
@@ -600,7 +600,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         {
             _log($"[mac-bridge] BrowserDomTextSource: query failed reason=parse_error exception={ex.GetType().Name} extractMs={sw.ElapsedMilliseconds}");
             return new BrowserRegionTextResult(false, "dom_query_error:" + ex.GetType().Name,
-                Array.Empty<BrowserRegionTextBlock>(), TimedOut: true);
+                Array.Empty<BrowserRegionTextBlock>(), string.Empty, QueryError: true);
         }
 
         // A null reply means the wait timed out rather than an error reply.
@@ -608,7 +608,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         {
             _log($"[mac-bridge] BrowserDomTextSource: timeout after {RegionTextTimeout.TotalSeconds:F0}s");
             return new BrowserRegionTextResult(false, "timeout",
-                Array.Empty<BrowserRegionTextBlock>(), TimedOut: true);
+                Array.Empty<BrowserRegionTextBlock>(), string.Empty, QueryError: true);
         }
 
         var blocks = ToGlobalBlocks(resp, scale);
@@ -944,7 +944,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
                         Y = (int)Math.Round(boxGlobal.Y * scale),
                         Width = (int)Math.Round(boxGlobal.Width * scale),
                         Height = (int)Math.Round(boxGlobal.Height * scale),
-                        CoordinateSpace = BrowserRectSpace.Device,
+                        CoordinateSpace = BrowserRectSpace.Screen,
                     },
                     new BrowserExtractContext
                     {
@@ -1135,7 +1135,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         var mode = _host.Settings.BrowserTextMode;
         var savedPref = _host.Settings.BrowserPromptPreferences?.TryGetValue(browser, out var persisted) == true
             ? persisted
-            : BrowserExtensionPromptPreference.Unset;
+            : BrowserExtensionPromptPreference.Ask;
         // A decision made earlier this session overrides the saved preference for the same browser
         // kind.
         var pref = _sessionPromptPrefs.TryGetValue(browser, out var sessionPref) ? sessionPref : savedPref;
@@ -1145,10 +1145,10 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
 
         switch (decision.Action)
         {
-            case BrowserExtensionPromptDecision.Action.ProceedConnected:
+            case BrowserExtensionPromptDecision.Action.UseExtensionDirectly:
                 // Connected already, so no readiness wait or prompt.
                 return true;
-            case BrowserExtensionPromptDecision.Action.Prompt:
+            case BrowserExtensionPromptDecision.Action.ShowExtensionPrompt:
                 break;
             default:
                 // Any other action means proceed without the extension.
@@ -1176,7 +1176,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
             {
                 // Auto mode remembers the OCR fallback for this session so later Starts skip the
                 // 8-second wait.
-                _sessionPromptPrefs[browser] = BrowserExtensionPromptPreference.UseCaptureOcr;
+                _sessionPromptPrefs[browser] = BrowserExtensionPromptPreference.DontAskUseOcr;
                 Shell?.SetStatus("ยังไม่พบ Extension ใช้ OCR แทน");
                 _log("[mac-bridge] BrowserBridgeEnsureReady: fallback=AiOcrRegion mode=Auto reason=" + snap.Reason);
                 return false;
@@ -1204,7 +1204,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
                 // defend anyway: re-check the real flag rather than trusting it.
                 return IsConnected;
             case Views.Integrations.BrowserExtensionPromptWindow.Outcome.UseOcr:
-                _sessionPromptPrefs[browser] = BrowserExtensionPromptPreference.UseCaptureOcr;
+                _sessionPromptPrefs[browser] = BrowserExtensionPromptPreference.DontAskUseOcr;
                 Shell?.SetStatus("Extension ไม่ได้เชื่อมต่อ ใช้ OCR แทน...");
                 return false;
             case Views.Integrations.BrowserExtensionPromptWindow.Outcome.DontAsk:
@@ -1214,7 +1214,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
                     // The dictionary is created on first use so a settings file without the key
                     // still saves.
                     settings.BrowserPromptPreferences ??= new Dictionary<BrowserKind, BrowserExtensionPromptPreference>();
-                    _host.Settings.BrowserPromptPreferences[browser] = BrowserExtensionPromptPreference.UseCaptureOcr;
+                    _host.Settings.BrowserPromptPreferences[browser] = BrowserExtensionPromptPreference.DontAskUseOcr;
                     _host.SaveSettings();
                 });
                 // The session entry is dropped because the saved preference now carries the same

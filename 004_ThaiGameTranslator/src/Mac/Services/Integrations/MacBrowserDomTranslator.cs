@@ -99,7 +99,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
             if (mascot is null) { return null; }
             var owner = lazy ? DomLazyMascotOwner : DomFullPageMascotOwner;
             mascot.Begin(lazy ? "กำลังอ่านย่อหน้าใหม่..." : "กำลังอ่านข้อความจากหน้าเว็บ...",
-                trigger: lazy ? MacMascotTrigger.AutomaticPreservation : MacMascotTrigger.UserClick,
+                trigger: lazy ? MacMascotTrigger.BackgroundPolling : MacMascotTrigger.UserInitiated,
                 targetRect: target, owner: owner);
             _log($"[mac-bridge] ProcessingMascot: begin owner={owner}");
             MascotTraceForTest?.Invoke("begin:" + owner,
@@ -177,7 +177,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         }
 
         var textMode = _host.Settings.BrowserTextMode;
-        if (textMode == BrowserTextMode.AiOcrRegion)
+        if (textMode == BrowserTextMode.OcrOnly)
         {
             _log("[mac-bridge] BrowserAutoRouter: selected AiOcrRegion reason=user_pinned_ocr_only");
             return new DomRouteResult(Accepted: false, Reason: "user_pinned_ocr_only", Blocks: 0, StartCancelled: false);
@@ -322,11 +322,11 @@ public sealed class MacBrowserDomTranslator : IDisposable
         string routeMessage;
         // An OCR verdict from the summary is not final. The probe's recommendation decides
         // instead, and DomOnly can still force text.
-        if (decision is not null && decision.Action != WebContentRoutingAction.UseOcr)
+        if (decision is not null && decision.RoutingAction != WebContentRoutingAction.UseOcrFallback)
         {
             mode = BrowserSourceModeSelector.FromProbeRecommendation(decision.RecommendedSourceMode);
             // DomOnly never routes to OCR, so an OCR recommendation becomes full-page text.
-            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.FullPageText; }
+            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.BrowserDomFullPage; }
             routeMessage = decision.ShouldUseDom || mode != BrowserSourceMode.AiOcrRegion
                 ? "ตรวจพบหน้าเนื้อหา ใช้ข้อความจากเว็บโดยตรง"
                 : "ไม่พบเนื้อหาแบบบทความ ลองเลือกกรอบ OCR";
@@ -334,7 +334,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         else
         {
             mode = BrowserSourceModeSelector.FromProbeRecommendation(probe.RecommendedSourceMode);
-            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.FullPageText; }
+            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.BrowserDomFullPage; }
             routeMessage = decision is not null
                 ? "หน้านี้มีข้อความจำนวนมาก ต้องการแปลจากข้อความเว็บหรือเลือกกรอบ OCR?"
                 : (mode == BrowserSourceMode.AiOcrRegion ? "ไม่พบเนื้อหาแบบบทความ ลองเลือกกรอบ OCR" : "ตรวจพบหน้าเนื้อหา ใช้ข้อความจากเว็บโดยตรง");
@@ -342,7 +342,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         Status?.Invoke(routeMessage);
         _log($"[mac-bridge] BrowserAutoRouter: selected {mode}");
 
-        if (mode is not (BrowserSourceMode.FullPageText or BrowserSourceMode.VisibleText or BrowserSourceMode.ReaderMode))
+        if (mode is not (BrowserSourceMode.BrowserDomFullPage or BrowserSourceMode.BrowserDomVisiblePage or BrowserSourceMode.MixedDomAndOcr))
         {
             return new DomRouteResult(Accepted: false, Reason: "router_selected_ocr", Blocks: 0, StartCancelled: false);
         }
@@ -352,7 +352,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         // Full-page extract with a tight timeout.
         var extractId = _server.QueueExtractFullPageCommand(new BrowserExtractFullPageOptions
         {
-            Mode = mode == BrowserSourceMode.VisibleText ? "visible" : "article",
+            Mode = mode == BrowserSourceMode.BrowserDomVisiblePage ? "visible" : "article",
             MaxBlocks = 200,
             IncludeVisibleRects = true,
             ContextHint = probe.PageKind ?? string.Empty
@@ -752,7 +752,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 rows.Add(new DomRow(i + 1, blockId, sourceText, cached));
                 Row?.Invoke($"[{translated}/{total}] {Preview(sourceText)} → {Preview(cached)} (memory)");
                 Progress?.Invoke((double)(translated + failed + skipped) / total);
-                if (displayMode != BrowserDomDisplayMode.None)
+                if (displayMode != BrowserDomDisplayMode.Hidden)
                 {
                     DispatchApply(new List<BrowserApplyTranslationItem>
                     {
@@ -766,9 +766,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
             try
             {
                 result = await _host.Translator.TranslateAsync(new AiTranslationRequest(
-                    SourceText: sourceText, Style: draftStyle, LockedTerms: draftStyle.LockedTerms,
-                    SourceLanguage: sourceLang, TargetLanguage: targetLang, Ruby: ruby,
-                    Plain: false, Refine: false, SkipMemory: true, ClickId: domClickId), ct).ConfigureAwait(false);
+                    SourceText: sourceText, Style: draftStyle, TermGlossary: draftStyle.LockedTerms,
+                    SourceLang: sourceLang, TargetLang: targetLang, RubyPairs: ruby,
+                    IsBrowserDom: true, DomRequestId: domClickId), ct).ConfigureAwait(false);
                 // An over-length reply is retried by splitting the block. Any other error falls
                 // through to the normal failure handling below.
                 if (result.Error is "TRANSLATE_TEXT_TOO_LONG" or "TRANSLATE_BATCH_REQUIRED")
@@ -814,7 +814,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 _log($"[mac-bridge] [dom-translate-result] block={i + 1}/{total} ok=False errorCode={reason} " +
                      $"backend={result.Error ?? "(none)"} retryable={retryable}");
                 Row?.Invoke($"[{i + 1}/{total}] {Preview(sourceText)} — {statusLabel}");
-                if (displayMode != BrowserDomDisplayMode.None)
+                if (displayMode != BrowserDomDisplayMode.Hidden)
                 {
                     DispatchApply(new List<BrowserApplyTranslationItem>
                     {
@@ -833,7 +833,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 rows.Add(new DomRow(i + 1, blockId, sourceText, translatedText));
                 Row?.Invoke($"[{translated}/{total}] {Preview(sourceText)} → {Preview(translatedText)}");
                 Progress?.Invoke((double)(translated + failed + skipped) / total);
-                if (displayMode != BrowserDomDisplayMode.None)
+                if (displayMode != BrowserDomDisplayMode.Hidden)
                 {
                     DispatchApply(new List<BrowserApplyTranslationItem>
                     {
@@ -885,14 +885,14 @@ public sealed class MacBrowserDomTranslator : IDisposable
             var passesGate = gate switch
             {
                 PostProcessMode.Off => false,
-                PostProcessMode.CloudOnlyStyles => cloudStyle,
+                PostProcessMode.NovelGameWuxiaOnly => cloudStyle,
                 _ => true,
             };
             var passesQuality = _host.Settings.TranslationQuality switch
             {
-                TranslationQuality.DraftOnly => false,
+                TranslationQuality.Fastest => false,
                 TranslationQuality.Balanced => cloudStyle,
-                _ => true, // BestQuality
+                _ => true, // AiPolished
             };
             if (!passesGate || !passesQuality)
             {
@@ -967,7 +967,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 });
             }
 
-            if (displayMode != BrowserDomDisplayMode.None && polishedItems.Count > 0)
+            if (displayMode != BrowserDomDisplayMode.Hidden && polishedItems.Count > 0)
             {
                 DispatchApply(polishedItems, displayWire, phase: "postprocess");
             }
@@ -1015,12 +1015,12 @@ public sealed class MacBrowserDomTranslator : IDisposable
         });
     }
 
-    /// <summary>Maps a block's backend error to the stage it failed at: an unchanged
-    /// rejection counts as the forced-translate stage, everything else as the draft.</summary>
+    /// <summary>Maps a block's backend error to the source the classifier reads: an unchanged
+    /// rejection is untranslated text, everything else a failed AI draft.</summary>
     private static TranslationSource MapFailureSource(string? error) =>
         string.Equals(error, "TRANSLATION_UNCHANGED", StringComparison.Ordinal)
-            ? TranslationSource.ForceTranslate
-            : TranslationSource.DraftTranslate;
+            ? TranslationSource.Untranslated
+            : TranslationSource.Ai;
 
     /// <summary>Cuts a block that exceeds the mode's char cap at a sentence boundary,
     /// translates each piece, rejoins, and returns it as one result.</summary>
@@ -1029,9 +1029,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
         IReadOnlyList<AiRubyPair>? ruby, string domClickId, int blockNumber, CancellationToken ct)
     {
         var cap = TranslationModeMap.For(_host.Settings.TranslationMode).CharCap;
-        // A mode with no cap borrows the BackendOSS cap so the split loop always has a positive
+        // A mode with no cap borrows the Fast cap so the split loop always has a positive
         // limit.
-        if (cap <= 0) { cap = TranslationModeMap.For(TranslationMode.BackendOSS).CharCap; }
+        if (cap <= 0) { cap = TranslationModeMap.For(TranslationMode.Fast).CharCap; }
 
         var pieces = new List<string>();
         var rest = text.Trim();
@@ -1051,9 +1051,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
             // Send only the ruby pairs that occur inside this piece.
             var pieceRuby = ruby?.Where(p => piece.Contains(p.Kanji, StringComparison.Ordinal)).ToList();
             var result = await _host.Translator.TranslateAsync(new AiTranslationRequest(
-                SourceText: piece, Style: style, LockedTerms: style.LockedTerms,
-                SourceLanguage: sourceLang, TargetLanguage: targetLang, Ruby: pieceRuby is { Count: > 0 } ? pieceRuby : null,
-                Plain: false, Refine: false, SkipMemory: true, ClickId: domClickId), ct).ConfigureAwait(false);
+                SourceText: piece, Style: style, TermGlossary: style.LockedTerms,
+                SourceLang: sourceLang, TargetLang: targetLang, RubyPairs: pieceRuby is { Count: > 0 } ? pieceRuby : null,
+                IsBrowserDom: true, DomRequestId: domClickId), ct).ConfigureAwait(false);
             if (!result.Success || string.IsNullOrWhiteSpace(result.TranslatedText))
             {
                 return result; // first failing piece fails the whole block

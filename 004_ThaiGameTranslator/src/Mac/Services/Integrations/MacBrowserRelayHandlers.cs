@@ -467,13 +467,13 @@ public sealed class MacBrowserRelayHandlers
         // Scores use CSS pixels, so the same region scores alike on Retina and non-Retina screens.
         var (cropW, cropH) = CssCropSize(pngW, pngH, req.DevicePixelRatio);
         var isManga = BrowserOcrCandidateScorer.IsMangaPageUrl(req.PageUrl);
-        var pageHint = isManga ? BrowserOcrPageHint.Manga : BrowserOcrPageHint.General;
+        var pageHint = isManga ? BrowserOcrPageHint.Manga : BrowserOcrPageHint.WebText;
         var mode = _host.Settings.Debug.BrowserOcrPreprocessMode;
         var perfMode = _host.Settings.OcrPerformanceMode;
         var quality = _host.Settings.Debug.BrowserOcrLocalQuality;
         // The fast path runs raw plus a page-specific short list. Full Auto runs raw plus every
         // profile. An explicit mode runs only that mode's profiles, without raw.
-        var fastPath = mode == BrowserOcrPreprocessMode.Auto && perfMode != OcrPerformanceMode.Quality;
+        var fastPath = mode == BrowserOcrPreprocessMode.Auto && perfMode != OcrPerformanceMode.Accurate;
         var languageState = _languages.GetForSource(OcrSourceKeyBuilder.ForBrowserTab(null, req.TabId, req.PageUrl));
         var stateSourceLang = languageState?.SourceLang;
         var isManualOverride = !string.IsNullOrEmpty(stateSourceLang) &&
@@ -685,7 +685,7 @@ public sealed class MacBrowserRelayHandlers
         // Fast never escalates and Max always does. Other quality levels escalate on a gate miss
         // or an image-looking weakness even when a candidate passed.
         if (quality == BrowserOcrLocalQuality.Fast) return false;
-        if (quality == BrowserOcrLocalQuality.Max) return true;
+        if (quality == BrowserOcrLocalQuality.Accurate) return true;
         if (!anyCandidatePassedGate) return true;
         if (bestScore.CharCount < ImageRelatedShortText) return true;
         if (bestScore.TextCoverageRatio > 0d && bestScore.TextCoverageRatio < ImageRelatedLowCoverage) return true;
@@ -1152,7 +1152,7 @@ public sealed class MacBrowserRelayHandlers
 
     /// <summary>How long one batch call waits on the cloud for the given tier.</summary>
     internal static TimeSpan RelayTranslateTimeout(TranslationMode tier) =>
-        tier != TranslationMode.Free
+        tier != TranslationMode.GeneralFree
             ? CloudTranslator.DebugCaptureChunkTimeout
             : FreeTierTranslateTimeout;
 
@@ -1250,7 +1250,7 @@ public sealed class MacBrowserRelayHandlers
         int cap, RelayTierChoice tier)
     {
         var inv = CultureInfo.InvariantCulture;
-        var isFree = tier.Mode == TranslationMode.Free;
+        var isFree = tier.Mode == TranslationMode.GeneralFree;
         var smartCap = TranslationModeMap.For(TranslationMode.Smart).CharCap;
         var limit = isFree
             ? "โหมดฟรีแปลได้ครั้งละไม่เกิน " + cap.ToString("N0", inv) + " ตัวอักษร"
@@ -1274,7 +1274,7 @@ public sealed class MacBrowserRelayHandlers
         {
             return ("translate_failed",
                 $"ข้อความยาว {sentChars.ToString("N0", inv)} ตัวอักษร เกินที่แปลได้ต่อครั้ง ({cap.ToString("N0", inv)} ตัวอักษร) — ลากเลือกพื้นที่ให้เล็กลง" +
-                (tier.Mode == TranslationMode.Free ? " หรือ" + SwitchToSmart(tier) : string.Empty));
+                (tier.Mode == TranslationMode.GeneralFree ? " หรือ" + SwitchToSmart(tier) : string.Empty));
         }
         if (upper is "CLOUD_UNAVAILABLE" or "UNAUTHORIZED" or "AUTH_INVALID" or "NOT_AUTHENTICATED")
             return ("translate_failed", "ยังไม่ได้เข้าสู่ระบบ หรือเซสชันหมดอายุ — เข้าสู่ระบบในแอปทุกจอไทย แล้วลองอีกครั้ง");

@@ -485,6 +485,20 @@ public sealed partial class MacGameInspector : IGameTargetInspector
         return null;
     }
 
+    /// <summary>
+    /// True when the asar's whole header lists a <c>tyrano/</c> folder (TyranoScript's runtime),
+    /// wherever in the header it sits. An unreadable archive is not Tyrano.
+    /// </summary>
+    public static bool LooksLikeTyranoAsar(string asarPath)
+    {
+        try
+        {
+            using var asar = new AsarInspector(asarPath);
+            return asar.ListFiles().Any(f => f.Path.StartsWith("tyrano/", StringComparison.OrdinalIgnoreCase));
+        }
+        catch (Exception) { return false; }
+    }
+
     private static bool SafeAny(string? dir, string pattern)
     {
         // Any I/O or permission error while listing counts as "no match" rather than failing the

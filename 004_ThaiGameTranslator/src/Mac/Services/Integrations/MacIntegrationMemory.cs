@@ -87,7 +87,7 @@ namespace ThaiGameTranslator.Mac.Services.Integrations
 
             try
             {
-                Get(log)?.Save(styleId, sourceText, translated, TranslationSource.LocalRule);
+                Get(log)?.Save(styleId, sourceText, translated, TranslationSource.LocalDictionary);
             }
             catch
             {

@@ -131,7 +131,7 @@ public sealed class MacRenPyHookService : IDisposable
         CloudTranslator c = new(
             host.ApiClient, host.License, host.Session,
             null, null, host.Logger, new CommonUiDictionary(),
-            () => MacAppHost.BackendModeFor(TranslationMode.InterfaceTranslation));
+            () => MacAppHost.BackendModeFor(TranslationMode.HookText));
         c.QuotaExceeded += (_, message) =>
             log("[mac-integrations] [renpy-hook] translator quota exceeded: " + message);
         c.LicenseLapsed += (_, code) =>
@@ -143,7 +143,7 @@ public sealed class MacRenPyHookService : IDisposable
 
     /// <summary>The backend mode Hook Text/Narrator is billed under.</summary>
     public static string BillingModeLabel =>
-        MacAppHost.BackendModeFor(TranslationMode.InterfaceTranslation) ?? "(per_char)";
+        MacAppHost.BackendModeFor(TranslationMode.HookText) ?? "(per_char)";
 
     /// <summary>
     /// Install the hook into a detected Ren'Py game and start the local
@@ -291,11 +291,11 @@ public sealed class MacRenPyHookService : IDisposable
     private void StartBilling(MacGameInfo game, double? balance)
     {
         _billing.Start(
-            mode: "session_start",
+            reason: "session_start",
             gamePath: game.BundlePath ?? game.Path,
-            gamePid: FindGameProcess(game),
-            // Local first-success guard: first billable line will end at >=0.
-            firstHookSuccessBalanceAfterCharge: balance is >= 0 ? balance.Value - 1d : null);
+            gameProcessId: FindGameProcess(game),
+            // The balance the first billable line leaves (>= 0), for the session log.
+            remainingCreditsForLog: balance is >= 0 ? balance.Value - 1d : null);
         // Cross-log line so the backend billing mode and the settings-driven
         // TranslationMode are unmistakable in a single log scan.
         _log($"[mac-integrations] [billing-hook] session_billing_identity backendMode={BillingModeLabel} " +
@@ -656,7 +656,7 @@ public sealed class MacRenPyHookService : IDisposable
             await _translator.TranslateBatchAsync(new[]
             {
                 new CloudTranslationItem(clientId, text, text, "en",
-                    Source: "renpy_hook", ContextHint: "renpy_text_hook"),
+                    TextSourceType: "renpy_hook", ContextHint: "renpy_text_hook"),
             }, styleId, CloudTranslator.DebugCaptureChunkTimeout, cts.Token).ConfigureAwait(false);
         // An empty result list maps to null, which IsEmpty treats as a failed attempt.
         return results.Count > 0 ? results[0] : null;
@@ -734,11 +734,11 @@ public sealed class MacRenPyHookService : IDisposable
         var (clampedX, clampedY) = ClampSavedPosition(
             s.HookOverlayPositionX, s.HookOverlayPositionY);
         var state = new SpeechSubtitleOverlayState(
-            _previousLine, thai, showTitle: true,
-            fontFamilyName: "Thonburi", mainFontSize: 30, previousFontSize: 23, metaText: "",
-            enabled: true, pinned: s.HookOverlayPinned,
-            autoHideEnabled: s.HookOverlayAutoHideEnabled,
-            positionX: clampedX, positionY: clampedY);
+            _previousLine, thai, IsVisible: true,
+            FontFamily: "Thonburi", CurrentFontSize: 30, PreviousFontSize: 23, PendingAppendLine: "",
+            ShowChrome: true, IsPinned: s.HookOverlayPinned,
+            AutoHideEnabled: s.HookOverlayAutoHideEnabled,
+            PanelLeft: clampedX, PanelTop: clampedY);
         _overlay.ApplyState(state);
         // The shown line becomes the dimmed history line for the next call; Stop clears it.
         _previousLine = thai;
@@ -810,11 +810,11 @@ public sealed class MacRenPyHookService : IDisposable
         var s = _host.Settings;
         var (x, y) = ClampSavedPosition(s.HookOverlayPositionX, s.HookOverlayPositionY);
         var state = new SpeechSubtitleOverlayState(
-            overlay.PreviousText, overlay.CurrentText, showTitle: true,
-            fontFamilyName: "Thonburi", mainFontSize: 30, previousFontSize: 23, metaText: "",
-            enabled: true, pinned: s.HookOverlayPinned,
-            autoHideEnabled: s.HookOverlayAutoHideEnabled,
-            positionX: x, positionY: y);
+            overlay.PreviousText, overlay.CurrentText, IsVisible: true,
+            FontFamily: "Thonburi", CurrentFontSize: 30, PreviousFontSize: 23, PendingAppendLine: "",
+            ShowChrome: true, IsPinned: s.HookOverlayPinned,
+            AutoHideEnabled: s.HookOverlayAutoHideEnabled,
+            PanelLeft: x, PanelTop: y);
         overlay.ApplyState(state);
         if (s.HookOverlayPinned || !s.HookOverlayAutoHideEnabled) _idleTimer.Stop();
         else RestartIdle();
@@ -844,7 +844,7 @@ public sealed class MacRenPyHookService : IDisposable
                      "gameplayMode=Hidden source=renpy_hook");
                 return;
             }
-            if (kind == GameplayMascotMode.Frame)
+            if (kind == GameplayMascotMode.Full)
             {
                 // Frame mode: large mascot on every successful line.
                 mascot.ShowBriefly(largeMessage, largeHoldMs, null, gameWindow, HookMascotOwner);

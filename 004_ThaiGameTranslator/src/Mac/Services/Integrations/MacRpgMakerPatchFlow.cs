@@ -141,7 +141,7 @@ public sealed class MacRpgMakerPatchFlow
 
         Status("ตรวจสอบ: RPG Maker MZ / NW.js", "พบไฟล์ data JSON สำหรับ Patch เกม", busy: true);
 
-        var fontPlan = RpgMakerFontPlanFactory.Resolve(installThaiFont: true, FontFamily, FontFamily, _log);
+        var fontPlan = RpgMakerFontPlanFactory.Resolve(useSelectedFont: true, FontFamily, FontFamily, _log);
 
         RpgMakerPatchScanner.ScanResult scan;
         try
@@ -240,19 +240,17 @@ public sealed class MacRpgMakerPatchFlow
                 AppAsarHash: _hashes.AppAsarHash,
                 FileListHash: _hashes.FileListHash,
                 StyleId: styleId,
-                TargetLanguage: "th",
-                GameTitle: gameTitle,
-                NormalizedTitle: gameTitle.ToLowerInvariant(),
-                ScanSummary: new GamePatchQuoteScanSummary(
+                TargetLang: "th",
+                DetectedTitle: gameTitle,
+                GameKey: gameTitle.ToLowerInvariant(),
+                Scan: new GamePatchQuoteScanSummary(
                     TotalFiles: _files,
                     TotalSegments: _segments,
-                    NewSegments: 0,
-                    UncachedSegments: _segments,
-                    TotalChars: _chars,
-                    NewChars: 0,
-                    UncachedChars: _chars,
-                    DeltaPatchSize: _chars,
-                    TotalSourceBytes: 0)), cts.Token).ConfigureAwait(false);
+                    CachedSegments: 0,
+                    MissingSegments: _segments,
+                    BillableChars: _chars,
+                    CachedChars: 0,
+                    MissingChars: _chars)), cts.Token).ConfigureAwait(false);
         }
         catch (ApiException ax)
         {
@@ -520,14 +518,14 @@ public sealed class MacRpgMakerPatchFlow
                     SourceHash: sh,
                     SourceText: src,
                     CharCount: charCount,
-                    Kind: S("kind", root) is { Length: > 0 } kind ? kind : null,
+                    Type: S("kind", root) is { Length: > 0 } kind ? kind : null,
                     Context: new GamePatchAnalyzeContextDto(
-                        Label: null,
-                        File: S("file", root) is { Length: > 0 } f ? f : null,
-                        CommandIndex: I("commandIndex", root) ?? I("eventId", root),
+                        Speaker: null,
+                        File: S("file", root),
+                        Line: null,
                         JsonPath: S("jsonPath", root) is { Length: > 0 } p ? p : null,
                         EventId: I("eventId", root),
-                        RpgMakerCommandIdx: I("commandIndex", root)));
+                        CommandIndex: I("commandIndex", root) ?? I("eventId", root)));
 
                 // Example: a 10-char Thai source is 30 UTF-8 bytes, so it counts as 158 bytes
                 // toward the 262,144-byte cap.
@@ -748,7 +746,7 @@ public sealed class MacRpgMakerPatchFlow
         // A declared size of 0 or less means "keep the game's default" and stays 0. Any other size
         // is clamped to 14–28, so 40 becomes 28 and 10 becomes 14.
         var fontSize = declaredSize <= 0 ? 0 : Math.Clamp(declaredSize, 14, 28);
-        var fontPlan = RpgMakerFontPlanFactory.Resolve(installThaiFont: true, fontFamily, FontFamily, _log);
+        var fontPlan = RpgMakerFontPlanFactory.Resolve(useSelectedFont: true, fontFamily, FontFamily, _log);
         var pluginJs = RpgMakerFontPluginTemplate.Render(fontFamily, fontSize, _log);
 
         var doc = new RpgMakerPayloadWriter.PatchMapDocument(
@@ -827,7 +825,7 @@ public sealed class MacRpgMakerPatchFlow
         var restore = new RpgMakerPatchRestoreService(_log).RestoreFromGameRoot(layout.GameRoot);
         var st = restore.Success
             ? new PatchFlowStatus("กู้คืนไฟล์เดิมสำเร็จ", $"{restore.Message} ({restore.FilesRestored} ไฟล์)")
-            : new PatchFlowStatus("กู้คืนไม่สำเร็จ", restore.Message, Error: true);
+            : new PatchFlowStatus("กู้คืนไม่สำเร็จ", restore.Message, IsError: true);
         LastStatus = st;
         StatusChanged?.Invoke(st);
         return st;

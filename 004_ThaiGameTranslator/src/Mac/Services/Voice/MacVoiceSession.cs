@@ -258,7 +258,7 @@ public sealed class MacVoiceSession : IDisposable
             try
             {
                 _ = await billingSvc.StartAsync(
-                        VoiceSessionSource.Desktop,
+                        liveInterpreter ? VoiceSessionSource.Microphone : VoiceSessionSource.SystemAudio,
                         startTitle,
                         sourceLanguage: startSourceLang,
                         modelSource: startSource,
@@ -379,9 +379,11 @@ public sealed class MacVoiceSession : IDisposable
             ? new VoiceConnectWatchdog(
                 request.ConnectWatchdogTimeout,
                 request.LostWatchdogTimeout,
-                HasActiveAudioStream: () => watched?.Source is
-                    RealtimeSubtitleController.ActiveSource.Microphone or RealtimeSubtitleController.ActiveSource.SystemAudio,
-                PreSocketTimeout: request.PreSocketWatchdogTimeout)
+                // Withdrawal only applies while captured audio waits on the backend; a live socket
+                // is left to the controller.
+                isCachePlayback: () => watched?.Source is not
+                    (RealtimeSubtitleController.ActiveSource.Microphone or RealtimeSubtitleController.ActiveSource.SystemAudio),
+                preSocketTimeout: request.PreSocketWatchdogTimeout)
             : null;
         var controller = new RealtimeSubtitleController(
             options,
