@@ -17,22 +17,20 @@ public sealed class DocScanResult
     /// <summary>ภาษาที่ตรวจได้ (null = ยังไม่ทราบ)</summary>
     public string? DetectedLang { get; set; }
 
-    /// <summary>PDF ที่ฝังอยู่ในไฟล์ต้นฉบับ (เช่น .pages) ที่ต้องสแกนแทน</summary>
+    /// <summary>PDF ที่ฝังอยู่ในไฟล์ (เช่น .pages) — สแกน PDF นั้นแทน</summary>
     public string? EmbeddedPdfPath { get; set; }
+
+    /// <summary>ขนาดหน้าเดิมของแต่ละหน้า (ตามดัชนีหน้า)</summary>
+    public Dictionary<int, (double Width, double Height)> PageSizes { get; set; } = [];
+
+    /// <summary>หน้ารูปที่ผ่าน OCR แล้ว / ที่สแกนละเอียดบนคลาวด์ (คิดเครดิต)</summary>
+    public int ImagePagesOcred { get; set; }
+    public int CloudOcrScans { get; set; }
 
     /// <summary>จุดที่ OCR ไม่แน่ใจ (แนะนำสแกนละเอียด)</summary>
     public int UncertainSpots { get; set; }
 
-    /// <summary>จำนวนครั้งที่ใช้ OCR บนคลาวด์ (1 เครดิตต่อครั้ง)</summary>
-    public int CloudOcrScans { get; set; }
-
-    /// <summary>หน้า PDF ที่เป็นรูปและผ่าน OCR</summary>
-    public int ImagePagesOcred { get; set; }
-
-    /// <summary>ขนาดหน้าต้นฉบับต่อเลขหน้า (หน่วยของหน้า PDF)</summary>
-    public Dictionary<int, (double W, double H)> PageSizes { get; } = [];
-
-    /// <summary>ตัวอักษรทั้งหมดในก้อนข้อความ รูป (ข้อความที่อ่านได้) และเซลล์ตาราง</summary>
+    /// <summary>จำนวนตัวอักษรของข้อความทั้งหมด (รวมข้อความจากรูปและในตาราง)</summary>
     public int TextChars => Blocks.Sum(b => (b.Text?.Length ?? 0) + (b.TableRows?.Sum(r => r.Sum(c => c.Length)) ?? 0));
 
     public int TextBlockCount => Blocks.Count(b => b.Kind == DocBlockKind.Text);
@@ -51,25 +49,39 @@ public sealed class DocBlock
     /// <summary>แถวของตาราง (<see cref="DocBlockKind.Table"/>)</summary>
     public List<List<string>>? TableRows { get; set; }
 
+    /// <summary>หน้าที่ก้อนนี้อยู่ (เริ่ม 0)</summary>
+    public int PageIndex { get; set; }
+
+    /// <summary>ตำแหน่งบนหน้า (ข้อความจาก PDF) — null = ไหลตามลำดับ</summary>
+    public DocRect? Bounds { get; set; }
+
+    /// <summary>ขนาดฟอนต์เดิม (pt) — 0 = ไม่ทราบ</summary>
+    public double FontPt { get; set; }
+
+    /// <summary>ข้อความของรูปนี้มาจาก OCR และกรอบข้อความแต่ละกรอบ</summary>
+    public bool FromOcr { get; set; }
+    public List<DocOcrRegion>? OcrRegions { get; set; }
+
+    /// <summary>รูปต้นฉบับก่อนวาดคำแปลทับ (null = ImageBytes คือต้นฉบับ)</summary>
+    public byte[]? BaseImageBytes { get; set; }
+
     /// <summary>เวลาของท่อนซับ (เอกสารซับไตเติล)</summary>
     public double? StartSec { get; set; }
     public double? EndSec { get; set; }
+}
 
-    /// <summary>หน้าที่ก้อนนี้อยู่ (เริ่มที่ 0)</summary>
-    public int PageIndex { get; set; }
+/// <summary>ตำแหน่งบนหน้า (หน่วยของหน้านั้น)</summary>
+public sealed record DocRect(double X, double Y, double Width, double Height);
 
-    /// <summary>ข้อความได้มาจาก OCR ของรูป/หน้า</summary>
-    public bool FromOcr { get; set; }
-
-    /// <summary>กรอบข้อความบนรูปที่ OCR อ่านได้ (null = ไม่มีกรอบ ข้อความวางเป็นย่อหน้า)</summary>
-    public List<DocOcrRegion>? OcrRegions { get; set; }
-
-    /// <summary>รูปเดิมก่อนวาดคำแปลทับ</summary>
-    public byte[]? BaseImageBytes { get; set; }
-
-    /// <summary>ตำแหน่งและขนาดตัวอักษรของย่อหน้าบนหน้า PDF ต้นฉบับ</summary>
-    public DocRect? Bounds { get; set; }
-    public double FontPt { get; set; }
+/// <summary>กรอบข้อความหนึ่งกรอบที่ OCR อ่านได้จากรูป (พิกเซลของรูป) พร้อมคำแปล</summary>
+public sealed class DocOcrRegion
+{
+    public int X { get; set; }
+    public int Y { get; set; }
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public string SourceText { get; set; } = string.Empty;
+    public string? TranslatedText { get; set; }
 }
 
 /// <summary>ตัวเลือกการอ่านเอกสาร</summary>
