@@ -6,7 +6,6 @@ using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Account;
 using ThaiGameTranslator.Mac.Views;
 using ThaiGameTranslator.Mac.Views.Account;
-using ThaiGameTranslator.Mac.Views.Hack;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>--account-ui PREVIEW: render an account/startup sheet standalone with canned

@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using ThaiGameTranslator.Core;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Mac.Services;
-using ThaiGameTranslator.Mac.Services.Airplane;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Native;
 using ThaiGameTranslator.Mac.Services.Overlay;

@@ -1,13 +1,11 @@
 using System.Text.Json;
 using ThaiGameTranslator.App.TextSources;
 using ThaiGameTranslator.App.Models;
-using ThaiGameTranslator.Core.Config;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Native;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Mac.ThaiTts;
 using ThaiGameTranslator.Mac.Views.Modes;
 using ThaiGameTranslator.Ocr.Models;
 using Avalonia;

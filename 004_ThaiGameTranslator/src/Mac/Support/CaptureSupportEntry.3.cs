@@ -6,18 +6,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ThaiGameTranslator.Core.Constants;
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Mac.ContentPages;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
-using ThaiGameTranslator.Mac.Services.Diagnostics;
-using ThaiGameTranslator.Mac.Services.Hotkeys;
-using ThaiGameTranslator.Mac.Services.Input;
 using ThaiGameTranslator.Mac.Services.Integrations;
 using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Mac.Views.Audio;
 using ThaiGameTranslator.Mac.Views.Modes;
 using ThaiGameTranslator.Ocr.Models;
 

@@ -1,5 +1,4 @@
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Mac.Diagnostics;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Native;

@@ -3,6 +3,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.App.TextSources;
+using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Integrations;
 using ThaiGameTranslator.Mac.Services.Native;
@@ -22,7 +23,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     /// check passed, 1 otherwise. Each failed check, and an exception that ends the run early, adds
     /// one to the failure count.
     /// </summary>
-    public async Task<int> RunAsync(ISupportHost host, Action<string> log)
+    private async Task<int> WiringAsync(MacAppHost host, Action<string> log)
     {
         var failures = 0;
         // MainWindow persists settings; snapshot the files so they can be restored afterwards.

@@ -18,7 +18,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using ThaiGameTranslator.Core.Services.GamePatch;
 using ThaiGameTranslator.Mac.Services;
-using ThaiGameTranslator.Mac.Services.Api;
 using ThaiGameTranslator.Mac.Services.Integrations;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views;

@@ -15,7 +15,6 @@ using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services.GamePatch;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Integrations;
-using ThaiGameTranslator.Mac.ViewModels;
 using System.IO;
 using System.Text.Encodings.Web;
 using Avalonia.Themes.Fluent;
