@@ -22,7 +22,7 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class IntegrationsSupportEntry : ISupportEntry
 {
-    private sealed partial class RenPyHookPoster {
+    private sealed partial class RenPyHookCapture {
         internal async System.Threading.Tasks.Task<System.Net.HttpStatusCode> PostAsync(object body)
         {
             System.Net.Http.HttpRequestMessage request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, (string)$"http://127.0.0.1:{svc.Port}/hook/renpy")

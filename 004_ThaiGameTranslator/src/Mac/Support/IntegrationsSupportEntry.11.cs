@@ -13,7 +13,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     /// Drives the clipboard source through injected pasteboard delegates, so no real pasteboard is
     /// touched; the captured locals are mutated to simulate copies and app switches.
     /// </summary>
-    private async Task TestClipboardProvideAsync()
+    private async Task ClipboardSourceAsync()
     {
         var changeCount = 100L;
         var text = "already on the clipboard before the watch";
@@ -135,7 +135,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             $"otherAppNotRead={otherAppNotRead} concealedNotRead={concealedNotRead} staleBeforeRun={staleIgnored} afterRunIgnored={afterRunIgnored} priority={source.Priority}");
     }
 
-    private async Task TestLocalVisionThroughPairedBridgeAsync(MacBrowserBridgeService bridge)
+    private async Task OcrAsync(MacBrowserBridgeService bridge)
     {
         using var ext = new FakeExtension();
         if (!await ext.PairAsync(bridge.Server.Port))
@@ -160,7 +160,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             "ocr.local-vision-translate", $"engine={node?["engine"]} original=\"{native}\" thai=\"{translation}\"");
     }
 
-    private async Task TestP5RegionTextIngressAndOverlaySentAsync(MacBrowserBridgeService bridge)
+    private async Task P5RegionTextAsync(MacBrowserBridgeService bridge)
     {
         using var ext = new FakeExtension();
         if (!await ext.PairAsync(bridge.Server.Port))

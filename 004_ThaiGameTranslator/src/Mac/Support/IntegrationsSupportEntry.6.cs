@@ -58,7 +58,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     (HttpStatusCode status, string content) polled;
                     // Any transport failure, including disposal of the fake extension during
                     // cleanup, ends the loop rather than retrying.
-                    try { polled = await ext.SendAsync(HttpMethod.Post, "poll", "{\"type\":\"poll\"}", bearer: true); }
+                    try { polled = await ext.SendAsync(HttpMethod.Post, "poll", "{\"type\":\"poll\"}", auth: true); }
                     catch { break; }
                     // A non-OK poll means no command is queued yet; the short delay keeps the loop
                     // from spinning against the local server.
@@ -115,7 +115,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     try
                     {
                         await ext.SendAsync(HttpMethod.Post, "result",
-                            JsonSerializer.Serialize(new { command_id = commandId, result }), bearer: true);
+                            JsonSerializer.Serialize(new { command_id = commandId, result }), auth: true);
                     }
                     catch { break; }
                 }
@@ -131,7 +131,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 browser_app = "chrome_extension",
                 preset = "novel",
                 page_url = "selftest-mem-" + _marker,
-            }), bearer: true);
+            }), auth: true);
 
             (string provider, string text)[] got;
             // Polls every 200 ms for up to 60 rounds, about 12 seconds, stopping at the first

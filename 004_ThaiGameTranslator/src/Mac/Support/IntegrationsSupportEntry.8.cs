@@ -65,7 +65,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 (HttpStatusCode status, string body) polled;
                 // A send failure means the extension was disposed or the test is ending, so the
                 // loop exits instead of retrying.
-                try { polled = await ext.SendAsync(HttpMethod.Post, "poll", "{\"type\":\"poll\"}", jsonBody: true); }
+                try { polled = await ext.SendAsync(HttpMethod.Post, "poll", "{\"type\":\"poll\"}", auth: true); }
                 catch { return; }
                 // A non-OK poll or a missing command_id means nothing is queued yet. The short
                 // delay keeps the loop from spinning against the bridge.
@@ -107,7 +107,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     Interlocked.Add(ref applied, node["translations"]!.AsArray().Count);
                 try
                 {
-                    await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = id, result }), jsonBody: true);
+                    await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = id, result }), auth: true);
                 }
                 catch { return; }
             }
@@ -157,7 +157,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             {
                 styleId = "general", styleNameSnapshot = "ทั่วไป", force = true, captureMode = "BrowserDom", textPass = "DomText",
                 origin = "chrome_extension", contentKind = "novel", requestId = "p5-mascot-" + _marker
-            }), jsonBody: true);
+            }), auth: true);
             waited = 0;
             // This waits up to about 8 seconds for the lazy pass to record both of its events. It
             // stops as soon as two entries exist.
