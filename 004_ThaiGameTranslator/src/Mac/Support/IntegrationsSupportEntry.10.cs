@@ -244,7 +244,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             }
         }
 
-        internal async System.Threading.Tasks.Task<System.ValueTuple<ThaiGameTranslator.Mac.Services.Integrations.DomRouteResult, int, long>> TranslateWithModeAsync(ThaiGameTranslator.Core.Models.BrowserTextMode mode)
+        internal async System.Threading.Tasks.Task<(ThaiGameTranslator.Mac.Services.Integrations.DomRouteResult Result, int Probes, long Ms)> TranslateWithModeAsync(ThaiGameTranslator.Core.Models.BrowserTextMode mode)
         {
             // The mode is written on the UI thread, since settings are shared with the Avalonia
             // UI. It is awaited so the new mode is in place before the route starts.

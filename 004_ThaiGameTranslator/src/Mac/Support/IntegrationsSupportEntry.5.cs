@@ -54,7 +54,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         // และ tracker สร้างข้อความ pill ได้ทันที
         active.Enqueue(new GamePatchActiveJobResponse(
             true,
-            Job("job-a", "translating", 42, 180, "RPGMakerMZ")));
+            P6Job("job-a", "translating", 42, 180, "RPGMakerMZ")));
         await tracker.PollOnceAsync();
         var job = tracker.CurrentJob;
         var restartTracks = job is { JobId: "job-a", IsActive: true }
@@ -86,10 +86,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"events={mzEvents.Count} runningLocally={MacIntegrations.PatchRunningLocally}");
 
             // 2) ความคืบหน้าไม่ขยับ 61 วิ ⇒ pill แสดง "งานค้างอยู่ — คลิกเพื่อจัดการ"
-            jobs.Enqueue(Job("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
+            jobs.Enqueue(P6Live("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync();
             now = now.AddSeconds(61);
-            jobs.Enqueue(Job("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
+            jobs.Enqueue(P6Live("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync();
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
@@ -100,10 +100,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
 
             // 2.5) ค้างที่ขั้น translating นานเกินขอบ stalled (นาฬิกาปลอม)
             // ⇒ ข้อความเดียวกัน
-            jobs.Enqueue(Job("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
+            jobs.Enqueue(P6Live("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync();
             now = now.AddSeconds(181);
-            jobs.Enqueue(Job("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
+            jobs.Enqueue(P6Live("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync();
             job = tracker.CurrentJob;
             var stalled = job is { IsStalledInProgress: true }
@@ -113,7 +113,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"line2=\"{job?.HeaderPillLine2}\"");
 
             // 3) `ready_to_install` + manifest ⇒ การ์ด MZ "พร้อมติดตั้ง" และยังไม่ว่าง
-            jobs.Enqueue(Job("job-a", "ready_to_install", 100, 0, "RPGMakerMZ", 30)
+            jobs.Enqueue(P6Live("job-a", "ready_to_install", 100, 0, "RPGMakerMZ", 30)
                 with { PatchManifestId = "man-1" });
             await tracker.PollOnceAsync();
             job = tracker.CurrentJob;
@@ -126,7 +126,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"pill=\"แปลไฟล์เกม\" / \"{readyPill}\" manifest={job?.PatchManifestId} busy={mz.IsBusy}");
 
             // 4) งานล้ม ⇒ หยุด poll, การ์ดว่าง, pill ของการ์ดหาย
-            jobs.Enqueue(Job("job-a", "failed", 60, 0, "RPGMakerMZ", 30)
+            jobs.Enqueue(P6Live("job-a", "failed", 60, 0, "RPGMakerMZ", 30)
                 with { Error = "worker crashed" });
             var continueFailed = await tracker.PollOnceAsync();
             job = tracker.CurrentJob;
@@ -143,7 +143,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             var callsBeforeStale = jobCalls;
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
-                Job("job-b", "queued", 0, 0, "TyranoScript")));
+                P6Job("job-b", "queued", 0, 0, "TyranoScript")));
             await tracker.PollOnceAsync();
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
@@ -157,19 +157,19 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             jobs.Enqueue(new ApiException("NOT_FOUND", "not found", 404, null, null));
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
-                Job("job-b", "translating", 20, 90, "TyranoScript")));
+                P6Job("job-b", "translating", 20, 90, "TyranoScript")));
             await tracker.PollOnceAsync();
             var recovered = tracker.CurrentJob;
             Check(recovered is { JobId: "job-b", Status: "translating" }, "patch-tracker.404-recovered-via-active",
                 $"job={tracker.CurrentJob?.JobId} status={tracker.CurrentJob?.Status}");
 
             // 6) installed ⇒ tracker ล้างงาน และไม่รับคำตอบ active ค้างเก่าของ job เดิม
-            jobs.Enqueue(Job("job-b", "installed", 100, 0, "TyranoScript", 30));
+            jobs.Enqueue(P6Live("job-b", "installed", 100, 0, "TyranoScript", 30));
             await tracker.PollOnceAsync();
             var afterInstall = tracker.CurrentJob;
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
-                Job("job-b", "ready_to_install", 100, 0, "TyranoScript")));   // active ค้างเก่า
+                P6Job("job-b", "ready_to_install", 100, 0, "TyranoScript")));   // active ค้างเก่า
             await tracker.PollOnceAsync();
             MacIntegrations.ProjectTrackedJob(tracker.CurrentJob);
             var installedMemo = afterInstall is null
@@ -366,21 +366,21 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 Result("FAIL", "dom-probe.pair", "could not pair");
                 return;
             }
-            var probes = 0;
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            var loop = Task.Run(StartTranslationFromUiAsync);
             var settings = _host.Settings;
             var savedMode = settings.BrowserTextMode;
+            var probe = new ProbeRouteContext { ext = ext, cts = cts, settings = settings, bridge = bridge, savedMode = savedMode };
+            var loop = Task.Run(probe.RunProbeExtensionAsync);
             try
             {
-                var domOnly = await Call(BrowserTextMode.DomOnly);
+                var domOnly = await probe.TranslateWithModeAsync(BrowserTextMode.DomOnly);
                 Check(!domOnly.Result.Accepted && domOnly.Result.StartCancelled
                         && domOnly.Probes == 2
                         && domOnly.Result.Reason == "probe_unsupported_url_after_retry_dom_only",
                     "dom-probe.domonly-cancels-start",
                     $"accepted={domOnly.Result.Accepted} startCancelled={domOnly.Result.StartCancelled} reason={domOnly.Result.Reason} " +
                     $"probes={domOnly.Probes} ms={domOnly.Ms}");
-                var auto = await Call(BrowserTextMode.Auto);
+                var auto = await probe.TranslateWithModeAsync(BrowserTextMode.Auto);
                 Check(!auto.Result.Accepted && !auto.Result.StartCancelled
                         && auto.Probes == 2
                         && auto.Result.Reason == "probe_unsupported_url_after_retry",
