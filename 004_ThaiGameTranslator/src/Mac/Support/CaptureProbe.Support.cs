@@ -346,7 +346,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         public AppSettings s;
 
-        public (CloudVisionMode, Boolean, String, String, TranslationQuality, PostProcessMode, Int32, (Boolean, String, String, TranslationMode, Boolean)) saved;
+        public (CloudVisionMode, Boolean, String, String, TranslationQuality, PostProcessMode, Int32, Boolean, String, String, TranslationMode, Boolean) saved;
 
         public String marker;
 
@@ -456,7 +456,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             {
                 CaptureModeView.TestShowDebugCapture = false;
                 var ran = await this.shell.RunCommandAsync("capture.debug-capture");
-                await CaptureSupportEntry.lks();
+                await CaptureSupportEntry.FlushUiAsync();
                 // The flag is restored from the profile value before any assertion, so a failed
                 // check never leaves the debug row forced off for later probes.
                 CaptureModeView.TestShowDebugCapture = w.showDebug;
@@ -499,7 +499,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             {
                 CaptureModeView.TestShowDebugCapture = false;
                 this.shell.SelectMode("WindowCapture");
-                await CaptureSupportEntry.lks();
+                await CaptureSupportEntry.FlushUiAsync();
                 // An empty list stands in when the method is absent or returns null, so the
                 // palette check then fails on a row count of zero.
                 var enumerable = CaptureSupportEntry.InvokeIfPresent(this.lwd.window, "BuildShellCommands", new object[0]) as IEnumerable;
@@ -509,7 +509,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 CaptureModeView.TestShowDebugCapture = this.lwd.showDebug;
                 // A row counts as the debug command if either its Id or its Title matches, read by
                 // reflection because the row type is not referenced here.
-                var present = items.Any((object r) => CaptureSupportEntry.lkt(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.lkt(r, "Title") == "Debug Capture");
+                var present = items.Any((object r) => CaptureSupportEntry.CardGame(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.CardGame(r, "Title") == "Debug Capture");
                 var evidence = $"non-CEO ⌘K rows={items.Count} debugCaptureListed={present}";
                 // Only a shell that filters the palette is asserted against; otherwise the result
                 // is logged as INFO and the failure count is left untouched.
@@ -620,14 +620,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // earlier round.
             var previewMsg = "Rate limited (retry in 00:00:05) preview-" + this.lwd.marker;
             this.view.TranslationForTest.RaiseGateForTest("RATE_LIMITED", previewMsg);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             var errorsIdle = this.shell.PanelEntries(ShellPanelTab.Error).Count;
             var logIdle = this.shell.PanelEntries(ShellPanelTab.Log).Any((string e) => e.EndsWith(previewMsg, StringComparison.Ordinal));
             // During a run the same gate must add exactly one Error entry.
             this.run.SetRunningForTest(true);
             var runMsg = "Rate limited (retry in 00:00:05) run-" + this.lwd.marker;
             this.view.TranslationForTest.RaiseGateForTest("RATE_LIMITED", runMsg);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             var errorsAfterRun = this.shell.PanelEntries(ShellPanelTab.Error).Count;
             this.run.SetRunningForTest(false);
             this.lwd.lvu("translator-gate-preview-no-error-tab", errorsIdle == errorsBefore && logIdle && errorsAfterRun == errorsBefore + 1, $"errors before={errorsBefore} afterPreviewGate={errorsIdle} statusLogged={logIdle} afterRunGate={errorsAfterRun}");
@@ -679,27 +679,27 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // A fake browser bridge is registered so page translation can be switched on and the
             // stop reasons recorded without a browser.
             this.ctx.Register<IBrowserBridge>(fakeBridge);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             // Stop must be disabled while idle and enabled while the page translates.
             Boolean idleEnabled = this.view.StopEnabledForTest;
             fakeBridge.SetActive(true);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             Boolean activeEnabled = this.view.StopEnabledForTest;
             var handled = this.view.HandleHotkey(HotkeyAction.Stop);
             // The short delay lets the hotkey's asynchronous stop reach the bridge before the
             // stops are read.
             await Task.Delay(millisecondsDelay: 100);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             (string[], Boolean) tuple = (fakeBridge.Stops.ToArray(), this.view.StopEnabledForTest);
             // The page is marked active again before each further stop path, so each of the three
             // paths has to send its own stop.
             fakeBridge.SetActive(true);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             await this.view.StopAllAsync("user_stop");
             fakeBridge.SetActive(true);
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             var viaCommand = await this.shell.RunCommandAsync("capture.stop");
-            await CaptureSupportEntry.lks();
+            await CaptureSupportEntry.FlushUiAsync();
             // Hotkey, StopAllAsync and the capture.stop command must each send one stop, and all
             // three must carry the reason user_stop_desktop.
             this.lwd.lvu("dom-stop", (!idleEnabled & activeEnabled & handled && tuple.Item1.Length == 1 && tuple.Item1[0] == "user_stop_desktop" && !tuple.Item2) & viaCommand && fakeBridge.Stops.Count == 3 && fakeBridge.Stops.All((string r) => r == "user_stop_desktop"), $"stopEnabled idle={idleEnabled} whilePageTranslates={activeEnabled} afterStop={tuple.Item2} " + $"hotkeyHandled={handled} capture.stop={viaCommand} stops=[{string.Join(",", fakeBridge.Stops)}] (⌃⌥S, " + "หยุด, capture.stop)");

@@ -43,17 +43,21 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         // The slice keeps the prefix plus the first 15 hex digits of the GUID: "tgt-p5cap-" is 10
         // characters and the "N" format adds 32, so [..24] trims 42 down to 24.
         var tempRoot = Path.Combine(Path.GetTempPath(), $"tgt-p5cap-{Guid.NewGuid():N}"[..24]);
+        var scope = new anq { log = log, host = host, s = s, tempRoot = tempRoot };
+        var cycle = new anx { scope = scope };
+        Task Step(string name, Func<Task> body) => scope.mal(name, body);
         try
         {
-            await Step("cv-hint-eval", CvHintEvalAsync);
-            await Step("slow-round-rule", SlowRoundRuleAsync);
+            await Step("cv-hint-eval", scope.mam);
+            await Step("slow-round-rule", scope.man);
             // Read after the non-window steps, so later steps can branch on whether a session was
             // already signed in.
             var signedIn = host.Session.IsAuthenticated;
-            await Step("loop-slow-zero-translated", LoopSlowZeroTranslatedAsync);
-            await Step("loop-slow-browser-none", LoopSlowBrowserNoneAsync);
-            await Step("loop-quality-hint", LoopQualityHintAsync);
-            await Step("other-target-gates", OtherTargetGatesAsync);
+            cycle.signedIn = signedIn;
+            await Step("loop-slow-zero-translated", cycle.RunLoopSlowZeroTranslatedAsync);
+            await Step("loop-slow-browser-none", cycle.RunLoopSlowBrowserNoneAsync);
+            await Step("loop-quality-hint", cycle.RunLoopQualityHintAsync);
+            await Step("other-target-gates", scope.RunGatesAsync);
 
             // The window is built only after the steps that need no UI, so those steps still run
             // when window construction fails.
@@ -64,6 +68,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var shell = ctx.Shell;
             var view = window.Views.OfType<CaptureModeView>().Single();
             var run = view.RunForTest;
+            scope.window = window;
+            (cycle.view, cycle.run, cycle.shell, cycle.ctx) = (view, run, shell, ctx);
             // Lets the view finish its initial UI work before the window steps inspect it.
             await FlushUiAsync();
 
@@ -71,11 +77,11 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await Step("mode-tooltip", ModeTooltipAsync);
             await Step("cv-hint-gate", CvHintGateAsync);
             await Step("chip-advanced-gate", ChipAdvancedGateAsync);
-            await Step("hook-card-game", HookCardGameAsync);
-            await Step("browser-preroute", BrowserPrerouteAsync);
-            await Step("ax-supply-empty", AxSupplyEmptyAsync);
+            await Step("hook-card-game", scope.RunHookCardGameAsync);
+            await Step("browser-preroute", scope.RunBrowserPreRouteAsync);
+            await Step("ax-supply-empty", scope.RunAxSupplyEmpty);
             await Step("manga-inject-complete", MangaInjectCompleteAsync);
-            await Step("hook-mascot", HookMascotAsync);
+            await Step("hook-mascot", scope.RunHookMascotAsync);
         }
         finally
         {
@@ -93,6 +99,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             try { Directory.Delete(tempRoot, true); } catch { }
         }
 
+        failures += scope.failures;
         log($"p5 done failures={failures}");
         return failures;
     }

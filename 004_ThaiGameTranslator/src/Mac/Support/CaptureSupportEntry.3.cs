@@ -40,13 +40,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
             bridge.SetActive(true);
             shell.SelectMode("DocumentTranslate");
-            await lks();
+            await FlushUiAsync();
             var runActive = view.CaptureRunActive;
             var docRoute = await ToggleViaShellAsync(lwd.window, "selftest ⌃⇧T");
             // The toggle may schedule work that has not run yet; the delay and the following flush
             // let any stop or start land before counts are read.
             await Task.Delay(100);
-            await lks();
+            await FlushUiAsync();
             var afterDoc = (stops: bridge.Stops.Count, stillTranslating: bridge.HasActivePageTranslation, ran: string.Join("+", starts));
             var evidence = $"shellGatesProbe={CaptureModeView.ShellGatesStopProbe} captureRunActive={runActive} " +
                 $"document ⌃⇧T route={docRoute ?? "(none)"} stops={afterDoc.stops} pageStillTranslating={afterDoc.stillTranslating} ran=[{afterDoc.ran}]";
@@ -76,13 +76,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 var laneRunning = InvokeIfPresent(lwd.window, "LaneRunning", new object[] { "capture" });
 
                 shell.SelectMode("Audio");
-                await lks();
+                await FlushUiAsync();
                 // Cleared so the voice check sees only what this toggle started, not the earlier
                 // document start.
                 starts.Clear();
                 var voiceRoute = await ToggleViaShellAsync(lwd.window, "selftest ⌃⇧T");
                 await Task.Delay(100);
-                await lks();
+                await FlushUiAsync();
                 var afterVoice = (stops: bridge.Stops.Count, stillTranslating: bridge.HasActivePageTranslation, ran: string.Join("+", starts));
                 // The capture lane must report not running while only a page translation is
                 // active; in voice mode the toggle may start voice commands but must never stop
@@ -91,19 +91,19 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     && afterVoice.stops == 0 && afterVoice.stillTranslating && afterVoice.ran.StartsWith("voice.", StringComparison.Ordinal);
 
                 shell.SelectMode("DocumentTranslate");
-                await lks();
+                await FlushUiAsync();
                 // HandleHotkey returns false here, since a stop pressed on the document screen
                 // must not be claimed and must leave the page running.
                 var stopHandled = view.HandleHotkey(HotkeyAction.Stop);
                 await Task.Delay(100);
-                await lks();
+                await FlushUiAsync();
                 var keptInDocument = bridge.Stops.Count == 0 && bridge.HasActivePageTranslation;
 
                 shell.SelectMode("WindowCapture");
-                await lks();
+                await FlushUiAsync();
                 var onScreen = view.HandleHotkey(HotkeyAction.Stop);
                 await Task.Delay(100);
-                await lks();
+                await FlushUiAsync();
                 // Exactly one stop is expected in total, issued from the capture screen with the
                 // desktop user-stop reason, after which the page is no longer translating.
                 ok &= !stopHandled && keptInDocument && onScreen && bridge.Stops.Count == 1
@@ -116,17 +116,17 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             else
             {
                 shell.SelectMode("Audio");
-                await lks();
+                await FlushUiAsync();
                 var voiceHandled = view.HandleHotkey(HotkeyAction.Stop);
                 await Task.Delay(100);
-                await lks();
+                await FlushUiAsync();
                 var keptInVoice = bridge.Stops.Count == 0 && bridge.HasActivePageTranslation;
 
                 shell.SelectMode("WindowCapture");
-                await lks();
+                await FlushUiAsync();
                 var captureHandled = view.HandleHotkey(HotkeyAction.Stop);
                 await Task.Delay(100);
-                await lks();
+                await FlushUiAsync();
                 // Without the lane-aware shell, the document toggle must not have run any
                 // registered command at all, and only the capture screen may stop the page.
                 ok &= afterDoc.ran.Length == 0 && !voiceHandled && keptInVoice && captureHandled
@@ -139,7 +139,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // with no page running.
             bridge.SetActive(false);
             shell.SelectMode("WindowCapture");
-            await lks();
+            await FlushUiAsync();
             lwd.lvu("toggle-behind-dom", ok, evidence);
         }
 
@@ -162,9 +162,9 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var target = new CaptureTarget { Kind = CaptureTargetKind.Window, DisplayName = "Harbor Tales", Category = WindowCategory.Game };
             ((ObservableCollection<CaptureTarget>)view.TargetsForTest).Add(target);
             view.SelectTargetForTest(target);
-            await lks();
+            await FlushUiAsync();
             await view.InspectWindowGameForTestAsync(target, app);
-            await lks();
+            await FlushUiAsync();
 
             var options = string.Join(",", view.ModeOptionIds);
             // The label must be the Thai game-mode title, the hook_text option must come first,
@@ -196,7 +196,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var chatTarget = new CaptureTarget { Kind = CaptureTargetKind.Window, DisplayName = "Chatter", Category = WindowCategory.Other };
             ((ObservableCollection<CaptureTarget>)view.TargetsForTest).Add(chatTarget);
             view.SelectTargetForTest(chatTarget);
-            await lks();
+            await FlushUiAsync();
             // Describing the game again makes sure something is remembered, so the later null on
             // Last proves that picking the chat window cleared it.
             await inspector.DescribeAsync(app, CancellationToken.None);
@@ -205,7 +205,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The short wait gives any mode-label update after the inspection time to settle
             // before it is read.
             await Task.Delay(50);
-            await lks();
+            await FlushUiAsync();
 
             var forgotten = gameBefore == "Ren'Py" && inspector.Last is null && view.ModeLabelText != "โหมดแปลเกม";
             lwd.lvu("window-non-game-forgotten", forgotten,
@@ -224,7 +224,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The "3x" text is expected to be stored as the integer 3 in Debug.OcrScale.
             view.SetAdvancedFieldForTest("ocrScale", "3x");
             view.SetAdvancedFieldForTest("ignoreToolbar", "false");
-            await lks();
+            await FlushUiAsync();
 
             var qualityCombo = view.FindControl<ComboBox>("TranslationQualityCombo");
             var polishCombo = view.FindControl<ComboBox>("PostProcessModeCombo");
@@ -272,7 +272,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // that never finishes can block.
             if (wasOpen) close.Invoke(window, new object[] { answer });
             await hint.WaitAsync(TimeSpan.FromSeconds(3));
-            await lks();
+            await FlushUiAsync();
             return (wasOpen, title, confirm, dismiss);
         }
     }
@@ -306,17 +306,17 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         {
             // Confidences 0.68/0.80 should warn with reason low_avg_conf; clean English at 0.95
             // must not warn.
-            var (garbledWarn, garbledReason, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([lkw("My you can enearme", 0.68, 0.80)]);
-            var (cleanWarn, cleanReason, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([lkw("The inn is to the north.", 0.95, 0.95)]);
+            var (garbledWarn, garbledReason, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([Line("My you can enearme", 0.68, 0.80)]);
+            var (cleanWarn, cleanReason, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([Line("The inn is to the north.", 0.95, 0.95)]);
             // High confidence alone must not hide gibberish: this read should warn with reason
             // high_gibberish.
-            var (gibberishWarn, gibberishReason, _, _, gibberishScore) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([lkw("Tkrzq plmnt wrdsx now", 0.95, 0.95)]);
+            var (gibberishWarn, gibberishReason, _, _, gibberishScore) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([Line("Tkrzq plmnt wrdsx now", 0.95, 0.95)]);
             // A raw Vision score of 0.50 is calibrated before use, and the result must sit at or
             // above the warning line; the evidence string labels it 0.80.
             var (visionMediumWarn, _, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint(
-                [lkw("Welcome back home", MacCaptureLoop.CalibrateVisionConfidence(0.50), MacCaptureLoop.CalibrateVisionConfidence(0.50))]);
+                [Line("Welcome back home", MacCaptureLoop.CalibrateVisionConfidence(0.50), MacCaptureLoop.CalibrateVisionConfidence(0.50))]);
             // Thai text at high confidence must never suggest Cloud Vision.
-            var (thaiWarn, _, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([lkw("ยินดีต้อนรับ", 0.95, 0.95)]);
+            var (thaiWarn, _, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([Line("ยินดีต้อนรับ", 0.95, 0.95)]);
             mak("cv-hint-eval",
                 garbledWarn && garbledReason.Contains("low_avg_conf") && !cleanWarn && gibberishWarn && gibberishReason.Contains("high_gibberish") && !visionMediumWarn && !thaiWarn,
                 $"garbled(0.68/0.80)={garbledWarn}:{garbledReason} clean(0.95)={cleanWarn}:{cleanReason} " +

@@ -209,7 +209,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // Waits past the 2200 ms card hold plus margin before checking that the mascot has
             // dropped to compact.
             await Task.Delay(2400); // success card hold
-            await lkv();
+            await FlushUiAsync();
             bool compactAfter = mascot.Mode == MacMascotMode.InGameCompact && mascot.IsCompactShown;
             int countAfterCard = mascot.ActiveCount;
 
@@ -221,7 +221,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // Stop clears the first-success flag and returns the mascot to Onboarding, so a later
             // success would show the card again.
             hook.Stop("p5_test");
-            await lkv();
+            await FlushUiAsync();
             bool reset = !hook.HasShownFirstHookSuccessMascot && mascot.Mode == MacMascotMode.Onboarding;
 
             // With gameplay mascot Hidden, a success must neither set the flag nor add a card.

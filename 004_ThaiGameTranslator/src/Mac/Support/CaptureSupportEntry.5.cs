@@ -10,7 +10,7 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
-    private static async Task<int> RunCaptureChecksAsync(Action<string> log, MacAppHost host, string? renderDir)
+    private static async Task<int> P4Async(MacAppHost host, string? renderDir, Action<string> log)
     {
         int failures = 0;
         string marker = Guid.NewGuid().ToString("N")[..6];
@@ -24,38 +24,41 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         bool showDebug = CaptureModeView.TestShowDebugCapture;
         string root = Path.Combine(Path.GetTempPath(), $"tgt-p4cap-{marker}");
         MainWindow? window = null;
+        var w = new amw { log = log, host = host, s = s, saved = saved, showDebug = showDebug, marker = marker, tempRoot = root, renderDir = renderDir! };
         try
         {
             window = new MainWindow(host) { Mascot = { SuppressWindows = true } };
-            MainWindowContext ctx = window.Context;
-            MainShellViewModel shell = ctx.Shell;
+            ShellContext ctx = window.Context;
+            IShell shell = ctx.Shell;
             CaptureModeView view = window.Views.OfType<CaptureModeView>().Single();
-            CaptureModeViewModel run = view.RunForTest;
-            await MakeOcrLanesRunOnceAsync();
-            await TestStep("commands", () => run.TestSelectRegionAndStop(log, () => Task.CompletedTask, r => run.TestCommandTranscript(r)));
-            await TestStep("debug-capture-refused", () => run.TestDebugCaptureRefusedDoesNotAlterPicker(log));
-            await TestStep("debug-capture-gated", () => run.TestDebugCaptureGatedBehindBool(log));
-            await TestStep("debug-capture-palette", () => run.TestDebugCapturePaletteFlags(log));
-            await TestStep("hint-hotkeys-follow-rebinding", () => run.TestHintHotkeysFollowRebinding());
-            await TestStep("text-source-defaults", () => run.TestTextSourceDefaults());
-            await TestStep("mascot-brief", () => run.TestMascotBrief());
-            await TestStep("translator-gate", () => run.TestTranslatorGate());
-            await TestStep("slow-round-modal", () => run.TestSlowRoundModal());
-            await TestStep("cloudfast-card-mode", () => run.TestCloudFastCardToggle());
+            CaptureRunController run = view.RunForTest;
+            w.window = window;
+            var c = new amy { lwd = w, shell = shell, view = view, ctx = ctx, run = run };
+            await FlushUiAsync();
+            await TestStep("commands", c.lwe);
+            await TestStep("debug-capture-refused", c.lwf);
+            await TestStep("debug-capture-gated", c.lwg);
+            await TestStep("debug-capture-palette", c.lwh);
+            await TestStep("hint-hotkeys-follow-rebinding", c.lwi);
+            await TestStep("text-source-defaults", c.lwj);
+            await TestStep("mascot-brief", c.lwk);
+            await TestStep("translator-gate", c.lwl);
+            await TestStep("slow-round-modal", c.lwm);
+            await TestStep("cloudfast-card-mode", w.lvx);
             // Fake hook and voice sessions are registered only after the capture steps, so those
             // earlier steps run against the real registrations.
             FakeHookSession hook = new();
             ctx.Register<IHookTextSession>(hook);
             ctx.Register<IVoiceSessionState>(new FakeVoiceState());
-            await TestStep("dom-stop", () => ctx.TestStopStaysWithoutCapture());
-            await TestStep("toggle-behind-dom", () => ctx.TestToggleGameBehindTransitionsDomState());
-            await TestStep("prefs-legacy-clipboard-ignored", () => run.TestLegacyClipboardPrefsIgnored(log));
-            await TestStep("window-game-modes", () => run.TestGameModeShellExclusions(log));
-            await TestStep("advanced-rows", () => run.TestAdvancedSystemTreeVisibility(log));
+            await TestStep("dom-stop", c.lwn);
+            await TestStep("toggle-behind-dom", c.lwo);
+            await TestStep("prefs-legacy-clipboard-ignored", w.lvy);
+            await TestStep("window-game-modes", c.lwp);
+            await TestStep("advanced-rows", c.lwq);
             // The render check runs only when an output directory is given.
             if (!string.IsNullOrWhiteSpace(renderDir))
             {
-                await TestStep("chip-not-clipped", () => view.TestRenderForTest(renderDir!, log));
+                await TestStep("chip-not-clipped", c.lwr);
             }
         }
         finally
@@ -101,6 +104,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The temporary folder may never have been created, so any delete error is ignored.
             try { Directory.Delete(root, true); } catch { }
         }
+        failures += w.failures;
         log($"p4 done failures={failures}");
         return failures;
 

@@ -27,7 +27,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     /// capture targets, text sources and Accessibility text correction.
     /// Returns 0 iff every unit passed.
     /// </summary>
-    public static async Task<int> RunAsync(MacAppHost host, Action<string> log, string? browsePath = null)
+    private static async Task<int> RunUnitsAsync(MacAppHost host, string? browsePath, Action<string> log)
     {
         var failures = 0;
         // Logs one PASS/FAIL line per unit and counts the failures that decide the exit code.
