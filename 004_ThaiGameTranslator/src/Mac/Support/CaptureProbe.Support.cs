@@ -35,7 +35,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     {
         internal ThaiGameTranslator.Core.Models.TranslationMode lsd()
         {
-            return ThaiGameTranslator.Core.Models.TranslationMode.General;
+            return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
         internal string lse(OcrTextRegion r)
@@ -65,7 +65,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         internal ThaiGameTranslator.Core.Models.TranslationMode lsh()
         {
-            return ThaiGameTranslator.Core.Models.TranslationMode.General;
+            return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
         internal void lsi(String a)
@@ -103,7 +103,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         internal ThaiGameTranslator.Core.Models.TranslationMode lsp()
         {
-            return ThaiGameTranslator.Core.Models.TranslationMode.General;
+            return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
         internal Boolean lsq(String l)
@@ -128,7 +128,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         internal ThaiGameTranslator.Core.Models.TranslationMode lsu()
         {
-            return ThaiGameTranslator.Core.Models.TranslationMode.General;
+            return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
         internal void lsv(String a)
@@ -177,7 +177,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         internal ThaiGameTranslator.Core.Models.TranslationMode ltc()
         {
-            return ThaiGameTranslator.Core.Models.TranslationMode.General;
+            return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
         internal void ltd(String a)
@@ -394,7 +394,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var a = CaptureModeView.CardModeFor(TranslationMode.CloudFast);
             // CloudFast must show as the General card, since it is billed free; HookText must also
             // fall back to General.
-            this.lvu("cloudfast-card-mode", a == TranslationMode.General && CaptureModeView.CardModeFor(TranslationMode.Smart) == TranslationMode.Smart && CaptureModeView.CardModeFor(TranslationMode.CloudSmart) == TranslationMode.CloudSmart && CaptureModeView.CardModeFor(TranslationMode.HookText) == TranslationMode.General, $"CloudFast→{a} (shown and billed free, never 'ฟรี' over a 0.5-credit request) Smart→Smart CloudSmart→CloudSmart " + $"HookText→GeneralFree");
+            this.lvu("cloudfast-card-mode", a == TranslationMode.GeneralFree && CaptureModeView.CardModeFor(TranslationMode.Smart) == TranslationMode.Smart && CaptureModeView.CardModeFor(TranslationMode.CloudSmart) == TranslationMode.CloudSmart && CaptureModeView.CardModeFor(TranslationMode.HookText) == TranslationMode.GeneralFree, $"CloudFast→{a} (shown and billed free, never 'ฟรี' over a 0.5-credit request) Smart→Smart CloudSmart→CloudSmart " + $"HookText→GeneralFree");
             return Task.CompletedTask;
         }
 

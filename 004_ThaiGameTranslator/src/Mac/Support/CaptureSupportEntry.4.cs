@@ -142,7 +142,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             source.answer = new BrowserRegionTextResult(true, null,
                 [new BrowserRegionTextBlock("Chapter 12: The storm arrives at night.", new Rect(210, 310, 300, 30), 1)],
                 "https://novel.example/12", false);
-            var dom = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Automatic), geometry);
+            var dom = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Auto), geometry);
             int askedAuto = source.asked;
             // OcrOnly must not even query the extension, so the asked counter has to stay
             // unchanged.
@@ -151,11 +151,11 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // A null answer stands for no extension connected, and pre-routing must then fall back
             // to OCR (null result).
             source.answer = null;
-            var disconnected = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Automatic), geometry);
+            var disconnected = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Auto), geometry);
             // A connected extension with zero blocks also falls back to OCR instead of yielding an
             // empty DOM result.
             source.answer = new BrowserRegionTextResult(true, null, Array.Empty<BrowserRegionTextBlock>(), null, false); // connected but no blocks
-            var none = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Automatic), geometry);
+            var none = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Auto), geometry);
 
             var row = dom?.FirstOrDefault();
             // Block (210,310) lies 10,10 inside capture box (200,300). At backing scale 2 that is
@@ -301,5 +301,26 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 $"events=[{string.Join(",", codes)}] hintAfterSuccess={hint > success} message=\"{(hint >= 0 ? events[hint].Message : "-")}\" " +
                 "(conf 0.70 read translated by the built-in dictionary — free, no request)");
         }
+    }
+
+    /// <summary>The extension's region-text answer for the browser pre-route check; counts how often
+    /// the loop asked for it.</summary>
+    private sealed class aoh
+    {
+        public int asked;
+        public BrowserRegionTextResult? answer;
+
+        internal MacCaptureLoopInputs mfj(BrowserTextMode mode) => new()
+        {
+            RequestProvider = () => new NativeCaptureRequest(),
+            StyleProvider = () => null!,
+            TargetLangProvider = () => "th",
+            IntervalProvider = () => 300,
+            CategoryProvider = () => WindowCategory.Browser,
+            SelectedRegionProvider = () => null,
+            ModeProvider = () => TranslationMode.GeneralFree,
+            BrowserTextModeProvider = () => mode,
+            BrowserRegionTextProvider = (_, _) => { asked++; return Task.FromResult(answer!); },
+        };
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         string targetLang = Option("lang") ?? "th";
         // `mode=smart` selects Paid Smart OCR; the default stays Free.
         TranslationMode runMode = string.Equals(Option("mode"), "smart", StringComparison.OrdinalIgnoreCase)
-            ? TranslationMode.PaidSmartOcr : TranslationMode.FreeLocal;
+            ? TranslationMode.Smart : TranslationMode.GeneralFree;
         int failedRuns = 0;
 
         try
@@ -130,7 +130,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             Log($"region (window points)={MacScreens.Format(region)}");
 
             Log($"mode={TranslationModeMap.For(runMode).Id} backend={MacAppHost.BackendModeFor(runMode)} target_lang={targetLang} " +
-                $"global={TranslationModeMap.For(host.Settings.TranslationMode).Id}{(runMode == TranslationMode.FreeLocal ? string.Empty : " PAID")}");
+                $"global={TranslationModeMap.For(host.Settings.TranslationMode).Id}{(runMode == TranslationMode.GeneralFree ? string.Empty : " PAID")}");
             var translation = new MacCaptureTranslation(host, () => runMode, host.Logger.Info);
             var loop = new MacCaptureLoop(host, translation, new TranslationLruCache(5_000), host.Logger.Info)
             { OneShotMode = true }; // the real one-shot path, exercised headlessly here.
@@ -193,14 +193,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // balance is unknown, "?" is logged. In free mode the delta is expected to be 0.
             Log($"credits before={creditsBefore?.ToString("0.##") ?? "?"} after={creditsAfter?.ToString("0.##") ?? "?"} " +
                 $"delta={(creditsBefore is { } b && creditsAfter is { } a ? (b - a).ToString("0.##") : "?")} " +
-                $"{(runMode == TranslationMode.FreeLocal ? "(free mode must not change it)" : "(paid tier: flat per-mode charge expected)")}");
+                $"{(runMode == TranslationMode.GeneralFree ? "(free mode must not change it)" : "(paid tier: flat per-mode charge expected)")}");
 
             // The overlay is shown only when there is something to draw. Its own failure count is
             // added to the run's total.
             if (translated.Count > 0 && holdMs > 0)
             {
-                failedRuns += await ShowOverlayAsync(host, target, translated, geometry, holdMs,
-                    args.Any(a => a == "bubbles"), Log);
+                failedRuns += await ShowOverlayOverTargetAsync(geometry, host, Log, target, translated, holdMs,
+                    args.Any(a => a == "bubbles"));
             }
         }
         catch (Exception ex)
@@ -214,4 +214,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         // Every non-zero failure count collapses to exit code 1.
         return failedRuns == 0 ? 0 : 1;
     }
+
+    /// <summary>The arguments after the flag, so each log line names the run it came from.</summary>
+    private static string StateHelperProbeLabel(string[] args)
+        => string.Join(' ', args.Skip(ISupportEntry.IndexOfFlag(args, "--capture-selftest") + 1));
 }

@@ -377,20 +377,20 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var cycleGeometry = new CaptureCycleGeometry(new Rect(100, 100, 400, 200), 2, 800, 400);
             var ocr = new[]
             {
-                OverlayTest("Contlnue your journey?", 100, 100, 200, 40), // agreed slip
-                OverlayTest("DRAGON SLAYER", 100, 250, 300, 50),          // no element
-                OverlayTest("Welcome back", 500, 100, 200, 40),           // no agreeing element
-                OverlayTest("The quick brown fox", 40, 320, 300, 30),     // paragraph, row 1 of 2
-                OverlayTest("jumps over the lazy dog", 40, 355, 330, 30), // paragraph, row 2 of 2
+                R("Contlnue your journey?", 100, 100, 200, 40), // agreed slip
+                R("DRAGON SLAYER", 100, 250, 300, 50),          // no element
+                R("Welcome back", 500, 100, 200, 40),           // no agreeing element
+                R("The quick brown fox", 40, 320, 300, 30),     // paragraph, row 1 of 2
+                R("jumps over the lazy dog", 40, 355, 330, 30), // paragraph, row 2 of 2
             };
             var appText = new[]
             {
-                AppTextResult("Continue your journey?", 150, 150, 100, 20), // correction
-                AppTextResult("Settings", 350, 150, 100, 20),               // not in OCR
-                AppTextResult("Offscreen label", 100, 400, 100, 20),        // off the capture
+                TextSourceResult("Continue your journey?", 150, 150, 100, 20), // correction
+                TextSourceResult("Settings", 350, 150, 100, 20),               // not in OCR
+                TextSourceResult("Offscreen label", 100, 400, 100, 20),        // off the capture
                 // One Accessibility element whose text spans both paragraph
                 // rows — the rows are folded into one.
-                AppTextResult("The quick brown fox jumps over the lazy dog.", 118, 258, 200, 36),
+                TextSourceResult("The quick brown fox jumps over the lazy dog.", 118, 258, 200, 36),
             };
             var corrected = MacCaptureLoop.ApplyAppTextCorrections(ocr, appText, cycleGeometry, out var replaced, out var used);
             var shown = corrected.Select(r => r.Text).ToList();

@@ -96,7 +96,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var hookRenPy = captureView.ModeLabelText == "โหมดแปลเกม"
                 && ids == "hook_text,general_free,smart,cloud_smart"
                 && captureView.SelectedGameMode is TranslationMode.HookText && inspector.Last?.HookText == true
-                && captureView.CaptureMode is TranslationMode.General or TranslationMode.Smart or TranslationMode.CloudSmart;
+                && captureView.CaptureMode is TranslationMode.GeneralFree or TranslationMode.Smart or TranslationMode.CloudSmart;
             Check("browse-renpy-game-modes", hookRenPy,
                 $"label=\"{captureView.ModeLabelText}\" options={ids} selected={captureView.SelectedGameMode?.ToString() ?? "(ocr)"} " +
                 $"inspectorLast={inspector.Last?.Engine ?? "(none)"} " +
@@ -123,10 +123,10 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
             // Read before the pick, because ending the hook is expected to disable Stop again.
             var stopWasWired = captureView.StopEnabledForTest;
-            captureView.PickModeForTest(TranslationMode.General);
+            captureView.PickModeForTest(TranslationMode.GeneralFree);
             Check("mode-change-ends-hook-text",
                 hook.Ends.SequenceEqual(["mode_change"]) && captureView.SelectedGameMode is null
-                    && captureView.CaptureMode == TranslationMode.General && savedShared.HasManuallySelectedGameMode
+                    && captureView.CaptureMode == TranslationMode.GeneralFree && savedShared.HasManuallySelectedGameMode
                     && stopWasWired,
                 $"ends=[{string.Join(",", hook.Ends)}] selected={captureView.SelectedGameMode?.ToString() ?? "(ocr)"} manualFlag={savedShared.HasManuallySelectedGameMode} " +
                 $"stopEnabledWhileHookRuns={stopWasWired}");
@@ -135,7 +135,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await captureView.BrowseForTestAsync(wiringGame);
             var manualChoiceKept = captureView.SelectedGameMode is null
                 && captureView.ModeOptionIds.FirstOrDefault() == "hook_text"
-                && captureView.CaptureModeLabel == TranslationModeMap.For(TranslationMode.General).DisplayNameThai;
+                && captureView.CaptureModeLabel == TranslationModeMap.For(TranslationMode.GeneralFree).DisplayNameThai;
             Check("manual-choice-kept",
                 manualChoiceKept,
                 $"selected={captureView.SelectedGameMode?.ToString() ?? "(ocr)"} label=\"{captureView.CaptureModeLabel}\" options={string.Join(",", captureView.ModeOptionIds)}");
@@ -168,7 +168,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             Check("manual-hook-text-remembered",
                 captureView.SelectedGameMode == TranslationMode.HookText && savedShared.HasManuallySelectedGameMode
                     && savedShared.TranslationMode != TranslationMode.HookText
-                    && captureView.CaptureMode is TranslationMode.General or TranslationMode.Smart or TranslationMode.CloudSmart,
+                    && captureView.CaptureMode is TranslationMode.GeneralFree or TranslationMode.Smart or TranslationMode.CloudSmart,
                 $"selected={captureView.SelectedGameMode?.ToString() ?? "(ocr)"} manualFlag={savedShared.HasManuallySelectedGameMode} " +
                 $"sharedSetting={TranslationModeMap.For(savedShared.TranslationMode).Id} " +
                 $"billsAs={TranslationModeMap.For(captureView.CaptureMode).Id}");
@@ -182,7 +182,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // Captured before switching back to General, so only the first pick's end reason is
             // checked.
             var afterPick = string.Join(",", hook.Ends);
-            captureView.PickModeForTest(TranslationMode.General); // back to OCR for the rest
+            captureView.PickModeForTest(TranslationMode.GeneralFree); // back to OCR for the rest
             Check("mode-change-ends-hook-from-ocr-row",
                 afterPick == "mode_change" && !hook.IsRunning,
                 $"ends=[{afterPick}] (card was on an OCR row) hookRunning={hook.IsRunning}");

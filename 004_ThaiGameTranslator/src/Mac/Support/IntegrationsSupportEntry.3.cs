@@ -25,7 +25,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var original = s.TranslationMode;
         // The user's mode is forced to General so that any rewrite by the hook service shows up as
         // a changed value. The original mode is restored in finally.
-        s.TranslationMode = TranslationMode.General;
+        s.TranslationMode = TranslationMode.GeneralFree;
         var root = Path.Combine(Path.GetTempPath(), "tgt-billing-" + _marker);
         try
         {
@@ -62,8 +62,8 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             await Task.Delay(300);
             // The mode is sampled both while the hook runs and after Stop, so a rewrite that is
             // undone on stop still fails the check.
-            Check(started && billingActive && during == TranslationMode.General
-                  && s.TranslationMode == TranslationMode.General,
+            Check(started && billingActive && during == TranslationMode.GeneralFree
+                  && s.TranslationMode == TranslationMode.GeneralFree,
                 "billing.user-mode-untouched",
                 $"started={started} billingActive={billingActive} modeDuring={during} modeAfter={s.TranslationMode} state={svc.State}");
             svc.Uninstall(info);
@@ -311,21 +311,21 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         try
         {
             var saves = 0;
-            var s = new AppSettings { TranslationMode = TranslationMode.DialogueHookTextAi, HasManuallySelectedGameMode = false };
+            var s = new AppSettings { TranslationMode = TranslationMode.HookText, HasManuallySelectedGameMode = false };
             var first = MacIntegrations.RepairStrayHookTextMode(s, root, () => saves++, _host!.Logger.Info);
             // The stray mode is put back before the second run. A false result then shows the
             // once-per-root rule held, not that the mode was already repaired.
-            s.TranslationMode = TranslationMode.DialogueHookTextAi;
+            s.TranslationMode = TranslationMode.HookText;
             var second = MacIntegrations.RepairStrayHookTextMode(s, root, () => saves++, _host!.Logger.Info);
             // This is a subfolder of the same root, with a game mode the user chose by hand. The
             // manual choice must block the repair on its own.
             var sameRoot = Path.Combine(root, "b");
-            var chosen = new AppSettings { TranslationMode = TranslationMode.DialogueHookTextAi, HasManuallySelectedGameMode = true };
+            var chosen = new AppSettings { TranslationMode = TranslationMode.HookText, HasManuallySelectedGameMode = true };
             var other = MacIntegrations.RepairStrayHookTextMode(chosen, sameRoot, () => saves++, _host!.Logger.Info);
             // saves == 1 means only the first repair persisted. Neither the repeated root nor the
             // hand-chosen settings may save.
-            Check(first && !second && s.TranslationMode == TranslationMode.DialogueHookTextAi && !other
-                  && chosen.TranslationMode == TranslationMode.DialogueHookTextAi && saves == 1,
+            Check(first && !second && s.TranslationMode == TranslationMode.HookText && !other
+                  && chosen.TranslationMode == TranslationMode.HookText && saves == 1,
                 "repair.stray-hooktext",
                 $"repairedFirst={first} secondRun={second} userChosenTouched={other} saves={saves}");
         }

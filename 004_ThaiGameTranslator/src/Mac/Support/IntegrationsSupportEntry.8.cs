@@ -117,11 +117,11 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         {
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
-                // PostProcessMode Off and AiOnly, with the "general" style, are set to match the
+                // PostProcessMode Off and DomOnly, with the "general" style, are set to match the
                 // memory entry saved under "general". The previous values were captured in saved
                 // and are restored in finally.
                 settings.PostProcessMode = PostProcessMode.Off;
-                settings.BrowserTextMode = BrowserTextMode.AiOnly;
+                settings.BrowserTextMode = BrowserTextMode.DomOnly;
                 settings.StyleId = "general";
             });
             if (!await ext.PairAsync(bridge.Server.Port))
