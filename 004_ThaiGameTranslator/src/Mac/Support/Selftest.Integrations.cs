@@ -393,4 +393,15 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         // Stop runs after the checks so the game and hook stay up through the overlay hold.
         svc.Stop("selftest_done");
     }
+
+    /// <summary>Sends a raw HTTP request over a plain socket, so the Host header can be anything,
+    /// and returns the whole response once the server closes the connection.</summary>
+    private static async Task<string> HttpGetRawAsync(int port, string address, string request)
+    {
+        using var tcp = new System.Net.Sockets.TcpClient();
+        await tcp.ConnectAsync(IPAddress.Parse(address), port);
+        var stream = tcp.GetStream();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(request));
+        return await new StreamReader(stream).ReadToEndAsync();
+    }
 }
