@@ -42,6 +42,15 @@ public interface ILicenseInfo
 public interface IModeRunState
 {
     bool IsRunning(string modeTag);
+
+    // Self-test proofs that only the video card has; other cards refuse them.
+    Task<List<(string Check, bool Passed, string Detail)>> RunCueRecordingCancelCheckAsync(string wav)
+        => throw new NotSupportedException();
+
+    Task<string> RunPickerProofAsync(string hex) => throw new NotSupportedException();
+
+    Task<(bool? Revealed, string Detail)> RunSamMaskNoRevealProofAsync(string mask)
+        => throw new NotSupportedException();
 }
 
 public interface IModeView
