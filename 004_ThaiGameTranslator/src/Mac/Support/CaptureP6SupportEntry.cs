@@ -21,6 +21,7 @@ using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Views.Integrations;
 using ThaiGameTranslator.Mac.Views.Modes;
 using ThaiGameTranslator.Mac.Views.Overlay;
+using TextBox = ThaiGameTranslator.App.TextSources.TextBox;
 
 namespace ThaiGameTranslator.Mac.Support;
 

@@ -15,6 +15,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TextBox = ThaiGameTranslator.App.TextSources.TextBox;
 
 namespace ThaiGameTranslator.Mac.Support;
 
@@ -158,6 +159,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         public int Priority => (int)_type;
         public bool IsAvailable => true;
         public bool CanProvide(TextSourceContext context) => Enabled;
+
+        public Task<IReadOnlyList<TextSourceResult>> ProvideAsync(TextSourceContext context, CancellationToken ct)
+            => Task.FromResult<IReadOnlyList<TextSourceResult>>(
+            [
+                new TextSourceResult { SourceType = _type, Text = _text, BoundingBox = _box, Confidence = 1.0, CanOverlay = _box is not null }
+            ]);
     }
 
     /// <summary>

@@ -14,6 +14,7 @@ using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Voice;
 using ThaiGameTranslator.Speech.Services;
+using HttpListenerContext = System.Net.HttpListenerContext;
 
 namespace ThaiGameTranslator.Mac.Support;
 
