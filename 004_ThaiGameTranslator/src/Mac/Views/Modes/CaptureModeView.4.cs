@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Mac.Parity;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Integrations;

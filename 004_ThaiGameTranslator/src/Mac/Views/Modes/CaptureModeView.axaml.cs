@@ -9,14 +9,11 @@ using Avalonia.VisualTree;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
-using ThaiGameTranslator.Mac.Services.Commands;
-using ThaiGameTranslator.Mac.Services.Login;
 using ThaiGameTranslator.Mac.Services.Native;
 using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Services.Voice;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Overlay;
-using ThaiGameTranslator.Translate.Interactive;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;
 

@@ -16,17 +16,9 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ThaiGameTranslator.Core;
-using ThaiGameTranslator.Core.Glossary;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Mac.Services;
-using ThaiGameTranslator.Mac.Services.Cache;
 using ThaiGameTranslator.Mac.Services.Capture;
-using ThaiGameTranslator.Mac.Services.Detection;
-using ThaiGameTranslator.Mac.Services.Ocr;
-using ThaiGameTranslator.Mac.Services.Platform;
-using ThaiGameTranslator.Mac.Services.Providers;
-using ThaiGameTranslator.Mac.Services.Translation;
-using ThaiGameTranslator.Mac.Services.Updates;
 using ThaiGameTranslator.Mac.Shell;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;

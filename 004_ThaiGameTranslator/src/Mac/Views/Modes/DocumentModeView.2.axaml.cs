@@ -65,7 +65,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         var format = SelectedDocOutputFormat();
         // Only these formats raise the loading overlay through their progress messages, so only
         // they need it hidden afterwards.
-        var showsLoading = format is DocOutputFormat.Pdf or DocOutputFormat.PdfScans or DocOutputFormat.Epub;
+        var showsLoading = format is DocOutputFormat.Pdf or DocOutputFormat.Epub;
         try
         {
             // Writing runs on the thread pool; progress messages reach the overlay through

@@ -212,10 +212,10 @@ public sealed partial class DocumentModeView
 
     private DocReadingMode SelectedDocReadingMode()
     {
-        if (DocKindMangaRadio.IsChecked == true) return DocReadingMode.Manga;
-        if (DocKindWebtoonRadio.IsChecked == true) return DocReadingMode.Webtoon;
-        if (DocKindComicRadio.IsChecked == true) return DocReadingMode.Comic;
-        return DocReadingMode.Auto;
+        if (DocKindMangaRadio.IsChecked == true) return DocReadingMode.MangaRtl;
+        if (DocKindWebtoonRadio.IsChecked == true) return DocReadingMode.WebtoonTtb;
+        if (DocKindComicRadio.IsChecked == true) return DocReadingMode.ComicLtr;
+        return DocReadingMode.Document;
     }
 
     private void DocKindRadio_Changed(object? sender, RoutedEventArgs e)
@@ -256,7 +256,7 @@ public sealed partial class DocumentModeView
         string current = TargetDocLang(); // preserved across rebuilds — getter reads the combo we're about to replace
         var items = DocTexts.TargetLangs
             .Where(l => l.Code != sourceLang)
-            .Select(l => new ComboBoxItem { Content = l.Ui, Tag = l.Code })
+            .Select(l => new ComboBoxItem { Content = l.Name, Tag = l.Code })
             .ToList();
         DocTargetLangComboBox.ItemsSource = items;
         int keep = items.FindIndex(i => (string?)i.Tag == current);
@@ -270,7 +270,7 @@ public sealed partial class DocumentModeView
         // Falls back to "general" when nothing is selected yet.
         string current = SelectedDocStyleId(); // preserved across rebuilds — getter reads the combo we're about to replace
         var items = DocTexts.Styles
-            .Select(s => new ComboBoxItem { Content = s.Ui, Tag = s.Id })
+            .Select(s => new ComboBoxItem { Content = s.Name, Tag = s.Id })
             .ToList();
         DocStyleComboBox.ItemsSource = items;
         int keep = items.FindIndex(i => (string?)i.Tag == current);
@@ -450,41 +450,6 @@ public sealed partial class DocumentModeView
         DocFolderListPanel.IsVisible = false;
     }
 
-    /// <summary>Cross-thread safe busy overlay with an optional message and
-    /// progress percentage.</summary>
-    private void ShowDocLoading(bool show, string? message = null, double? percent = null)
-    {
-        void Apply()
-        {
-            DocLoadingOverlay.IsVisible = show;
-            if (message != null) DocLoadingText.Text = message;
-            // Without a percent the bar runs indeterminate. A null message keeps the previous
-            // text.
-            DocLoadingProgressBar.IsIndeterminate = percent == null;
-            if (percent is double p) DocLoadingProgressBar.Value = p;
-        }
-        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) Apply();
-        else Avalonia.Threading.Dispatcher.UIThread.Post(Apply);
-    }
-
-    /// <summary>Shows the error badge (cross-thread safe) after clearing the
-    /// busy overlay; it stays until the next selection clears it.</summary>
-    private void ShowDocError(string title, string detail)
-    {
-        void Apply()
-        {
-            DocErrorTitle.Text = title;
-            DocErrorBody.Text = detail;
-            DocErrorPanel.IsVisible = true;
-            DocDropErrorPanel.IsVisible = true;
-        }
-        // The overlay is hidden first so the error badge is not covered by a loading screen.
-        ShowDocLoading(false);
-        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) Apply();
-        else Avalonia.Threading.Dispatcher.UIThread.Post(Apply);
-        Log($"[mac-doc] error {title}: {detail}");
-    }
-
     private void HideDocError()
     {
         DocErrorPanel.IsVisible = false;
@@ -543,7 +508,7 @@ public sealed partial class DocumentModeView
         BeginJob();     // health-pill busy tracking
         try
         {
-            var scan = await EnsureDocScanAsync(runScannerIfStale: true);
+            var scan = await EnsureDocScanAsync(rescan: true);
             if (scan == null) { SetDocProgress("ยกเลิกแล้ว"); return; } // user adjust / declined re-run
 
             // Translation runs only when the source is non-Thai and the user
@@ -589,14 +554,14 @@ public sealed partial class DocumentModeView
                     "สรุปก่อนแปลงไฟล์",
                     "เริ่มแปลงไฟล์",
                     "การแปลงไฟล์ไม่มีค่าใช้จ่าย" + (_docCloudOcrCreditsUsed > 0 ? " (สแกนละเอียดหักไปแล้วตอนสแกน)" : ""),
-                    DocTexts.SummaryRows(scan)))
+                    DocTexts.SummaryRows(scan, 0m, null, null)))
             {
                 SetDocProgress("ยกเลิกแล้ว");
                 return;
             }
 
             // With translate false, "th" is only a placeholder target language.
-            var outcome = await WriteDocOutputAsync(scan, translate: false, _docCloudOcrCreditsUsed, targetLang: "th", null);
+            var outcome = await WriteDocOutputAsync(scan, translated: false, _docCloudOcrCreditsUsed, targetLangCode: "th", null);
             SetDocProgress($"แปลงเสร็จ: {outcome.TextFilePath}" + (outcome.ImagesWritten > 0 ? $" (+รูป {outcome.ImagesWritten} ไฟล์)" : ""));
             Log($"[mac-doc] converted {outcome.TextFilePath} images={outcome.ImagesWritten}");
             ThaiGameTranslator.Mac.Services.Document.DocumentOutput.Reveal(outcome.TextFilePath); // converted file appears right away (Finder)

@@ -142,7 +142,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         {
             // Same set + same order + same settings as the last scan → reuse it.
             var wantsTranslate = WantsTranslate;
-            var mergeScanSettings = CurrentScanSettings(previewOnly: !wantsTranslate);
+            var mergeScanSettings = CurrentScanSettings(skipOcr: !wantsTranslate);
             // Cloud OCR is dropped when not translating, so the signature computed below matches
             // the settings actually used for a preview-only merge.
             if (mergeScanSettings.UseCloudOcr && !wantsTranslate)
@@ -204,7 +204,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
             Log($"[mac-doc] held paid translation dropped for a plain merge (fields reverted={restored})");
         }
 
-        var outcome = await WriteDocOutputAsync(cachedMerge, translatedSuffix: false, cloudOcrCredits: 0m, targetLangCode: "th");
+        var outcome = await WriteDocOutputAsync(cachedMerge, translated: false, totalCreditsUsed: 0m, targetLangCode: "th");
         SetDocProgress("ใช้ผลสแกนเดิม (ไฟล์ชุดเดิม) — เขียนไฟล์: " + outcome.TextFilePath);
         // Translation continues only when ticked and the merged scan has text; an empty merge
         // never starts a translate step.
@@ -256,8 +256,8 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         UpdateDocSourceLangUi(EffectiveDocLang(merged));
         ApplyDocLangUi(EffectiveDocLang(merged));
 
-        var outcome = await WriteDocOutputAsync(merged, translatedSuffix: false,
-            cloudOcrCredits: (decimal)_docCloudOcrCreditsUsed, targetLangCode: "th");
+        var outcome = await WriteDocOutputAsync(merged, translated: false,
+            totalCreditsUsed: (decimal)_docCloudOcrCreditsUsed, targetLangCode: "th");
         SetDocProgress($"รวม {files.Count} ไฟล์เสร็จ: {outcome.TextFilePath}" +
                        (outcome.ImagesWritten > 0 ? $" (+รูป {outcome.ImagesWritten} ไฟล์)" : ""));
         Log($"[mac-doc] merged {files.Count} files → {outcome.TextFilePath}");
@@ -273,55 +273,6 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
     // ---------------------------------------------------------------
     // Document bundle manager (folder by default + each group file)
     // ---------------------------------------------------------------
-
-    /// <summary>
-    /// Confirmation panel shown inside the document island.
-    /// </summary>
-    private Task<bool> ShowDocConfirmAsync(
-        string title,
-        string okText,
-        string? note,
-        List<DocTexts.SummaryRow>? rows)
-    {
-        // Continuations run asynchronously so the awaiting flow does not resume inside the button
-        // click or key handler that completes this task.
-        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        void Configure()
-        {
-            // The loading overlay is hidden while the panel shows and remembered so closing can
-            // hand it back.
-            _loadingHiddenForConfirm = DocLoadingOverlay.IsVisible;
-            if (_loadingHiddenForConfirm) DocLoadingOverlay.IsVisible = false;
-            DocConfirmTitle.Text = title;
-            DocConfirmOkButton.Content = okText;
-            DocConfirmNote.Text = note ?? "";
-            DocConfirmNote.IsVisible = !string.IsNullOrWhiteSpace(note);
-            DocConfirmSummaryPanel.Children.Clear();
-            foreach (var row in rows ?? [])
-            {
-                DocConfirmSummaryPanel.Children.Add(new Grid
-                {
-                    ColumnDefinitions = new ColumnDefinitions("100,*,90"),
-                    Children =
-                    {
-                        new TextBlock { Text = row.Field, Foreground = WorkshopTheme.MutedBrush, FontWeight = FontWeight.SemiBold },
-                        new TextBlock { [Grid.ColumnProperty] = 1, Text = row.Value, Foreground = WorkshopTheme.OnDarkBrush },
-                        new TextBlock { [Grid.ColumnProperty] = 2, Text = row.Note, Foreground = WorkshopTheme.MutedBrush }
-                    }
-                });
-            }
-
-            _docConfirmTcs = tcs;
-            DocConfirmOverlay.IsVisible = true;
-            OkButton.Focus();
-        }
-
-        // Callers may come from a background thread; all control updates are marshalled to the UI
-        // thread.
-        if (Dispatcher.UIThread.CheckAccess()) Configure();
-        else Dispatcher.UIThread.Post(Configure);
-        return tcs.Task;
-    }
 
     private void CloseDocConfirm(bool result)
     {
@@ -382,16 +333,10 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         DetachedFromVisualTree += (_, _) => RemoveWindowShade();
     }
 
-    private void SuspendWindowShade(bool suspend)
+    private void WindowShadeSourcePropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        void Apply()
-        {
-            _shadeSuspended = suspend ? 1 : 0;
+        if (e.Property == IsVisibleProperty || e.Property == BoundsProperty)
             UpdateWindowShade();
-        }
-
-        if (Dispatcher.UIThread.CheckAccess()) Apply();
-        else Dispatcher.UIThread.Post(Apply);
     }
 
     private void UpdateWindowShade()
@@ -640,7 +585,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         DocOutputFormatComboBox.SelectedIndex = txt;
         DocWantTranslateCheckBox.IsChecked = translateTicked;
         var files = _docMergeOrder.ToList();
-        var settings = CurrentScanSettings(previewOnly: !WantsTranslate);
+        var settings = CurrentScanSettings(skipOcr: !WantsTranslate);
         // Mirrors the merge's own settings adjustment so the seeded signature matches and the
         // cache path is taken.
         if (settings.UseCloudOcr && !WantsTranslate)
@@ -652,7 +597,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         // whose block text has already been translated, plus the held
         // pending write and its pristine safety net.
         var paidScan = new DocScanResult { SourceFile = MacDocumentService.MergedSourcePath(folder), Format = "merged" };
-        paidScan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Body, Text = "The original merged paragraph." });
+        paidScan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = "The original merged paragraph." });
         // The pristine snapshot is taken before the text is replaced, so restoring yields the
         // original paragraph.
         var paidPristine = DocScanSnapshot.Capture(paidScan);
@@ -661,8 +606,8 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         _docScan = paidScan;
         _docScanSig = DocTexts.ScanSignature(files, settings);
         _docPaidPendingWrite = withHeld ? new PaidPendingWrite(paidScan, paidPristine, "th", "Noto Sans Thai", 1m, true,
-            new DovellaNorResult(AiUsed: false, ManuallyEdited: false, BlocksOut: 1, BlocksIn: 1,
-                FieldsTranslated: 1, RetriedPieces: 0, JobId: "selftest-job")) : null;
+            new DovellaNorResult(Declined: false, NoUnits: false, TranslatedLines: 1, Units: 1,
+                UsedCredits: 1, RefundedCredits: 0, JobId: "selftest-job")) : null;
 
         var translateCalls = 0;
         MergedTranslateForTest = () =>

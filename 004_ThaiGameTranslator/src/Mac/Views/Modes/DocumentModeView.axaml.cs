@@ -9,15 +9,9 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 
-using ThaiGameTranslator.Core.Services.Gemini;
-using ThaiGameTranslator.Core.Services.Osc;
 using ThaiGameTranslator.Core.Services.Documents;
-using ThaiGameTranslator.Core.Services.Settings;
 using ThaiGameTranslator.Mac.Services.Document;
-using ThaiGameTranslator.Mac.Controls;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Translate.Source;
-using ThaiGameTranslator.Translate.Source.Doc;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;
 
@@ -33,7 +27,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
             SourceFile = shownFile,
             Format = "txt",
         };
-        DocBlock block = new() { Kind = DocBlockKind.Paragraph, Text = "" };
+        DocBlock block = new() { Kind = DocBlockKind.Text, Text = "" };
         shown.Blocks.Add(block);
         DocumentScanner scanner = NewScanner();
         for (int i = 0; i < targets; i++)

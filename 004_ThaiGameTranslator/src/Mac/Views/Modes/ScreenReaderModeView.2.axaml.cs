@@ -62,7 +62,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
         }
     }
 
-    private async Task PickAvatarFrameAsync()
+    private async Task PickAvatarFrameIfAutoAsync()
     {
         if (!NeedsIdentityFrame())
             return;

@@ -321,7 +321,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
             if (!await EnsureScreenRecordingAsync()) return;
             await PickAvatarFrameIfAutoAsync();
             Rect? rect = await PickRectUnderCursorAsync(
-                             "caption", CaptionHint(), CaptionPickAccent);
+                             "caption", CaptionHint(), CaptionPickAccent, true);
             RestoreMainHiddenByAvatarPick();
             if (rect is null)
             {
@@ -475,8 +475,8 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
             double cx = r.X + r.Width / 2.0, cy = r.Y + r.Height / 2.0;
             NativeWindow? win = (await MacHelper.Shared.GetWindowsAsync(true))
                                     .FirstOrDefault(w => !w.IsOwnApp && w.Layer == 0
-                                                     && cx >= w.Bounds.X && cx <= w.Bounds.Right
-                                                     && cy >= w.Bounds.Y && cy <= w.Bounds.Bottom);
+                                                     && cx >= w.Bounds.X && cx <= w.Bounds.X + w.Bounds.Width
+                                                     && cy >= w.Bounds.Y && cy <= w.Bounds.Y + w.Bounds.Height);
             MacScreenInfo? scr = MacScreens.ScreenFor(new Rect(r.X, r.Y, r.Width, r.Height));
 
             string screenPart = $"{Log}[rect] screen={r} display=" +

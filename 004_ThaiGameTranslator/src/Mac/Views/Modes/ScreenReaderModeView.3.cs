@@ -72,7 +72,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
 
     /// <summary>
     /// Resolves a character's gender by name from the backend (6 s timeout); no name or a
-    /// failed answer → Neutral.
+    /// failed answer → Unknown.
     /// </summary>
     private Func<string, string, CancellationToken, Task<(ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender Gender, string Source)>>
         BuildCharacterResolver()
@@ -82,24 +82,24 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
         return async (name, _, ct) =>
         {
             if (string.IsNullOrWhiteSpace(name))
-                return (ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Neutral, "no_name");
+                return (ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Unknown, "no_name");
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var resp = await api.ResolveCharacterGenderAsync(new ThaiGameTranslator.Api.Models.CharacterGenderRequest(
                 name, null, "image/png"),
                 ct, TimeSpan.FromSeconds(6)).ConfigureAwait(false);
-            // Failures come back as Neutral with a source tag rather than throwing, so the reader
+            // Failures come back as Unknown with a source tag rather than throwing, so the reader
             // can keep speaking.
             if (resp is null || !resp.Ok)
-                return (ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Neutral, "backend_error");
+                return (ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Unknown, "backend_error");
             log.Info($"{Log}[avatar] backend name=\"{name}\" → gender={resp.Gender} source={resp.Source} " +
                      $"ms={sw.ElapsedMilliseconds} credits={resp.CreditsCharged:F3}");
             // The match ignores case. Any value other than male or female, null included, maps to
-            // Neutral.
+            // Unknown.
             var gender = resp.Gender?.ToLowerInvariant() switch
             {
                 "male" => ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Male,
                 "female" => ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Female,
-                _ => ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Neutral,
+                _ => ThaiGameTranslator.Core.Services.ScreenReader.SpeakerGender.Unknown,
             };
             return (gender, resp.Source ?? "backend");
         };
@@ -294,7 +294,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
         }
     }
 
-    private void DebugCapture_Click(object? sender, RoutedEventArgs e) => _ = DebugCaptureAsync();
+    private void DebugCapture_Click(object? sender, RoutedEventArgs e) => _ = RunDebugCaptureAsync();
 
     /// <summary>
     /// ประโยคตัวอย่าง = กล่องข้อความ (พิมพ์/วาง/กดจากตัวอย่าง → แปล+พร้อมพูด).

@@ -19,7 +19,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
     /// Live preview of SourceText. Only the call whose seq still equals _previewSeq may touch the
     /// preview, status or pending marker, so an older reply never overwrites a newer one.
     /// </summary>
-    private async Task PreviewTranslateCurrentTextAsync()
+    private async Task UpdatePreviewAsync()
     {
         string source = SourceText.Text ?? string.Empty;
         if (string.IsNullOrWhiteSpace(source))

@@ -1,18 +1,11 @@
 using System.Text.Json;
 using ThaiGameTranslator.Core.Services;
-using ThaiGameTranslator.Core.Services.Hardsub;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Services;
-using ThaiGameTranslator.Core.Theme;
-using ThaiGameTranslator.Mac.Services.Assets;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Video;
-using ThaiGameTranslator.Mac.Services.Ocr;
 using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Mac.Controls;
-using ThaiGameTranslator.Mac.Theme;
-using ThaiGameTranslator.Mac.ThaiLib;
 using ThaiGameTranslator.Mac.Views.Video;
 using Avalonia;
 using Avalonia.Controls;
@@ -23,7 +16,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ThaiGameTranslator.Core.Services.Capabilities;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;
 

@@ -10,7 +10,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ThaiGameTranslator.Core.Ocr;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Services.Video;

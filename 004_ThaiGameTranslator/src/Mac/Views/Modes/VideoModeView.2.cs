@@ -15,7 +15,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Input;
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Mac.Diagnostics;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Video;
 using ThaiGameTranslator.Mac.Shell;

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ThaiGameTranslator.Core.Localization;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
@@ -17,7 +16,6 @@ using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Services.Video;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Mac.ViewModels;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;
 

@@ -9,11 +9,8 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using ThaiGameTranslator.Core.Ocr;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
-using ThaiGameTranslator.Core.Translation;
-using ThaiGameTranslator.Core.WindowCapture;
 using ThaiGameTranslator.Mac.Shell;
 using Shape = Avalonia.Controls.Shapes.Shape;
 

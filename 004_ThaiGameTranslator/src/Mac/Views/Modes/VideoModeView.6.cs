@@ -14,11 +14,9 @@ using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Shell;
 using CoreServices = ThaiGameTranslator.Core.Services;
-using ShellBrushes = ThaiGameTranslator.Mac.Shell.ShellBrushes;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ThaiGameTranslator.Core.Services.Gameplay;
 using ThaiGameTranslator.Mac.Services;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;

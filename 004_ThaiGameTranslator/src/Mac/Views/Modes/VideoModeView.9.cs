@@ -1,7 +1,5 @@
 using ThaiGameTranslator.Api.Models;
-using ThaiGameTranslator.Core.Models.Shared;
 using ThaiGameTranslator.Core.Services.Video;
-using ThaiGameTranslator.Mac.Models;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Video;
 using ThaiGameTranslator.Mac.Shell;

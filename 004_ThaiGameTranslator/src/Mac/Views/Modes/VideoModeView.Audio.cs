@@ -10,8 +10,6 @@ namespace ThaiGameTranslator.Mac.Views.Modes;
 
 public sealed partial class VideoModeView
 {
-    private enum AudioSel { None, Original, Voice }
-
     private Control BuildOriginalAudioRow(double px, double width)
     {
         var audioColor = Color.Parse("#4ADE80");

@@ -59,8 +59,6 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     private TaskCompletionSource<bool?>? _modalTcs;   // modal ที่เปิดอยู่ของโหมดนี้
 
     // ---------- เสียง (panel เสียงในแท็บแปล) ----------
-    private enum AudioSel { None, Base, Overlay, Cue }
-
     private AudioSel _audioSelKind = AudioSel.None;
     private SubtitleCue? _audioSelCue;                 // ระดับคลิป (Overlay/Cue)
     private SubtitleTrack? _audioSelTrack;             // Overlay: เสียงพากย์ไทยอยู่แทร็กไหน

@@ -17,12 +17,9 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using ThaiGameTranslator.Core.Services.Rendering;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Services.Shell;
 using ThaiGameTranslator.Mac.Services.Video;
-using ThaiGameTranslator.Mac.Services.Video.Desktop;
-using ThaiGameTranslator.Mac.Services.Video.Player;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Video;
 

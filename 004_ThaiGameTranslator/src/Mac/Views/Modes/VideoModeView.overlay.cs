@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Core.OcrTranslationRedaction;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Services.Video;

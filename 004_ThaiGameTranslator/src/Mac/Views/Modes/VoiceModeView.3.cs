@@ -10,7 +10,6 @@ using ThaiGameTranslator.Api.Models;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Services.Voice;
-using ThaiGameTranslator.Mac.Shell.Navigation;
 
 namespace ThaiGameTranslator.Mac.Views.Modes;
 

@@ -226,7 +226,7 @@ public sealed partial class VoiceModeView : UserControl, IModeView, IDisposable
         }
     }
 
-    private async Task StartSessionAsync()
+    private async Task StartAsync()
     {
         if (_voiceState.IsRunning)
         {

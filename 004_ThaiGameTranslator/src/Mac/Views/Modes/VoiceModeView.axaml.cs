@@ -10,7 +10,6 @@ using System.Linq;
 using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Services.Shell;
 using ThaiGameTranslator.Mac.Services.Voice;
-using ThaiGameTranslator.Mac.Services.Analytics;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Shell;
 using ThaiGameTranslator.Speech.Services;
@@ -268,47 +267,47 @@ public sealed partial class VoiceModeView : UserControl, IModeView, IDisposable
     }
 
     private async void MeetingOpenAudio_Click(object? sender, RoutedEventArgs e)
-        => await OpenArtifactAsync(sender, "audio");
+        => await OpenMeetingArtifactAsync(sender, "audio");
 
     private async void MeetingOpenTranscript_Click(object? sender, RoutedEventArgs e)
-        => await OpenArtifactAsync(sender, "th");
+        => await OpenMeetingArtifactAsync(sender, "th");
 
     private async void MeetingOpenOriginal_Click(object? sender, RoutedEventArgs e)
-        => await OpenArtifactAsync(sender, "original");
+        => await OpenMeetingArtifactAsync(sender, "original");
 
     private async void MeetingOpenFolder_Click(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: VoiceHistoryItem item } || !item.HasAnyFile)
+        if (sender is not Button { DataContext: MeetingHistoryRow item } || !(item.HasAudio || item.HasTranscript || item.HasOriginal))
         {
             _ctx!.Shell.SetStatus("ไม่มีโฟลเดอร์บันทึกการประชุมให้เปิด");
             return;
         }
 
-        var dir = item.EffectiveFolder;
+        var dir = item.Folder;
         // If the recorded folder is gone, try the audio file's directory, then the transcript's,
         // before falling back to the original path.
         if (!Directory.Exists(dir))
-            dir = Path.GetDirectoryName(item.EffectiveFileAudio) ?? Path.GetDirectoryName(item.EffectiveFileTh) ?? dir;
+            dir = Path.GetDirectoryName(item.AudioCachePath) ?? Path.GetDirectoryName(item.ThCachePath) ?? dir;
 
-        if (Directory.Exists(dir) && MacFolderOpener.Open(dir))
+        if (Directory.Exists(dir) && await MacFolderOpener.OpenAsync(dir, _ctx!.Host.Logger.Info))
         {
             _ctx!.Shell.SetStatus("โฟลเดอร์บันทึกการประชุม: " + Path.GetFileName(dir));
             return;
         }
 
         // If the folder cannot be opened, hand the audio path to the alert service instead.
-        await _ctx!.AlertService.OpenPathOrFolderAsync(item.EffectiveFileAudio);
+        await _ctx!.AlertService.OpenPathOrFolderAsync(item.AudioCachePath);
     }
 
     private async Task OpenArtifactAsync(object? sender, string kind)
     {
-        if (sender is not Button { DataContext: VoiceHistoryItem item })
+        if (sender is not Button { DataContext: MeetingHistoryRow item })
             return;
         var path = kind switch
         {
-            "audio" => item.EffectiveFileAudio,
-            "th" => item.EffectiveFileTh,
-            "original" => item.EffectiveFileSourceOriginal,
+            "audio" => item.AudioCachePath,
+            "th" => item.ThCachePath,
+            "original" => item.OriginalCachePath,
             _ => ""
         };
         // A path may name a file or a directory. A missing one is reported as possibly still
@@ -385,7 +384,7 @@ public sealed partial class VoiceModeView : UserControl, IModeView, IDisposable
     private async void DebugCapture_Click(object? sender, RoutedEventArgs e)
     {
         _ctx.Host.Logger.Info("[ui] voice debug capture clicked");
-        await ProbeCaptureRuntimeAsync();
+        await _ctx.Shell.RunCommandAsync("capture.debug-capture");
         _ctx.Shell.SetStatus("บันทึก log แล้ว — ดูที่แถบล่างจอ");
     }
 

@@ -150,6 +150,7 @@ public sealed partial class VoiceModeView : UserControl, IModeView, IDisposable
         MeetingHistoryList.ItemsSource = _meetingHistory.Rows;
 
         LiveInterpreterLanguageListBox.ItemsSource = _liVisible;
+        LiveInterpreterLanguageListBox.ItemTemplate = LiveInterpreterLanguageItemTemplate;
         LiveInterpreterLanguageListBox.SelectionChanged += LiveInterpreterLanguageList_SelectionChanged;
         LiveInterpreterLanguageFilterTextBox.TextChanged += (_, _) =>
         {
