@@ -545,6 +545,91 @@ public sealed partial class MacGlobalHotkeys : IDisposable
         return _state;
     }
 
+    /// <summary>The tap thread: installs the key event tap on its own run loop, reports the state
+    /// once, then runs the loop in short slices until the session is stopped.</summary>
+    private unsafe void Run(TapSession session)
+    {
+        Interlocked.Increment(ref _liveTapThreads);
+        GCHandle handle = GCHandle.Alloc(session);
+        IntPtr tap = IntPtr.Zero, source = IntPtr.Zero, runLoop = IntPtr.Zero, mode = IntPtr.Zero;
+        try
+        {
+            tap = CGEventTapCreate(SessionEventTap, HeadInsertEventTap, session.Consume ? ActiveFilter : ListenOnly,
+                (1uL << (int)EventKeyDown) | (1uL << (int)EventKeyUp),
+                (IntPtr)(delegate* unmanaged<IntPtr, uint, IntPtr, IntPtr, IntPtr>)&OnEvent, GCHandle.ToIntPtr(handle));
+            if (tap == IntPtr.Zero)
+            {
+                // macOS refuses the tap without Accessibility; with it, the refusal is a failure.
+                SetStateFrom(session, MacPermissions.AccessibilityState() == MacPermissionState.Granted
+                    ? MacHotkeyState.Failed : MacHotkeyState.PermissionMissing);
+                return;
+            }
+            session.Tap = tap;
+            source = CFMachPortCreateRunLoopSource(IntPtr.Zero, tap, IntPtr.Zero);
+            runLoop = CFRunLoopGetCurrent();
+            mode = MacObjc.GlobalObject("kCFRunLoopDefaultMode");
+            lock (session)
+            {
+                if (session.StopRequested) return;
+                session.RunLoop = CFRetain(runLoop);
+            }
+            CFRunLoopAddSource(runLoop, source, mode);
+            CGEventTapEnable(tap, true);
+            SetStateFrom(session, MacHotkeyState.Running);
+            while (!session.StopRequested)
+            {
+                if (CFRunLoopRunInMode(mode, RunLoopSliceSeconds, 0) == RunLoopRunFinished)
+                    Thread.Sleep(TimeSpan.FromSeconds(RunLoopSliceSeconds));
+            }
+        }
+        catch (Exception ex)
+        {
+            SetStateFrom(session, MacHotkeyState.Failed, "event tap ใช้ไม่ได้: " + ex.Message);
+        }
+        finally
+        {
+            try
+            {
+                if (tap != IntPtr.Zero)
+                {
+                    CGEventTapEnable(tap, false);
+                    if (source != IntPtr.Zero) CFRunLoopRemoveSource(runLoop, source, mode);
+                    CFMachPortInvalidate(tap);
+                    if (source != IntPtr.Zero) CFRelease(source);
+                    CFRelease(tap);
+                }
+            }
+            catch { /* the native side is already gone */ }
+            handle.Free();
+            Interlocked.Decrement(ref _liveTapThreads);
+        }
+    }
+
+    /// <summary>Installs the Carbon hot-key pressed handler once; false when Carbon refuses it.</summary>
+    private unsafe bool EnsureCarbonHandler()
+    {
+        if (_carbonHandler != IntPtr.Zero)
+            return true;
+        try
+        {
+            if (!_carbonSelf.IsAllocated)
+                _carbonSelf = GCHandle.Alloc(this);
+            var spec = new EventTypeSpec { EventClass = KEventClassKeyboard, EventKind = KEventHotKeyPressed };
+            int status = InstallEventHandler(GetEventDispatcherTarget(),
+                (IntPtr)(delegate* unmanaged<IntPtr, IntPtr, IntPtr, int>)&OnCarbonHotKey, 1, &spec,
+                GCHandle.ToIntPtr(_carbonSelf), out _carbonHandler);
+            if (status == NoErr && _carbonHandler != IntPtr.Zero)
+                return true;
+            _log?.Invoke($"[hotkey] InstallEventHandler status={status} — every binding uses the event tap");
+        }
+        catch (Exception ex)
+        {
+            _log?.Invoke($"[hotkey] InstallEventHandler threw {ex.GetType().Name}: {ex.Message}");
+        }
+        RemoveCarbonHandler();
+        return false;
+    }
+
     /// <summary>Stops the event tap and starts it again when it is still needed.</summary>
     private void RestartTap()
     {

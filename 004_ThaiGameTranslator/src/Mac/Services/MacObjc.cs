@@ -92,4 +92,24 @@ internal static class MacObjc
     public static nint CreateDictionary(nint[] keys, nint[] values) =>
         CFDictionaryCreate(0, keys, values, keys.Length,
             Dlsym(RtldDefault, "kCFTypeDictionaryKeyCallBacks"), Dlsym(RtldDefault, "kCFTypeDictionaryValueCallBacks"));
+
+    /// <summary>
+    /// A global Objective-C block (never freed) that runs <paramref name="invoke"/>, an unmanaged
+    /// function whose first argument is the block itself; zero where there is no blocks runtime.
+    /// </summary>
+    public static nint GlobalBlock(nint invoke)
+    {
+        nint isa = Dlsym(RtldDefault, "_NSConcreteGlobalBlock");
+        if (isa == 0) return 0;
+        nint descriptor = Marshal.AllocHGlobal(16);
+        Marshal.WriteInt64(descriptor, 0, 0);
+        Marshal.WriteInt64(descriptor, 8, 32);
+        nint block = Marshal.AllocHGlobal(32);
+        Marshal.WriteIntPtr(block, 0, isa);
+        Marshal.WriteInt32(block, 8, 1 << 28); // BLOCK_IS_GLOBAL
+        Marshal.WriteInt32(block, 12, 0);
+        Marshal.WriteIntPtr(block, 16, invoke);
+        Marshal.WriteIntPtr(block, 24, descriptor);
+        return block;
+    }
 }

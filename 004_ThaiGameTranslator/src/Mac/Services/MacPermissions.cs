@@ -464,6 +464,12 @@ public static partial class MacPermissions
 
     // ── Completion blocks, one per request ──
 
+    private static unsafe nint MicrophoneBlock => _microphoneBlock != 0 ? _microphoneBlock
+        : _microphoneBlock = MacObjc.GlobalBlock((nint)(delegate* unmanaged<nint, byte, void>)&OnMicrophoneAnswered);
+
+    private static unsafe nint SpeechBlock => _speechBlock != 0 ? _speechBlock
+        : _speechBlock = MacObjc.GlobalBlock((nint)(delegate* unmanaged<nint, nint, void>)&OnSpeechAnswered);
+
     [UnmanagedCallersOnly]
     private static void OnMicrophoneAnswered(nint block, byte granted)
         => System.Threading.Interlocked.Exchange(ref _microphoneRequest, null)?.TrySetResult(granted != 0);

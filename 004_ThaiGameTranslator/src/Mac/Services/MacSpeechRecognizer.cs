@@ -238,6 +238,9 @@ public sealed partial class MacSpeechRecognizer
     private static TaskCompletionSource<MacTranscription>? _pending;
     private static nint _resultBlock;
 
+    private static unsafe nint ResultBlock => _resultBlock != 0 ? _resultBlock
+        : _resultBlock = MacObjc.GlobalBlock((nint)(delegate* unmanaged<nint, nint, nint, void>)&OnResult);
+
     [UnmanagedCallersOnly]
     private static unsafe void OnResult(nint block, nint result, nint error)
     {

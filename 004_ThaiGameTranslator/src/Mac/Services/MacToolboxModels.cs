@@ -82,7 +82,7 @@ public sealed class MavellaNorException(string code, string message) : Exception
 public sealed record MacOcrLine(string Text, double X, double Y, double Width, double Height, double Confidence = 1d);
 
 /// <summary>Result of an OCR pass over an image.</summary>
-public sealed record MacOcrResult(bool Ok, string Text, string Detail, int LineCount, IReadOnlyList<MacOcrLine>? Lines = null)
+public sealed record MacOcrResult(bool Ok, string Text, string Detail, int LineCount = 0, IReadOnlyList<MacOcrLine>? Lines = null)
 {
     /// <summary>Mean confidence across returned lines, or 0 when no lines were returned.</summary>
     public double AverageConfidence => Lines is { Count: > 0 } lines ? lines.Average(l => l.Confidence) : 0;

@@ -120,7 +120,7 @@ public static class PlanCatalogPresenter
             // Packs the access rules do not know get a disabled button that points to the website.
             var button = AddonAccessRules.IsKnownAddon(pack.Id)
                 ? AddonAccessRules.DecideButton(currentPlan, pack.Id)
-                : new AddonButtonState(AddonButtonKind.PlanTooLow, "ซื้อผ่านเว็บไซต์", false);
+                : new AddonButtonState(AddonButtonKind.PlanTooLow, "ซื้อผ่านเว็บไซต์", false, null);
             // Negative credits are clamped to zero so the hour estimate never goes below zero.
             var voiceHours = CalculateVoiceHours((int)Math.Max(0, pack.Credits));
 

@@ -208,7 +208,7 @@ public static class MacCaptureTargets
     {
         try
         {
-            var caps = new GameTranslationCapabilityDetector(null).DetectForPath(path, bundle: true);
+            var caps = new GameTranslationCapabilityDetector(null).DetectForPath(path, isGame: true);
             var bits = new List<string>();
             if (!string.IsNullOrEmpty(caps.PatchFramework)) bits.Add("เอนจิน: " + caps.PatchFramework);
             if (caps.IsRenPy) bits.Add("Ren'Py");

@@ -174,18 +174,18 @@ public sealed class GameSubtitleSession : IDisposable
     private void ApplyToOverlay()
     {
         var shownState = new SpeechSubtitleOverlayState(
-            PreviousText: _previousText,
-            CurrentText: _currentText,
-            Visible: true,
+            PreviousLine: _previousText,
+            CurrentLine: _currentText,
+            IsVisible: true,
             FontFamily: _fontFamily,
-            FontSize: _currentFontSize,
+            CurrentFontSize: _currentFontSize,
             PreviousFontSize: _previousFontSize,
-            MainButtonVisibility: string.Empty,
-            MainButtonEnabled: false,
-            AutoTimerButtonEnabled: false,
-            AutoHighlight: true,
-            Left: null,
-            Top: null);
+            PendingAppendLine: string.Empty,
+            ShowChrome: false,
+            IsPinned: false,
+            AutoHideEnabled: true,
+            PanelLeft: null,
+            PanelTop: null);
 
         switch (_state)
         {
