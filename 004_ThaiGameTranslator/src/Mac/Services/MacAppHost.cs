@@ -18,6 +18,7 @@ namespace ThaiGameTranslator.Mac.Services;
 public sealed class MacAppHost
 {
     private static readonly JsonSerializerOptions SettingsJson = new() { WriteIndented = true };
+    private MacCreditBalance? _credits;
 
     /// <summary>The app's own folder, where the app also looks for its .env.</summary>
     public MacAppHost() : this(DefaultDataDirectory(), null, null, null) { }
@@ -41,7 +42,7 @@ public sealed class MacAppHost
             AppVersion = Version.Version,
             Channel = Version.Channel,
         };
-        tokens ??= new MacKeychainTokenStore(MacPermissions.BundleIdentifier) { Log = Logger.Info };
+        tokens ??= new MacKeychainTokenStore { Log = Logger.Info };
         ApiClient = new ThaiTranslatorApiClient(apiOptions, tokens, Logger);
         Session = new SessionService(ApiClient, tokens, Logger);
         License = new LicenseService(ApiClient, DeviceId, Logger);
@@ -102,8 +103,11 @@ public sealed class MacAppHost
     };
 
     /// <summary>The signed-in account's credit balance from the server; null when it cannot be read.</summary>
-    public async Task<double?> TryGetCreditBalanceAsync(CancellationToken ct = default) =>
-        (await MacAccountService.For(this).Credits.RefreshAsync("host", ct).ConfigureAwait(false))?.Balance;
+    public async Task<double?> TryGetCreditBalanceAsync(CancellationToken ct = default)
+    {
+        _credits ??= new MacCreditBalance(ApiClient.TokenStore, ApiClient.Options.BaseUrl, Logger, ApiClient.TryRefreshNowAsync);
+        return (await _credits.RefreshAsync("host", ct).ConfigureAwait(false))?.Balance;
+    }
 
     /// <summary>Translates one text through the cloud API with per-call options.</summary>
     public async Task<string> TranslateAsync(string text, MavellaNorOptions options, CancellationToken ct = default)

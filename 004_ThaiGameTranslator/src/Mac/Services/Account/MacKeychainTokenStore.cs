@@ -19,13 +19,11 @@ public sealed class MacKeychainTokenStore : ITokenStore
 
     private readonly object _lock = new();
     private readonly List<ClearGuard> _guards = new();
-    private readonly byte[] _service;
+    private byte[]? _service;
     private string? _access;
     private string? _refresh;
     private bool _loaded;
     private bool _keychainReachable = true;
-
-    public MacKeychainTokenStore(string service) => _service = Encoding.UTF8.GetBytes(service);
 
     public Action<string>? Log { get; set; }
 
@@ -126,9 +124,12 @@ public sealed class MacKeychainTokenStore : ITokenStore
         catch (JsonException) { return null; }
     }
 
+    /// <summary>The item's service name: the app's bundle identifier (read on the first Keychain call).</summary>
+    private byte[] Service => _service ??= Encoding.UTF8.GetBytes(MacPermissions.BundleIdentifier);
+
     private string? ReadItem() => Keychain(() =>
     {
-        int status = SecKeychainFindGenericPassword(0, (uint)_service.Length, _service, (uint)Account.Length,
+        int status = SecKeychainFindGenericPassword(0, (uint)Service.Length, Service, (uint)Account.Length,
             Encoding.UTF8.GetBytes(Account), out uint length, out nint data, out nint item);
         if (status == ErrSecItemNotFound) return null;
         if (status != 0) throw new IOException($"keychain read failed (OSStatus {status})");
@@ -139,7 +140,7 @@ public sealed class MacKeychainTokenStore : ITokenStore
     private void WriteItem(string json) => Keychain(() =>
     {
         byte[] bytes = Encoding.UTF8.GetBytes(json), account = Encoding.UTF8.GetBytes(Account);
-        int status = SecKeychainFindGenericPassword(0, (uint)_service.Length, _service, (uint)account.Length, account,
+        int status = SecKeychainFindGenericPassword(0, (uint)Service.Length, Service, (uint)account.Length, account,
             out _, out nint data, out nint item);
         if (status == 0)
         {
@@ -148,7 +149,7 @@ public sealed class MacKeychainTokenStore : ITokenStore
             MacObjc.CFRelease(item);
         }
         else if (status == ErrSecItemNotFound)
-            status = SecKeychainAddGenericPassword(0, (uint)_service.Length, _service, (uint)account.Length, account,
+            status = SecKeychainAddGenericPassword(0, (uint)Service.Length, Service, (uint)account.Length, account,
                 (uint)bytes.Length, bytes, 0);
         if (status != 0) throw new IOException($"keychain write failed (OSStatus {status})");
         return true;
@@ -157,7 +158,7 @@ public sealed class MacKeychainTokenStore : ITokenStore
     private void DeleteItem() => Keychain(() =>
     {
         byte[] account = Encoding.UTF8.GetBytes(Account);
-        int status = SecKeychainFindGenericPassword(0, (uint)_service.Length, _service, (uint)account.Length, account,
+        int status = SecKeychainFindGenericPassword(0, (uint)Service.Length, Service, (uint)account.Length, account,
             out _, out nint data, out nint item);
         if (status == ErrSecItemNotFound) return true;
         if (status != 0) throw new IOException($"keychain delete failed (OSStatus {status})");

@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ThaiGameTranslator.Api.Configuration;
+using ThaiGameTranslator.Api.Exceptions;
 using ThaiGameTranslator.Api.Models;
 using ThaiGameTranslator.Api.Services;
 using ThaiGameTranslator.App.Services;
@@ -189,6 +190,29 @@ public static partial class MacSessionRestore
             default:
                 log($"[mac-account] restore: could not reach the ObvirixThai API ({probe.Detail}) — tokens kept");
                 return SessionRestoreOutcome.ApiError;
+        }
+    }
+
+    /// <summary>The restore refreshed the tokens but reading the account failed: asks /auth/me once more
+    /// with the new tokens. Tokens are kept whatever the answer.</summary>
+    private static async Task<SessionRestoreOutcome> DiagnoseMeFailureAsync(ThaiTranslatorApiClient api,
+        Action<string> log, CancellationToken ct)
+    {
+        try
+        {
+            await api.GetMeAsync(ct);
+            log("[mac-account] restore: tokens were refreshed and /auth/me answers now — retrying the restore");
+            return RetryNow;
+        }
+        catch (ApiException ex) when (ex.StatusCode is 401 or 403)
+        {
+            log($"[mac-account] restore: /auth/me refused the refreshed session (HTTP {ex.StatusCode} {ex.Code}) — login required");
+            return SessionRestoreOutcome.NotRestored;
+        }
+        catch (Exception ex)
+        {
+            log($"[mac-account] restore: tokens were refreshed but /auth/me failed ({ex.GetType().Name}: {ex.Message}) — tokens kept");
+            return SessionRestoreOutcome.ApiError;
         }
     }
 

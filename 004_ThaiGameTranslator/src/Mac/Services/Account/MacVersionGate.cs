@@ -45,7 +45,7 @@ namespace ThaiGameTranslator.Mac.Services.Account
                 Platform = BackendPlatform,
                 Channel = host.ApiClient.Options.Channel,
                 UserAgent = host.ApiClient.Options.UserAgent,
-            }, new InMemoryTokenStore(), null);
+            }, new InMemoryTokenStore(), (AppLogger?)null);
 
             VersionInfo = BuildMacVersionInfo(host);
             Service = new VersionCheckService(_api,
