@@ -24,4 +24,7 @@ public enum WindowCategory
     SteamClient = 5,
 
     FileExplorer = 6,
+
+    // Not classified yet.
+    Unknown = 7,
 }

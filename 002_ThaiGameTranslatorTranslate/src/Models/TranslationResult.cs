@@ -20,7 +20,11 @@ public enum TranslationSource
     Fallback,
     Untranslated,
     PTA,
-    YijuPTA
+    YijuPTA,
+    // Capture-loop rows: a cache hit, the source shown as it is, a line not sent.
+    Cache,
+    SourceFallback,
+    Skipped
 }
 
 /// <summary>

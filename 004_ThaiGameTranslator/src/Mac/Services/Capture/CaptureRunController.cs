@@ -402,7 +402,7 @@ public sealed class CaptureRunController : IDisposable
             StyleProvider = () => OnUi(settings.Style),
             TargetLangProvider = () => OnUi(settings.TargetLang),
             IntervalProvider = () => host.Settings.CaptureIntervalMs,
-            CategoryProvider = () => spec.Target.Category == WindowCategory.Unknown ? WindowCategory.GeneralApp : spec.Target.Category,
+            CategoryProvider = () => spec.Target.Category == WindowCategory.Unknown ? WindowCategory.Other : spec.Target.Category,
             SelectedRegionProvider = () => RegionFor(spec),
             ModeProvider = settings.Mode,
             VerboseSkippedProvider = () => host.Settings.Debug.VerboseSkipped,

@@ -91,15 +91,14 @@ public sealed class MacCaptureLoop
         var dict = translation.CommonDictionary;
         _classifier = new OcrCandidateClassifier(
             _ocrNormalizer,
-            languageDetector: null,
-            isCommonUiTranslation: s => dict.TryLookup(s, out _),
-            isDevWindow: () => _categoryForClassifier is WindowCategory.Ide or WindowCategory.Terminal,
-            allowDev: () => host.Settings.Debug.AllowDevWindowTranslation,
+            options: null,
+            isCommonUiTerm: s => dict.TryLookup(s, out _),
+            isDevContext: () => _categoryForClassifier is WindowCategory.Dev or WindowCategory.Terminal,
+            allowDevContextTranslation: () => host.Settings.Debug.AllowDevWindowTranslation,
             null);
         _candidateFilter = new TranslationCandidateFilter(
-            languageDetector: null,
             classifier: _classifier,
-            cooldown: null);
+            detector: null);
     }
 
     public static ILanguageDetectionService CreateLanguageDetector(MacAppHost host)
@@ -116,10 +115,10 @@ public sealed class MacCaptureLoop
     private readonly TextNormalizer _normalizer = new();
     private readonly OcrTextNormalizer _ocrNormalizer = new();
     /// <summary>
-    /// Rows become usable after 2 hits and stable after 3. A row unseen for 30 scans is evicted.
+    /// A row counts as stable once seen in 2 of the last 3 frames.
     /// </summary>
-    private readonly OcrStabilityTracker _stability = new(stableAfterHits: 3, useAfterHits: 2, evictAfterMissedScans: 30);
-    private readonly OcrRegionMerger _merger = new(overlapThreshold: 0.6, lineHeightProximity: 0.6);
+    private readonly OcrStabilityTracker _stability = new(windowFrames: 3, requiredOccurrences: 2);
+    private readonly OcrRegionMerger _merger = new(yBandFactor: 0.6, xGapFactor: 0.6);
     /// <summary>
     /// A translated text is held on cooldown for 10 s before it may be sent again.
     /// </summary>
@@ -568,7 +567,7 @@ public sealed class MacCaptureLoop
         // Dom/Auto: ask the page's own text first. Ocr: never ask DOM — the
         // router still runs for its trace.
         BrowserRegionTextResult? dom = null;
-        if (mode != BrowserTextMode.Ocr)
+        if (mode != BrowserTextMode.OcrOnly)
         {
             try { dom = await readRegion(geometry.SourceGlobal, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { throw; }
@@ -583,10 +582,10 @@ public sealed class MacCaptureLoop
         int blockCount = dom?.Blocks.Count ?? 0;
         var decision = BrowserSourcePreRouter.Decide(
             WindowCategory.Browser, mode,
-            connected: connected, hasBlocks: true,
-            blockCount: blockCount,
-            foreignSurface: false,
-            ocrCandidateCount: 0, queryError: dom?.QueryError ?? false);
+            extensionConnected: connected, urlSupported: true,
+            domBlockCount: blockCount,
+            uiaAvailable: false,
+            uiaBlockCount: 0, domQueryError: dom?.QueryError ?? false);
 
         // The per-cycle decision trace is logged every cycle while the page
         // exposes text; once disconnected, only the first time.
@@ -596,14 +595,14 @@ public sealed class MacCaptureLoop
             // cycles stay quiet, while connected cycles keep logging.
             _loggedBrowserPreRouteDisconnected |= !connected;
             foreach (var line in BrowserSourcePreRouter.FormatTraceLines(
-                decision, connected, foreign: false, ocrAvailable: true,
-                browserForegroundOverride: false))
+                decision, connected, uiaAttempted: false, domAttached: connected,
+                uiaAttached: false))
             {
                 _log($"[mac-capture] {line}");
             }
         }
 
-        if (decision.Source != BrowserSourcePreRouter.SelectedSource.DomText
+        if (decision.Source != BrowserSourcePreRouter.SelectedSource.BrowserDom
             || dom is null)
         {
             return null;
@@ -1242,7 +1241,7 @@ public sealed class MacCaptureLoop
         string? capMessage = null;
         if (capDropped.Count > 0)
         {
-            capMessage = profile.Mode == TranslationMode.Free
+            capMessage = profile.Mode == TranslationMode.GeneralFree
                 ? FreeTextTooLongMessage
                 : PaidTextTooLongMessage(profile.CharCap);
             // The drop signature includes the profile id and each dropped text, so the cap log

@@ -29,11 +29,11 @@ public static class MacCaptureTargets
             new()
             {
                 Kind = CaptureTargetKind.AutoScreen,
-                DisplayName = $"{CategoryLabel(WindowCategory.AutoScreen)} {AutoTitle}",
+                DisplayName = $"{CategoryLabel(WindowCategory.ScreenCapture)} {AutoTitle}",
                 Tooltip = AutoTooltip,
                 Icon = AppLogo(),
                 IconText = "▣",
-                Category = WindowCategory.AutoScreen,
+                Category = WindowCategory.ScreenCapture,
                 CategoryReason = "[virtual] active_monitor"
             }
         };
@@ -51,7 +51,7 @@ public static class MacCaptureTargets
                                   $"({m.Frame.Width:0}×{m.Frame.Height:0}{(m.IsPrimary ? ", หลัก" : "")})",
                     Tooltip = "แปลทั้งหน้าจอนี้ — ลากกรอบบริเวณที่ต้องการแปลตอนกดเริ่มแปล",
                     IconText = "🖥",
-                    Category = WindowCategory.AutoScreen,
+                    Category = WindowCategory.ScreenCapture,
                     CategoryReason = $"[virtual] display_{m.DisplayId}",
                     Screen = m
                 });
@@ -272,7 +272,7 @@ public static class MacCaptureTargets
 
     public static string CategoryLabel(WindowCategory c) => c switch
     {
-        WindowCategory.AutoScreen => "[อัตโนมัติ]",
+        WindowCategory.ScreenCapture => "[อัตโนมัติ]",
         WindowCategory.Game => "[Game]",
         WindowCategory.Browser => "[Browser]",
         WindowCategory.Other => "[Other]",

@@ -79,10 +79,9 @@ public sealed class MacCaptureTranslation
             host.ApiClient,
             host.License,
             host.Session,
-            phrasePackVersion: null,
-            memoryService: Memory,
+            memory: Memory,
             logger: host.Logger,
-            commonUiDictionary: CommonDictionary,
+            commonDict: CommonDictionary,
             backendModeProvider: BackendModeForRequest);
 
         Service = new TranslationService(
