@@ -56,7 +56,26 @@ public sealed partial class MacPreloadWindow : Window
     internal string Mood { get; private set; } = "idle";
     internal bool ShowsSprite => MascotSprite.IsVisible && MascotSprite.HasFrames;
 
-    public MacPreloadWindow() { InitializeComponent(); }
+    public MacPreloadWindow()
+    {
+        InitializeComponent();
+        _clusterState = new Dictionary<string, StepStatus>(StringComparer.Ordinal);
+        _rows = new Dictionary<string, (TextBlock Icon, TextBlock Label)>(StringComparer.Ordinal)
+        {
+            ["core"] = (AccountState, AccountLabel),
+            ["account"] = (LicenseState, LicenseLabel),
+            ["ocr"] = (OcrState, OcrLabel),
+            ["translate"] = (ExtensionState, ExtensionLabel),
+            ["bridge"] = (OpenAppState, OpenAppLabel),
+        };
+        _lastProgressUtc = DateTime.UtcNow;
+        _sleepyWatchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _sleepyWatchdog.Tick += SleepyWatchdog_Tick;
+        PreloadShell.AttachedToVisualTree += PreloadShell_AttachedToVisualTree;
+        PreloadShell.DetachedFromVisualTree += PreloadShell_DetachedFromVisualTree;
+        ProgressTrack.SizeChanged += ProgressTrack_SizeChanged;
+        PointerPressed += MacPreloadWindow_PointerPressed;
+    }
 
     public void SetVersion(string version, string channel)
     {

@@ -2,20 +2,6 @@ using ThaiGameTranslator.Mac.Services.Account;
 
 namespace ThaiGameTranslator.Mac.Views.Account;
 
-/// <summary>Credit-pill presentation signal. The VIEW maps each value to its
-/// own colour tokens; the VM ships NO theme colours.</summary>
-public enum CreditTone
-{
-    /// <summary>Signed out, offline or still loading.</summary>
-    Muted,
-
-    /// <summary>Less than 10 credits left (the "low" warning colour).</summary>
-    Low,
-
-    /// <summary>Healthy balance — the view's accent token.</summary>
-    Accent,
-}
-
 /// <summary>
 /// Computed credit-pill text: a label, the value, a tone for the view, a
 /// tooltip and the value shown on the rail (null when there is none).

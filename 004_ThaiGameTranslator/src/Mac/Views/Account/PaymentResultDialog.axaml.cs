@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
+using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using ThaiGameTranslator.App.Views;
@@ -18,6 +19,25 @@ public sealed partial class PaymentResultDialog : Window
     public PaymentResultDialog()
     {
         InitializeComponent();
+    }
+
+    public PaymentResultDialog(PaymentResultViewModel vm) : this()
+    {
+        _vm = vm;
+        bool success = vm.ResultType == PaymentResultType.Success;
+        IBrush tone = Brush.Parse(success ? "#22C55E" : "#EF4444");
+        Disc.Fill = tone;
+        Disc.Stroke = Brush.Parse(success ? "#86EFAC" : "#FCA5A5");
+        Ripple.Stroke = tone;
+        MarkPath.Data = Geometry.Parse(success ? "M 24,52 L 43,70 L 77,32" : "M 32,32 L 68,68 M 68,32 L 32,68");
+        TitleText.Text = vm.Title;
+        SubtitleText.Text = vm.Subtitle;
+        DetailText.Text = vm.Detail;
+        DetailText.IsVisible = vm.Detail.Length > 0;
+        CloseButton.IsVisible = vm.ShowCloseButton;
+        Opened += OnOpened;
+        Closed += OnClosed;
+        KeyDown += OnKeyDown;
     }
 
     private async void OnOpened(object? sender, EventArgs e)

@@ -77,7 +77,7 @@ namespace ThaiGameTranslator.Mac.Views.Shell
             try
             {
                 // A missing or unreadable asset is caught below and only leaves the mark empty.
-                using var stream = AssetLoader.Open(new Uri("avares://CyvoVik.Mac/Assets/logo.png"));
+                using var stream = AssetLoader.Open(new Uri("avares://ThaiGameTranslator.Mac/Assets/logo.png"));
                 mark.Child = new Image
                 {
                     Source = new Bitmap(stream),

@@ -109,7 +109,7 @@ public sealed class SubtitleOverlayScene
                     ws.Stroke.Opacity = onBox ? 0 : 1;
                     if (ws.Shadow != null) ws.Shadow.Opacity = onBox ? 0 : 1;
                 }
-                if (s.Animation == SubtitleAnimation.WordGlow)
+                if (s.Animation == SubtitleAnimation.Glow)
                 {
                     // Glow blends the outline toward the highlight color and widens it by up to 5
                     // px; below 0.01 it counts as off, so the plain outline and no shadow effect
@@ -206,10 +206,10 @@ public sealed class SubtitleOverlayScene
             int playResY = (int)Math.Round(_refH);
             var (mlLeft, mlRight) = SubtitleLineWrapper.EffectiveMarginH(style, _playResX);
             var mlBot = SubtitleLineWrapper.EffectiveMarginV(style, playResY);
-            // Center places the whole stack of track bands in the middle of the reference height;
+            // Middle places the whole stack of track bands in the middle of the reference height;
             // otherwise the value is a distance from the bottom margin, and Top and Bottom read it
             // from their own edge below.
-            var computedY = style.VerticalPosition == SubtitleVerticalPosition.Center
+            var computedY = style.VerticalPosition == SubtitleVerticalPosition.Middle
                 ? (_refH - blockH * trackCount) / 2.0 + trackIdx * blockH
                 : mlBot + trackIdx * blockH;
             var totalH = rawLines.Count * lineH;
