@@ -73,7 +73,7 @@ public sealed class DocumentScanner
     /// <summary>Text-layer pages of a PDF (public so the UI can reuse them for deep rescan).</summary>
     public static List<MacPdfPage> ReadPdfPages(string pdfPath)
     {
-        List<MacPdfPage> pages = MacPdfReader.Read(pdfPath, requireText: true);
+        List<MacPdfPage> pages = MacPdfReader.Read(pdfPath, withGeometry: true);
         // Attach paragraph boxes from the text extractor when it can read the file; any failure
         // there just leaves the plain pages.
         PdfTextExtractor.ExtractResult? engine = null;

@@ -19,7 +19,6 @@ using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
-using ThaiGameTranslator.Mac.Services.Services;
 using ThaiGameTranslator.Translate.Models;
 using ThaiGameTranslator.Translate.Services;
 

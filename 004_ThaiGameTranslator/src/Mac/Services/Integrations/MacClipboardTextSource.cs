@@ -50,6 +50,16 @@ public sealed class MacClipboardTextSource : ITextSource, IRunScopedTextSource, 
         lock (_gate) _timer ??= new Timer(_ => Poll(), null, _interval, _interval);
     }
 
+    /// <summary>Stops polling; a run that is still armed keeps what it has queued.</summary>
+    public void Stop()
+    {
+        lock (_gate)
+        {
+            _timer?.Dispose();
+            _timer = null;
+        }
+    }
+
     /// <summary>Opens ingestion for a run on <paramref name="targetPid"/>: the current change count
     /// becomes the baseline, so what is already on the pasteboard is never used.</summary>
     public void Arm(int targetPid)
@@ -133,13 +143,8 @@ public sealed class MacClipboardTextSource : ITextSource, IRunScopedTextSource, 
 
     public void Dispose()
     {
-        lock (_gate)
-        {
-            _timer?.Dispose();
-            _timer = null;
-            Armed = false;
-            _pending = null;
-        }
+        Stop();
+        EndRun();
     }
 
     private long SafeChangeCount()

@@ -1,8 +1,5 @@
 using System.Text.Json;
-using ThaiGameTranslator.Api.BrowserBridge;
-using ThaiGameTranslator.Api.Win32.Clipboard;
 using ThaiGameTranslator.Core.Models;
-using ThaiGameTranslator.Mac.Extensibility;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Voice;
 using ThaiGameTranslator.Mac.Shell;

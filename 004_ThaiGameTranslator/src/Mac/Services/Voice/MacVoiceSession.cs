@@ -260,9 +260,9 @@ public sealed class MacVoiceSession : IDisposable
                 _ = await billingSvc.StartAsync(
                         liveInterpreter ? VoiceSessionSource.Microphone : VoiceSessionSource.SystemAudio,
                         startTitle,
-                        sourceLanguage: startSourceLang,
-                        modelSource: startSource,
-                        targetLanguage: targetLang)
+                        sourceLang: startSourceLang,
+                        featureKey: startSource,
+                        targetLang: targetLang)
                     .ConfigureAwait(true);
             }
             catch when (!ReferenceEquals(
