@@ -555,7 +555,7 @@ public sealed class MacVoiceSession : IDisposable
                 var includeMic = request.MeetingIncludeMicrophone
                     ?? MacPermissions.MicrophoneState() == MacPermissionState.Granted;
                 var startedRec = await recorder.StartAsync(wavPath, audio,
-                    includeMic: includeMic).ConfigureAwait(true);
+                    includeMicrophone: includeMic).ConfigureAwait(true);
                 // The session may have been stopped while the recorder was starting.
                 if (!ReferenceEquals(_controller, controller) || !ReferenceEquals(_recorder, recorder))
                 {
