@@ -260,9 +260,9 @@ public sealed class MacVoiceSession : IDisposable
                 _ = await billingSvc.StartAsync(
                         liveInterpreter ? VoiceSessionSource.Microphone : VoiceSessionSource.SystemAudio,
                         startTitle,
-                        sourceLanguage: startSourceLang,
-                        modelSource: startSource,
-                        targetLanguage: targetLang)
+                        sourceLang: startSourceLang,
+                        featureKey: startSource,
+                        targetLang: targetLang)
                     .ConfigureAwait(true);
             }
             catch when (!ReferenceEquals(
@@ -555,7 +555,7 @@ public sealed class MacVoiceSession : IDisposable
                 var includeMic = request.MeetingIncludeMicrophone
                     ?? MacPermissions.MicrophoneState() == MacPermissionState.Granted;
                 var startedRec = await recorder.StartAsync(wavPath, audio,
-                    includeMic: includeMic).ConfigureAwait(true);
+                    includeMicrophone: includeMic).ConfigureAwait(true);
                 // The session may have been stopped while the recorder was starting.
                 if (!ReferenceEquals(_controller, controller) || !ReferenceEquals(_recorder, recorder))
                 {
