@@ -18,7 +18,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     private static readonly string[] OcrTargetLangs = ["th", "en", "ja", "zh", "ko"];
     private static readonly TranslationMode[] PickerModes =
     [
-        TranslationMode.Auto, TranslationMode.Pro, TranslationMode.Premium
+        TranslationMode.GeneralFree, TranslationMode.Smart, TranslationMode.CloudSmart
     ];
 
     /// <summary>Test hook — whether the capture run loop is active.</summary>

@@ -173,15 +173,13 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         SchedulePreviewNow();
     }
 
-    private static bool IsCaptureMode(TranslationMode m) => m is TranslationMode.FreeGeneral or TranslationMode.OcrLoop or TranslationMode.OcrCapture
-        or TranslationMode.MacInactiveWindowMenu;
+    private static bool IsCaptureMode(TranslationMode m) => m is TranslationMode.GeneralFree or TranslationMode.Fast or TranslationMode.Smart
+        or TranslationMode.CloudFast or TranslationMode.CloudSmart;
 
-    // CTA-2: โหมดจับภาพ มีแค่ FreeGeneral/OcrLoop/OcrCapture/MacInactiveWindowMenu — อื่น ๆ ห้ามปนการ์ดนี้;
-    // ScreenCapture กลับเป็น FreeGeneral.
+    // CTA-2: โหมดจับภาพ มีแค่ GeneralFree/Fast/Smart/CloudFast/CloudSmart — อื่น ๆ ห้ามปนการ์ดนี้.
     // 1 source of truth — UI ตัวเลือก + _captureMode init ใช้ตัวเดียว (ห้าม if-else แยก)
     internal static TranslationMode CardModeFor(TranslationMode saved) => saved switch
     {
-        TranslationMode.ScreenCapture => TranslationMode.FreeGeneral,
         _ when IsCaptureMode(saved) => saved,
         _ => PickerModes[0],
     };
@@ -207,7 +205,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         var items = new List<TranslationMode>();
         if (modes?.HookText == true)
         {
-            items.Add(TranslationMode.GameHookText);
+            items.Add(TranslationMode.HookText);
         }
         if (modes?.FilePatch == true)
         {
@@ -222,7 +220,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
 
         ModeLabel.Text = isGame ? "โหมดแปลเกม" : "โหมด OCR / แปล";
         // The signature joins the game flag, the ordered mode list and the patch framework, e.g.
-        // "True|GameHookText,FreeGeneral,OcrLoop|". The same target inspected twice keeps the
+        // "True|HookText,GeneralFree,Smart,CloudSmart|". The same target inspected twice keeps the
         // existing items and tooltips.
         var signature = $"{isGame}|{string.Join(",", items)}|{modes?.PatchFramework}";
         if (signature != _modeItemsSignature)
@@ -235,7 +233,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
                 (string Foreground, string? Tip) display = mode switch
                 {
                     TranslationMode.GameFilePatch => ("#FB923C", modes?.PatchFramework is { Length: > 0 } fw ? $"ตรวจพบ {fw}" : modes?.PatchReason),
-                    TranslationMode.GameHookText => ("#22D3EE", modes?.Engine is { Length: > 0 } engine && engine != "Ren'Py"
+                    TranslationMode.HookText => ("#22D3EE", modes?.Engine is { Length: > 0 } engine && engine != "Ren'Py"
                         ? $"ตรวจพบเกม {engine} — แปลด้วย Hook Text (ดึงข้อความขณะเล่นแล้วแสดงคำแปลไทย)"
                         : modes?.RenPyReason is { Length: > 0 } r ? $"ตรวจพบ Ren'Py — {r}" : "ตรวจพบ Ren'Py / Visual Novel"),
                     _ => (modeProfile.Cost <= 0 ? "#4CD964" : "#FF5252", modeProfile.HintTextThai)
@@ -267,7 +265,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         // Priority order: detected HookText wins unless the user has chosen manually. Next comes
         // the remembered manual game mode, if it is still offered. Then FilePatch. Then the
         // capture mode.
-        if (modes?.HookText == true && !manual)                         { pick = TranslationMode.GameHookText;   status = "auto"; source = "renpy_detected"; }
+        if (modes?.HookText == true && !manual)                         { pick = TranslationMode.HookText;   status = "auto"; source = "renpy_detected"; }
         else if (isGame && manual && memory.HasValue && items.Contains(memory.Value)) { pick = memory.Value; source = "last_manual_game_mode"; status = "user"; }
         else if (modes?.FilePatch == true)                              { pick = TranslationMode.GameFilePatch;  status = "auto"; source = "recommended_game_file_patch"; }
         else                                                             { pick = _captureMode; status = manual ? "user" : "default"; source = isGame ? "game_capabilities" : "default"; }
@@ -281,14 +279,14 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         try { ModeCombo.SelectedItem = item2; } finally { _initialized = wasInit2; }
 
         // เก็บเฉพาะโหมดเกม (FilePatch/HookText); โหมดจับภาพทั่วไป = null
-        _selectedGameMode = pick is TranslationMode.GameFilePatch or TranslationMode.GameHookText ? pick : null;
+        _selectedGameMode = pick is TranslationMode.GameFilePatch or TranslationMode.HookText ? pick : null;
         UpdateModeHint(pick);
         // The recommendation is cleared on every rebuild, so only the current target's banner can
         // survive.
         _lastModeRecommendation = null;
         // The user manually chose something other than HookText on a hook-capable game. Their
         // choice is kept, and only a status banner recommends HookText.
-        if (isGame && modes?.HookText == true && manual && pick != TranslationMode.GameHookText)
+        if (isGame && modes?.HookText == true && manual && pick != TranslationMode.HookText)
         {
             Log($"[mac-capture] [game-mode] recommendation=HookText reason=renpy_detected userChoice={TranslationModeMap.For(pick).Id} action=banner_only");
             _lastModeRecommendation = EmitModeStatus(pick, true, $"renpy_detected_{TranslationModeMap.For(pick).Id}");
@@ -305,9 +303,9 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         // The id is a log label only. Capture-style modes all share "OcrGame".
         var (id, message) = mode switch
         {
-            TranslationMode.GameHookText => ("HookText", "Hook Text พร้อมแล้ว — รอข้อความใหม่จากเกม"),
-            TranslationMode.FreeGeneral => ("FreeGeneral", isRenPy ? RenPyRecommendationStatus : "โหมดทั่วไปพร้อมใช้งาน"),
-            TranslationMode.OcrLoop or TranslationMode.OcrCapture or TranslationMode.ScreenCapture or TranslationMode.MacInactiveWindowMenu
+            TranslationMode.HookText => ("HookText", "Hook Text พร้อมแล้ว — รอข้อความใหม่จากเกม"),
+            TranslationMode.GeneralFree => ("FreeGeneral", isRenPy ? RenPyRecommendationStatus : "โหมดทั่วไปพร้อมใช้งาน"),
+            TranslationMode.Fast or TranslationMode.Smart or TranslationMode.CloudFast or TranslationMode.CloudSmart
                 => ("OcrGame", isRenPy ? "พบ Hook Text สำหรับเกมนี้ แต่คุณเลือก OCR เกม" : "OCR เกมพร้อมใช้งาน — เลือกพื้นที่แล้วเริ่มแปล"),
             _ => (GameTranslationModeMap.From(mode).ToString(), isRenPy ? RenPyRecommendationStatus : "โหมดแปลพร้อมใช้งาน")
         };
@@ -337,9 +335,9 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     }
 
     /// <summary>
-    /// With nothing selected, FreeGeneral is used.
+    /// With nothing selected, GeneralFree is used.
     /// </summary>
-    private TranslationMode SelectedMode => ModeCombo.SelectedItem is ComboBoxItem c && c.Tag is TranslationMode m ? m : TranslationMode.FreeGeneral;
+    private TranslationMode SelectedMode => ModeCombo.SelectedItem is ComboBoxItem c && c.Tag is TranslationMode m ? m : TranslationMode.GeneralFree;
     internal TranslationMode? SelectedGameMode => _selectedGameMode;
     internal string ModeLabelText => ModeLabel.Text ?? string.Empty;
     internal IReadOnlyList<string> ModeOptionIds => ModeCombo.Items.OfType<ComboBoxItem>()

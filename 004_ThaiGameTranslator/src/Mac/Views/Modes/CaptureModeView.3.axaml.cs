@@ -169,7 +169,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         TargetCombo = Named(new ComboBox
         {
             MaxDropDownHeight = 420,
-            ItemTemplate = BuildTargetItemTemplate()
+            ItemTemplate = TargetItemTemplate
         }, "TargetCombo");
         TargetCombo.SelectionChanged += TargetCombo_SelectionChanged;
 
@@ -262,7 +262,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         StyleCombo = Named(new ComboBox
         {
             Margin = new Thickness(0, 0, 0, 12),
-            ItemTemplate = BuildStyleItemTemplate()
+            ItemTemplate = NameItemTemplate
         }, "StyleCombo");
         StyleCombo.SelectionChanged += Style_Changed;
 
@@ -735,7 +735,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
             [ScrollViewer.VerticalScrollBarVisibilityProperty] = ScrollBarVisibility.Auto,
             [ToolTip.TipProperty] = "คลิกแถวเพื่อคัดลอกข้อความ (หรือ ⌘C)",
-            ItemsPanel = BuildHistoryItemsPanel(),
+            ItemsPanel = VirtualizingItemsPanel,
             ItemTemplate = BuildHistoryItemTemplate()
         }, "HistoryList");
         HistoryList.SelectionChanged += History_SelectionChanged;

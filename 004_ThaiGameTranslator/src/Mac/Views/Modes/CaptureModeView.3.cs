@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using ThaiGameTranslator.Core.Models;
@@ -39,12 +40,12 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         settings.HasManuallySelectedGameMode = true;
         Log($"[mac-capture] [game-mode] selected={GameTranslationModeMap.From(mode)} source=user translationMode={profile.Id}");
         // Selecting any non-Hook Text translation mode ends a live Hook session.
-        if (mode != TranslationMode.HookTextGame)
+        if (mode != TranslationMode.HookText)
             _ctx.Get<IHookTextSession>()?.End("mode_change");
 
         // PICKER KNOB ONLY: game modes stay translation_mode=0/OCR-family for billing even
         // though the label says Game.
-        if (mode is TranslationMode.GameReading or TranslationMode.HookTextGame)
+        if (mode is TranslationMode.GameFilePatch or TranslationMode.HookText)
         {
             _selectedGameMode = mode;
             _prefs.LastManualGameMode = mode;
@@ -63,14 +64,12 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         _captureMode = mode;
         settings.TranslationMode = mode;
 
-        // Windows derives OcrPerformanceMode FROM the capture method: Native Pro/Max selectable,
-        // Normal maps to Accurate. The preset values (interval / scale / cloud vision + budget)
+        // Windows derives OcrPerformanceMode FROM the capture method: the fast modes map to Fast,
+        // every other mode to Accurate. The preset values (interval / scale / cloud vision + budget)
         // apply wholesale on every selection.
         var perf = mode switch
         {
-            TranslationMode.NativeOcrFast or TranslationMode.WindowsOcrFast => OcrPerformanceMode.Fast,
-            TranslationMode.NativeOcrOnly => OcrPerformanceMode.Accurate,
-            TranslationMode.NvidiaCloudOcr or TranslationMode.AiRefinedMax => OcrPerformanceMode.Max,
+            TranslationMode.Fast or TranslationMode.CloudFast => OcrPerformanceMode.Fast,
             _ => OcrPerformanceMode.Accurate,
         };
         // The preset is applied as a whole on every capture-mode pick. Any manual interval, scale
@@ -418,7 +417,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         CaptureTarget resolved = game;
         var where = resolved.BrowsedPath ?? resolved.DisplayName;
 
-        if (gameMode == TranslationMode.HookTextGame)
+        if (gameMode == TranslationMode.HookText)
         {
             // Hook Text never enters the OCR region pipeline. With a resolved game path it starts
             // straight from the card; a failed card start falls back to the game integration window.

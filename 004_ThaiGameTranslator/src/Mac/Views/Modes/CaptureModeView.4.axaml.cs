@@ -35,6 +35,26 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     private static readonly ITemplate<Panel?> VirtualizingItemsPanel =
         new FuncTemplate<Panel?>(() => new VirtualizingStackPanel());
 
+    /// <summary>History row in the header's five columns: time, provider, source, translation, latency.</summary>
+    private static IDataTemplate BuildHistoryItemTemplate() =>
+        new FuncDataTemplate<object>((_, _) => new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("80,80,*,*,90"),
+            Children =
+            {
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("Timestamp") { StringFormat = "HH:mm:ss" } },
+                new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Binding("ProviderLabel") },
+                new TextBlock { [Grid.ColumnProperty] = 2, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("SourceText") },
+                new TextBlock { [Grid.ColumnProperty] = 3, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("TranslatedText") },
+                new TextBlock
+                {
+                    [Grid.ColumnProperty] = 4,
+                    HorizontalAlignment = HorizontalAlignment.Right,
+                    [!TextBlock.TextProperty] = new Binding("LatencyMs") { StringFormat = "{0} ms" },
+                },
+            },
+        });
+
     private static Control BuildTargetItem()
     {
         var panel = new StackPanel
@@ -151,7 +171,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             Log($"[mac-capture] DebugCapture OCR regions={regions.Count} level={ocr.Level} ms={ocr.Ms:0}");
             _ctx.Shell.SetProgress(0.6);
             Log($"[mac-capture] DebugCapture translate mode={TranslationModeMap.For(_captureMode).Id} backend={_translation.BackendMode ?? "(null)"}");
-            var pipeline = new OcrTranslationPipeline(_translation.Service, _translation.Cloud, detector: _run.Detector);
+            var pipeline = new OcrTranslationPipeline(_translation.Service, _translation.Cloud, languageDetector: _run.Detector);
             var specs = await pipeline.TranslateAllAsync(regions, SelectedStyle);
             _ctx.Shell.SetProgress(0.9);
 

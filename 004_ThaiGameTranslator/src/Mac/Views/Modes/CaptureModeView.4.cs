@@ -172,7 +172,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
 
         // A pid of 0 means no frontmost app was found.
         var spec = new CaptureRunSpec(target, 0, null, region, screen, oneShot,
-            ProcessPid: front?.Pid ?? 0, ProcessName: appTitle);
+            TargetPid: front?.Pid ?? 0, DisplayName: appTitle);
         _run.Start(spec, RunSettings);
         var profileName = SelectedStyle?.Name ?? "-";
         _ctx.Shell.SetStatus($"Starting (Screen) • {appTitle} • {profileName} • OCR: Apple Vision");
@@ -550,7 +550,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             Log("[mac-capture] [region] previous region cleared reason=hotkey_select_new_region detail=crop_pin");
         }
         // A running capture is stopped first so the new start is not ignored or doubled.
-        if (_run.IsRunning) StopRun("hotkey_select_region", oneShot: false);
+        if (_run.IsRunning) StopRun("hotkey_select_region", restoreMainWindow: false);
         // Stored before StartAsync, which consumes it once in StartScreenAsync.
         _hotkeySnapshot = snapshot;
         if (snapshot != null) Log($"[mac-capture] ScreenTarget: auto selected reason=hotkey_snapshot_foreground app=\"{snapshot.AppName}\" pid={snapshot.Pid}");
@@ -590,7 +590,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             return;
         }
 
-        if (_run.IsRunning) StopRun("hotkey_retranslate", oneShot: false);
+        if (_run.IsRunning) StopRun("hotkey_retranslate", restoreMainWindow: false);
         string reused;
         if (hasWindowRegion)
         {
@@ -644,7 +644,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         _cropPinned = false;
         _pinnedScreenRegion = null;
         _pinnedScreen = null;
-        if (_run.IsRunning) StopRun("hotkey_set_region", oneShot: false);
+        if (_run.IsRunning) StopRun("hotkey_set_region", restoreMainWindow: false);
         _hotkeySnapshot = snapshot;
         await StartAsync(oneShot: true, forceNewRegion: false);
     }

@@ -282,7 +282,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         if (modeProfile.CharCap > 0 && previewText.Length > modeProfile.CharCap)
         {
             previewText = previewText.Substring(0, modeProfile.CharCap);
-            capNote = mode == TranslationMode.Free
+            capNote = mode == TranslationMode.GeneralFree
                 ? "โหมดฟรีรองรับข้อความไม่เกิน 500 ตัวอักษรต่อครั้ง กรุณาเลือกกรอบให้เล็กลง หรือใช้เครดิตเพื่อแปลด้วยโหมดเร็ว/สมดุล/แม่นยำ"
                 : MacCaptureLoop.PaidTextTooLongMessage(modeProfile.CharCap);
         }
@@ -360,7 +360,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             ResultText.Text = result.TranslatedText;
             Log($"[mac-capture] [preview-translate] response_applied seq={seq} ms={sw.ElapsedMilliseconds} source={result.Source}");
             // Only non-empty cloud results are cached; local results are not stored here.
-            if (result.Source == TranslationSource.Cloud && !string.IsNullOrEmpty(result.TranslatedText))
+            if (result.Source == TranslationSource.Ai && !string.IsNullOrEmpty(result.TranslatedText))
             {
                 // Simple size bound: when the cache reaches 64 entries it is emptied in full
                 // rather than evicting single entries.
@@ -376,8 +376,8 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             {
                 var sourceBadge = result.Source switch
                 {
-                    TranslationSource.Local => "💾 ",
-                    TranslationSource.Cloud => "🤖 ",
+                    TranslationSource.Memory => "💾 ",
+                    TranslationSource.Ai => "🤖 ",
                     _ => string.Empty,
                 };
                 var matchedSuffix = result.MatchedTerms.Count > 0 ? $" • matched {result.MatchedTerms.Count}" : string.Empty;
@@ -386,7 +386,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
 
             // Only paid cloud translations use credits, so the free mode does not refresh the
             // balance.
-            if (result.Source == TranslationSource.Cloud && mode != TranslationMode.Free)
+            if (result.Source == TranslationSource.Ai && mode != TranslationMode.GeneralFree)
             {
                 _ctx.Shell.RefreshCreditsAsync();
             }

@@ -40,7 +40,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     /// </summary>
     public IEnumerable<PaletteCommand> PaletteCommands =>
     [
-        new PaletteCommand("เริ่มแปล", Title, () => StartAsync(debugCapture: false)),
+        new PaletteCommand("เริ่มแปล", Title, () => StartAsync()),
         new PaletteCommand("หยุด", Title, () => StopAllAsync("palette")),
         new PaletteCommand("Crop เฉพาะโซน", "ลากกรอบบนหน้าต่างเป้าหมาย แล้วใช้กับเริ่มแปล", CropAsync),
         new PaletteCommand("ล้างกรอบ", "กลับไปลากกรอบทุกครั้งที่เริ่มแปล", () => { ClearFrame(); return Task.CompletedTask; }),
@@ -111,7 +111,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     /// </summary>
     private void RegisterCommands()
     {
-        _ctx.Shell.RegisterCommand("capture.start", "เริ่มแปล", () => StartAsync(debugCapture: false));
+        _ctx.Shell.RegisterCommand("capture.start", "เริ่มแปล", () => StartAsync());
         _ctx.Shell.RegisterCommand("capture.stop", "หยุด", () => StopAllAsync("command"));
         _ctx.Shell.RegisterCommand("capture.crop", "Crop เฉพาะโซน", CropAsync);
         _ctx.Shell.RegisterCommand("capture.clear-frame", "ล้างกรอบ", () => { ClearFrame(); return Task.CompletedTask; });
@@ -122,7 +122,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         _ctx.Shell.RegisterCommand("capture.toggle-app-text", "อ่านข้อความของแอป Mac (เปิด/ปิด)", () => { ToggleAppText(); return Task.CompletedTask; });
         // Start when idle, otherwise stop, so a single hotkey serves both directions.
         _ctx.Shell.RegisterCommand("capture.toggle-start-stop", "เริ่ม/หยุดแปล",
-            () => !_run.IsRunning ? StartAsync(debugCapture: false) : StopAllAsync("hotkey_toggle_start_stop"));
+            () => !_run.IsRunning ? StartAsync() : StopAllAsync("hotkey_toggle_start_stop"));
         _ctx.Shell.RegisterCommand("capture.toggle-overlay", "ซ่อน/แสดงคำแปล", () => { _run.ToggleOverlay(); return Task.CompletedTask; });
         _ctx.Shell.RegisterCommand("capture.set-region", "ตั้งกรอบซับไตเติลเกม", OnHotkeySetRegionAsync);
         _ctx.Shell.RegisterCommand("capture.restart-hotkeys", "เริ่มคีย์ลัดใหม่", () =>
@@ -179,7 +179,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
                         Tooltip = "เหมาะสำหรับเกม Fullscreen หรือแอปที่ไม่ขึ้นในรายการ ระบบจะเลือกหน้าจอที่คุณกำลังใช้งาน แล้วให้ลากกรอบข้อความที่ต้องการแปล",
                         Icon = MacCaptureTargets.AppLogo(),
                         IconText = "▣",
-                        Category = WindowCategory.Auto,
+                        Category = WindowCategory.ScreenCapture,
                     });
                     TargetCombo.SelectedIndex = 0;
                 }
@@ -506,7 +506,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             {
                 // A hook for the same game survives switching between that game's windows; any
                 // other pick ends it.
-                if (BelongsToGame(newPicked.Path, newPicked.BundleId, hook.HookedGamePath))
+                if (BelongsToGame(newPicked.Item1, newPicked.Item2, hook.HookedGamePath))
                     Log($"[mac-capture] [game-mode] hook kept: picked window belongs to the hooked game \"{hook.HookedGamePath}\"");
                 else
                     hook.End("target_change");
