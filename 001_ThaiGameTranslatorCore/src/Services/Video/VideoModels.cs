@@ -19,12 +19,12 @@ public sealed class VideoFraming
 public sealed class VideoExportSpec
 {
     public string OutputPath { get; init; } = string.Empty;
-    public ExportQuality Quality { get; init; } = ExportQuality.FullHd1080;
+    public ExportQuality Quality { get; set; } = ExportQuality.FullHd1080;
     public VideoFraming Framing { get; init; } = new();
 
     /// <summary>ช่วงที่ตัด (วินาทีในต้นฉบับ) — null = ตั้งแต่ต้น / จนจบ</summary>
     public double? TrimStartSec { get; init; }
-    public double? TrimEndSec { get; init; }
+    public double? TrimEndSec { get; set; }
 
     /// <summary>เฟรมเรตเอาต์พุต — null = ตามต้นฉบับ</summary>
     public double? Fps { get; init; }

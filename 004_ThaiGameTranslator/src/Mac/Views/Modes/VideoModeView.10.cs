@@ -68,7 +68,7 @@ public sealed partial class VideoModeView
         }
         else
         {
-            RefreshVideoCueGrid(_videoSelectedCue, scrollToTop: false);
+            RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         }
         QueueLivePreview();
         if (track.TranslateProgress is { } percent)
@@ -264,7 +264,7 @@ public sealed partial class VideoModeView
 
         // Full rebuild (not just the cue grid) so the layer rows repaint in the new order too.
         PopulateVideoEditTracks(false);
-        RefreshVideoCueGrid(_videoSelectedCue, scrollToTop: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         QueueLivePreview();
         SetVideoProgress($"ย้ายเลเยอร์ซับ {track.DisplayName} ไปลำดับที่ {toIdx + 1} แล้ว");
     }
@@ -498,7 +498,7 @@ public sealed partial class VideoModeView
             ResetScrubBar();
             PreparePlayer(path);
             OnVideoLoadedForMask();
-            PopulateVideoEditTracks(resetBackground: true);
+            PopulateVideoEditTracks(resetUndo: true);
             SetVideoProgress("พร้อมแล้ว — กด \"ถอดเสียง + แปล\" บนแถบเครื่องมือ");
 
             ShowStageBusy("กำลังทำภาพตัวอย่าง…", null);

@@ -209,11 +209,11 @@ namespace ThaiGameTranslator.Mac.Views.Modes
             for (int i = 0; i < 200 && _previewRendering; i++) await Task.Delay(VideoUndoDepth);
             _previewPending = false;
             _previewAtSec = at;
-            await RenderLivePreviewAsync();
+            await QueueLivePreview();
         }
 
         internal Task<List<string>> TestExportAsync(SubtitleDelivery delivery, string path) =>
-            ExportVideoToAsync(delivery, path, false);
+            ExportVideoAsync(path, delivery, false);
         internal List<string> TestWriteAllSrt(string path) => WriteAllSrt(path);
         /// <summary>นำเข้า SRT เป็นซับ (แปล) ลงภาษาที่เลือกอยู่</summary>
         internal bool TestLoadSrt(string path) => LoadSrtIntoTrack(path);
@@ -270,7 +270,7 @@ namespace ThaiGameTranslator.Mac.Views.Modes
             if (cueIndex >= cues.Count || !File.Exists(audioPath)) return false;
             cues[cueIndex].VoiceAudioPath = audioPath;
             cues[cueIndex].VoiceSource = "record";
-            RefreshVideoCueGrid(_videoSelectedCue, reload: false);
+            RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
             return true;
         }
         internal async Task<(int Done, int Total)> TestGenerateVoiceAsync(int trackIndex)
@@ -282,7 +282,7 @@ namespace ThaiGameTranslator.Mac.Views.Modes
             int done = track.Cues.Count(c => !string.IsNullOrEmpty(c.VoiceAudioPath) && File.Exists(c.VoiceAudioPath!));
             return (done, track.Cues.Count);
         }
-        internal void TestRefreshTracks() { PopulateVideoEditTracks(true); RefreshVideoCueGrid(-1, reload: false); }
+        internal void TestRefreshTracks() { PopulateVideoEditTracks(true); RefreshVideoCueGrid(-1, keepMultiSel: false); }
         internal void TestSetLocalAsr(bool on) => VideoLocalAsrCheckBox.IsChecked = on;
         internal void TestSetTargets(params string[] codes)
         {
@@ -291,7 +291,7 @@ namespace ThaiGameTranslator.Mac.Views.Modes
         }
         internal void TestSetQuality(ExportQuality q) => SelectTag(VideoQualityComboBox, q);
         internal void TestSetPlatform(string id) => ApplyPlatform(PlatformGuides.First(p => p.Id == id));
-        internal void TestSelectCue(int index) => RefreshVideoCueGrid(index, reload: false);
+        internal void TestSelectCue(int index) => RefreshVideoCueGrid(index, keepMultiSel: false);
         internal void TestSplitSelected() => VideoSplitCueButton_Click(this, new RoutedEventArgs());
         internal void TestUndo() => VideoUndoButton_Click(this, new RoutedEventArgs());
         internal void TestRedo() => VideoRedoButton_Click(this, new RoutedEventArgs());

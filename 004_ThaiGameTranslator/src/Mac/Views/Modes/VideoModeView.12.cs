@@ -49,7 +49,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         // Clear the record timer as a real recording would at stop, so transcription sees no
         // recording still in progress.
         _voiceRecordWatch = null;
-        await TranscribeRecordingIntoCueAsync(cue, wavPath, true);
+        await TranscribeRecordedVoiceAsync(wavPath, true, cue);
         return cue;
     }
 

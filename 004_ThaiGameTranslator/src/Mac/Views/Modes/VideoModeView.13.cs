@@ -367,7 +367,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
                 return;
             }
             PushVideoUndo();
-            var anim = VideoTag(VideoAnimationComboBox, SubtitleAnimation.Fade);
+            var anim = VideoTag(VideoAnimationComboBox, SubtitleAnimation.FadeIn);
             foreach (var c in cues) c.FxAnimation = anim;
             AfterCueFxChanged($"ท่อนที่ {_videoSelectedCue + 1}: {SubtitleAnimationNames.Thai(anim)} เฉพาะท่อนนี้");
             return;
@@ -381,7 +381,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         // switch is handled once.
         if (!_videoUiReady || sender is not RadioButton { IsChecked: true }) return;
         if (FxScopeIsCue)
-            _videoGlobalAnimation = VideoTag(VideoAnimationComboBox, SubtitleAnimation.Fade);
+            _videoGlobalAnimation = VideoTag(VideoAnimationComboBox, SubtitleAnimation.FadeIn);
         else
         {
             _stylePushing = true;

@@ -68,11 +68,11 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
 
     /// <summary>The picker's current background mode — Original whenever there is no finished mask.</summary>
     private VideoBackgroundMode SelectedBackgroundMode()
-        => TextBehindMaskReady() ? VideoTag(VideoBgModeComboBox, VideoBackgroundMode.Original) : VideoBackgroundMode.Original;
+        => TextBehindMaskReady() ? VideoTag(VideoBgModeComboBox, VideoBackgroundMode.Keep) : VideoBackgroundMode.Keep;
 
     /// <summary>The mask to burn: null while the toggle is off unless a background effect asked for it.</summary>
     private string? BurnMaskPath()
-        => TextBehindMaskReady() && (_textBehindOn || SelectedBackgroundMode() != VideoBackgroundMode.Original)
+        => TextBehindMaskReady() && (_textBehindOn || SelectedBackgroundMode() != VideoBackgroundMode.Keep)
             ? _textBehindMaskPath
             : null;
 
@@ -515,7 +515,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             + "ใช้บริการเสียงบนคลาวด์ มีค่าบริการตามจำนวนตัวอักษรจริง\n"
             + "ท่อนที่มีเสียงอยู่แล้วจะถูกข้าม ไม่คิดซ้ำ",
             "เริ่มเจนเสียง",
-            isDanger: false);
+            danger: false);
         if (!confirmed)
         {
             return;

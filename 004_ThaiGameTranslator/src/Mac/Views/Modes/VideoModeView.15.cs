@@ -192,7 +192,7 @@ public sealed partial class VideoModeView
         // take on an existing cue is transcribed only when the checkbox is ticked. The task is not
         // awaited.
         if (newCue || VideoRecordSttCheckBox.IsChecked == true)
-            _ = TranscribeRecordingIntoCueAsync(cue, wavPath, newCue);
+            _ = TranscribeRecordedVoiceAsync(wavPath, newCue, cue);
     }
 
     private static string JoinSegments(IEnumerable<MeetingSegment> segments)

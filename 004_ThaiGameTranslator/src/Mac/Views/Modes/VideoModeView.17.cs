@@ -179,7 +179,7 @@ namespace ThaiGameTranslator.Mac.Views.Modes
 
                 // Burn mode exports one file per enabled language track; Subtitle mode shares one.
                 var jobs = delivery == SubtitleDelivery.Burn
-                    ? burn.Select(t => ((SubtitleTrack?)t, SelectedSongForTrack(t))).ToList()
+                    ? burn.Select(t => ((SubtitleTrack?)t, FfmpegArgsBuilder.OutputPathForLanguage(chosen, t.LanguageCode, burn.Count))).ToList()
                     : new List<(SubtitleTrack? track, string output)> { (null, chosen) };
 
                 for (var jobIndex = 0; jobIndex < jobs.Count; jobIndex++)
@@ -251,7 +251,7 @@ namespace ThaiGameTranslator.Mac.Views.Modes
                 }
 
                 // Subtitle mode writes a sibling .srt per track next to the exported video.
-                if (delivery == SubtitleDelivery.Subtitle)
+                if (delivery == SubtitleDelivery.Sidecar)
                 {
                     var folder = System.IO.Path.GetDirectoryName(chosen) ?? string.Empty;
                     var stem = System.IO.Path.GetFileNameWithoutExtension(chosen);

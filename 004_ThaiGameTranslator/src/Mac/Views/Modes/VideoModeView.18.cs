@@ -146,7 +146,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             if (firstCue is not null)
             {
                 var jobSource = _videoCts;
-                await TranscribeRecordingIntoCueAsync(firstCue, wav, false);
+                await TranscribeRecordedVoiceAsync(wav, false, firstCue);
                 // The recording must leave the busy job's cancel source and busy flag untouched,
                 // so a recording made mid-job cannot end the job early.
                 var keptCancel = ReferenceEquals(jobSource, _videoCts) && _videoBusy;

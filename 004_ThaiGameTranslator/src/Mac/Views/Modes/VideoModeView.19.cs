@@ -142,7 +142,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         };
         try
         {
-            await VideoTranscribeAndTranslateAsync(addLanguage: true);
+            await VideoTranscribeAndTranslateAsync();
         }
         finally
         {
@@ -173,7 +173,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         if (SelectedVideoExtraLangs(true).Count > 0)
             return (false, false, -1);
         await BuildTracksFromSegmentsAsync([new MeetingSegment(0, 0.2, 1.8, newText, null)],
-            intoLanguage: false, token: CancellationToken.None, deferOrganize: true);
+            isMock: false, ct: CancellationToken.None);
         // The rebuild counts as applied only when none of the earlier tracks remain; undo must
         // then bring back exactly the earlier set and count.
         bool present = _videoProject != null

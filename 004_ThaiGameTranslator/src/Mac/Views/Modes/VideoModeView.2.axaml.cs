@@ -30,56 +30,56 @@ public sealed partial class VideoModeView
         PopulateLocalAsrModels();
         VideoLocalAsrPanel.IsVisible = VideoLocalAsrCheckBox.IsChecked == true;
 
-        SetAttr(VideoVPositionComboBox,
+        FillCombo(VideoVPositionComboBox,
         [
             ("ล่าง", SubtitleVerticalPosition.Bottom),
             ("กลางจอ", SubtitleVerticalPosition.Middle),
             ("บน", SubtitleVerticalPosition.Top)
         ]);
-        SetAttr(VideoAnimationComboBox,
+        FillCombo(VideoAnimationComboBox,
         [
             ("ไล่สีตามเสียงพูด (คาราโอเกะ)", SubtitleAnimation.WordHighlight),
             ("ไม่มี", SubtitleAnimation.None),
             ("จางเข้า", SubtitleAnimation.FadeIn),
             ("เลื่อนขึ้น", SubtitleAnimation.SlideUp),
             ("พิมพ์ทีละตัว", SubtitleAnimation.Typewriter),
-            ("ป๊อปทีละคำ", SubtitleAnimation.PopWord),
-            ("เด้งลงมา", SubtitleAnimation.Drop),
-            ("ไฮไลต์ทีละคำ", SubtitleAnimation.Marker),
-            ("สปริงเด้งเล็กน้อย", SubtitleAnimation.Spring),
-            ("เรืองแสงคำที่พูด", SubtitleAnimation.GlowPop)
+            ("ป๊อปทีละคำ", SubtitleAnimation.WordPop),
+            ("เด้งลงมา", SubtitleAnimation.BounceDown),
+            ("ไฮไลต์ทีละคำ", SubtitleAnimation.KaraokeSweep),
+            ("สปริงเด้งเล็กน้อย", SubtitleAnimation.SpringPop),
+            ("เรืองแสงคำที่พูด", SubtitleAnimation.Glow)
         ]);
-        SetAttr(VideoQualityComboBox,
+        FillCombo(VideoQualityComboBox,
         [
             ("เท่าต้นฉบับ", ExportQuality.Source),
-            ("480p (SD)", ExportQuality.P480),
-            ("720p (HD)", ExportQuality.P720),
-            ("1080p (Full HD)", ExportQuality.P1080),
-            ("1440p (2K)", ExportQuality.P1440),
-            ("2160p (4K)", ExportQuality.P2160)
+            ("480p (SD)", ExportQuality.Sd480),
+            ("720p (HD)", ExportQuality.Hd720),
+            ("1080p (Full HD)", ExportQuality.FullHd1080),
+            ("1440p (2K)", ExportQuality.Qhd1440),
+            ("2160p (4K)", ExportQuality.Uhd4K)
         ]);
         // Index 3 is 1080p in the list above; reordering the quality entries changes this default.
         VideoQualityComboBox.SelectedIndex = 3; // 1080p
-        SetAttr(VideoBgModeComboBox,
+        FillCombo(VideoBgModeComboBox,
         [
-            ("คงพื้นหลังเดิม", VideoBackgroundMode.Preserve),
-            ("ลบพื้นหลัง — พื้นดำ", VideoBackgroundMode.RemoveBlack),
-            ("ลบพื้นหลัง — พื้นขาว", VideoBackgroundMode.RemoveWhite),
+            ("คงพื้นหลังเดิม", VideoBackgroundMode.Keep),
+            ("ลบพื้นหลัง — พื้นดำ", VideoBackgroundMode.Black),
+            ("ลบพื้นหลัง — พื้นขาว", VideoBackgroundMode.White),
             ("เบลอพื้นหลัง", VideoBackgroundMode.Blur)
         ]);
-        SetAttr(VideoAlignComboBox,
+        FillCombo(VideoAlignComboBox,
         [
             ("กึ่งกลาง", SubtitleAlignment.Center),
             ("ชิดซ้าย", SubtitleAlignment.Left),
             ("ชิดขวา", SubtitleAlignment.Right)
         ]);
-        SetAttr(VideoAnimSpeedComboBox,
+        FillCombo(VideoAnimSpeedComboBox,
         [
             ("ปกติ", AnimationSpeed.Normal),
             ("ช้า", AnimationSpeed.Slow),
             ("เร็ว", AnimationSpeed.Fast)
         ]);
-        SetAttr(VideoFpsComboBox,
+        FillCombo(VideoFpsComboBox,
         [
             ("ตามต้นฉบับ", (double?)null),
             ("24", (double?)24),

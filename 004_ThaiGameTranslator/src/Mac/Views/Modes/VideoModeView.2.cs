@@ -75,7 +75,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         if (e.Key == Key.Escape)
         {
             if (_fadeEditing) { ExitFadeEdit(); e.Handled = true; return; }
-            if (VideoModalHost.IsVisible) { CloseModal(); e.Handled = true; return; }
+            if (VideoModalHost.IsVisible) { CloseModal(null); e.Handled = true; return; }
             if (VideoDrawerHost.IsVisible) { CloseVideoDrawer(); e.Handled = true; return; }
         }
         // Space and the modifier shortcuts yield while a text box has focus.

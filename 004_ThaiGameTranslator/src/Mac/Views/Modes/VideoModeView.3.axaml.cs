@@ -43,12 +43,12 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         new PlatformGuide("shorts", "Shorts", VideoAspect.Vertical9x16, 0.102, 0.13, 0.068, "1080×1920 · 9:16"),
         new PlatformGuide("feed", "ฟีด 4:5", VideoAspect.Portrait4x5, 0, 0.09, 0.04, "1080×1350 · 4:5"),
         new PlatformGuide("youtube", "YouTube", VideoAspect.Wide16x9, 0, 0.08, 0.04, "1920×1080 · 16:9"),
-        new PlatformGuide("none", "ต้นฉบับ", VideoAspect.Original, 0, 0, 0, "ขนาดเท่าต้นฉบับ"),
+        new PlatformGuide("none", "ต้นฉบับ", VideoAspect.Source, 0, 0, 0, "ขนาดเท่าต้นฉบับ"),
     };
 
     private static readonly VideoAspect[] AspectOrder =
     {
-        VideoAspect.Original, VideoAspect.Vertical9x16, VideoAspect.Portrait4x5, VideoAspect.Square1x1, VideoAspect.Wide16x9,
+        VideoAspect.Source, VideoAspect.Vertical9x16, VideoAspect.Portrait4x5, VideoAspect.Square1x1, VideoAspect.Wide16x9,
     };
 
     private static readonly string[] AspectLabels =
@@ -159,12 +159,12 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         // before export.
         if (!VideoLicenseOwned) burnLabel += $"  ·  ยังไม่มีไลเซนส์: {VideoFreeExportSec:0} วิ · {VideoFreeMaxShortSide}p · ติดลายน้ำ";
         body.Children.Add(DrawerButton(burnLabel, () =>
-        { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Burn); }, prominent: true, enabled: canDeliver));
+        { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Burn); }, primary: true, enabled: canDeliver));
         body.Children.Add(DrawerButton(
             burnTracks.Count <= 1
                 ? "วีดีโอสะอาด + ไฟล์ซับแยก (.srt)"
                 : $"วีดีโอสะอาด + ไฟล์ซับแยก ({burnTracks.Count} ภาษา)",
-            () => { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Soft); }, enabled: canDeliver));
+            () => { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Sidecar); }, enabled: canDeliver));
         if (!canDeliver)
             body.Children.Add(DrawerNote(_videoPath == null ? "ยังไม่ได้เลือกไฟล์วีดีโอ" : "ยังไม่มีซับ — ถอดเสียงหรือนำเข้า .srt ก่อน"));
 
@@ -218,7 +218,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     private void VDSaveProjectAs() { CloseVideoDrawer(); _ = SaveVideoProjectAsync(saveAs: true); }
     private void VDOpenProject() { CloseVideoDrawer(); VideoOpenProjectButton_Click(this, new RoutedEventArgs()); }
     private void VDBurn() { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Burn); }
-    private void VDDeliverables() { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Soft); }
+    private void VDDeliverables() { CloseVideoDrawer(); ExportVideoAsync(SubtitleDelivery.Sidecar); }
     private void VDSaveSrt() { CloseVideoDrawer(); _ = SaveAllSrtAsync(); }
     private void VDLoadSrt() { CloseVideoDrawer(); VideoLoadSubsButton_Click(this, new RoutedEventArgs()); }
 

@@ -158,7 +158,7 @@ public sealed partial class VideoModeView
                 (long)Math.Round(_videoSource.DurationSec * 1000),
                 "uploaded_audio",
                 ct);
-            var detail = await WaitForMeetingTranscriptAsync(session.Id, ct);
+            var detail = await PollWhisperJobAsync(session.Id, ct);
             // The actual charge from the server replaces the sttUnits estimate; it can be lower
             // because silent stretches are not billed.
             _videoSttCredits = detail.CreditsCharged;
@@ -231,7 +231,7 @@ public sealed partial class VideoModeView
         // box is updated so later steps and the UI agree on it.
         if (spoken == "auto")
         {
-            spoken = LanguageGuess.FromText(string.Join(" ", segments.Select(s => s.OriginalText)));
+            spoken = Mac.Services.Document.DocTexts.DetectLang(string.Join(" ", segments.Select(s => s.OriginalText))) ?? "en";
             SelectTag(VideoSourceLangComboBox, spoken);
         }
 
@@ -364,7 +364,7 @@ public sealed partial class VideoModeView
         var paths = MediaTools.LocateWhisper();
         var lines = new List<string>
         {
-            $"โมเดล: {model.DisplayName} ({model.Id})",
+            $"โมเดล: {model.Label} ({model.Id})",
             $"ที่เก็บ: {LocalAsrModels.PathFor(model)}",
             onDisk > 0
                 ? $"ไฟล์บนเครื่อง: {Gb(onDisk)} / ต้องการ ~{model.ApproxSizeThai}"

@@ -63,7 +63,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             LoadVoicePreview();
         }
 
-        RefreshVideoCueGrid(_videoSelectedCue, forceAllRows: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         SetVideoProgress(v <= 0.001 ? "ปิดเสียงท่อนนี้แล้ว — มีผลตอนส่งออก" : $"ตั้งระดับเสียงท่อนนี้ {v * 100:0}% — มีผลตอนส่งออก");
     }
 
@@ -175,7 +175,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             return; // กำลังเติมคอมโบ
         }
 
-        RefreshVideoCueGrid(_videoSelectedCue, forceAllRows: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
     }
 
     // กรองท่อนตามคำค้น (ไม่สนตัวพิมพ์เล็ก/ใหญ่)
@@ -199,8 +199,8 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     private bool IsCueEditing()
         => _inlineEditBox is not null
            || VideoCueEditorRow.IsKeyboardFocusWithin
-           || _dragKind != VideoDragKind.None
-           || _dragArmed != VideoDragKind.None;
+           || _dragKind != TimelineDragKind.None
+           || _dragArmed != TimelineDragKind.None;
 
     private void FlushDeferredTranslationRefresh()
     {
@@ -211,7 +211,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             return;
         }
 
-        RefreshVideoCueGrid(_videoSelectedCue, forceAllRows: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
     }
 
     private void RefreshCueList(SubtitleTrack? track)
@@ -311,7 +311,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
                     return;
                 }
 
-                RefreshVideoCueGrid(index, forceAllRows: false);
+                RefreshVideoCueGrid(index, keepMultiSel: false);
                 if (VideoScrubBar.IsVisible)
                 {
                     // Seeks a little past the cue start so the frame shown already falls inside
@@ -517,7 +517,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             SubtitleEditor.SetText(cue, normalized);
         }
 
-        RefreshVideoCueGrid(index, forceAllRows: false);
+        RefreshVideoCueGrid(index, keepMultiSel: false);
         QueueLivePreview();
         var lines = cue.Text.Count(c => c == '\n') + 1;
         SetVideoProgress(probe.Text != before ? $"แก้ท่อนที่ {index + 1} แล้ว ({lines} บรรทัด)" : $"ท่อนที่ {index + 1} ไม่มีอะไรเปลี่ยน");
@@ -545,7 +545,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         }
 
         var made = SubtitleEditor.SplitIntoCues(track.Cues, index, n);
-        RefreshVideoCueGrid(index, forceAllRows: false);
+        RefreshVideoCueGrid(index, keepMultiSel: false);
         QueueLivePreview();
         // SplitIntoCues returns how many cues exist afterwards. Less than 2 means the cue was left
         // whole.
@@ -599,7 +599,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             var merged = last - first + 1;
             _videoMultiSel.Clear();
             ShowVideoError(null);
-            RefreshVideoCueGrid(first, forceAllRows: false);
+            RefreshVideoCueGrid(first, keepMultiSel: false);
             QueueLivePreview();
             SetVideoProgress($"รวม {merged} ท่อนเป็นท่อนที่ {first + 1} แล้ว — เหลือ {track.Cues.Count} ท่อน");
             return;
@@ -622,7 +622,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         }
 
         ShowVideoError(null);
-        RefreshVideoCueGrid(sel, forceAllRows: false);
+        RefreshVideoCueGrid(sel, keepMultiSel: false);
         QueueLivePreview();
         SetVideoProgress($"รวมท่อนที่ {sel + 1} กับท่อนถัดไปแล้ว — เหลือ {track.Cues.Count} ท่อน");
     }

@@ -82,7 +82,7 @@ public sealed partial class VideoModeView
         {
             // Multi-select only applies on the track open in the editor, and a ctrl-click never
             // starts a drag.
-            if (ReferenceEquals(track, SelectedEditTrack())) { ToggleMultiSelect(index); RefreshVideoCueGrid(_videoSelectedCue, force: true); }
+            if (ReferenceEquals(track, SelectedEditTrack())) { ToggleMultiSelect(index); RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: true); }
             return;
         }
         // Arm the drag but DON'T change the selection yet: a plain click
@@ -160,7 +160,7 @@ public sealed partial class VideoModeView
         e.Pointer.Capture(null);
         if (moved)
         {
-            RefreshVideoCueGrid(_videoSelectedCue, force: false);
+            RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
             QueueLivePreview();
             SetVideoProgress($"ปรับเวลาแล้ว: {SrtSubtitleWriter.Timecode(movedCue!.StartSec)} → {SrtSubtitleWriter.Timecode(movedCue.EndSec)}");
             return;
@@ -187,7 +187,7 @@ public sealed partial class VideoModeView
         _dragArmed = TimelineDragKind.None;
         _dragCue = null;
         DragCaptureLosses++;
-        if (moved) { RefreshVideoCueGrid(_videoSelectedCue, force: false); QueueLivePreview(); }
+        if (moved) { RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false); QueueLivePreview(); }
         else FlushDeferredTranslationRefresh();
     }
 
@@ -217,7 +217,7 @@ public sealed partial class VideoModeView
         }
         // Picking a single cue from the timeline ends any multi-select.
         _videoMultiSel.Clear();
-        RefreshVideoCueGrid(index, force: false);
+        RefreshVideoCueGrid(index, keepMultiSel: false);
         if (VideoScrubBar.IsVisible)
             VideoScrubSlider.Value = Math.Min(VideoScrubSlider.Maximum, track.Cues[index].StartSec + 0.15);
         QueueLivePreview();
@@ -302,7 +302,7 @@ public sealed partial class VideoModeView
         if (SrtSubtitleReader.TryTimecode(VideoCueEndBox.Text ?? string.Empty, out var en)) end = en;
         if (Math.Abs(start - cue.StartSec) > 1e-6 || Math.Abs(end - cue.EndSec) > 1e-6)
             SubtitleEditor.SetTiming(cue, start, end);
-        RefreshVideoCueGrid(_videoSelectedCue, force: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         QueueLivePreview();
     }
 
@@ -318,7 +318,7 @@ public sealed partial class VideoModeView
         if (!SubtitleEditor.Split(track.Cues, index, (cue.StartSec + cue.EndSec) / 2))
         { ShowVideoError("ท่อนนี้แยกไม่ได้ (มีคำเดียว หรือจุดตัดทำให้ฝั่งหนึ่งว่าง)"); return; }
         ShowVideoError(null);
-        RefreshVideoCueGrid(index, force: false);
+        RefreshVideoCueGrid(index, keepMultiSel: false);
         QueueLivePreview();
         SetVideoProgress($"แยกท่อนที่ {index + 1} แล้ว — รวม {track.Cues.Count} ท่อน");
     }
@@ -335,7 +335,7 @@ public sealed partial class VideoModeView
         ShowVideoError(null);
         // Selects the cue that took the deleted one's place, or the new last cue. When the track
         // becomes empty this passes -1.
-        RefreshVideoCueGrid(Math.Min(index, track.Cues.Count - 1), force: false);
+        RefreshVideoCueGrid(Math.Min(index, track.Cues.Count - 1), keepMultiSel: false);
         QueueLivePreview();
         SetVideoProgress($"ลบท่อนแล้ว — เหลือ {track.Cues.Count} ท่อน");
     }
@@ -351,7 +351,7 @@ public sealed partial class VideoModeView
         var keep = SelectedCueIndex();
         PushVideoUndo();
         SubtitleEditor.ShiftAll(track.Cues, offset);
-        RefreshVideoCueGrid(keep, force: false);
+        RefreshVideoCueGrid(keep, keepMultiSel: false);
         QueueLivePreview();
         SetVideoProgress($"เลื่อนเวลาซับ {track.DisplayName} ทั้งไฟล์ {offset:+0.0;-0.0} วินาที");
     }
@@ -434,7 +434,7 @@ public sealed partial class VideoModeView
         }
         if (kept_translated > 0) Log($"undo/redo kept {kept_translated} translated row(s) that arrived after the snapshot");
         PopulateVideoEditTracks(false);
-        RefreshVideoCueGrid(_videoSelectedCue, force: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         QueueLivePreview();
         // Only tracks that undo or redo brings back and whose translation was interrupted get a
         // note. RestoreVideoSnapshot sets _undoNote, and the undo and redo handlers show it in

@@ -115,7 +115,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
 
     /// <summary>"Export video…" from the top icon row opens the Export drawer.</summary>
     private void VideoExportMenuButton_Click(object? sender, RoutedEventArgs e) => OpenExportDrawer();
-    private void OpenExportDrawer() => OpenVideoDrawer("ส่งออก", ShowExport);
+    private void OpenExportDrawer() => OpenVideoDrawer("ส่งออก", FillVideoDrawer);
 
     // ------------------------------ export
 
@@ -152,7 +152,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         }
         // Only burn-in needs the subtitle filter check. Separate-file delivery goes ahead with any
         // ffmpeg that was found.
-        if (delivery == SubtitleDelivery.Burned && !MediaTools.CanBurnSubtitles(ffmpeg))
+        if (delivery == SubtitleDelivery.Burn && !MediaTools.CanBurnSubtitles(ffmpeg))
         {
             // burn-in needs the libass subtitle filter — the bare system ffmpeg isn't enough
             ShowVideoError(FfmpegTool.LibassInstallHintThai);
@@ -165,14 +165,14 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         var picker = StorageProvider;
         var file = await picker.SaveFilePickerAsync(new FilePickerSaveOptions
         {
-            Title = delivery == SubtitleDelivery.Burned ? "ส่งออกวีดีโอ (ฝังซับ)" : "ส่งออกวีดีโอ + ไฟล์ซับแยก",
+            Title = delivery == SubtitleDelivery.Burn ? "ส่งออกวีดีโอ (ฝังซับ)" : "ส่งออกวีดีโอ + ไฟล์ซับแยก",
             SuggestedFileName = _videoProject.Name + "-sub.mp4",
             DefaultExtension = "mp4",
             FileTypeChoices = [new FilePickerFileType("MP4") { Patterns = ["*.mp4"] }],
         });
         // A cancelled picker, or a storage item with no local path, ends the export silently.
         if (file?.TryGetLocalPath() is not string chosen) return;
-        await ExportVideoToAsync(delivery, chosen, true);
+        await ExportVideoAsync(chosen, delivery, true);
     }
 
     /// <summary>

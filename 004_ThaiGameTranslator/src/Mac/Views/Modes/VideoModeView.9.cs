@@ -78,7 +78,7 @@ public sealed partial class VideoModeView
         // length check below needs the value from the time the project was saved.
         var savedDurationSec = project.Source?.DurationSec ?? 0;
 
-        await SelectVideoFileAsync(videoPath, analyzeLanguage: false); // probe the clip, keep the saved project
+        await SelectVideoFileAsync(videoPath, autoTranscribe: false); // probe the clip, keep the saved project
         // SelectVideoFileAsync leaves _videoPath on the previous clip when it refuses to run, so a
         // path mismatch is the only signal that the probe didn't take. Going on would attach this
         // project to the wrong clip.
@@ -127,9 +127,9 @@ public sealed partial class VideoModeView
         if (!project.ForegroundAboveSubtitles)
             _textBehindOn = false;
         VideoTextBehindCheck.IsChecked = _textBehindOn;
-        PopulateVideoEditTracks(keepSelection: true);
+        PopulateVideoEditTracks(resetUndo: true);
         SyncLangChipsToTracks();
-        RefreshVideoCueGrid(selectIndex: -1, save: false);
+        RefreshVideoCueGrid(selectIndex: -1, keepMultiSel: false);
         ApplyBusyUi();
         QueueLivePreview();
     }
@@ -252,8 +252,8 @@ public sealed partial class VideoModeView
         PushVideoUndo();
         _videoProject.Tracks.Remove(track);
         _videoProject.UpdatedAt = DateTimeOffset.Now;
-        PopulateVideoEditTracks(keepSelection: false);
-        RefreshVideoCueGrid(_videoSelectedCue, save: false);
+        PopulateVideoEditTracks(resetUndo: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         QueueLivePreview();
         SetVideoProgress("เอาซับ" + name + "ออกแล้ว (⌘Z คืนได้)");
     }
@@ -340,8 +340,8 @@ public sealed partial class VideoModeView
         track.Burn = true; // burned into the preview/export the moment it has text
         _videoProject.Tracks.Add(track);
         _videoProject.UpdatedAt = DateTimeOffset.Now;
-        PopulateVideoEditTracks(keepSelection: false);
-        RefreshVideoCueGrid(_videoSelectedCue, save: false);
+        PopulateVideoEditTracks(resetUndo: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         QueueLivePreview();
 
         if (startNow == false)                                  // "สร้างเอง": no run

@@ -205,7 +205,7 @@ public sealed partial class VideoModeView
         // Any region or clip selection is dropped on entering fade editing, which disables the
         // volume slider.
         _audioSelKind = AudioSel.None;
-        RefreshVideoCueGrid(_videoSelectedCue, scrollToSelection: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         RefreshAudioEditor();
         // Moves the vertical offset to its largest value so the taller fade row is brought into
         // view. The horizontal position is kept.
@@ -219,7 +219,7 @@ public sealed partial class VideoModeView
         // safely.
         if (!_fadeEditing) return;
         _fadeEditing = false;
-        RefreshVideoCueGrid(_videoSelectedCue, scrollToSelection: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         RefreshAudioEditor();
         var count = FadePoints().Count;
         SetVideoProgress(count == 0
@@ -316,7 +316,7 @@ public sealed partial class VideoModeView
                 Math.Abs(p.Sec * px - pos.X) <= 6 && Math.Abs(Y(p.Volume) - canvasY) <= 6);
             if (existing >= 0) fadePoints.RemoveAt(existing);
             else fadePoints.Add(new AudioFadePoint { Sec = Math.Max(0, pos.X / px), Volume = VolumeAt(canvasY) });
-            RefreshVideoCueGrid(_videoSelectedCue, scrollToSelection: false);
+            RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
             RefreshAudioEditor();
         };
         canvas.Children.Add(hit);
@@ -329,7 +329,7 @@ public sealed partial class VideoModeView
         // Choosing a region clears any voice selection, so only one kind is ever selected.
         _audioSelCue = null;
         _audioSelTrack = null;
-        RefreshVideoCueGrid(_videoSelectedCue, scrollToSelection: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         RefreshAudioEditor();
     }
 
@@ -340,7 +340,7 @@ public sealed partial class VideoModeView
         _audioSelTrack = track;
         // -1 marks that no region is selected while a voice clip is.
         _audioSelRegion = -1;
-        RefreshVideoCueGrid(_videoSelectedCue, scrollToSelection: false);
+        RefreshVideoCueGrid(_videoSelectedCue, keepMultiSel: false);
         RefreshAudioEditor();
     }
 

@@ -27,15 +27,15 @@ public sealed partial class VideoModeView
         string word = track.Cues[0].Text.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "x";
 
         VideoCueSearchBox.Text = word;
-        await WaitForUiAsync();
+        await YieldToRenderAsync();
         string countText = VideoCueListCount.Text ?? string.Empty;
         // A nonsense query must empty the list and show the Thai "not found" row as the first text
         // block.
         VideoCueSearchBox.Text = "zzqqzz";
-        await WaitForUiAsync();
+        await YieldToRenderAsync();
         string emptyText = VideoCueListPanel.Children.OfType<TextBlock>().FirstOrDefault()?.Text ?? string.Empty;
         VideoCueSearchBox.Text = string.Empty;
-        await WaitForUiAsync();
+        await YieldToRenderAsync();
         results.Add(("cue-search",
             countText.Contains('/') && emptyText.StartsWith("ไม่พบ", StringComparison.Ordinal),
             $"\"{word}\" → \"{countText}\" · nonsense → \"{emptyText}\""));

@@ -84,9 +84,9 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
 
     /// <summary>
     /// Lines already translated this session, per track, keyed by the line's
-    /// translation input, with the output and the credits it billed. Session-only.
+    /// translation input, with the output and the sequence number it was billed at. Session-only.
     /// </summary>
-    private readonly Dictionary<SubtitleTrack, Dictionary<string, (string Thai, long Credits)>> _billedTranslations = [];
+    private readonly Dictionary<SubtitleTrack, Dictionary<string, (string Text, long Seq)>> _billedTranslations = [];
 
     /// <summary>The layer rows, one per layer of a track.</summary>
     private readonly List<(Control Row, LayerKind Kind, SubtitleTrack Track)> _layerRows = [];
@@ -112,11 +112,11 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     internal string LastPlaySurfaceReveal { get; private set; } = "none";
 
     private PlatformGuide _platform = PlatformGuides[0];
-    private VideoAspect _videoAspect = VideoAspect.Widescreen;
+    private VideoAspect _videoAspect = VideoAspect.Wide16x9;
     private string _videoTextColorHex = "#FFFFFF";
     private string _videoHighlightHex = "#FFD400";
     private string _videoBoxHex = "#FFD400";
-    private SubtitleAnimation _videoGlobalAnimation = SubtitleAnimation.Karaoke;
+    private SubtitleAnimation _videoGlobalAnimation = SubtitleAnimation.WordHighlight;
     private readonly List<SubtitlePreset> _userPresets = [];
     /// <summary>One live card per preset in the gallery.</summary>
     private readonly List<(SubtitlePreset Preset, SubtitleOverlayScene Scene, Border Card)> _galleryCards = [];
@@ -207,7 +207,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         Log("command video.start");
         // Watch the job itself, not just the busy flag: a start that refuses before
         // it busies would otherwise spin here forever.
-        var job = VideoTranscribeAndTranslateAsync(skipTranscribe: false);
+        var job = VideoTranscribeAndTranslateAsync();
         // Poll until the job either completes or has set the busy flag, whichever comes first.
         // Returning at that point lets the command report "started" without waiting for the whole
         // transcription and translation to finish.

@@ -498,7 +498,7 @@ public sealed partial class VideoModeView
     {
         // The timer runs at Render priority every 33 ms, about 30 ticks a second.
         var timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
-        timer.Tick += PlayTimer_Tick;
+        timer.Tick += PlayerTimer_Tick;
         return timer;
     }
 
