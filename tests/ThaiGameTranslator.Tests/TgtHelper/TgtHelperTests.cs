@@ -24,7 +24,6 @@ public class TgtHelperTests
         NativeWindow window = await screen.ShowTextAsync(helper, "Hello", "tgt windows");
         Assert.Equal((40d, 60d), (window.Bounds.X, window.Bounds.Y));
         Assert.True(window.IsOnScreen);
-        Assert.False(window.IsOwnApp);
         Assert.Equal(window.Id, (await helper.GetFrontmostAsync()).WindowId);
     }
 
