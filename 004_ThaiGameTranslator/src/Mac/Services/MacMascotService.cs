@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Mac.Services.Overlay;
+using ThaiGameTranslator.Mac.Services.Shell;
 using ThaiGameTranslator.Mac.Views.Shell;
 
 namespace ThaiGameTranslator.Mac.Services;
@@ -320,7 +321,7 @@ public sealed partial class MacMascotService : IDisposable
     // =====================================================================
 
     private GameplayMascotMode GameplayPreference =>
-        _host?.Settings.GameplayMascotMode ?? GameplayMascotMode.Always;
+        _host?.Settings.GameplayMascotMode ?? GameplayMascotMode.Compact;
 
     /// <summary>
     /// Carries out a desired mode. Entering <see cref="MacMascotMode.InGameCompact"/> opens the
@@ -351,7 +352,7 @@ public sealed partial class MacMascotService : IDisposable
         if (_disposed) return;
         switch (GameplayPreference)
         {
-            case GameplayMascotMode.Static:
+            case GameplayMascotMode.Full:
                 UpdateStatus(status);
                 return;
             case GameplayMascotMode.Hidden:
@@ -366,7 +367,7 @@ public sealed partial class MacMascotService : IDisposable
     private void OpenCompact(string status, string reason, Rect? target)
     {
         // Both Static and Hidden stop the widget here, which also covers SetMode callers.
-        if (GameplayPreference != GameplayMascotMode.Always)
+        if (GameplayPreference != GameplayMascotMode.Compact)
         {
             Log($"[mac-shell] mascot compact skipped gameplayMode={GameplayPreference} reason={reason}");
             return;
@@ -968,6 +969,45 @@ public sealed partial class MacMascotService : IDisposable
     }
 
     private void ApplyScale() => _window?.SetScale(FrameScale);
+
+    /// <summary>
+    /// Places the mascot: at the user's dragged spot when there is one, otherwise beside the
+    /// selected region or target window (see <see cref="MascotAnchor"/>); the rail follows the card.
+    /// </summary>
+    private void ApplyPosition()
+    {
+        if (_window is null) return;
+        Rect? selected, target;
+        Point? user;
+        bool compact;
+        lock (_gate)
+        {
+            (selected, target, user) = (_selected, _target, _userPos);
+            compact = _compactShown && _mode == MacMascotMode.InGameCompact;
+        }
+        double scale = FrameScale;
+        Size card = compact ? BaseCompactWidget * scale : BaseCard * scale;
+        Rect work = WorkArea(selected ?? target);
+        MascotAnchor.Placement placement = user is { } topLeft
+            ? new(MascotAnchor.Pinned(topLeft, card, MacScreens.VirtualFrame()), "UserPinned")
+            : compact
+                ? MascotAnchor.ComputeCompact(selected, target, work, card)
+                : MascotAnchor.Compute(selected, target, work, card, BaseCompactCard * scale);
+        _appliedFrame = placement.Frame;
+        _window.PlaceAt(placement.Frame);
+        if (!compact) PlaceStrip(placement.Frame);
+        Log($"[mac-shell] mascot position mode={placement.Mode} frame={MacScreens.Format(placement.Frame)}");
+    }
+
+    /// <summary>Centres the rail under the card, or above it when there is no room below.</summary>
+    private void PlaceStrip(Rect card)
+    {
+        if (_strip is null) return;
+        Rect work = WorkArea(card);
+        double x = card.X + (card.Width - StripSize.Width) / 2;
+        double y = card.Bottom + 4 + StripSize.Height <= work.Bottom ? card.Bottom + 4 : card.Y - 4 - StripSize.Height;
+        _strip.PlaceAt(new Rect(x, y, StripSize.Width, StripSize.Height));
+    }
 
     private void ApplyStatus()
     {
