@@ -773,7 +773,7 @@ public sealed class MacScreenReaderController : IDisposable
             SourceLang = decision.Lang ?? "en",
             Target = target,
             Reason = decision.Reason,
-            SpeakAsIs = decision.Action == RegionWatchAction.Speak,
+            SpeakAsIs = decision.Action == RegionWatchAction.SpeakAsIs,
             ChangeSeenAt = changeSeenAt,
             SettleMs = settleMs,
             OcrMs = ocrMs,

@@ -82,7 +82,7 @@ public static class MacScreenReaderVoices
         var thaiVoices = allVoices.Where(v => v.IsThai).ToList();
         // An empty Thai list gives false here; All on an empty list would otherwise be true.
         var thaiIsCompactOnly = thaiVoices.Count > 0 && thaiVoices.All(v => v.Quality <= 1);
-        if (result.Readiness != ScreenReaderReadiness.RealThaiVoiceAvailable)
+        if (result.Readiness != ScreenReaderReadiness.ReadyThai)
         {
             // Without a usable Thai voice the fix steps are the Thai voice install list.
             result = result with { FixStepsThai = InstallThaiVoiceSteps() };
