@@ -488,7 +488,7 @@ public sealed class MacAccountService : ILicenseInfo, IDisposable
                             "ลองใหม่ = กดหลังออกจากระบบในอุปกรณ์อื่นแล้ว\nออกจากระบบ = เข้าด้วยบัญชีอื่น"),
                     "ลองใหม่", "ออกจากระบบ",
                     "ปิดแอป",
-                    destructivePrimary: false);
+                    danger: false);
                 // "ลองใหม่" runs the consume call again. For an automatic caller
                 // a dismissed dialog means "not now" (deferred); otherwise a
                 // dismiss closes the app.
