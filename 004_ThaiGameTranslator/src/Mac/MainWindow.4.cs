@@ -1,4 +1,3 @@
-global using ThaiGameTranslator.Common;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Collections;

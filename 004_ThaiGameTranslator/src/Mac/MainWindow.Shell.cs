@@ -16,13 +16,9 @@ using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
 using ThaiGameTranslator.Mac.Services.Overlay;
-using ThaiGameTranslator.Mac.Services.Permissions;
 using ThaiGameTranslator.Mac.Services.Shell;
 using ThaiGameTranslator.Mac.Shell;
-using ThaiGameTranslator.Mac.Views.Livestream;
-using ThaiGameTranslator.Mac.Views.Options;
 using ThaiGameTranslator.Mac.Views.Overlay;
-using ThaiGameTranslator.Mac.Views.Translate;
 using ThaiGameTranslator.Mac.Views.Video;
 
 namespace ThaiGameTranslator.Mac;

@@ -7,10 +7,8 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ThaiGameTranslator.Mac.Services.Account;
-using ThaiGameTranslator.Mac.Services.Media;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Overlay;
-using ThaiGameTranslator.Mac.Views.Settings;
 
 namespace ThaiGameTranslator.Mac.Views.Account;
 
