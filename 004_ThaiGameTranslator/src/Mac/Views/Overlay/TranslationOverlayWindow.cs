@@ -34,6 +34,65 @@ public sealed class TranslationOverlayWindow : OverlayWindowBase, IMacGameSubtit
     private OverlayVisualStyle? _styleOverride;
     private bool _autoFit;
 
+    public TranslationOverlayWindow(Action<string>? log = null)
+        : base(MacOverlayStyle.PassiveOverlay, log, "CyvoVik Translation Overlay")
+    {
+        IsHitTestVisible = false;
+        _itemsCanvas = new Canvas { IsHitTestVisible = false };
+        _windowBoundsBorder = new Border
+        {
+            BorderBrush = OverlayTheme.Solid("#FFFF4040"),
+            BorderThickness = new Thickness(2),
+            IsVisible = false,
+            IsHitTestVisible = false,
+        };
+        _selectedRegionRect = new Border
+        {
+            BorderBrush = OverlayTheme.Solid("#FF22D3EE"),
+            BorderThickness = new Thickness(2),
+            IsHitTestVisible = false,
+        };
+        _debugCanvas = new Canvas { IsVisible = false, IsHitTestVisible = false, Children = { _selectedRegionRect } };
+
+        // The speech subtitle card: previous line above the current one, bottom-centred by
+        // LayoutSubtitle and hidden until the first subtitle arrives.
+        _previousLine = new CenteredWrapText
+        {
+            FontWeight = FontWeight.Normal,
+            Foreground = OverlayTheme.Solid("#C8CBE3F0"),
+            Opacity = 0.85,
+            Effect = OverlayTheme.TextGlow("#000000", blur: 6, opacity: 0.75),
+        };
+        _currentLine = new CenteredWrapText
+        {
+            Foreground = Brushes.White,
+            Margin = new Thickness(0, 6, 0, 0),
+            Effect = OverlayTheme.TextGlow("#3B82F6", blur: 14, opacity: 0.92),
+        };
+        _subtitleOuter = new Border
+        {
+            MinHeight = 96,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            CornerRadius = new CornerRadius(16),
+            BorderThickness = new Thickness(1.5),
+            BorderBrush = OverlayTheme.SpeechOuterBorder,
+            Background = OverlayTheme.SpeechInnerBackground,
+            BoxShadow = OverlayTheme.Glow("#3B82F6", 18, 0.4),
+            Padding = new Thickness(32, 16),
+            IsVisible = false,
+            Opacity = 0,
+            IsHitTestVisible = false,
+            Child = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _previousLine, _currentLine } },
+        };
+
+        Content = new Grid
+        {
+            IsHitTestVisible = false,
+            Children = { _itemsCanvas, _windowBoundsBorder, _debugCanvas, _subtitleOuter },
+        };
+        SizeChanged += OnOverlaySizeChanged;
+    }
+
     public OverlayFontSettings? Font
     {
         get => _font;

@@ -34,6 +34,32 @@ namespace ThaiGameTranslator.Mac.Views.ScreenReader
         private const string EyeIcon = "M2,12 C5,6 19,6 22,12 C19,18 5,18 2,12 Z M12,9 A3,3 0 1,0 12,15 A3,3 0 1,0 12,9 Z";
         private const string CloseIcon = "M5,5 L19,19 M19,5 L5,19";
 
+        private readonly List<Button> _buttons = new();
+
+        public ScreenReaderFrameToolbar(Action<string>? log = null)
+            : base(MacOverlayStyle.PassiveOverlay with { ClickThrough = false }, log, "CyvoVik Screen Reader Toolbar")
+        {
+            Height = BarHeight;
+            var (_, translate) = MakeButton(GlobeIcon, "แปล: เปิด", OnToggleTranslate, giveFocusBack: true);
+            _translateLabel = translate;
+            MakeButton(RefreshIcon, "เลือกกรอบใหม่", OnPick, giveFocusBack: false);
+            MakeButton(EyeIcon, "ซ่อน", OnHide, giveFocusBack: true);
+            MakeButton(CloseIcon, "ปิด", OnClose, giveFocusBack: true);
+            _shell = new Border
+            {
+                Height = BarHeight,
+                CornerRadius = new CornerRadius(BarHeight / 2),
+                Background = OverlayTheme.Solid("#E60B1020"),
+                BorderBrush = OverlayTheme.Solid("#6694A3B8"),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(4, 0),
+                Child = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center },
+            };
+            foreach (var button in _buttons) ((StackPanel)_shell.Child).Children.Add(button);
+            _shell.PointerEntered += OnPointerEnter;
+            Content = _shell;
+        }
+
         public Action? CloseClicked { get; set; }
         public Action? HideClicked { get; set; }
         public Action? ToggleTranslateClicked { get; set; }
