@@ -371,7 +371,7 @@ public sealed partial class PermissionGuideWindow : Window
     }
 
     // The two introductions IntroFor chooses between.
-    internal const string IntroCarbonOnly =
+    public const string IntroCarbonOnly =
         "กด “ขออนุญาตที่จำเป็น” แล้ว macOS จะเด้งคำขอให้กดอนุญาต — สิทธิ์จะไม่ถูกเปิดแทนคุณ · ที่จำเป็นคือบันทึกหน้าจอ "
         + "ส่วนคีย์ลัดทั่วระบบใช้ได้ทันทีโดยไม่ต้องขอสิทธิ์ · "
         + "ข้ออื่นไม่บังคับ: macOS จะถามไมโครโฟนเองตอนเริ่มล่ามสด / บันทึกการประชุมครั้งแรก";

@@ -70,6 +70,58 @@ public sealed partial class RegionSelectorWindow : OverlayWindowBase
 
     private long WindowNumberOrZero => MacWindowStyler.WindowNumber(this);
 
+    /// <summary>A selector for one display: it takes the keyboard (Esc) and the mouse, and dims the
+    /// screen under a drag rectangle, its size pill and the instruction banner.</summary>
+    private RegionSelectorWindow(MacScreenInfo screen, Action<string>? log)
+        : base(MacOverlayStyle.PassiveOverlay with { ClickThrough = false, NonActivating = false }, log, "CyvoVik Region Selector")
+    {
+        _screen = screen;
+        Cursor = new Cursor(StandardCursorType.Cross);
+        _frozenImage = new Image { Stretch = Stretch.Fill };
+        _frozenCanvas = new Canvas { IsVisible = false, Children = { _frozenImage } };
+        _selection = new Border
+        {
+            IsVisible = false,
+            BorderBrush = new SolidColorBrush(Color.Parse("#FF22D3EE")),
+            BorderThickness = new Thickness(2),
+            Background = new SolidColorBrush(Color.Parse("#2622D3EE")),
+        };
+        _sizeText = new TextBlock { Foreground = Brushes.White, FontSize = 12 };
+        _sizePill = new Border
+        {
+            IsVisible = false,
+            Background = new SolidColorBrush(Color.Parse("#CC000000")),
+            CornerRadius = new CornerRadius(6),
+            Padding = new Thickness(8, 3),
+            Child = _sizeText,
+        };
+        _canvas = new Canvas { Children = { _selection, _sizePill } };
+        _hintText = new TextBlock { Foreground = Brushes.White, FontSize = 15, FontWeight = FontWeight.SemiBold };
+        _hintBanner = new Border
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Top,
+            CornerRadius = new CornerRadius(10),
+            Padding = new Thickness(18, 10),
+            Child = _hintText,
+        };
+        Content = new Grid
+        {
+            Children =
+            {
+                _frozenCanvas,
+                new Border { Background = new SolidColorBrush(Color.Parse("#59000000")) },
+                _canvas,
+                _hintBanner,
+            },
+        };
+        KeyDown += OnKeyDown;
+        PointerPressed += OnPointerPressed;
+        PointerMoved += OnPointerMoved;
+        PointerReleased += OnPointerReleased;
+        Closed += RemoveFromPool;
+    }
+
     /// <summary>
     /// Returns the pooled selector window for the screen's display, creating it on first use. The window is
     /// recycled for every later selection on that display.
@@ -529,7 +581,7 @@ public sealed partial class RegionSelectorWindow : OverlayWindowBase
             Screen: _screen,
             ScreenRect: screenRect,
             PixelRect: pixelRect,
-            SourceRect: session.Options.Area.HasValue ? local : null,
+            AreaRect: session.Options.Area.HasValue ? local : null,
             FrozenImagePath: null);
         Log?.Invoke($"[mac-overlay] RegionSelector: confirmed global=({MacScreens.Format(globalRect)}) " +
                     $"screen=#{_screen.Index} screenRect=({MacScreens.Format(screenRect)}) px={pixelRect}");
@@ -585,6 +637,23 @@ public sealed partial class RegionSelectorWindow : OverlayWindowBase
     }
 
     // -- Esc key monitor ------
+
+    /// <summary>Esc typed in any app cancels the open selection, through a global key-down monitor
+    /// that <see cref="RemoveEscMonitor"/> removes.</summary>
+    private static unsafe void InstallEscMonitor(Session session)
+    {
+        try
+        {
+            if (_escBlock == IntPtr.Zero)
+                _escBlock = MacObjc.GlobalBlock((nint)(delegate* unmanaged<IntPtr, IntPtr, void>)&OnGlobalKeyDown);
+            if (_escBlock == IntPtr.Zero) return;
+            // NSEventMaskKeyDown = 1 << 10. The monitor is retained here and released on removal.
+            var monitor = MacOverlayNative.SendPtrULongPtr(MacObjc.objc_getClass("NSEvent"),
+                MacObjc.Sel("addGlobalMonitorForEventsMatchingMask:handler:"), 1UL << 10, _escBlock);
+            if (monitor != IntPtr.Zero) session.EscMonitor = MacObjc.Send(monitor, MacObjc.Sel("retain"));
+        }
+        catch { /* best-effort */ }
+    }
 
     private static void RemoveEscMonitor(Session session)
     {

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -27,6 +28,8 @@ public sealed partial class SpeechSubtitleWindow : OverlayWindowBase
     private readonly CenteredWrapText _currentLine;
     private readonly Grid _chromeStrip;
     private readonly Border _dragHandle;
+    private readonly Button _pinButton;
+    private readonly Button _autoHideButton;
     private readonly DispatcherTimer _idleTimer;
     private readonly DispatcherTimer _hitTestTimer;
     private DispatcherTimer? _fadeOutTimer;
