@@ -33,6 +33,17 @@ public sealed partial class PaymentMethodPickerWindow : Window
         InitializeComponent();
     }
 
+    public PaymentMethodPickerWindow(BillingService billing, string subtitle, AppLogger logger) : this()
+    {
+        _billing = billing;
+        _logger = logger;
+        SubtitleText.Text = subtitle;
+        MethodsList.ItemsSource = _items;
+        WebMethodsList.ItemsSource = _webItems;
+        Opened += Window_Opened;
+        KeyDown += Window_KeyDown;
+    }
+
     public static async Task<string?> AskAsync(
         Window? owner,
         BillingService billing,
