@@ -84,7 +84,7 @@ public static class DocumentPreviewBuilder
             if (MacVisionOcr.IsSupported && image != null)
             {
                 var bytes = image;
-                var ocr = await Task.Run(() => MacVisionOcr.Read(bytes, Array.Empty<string>(), cancelable: true));
+                var ocr = await Task.Run(() => MacVisionOcr.Read(bytes, Array.Empty<string>(), autoDetect: true));
                 text = ocr.Text;
             }
         }
@@ -107,7 +107,7 @@ public static class DocumentPreviewBuilder
             if (text.Length < 40 && image != null && MacVisionOcr.IsSupported)
             {
                 var bytes = image;
-                var ocr = await Task.Run(() => MacVisionOcr.Read(bytes, Array.Empty<string>(), cancelable: true));
+                var ocr = await Task.Run(() => MacVisionOcr.Read(bytes, Array.Empty<string>(), autoDetect: true));
                 text = ocr.Text;
             }
         }

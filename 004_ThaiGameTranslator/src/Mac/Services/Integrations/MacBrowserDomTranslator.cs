@@ -98,8 +98,8 @@ public sealed class MacBrowserDomTranslator : IDisposable
             if (mascot is null) { return null; }
             var owner = lazy ? DomLazyMascotOwner : DomFullPageMascotOwner;
             mascot.Begin(lazy ? "กำลังอ่านย่อหน้าใหม่..." : "กำลังอ่านข้อความจากหน้าเว็บ...",
-                trigger: lazy ? MacMascotTrigger.BackgroundPolling : MacMascotTrigger.UserInitiated,
-                targetRect: target, owner: owner);
+                kind: lazy ? MacMascotTrigger.BackgroundPolling : MacMascotTrigger.UserInitiated,
+                target: target, owner: owner);
             _log($"[mac-bridge] ProcessingMascot: begin owner={owner}");
             MascotTraceForTest?.Invoke("begin:" + owner,
                 lazy ? "กำลังอ่านย่อหน้าใหม่..." : "กำลังอ่านข้อความจากหน้าเว็บ...");
