@@ -117,12 +117,12 @@ internal static partial class MacSvgDocumentWriter
                     svg.Raster(page, w, h);
                     // For example, a 1700 px raster over a 612-unit page gives scale 2.78. Every
                     // box and font size below is multiplied by it.
-                    if (natural.W > 0) scale = w / natural.W;          // raster px per pdftotext unit
+                    if (natural.Width > 0) scale = w / natural.Width;          // raster px per pdftotext unit
                 }
             }
-            else if (natural.W > 0 && natural.H > 0)
+            else if (natural.Width > 0 && natural.Height > 0)
             {
-                svg.Size(natural.W, natural.H);
+                svg.Size(natural.Width, natural.Height);
             }
             else
             {

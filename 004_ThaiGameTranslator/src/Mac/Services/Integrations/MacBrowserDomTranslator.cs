@@ -19,7 +19,6 @@ using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Mac.Services.Capture;
-using ThaiGameTranslator.Mac.Services.Services;
 using ThaiGameTranslator.Translate.Models;
 using ThaiGameTranslator.Translate.Services;
 
@@ -99,8 +98,8 @@ public sealed class MacBrowserDomTranslator : IDisposable
             if (mascot is null) { return null; }
             var owner = lazy ? DomLazyMascotOwner : DomFullPageMascotOwner;
             mascot.Begin(lazy ? "กำลังอ่านย่อหน้าใหม่..." : "กำลังอ่านข้อความจากหน้าเว็บ...",
-                trigger: lazy ? MacMascotTrigger.AutomaticPreservation : MacMascotTrigger.UserClick,
-                targetRect: target, owner: owner);
+                kind: lazy ? MacMascotTrigger.BackgroundPolling : MacMascotTrigger.UserInitiated,
+                target: target, owner: owner);
             _log($"[mac-bridge] ProcessingMascot: begin owner={owner}");
             MascotTraceForTest?.Invoke("begin:" + owner,
                 lazy ? "กำลังอ่านย่อหน้าใหม่..." : "กำลังอ่านข้อความจากหน้าเว็บ...");
@@ -173,14 +172,14 @@ public sealed class MacBrowserDomTranslator : IDisposable
     {
         if (!_server.IsRunning || !_server.IsExtensionConnected)
         {
-            return new DomRouteResult(Translated: false, FallbackReason: "extension_not_connected", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "extension_not_connected", Blocks: 0, StartCancelled: false);
         }
 
         var textMode = _host.Settings.BrowserTextMode;
-        if (textMode == BrowserTextMode.AiOcrRegion)
+        if (textMode == BrowserTextMode.OcrOnly)
         {
             _log("[mac-bridge] BrowserAutoRouter: selected AiOcrRegion reason=user_pinned_ocr_only");
-            return new DomRouteResult(Translated: false, FallbackReason: "user_pinned_ocr_only", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "user_pinned_ocr_only", Blocks: 0, StartCancelled: false);
         }
 
         // Tell the user we're talking to their browser BEFORE the probe: on a heavy page
@@ -239,11 +238,11 @@ public sealed class MacBrowserDomTranslator : IDisposable
             {
                 Status?.Invoke("Extension ไม่ตอบกลับ — ยกเลิกการเริ่มแปล");
                 _log("[mac-bridge] BrowserAutoRouter: aborting Start reason=probe_timeout_dom_only");
-                return new DomRouteResult(Translated: false, FallbackReason: "probe_timeout_dom_only", ExtractedBlocks: 0, UserAborted: true);
+                return new DomRouteResult(Accepted: false, Reason: "probe_timeout_dom_only", Blocks: 0, StartCancelled: true);
             }
             _log("[mac-bridge] BrowserAutoRouter: falling back to AiOcrRegion reason=probe_timeout_auto");
             Status?.Invoke("Extension ไม่ตอบกลับ — ใช้ OCR แทน");
-            return new DomRouteResult(Translated: false, FallbackReason: "probe_timeout", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "probe_timeout", Blocks: 0, StartCancelled: false);
         }
 
         // Reached only if the second probe also says unsupported_url. After the first probe this
@@ -255,10 +254,10 @@ public sealed class MacBrowserDomTranslator : IDisposable
             {
                 Status?.Invoke("ไม่พบหน้าเว็บที่รองรับใน Browser — ยกเลิกการเริ่มแปล");
                 _log("[mac-bridge] BrowserAutoRouter: aborting Start reason=probe_unsupported_url_after_retry_dom_only");
-                return new DomRouteResult(Translated: false, FallbackReason: "probe_unsupported_url_after_retry_dom_only", ExtractedBlocks: 0, UserAborted: true);
+                return new DomRouteResult(Accepted: false, Reason: "probe_unsupported_url_after_retry_dom_only", Blocks: 0, StartCancelled: true);
             }
             _log("[mac-bridge] BrowserAutoRouter: fallback=AiOcrRegion reason=probe_unsupported_url_after_retry");
-            return new DomRouteResult(Translated: false, FallbackReason: "probe_unsupported_url_after_retry", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "probe_unsupported_url_after_retry", Blocks: 0, StartCancelled: false);
         }
 
         // Checked after the retry branches, so a retry that returns another non-OK reason lands
@@ -270,10 +269,10 @@ public sealed class MacBrowserDomTranslator : IDisposable
             if (textMode == BrowserTextMode.DomOnly)
             {
                 Status?.Invoke("Extension ไม่ตอบกลับ — ยกเลิกการเริ่มแปล");
-                return new DomRouteResult(Translated: false, FallbackReason: "probe_failed_dom_only", ExtractedBlocks: 0, UserAborted: true);
+                return new DomRouteResult(Accepted: false, Reason: "probe_failed_dom_only", Blocks: 0, StartCancelled: true);
             }
             Status?.Invoke("Extension ไม่ตอบกลับ — ใช้ OCR แทน");
-            return new DomRouteResult(Translated: false, FallbackReason: "probe_failed", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "probe_failed", Blocks: 0, StartCancelled: false);
         }
 
         _log($"[mac-bridge] BrowserAutoRouter: probe received pageKind={probe.PageKind} recommended={probe.RecommendedSourceMode} " +
@@ -292,7 +291,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         if (MangaPageDetector.IsMangaPage(probe.Title ?? windowTitle, probe.Url, mangaHost, mangaPath))
         {
             _log("[mac-bridge] BrowserAutoRouter: selected AiOcrRegion reason=manga_url_signal domain=" + (mangaHost ?? "?"));
-            return new DomRouteResult(Translated: false, FallbackReason: "manga_url_signal", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "manga_url_signal", Blocks: 0, StartCancelled: false);
         }
 
         // Summary authority + shared classification policy. Short timeout + fail-open to
@@ -322,11 +321,11 @@ public sealed class MacBrowserDomTranslator : IDisposable
         string routeMessage;
         // An OCR verdict from the summary is not final. The probe's recommendation decides
         // instead, and DomOnly can still force text.
-        if (decision is not null && decision.Action != WebContentRoutingAction.UseOcr)
+        if (decision is not null && decision.RoutingAction != WebContentRoutingAction.UseOcrFallback)
         {
             mode = BrowserSourceModeSelector.FromProbeRecommendation(decision.RecommendedSourceMode);
             // DomOnly never routes to OCR, so an OCR recommendation becomes full-page text.
-            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.FullPageText; }
+            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.BrowserDomFullPage; }
             routeMessage = decision.ShouldUseDom || mode != BrowserSourceMode.AiOcrRegion
                 ? "ตรวจพบหน้าเนื้อหา ใช้ข้อความจากเว็บโดยตรง"
                 : "ไม่พบเนื้อหาแบบบทความ ลองเลือกกรอบ OCR";
@@ -334,7 +333,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         else
         {
             mode = BrowserSourceModeSelector.FromProbeRecommendation(probe.RecommendedSourceMode);
-            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.FullPageText; }
+            if (textMode == BrowserTextMode.DomOnly && mode == BrowserSourceMode.AiOcrRegion) { mode = BrowserSourceMode.BrowserDomFullPage; }
             routeMessage = decision is not null
                 ? "หน้านี้มีข้อความจำนวนมาก ต้องการแปลจากข้อความเว็บหรือเลือกกรอบ OCR?"
                 : (mode == BrowserSourceMode.AiOcrRegion ? "ไม่พบเนื้อหาแบบบทความ ลองเลือกกรอบ OCR" : "ตรวจพบหน้าเนื้อหา ใช้ข้อความจากเว็บโดยตรง");
@@ -342,9 +341,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
         Status?.Invoke(routeMessage);
         _log($"[mac-bridge] BrowserAutoRouter: selected {mode}");
 
-        if (mode is not (BrowserSourceMode.FullPageText or BrowserSourceMode.VisibleText or BrowserSourceMode.ReaderMode))
+        if (mode is not (BrowserSourceMode.BrowserDomFullPage or BrowserSourceMode.BrowserDomVisiblePage or BrowserSourceMode.MixedDomAndOcr))
         {
-            return new DomRouteResult(Translated: false, FallbackReason: "router_selected_ocr", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "router_selected_ocr", Blocks: 0, StartCancelled: false);
         }
 
         Status?.Invoke("กำลังอ่านข้อความจากหน้าเว็บ...");
@@ -352,7 +351,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         // Full-page extract with a tight timeout.
         var extractId = _server.QueueExtractFullPageCommand(new BrowserExtractFullPageOptions
         {
-            Mode = mode == BrowserSourceMode.VisibleText ? "visible" : "article",
+            Mode = mode == BrowserSourceMode.BrowserDomVisiblePage ? "visible" : "article",
             MaxBlocks = 200,
             IncludeVisibleRects = true,
             ContextHint = probe.PageKind ?? string.Empty
@@ -361,7 +360,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         if (dom is null)
         {
             _log($"[mac-bridge] BrowserDomFullPage: extract_full_page timeout id={extractId} after 5s");
-            return new DomRouteResult(Translated: false, FallbackReason: "extract_timeout", ExtractedBlocks: 0, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "extract_timeout", Blocks: 0, StartCancelled: false);
         }
 
         // Quality gate — don't waste credits on a thin result; outside DOM-only mode
@@ -378,7 +377,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         if (!qualityVerdict.Accept && textMode != BrowserTextMode.DomOnly)
         {
             Status?.Invoke("ข้อความในหน้าเว็บน้อยเกินไป — ใช้ OCR แทน");
-            return new DomRouteResult(Translated: false, FallbackReason: "dom_quality_" + qualityVerdict.Reason, ExtractedBlocks: blockCount, UserAborted: false);
+            return new DomRouteResult(Accepted: false, Reason: "dom_quality_" + qualityVerdict.Reason, Blocks: blockCount, StartCancelled: false);
         }
 
         // The op is begun only after every early return, so a fallback result never leaves an
@@ -401,7 +400,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
         // AttachTask runs after Task.Run. Until then StopAsync sees no worker and reports the
         // "extraction" phase.
         _ops.AttachTask(op, worker);
-        return new DomRouteResult(Translated: true, FallbackReason: "dom_" + mode, ExtractedBlocks: blockCount, UserAborted: false);
+        return new DomRouteResult(Accepted: true, Reason: "dom_" + mode, Blocks: blockCount, StartCancelled: false);
     }
 
     /// <summary>Raises the picked browser window, then activates the browser by pid or,
@@ -752,7 +751,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 rows.Add(new DomRow(i + 1, blockId, sourceText, cached));
                 Row?.Invoke($"[{translated}/{total}] {Preview(sourceText)} → {Preview(cached)} (memory)");
                 Progress?.Invoke((double)(translated + failed + skipped) / total);
-                if (displayMode != BrowserDomDisplayMode.None)
+                if (displayMode != BrowserDomDisplayMode.Hidden)
                 {
                     DispatchApply(new List<BrowserApplyTranslationItem>
                     {
@@ -766,9 +765,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
             try
             {
                 result = await _host.Translator.TranslateAsync(new AiTranslationRequest(
-                    SourceText: sourceText, Style: draftStyle, LockedTerms: draftStyle.LockedTerms,
-                    SourceLanguage: sourceLang, TargetLanguage: targetLang, Ruby: ruby,
-                    Plain: false, Refine: false, SkipMemory: true, ClickId: domClickId), ct).ConfigureAwait(false);
+                    SourceText: sourceText, Style: draftStyle, TermGlossary: draftStyle.LockedTerms,
+                    SourceLang: sourceLang, TargetLang: targetLang, RubyPairs: ruby,
+                    IsBrowserDom: true, DomRequestId: domClickId), ct).ConfigureAwait(false);
                 // An over-length reply is retried by splitting the block. Any other error falls
                 // through to the normal failure handling below.
                 if (result.Error is "TRANSLATE_TEXT_TOO_LONG" or "TRANSLATE_BATCH_REQUIRED")
@@ -814,7 +813,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 _log($"[mac-bridge] [dom-translate-result] block={i + 1}/{total} ok=False errorCode={reason} " +
                      $"backend={result.Error ?? "(none)"} retryable={retryable}");
                 Row?.Invoke($"[{i + 1}/{total}] {Preview(sourceText)} — {statusLabel}");
-                if (displayMode != BrowserDomDisplayMode.None)
+                if (displayMode != BrowserDomDisplayMode.Hidden)
                 {
                     DispatchApply(new List<BrowserApplyTranslationItem>
                     {
@@ -833,7 +832,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 rows.Add(new DomRow(i + 1, blockId, sourceText, translatedText));
                 Row?.Invoke($"[{translated}/{total}] {Preview(sourceText)} → {Preview(translatedText)}");
                 Progress?.Invoke((double)(translated + failed + skipped) / total);
-                if (displayMode != BrowserDomDisplayMode.None)
+                if (displayMode != BrowserDomDisplayMode.Hidden)
                 {
                     DispatchApply(new List<BrowserApplyTranslationItem>
                     {
@@ -885,14 +884,14 @@ public sealed class MacBrowserDomTranslator : IDisposable
             var passesGate = gate switch
             {
                 PostProcessMode.Off => false,
-                PostProcessMode.CloudOnlyStyles => cloudStyle,
+                PostProcessMode.NovelGameWuxiaOnly => cloudStyle,
                 _ => true,
             };
             var passesQuality = _host.Settings.TranslationQuality switch
             {
-                TranslationQuality.DraftOnly => false,
+                TranslationQuality.Fastest => false,
                 TranslationQuality.Balanced => cloudStyle,
-                _ => true, // BestQuality
+                _ => true, // AiPolished
             };
             if (!passesGate || !passesQuality)
             {
@@ -967,7 +966,7 @@ public sealed class MacBrowserDomTranslator : IDisposable
                 });
             }
 
-            if (displayMode != BrowserDomDisplayMode.None && polishedItems.Count > 0)
+            if (displayMode != BrowserDomDisplayMode.Hidden && polishedItems.Count > 0)
             {
                 DispatchApply(polishedItems, displayWire, phase: "postprocess");
             }
@@ -1015,12 +1014,12 @@ public sealed class MacBrowserDomTranslator : IDisposable
         });
     }
 
-    /// <summary>Maps a block's backend error to the stage it failed at: an unchanged
-    /// rejection counts as the forced-translate stage, everything else as the draft.</summary>
+    /// <summary>Maps a block's backend error to the source the classifier reads: an unchanged
+    /// rejection is untranslated text, everything else a failed AI draft.</summary>
     private static TranslationSource MapFailureSource(string? error) =>
         string.Equals(error, "TRANSLATION_UNCHANGED", StringComparison.Ordinal)
-            ? TranslationSource.ForceTranslate
-            : TranslationSource.DraftTranslate;
+            ? TranslationSource.Untranslated
+            : TranslationSource.Ai;
 
     /// <summary>Cuts a block that exceeds the mode's char cap at a sentence boundary,
     /// translates each piece, rejoins, and returns it as one result.</summary>
@@ -1029,9 +1028,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
         IReadOnlyList<AiRubyPair>? ruby, string domClickId, int blockNumber, CancellationToken ct)
     {
         var cap = TranslationModeMap.For(_host.Settings.TranslationMode).CharCap;
-        // A mode with no cap borrows the BackendOSS cap so the split loop always has a positive
+        // A mode with no cap borrows the Fast cap so the split loop always has a positive
         // limit.
-        if (cap <= 0) { cap = TranslationModeMap.For(TranslationMode.BackendOSS).CharCap; }
+        if (cap <= 0) { cap = TranslationModeMap.For(TranslationMode.Fast).CharCap; }
 
         var pieces = new List<string>();
         var rest = text.Trim();
@@ -1051,9 +1050,9 @@ public sealed class MacBrowserDomTranslator : IDisposable
             // Send only the ruby pairs that occur inside this piece.
             var pieceRuby = ruby?.Where(p => piece.Contains(p.Kanji, StringComparison.Ordinal)).ToList();
             var result = await _host.Translator.TranslateAsync(new AiTranslationRequest(
-                SourceText: piece, Style: style, LockedTerms: style.LockedTerms,
-                SourceLanguage: sourceLang, TargetLanguage: targetLang, Ruby: pieceRuby is { Count: > 0 } ? pieceRuby : null,
-                Plain: false, Refine: false, SkipMemory: true, ClickId: domClickId), ct).ConfigureAwait(false);
+                SourceText: piece, Style: style, TermGlossary: style.LockedTerms,
+                SourceLang: sourceLang, TargetLang: targetLang, RubyPairs: pieceRuby is { Count: > 0 } ? pieceRuby : null,
+                IsBrowserDom: true, DomRequestId: domClickId), ct).ConfigureAwait(false);
             if (!result.Success || string.IsNullOrWhiteSpace(result.TranslatedText))
             {
                 return result; // first failing piece fails the whole block
