@@ -34,8 +34,8 @@ internal static class ScreenReaderBallotImage
             return (width, height, 1.0);
         // The redraw happens only when grayscale or a real downscale is needed; the file is then
         // overwritten as PNG.
-        using var bitmap = MacImageIO.Redraw(File.ReadAllBytes(path), force4096: true,
-            rasterScale: needsDownscale ? scale : 1.0);
+        using var bitmap = MacImageIO.Redraw(File.ReadAllBytes(path), overWhite: true,
+            scale: needsDownscale ? scale : 1.0);
         if (variant.Grayscale) ToGray(bitmap);
         File.WriteAllBytes(path, bitmap.EncodePng());
         // The size comes from the redrawn bitmap, not from the passed width and height, because

@@ -42,7 +42,7 @@ internal static class ScreenReaderFrameDigest
 
     public static string Compute(IntPtr image)
     {
-        using var bitmap = CgBitmap.Create(Side, Side, premultiplied: true);
+        using var bitmap = CgBitmap.Create(Side, Side, opaque: false);
         // Flatten transparency over white before drawing.
         bitmap.FillAll(1, 1, 1);
         // Drawing into the fixed 8×8 rect scales any source size down to the same grid.
