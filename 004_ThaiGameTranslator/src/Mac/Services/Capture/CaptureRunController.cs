@@ -745,7 +745,7 @@ public sealed class CaptureRunController : IDisposable
         _log($"[mac-capture] BrowserMangaOverlay: inject groupId={groupId} items={rows.Count} persist_on_stop=True");
         _ = Task.Run(async () =>
         {
-            bool ok = await bridge.ApplyMangaOverlaysAsync(groupId, box, scale, rows).ConfigureAwait(false);
+            bool ok = await bridge.ApplyMangaOverlaysAsync(groupId, box, scale, rows, CancellationToken.None).ConfigureAwait(false);
             Dispatcher.UIThread.Post(() =>
             {
                 // The in-flight flag is cleared on every completion, including a stale run's, so a
@@ -877,8 +877,8 @@ public sealed class CaptureRunController : IDisposable
             {
                 locked = _spec?.Screen?.Frame ?? global;
             }
-            _ctx.Mascot.Begin(message, messageRegion: global, lockedScreen: locked,
-                              owner: RegionOcrBriefMascotOwner, trigger: MacMascotTrigger.UserInitiated);
+            _ctx.Mascot.Begin(message, selected: global, target: locked,
+                              owner: RegionOcrBriefMascotOwner, kind: MacMascotTrigger.UserInitiated);
             // Supersede any earlier brief: its lifecycle ends exactly once (claim).
             var brief = new MascotBrief();
             // Exchange first, then end the displaced brief: the new Begin has already been issued,
@@ -1181,18 +1181,17 @@ public sealed class CaptureRunController : IDisposable
         // The target gets 10 s of grace before the first translated frame; after a frame lands, or
         // 10 s pass, only 1.5 s.
         long graceMs = _hasFirstFrame || runAgeMs >= FirstFrameGraceMs ? 1500 : FirstFrameGraceMs;
+        // Process ids stand in for the window handles the policy compares.
         OverlayVisibilityPolicy.Result vis = OverlayVisibilityPolicy.Evaluate(
-            frontmostPid: fgPid,
-            targetPid: _spec.TargetPid,
-            overlayPid: Environment.ProcessId,
-            targetExists: state.Bounds.Width > 0 && state.Bounds.Height > 0,
+            foregroundHwnd: fgPid,
+            targetHwnd: _spec.TargetPid,
+            overlayHwnd: Environment.ProcessId,
+            targetValid: state.Bounds.Width > 0 && state.Bounds.Height > 0,
             targetMinimized: !state.OnScreen,
-            overlaySuppressed: OverlaySuppressed,
-            runAgeMs: runAgeMs,
-            firstFrameGraceMs: (int)graceMs,
-            fullScreenCheckPassed: fgPid != 0 && fgPid == state.Pid,
-            browserTabMismatchConfirmed: false,
-            permissionOrStateConflict: false);
+            manuallySuppressed: OverlaySuppressed,
+            elapsedSinceStartMs: runAgeMs,
+            graceMs: (int)graceMs,
+            foregroundIsSameProcess: fgPid != 0 && fgPid == state.Pid);
         // Front-window debounce: a momentary foreground flap doesn't hide the overlay.
         if (vis.Decision == OverlayVisibilityPolicy.VisibilityDecision.Hide
             && vis.Hide == OverlayVisibilityPolicy.HideReason.ForegroundMismatch)

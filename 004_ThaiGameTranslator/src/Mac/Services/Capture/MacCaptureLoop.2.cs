@@ -2028,6 +2028,325 @@ public sealed class MacCaptureLoop
         return sb.ToString();
     }
 
+    // ---- run ----------------------------------------------------------------------------
+
+    /// <summary>
+    /// Runs capture cycles until <paramref name="ct"/> is cancelled, a graceful stop is asked for,
+    /// the target is lost or access is refused; in <see cref="OneShotMode"/> it ends after the first
+    /// cycle that translated something. Run-scoped text sources are armed for the run only.
+    /// </summary>
+    public async Task RunAsync(MacCaptureLoopInputs input, MacCaptureLoopCallbacks cb, CancellationToken ct)
+    {
+        var armed = new List<IRunScopedTextSource>();
+        var prev = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        _gracefulStopRequested = false;
+        _consecutiveIdleSkips = 0;
+        _lastDigest = null;
+        _stability.Reset();
+        ArmRunScopedSources(input, armed);
+        try
+        {
+            while (!ct.IsCancellationRequested && !_gracefulStopRequested)
+            {
+                if (!await RunCycleAsync(input, cb, prev, ct).ConfigureAwait(false)) break;
+                if (OneShotMode && _lastTranslatedCount > 0) break;
+                await DelaySafe(SafeInterval(input), ct).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        finally
+        {
+            foreach (var source in armed)
+            {
+                try { source.EndRun(); } catch { /* a source that fails to stop must not stop the others */ }
+            }
+            if (_gracefulStopRequested) _log($"[mac-capture] loop stopped gracefully reason={_gracefulStopReason}");
+        }
+    }
+
+    /// <summary>One fresh cycle (no frame-unchanged skip), e.g. for Quick Translate.</summary>
+    public async Task RunOnceAsync(MacCaptureLoopInputs input, MacCaptureLoopCallbacks cb, CancellationToken ct)
+    {
+        var armed = new List<IRunScopedTextSource>();
+        ArmRunScopedSources(input, armed);
+        _forceRescan = true;
+        try
+        {
+            await RunCycleAsync(input, cb, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), ct)
+                .ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        finally
+        {
+            foreach (var source in armed)
+            {
+                try { source.EndRun(); } catch { /* see RunAsync */ }
+            }
+        }
+    }
+
+    private static int SafeInterval(MacCaptureLoopInputs input)
+    {
+        try { return input.IntervalProvider(); }
+        catch { return MinIntervalMs; }
+    }
+
+    /// <summary>
+    /// One cycle: text from a text source, the browser page or a capture + OCR; filtered,
+    /// classified and translated; results handed to the callbacks. False ends the run.
+    /// </summary>
+    private async Task<bool> RunCycleAsync(MacCaptureLoopInputs input, MacCaptureLoopCallbacks cb,
+        Dictionary<string, string> prev, CancellationToken ct)
+    {
+        _cycleCounter++;
+        var perf = Stopwatch.StartNew();
+        _redactCycleText = false;
+        _appTextSuppliedCycle = false;
+        NativeCaptureRequest request = input.RequestProvider();
+        WindowCategory category = input.CategoryProvider();
+        _categoryForClassifier = category;
+        SelectedFrameRect? selected = SafeRegion(input.SelectedRegionProvider);
+        bool selectedActive = selected is { IsEnabled: true };
+        bool manga = IsMangaSelectedRegionMode(input, selectedActive, category);
+        string? pathMode = SelectedRegionPathMode(selectedActive, category, manga);
+        string targetLang = SafeLang(input.TargetLangProvider);
+        StyleProfile? style = input.StyleProvider();
+        string styleId = string.IsNullOrEmpty(style?.Id) ? "general" : style.Id;
+        TranslationModeProfile profile = TranslationModeMap.For(input.ModeProvider());
+        long capMs = 0, ocrMs = 0;
+        string source;
+        CaptureCycleGeometry geometry;
+        IReadOnlyList<OcrTextRegion> rows;
+
+        TextSourceCycle? fromSources = await RunViaTextSourcesAsync(input, request, category, ct).ConfigureAwait(false);
+        if (fromSources is { ReplacedDirectly: true })
+        {
+            // The source drew the translation itself (e.g. a hooked game); nothing to OCR.
+            cb.OnStatus($"ข้อความมาจาก {fromSources.Source}");
+            return true;
+        }
+        IReadOnlyList<OcrTextRegion>? fromPage = null;
+        if (fromSources is null && category == WindowCategory.Browser && input.BrowserRegionTextProvider is { } read
+            && request.Rect is { Width: >= 1, Height: >= 1 } r)
+        {
+            double scale = input.BackingScale > 0 ? input.BackingScale : 2.0;
+            var frame = new Rect(r.X, r.Y, r.Width, r.Height);
+            geometry = new CaptureCycleGeometry(frame, scale, Math.Max(1, (int)Math.Round(frame.Width * scale)),
+                Math.Max(1, (int)Math.Round(frame.Height * scale)));
+            fromPage = await TryBrowserPreRouteAsync(input, read, geometry, ct).ConfigureAwait(false);
+            if (fromPage is not null) fromSources = new TextSourceCycle(fromPage, null, false, geometry);
+        }
+
+        if (fromSources is { Regions.Count: > 0 })
+        {
+            rows = fromSources.Regions;
+            geometry = fromSources.Geometry;
+            source = fromPage is not null ? "BrowserDom" : fromSources.Source?.ToString() ?? "TextSource";
+            _redactCycleText = fromSources.Source == TextSourceType.Clipboard;
+        }
+        else
+        {
+            cb.OnUx?.Invoke(new MacRegionOcrUxEvent("capturing", "กำลังตรวจจับข้อความ..."));
+            string? skipIfDigest = _forceRescan ? null : _lastDigest;
+            _forceRescan = false;
+            NativeCaptureOcrResult result;
+            try
+            {
+                result = CaptureOcrForTest is { } fake
+                    ? await fake(request, NextOcrOptions(), skipIfDigest, ct).ConfigureAwait(false)
+                    : await MacHelper.Shared.CaptureOcrAsync(request, NextOcrOptions(), skipIfDigest, ct).ConfigureAwait(false);
+            }
+            catch (MacHelperException ex) when (ex.Code == "screen-recording-denied")
+            {
+                cb.OnPermissionDenied?.Invoke("จับภาพหน้าจอไม่ได้ — ยังไม่ได้รับสิทธิ์ Screen Recording");
+                return false;
+            }
+            catch (MacHelperException ex) when (ex.Code == "window-not-found")
+            {
+                // The owner decides: a window that is only minimised or on another Space keeps the run waiting.
+                return !(cb.OnTargetLost?.Invoke(ex.Message) ?? true);
+            }
+            catch (MacHelperException ex)
+            {
+                _log($"[mac-capture] cycle={_cycleCounter} capture failed code={ex.Code}: {ex.Message}");
+                cb.OnUx?.Invoke(new MacRegionOcrUxEvent("error", "จับภาพไม่สำเร็จ: " + ex.Message));
+                cb.OnStatus("จับภาพไม่สำเร็จ: " + ex.Message);
+                // Without a helper there is nothing to retry.
+                return ex.Code != "helper-missing";
+            }
+
+            if (result.Unchanged)
+            {
+                // Same frame as last time: nothing new to read. Every MaxIdleSkips skips force a rescan.
+                if (++_consecutiveIdleSkips >= MaxIdleSkips)
+                {
+                    _consecutiveIdleSkips = 0;
+                    _forceRescan = true;
+                }
+                cb.OnNoNewText?.Invoke();
+                return true;
+            }
+            _consecutiveIdleSkips = 0;
+            _lastDigest = result.Digest;
+            NativeCaptureResult capture = result.Capture ?? throw new InvalidOperationException("capture answer without an image");
+            geometry = new CaptureCycleGeometry(
+                new Rect(capture.Source.X, capture.Source.Y, capture.Source.Width, capture.Source.Height),
+                capture.Scale <= 0 ? 1d : capture.Scale, capture.Width, capture.Height);
+            capMs = (long)capture.CaptureMs;
+            ocrMs = (long)(result.Ocr?.Ms ?? 0);
+            rows = ToOcrRegions(result.Ocr);
+            if (rows.Count > 1) rows = _merger.MergeIntoLines(rows);
+            rows = await CorrectWithAppTextAsync(input, request, category, geometry, rows, ct).ConfigureAwait(false);
+            source = _appTextSuppliedCycle ? "AppText" : "OCR";
+            SaveCycleFiles(input, capture, geometry, rows);
+        }
+        if (fromSources is { Regions.Count: > 0 }) SaveCycleFiles(input, null, geometry, rows);
+
+        int raw = rows.Count;
+        rows = rows.Where(row => !LooksLikeOwnOverlayContamination(row.Text) && !LooksLikeGarbledLatinOcr(row.Text)).ToList();
+        int prefiltered = rows.Count;
+        if (selectedActive && !manga && MergeSelectedRegionRowsToParagraph(rows) is { } paragraph) rows = [paragraph];
+
+        var detectWatch = Stopwatch.StartNew();
+        var langByText = new Dictionary<string, LanguageDetectionResult>(StringComparer.Ordinal);
+        var langCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        var skippedRows = new List<TranslatedOcrRegion>();
+        var passed = new List<(OcrTextRegion Region, string DedupKey, string Normalized)>();
+        foreach (var (region, normalized) in FilterAndNormalize(rows))
+        {
+            LanguageDetectionResult lang = await LanguageDetector.DetectAsync(normalized, ct).ConfigureAwait(false);
+            string text = lang.LanguageCode == "en" ? CorrectEnglish(normalized) : normalized;
+            langByText[text] = lang;
+            string code = lang.LanguageCode ?? "und";
+            langCounts[code] = langCounts.GetValueOrDefault(code) + 1;
+            var bridged = new OcrTextRegion
+            {
+                Text = text, X = region.X, Y = region.Y, Width = region.Width, Height = region.Height,
+                Confidence = region.Confidence, MaxLineConfidence = region.MaxLineConfidence,
+            };
+            OcrCandidateDecision decision = _classifier.Decide(bridged, lang);
+            var candidate = _candidateFilter.BuildFromExisting(region, lang, decision, styleId, targetLang);
+            if (!candidate.IsAccepted || (lang.IsTargetThai && targetLang == "th"))
+            {
+                skippedRows.Add(BuildSkippedDebugRow(region, decision, styleId));
+                if (input.VerboseSkippedProvider?.Invoke() == true)
+                    _log($"[mac-capture] cycle={_cycleCounter} skipped reason={decision.Reason} text=\"{Snip(region.Text)}\"");
+                continue;
+            }
+            passed.Add((region, candidate.CacheKey.Key, text));
+        }
+        long detectMs = detectWatch.ElapsedMilliseconds;
+
+        // A whole-window watch translates only rows seen in more than one frame; a chosen region,
+        // a text source and a one-shot capture translate what they read at once.
+        var stable = passed;
+        if (!selectedActive && !OneShotMode && source == "OCR")
+        {
+            _stability.RecordFrame(passed.Select(p => (p.Normalized, p.Region.X, p.Region.Y)));
+            stable = passed.Where(p => _stability.IsStable(p.Normalized, p.Region.X, p.Region.Y)).ToList();
+        }
+
+        if (stable.Count == 0)
+        {
+            string code = raw == 0 ? "no_text" : "filtered_out";
+            cb.OnUx?.Invoke(new MacRegionOcrUxEvent(code, raw == 0 ? "ไม่พบข้อความในกรอบ" : "ไม่มีข้อความที่ต้องแปล",
+                raw, prefiltered, passed.Count, 0, 0));
+            if (skippedRows.Count > 0) cb.OnPostTranslate?.Invoke(skippedRows);
+            cb.OnNoNewText?.Invoke();
+            LogPerf(perf, source, capMs, ocrMs, detectMs, 0, raw, 0, langCounts);
+            return true;
+        }
+
+        if (pathMode == "game_selected_ocr" && EvaluateRegionOcrCloudVisionHint(stable) is { Active: true } hint)
+        {
+            _log($"[mac-capture] cloud-vision hint reason={hint.Reason} avg={hint.AvgConfidence:F2} max={hint.MaxConfidence:F2}");
+            cb.OnUx?.Invoke(new MacRegionOcrUxEvent("recommend_cloud_vision", RegionOcrCloudVisionHintMessage,
+                raw, prefiltered, passed.Count, stable.Count, 0));
+        }
+        string? contextHint = null;
+        if (manga)
+        {
+            stable = GroupMangaBubbles(stable, langByText, styleId, targetLang);
+            contextHint = MangaBubbleContextHint;
+        }
+
+        cb.OnUx?.Invoke(new MacRegionOcrUxEvent("translating", $"กำลังแปล {stable.Count} ข้อความ...",
+            raw, prefiltered, passed.Count, stable.Count, 0));
+        cb.OnQueue?.Invoke(stable.Count);
+        var apiWatch = Stopwatch.StartNew();
+        BatchOutcome outcome = await TranslateBatchAsync(stable, prev, styleId, targetLang, profile, langByText,
+            category, cb, ct, contextHint).ConfigureAwait(false);
+        long apiMs = apiWatch.ElapsedMilliseconds;
+        cb.OnQueue?.Invoke(0);
+        foreach (var (key, value) in outcome.NewPrev) prev[key] = value;
+        if (outcome.CloudSent > 0) cb.OnCloudCall?.Invoke();
+        cb.OnPostTranslate?.Invoke([.. outcome.Debug, .. skippedRows]);
+        cb.OnRegions(outcome.Overlay, geometry);
+        _lastTranslatedCount = outcome.Overlay.Count;
+
+        string signature = string.Join("\u0001", outcome.Overlay.Select(o => o.TranslatedText));
+        if (signature != _lastSignature)
+        {
+            _lastSignature = signature;
+            _log($"[mac-capture] cycle={_cycleCounter} overlay items={outcome.Overlay.Count} local={outcome.LocalHits} cloud={outcome.CloudSent}");
+        }
+        if (outcome.CreditGate is { } gate)
+        {
+            cb.OnCreditGate?.Invoke(gate);
+            return false;
+        }
+        if (outcome.CapMessage is { } cap && _capUxShownFor != cap)
+        {
+            _capUxShownFor = cap;
+            cb.OnUx?.Invoke(new MacRegionOcrUxEvent("char_cap", cap, raw, prefiltered, passed.Count, stable.Count, outcome.Overlay.Count));
+        }
+
+        long roundMs = perf.ElapsedMilliseconds;
+        if (pathMode == "game_selected_ocr" && roundMs >= SlowRoundThresholdMs)
+        {
+            cb.OnUx?.Invoke(new MacRegionOcrUxEvent("recommend_cloud_vision_slow",
+                $"รอบแปลใช้เวลานาน ({roundMs / 1000.0:0.0} วินาที) — ลองเปลี่ยนไปใช้ Cloud Vision เพื่อความเร็วที่ดีขึ้น",
+                raw, prefiltered, passed.Count, stable.Count, outcome.Overlay.Count));
+        }
+        else if (outcome.Overlay.Count > 0)
+        {
+            cb.OnUx?.Invoke(new MacRegionOcrUxEvent("success", $"แปลสำเร็จ {outcome.Overlay.Count} ข้อความ",
+                raw, prefiltered, passed.Count, stable.Count, outcome.Overlay.Count));
+        }
+        cb.OnStatus($"แปลแล้ว {outcome.Overlay.Count} ข้อความ");
+        LogPerf(perf, source, capMs, ocrMs, detectMs, apiMs, raw, stable.Count, langCounts);
+        return true;
+    }
+
+    /// <summary>English OCR repairs: real-word correction, then the technical lexicon.</summary>
+    private string CorrectEnglish(string text)
+    {
+        string corrected = _englishCorrector.Correct(text).OutputText;
+        var lexicon = _lexiconCorrector.TryCorrect(corrected);
+        return lexicon.Corrected && !string.IsNullOrEmpty(lexicon.OutputText) ? lexicon.OutputText : corrected;
+    }
+
+    /// <summary>The debug files the run asked for: the capture itself and the cycle's OCR rows.</summary>
+    private void SaveCycleFiles(MacCaptureLoopInputs input, NativeCaptureResult? capture, CaptureCycleGeometry geometry,
+        IReadOnlyList<OcrTextRegion> rows)
+    {
+        string? dir = input.DebugDirectory;
+        if (string.IsNullOrEmpty(dir)) return;
+        bool json = input.SaveOcrJsonProvider?.Invoke() == true || input.SaveDebugFilesProvider?.Invoke() == true;
+        bool image = capture is not null && input.SaveCaptureProvider?.Invoke() == true;
+        if (!json && !image) return;
+        try
+        {
+            Directory.CreateDirectory(dir);
+            if (image) File.Copy(capture!.Path, Path.Combine(dir, "last_capture.png"), overwrite: true);
+            if (json) SaveOcrJson(dir, geometry, rows);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _log("[mac-capture] debug capture save failed: " + ex.Message);
+        }
+    }
+
     private sealed record TextSourceCycle(
         IReadOnlyList<OcrTextRegion> Regions,
         TextSourceType? Source,
