@@ -258,11 +258,11 @@ public sealed class MacVoiceSession : IDisposable
             try
             {
                 _ = await billingSvc.StartAsync(
-                        VoiceSessionSource.Desktop,
+                        liveInterpreter ? VoiceSessionSource.Microphone : VoiceSessionSource.SystemAudio,
                         startTitle,
-                        sourceLanguage: startSourceLang,
-                        modelSource: startSource,
-                        targetLanguage: targetLang)
+                        sourceLang: startSourceLang,
+                        featureKey: startSource,
+                        targetLang: targetLang)
                     .ConfigureAwait(true);
             }
             catch when (!ReferenceEquals(
@@ -379,9 +379,11 @@ public sealed class MacVoiceSession : IDisposable
             ? new VoiceConnectWatchdog(
                 request.ConnectWatchdogTimeout,
                 request.LostWatchdogTimeout,
-                HasActiveAudioStream: () => watched?.Source is
-                    RealtimeSubtitleController.ActiveSource.Microphone or RealtimeSubtitleController.ActiveSource.SystemAudio,
-                PreSocketTimeout: request.PreSocketWatchdogTimeout)
+                // Withdrawal only applies while captured audio waits on the backend; a live socket
+                // is left to the controller.
+                isCachePlayback: () => watched?.Source is not
+                    (RealtimeSubtitleController.ActiveSource.Microphone or RealtimeSubtitleController.ActiveSource.SystemAudio),
+                preSocketTimeout: request.PreSocketWatchdogTimeout)
             : null;
         var controller = new RealtimeSubtitleController(
             options,
@@ -553,7 +555,7 @@ public sealed class MacVoiceSession : IDisposable
                 var includeMic = request.MeetingIncludeMicrophone
                     ?? MacPermissions.MicrophoneState() == MacPermissionState.Granted;
                 var startedRec = await recorder.StartAsync(wavPath, audio,
-                    includeMic: includeMic).ConfigureAwait(true);
+                    includeMicrophone: includeMic).ConfigureAwait(true);
                 // The session may have been stopped while the recorder was starting.
                 if (!ReferenceEquals(_controller, controller) || !ReferenceEquals(_recorder, recorder))
                 {
