@@ -7,7 +7,9 @@ public sealed record ResendOtpRequest([property: JsonPropertyName("email")] stri
 
 public sealed record ResendOtpResponse(
     [property: JsonPropertyName("ok")] bool? Ok,
-    [property: JsonPropertyName("message")] string? Message);
+    [property: JsonPropertyName("message")] string? Message,
+    [property: JsonPropertyName("maskedEmail")] string? MaskedEmail = null,
+    [property: JsonPropertyName("retryAfterSeconds")] int? RetryAfterSeconds = null);
 
 
 /// <summary>

@@ -472,7 +472,7 @@ public sealed partial class LoginWindow : Window
 
         try
         {
-            var result = await _host.Session.ResendVerificationAsync(_pendingVerify.Email);
+            var result = await _host.Session.ResendOtpAsync(_pendingVerify.Email);
             // An empty masked email from the resend response keeps the previous mask, so the label
             // never goes blank.
             _pendingVerify.MaskedEmail = result.MaskedEmail is { Length: > 0 }

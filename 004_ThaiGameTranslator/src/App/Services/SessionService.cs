@@ -243,7 +243,7 @@ public sealed class RegisterResult
 {
     public bool RequiresEmailVerification { get; init; }
     public string Email { get; init; } = string.Empty;
-    public string MaskedEmail { get; init; } = string.Empty;
+    public string MaskedEmail { get; set; } = string.Empty;
     public int VerificationExpiresInSeconds { get; init; } = 600;
     public int ResendCooldownSeconds { get; init; } = 60;
     public string Message { get; init; } = string.Empty;

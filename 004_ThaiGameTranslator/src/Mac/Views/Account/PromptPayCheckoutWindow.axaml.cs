@@ -61,6 +61,33 @@ public sealed partial class PromptPayCheckoutWindow : Window
         InitializeComponent();
     }
 
+    public PromptPayCheckoutWindow(MacAccountService account, CheckoutResponse checkout, string label) : this()
+    {
+        _account = account;
+        _billing = account.Billing;
+        _logger = account.Host.Logger;
+        _orderId = checkout.OrderId;
+        _chargeId = checkout.PaymentId;
+        _testMode = checkout.TestMode ?? false;
+        _isAdminOrCeo = account.IsAdminOrCeo;
+        PackageNameText.Text = label;
+        // The amount arrives in satang.
+        AmountText.Text = $"฿{checkout.Amount / 100m:N2}";
+        ConfigureTestModeUi();
+        Opened += async (_, _) =>
+        {
+            _ = LoadQrAsync();
+            await StartPollingAsync();
+        };
+        Closed += (_, _) =>
+        {
+            _closed = true;
+            _pollCts?.Cancel();
+            _qrCts?.Cancel();
+            _qrBitmap?.Dispose();
+        };
+    }
+
     private void ConfigureTestModeUi()
     {
         if (!_testMode)
@@ -249,7 +276,11 @@ public sealed partial class PromptPayCheckoutWindow : Window
             // Non-terminal statuses such as pending fall through the switch to here.
             if (_pollTick % ReconcileEveryTicks == 0)
             {
-                await _billing.TryReconcileAsync(ct);
+                try { await _billing.RefreshOrderAsync(_orderId, ct); }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger?.Warn($"[mac-account] promptpay reconcile failed orderId={_orderId}: {ex.Message}");
+                }
             }
 
             await DelayAsync(PollIntervalMs, ct);

@@ -24,6 +24,12 @@ public sealed partial class RedeemCodeWindow : Window
         InitializeComponent();
     }
 
+    public RedeemCodeWindow(MacAccountService account) : this()
+    {
+        _account = account;
+        Opened += (_, _) => CodeInputBox.Focus();
+    }
+
     private void CodeInputBox_KeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)

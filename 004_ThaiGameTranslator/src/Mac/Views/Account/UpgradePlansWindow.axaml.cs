@@ -47,6 +47,22 @@ public sealed partial class UpgradePlansWindow : Window
         InitializeComponent();
     }
 
+    /// <param name="tab">"monthly", "yearly" or "addons"; anything else opens on monthly.</param>
+    /// <param name="highlightVideoLicense">Marks the video-licence row (video export blocked).</param>
+    public UpgradePlansWindow(MacAccountService account, string tab, bool highlightVideoLicense) : this()
+    {
+        _account = account;
+        _isCeo = account.IsCeo;
+        _highlightVideoLicense = highlightVideoLicense;
+        _planSnapshot = account.Plan.PlanId ?? "-";
+        _cycle = tab is "yearly" or "addons" ? tab : "monthly";
+        CeoNoteText.IsVisible = _isCeo;
+        UpdateCycleToggleVisuals();
+        RefreshVideoLicenseRow();
+        Opened += OnOpened;
+        KeyDown += OnKeyDown;
+    }
+
     private async void OnOpened(object? sender, EventArgs e)
     {
         await LoadAllAsync();

@@ -242,9 +242,9 @@ namespace ThaiGameTranslator.Mac.Views.Shell
             var outcome = await MacSessionRestore.RunAsync(
                 _ctx.Host, MacStartupCoordinator.SessionRestoreTimeout,
                 msg => _ctx.Host.Logger.Info(msg));
-            // Dead sessions and network errors share one prompt; choosing another account falls
+            // API errors and timeouts share one prompt; choosing another account falls
             // through to the login window below.
-            if (outcome is SessionRestoreOutcome.DeadSession or SessionRestoreOutcome.NetworkError)
+            if (outcome is SessionRestoreOutcome.ApiError or SessionRestoreOutcome.ApiTimeout)
             {
                 bool switchAccount = await _ctx.Shell.ConfirmAsync(
                     "เชื่อมต่อเซิร์ฟเวอร์ไม่ได้", "ไม่สามารถเชื่อมต่อเซิร์ฟเวอร์ได้ในขณะนี้\n\nลองใหม่ภายหลัง หรือเข้าสู่ระบบด้วยบัญชีอื่น",
