@@ -46,9 +46,9 @@ public static class MacModalDialog
     /// and <c>null</c> is a neutral cancel.
     /// </summary>
     public static Task<bool?> ChooseAsync(Window? owner, string title, string text,
-                                          string confirmLabel, string altLabel,
-                                          string cancelLabel = "ยกเลิก", bool danger = false)
-        => AskAsync(owner, title, text, confirmLabel, cancelLabel, altLabel, danger);
+                                          string primary, string secondary,
+                                          string cancel = "ยกเลิก", bool danger = false)
+        => AskAsync(owner, title, text, primary, cancel, secondary, danger);
 
     /// <summary>The four ways a panel can be left — so a caller can tell <i>Esc</i> apart from the
     /// neutral cancel button. <see cref="ChooseAsync"/> keeps its three-way <c>bool?</c> contract.</summary>
