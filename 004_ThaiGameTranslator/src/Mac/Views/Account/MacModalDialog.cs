@@ -37,9 +37,9 @@ public static class MacModalDialog
 
     /// <summary>Confirm-style — primary action proceeds with <c>true</c>, the secondary with <c>false</c>.</summary>
     public static async Task<bool> ConfirmAsync(Window? owner, string title, string text,
-                                                string confirmLabel = "ตกลง", string cancelLabel = "ยกเลิก",
+                                                string confirmText = "ตกลง", string cancelText = "ยกเลิก",
                                                 bool danger = false)
-        => await AskAsync(owner, title, text, confirmLabel, cancelLabel: cancelLabel, altLabel: null, danger) == true;
+        => await AskAsync(owner, title, text, confirmText, cancelLabel: cancelText, altLabel: null, danger) == true;
 
     /// <summary>
     /// Three-way choice — the primary proceeds with <c>true</c>, the alternative with <c>false</c>,
