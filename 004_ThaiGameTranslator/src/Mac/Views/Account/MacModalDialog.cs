@@ -37,18 +37,18 @@ public static class MacModalDialog
 
     /// <summary>Confirm-style — primary action proceeds with <c>true</c>, the secondary with <c>false</c>.</summary>
     public static async Task<bool> ConfirmAsync(Window? owner, string title, string text,
-                                                string confirmLabel = "ตกลง", string cancelLabel = "ยกเลิก",
+                                                string confirmText = "ตกลง", string cancelText = "ยกเลิก",
                                                 bool danger = false)
-        => await AskAsync(owner, title, text, confirmLabel, cancelLabel: cancelLabel, altLabel: null, danger) == true;
+        => await AskAsync(owner, title, text, confirmText, cancelLabel: cancelText, altLabel: null, danger) == true;
 
     /// <summary>
     /// Three-way choice — the primary proceeds with <c>true</c>, the alternative with <c>false</c>,
     /// and <c>null</c> is a neutral cancel.
     /// </summary>
     public static Task<bool?> ChooseAsync(Window? owner, string title, string text,
-                                          string confirmLabel, string altLabel,
-                                          string cancelLabel = "ยกเลิก", bool danger = false)
-        => AskAsync(owner, title, text, confirmLabel, cancelLabel, altLabel, danger);
+                                          string primary, string secondary,
+                                          string cancel = "ยกเลิก", bool danger = false)
+        => AskAsync(owner, title, text, primary, cancel, secondary, danger);
 
     /// <summary>The four ways a panel can be left — so a caller can tell <i>Esc</i> apart from the
     /// neutral cancel button. <see cref="ChooseAsync"/> keeps its three-way <c>bool?</c> contract.</summary>
