@@ -84,7 +84,7 @@ public sealed class CoreSupportEntry : ISupportEntry
         ];
         // Tuples are compared by raw string, so even changes to case or punctuation count as
         // clobbering.
-        var clobbered = cleanRows.Select(t => (t, Out: corrector.Correct(t, artConfidence: 0.80).OutputText))
+        var clobbered = cleanRows.Select(t => (t, Out: corrector.Correct(t, threshold: 0.80).OutputText))
             .Where(p => p.Item1 != p.Item2).ToList();
         check("ocr-real-words-unchanged", clobbered.Count == 0,
             clobbered.Count == 0 ? $"{cleanRows.Length} clean rows kept as read"
@@ -101,7 +101,7 @@ public sealed class CoreSupportEntry : ISupportEntry
             ("liqdok", "liquor"),
             ("Y0U", "YOU"), ("N0W", "NOW"), ("TNE KING", "THE KING")
         ];
-        var unrepaired = ocrRows.Select(r => (r.Bad, r.Good, Out: corrector.Correct(r.Bad, artConfidence: 0.80).OutputText))
+        var unrepaired = ocrRows.Select(r => (r.Bad, r.Good, Out: corrector.Correct(r.Bad, threshold: 0.80).OutputText))
             .Where(r => r.Out != r.Good).ToList();
         check("ocr-nonwords-still-fixed", unrepaired.Count == 0,
             unrepaired.Count == 0 ? $"{ocrRows.Length} OCR non-words repaired"
@@ -153,7 +153,7 @@ public sealed class CoreSupportEntry : ISupportEntry
 
             // --- transcript body and footer times ------------------------------------------
             var seg = new VoiceCommittedSegment(when, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(6),
-                "en", "th", "hello", "สวัสดี", Translated: true, "soniox");
+                "en", "th", "hello", "สวัสดี", IsFinal: true, "soniox");
             string block = VoiceTranscriptWriter.Format.CommittedSegmentBlock(seg, when);
             string footer = VoiceTranscriptWriter.Format.Footer(when.AddMinutes(3));
             check("date-transcript-times",
@@ -166,8 +166,8 @@ public sealed class CoreSupportEntry : ISupportEntry
             Directory.CreateDirectory(outDir);
             var doc = new DocScanResult { SourceFile = Path.Combine(outDir, "book.txt"), Format = "txt" };
             doc.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = "สวัสดี" });
-            string epub = DocumentOutputWriter.Write(doc, burnIntoCopy: true, savedFontScale: 0m,
-                inputDir: outDir, outputChoice: DocOutputFormat.AllDocEpub, thMode: "th").TextFilePath;
+            string epub = DocumentOutputWriter.Write(doc, translated: true, totalCreditsUsed: 0m,
+                outputDirectory: outDir, format: DocOutputFormat.Epub, targetLangCode: "th").TextFilePath;
             using var zip = ZipFile.OpenRead(epub);
             using var reader = new StreamReader(zip.GetEntry("OEBPS/package.opf")!.Open());
             string opf = reader.ReadToEnd();
@@ -226,26 +226,26 @@ public sealed class CoreSupportEntry : ISupportEntry
 
         (string Name, string Src, bool Remove, VideoBackgroundMode Bg, bool ShortenOriginalAudio)[] cases =
         [
-            ("burn-short-audio-keeps-video", "short-audio", false, VideoBackgroundMode.None, false),
-            ("burn-short-audio-audio-filter", "short-audio", false, VideoBackgroundMode.None, true),
-            ("burn-removebg-black-audio-filter-ends", "short-audio", true, VideoBackgroundMode.FabricateBlack, true),
-            ("burn-removebg-black-plain-audio", "short-audio", true, VideoBackgroundMode.FabricateBlack, false),
-            ("burn-removebg-white-no-audio-ends", "no-audio", true, VideoBackgroundMode.FabricateWhite, false),
-            ("burn-no-audio-clip", "no-audio", false, VideoBackgroundMode.None, false),
-            ("burn-long-audio-stops-at-video", "long-audio", false, VideoBackgroundMode.None, false),
-            ("burn-removebg-black-long-audio", "long-audio", true, VideoBackgroundMode.FabricateBlack, false),
+            ("burn-short-audio-keeps-video", "short-audio", false, VideoBackgroundMode.Keep, false),
+            ("burn-short-audio-audio-filter", "short-audio", false, VideoBackgroundMode.Keep, true),
+            ("burn-removebg-black-audio-filter-ends", "short-audio", true, VideoBackgroundMode.Black, true),
+            ("burn-removebg-black-plain-audio", "short-audio", true, VideoBackgroundMode.Black, false),
+            ("burn-removebg-white-no-audio-ends", "no-audio", true, VideoBackgroundMode.White, false),
+            ("burn-no-audio-clip", "no-audio", false, VideoBackgroundMode.Keep, false),
+            ("burn-long-audio-stops-at-video", "long-audio", false, VideoBackgroundMode.Keep, false),
+            ("burn-removebg-black-long-audio", "long-audio", true, VideoBackgroundMode.Black, false),
         ];
         // One dip of the original audio to half volume, from 1 s to 3 s.
         var region = new List<AudioRegion> { new() { StartSec = 1.0, EndSec = 3.0, Volume = 0.5 } };
 
         foreach ((string name, string src, bool remove, VideoBackgroundMode bg, bool shortenOriginal) in cases)
         {
-            VideoSourceInfo info = await FfmpegTool.ProbeAsync(tools, M($"{src}.mp4"));
+            VideoSourceInfo info = await FfmpegTool.ProbeAsync(tools, M($"{src}.mp4"), CancellationToken.None);
             string output = M($"{name}.mp4");
             var request = new BurnRequest
             {
                 SourcePath = M($"{src}.mp4"), AssPath = "", OutputPath = output, Source = info,
-                Spec = new VideoExportSpec { OutputPath = output, Quality = ExportQuality.Fast },
+                Spec = new VideoExportSpec { OutputPath = output, Quality = ExportQuality.Sd480 },
                 MaskPath = remove ? M($"mask-{src}.mkv") : null, Background = bg, TextBehind = true,
                 OriginalAudioRegions = shortenOriginal ? region : new List<AudioRegion>(), Preset = "ultrafast",
             };

@@ -79,7 +79,7 @@ public sealed class DocumentFixesSupportEntry : ISupportEntry
     private static DocScanResult TextScan(string source, IEnumerable<string> paragraphs)
     {
         var scan = new DocScanResult { SourceFile = source, Format = "txt" };
-        foreach (var p in paragraphs) scan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Paragraph, Text = p });
+        foreach (var p in paragraphs) scan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = p });
         return scan;
     }
 
@@ -309,13 +309,13 @@ public sealed class DocumentFixesSupportEntry : ISupportEntry
         // All-zero boxes from the service must be dropped, leaving the text with no regions rather
         // than regions of size zero.
         fake.ZeroBoxes = true;
-        var (text, regions) = await scanner.CloudOcrAsync(Picture(), "en", DocReadingMode.Auto);
+        var (text, regions) = await scanner.CloudOcrAsync(Picture(), "en", DocReadingMode.Document);
         Check("cloud-ocr-zero-boxes", regions.Count == 0 && text.Contains("ManagementStationSoftware") &&
             text.Contains("Second line"),
             $"boxes={regions.Count} text=\"{text.Replace('\n', '|')}\" (backend answered x=y=w=h=0)");
 
         fake.ZeroBoxes = false;
-        var (text2, regions2) = await scanner.CloudOcrAsync(Picture(), "en", DocReadingMode.Auto);
+        var (text2, regions2) = await scanner.CloudOcrAsync(Picture(), "en", DocReadingMode.Document);
         Check("cloud-ocr-real-boxes", regions2.Count > 0 && regions2.All(b => b.Width > 0 && b.Height > 0),
             $"boxes={regions2.Count} [{string.Join(" ", regions2.Select(b => $"{b.X},{b.Y},{b.Width}x{b.Height}"))}] text=\"{text2.Replace('\n', '|')}\"");
 
@@ -360,7 +360,7 @@ public sealed class DocumentFixesSupportEntry : ISupportEntry
         {
             UncertainTargets = { (picture, b) }
         };
-        var (billed, empty) = await scanner.DeepRescanAsync(scan, "en", DocReadingMode.Auto,
+        var (billed, empty) = await scanner.DeepRescanAsync(scan, "en", DocReadingMode.Document,
             CancellationToken.None);
         // After the rescan the read text must be the only translation unit, so the text that was
         // paid for is the text that gets translated.
@@ -379,7 +379,7 @@ public sealed class DocumentFixesSupportEntry : ISupportEntry
         fake.FailComplete = true;
         var bubble = new DocOcrRegion { X = 10, Y = 10, Width = 120, Height = 24, SourceText = "Speech bubble" };
         var scan = new DocScanResult { SourceFile = Path.Combine(dir, "mixed.docx"), Format = "docx" };
-        scan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Paragraph, Text = "First paragraph of the source." });
+        scan.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = "First paragraph of the source." });
         scan.Blocks.Add(new DocBlock
         {
             Kind = DocBlockKind.Table,

@@ -95,10 +95,10 @@ public sealed class DocumentScanSupportEntry : ISupportEntry
             var yes = HasFlag(args, "--yes");
             var readingMode = ISupportEntry.ValueAfter(args, "--kind") switch
             {
-                "manga" => DocReadingMode.Manga,
-                "webtoon" => DocReadingMode.Webtoon,
-                "comic" => DocReadingMode.Comic,
-                _ => DocReadingMode.Normal
+                "manga" => DocReadingMode.MangaRtl,
+                "webtoon" => DocReadingMode.WebtoonTtb,
+                "comic" => DocReadingMode.ComicLtr,
+                _ => DocReadingMode.Document
             };
             var cloud = HasFlag(args, "--cloud");
             var deepRescan = HasFlag(args, "--deep-rescan");
@@ -202,7 +202,7 @@ public sealed class DocumentScanSupportEntry : ISupportEntry
             // show for this scan with a zero quote (units/minimum; balance unknown
             // offline → balance row omitted) — the internal preview of the dialog
             // before anything is billed.
-            foreach (var srow in DocTexts.SummaryRows(scan, 0m, null))
+            foreach (var srow in DocTexts.SummaryRows(scan, 0m, null, null))
                 Log($"confirm-row| {srow.Label} = {srow.Value} ({srow.Kind})");
 
             // Deep-pass CLI probe for Manga/Webtoon without the UI: rescan every
@@ -255,7 +255,7 @@ public sealed class DocumentScanSupportEntry : ISupportEntry
                     m => Log(m));
                 Log($"overlay-test painted={painted} noto={MacDocFonts.NotoAvailable}");
                 var artifact = DocumentOutput.Write(scan, true, 0m,
-                    probeFormat == DocOutputFormat.Native ? DocOutputFormat.PackagePdf : probeFormat,
+                    probeFormat == DocOutputFormat.Auto ? DocOutputFormat.Pdf : probeFormat,
                     probeFont ?? "Noto Sans Thai", "th", m => Log(m), m => Log(m));
                 Log($"overlay-test wrote {artifact.TextFilePath} extra={artifact.ImagesWritten}");
                 return failures;

@@ -60,7 +60,7 @@ public sealed class DocumentSupportEntry : ISupportEntry
                 try
                 {
                     // A fresh scanner per file keeps one file's state from carrying into the next.
-                    var scanner = new DocumentScanner(log: log.Info);
+                    var scanner = new DocumentScanner(host.ApiClient, log.Info);
                     var r = await scanner.ScanFileAsync(job.Path, settings, CancellationToken.None);
                     // A null result means the file could not be read; it is logged and left out of
                     // the merge set.
@@ -74,8 +74,8 @@ public sealed class DocumentSupportEntry : ISupportEntry
                     var units = DocumentTranslationUnits.Collect(r, 7000);
                     // Writes untranslated output with zero credits, so no translation service is
                     // called during the test.
-                    var outc = DocumentOutput.Write(r, translate: false,
-                        credits: 0m, format: default, outDir: null);
+                    var outc = DocumentOutput.Write(r, translated: false,
+                        totalCreditsUsed: 0m, format: default, fontFamily: null);
                     log.Info($"[document] {job.FileName}: format={r.Format} pages={r.PageCount} " +
                              $"blocks={r.Blocks.Count} ocrPages={r.ImagePagesOcred} " +
                              $"regions={r.Blocks.Sum(b => b.OcrRegions?.Count ?? 0)} " +
@@ -95,10 +95,10 @@ public sealed class DocumentSupportEntry : ISupportEntry
             // รวมรายงาน ≥2 ไฟล์ แล้วเขียนออกทุกรูปแบบผลลัพธ์
             if (Directory.Exists(target!) && parts.Count >= 2)
             {
-                foreach (var fmt in new[] { DocOutputFormat.PlainText, DocOutputFormat.WordDocx,
-                                            DocOutputFormat.EpubLayout, DocOutputFormat.PdfSource,
-                                            DocOutputFormat.PdfFixed,
-                                            DocOutputFormat.PowerPoint, DocOutputFormat.Pages, DocOutputFormat.Markdown })
+                foreach (var fmt in new[] { DocOutputFormat.Txt, DocOutputFormat.Docx,
+                                            DocOutputFormat.Epub, DocOutputFormat.Pdf,
+                                            DocOutputFormat.Rtf,
+                                            DocOutputFormat.Jpg, DocOutputFormat.Svg, DocOutputFormat.Md })
                 {
                     try
                     {
@@ -107,7 +107,7 @@ public sealed class DocumentSupportEntry : ISupportEntry
                         // The merged result gets a placeholder path in a shared temp folder, so
                         // output for each format lands there and not next to the source files.
                         var o = DocumentOutput.Write(MacDocumentService.Merge(parts, Path.Combine(mtmp, "merged.x")),
-                            translate: false, credits: 0m, format: fmt, outDir: null);
+                            translated: false, totalCreditsUsed: 0m, format: fmt, fontFamily: null);
                         // A writer that produces no file is reported as 0 bytes instead of
                         // throwing.
                         var sz = File.Exists(o.TextFilePath) ? new FileInfo(o.TextFilePath).Length : 0;
