@@ -47,7 +47,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
 
     private void RefreshFixCard()
     {
-        (ScreenReaderCapabilityResult r, bool offerThaiVoice) = Controller().CapabilityDetail(recheck: false);
+        (ScreenReaderCapabilityResult r, bool offerThaiVoice) = Controller().CapabilityDetail(refresh: false);
         // Steps from the capability check take precedence; Thai-voice install steps show only when
         // there are none and a Thai voice is offered. With no steps at all the card is hidden.
         IReadOnlyList<string> steps = r.FixStepsThai.Count > 0
@@ -257,7 +257,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
                 HintAccentHex = CaptionPickAccent,
                 MinWidth = 8,
                 MinHeight = 8,
-                HideWhileSelecting = _ctx.Owner,
+                HideWhileSelecting = [_ctx.Owner],
                 RestoreHiddenOnSuccess = true,
                 Log = LogInfo,
             });

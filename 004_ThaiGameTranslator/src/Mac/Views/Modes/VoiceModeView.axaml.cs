@@ -296,7 +296,7 @@ public sealed partial class VoiceModeView : UserControl, IModeView, IDisposable
         }
 
         // If the folder cannot be opened, hand the audio path to the alert service instead.
-        await _ctx!.AlertService.OpenPathOrFolderAsync(item.AudioCachePath);
+        await MacFolderOpener.OpenAsync(item.AudioCachePath, _ctx!.Host.Logger.Info);
     }
 
     private async Task OpenArtifactAsync(object? sender, string kind)
@@ -318,7 +318,7 @@ public sealed partial class VoiceModeView : UserControl, IModeView, IDisposable
             _ctx!.Shell.SetStatus("ไม่พบไฟล์ (เซิร์ฟเวอร์อาจกำลังประมวลผล)");
             return;
         }
-        await _ctx.AlertService.OpenPathOrFolderAsync(path);
+        await MacFolderOpener.OpenAsync(path, _ctx.Host.Logger.Info);
     }
 
     private void SetMeetingPostStatus(string text)
