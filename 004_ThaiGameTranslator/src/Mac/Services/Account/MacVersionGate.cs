@@ -91,11 +91,12 @@ namespace ThaiGameTranslator.Mac.Services.Account
                     System.IO.Path.Combine(dir, "version.json"),
                     System.Text.Json.JsonSerializer.Serialize(new
                     {
+                        // Key names as AppVersionInfo reads them.
                         version = host.Version.Version,
-                        build_number = host.Version.BuildNumber,
+                        buildNumber = host.Version.BuildNumber,
                         channel = host.Version.Channel,
                         platform = BackendPlatform,
-                        architecture = CurrentArch,
+                        arch = CurrentArch,
                     }));
                 // The version check reads the identity from this folder, so it reports platform
                 // "mac" and the running arch instead of the host's values.
