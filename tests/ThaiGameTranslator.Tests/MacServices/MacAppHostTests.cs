@@ -3,22 +3,13 @@ using ThaiGameTranslator.Mac.Services;
 
 namespace ThaiGameTranslator.Tests.MacServices;
 
+[Collection(MacDataFolders.Name)]
 public class MacAppHostTests
 {
-    /// <summary>Points the app's data folder (under the user's config folder) at a fresh temp folder.</summary>
-    private static T InTempConfig<T>(Func<string, T> body)
-    {
-        string config = Directory.CreateTempSubdirectory("tgt-host-").FullName;
-        string? before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-        try { return body(config); }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
-    }
-
     [Fact]
     public void Settings_saved_by_one_host_are_loaded_by_the_next()
     {
-        InTempConfig(config =>
+        MacDataFolders.InTemp(config =>
         {
             var first = new MacAppHost();
             Assert.StartsWith(config, first.DataDirectory);
@@ -41,7 +32,7 @@ public class MacAppHostTests
     [Fact]
     public void Unreadable_settings_start_from_defaults_and_the_api_address_comes_from_api_settings()
     {
-        InTempConfig(config =>
+        MacDataFolders.InTemp(config =>
         {
             string data = new MacAppHost().DataDirectory;
             File.WriteAllText(Path.Combine(data, "settings.json"), "{ not json");
