@@ -298,7 +298,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
             row.Children.Add(paragraph);
             if (kind is { } k)
             {
-                var isFree = k == PriceLineKind.FreeTier;
+                var isFree = k == PriceLineKind.Free;
                 var pill = new Border
                 {
                     Background = Brush.Parse(isFree ? "#224CD964" : "#22FF5252"),

@@ -12,7 +12,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
 {
     /// <summary>Which mode controllers expose busy state: each maps a lane tag to the controller
     /// field name plus an optional status property.</summary>
-    internal static readonly (string Tag, string Controller, string? WorkerStatusProperty)[] BusyProbes =
+    internal static readonly (string Lane, string Member, string? Property)[] BusyProbes =
     {
         ("screen-reader", "_controller", "IsWatching"),
         ("document", "_docBusy", null),

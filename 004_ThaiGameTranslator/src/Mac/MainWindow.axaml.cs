@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
 
             // Screen-read actions reach the screen-read view, everything else
             // reaches capture mode, even when another view is the one shown.
-            IModeView srOwner = action is HotkeyAction.ScreenReadTrigger or HotkeyAction.PickForeground
+            IModeView srOwner = action is HotkeyAction.ScreenReadRegion or HotkeyAction.ScreenReadHideFrame
                 ? _screenReaderView
                 : _captureView;
             // Skipping the owner when it is already the active view stops one key press from being

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         if (e.Key != Key.Escape) return;
         // Escape closes only the topmost layer, in order modal, then palette, then drawer. Closing
         // the modal this way does not count as dismissing the hint.
-        if (HintModalHost.IsVisible) { CloseHintModal(notifyDismissed: false); e.Handled = true; }
+        if (HintModalHost.IsVisible) { CloseHintModal(false); e.Handled = true; }
         else if (ShellPaletteHost.IsVisible) { ClosePalette(); e.Handled = true; }
         else if (ShellDrawerHost.IsVisible) { CloseDrawer(); e.Handled = true; }
     }
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
                 break;
             case ShellAlertCenter.CreditGate.Cooldown:
                 _alerts.Show("translate.cooldown", ShellAlertCenter.Severity.Warning,
-                    "ส่งคำขอถี่เกินไป", "เซิร์ฟเวอร์ขอให้รอสักครู่ก่อนแปลต่อ", seconds: 30);
+                    "ส่งคำขอถี่เกินไป", "เซิร์ฟเวอร์ขอให้รอสักครู่ก่อนแปลต่อ", remainingSeconds: 30);
                 break;
             case ShellAlertCenter.CreditGate.ProviderDown:
                 _alerts.Show("translate.provider_down", ShellAlertCenter.Severity.Error,
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
                     _windowState.Save(_host.DataDirectory, _host.Logger.Info);
             }
             if (decision.Open)
-                await ShowPermissionsAsync(autoOpen: true);
+                await ShowPermissionsAsync(autoRequest: true);
             else
                 PermissionsChanged?.Invoke();
         }

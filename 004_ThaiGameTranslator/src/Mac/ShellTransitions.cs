@@ -4,7 +4,7 @@ using Avalonia.Animation.Easings;
 using Avalonia.Controls;
 using Avalonia.Styling;
 
-namespace ThaiGameTranslator.Mac.Views.Shell;
+namespace ThaiGameTranslator.Mac;
 
 /// <summary>The shell's mode-switch entrance.</summary>
 internal static class ShellTransitions
