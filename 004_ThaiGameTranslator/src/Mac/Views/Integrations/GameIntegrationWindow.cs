@@ -63,8 +63,8 @@ public sealed partial class GameIntegrationWindow : Window
         _games = games;
         _hook = hook;
         InitializeComponent();
-        HookHintText.Text = TranslationModeMap.For(TranslationMode.RenPyHookText).HintTextThai;
-        PatchHintText.Text = TranslationModeMap.For(TranslationMode.FilePatch).HintTextThai;
+        HookHintText.Text = TranslationModeMap.For(TranslationMode.HookText).HintTextThai;
+        PatchHintText.Text = TranslationModeMap.For(TranslationMode.GameFilePatch).HintTextThai;
 
         _loading = true;
         OverlayVisibleCheck.IsChecked = ctx.Host.Settings.HookOverlayVisibleEnabled;
@@ -141,7 +141,7 @@ public sealed partial class GameIntegrationWindow : Window
         }
         else
         {
-            GameTitleText.Text = game.DisplayName;
+            GameTitleText.Text = game.Name;
             GameEngineText.Text = game.DescriptionThai;
             GamePathText.Text = game.RenPyGameFolder ?? game.ContentFolder ?? game.Path;
         }
@@ -868,7 +868,7 @@ public sealed partial class GameIntegrationWindow : Window
     {
         if (string.IsNullOrEmpty(path)) return;
         _ctx.Host.Logger.Info("[mac-integrations] game picked path=" + path);
-        await _games.DescribeAsync(path);
+        await _games.DescribeAsync(path, default);
         SetGame(_games.Last);
     }
 
