@@ -60,9 +60,9 @@ public sealed class AccountUiPreviewSupportEntry : ISupportEntry
             "splash" => BuildSplash(host),
             "login" => new LoginWindow(host),
             "verify" => BuildVerify(host),
-            "upgrade" => new UpgradePlansWindow(account, "monthly"),
-            "upgrade-video" => new UpgradePlansWindow(account, "monthly", initialVideoCategory: true),
-            "topup" => new UpgradePlansWindow(account, "addons"),
+            "upgrade" => new UpgradePlansWindow(account, "monthly", false),
+            "upgrade-video" => new UpgradePlansWindow(account, "monthly", highlightVideoLicense: true),
+            "topup" => new UpgradePlansWindow(account, "addons", false),
             "redeem" => new RedeemCodeWindow(account),
             "picker" => new PaymentMethodPickerWindow(account.Billing, "เครดิตเสริม Mini (100 เครดิต)", host.Logger),
             "result-success" => new PaymentResultDialog(NoAutoClose(PaymentResultViewModel.PackageSuccess("Pro"))),
@@ -95,13 +95,13 @@ public sealed class AccountUiPreviewSupportEntry : ISupportEntry
         {
             "api-unavailable" => MacModalDialog.ChooseAsync(splash, "เชื่อมต่อเซิร์ฟเวอร์ไม่ได้",
                 "ไม่สามารถเชื่อมต่อเซิร์ฟเวอร์ได้ในขณะนี้",
-                "ลองอีกครั้ง", "เปิดแอปก่อน (ออฟไลน์)", "ปิดแอป", destructiveSecondary: false),
+                "ลองอีกครั้ง", "เปิดแอปก่อน (ออฟไลน์)", "ปิดแอป"),
             "device-limit" => MacModalDialog.ChooseAsync(splash, "อุปกรณ์ครบสิทธิ์แล้ว",
                 "บัญชีนี้ใช้ครบจำนวนอุปกรณ์แล้ว (3/3)\n\nลองใหม่ = กดหลังออกจากระบบในอุปกรณ์อื่นแล้ว\nออกจากระบบ = เข้าด้วยบัญชีอื่น",
-                "ลองใหม่", "ออกจากระบบ", "ปิดแอป", destructiveSecondary: false),
+                "ลองใหม่", "ออกจากระบบ", "ปิดแอป"),
             "license-offline" => MacModalDialog.ConfirmAsync(splash, "ตรวจสิทธิ์ใช้งานไม่ได้",
                 "เชื่อมต่อเซิร์ฟเวอร์ตรวจสิทธิ์ไม่ได้:\nConnection refused",
-                "ใช้ต่อแบบออฟไลน์", "ปิดแอป", destructiveCancel: false)
+                "ใช้ต่อแบบออฟไลน์", "ปิดแอป")
                 .ContinueWith(t => (bool?)t.Result),
             _ => null
         };
@@ -166,19 +166,19 @@ public sealed class AccountUiPreviewSupportEntry : ISupportEntry
     }
 
     private static Api.Models.VersionCheckResponse FakeUpdate(bool forced) => new(
-        Success: true,
+        Ok: true,
         Platform: "mac",
         Channel: "stable",
         CurrentVersion: "1.5.3",
         LatestVersion: "1.5.4",
-        State: forced ? "force_update_required" : "update_available",
+        Status: forced ? "force_update_required" : "update_available",
         UpdateAvailable: true,
-        ForceUpdateRequired: forced,
-        CanDismiss: !forced,
+        ForceUpdate: forced,
+        CanContinue: !forced,
         DownloadUrl: forced ? null : "https://api.downloads.example:3001/download/desktop/latest?platform=mac",
-        AssetName: "CyvoVik-1.5.4.dmg",
-        AssetSha256: null,
-        AssetSizeBytes: 90_000_000,
+        InstallerFileName: "CyvoVik-1.5.4.dmg",
+        InstallerSha256: null,
+        InstallerSizeBytes: 90_000_000,
         ReleaseNotes: ["แก้ปัญหาเข้าสู่ระบบไม่ได้เมื่อเปิดแอปตอนออฟไลน์", "เพิ่มหน้าต่างอัปเกรดแพ็กเกจบน macOS"],
         Message: "มีอัปเดตใหม่");
 }
