@@ -27,9 +27,10 @@ internal static class MacDocFonts
             // The list is built once and cached, including an empty list after a failure.
             if (_families != null) return _families;
             var names = new List<string>();
-            var pool = MacObjc.objc_autoreleasePoolPush();
+            nint pool = 0;
             try
             {
+                pool = MacObjc.objc_autoreleasePoolPush();
                 MacObjc.TryLoadFramework("AppKit");
                 var fm = MacObjc.Send(MacObjc.objc_getClass("NSFontManager"), MacObjc.Sel("sharedFontManager"));
                 var list = fm == nint.Zero ? nint.Zero : MacObjc.Send(fm, MacObjc.Sel("availableFontFamilies"));
@@ -51,7 +52,7 @@ internal static class MacDocFonts
             }
             finally
             {
-                MacObjc.objc_autoreleasePoolPop(pool);
+                if (pool != 0) MacObjc.objc_autoreleasePoolPop(pool);
             }
 
             // Duplicates that differ only in case are removed, and the result is sorted ignoring
