@@ -396,8 +396,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // array divides by zero.
             return System.Threading.Tasks.Task.FromResult<ThaiGameTranslator.Mac.Services.Native.NativeOcrResult>(new ThaiGameTranslator.Mac.Services.Native.NativeOcrResult((System.Collections.Generic.IReadOnlyList<ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>)System.Linq.Enumerable.ToList<ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>(System.Linq.Enumerable.Select<string, ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>((System.Collections.Generic.IEnumerable<string>)wiki, (System.Func<string, int, ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>)delegate(string line, int index)
             {
-                ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion result = new ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion(line, 1.0, new ThaiGameTranslator.Mac.Services.Native.NativeRect((double)width * 0.02, (double)index * (double)lineHeight + (double)lineHeight * 0.1, (double)width * 0.95, (double)lineHeight * 0.8));
-                result.Line = index;
+                ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion result = new ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion(line, 1.0, new ThaiGameTranslator.Mac.Services.Native.NativeRect((double)width * 0.02, (double)index * (double)lineHeight + (double)lineHeight * 0.1, (double)width * 0.95, (double)lineHeight * 0.8)) { Line = index };
                 return result;
             })), 12.0, "accurate", null, (System.Collections.Generic.IReadOnlyList<string>)new[] { "en-US" }, (System.Collections.Generic.IReadOnlyList<string>)System.Array.Empty<string>(), width, height));
         }
@@ -423,7 +422,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 TranslationMode = mode,
                 SupportsPartialNotice = true,
                 TargetLang = target
-            }).ConfigureAwait(continueOnCapturedContext: false);
+            }, System.Threading.CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
             // The stopwatch is stopped before logging, so the logged seconds and the returned
             // seconds match and don't include the time spent logging.
             stopwatch.Stop();

@@ -26,6 +26,38 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class IntegrationsSupportEntry : ISupportEntry
 {
+    private async System.Threading.Tasks.Task P8RelayCapAsync()
+    {
+        // Stub cloud: each call is recorded and answered with a line naming how much it was sent.
+        var relay = new MacBrowserRelayHandlers(_host, _host.Logger.Info);
+        var sent = new List<string>();
+        relay.TranslateForTest = (_, text, _, _) =>
+        {
+            sent.Add(text);
+            return Task.FromResult((new ThaiGameTranslator.Translate.Services.AiTranslationResult("คำแปล " + text.Length, true, null), MacBrowserRelayHandlers.BoxCache.Miss));
+        };
+        try
+        {
+            // The free tier sends at most its cap; the rest comes back untranslated with a notice.
+            int cap = TranslationModeMap.For(TranslationMode.GeneralFree).CharCap;
+            string text = P8Text("cap");
+            var free = await relay.OcrAsync(P8Req("cap-free", text, "general_free", true), CancellationToken.None);
+            string head = sent.LastOrDefault() ?? "";
+            Check(free.Ok && sent.Count == 1 && head.Length <= cap && free.PartialTranslation
+                  && free.CharLimit == cap && free.UntranslatedCharCount == text.Length - free.TranslatedCharCount
+                  && text.EndsWith(free.UntranslatedText ?? "-", StringComparison.Ordinal)
+                  && free.TranslatedText == "คำแปล " + head.Length && !string.IsNullOrEmpty(free.PartialNotice),
+                "p8.relay-cap-free", $"sourceLen={text.Length} cap={cap} sent={head.Length} translated={free.TranslatedCharCount} untranslated={free.UntranslatedCharCount} notice=\"{Short(free.PartialNotice ?? "")}\"");
+
+            // An extension that can't show the notice gets it as a tail of the translated text.
+            var old = await relay.OcrAsync(P8Req("cap-old", text + " Again.", "general_free", false), CancellationToken.None);
+            Check(old.Ok && old.PartialTranslation && old.TranslatedText.StartsWith("คำแปล ", StringComparison.Ordinal)
+                  && old.TranslatedText.Contains("⚠\uFE0F", StringComparison.Ordinal),
+                "p8.relay-cap-old-extension", $"text=\"{Short(old.TranslatedText)}\"");
+        }
+        finally { relay.TranslateForTest = null; }
+        await P8TargetLangAsync(relay);
+    }
     private async System.Threading.Tasks.Task P8TargetLangAsync(ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers relay)
     {
         var settings = _host.Settings;
@@ -314,7 +346,42 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             return ss == HttpStatusCode.OK && Token.Length > 0;
         }
 
-        public void Dispose() => Http.Dispose();
+        private readonly CancellationTokenSource _stop = new();
+        private Func<FakeExtension, JsonObject, bool>? _onRequest;
+        private Task? _polling;
+
+        /// <summary>
+        /// Answers the bridge's commands: once set, the extension polls and hands each command to
+        /// it; true means the handler answered it.
+        /// </summary>
+        public Func<FakeExtension, JsonObject, bool>? OnRequest
+        {
+            get => _onRequest;
+            set { _onRequest = value; _polling ??= Task.Run(PollAsync); }
+        }
+
+        private async Task PollAsync()
+        {
+            while (!_stop.IsCancellationRequested)
+            {
+                try
+                {
+                    var (status, body) = await SendAsync(HttpMethod.Post, "poll", "{\"type\":\"poll\"}");
+                    if (status == HttpStatusCode.OK && JsonNode.Parse(body) is JsonObject command
+                        && _onRequest?.Invoke(this, command) == true)
+                        continue;
+                }
+                catch when (!_stop.IsCancellationRequested) { }
+                catch { break; }
+                await Task.Delay(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            _stop.Cancel();
+            Http.Dispose();
+        }
     }
     internal static IEnumerable<Window> AllWindows()
     {

@@ -119,7 +119,7 @@ public sealed class ScreenReaderP5SupportEntry : ISupportEntry
         controller.Capture = (rect, outPath, _) =>
         {
             File.Copy(frame, outPath, true);
-            return Task.FromResult(new ScreenReaderFrame(outPath, "static-digest", 600, 120, 1.0, rect));
+            return Task.FromResult(new ScreenReaderFrame(outPath, "static-digest", 600, 120, 1.0, rect, 0));
         };
         // OCR finds nothing, so this step only exercises run state, not translation.
         controller.Ocr = (_, _, _) =>
@@ -127,7 +127,7 @@ public sealed class ScreenReaderP5SupportEntry : ISupportEntry
 
         // Item1 is negated here, so true means not running. The log line negates it back.
         var idle = (!((IModeRunState)view).IsRunning("ScreenReader"), window.LaneRunning("screen-reader"), window.StartStopWouldStop());
-        controller.StartRegionWatch(new NativeRect(100, 100, 600, 120));
+        controller.StartRegionWatch(new NativeRect(100, 100, 600, 120), null);
         // Gives the watch time to start before the running state is sampled.
         await Task.Delay(300);
         var watching = (((IModeRunState)view).IsRunning("ScreenReader"), window.LaneRunning("screen-reader"), window.StartStopWouldStop());
@@ -223,7 +223,7 @@ public sealed class ScreenReaderP5SupportEntry : ISupportEntry
                 // Sizes are locked because the ballots may capture concurrently.
                 lock (captured) captured.Add((w, h));
                 Png(outPath, w, h, colour: true);
-                return Task.FromResult(new ScreenReaderFrame(outPath, "ballot", w, h, 1.0, rect));
+                return Task.FromResult(new ScreenReaderFrame(outPath, "ballot", w, h, 1.0, rect, 0));
             };
             controller.Ocr = (path, _, _) =>
             {

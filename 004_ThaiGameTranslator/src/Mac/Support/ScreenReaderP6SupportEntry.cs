@@ -87,12 +87,12 @@ public sealed class ScreenReaderP6SupportEntry : ISupportEntry
         Task<ScreenReaderFrame> CopyStillFrame(NativeRect rect, string outPath, CancellationToken _)
         {
             File.Copy(still, outPath, true);
-            return Task.FromResult(new ScreenReaderFrame(outPath, "static-digest", 600, 120, 1.0, rect));
+            return Task.FromResult(new ScreenReaderFrame(outPath, "static-digest", 600, 120, 1.0, rect, 0));
         }
         controller.Capture = CopyStillFrame;
         controller.Ocr = (_, _, _) => Task.FromResult<IReadOnlyList<NativeOcrRegion>>(Array.Empty<NativeOcrRegion>());
 
-        controller.StartRegionWatch(new NativeRect(100, 100, 600, 120));
+        controller.StartRegionWatch(new NativeRect(100, 100, 600, 120), null);
         // Long enough for the watch to write at least one poll frame. The check requires polls to
         // be non-empty.
         await Task.Delay(900);

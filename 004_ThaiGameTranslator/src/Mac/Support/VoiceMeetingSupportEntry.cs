@@ -44,7 +44,7 @@ public sealed class VoiceMeetingSupportEntry : ISupportEntry
         try
         {
             await system.StartAsync();
-            log.Check("recorder-start", await recorder.StartAsync(wav, system, micGranted: granted) && recorder.IsRecording,
+            log.Check("recorder-start", await recorder.StartAsync(wav, system, includeMicrophone: granted) && recorder.IsRecording,
                 $"mic={recorder.Microphone is not null} (granted={granted}) system={system.IsRunning} path={wav}");
 
             var sw = Stopwatch.StartNew();
@@ -123,7 +123,7 @@ public sealed class VoiceMeetingSupportEntry : ISupportEntry
             // A 7-second recording at 2 s gives 4 segments.
             var expected = (int)Math.Ceiling(total / 2000d);
             var sum = segments.Sum(s => s.DurationMs);
-            var headers = segments.All(s => VoiceSelfTestLog.ReadWavHeader(s.Path).Valid);
+            var headers = segments.All(s => VoiceSelfTestLog.ReadWavHeader(s.Path).Ok);
             // A sum within 2 ms of the total allows for rounding at each segment boundary, and
             // every segment must start at a multiple of 2000 ms.
             log.Check("split", segments.Count == expected && headers && Math.Abs(sum - total) <= 2
@@ -153,7 +153,7 @@ public sealed class VoiceMeetingSupportEntry : ISupportEntry
         string? recovered = null;
         if (signedIn)
         {
-            var store = new MeetingHistoryStore(async (page, limit) => await host.ApiClient.ListMeetingSessionsAsync(page, limit), pageSize: 5, cacheDir: Path.Combine(dir, "_server"));
+            var store = new MeetingHistoryStore(async (page, limit) => await host.ApiClient.ListMeetingSessionsAsync(page, limit), pageSize: 5, cacheRoot: Path.Combine(dir, "_server"));
             await store.RefreshAsync();
             var rows = store.Rows.ToList();
             // A page never holds more rows than the page size, and the total can never be below

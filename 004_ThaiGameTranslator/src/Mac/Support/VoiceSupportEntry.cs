@@ -152,7 +152,7 @@ public sealed class VoiceSupportEntry : ISupportEntry
         {
             Kind = isInterpreterMode
                 ? VoiceSessionKind.LiveInterpreter
-                : (isMeetingMode ? VoiceSessionKind.Meeting : VoiceSessionKind.RealtimeTranslation),
+                : (isMeetingMode ? VoiceSessionKind.MeetingRecord : VoiceSessionKind.Audio),
             TitleHint = "หน้าจอที่กำลังใช้งาน",
             OpenFolderOnStop = false,
             AudioFactory = fileSource is null ? null : () => fileSource,
@@ -393,15 +393,15 @@ public sealed class VoiceSupportEntry : ISupportEntry
                 $"engagements={echoEngagements} micFramesSuppressed={echoSuppressedFrames} (~{echoSuppressedFrames * 50} ms of TTS)");
             if (link is not null)
             {
-                var states = string.Join(",", link.States.Select(st => $"{(st.Ready ? "on" : "off")}:{st.Language}/{st.Name}"));
+                var states = string.Join(",", link.States.Select(st => $"{(st.Enabled ? "on" : "off")}:{st.TargetLanguage}/{st.VoiceGender}"));
                 // The first browser state must be ready with language "en", and the last must be
                 // not ready, which was set at stop.
-                Check("browser-state", link.States.Count >= 2 && link.States[0].Ready && link.States[0].Language == "en" && !link.States[^1].Ready,
+                Check("browser-state", link.States.Count >= 2 && link.States[0].Enabled && link.States[0].TargetLanguage == "en" && !link.States[^1].Enabled,
                     $"states={states}");
                 // Every synthesised interpreter clip is expected to reach the browser exactly
                 // once.
                 Check("browser-audio", link.Clips.Count > 0 && link.Clips.Count == echoSynthesised,
-                    $"clips={link.Clips.Count} synthesised={echoSynthesised} first=\"{link.Clips.FirstOrDefault().Text}\" mime={link.Clips.FirstOrDefault().Mime}");
+                    $"clips={link.Clips.Count} synthesised={echoSynthesised} first=\"{link.Clips.FirstOrDefault().TranslatedText}\" mime={link.Clips.FirstOrDefault().Mime}");
                 // The check passes only if the handler was set while running, the inbound leg
                 // existed, and the handler is null after StopAsync.
                 Check("inbound-handler", whileRunningHandlerSet && inboundLegStarted && link.InboundPcmHandler is null,
