@@ -65,8 +65,9 @@ public class DocumentJobTests : IDisposable
 
     private async Task<(DovellaNorResult Result, DocScanResult Scan, FakeApi Api)> RunAsync(FakeApi api, string docx)
     {
-        var scan = DocxDocumentReader.Read(docx, new DocReadOptions());
-        var job = new DocumentTranslationJob(await api.ClientAsync(), "dev-1", _dir, null);
+        var client = await api.ClientAsync();
+        var scan = (await new DocumentScanner(client, _ => { }).ScanFileAsync(docx, new DocScanSettings()))!;
+        var job = new DocumentTranslationJob(client, "dev-1", _dir, null);
         return (await job.RunAsync(scan, docx, "en", "th", "general"), scan, api);
     }
 
@@ -87,7 +88,7 @@ public class DocumentJobTests : IDisposable
         Assert.Equal(done.GetProperty("sourceTotalChars").GetInt32(), done.GetProperty("translatedChars").GetInt32());
         Assert.False(File.Exists(Path.Combine(_dir, "doc-job-inflight.txt")));
 
-        var outcome = DocumentOutputWriter.Write(scan, true, result.UsedCredits, format: DocOutputFormat.Docx);
+        var outcome = DocumentOutput.Write(scan, true, result.UsedCredits, DocOutputFormat.Docx, null);
         Assert.Equal(Path.Combine(_dir, "letter_th.docx"), outcome.TextFilePath);
         var back = DocxDocumentReader.Read(outcome.TextFilePath, new DocReadOptions());
         Assert.Equal(new[] { "อรุณสวัสดิ์", "ประตูเปิดอยู่", "ขอบคุณ" },
@@ -120,7 +121,7 @@ public class DocumentJobTests : IDisposable
 
         var quiet = Server(Translate);
         var job = new DocumentTranslationJob(await quiet.ClientAsync(), "dev-1", _dir, null) { Confirm = (_, _) => Task.FromResult(false) };
-        var declined = await job.RunAsync(DocxDocumentReader.Read(docx, new DocReadOptions()), docx, "en", "th", "general");
+        var declined = await job.RunAsync(DocumentScanner.ReadTextLikeDocument(docx, new DocReadOptions()), docx, "en", "th", "general");
         Assert.True(declined.Declined);
         Assert.Equal("/api/game-patch/quote-local", quiet.Seen.Single().Path);
     }

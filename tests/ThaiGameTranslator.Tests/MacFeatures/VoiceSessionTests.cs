@@ -1,0 +1,77 @@
+using System.Net.WebSockets;
+using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using ThaiGameTranslator.Mac.Services.Voice;
+using ThaiGameTranslator.Speech.Services;
+
+namespace ThaiGameTranslator.Tests.MacFeatures;
+
+public class VoiceSessionTests(StubHost stub) : IClassFixture<StubHost>
+{
+    /// <summary>The realtime speech socket: ready, then after the first audio frame a filler, two
+    /// fragments of one sentence and the start of another, with their source lines.</summary>
+    private static WebApplication Socket()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var app = builder.Build();
+        app.UseWebSockets();
+        app.Map("/realtime", async (HttpContext ctx) =>
+        {
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            Task Send(string type, string? text = null) =>
+                ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { type, text }), WebSocketMessageType.Text, true, default);
+            await Send("bridge_ready");
+            var buffer = new byte[65536];
+            while ((await ws.ReceiveAsync(buffer, default)).MessageType != WebSocketMessageType.Binary) { }
+            await Send("translation_segment", "อืม");
+            await Send("transcription_segment", "Good morning");
+            await Send("translation_segment", "สวัส");
+            await Send("translation_segment", "ดีตอนเช้า");
+            await Send("transcription_segment", "See you");
+            await Send("translation_segment", "พบกัน");
+            while ((await ws.ReceiveAsync(buffer, default)).MessageType != WebSocketMessageType.Close) { }
+            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default);
+        });
+        return app;
+    }
+
+    [AvaloniaFact]
+    public async Task A_voice_session_bills_on_first_speech_once_and_commits_whole_sentences()
+    {
+        await using var socket = Socket();
+        await socket.StartAsync();
+        var audio = new BrowserInboundAudioFrameSource();
+        stub.Host.Settings.RealtimeSpeech.VadEnabled = false;
+        using var session = new MacVoiceSession(stub.Host, stub.Log.Add);
+        var commits = new List<VoiceCommittedSegment>();
+        VoiceSessionSummary? summary = null;
+        session.SegmentCommitted += (s, _) => commits.Add(s);
+        session.Finished += s => summary = s;
+
+        Assert.True(await session.StartAsync(new VoiceSessionRequest
+        {
+            Kind = VoiceSessionKind.Audio, AudioFactory = () => audio, PersistRunningFlags = false,
+            OpenFolderOnStop = false, SaveTranscriptFileOverride = false,
+            BackendUrlOverride = new Uri(socket.Urls.Single().Replace("http", "ws") + "/realtime"),
+        }));
+        for (var i = 0; i < 200 && commits.Count < 2; i++)
+        {
+            audio.PushFrame(new byte[640], 640);
+            await Task.Delay(50);
+        }
+
+        Assert.Equal(new[] { ("Good morning", "สวัส ดีตอนเช้า"), ("See you", "พบกัน") },
+            commits.Select(c => (c.OriginalText, c.TranslatedText)));
+        Assert.True(session.Billing!.SpeechDetectedSent);
+        Assert.Equal(1, session.Billing.CreditsCharged);
+
+        await session.StopAsync();
+        for (var i = 0; i < 100 && summary is null; i++) await Task.Delay(50);
+        Assert.Equal(1, summary!.BillingStop.CreditsCharged);
+        Assert.True(summary.Diagnostic!.BridgeReady);
+    }
+}
