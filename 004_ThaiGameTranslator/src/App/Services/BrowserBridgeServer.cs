@@ -864,7 +864,7 @@ public sealed class BrowserBridgeServer : IDisposable
         if (listener is null) return;
         while (!ct.IsCancellationRequested && listener.IsListening)
         {
-            System.Net.HttpListenerContext ctx;
+            HttpListenerContext ctx;
             try { ctx = await listener.GetContextAsync().ConfigureAwait(false); }
             catch (ObjectDisposedException) { return; }
             catch (HttpListenerException) { return; }
@@ -873,7 +873,7 @@ public sealed class BrowserBridgeServer : IDisposable
         }
     }
 
-    private async Task HandleAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         try
         {
@@ -1020,7 +1020,7 @@ public sealed class BrowserBridgeServer : IDisposable
         }
     }
 
-    private async Task HandleHelloAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleHelloAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase))
         {
@@ -1049,7 +1049,7 @@ public sealed class BrowserBridgeServer : IDisposable
         await WriteJsonAsync(ctx.Response, body, ct).ConfigureAwait(false);
     }
 
-    private async Task HandlePollAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandlePollAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         PendingCommand? cmd;
         lock (_lock)
@@ -1206,7 +1206,7 @@ public sealed class BrowserBridgeServer : IDisposable
         await WriteJsonAsync(ctx.Response, body, ct).ConfigureAwait(false);
     }
 
-    private async Task HandleResultAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleResultAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         using var reader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding ?? Encoding.UTF8);
         var raw = await reader.ReadToEndAsync(ct).ConfigureAwait(false);
@@ -1442,7 +1442,7 @@ public sealed class BrowserBridgeServer : IDisposable
     /// to resolve the per-source page language summary; the response
     /// carries the resolved code + the selected recognition model.
     /// </summary>
-    private async Task HandlePageLanguageAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandlePageLanguageAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1516,7 +1516,7 @@ public sealed class BrowserBridgeServer : IDisposable
         await WriteJsonAsync(ctx.Response, payload, ct).ConfigureAwait(false);
     }
 
-    private async Task HandleOcrRequestAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleOcrRequestAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1621,7 +1621,7 @@ public sealed class BrowserBridgeServer : IDisposable
     /// Called by the extension to stop the active translation. Runs the
     /// registered StopTranslationHandler and reports whether it ran.
     /// </summary>
-    private async Task HandleStopTranslationAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleStopTranslationAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1670,7 +1670,7 @@ public sealed class BrowserBridgeServer : IDisposable
     /// </summary>
     public Func<CancellationToken, Task<bool>>? StopTranslationHandler { get; set; }
 
-    private async Task HandleExtractMoreNowAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleExtractMoreNowAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1798,7 +1798,7 @@ public sealed class BrowserBridgeServer : IDisposable
         await WriteJsonAsync(ctx.Response, body, ct).ConfigureAwait(false);
     }
 
-    private async Task HandleRefineAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleRefineAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1878,7 +1878,7 @@ public sealed class BrowserBridgeServer : IDisposable
     /// Read-aloud v1. Extension POSTs the source text + optional voice;
     /// desktop runs the configured TTS handler and returns the result.
     /// </summary>
-    private async Task HandleTtsSynthesizeAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleTtsSynthesizeAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1935,13 +1935,13 @@ public sealed class BrowserBridgeServer : IDisposable
         await WriteTtsResultAsync(ctx, result, ct).ConfigureAwait(false);
     }
 
-    private static Task WriteTtsResultAsync(System.Net.HttpListenerContext ctx, BrowserBridgeTtsResult result, CancellationToken ct)
+    private static Task WriteTtsResultAsync(HttpListenerContext ctx, BrowserBridgeTtsResult result, CancellationToken ct)
     {
         var payload = JsonSerializer.Serialize(result);
         return WriteJsonAsync(ctx.Response, payload, result.HttpStatus, ct);
     }
 
-    private async Task HandleLiveInterpreterInboundAudioAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleLiveInterpreterInboundAudioAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -1995,7 +1995,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     private static Task WriteLiveInterpreterInboundAudioResultAsync(
-        System.Net.HttpListenerContext ctx,
+        HttpListenerContext ctx,
         BrowserBridgeLiveInterpreterInboundAudioResult result,
         CancellationToken ct)
     {
@@ -2003,7 +2003,7 @@ public sealed class BrowserBridgeServer : IDisposable
         return WriteJsonAsync(ctx.Response, payload, result.HttpStatus, ct);
     }
 
-    private async Task HandleStatusAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleStatusAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         var payload = JsonSerializer.Serialize(new
         {
@@ -2015,10 +2015,10 @@ public sealed class BrowserBridgeServer : IDisposable
         await WriteJsonAsync(ctx.Response, payload, ct).ConfigureAwait(false);
     }
 
-    private static Task WriteJsonAsync(System.Net.HttpListenerResponse response, string json, CancellationToken ct)
+    private static Task WriteJsonAsync(HttpListenerResponse response, string json, CancellationToken ct)
         => WriteJsonAsync(response, json, 200, ct);
 
-    private static async Task WriteJsonAsync(System.Net.HttpListenerResponse response, string json, int statusCode, CancellationToken ct)
+    private static async Task WriteJsonAsync(HttpListenerResponse response, string json, int statusCode, CancellationToken ct)
     {
         response.StatusCode = statusCode;
         response.ContentType = "application/json; charset=utf-8";
@@ -2063,7 +2063,7 @@ public sealed class BrowserBridgeServer : IDisposable
     /// and the allow-list, rate-limit attempts, and on success return the
     /// session token so polling can proceed without a manual paste.
     /// </summary>
-    private async Task HandleAutoPairAsync(System.Net.HttpListenerContext ctx, CancellationToken ct)
+    private async Task HandleAutoPairAsync(HttpListenerContext ctx, CancellationToken ct)
     {
         if (!string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
         {
@@ -2172,7 +2172,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     private async Task RejectAutoPairAsync(
-        System.Net.HttpListenerContext ctx,
+        HttpListenerContext ctx,
         string reason,
         string detail,
         CancellationToken ct)
@@ -2227,7 +2227,7 @@ public sealed class BrowserBridgeServer : IDisposable
         return _autoPairOptions.IsExtensionAllowed(id);
     }
 
-    private void ApplyCorsResponseHeaders(System.Net.HttpListenerContext ctx)
+    private void ApplyCorsResponseHeaders(HttpListenerContext ctx)
     {
         var origin = ctx.Request.Headers["Origin"];
         if (!IsAllowedExtensionOrigin(origin)) return;
@@ -2235,7 +2235,7 @@ public sealed class BrowserBridgeServer : IDisposable
         ctx.Response.Headers["Vary"] = "Origin";
     }
 
-    private void HandlePreflight(System.Net.HttpListenerContext ctx)
+    private void HandlePreflight(HttpListenerContext ctx)
     {
         var origin = ctx.Request.Headers["Origin"];
         if (!IsAllowedExtensionOrigin(origin))

@@ -335,3 +335,69 @@ internal sealed class HttpListenerResponse
         _ => "Status",
     };
 }
+
+/// <summary>HttpListener-shaped loopback server: the first prefix names the address and port, every
+/// connection is read on its own task (a stalled client never holds up the next one), and each
+/// complete request is queued for <see cref="GetContextAsync"/>.</summary>
+internal sealed class HttpListener : IDisposable
+{
+    private readonly System.Threading.Channels.Channel<HttpListenerContext> _ready =
+        System.Threading.Channels.Channel.CreateUnbounded<HttpListenerContext>();
+    private TcpListener? _tcp;
+    private CancellationTokenSource? _cts;
+
+    /// <summary>Sees the path and body of every request read, before its handler runs.</summary>
+    internal static event Action<string, byte[]>? RequestObserver;
+
+    public List<string> Prefixes { get; } = [];
+    public bool IsListening => _tcp is not null;
+
+    public void Start()
+    {
+        var uri = new Uri(Prefixes.FirstOrDefault() ?? throw new InvalidOperationException("no prefix"));
+        var tcp = new TcpListener(IPAddress.TryParse(uri.Host, out var ip) ? ip : IPAddress.Loopback, uri.Port);
+        try { tcp.Start(); }
+        catch (SocketException ex) { throw new HttpListenerException(ex.ErrorCode, ex.Message); }
+        _tcp = tcp;
+        _cts = new CancellationTokenSource();
+        _ = Task.Run(() => AcceptLoopAsync(tcp, _cts.Token));
+    }
+
+    public async Task<HttpListenerContext> GetContextAsync()
+    {
+        try { return await _ready.Reader.ReadAsync().ConfigureAwait(false); }
+        catch (System.Threading.Channels.ChannelClosedException) { throw new ObjectDisposedException(nameof(HttpListener)); }
+    }
+
+    public void Stop()
+    {
+        _cts?.Cancel();
+        _tcp?.Stop();
+        _tcp = null;
+        _ready.Writer.TryComplete();
+    }
+
+    public void Close() => Stop();
+
+    public void Dispose() => Stop();
+
+    private async Task AcceptLoopAsync(TcpListener tcp, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            TcpClient client;
+            try { client = await tcp.AcceptTcpClientAsync(ct).ConfigureAwait(false); }
+            catch (Exception) { return; }
+            _ = Task.Run(async () =>
+            {
+                HttpListenerContext? ctx = null;
+                try { ctx = await HttpListenerContext.ReadAsync(client, ct).ConfigureAwait(false); }
+                catch (Exception) { }
+                if (ctx is null) { client.Dispose(); return; }
+                try { RequestObserver?.Invoke(ctx.Request.Url.AbsolutePath, ctx.Request.BodyBytes); }
+                catch (Exception) { }
+                if (!_ready.Writer.TryWrite(ctx)) ctx.Response.Close();
+            });
+        }
+    }
+}

@@ -252,7 +252,7 @@ public sealed class RenPyHookListenerService : IDisposable
         // Stop() makes GetContextAsync throw, which ends the loop through the catch blocks below.
         while (!ct.IsCancellationRequested && listener.IsListening)
         {
-            System.Net.HttpListenerContext ctx;
+            HttpListenerContext ctx;
             try
             {
                 // Any other accept failure also ends the loop, but IsRunning stays true until Stop
@@ -288,7 +288,7 @@ public sealed class RenPyHookListenerService : IDisposable
     ///                       heartbeats are recorded, text posts fire
     ///                       TextCaptured. Answered with 204.
     /// </summary>
-    private async Task HandleAsync(System.Net.HttpListenerContext ctx)
+    private async Task HandleAsync(HttpListenerContext ctx)
     {
         try
         {
