@@ -347,7 +347,7 @@ public static class MacCaptureTargets
         if (_logo != null) return _logo;
         try
         {
-            using var s = AssetLoader.Open(new Uri("avares://CyvoVik.Mac/Assets/logo.png"));
+            using var s = AssetLoader.Open(new Uri("avares://ThaiGameTranslator.Mac/Assets/logo.png"));
             _logo = new global::Avalonia.Media.Imaging.Bitmap(s);
         }
         catch

@@ -14,7 +14,7 @@ namespace ThaiGameTranslator.Mac.Services.Video;
 /// </summary>
 public static class VideoWatermark
 {
-    private const string EmblemAsset = "avares://CyvoVik.Mac/Assets/logo.png";
+    private const string EmblemAsset = "avares://ThaiGameTranslator.Mac/Assets/logo.png";
     private const string Brand = "cyvovik.example";
 
     public static string BuildPng()

@@ -1050,7 +1050,7 @@ public sealed partial class DocumentModeView : UserControl, global::ThaiGameTran
             ClipToBounds = true,
             Child = new Image
             {
-                Source = new Bitmap(AssetLoader.Open(new Uri("avares://CyvoVik.Mac/Assets/logo.png"))),
+                Source = new Bitmap(AssetLoader.Open(new Uri("avares://ThaiGameTranslator.Mac/Assets/logo.png"))),
                 Margin = new Thickness(10),
                 Stretch = Stretch.Uniform,
             },
