@@ -1,10 +1,12 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using Avalonia.Headless.XUnit;
 using ThaiGameTranslator.App.Services.RenPyHook;
+using ThaiGameTranslator.Mac.Services.Integrations;
 
 namespace ThaiGameTranslator.Tests.MacFeatures;
 
-public class RenPyHookTests
+public class RenPyHookTests(StubHost stub) : IClassFixture<StubHost>
 {
     // Runs the installed hook's init block under python3 (Ren'Py 8's Python) with the few renpy
     // names it touches, then says a line and shows a menu as a game would.
@@ -20,42 +22,39 @@ public class RenPyHookTests
         time.sleep(1.5)
         """;
 
-    [Fact]
-    public async Task The_hook_installed_into_a_game_folder_sends_its_lines_to_the_listener()
+    [AvaloniaFact]
+    public async Task The_hook_installed_into_a_game_sends_its_lines_to_be_translated_and_comes_out_again()
     {
-        var game = Directory.CreateTempSubdirectory("renpy-game-").FullName;
-        using var coordinator = new RenPyHookCoordinator();
-        var lines = new BlockingCollection<RenPyHookCoordinator.HookText>();
-        coordinator.OnTextReady += (_, t) => lines.Add(t);
-        try
-        {
-            Assert.True(coordinator.Start(game));
-            var hook = File.ReadAllText(coordinator.InstalledHookPath!);
-            Assert.Contains($"127.0.0.1:{coordinator.Port}/", hook);
-            Assert.Contains($"\"{coordinator.Token}\"", hook);
-            Assert.Equal(RenPyHookInstaller.ScriptVersion, RenPyHookInstaller.GetInstalledScriptVersion(game));
+        var autorun = Path.Combine(stub.Work, "Hooky.app", "Contents", "Resources", "autorun");
+        stub.Write(Path.Combine(autorun, "game", "script.rpyc"), "x");
+        Directory.CreateDirectory(Path.Combine(autorun, "renpy"));
+        var game = new MacGameInspector(stub.Log.Add).Inspect(Path.Combine(stub.Work, "Hooky.app"))!;
+        Assert.True(game.HookText);
+        using var service = new MacRenPyHookService(stub.Host, stub.Log.Add);
+        var lines = new ConcurrentQueue<(string Source, string Thai)>();
+        service.LineTranslated += (source, thai) => lines.Enqueue((source, thai));
 
-            var script = Path.Combine(game, "game.py");
-            File.WriteAllText(script, Game);
-            using var python = Process.Start(new ProcessStartInfo("python3", [script, coordinator.InstalledHookPath!, game])
-                { RedirectStandardError = true })!;
-            var err = await python.StandardError.ReadToEndAsync();
-            await python.WaitForExitAsync();
-            Assert.True(python.ExitCode == 0, err);
+        Assert.True(await service.StartAsync(game));
+        var hook = File.ReadAllText(service.HookPath!);
+        Assert.Contains($"127.0.0.1:{service.Port}/", hook);
+        Assert.Equal(RenPyHookInstaller.ScriptVersion, RenPyHookInstaller.GetInstalledScriptVersion(game.RenPyGameFolder!));
 
-            Assert.True(lines.TryTake(out var said, 3000));
-            Assert.Equal(("dialogue", "Sylvie", "Are you ready to go home?"), (said.Kind, said.Speaker, said.Text));
-            Assert.True(lines.TryTake(out var menu, 3000));
-            Assert.Equal(("screen_text", "Yes Not yet"), (menu.Kind, menu.Text));
-            Assert.True(coordinator.IsHeartbeatReceived);
-            Assert.Contains(RenPyHookInstaller.TailRuntimeLog(game), l => l.Contains("hook_loaded"));
-        }
-        finally
-        {
-            coordinator.Stop();
-            Assert.True(coordinator.Uninstall().Ok);
-            Assert.False(RenPyHookInstaller.IsInstalled(game));
-            Directory.Delete(game, true);
-        }
+        var script = Path.Combine(stub.Work, "game.py");
+        File.WriteAllText(script, Game);
+        using var python = Process.Start(new ProcessStartInfo("python3", [script, service.HookPath!, game.RenPyGameFolder!])
+            { RedirectStandardError = true })!;
+        var err = await python.StandardError.ReadToEndAsync();
+        await python.WaitForExitAsync();
+        Assert.True(python.ExitCode == 0, err);
+        for (var i = 0; i < 100 && lines.Count < 2; i++) await Task.Delay(50);
+
+        Assert.Equal(new[] { ("Are you ready to go home?", "แปล:Are you ready to go home?"), ("Yes Not yet", "แปล:Yes Not yet") }, lines);
+        Assert.True(service.IsHeartbeatReceived);
+        Assert.Equal(1, service.Billing.CreditsCharged);
+        Assert.Contains(RenPyHookInstaller.TailRuntimeLog(game.RenPyGameFolder!), l => l.Contains("hook_loaded"));
+
+        service.Stop("test_done");
+        Assert.True(service.Uninstall(game).Ok);
+        Assert.False(File.Exists(Path.Combine(game.RenPyGameFolder!, RenPyHookInstaller.HookFileName)));
     }
 }

@@ -25,7 +25,7 @@ public sealed class StubHost : IAsyncLifetime
         await _server.StartAsync();
         var url = _server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single() + "/";
         Host = new MacAppHost(Path.Combine(Work, "data"), new ApiOptions { BaseUrl = url }, new InMemoryTokenStore(), null);
-        await Host.ApiClient.LoginAsync("demo@example.com", "secret");
+        await Host.Session.LoginAsync("demo@example.com", "secret");
     }
 
     public async Task DisposeAsync()
