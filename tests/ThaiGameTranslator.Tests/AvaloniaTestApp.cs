@@ -1,17 +1,15 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 using ThaiGameTranslator.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(AvaloniaTestApp))]
 
 namespace ThaiGameTranslator.Tests;
 
-/// <summary>Headless Avalonia for the UI tests ([AvaloniaFact]).</summary>
-public sealed class AvaloniaTestApp : Application
+/// <summary>Headless Avalonia for the UI tests ([AvaloniaFact]): the program's own App, so its
+/// theme, styles and resources are loaded.</summary>
+public static class AvaloniaTestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<AvaloniaTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<ThaiGameTranslator.Mac.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
