@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Account;
+using ThaiGameTranslator.Mac.Services.Integrations;
 using ThaiGameTranslator.Mac.Services.Shell;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Modes;
@@ -107,6 +108,8 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         foreach (var (tag, glyph) in RailModes)
             if (_viewByTag.TryGetValue(tag, out var view)) ModeList.Items.Add(RailItem(tag, view.TitleFor(tag), glyph));
 
+        MacIntegrations.Attach(_context);
+        WatchGamePatchFlows();
         RegisterShellCommands();
         BindHotkeys();
         host.Translator.QuotaExceeded += OnTranslatorQuotaExceeded;
@@ -116,7 +119,6 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         ShellUpdateNotice.Changed += OnUpdateNoticeChanged;
 
         RestoreWindowPlacement();
-        if (host.Settings.MainWindowMaximized) WindowState = WindowState.Maximized;
         SetRailExpanded(true);
         SetPanelTab(ShellPanelTab.Log);
         SetPanelOpen(false);
@@ -125,6 +127,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         RefreshAccount();
         RefreshPermissionBanner();
         RefreshUpdateStrip();
+        RefreshGamePatchProgressPill();
     }
 
     private static ListBoxItem RailItem(string tag, string title, string glyph)
@@ -147,12 +150,24 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         return item;
     }
 
-    /// <summary>First show: the hotkeys, App Nap guard, secure-input watch, downloads and the
-    /// start-up permission check begin; later Opened events do nothing.</summary>
+    /// <summary>Test seam: replaces the first-show work, which <see cref="OpenedStartupRuns"/> counts.</summary>
+    internal Action? OpenedStartupOverrideForTest { get; set; }
+
+    internal int OpenedStartupRuns { get; private set; }
+
+    /// <summary>First show: the saved maximised state, the hotkeys, App Nap guard, secure-input
+    /// watch, downloads and the start-up permission check begin; later Opened events do nothing.</summary>
     internal void OnWindowOpened()
     {
         if (_openedOnce || _released) return;
         _openedOnce = true;
+        OpenedStartupRuns++;
+        if (OpenedStartupOverrideForTest is { } startup)
+        {
+            startup();
+            return;
+        }
+        if (_host.Settings.MainWindowMaximized) WindowState = WindowState.Maximized;
         StartHotkeys();
         StartActivityGuard();
         StartSecureInputWatch();
@@ -174,6 +189,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         _host.Translator.RateLimited -= OnTranslatorRateLimited;
         _host.Session.AccountStateInvalidating -= OnAccountStateInvalidating;
         DetachDownloads();
+        UnwatchGamePatchFlows();
         try { _activeView?.OnDeactivated(); } catch (Exception ex) { _host.Logger.Warn("[mac-shell] release: " + ex.Message); }
         try { _toast?.Close(); } catch { }
         try { _hotkeys.Dispose(); } catch { }
@@ -182,12 +198,25 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         _host.Logger.Info("[mac-shell] main window released");
     }
 
-    /// <summary>On activation: a licence read that failed is tried again, at most once a minute.</summary>
-    internal void RetryLicenseIfStale()
+    internal Func<Task>? LicenseRetryOverrideForTest { get; set; }
+    internal Func<bool>? LicenseSignedInOverrideForTest { get; set; }
+    internal Func<bool>? LicenseStaleOverrideForTest { get; set; }
+
+    /// <summary>On activation: a signed-in licence with no status or a failed read is read again,
+    /// at most once a minute. True when a read was started.</summary>
+    internal bool RetryLicenseIfStale(DateTime? now = null)
     {
-        if (!_host.Session.IsAuthenticated || string.IsNullOrEmpty(_host.License.LastFetchError)) return;
-        if (DateTime.UtcNow - _lastLicenseRetry < LicenseRetryEvery) return;
-        _lastLicenseRetry = DateTime.UtcNow;
+        var at = now ?? DateTime.UtcNow;
+        bool signedIn = LicenseSignedInOverrideForTest?.Invoke() ?? _host.Session.IsAuthenticated;
+        bool stale = LicenseStaleOverrideForTest?.Invoke()
+                     ?? (_host.License.LastStatus == null || !string.IsNullOrEmpty(_host.License.LastFetchError));
+        if (!signedIn || !stale || at - _lastLicenseRetry < LicenseRetryEvery) return false;
+        _lastLicenseRetry = at;
+        if (LicenseRetryOverrideForTest is { } retry)
+        {
+            _ = retry();
+            return true;
+        }
         Dispatcher.UIThread.Post(async () =>
         {
             try
@@ -197,6 +226,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
             }
             catch (Exception ex) { _host.Logger.Warn("[mac-shell] licence retry failed: " + ex.Message); }
         });
+        return true;
     }
 
     /// <summary>App menu → Settings (⌘,): the mode drawer.</summary>
@@ -205,6 +235,12 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Post(OpenSettingsFromMenu); return; }
         ClosePalette();
         OpenModeDrawer();
+    }
+
+    internal void SetPaletteQuery(string query)
+    {
+        ShellPaletteBox.Text = query;
+        FillPalette(query);
     }
 
     private void ShellPaletteBox_TextChanged(object? sender, TextChangedEventArgs e) => FillPalette(ShellPaletteBox.Text);
