@@ -83,6 +83,102 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await Step("ax-supply-empty", scope.RunAxSupplyEmpty);
             await Step("manga-inject-complete", MangaInjectCompleteAsync);
             await Step("hook-mascot", scope.RunHookMascotAsync);
+
+            // A support-entry process never hooks the Dock reopen, so a hidden window stays hidden.
+            Task DockReopenHeadlessAsync()
+            {
+                var args = (Application.Current?.ApplicationLifetime
+                    as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Args ?? [];
+                var support = CaptureModeView.IsSupportEntryProcess(args);
+                scope.mak("dock-reopen-headless", support && !view.DockReopenHooked,
+                    $"supportProcess={support} hooked={view.DockReopenHooked}");
+                return Task.CompletedTask;
+            }
+
+            // Every listed paid or free mode carries its profile's explanation as the item tooltip.
+            Task ModeTooltipAsync()
+            {
+                var modes = view.ModeOptionIds.Select(TranslationModeMap.FromId)
+                    .Where(m => m is not (TranslationMode.HookText or TranslationMode.GameFilePatch)).ToList();
+                var missing = modes.Where(m => view.ModeTooltipForTest(m) != TranslationModeMap.For(m).HintTextThai).ToList();
+                scope.mak("mode-tooltip", modes.Count > 0 && missing.Count == 0,
+                    $"modes=[{string.Join(",", view.ModeOptionIds)}] without their hint=[{string.Join(",", missing)}]");
+                return Task.CompletedTask;
+            }
+
+            // The slow-round Cloud Vision prompt stays shut once declined or with Cloud Vision
+            // already on: the hint returns at once instead of waiting on a dialog.
+            async Task CvHintGateAsync()
+            {
+                async Task<bool> Suppressed()
+                {
+                    var hint = run.SimulateSlowRoundHintForTestAsync("รอบแปลช้า");
+                    return await Task.WhenAny(hint, Task.Delay(2000)) == hint;
+                }
+                run.SetRunningForTest(true);
+                try
+                {
+                    s.CloudVisionSlowHintDismissed = true;
+                    var declined = await Suppressed();
+                    s.CloudVisionSlowHintDismissed = false;
+                    s.CloudVisionMode = CloudVisionMode.AutoOnLocalFail;
+                    var auto = await Suppressed();
+                    scope.mak("cv-hint-gate", declined && auto && s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail,
+                        $"declined-before suppressed={declined} cloud-vision-auto suppressed={auto}");
+                }
+                finally { run.SetRunningForTest(false); }
+            }
+
+            // The advanced OCR card shows only with its settings flag or the dev launch switch, and
+            // the card the view built follows that gate.
+            Task ChipAdvancedGateAsync()
+            {
+                var built = CaptureModeView.AdvancedUiVisible(s) == view.AdvancedOcrSection.IsVisible;
+                Environment.SetEnvironmentVariable("TGT_DEBUG_UI", null);
+                s.Debug.ShowAdvancedOcrSettings = false;
+                var off = CaptureModeView.AdvancedUiVisible(s);
+                s.Debug.ShowAdvancedOcrSettings = true;
+                var bySetting = CaptureModeView.AdvancedUiVisible(s);
+                s.Debug.ShowAdvancedOcrSettings = false;
+                Environment.SetEnvironmentVariable("TGT_DEBUG_UI", "1");
+                var byEnv = CaptureModeView.AdvancedUiVisible(s);
+                scope.mak("chip-advanced-gate", built && !off && bySetting && byEnv,
+                    $"built={view.AdvancedOcrSection.IsVisible} off={off} setting={bySetting} TGT_DEBUG_UI={byEnv}");
+                return Task.CompletedTask;
+            }
+
+            // A confirmed page injection completes the run: one apply with every bubble, then the
+            // injected flag.
+            async Task MangaInjectCompleteAsync()
+            {
+                var bridge = new MangaBridge();
+                ctx.Register<IBrowserBridge>(bridge);
+                run.SetRunningForTest(true);
+                try
+                {
+                    var geometry = new CaptureCycleGeometry(new Rect(100, 100, 800, 600), 2, 1600, 1200);
+                    var regions = new List<TranslatedRegion>
+                    {
+                        new(R("WHERE ARE YOU GOING?", 200, 120, 300, 80), "จะไปไหนน่ะ?"),
+                        new(R("WAIT FOR ME!", 900, 700, 260, 70), "รอด้วย!")
+                    };
+                    run.InjectMangaForTest(regions, geometry);
+                    for (var i = 0; i < 40 && !run.MangaInjectedForTest; i++)
+                    {
+                        await Task.Delay(50);
+                        await FlushUiAsync();
+                    }
+                    scope.mak("manga-inject-complete",
+                        bridge.Calls == 1 && run.MangaInjectedForTest && bridge.LastRows?.Count == 2
+                        && bridge.LastBox == geometry.SourceGlobal,
+                        $"calls={bridge.Calls} rows={bridge.LastRows?.Count} group={bridge.LastGroup} box={bridge.LastBox} injected={run.MangaInjectedForTest}");
+                }
+                finally
+                {
+                    run.SetRunningForTest(false);
+                    bridge.Connected = false;
+                }
+            }
         }
         finally
         {

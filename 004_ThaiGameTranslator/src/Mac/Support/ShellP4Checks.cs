@@ -909,6 +909,49 @@ internal static partial class ShellP4Checks
             }
         }
 
+        /// <summary>The in-game compact widget follows the gameplay mascot setting: it opens for a
+        /// dialogue under Compact, never under Hidden, sits at the target's bottom-right, and the
+        /// idle hide takes it down when no work is running.</summary>
+        internal async Task MascotCompactAsync()
+        {
+            var mascot = window.Mascot;
+            mascot.SuppressWindows = true;
+            var settings = host.Settings;
+            var savedMode = settings.GameplayMascotMode;
+            try
+            {
+                mascot.ForceHide();
+                settings.GameplayMascotMode = Core.Models.GameplayMascotMode.Hidden;
+                mascot.ShowCompactForDialogue("selftest_hidden");
+                var hidden = mascot.IsCompactShown;
+
+                settings.GameplayMascotMode = Core.Models.GameplayMascotMode.Compact;
+                var target = new Rect(100, 100, 800, 600);
+                mascot.ShowCompactForDialogue("selftest_compact", target: target);
+                var opened = (Shown: mascot.IsCompactShown, mascot.Mode);
+                var place = MascotAnchor.ComputeCompact(null, target, new Rect(0, 0, 1440, 900), MacMascotService.BaseCompactCard);
+                var corner = place.Frame.Right == target.Right - MascotAnchor.ScreenMargin
+                             && place.Frame.Bottom == target.Bottom - MascotAnchor.ScreenMargin;
+
+                // The idle hide clamps to at least one second.
+                mascot.ScheduleCompactCharacterHide(0, "selftest_idle");
+                await Task.Delay(1400);
+                await SettleAsync();
+                var afterIdle = mascot.IsCompactShown;
+                Check("mascot-compact",
+                    !hidden && opened.Shown && opened.Mode == MacMascotMode.InGameCompact
+                    && place.Mode == "CompactTargetBottomRight" && corner && !afterIdle,
+                    $"hidden-setting opened={hidden} → compact opened={opened.Shown} mode={opened.Mode} "
+                    + $"placement={place.Mode} {place.Frame} → after idle hide shown={afterIdle}");
+            }
+            finally
+            {
+                settings.GameplayMascotMode = savedMode;
+                mascot.SetMode(MacMascotMode.Onboarding, "selftest_done");
+                mascot.ForceHide();
+            }
+        }
+
         internal async Task NoticeCardAsync()
         {
             const double cardWidth = 300;
