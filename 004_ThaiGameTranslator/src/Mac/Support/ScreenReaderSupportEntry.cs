@@ -155,8 +155,8 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
         var goodDecision = ScreenReaderRegionWatch.Decide("สวัสดีครับ", null, null, "th", true);
         var keyDecision = ScreenReaderRegionWatch.Decide("Press any key to start", null, null, "th", true);
         var offDecision = ScreenReaderRegionWatch.Decide("Press any key to start", null, null, "th", false);
-        Report("decide", goodDecision.Action == RegionWatchAction.Speak && keyDecision.Action == RegionWatchAction.Translate &&
-                         offDecision.Action == RegionWatchAction.Speak && offDecision.Reason == "no_translate",
+        Report("decide", goodDecision.Action == RegionWatchAction.SpeakAsIs && keyDecision.Action == RegionWatchAction.Translate &&
+                         offDecision.Action == RegionWatchAction.SpeakAsIs && offDecision.Reason == "no_translate",
             $"th={goodDecision.Action}/{goodDecision.Reason} en={keyDecision.Action}/{keyDecision.Reason} off={offDecision.Action}/{offDecision.Reason}");
 
         var ladder = controller.Ladder();
@@ -231,7 +231,7 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
         var started = -1L;
         // `started` stays -1 unless the onStarted callback fires, so an utterance that never began
         // fails the check.
-        await controller.SpeakAsync("ทดสอบเสียงอ่านหน้าจอ", throttle: true, CancellationToken.None, onStarted: () => started = sw.ElapsedMilliseconds);
+        await controller.SpeakAsync("ทดสอบเสียงอ่านหน้าจอ", wait: true, CancellationToken.None, audioReady: () => started = sw.ElapsedMilliseconds);
         var finished = sw.ElapsedMilliseconds;
         // A gap of more than 500 ms between start and return shows that SpeakAsync awaited the end
         // of the utterance rather than returning when it was queued.
@@ -245,7 +245,7 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
         var cancelled = false;
         try
         {
-            await controller.SpeakAsync("นี่คือประโยคยาวสำหรับทดสอบการหยุดเสียงกลางคัน ระบบต้องเงียบทันทีเมื่อกดหยุด", throttle: true, cts.Token);
+            await controller.SpeakAsync("นี่คือประโยคยาวสำหรับทดสอบการหยุดเสียงกลางคัน ระบบต้องเงียบทันทีเมื่อกดหยุด", wait: true, cts.Token);
         }
         catch (OperationCanceledException) { cancelled = true; }
         Report("speak-cancel", cancelled && sw2.ElapsedMilliseconds < 1500, $"cancelled={cancelled} after={sw2.ElapsedMilliseconds}ms");
@@ -267,7 +267,7 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
         if (string.IsNullOrWhiteSpace(decision.Text)) return;
 
         var speakSw = Stopwatch.StartNew();
-        await controller.SpeakAsync(decision.Text, throttle: true, CancellationToken.None);
+        await controller.SpeakAsync(decision.Text, wait: true, CancellationToken.None);
         Report("read-rect-speak", speakSw.ElapsedMilliseconds > 300, $"spoken_ms={speakSw.ElapsedMilliseconds} voice=local");
     }
 
@@ -423,7 +423,7 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
 
         using var controller = new MacScreenReaderController(speech, cacheDir, _host.Logger.Info);
         var speakSw = Stopwatch.StartNew();
-        await controller.SpeakAsync(result.TranslatedText, throttle: true, CancellationToken.None);
+        await controller.SpeakAsync(result.TranslatedText, wait: true, CancellationToken.None);
         Report("translate-speak", speakSw.ElapsedMilliseconds > 300, $"spoken_ms={speakSw.ElapsedMilliseconds} voice=local th");
     }
 

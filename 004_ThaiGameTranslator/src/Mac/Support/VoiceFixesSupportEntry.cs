@@ -89,7 +89,7 @@ namespace ThaiGameTranslator.Mac.Support
             {
                 lines.Enqueue(line);
                 host.Logger.Info(line);
-            }, new CountingSpeechSubtitleOverlay(), new NullOverlayService(), tokenStore: tokens, apiFactory: () => api);
+            }, new CountingSpeechSubtitleOverlay(), new NullOverlayService(), tokenStore: tokens, billingApi: () => api);
             return (session, new VoiceSessionState(session), billing, lines);
         }
 
@@ -130,7 +130,7 @@ namespace ThaiGameTranslator.Mac.Support
                 session.Finished += s => finished = s;
                 var flips = new List<bool>();
                 state.Changed += () => flips.Add(state.IsRunning);
-                var audio = new FakeAudioSource("mic", sampleRate: 1000)
+                var audio = new FakeAudioSource("mic", amplitude: 1000)
                 {
                     Delivering = false,
                     StartFailure = new InvalidOperationException("fake capture-failed: the audio device went away"),
@@ -170,7 +170,7 @@ namespace ThaiGameTranslator.Mac.Support
             // The stop request interrupts the start; the abandoned start finishes its
             // billing start call late (900 ms through the harness), notices the
             // cancelled run and stops the billing session it already owns.
-            var audio = new FakeAudioSource("sys", sampleRate: 1000) { Delivering = false };
+            var audio = new FakeAudioSource("sys", amplitude: 1000) { Delivering = false };
             var startTask = session.StartAsync(Request(VoiceSessionKind.Audio, () => audio));
             var inFlight = await WaitUntilAsync(() => session.BillingStartInFlight, 3000);
             var stateWhileStarting = state.IsRunning;
@@ -203,7 +203,7 @@ namespace ThaiGameTranslator.Mac.Support
         {
             // In flight, dead socket: Dispose returns promptly, never awaits the billing start.
             var (session, _, billing, _) = NewSession(host, startDelayMs: 700);
-            var audio = new FakeAudioSource("sys", sampleRate: 1000) { Delivering = false };
+            var audio = new FakeAudioSource("sys", amplitude: 1000) { Delivering = false };
             var startTask = session.StartAsync(Request(VoiceSessionKind.LiveInterpreter, () => audio));
             var inFlight = await WaitUntilAsync(() => session.BillingStartInFlight, 3000);
             var sw = Stopwatch.StartNew();
@@ -231,7 +231,7 @@ namespace ThaiGameTranslator.Mac.Support
             // While running over the socket the silent listener holds open: Dispose
             // records the billing stop and returns promptly.
             (session, _, billing, _) = NewSession(host, startDelayMs: 10);
-            audio = new FakeAudioSource("sys", sampleRate: 1000) { Delivering = false };
+            audio = new FakeAudioSource("sys", amplitude: 1000) { Delivering = false };
             var ok = await session.StartAsync(Request(VoiceSessionKind.Audio, () => audio) with
             {
                 BackendUrlOverride = new Uri($"ws://127.0.0.1:{port}/speech/realtime"),
@@ -256,8 +256,8 @@ namespace ThaiGameTranslator.Mac.Support
 
         private static async Task MeetingMicRaceAsync(MacAppHost host, VoiceSelfTestLog t, string tmp)
         {
-            var mic = new FakeAudioSource("mic", sampleRate: 2000, StartDelayMs: 800);
-            var system = new FakeAudioSource("sys", sampleRate: 2000)
+            var mic = new FakeAudioSource("mic", amplitude: 2000, startDelayMs: 800);
+            var system = new FakeAudioSource("sys", amplitude: 2000)
             {
                 Delivering = false,
             };
@@ -282,9 +282,9 @@ namespace ThaiGameTranslator.Mac.Support
         private static async Task MeetingSystemFallbackAsync(MacAppHost host, VoiceSelfTestLog t, string tmp)
         {
             FakeAudioSource? own = null;
-            var shared = new FakeAudioSource("shared", sampleRate: 8000) { Delivering = false };
+            var shared = new FakeAudioSource("shared", amplitude: 8000) { Delivering = false };
             shared.Start();   // before the recorder subscribes: the recorder does NOT own this source
-            var recorder = new MacMeetingRecorder(host.Logger.Info, systemFallbackFactory: () => own = new FakeAudioSource("own", sampleRate: 3000))
+            var recorder = new MacMeetingRecorder(host.Logger.Info, systemAudioFallback: () => own = new FakeAudioSource("own", amplitude: 3000))
             {
                 SystemFallbackDelay = TimeSpan.FromMilliseconds(600),
             };
