@@ -1,22 +1,38 @@
 using ThaiGameTranslator.Api.Configuration;
 using ThaiGameTranslator.Api.Tokens;
 using ThaiGameTranslator.Core.Services;
+using MacApp = ThaiGameTranslator.Mac.App;
 using ThaiGameTranslator.Mac.Services;
-using ThaiGameTranslator.Mac.Support;
 
 namespace ThaiGameTranslator.Tests.Support;
 
 public class SupportEntryTests
 {
-    /// <summary>Runs one entry on a host over a fresh data folder; the exit code and the log.</summary>
-    private static async Task<(int Code, string Log)> RunAsync(ISupportEntry entry, params string[] args)
+    /// <summary>Finds the entry the launch selects through the app's own discovery and runs it on a
+    /// host over a fresh data folder; the exit code and the log.</summary>
+    private static async Task<(int Code, string Log)> RunAsync(params string[] args)
     {
+        var entry = MacApp.DiscoverSupportEntries().Single(e => e.Matches(args));
         string data = Directory.CreateTempSubdirectory("tgt-support-").FullName;
         var logger = new AppLogger(Path.Combine(data, "app.log"));
         var host = new MacAppHost(data, new ApiOptions { BaseUrl = "http://127.0.0.1:9/api/v1" }, new InMemoryTokenStore(), logger);
-        Assert.True(entry.Matches(args));
         int code = await entry.RunAsync(host, args, null!);
         return (code, File.ReadAllText(logger.FilePath!));
+    }
+
+    [Fact]
+    public void Every_flag_is_claimed_by_one_entry()
+    {
+        var entries = MacApp.DiscoverSupportEntries();
+        Assert.NotEmpty(entries);
+        Assert.Equal(entries.Count, entries.Select(e => e.Flag).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+        foreach (var entry in entries)
+        {
+            // A value follows the flag, as the entries that take a path need.
+            string[] args = [entry.Flag.ToUpperInvariant(), "/tmp/input"];
+            Assert.Same(entry.GetType(), entries.Single(e => e.Matches(args)).GetType());
+        }
+        Assert.DoesNotContain(entries, e => e.Matches(["--document-scan"]) || e.Matches(["--no-such-flag"]));
     }
 
     [Fact]
@@ -25,10 +41,9 @@ public class SupportEntryTests
         string dir = Directory.CreateTempSubdirectory("tgt-docscan-").FullName;
         string file = Path.Combine(dir, "story.txt");
         File.WriteAllText(file, "Chapter one\n\nThe ship left the harbour at dawn.\n\nChapter two\n\nThe storm came at night.");
-        var (code, log) = await RunAsync(new DocumentScanSupportEntry(), "--document-scan", file, "--format", "docx");
+        var (code, log) = await RunAsync("--document-scan", file, "--format", "docx");
         Assert.True(code == 0, log);
-        string output = Path.Combine(dir, "story_converted.docx");
-        using var docx = System.IO.Compression.ZipFile.OpenRead(output);
+        using var docx = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "story_converted.docx"));
         using var body = new StreamReader(docx.GetEntry("word/document.xml")!.Open());
         Assert.Contains("The storm came at night.", body.ReadToEnd());
     }
@@ -36,7 +51,7 @@ public class SupportEntryTests
     [Fact]
     public async Task Document_scan_without_its_file_exits_2()
     {
-        var (code, _) = await RunAsync(new DocumentScanSupportEntry(), "--document-scan", "/nonexistent/missing.pdf");
+        var (code, _) = await RunAsync("--document-scan", "/nonexistent/missing.pdf");
         Assert.Equal(2, code);
     }
 }
