@@ -194,7 +194,7 @@ public sealed class DocumentP5SupportEntry : ISupportEntry
         Exception? cancelled = null;
         try
         {
-            await scanner.DeepRescanAsync(scan, "en", DocReadingMode.PrintedScanFast);
+            await scanner.DeepRescanAsync(scan, "en", DocReadingMode.Document);
         }
         catch (Exception e) { cancelled = e; }
 

@@ -118,29 +118,29 @@ public sealed class DocumentP6SupportEntry : ISupportEntry
         File.WriteAllText(Path.Combine(sub, "a.txt"), "First file.", Encoding.UTF8);
         File.WriteAllText(Path.Combine(sub, "b.txt"), "Second file.", Encoding.UTF8);
         var result = await view.TestMergeCacheHitWithHeldTranslationAsync(
-            sub, translateTicked, translateCanStart: true);
+            sub, translateTicked, withHeld: true);
 
         // When ticked, nothing must be written and the held merge must be kept for the translate
         // flow. When unticked, the original text is written and the held translation is dropped.
         if (translateTicked)
         {
             Check("merge-held-translation-translate",
-                result.Written == null && result.Held && result.TranslateEntered == 1,
-                $"translate ticked, cache hit on the held merge: converted file written={result.Written != null} " +
-                $"(before: yes, with the translated text) held kept for the free re-write={result.Held} " +
-                $"translate flow entered={result.TranslateEntered}");
+                result.convertedPath == null && result.paidAlive && result.translateCalls == 1,
+                $"translate ticked, cache hit on the held merge: converted file written={result.convertedPath != null} " +
+                $"(before: yes, with the translated text) held kept for the free re-write={result.paidAlive} " +
+                $"translate flow entered={result.translateCalls}");
         }
         else
         {
             Check("merge-held-translation-plain",
-                result.Written != null
-                    && result.WrittenText!.Contains("The original merged paragraph.", StringComparison.Ordinal)
-                    && !result.WrittenText.Contains("แปล:", StringComparison.Ordinal)
-                    && !result.Held && result.TranslateEntered == 0
-                    && result.ScanText == "The original merged paragraph.",
-                $"translation unticked, cache hit on the held merge: converted file=\"{Path.GetFileName(result.Written)}\" " +
-                $"text=\"{result.WrittenText!.Replace('\n', ' ').Trim()}\" (before: the paid translation) held dropped={!result.Held} " +
-                $"scan restored=\"{result.ScanText}\"");
+                result.convertedPath != null
+                    && result.convertedText!.Contains("The original merged paragraph.", StringComparison.Ordinal)
+                    && !result.convertedText.Contains("แปล:", StringComparison.Ordinal)
+                    && !result.paidAlive && result.translateCalls == 0
+                    && result.blockText == "The original merged paragraph.",
+                $"translation unticked, cache hit on the held merge: converted file=\"{Path.GetFileName(result.convertedPath)}\" " +
+                $"text=\"{result.convertedText!.Replace('\n', ' ').Trim()}\" (before: the paid translation) held dropped={!result.paidAlive} " +
+                $"scan restored=\"{result.blockText}\"");
         }
     }
 
@@ -153,11 +153,11 @@ public sealed class DocumentP6SupportEntry : ISupportEntry
         File.WriteAllText(Path.Combine(sub, "a.txt"), "First file.", Encoding.UTF8);
         File.WriteAllText(Path.Combine(sub, "b.txt"), "Second file.", Encoding.UTF8);
         var result = await view.TestMergeCacheHitWithHeldTranslationAsync(
-            sub, translateTicked: true, translateCanStart: false);
+            sub, translateTicked: true, withHeld: false);
         Check("merge-cache-hit-continues-to-translate",
-            result.Written != null && result.TranslateEntered == 1,
-            $"cache hit, translate ticked, nothing held: conversion re-written={result.Written != null} " +
-            $"translate flow entered={result.TranslateEntered} " +
+            result.convertedPath != null && result.translateCalls == 1,
+            $"cache hit, translate ticked, nothing held: conversion re-written={result.convertedPath != null} " +
+            $"translate flow entered={result.translateCalls} " +
             "(Windows MergeSelectedFolderFilesAsync continues; before: the cached branch returned first — 0)");
     }
 
@@ -173,8 +173,8 @@ public sealed class DocumentP6SupportEntry : ISupportEntry
         // same 2.
         var result = await view.TestRescanFailureKeepsTargetsAsync(shown, missing, 2);
         Check("rescan-failure-keeps-deep-rescan-targets",
-            result.Before == 2 && result.After == 2 && result.StillShown,
-            $"report on screen with {result.Before} spot(s); a new scan failed ({result.Error ?? "returned no scan"}) → the button still has {result.After} " +
-            $"spot(s) of the scan on screen={result.StillShown} (before: 0 — the failed scan's empty scanner replaced it, a dead button)");
+            result.Before == 2 && result.AfterTargets == 2 && result.ResultStillShown,
+            $"report on screen with {result.Before} spot(s); a new scan failed ({result.Error ?? "returned no scan"}) → the button still has {result.AfterTargets} " +
+            $"spot(s) of the scan on screen={result.ResultStillShown} (before: 0 — the failed scan's empty scanner replaced it, a dead button)");
     }
 }

@@ -371,7 +371,7 @@ internal static class ShellP5Checks
                     return;
                 }
                 var signature = new MacUpdateInstaller(host).RunningSignature();
-                var noted = signature is MacSignatureKind.Unsigned or MacSignatureKind.Adhoc or MacSignatureKind.DeveloperId
+                var noted = signature is MacSignatureKind.NotBundled or MacSignatureKind.AdHoc or MacSignatureKind.DeveloperId
                     ? body.Contains("ลาก CyvoVik", StringComparison.Ordinal) && body.Contains("อนุญาตสิทธิ์", StringComparison.Ordinal)
                     : body.Contains("บน macOS:", StringComparison.Ordinal);
                 Check("update-prompt-macos-note", title == "พร้อมติดตั้งอัปเดต"

@@ -95,9 +95,9 @@ internal static partial class ShellSelfTestChecks
             Record("commands",
                 !unknown && okOffThread && ran == 10 && !threw
                 && errorsAfter == errorsBefore + 1 && ours.Count == 2
-                && ours[0].Name.Contains("แทนที่", StringComparison.Ordinal),
+                && ours[0].Title.Contains("แทนที่", StringComparison.Ordinal),
                 $"unknown={unknown} ok_from_worker_thread={okOffThread} ran={ran} throwing={threw} error_rows=+{errorsAfter - errorsBefore} "
-                + $"commands=[{string.Join(", ", ours.Select(c => c.Id + ":" + c.Name))}]");
+                + $"commands=[{string.Join(", ", ours.Select(c => c.Id + ":" + c.Title))}]");
         });
 
         await Check("service-registry", async () =>
