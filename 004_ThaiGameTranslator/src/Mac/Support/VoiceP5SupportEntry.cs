@@ -14,6 +14,7 @@ using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Voice;
 using ThaiGameTranslator.Speech.Services;
+using HttpListener = System.Net.HttpListener;
 using HttpListenerContext = System.Net.HttpListenerContext;
 
 namespace ThaiGameTranslator.Mac.Support;
@@ -115,9 +116,8 @@ public sealed class VoiceP5SupportEntry : ISupportEntry
             line => { lines.Enqueue(line); host.Logger.Info(line); },
             new CountingSpeechSubtitleOverlay(),
             new NullOverlayService(),
-            apiClient: null,
             tokenStore: store,
-            apiClientFactory: () => api);
+            billingApi: () => api);
         // The lock matches the one in Last, because status events can arrive off the test's
         // thread.
         session.StatusChanged += s => { lock (statuses) statuses.Add(s); };
@@ -602,14 +602,14 @@ public sealed class VoiceP5SupportEntry : ISupportEntry
         WriteFakeWav(Path.Combine(platformRoot, "_server", "0f3a-history-meeting.wav"));
 
         var (uploader, h1) = NewUploader(host);
-        var recovered1 = await uploader.RecoverOrphansAsync(dateDir: null, platformRoot: platformRoot);
+        var recovered1 = await uploader.RecoverOrphansAsync(recordingInProgress: null, root: platformRoot);
 
         var dated = Path.Combine(tmp, "orphans-dated");
         // This file is a control. A dated folder should be picked up, which proves the scan runs
         // at all. Without the control, an empty h1 could pass even if the scan were broken.
         WriteFakeWav(Path.Combine(dated, "2026-09-26", "meeting-1200.wav")); // control: a genuine interrupted seam
         var (uploader2, h2) = NewUploader(host);
-        await uploader2.RecoverOrphansAsync(dateDir: null, platformRoot: dated);
+        await uploader2.RecoverOrphansAsync(recordingInProgress: null, root: dated);
 
         t.Check("orphan-scan-skips-server-cache",
             h1.Paths.IsEmpty && recovered1 == 0 && !h2.Paths.IsEmpty,

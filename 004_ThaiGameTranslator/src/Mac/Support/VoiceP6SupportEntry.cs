@@ -70,7 +70,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
         // cases share the same advancing clock.
         VoiceConnectWatchdog MakeWatchdog() => new VoiceConnectWatchdog(
             connectTimeout: TimeSpan.FromSeconds(20), lostTimeout: TimeSpan.FromSeconds(20),
-            ceiling: null, now: () => now, reconnectStatusTimeout: TimeSpan.FromSeconds(90));
+            now: () => now);
 
         // Helper: the connection flaps for `cycles` — each: a reconnect attempt, a short
         // healthy period, then the drop (closeLine).
@@ -133,7 +133,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
         for (var i = 1; i <= 60 && c is null; i++)
         {
             now = now.AddMilliseconds(500);
-            wc.NoteStatus(i % 2 == 0 ? RealtimeSubtitleStatus.IdleWaitingForSpeech : RealtimeSubtitleStatus.ListeningForAudio);
+            wc.NoteStatus(i % 2 == 0 ? RealtimeSubtitleStatus.SpeechGateListening : RealtimeSubtitleStatus.ListeningForAudio);
             if (wc.Tick() is { } acted) { c = acted; cSeconds = i * 0.5; break; }
         }
 
@@ -260,15 +260,15 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
             }
         });
 
-        var (session, billing, lines, statuses) = VoiceP5SupportEntry.NewSession(host, limitMinutes: 30);
+        var (session, billing, lines, statuses) = VoiceP5SupportEntry.NewSession(host);
         VoiceSessionSummary? finished = null;
         session.Finished += summary => finished = summary;
         int Connects() => lines.Count(l => l.Contains("BackendSpeech: connected", StringComparison.Ordinal));
         string WatchdogLog() => lines.LastOrDefault(l => l.Contains("billing watchdog", StringComparison.Ordinal)) ?? "-";
 
-        var src = new FakeAudioSource("mic", sampleRate: 1000, limit: 0);
+        var src = new FakeAudioSource("mic", amplitude: 1000, startDelayMs: 0);
         var sw = Stopwatch.StartNew();
-        var started = await session.StartAsync(VoiceP5SupportEntry.Request(VoiceSessionKind.RealtimeListenTranslate, src,
+        var started = await session.StartAsync(VoiceP5SupportEntry.Request(VoiceSessionKind.Audio, src,
             new Uri($"ws://127.0.0.1:{port}/speech/realtime")) with
         {
             ConnectWatchdogTimeout = TimeSpan.FromSeconds(4), LostWatchdogTimeout = TimeSpan.FromSeconds(2),

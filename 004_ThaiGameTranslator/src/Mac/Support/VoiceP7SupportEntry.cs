@@ -311,7 +311,7 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
         var sw = Stopwatch.StartNew();
         // Raw backend event lines may reach the log only under the user's own verbose flag.
         var userVerbose = host.Settings.RealtimeSpeech.DebugLogRealtimeSpeechEvents;
-        var started = await session.StartAsync(VoiceP5SupportEntry.Request(VoiceSessionKind.Voice, mic,
+        var started = await session.StartAsync(VoiceP5SupportEntry.Request(VoiceSessionKind.Audio, mic,
             new Uri($"ws://127.0.0.1:{port}/speech/realtime")) with
         {
             ConnectWatchdogTimeout = TimeSpan.FromSeconds(4),
@@ -444,13 +444,13 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
             view.MicSnapshotForTest = () => Mic(0x7FFF0B03u, "selftest-usb-2", "Other Mic (selftest)");
             var other = view.TestMicCardTick();
 
-            var ok = !before.Muted && before.AppMute && keyBefore == "selftest-usb-1"
-                && !after.Muted && after.AppMute && keyAfter == "selftest-usb-1"
-                && other.Muted && !other.AppMute && view.TestMicMuteKey == null;
+            var ok = !before.toggleChecked && before.muted && keyBefore == "selftest-usb-1"
+                && !after.toggleChecked && after.muted && keyAfter == "selftest-usb-1"
+                && other.toggleChecked && !other.muted && view.TestMicMuteKey == null;
             t.Check("mic-held-mute-uid-app", ok,
                 $"in-app mute on id={0x7FFF0B01u:X} uid=selftest-usb-1 key={keyBefore}; re-enumerated id={0x7FFF0B02u:X} " +
-                $"same uid → on={after.Muted} app_mute={after.AppMute} (before: released — keyed on the AudioObjectID); " +
-                $"another input uid=selftest-usb-2 → on={other.Muted} app_mute={other.AppMute}");
+                $"same uid → on={after.toggleChecked} app_mute={after.muted} (before: released — keyed on the AudioObjectID); " +
+                $"another input uid=selftest-usb-2 → on={other.toggleChecked} app_mute={other.muted}");
         }
         finally
         {
@@ -538,16 +538,16 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
             view.TestMicToggle(true); // the unmute stroke: must land, not no-op
             var levelAfter = backend.Level(ReenumeratingVolumeBackend.V2);
 
-            var ok = muted is { Muted: false, VolumeMuted: true }
+            var ok = muted is { toggleChecked: false, volumeMuted: true }
                 && levelMuted == 0f
-                && afterReenum is { Muted: false, VolumeMuted: true }
-                && held is { Muted: false, AppMute: true }
+                && afterReenum is { toggleChecked: false, volumeMuted: true }
+                && held is { toggleChecked: false, muted: true }
                 && levelHeld == 0f
                 && moved && !stale && adopted == 1
                 && levelAfter is { } restored && Math.Abs(restored - ReenumeratingVolumeBackend.Original) < 0.001f;
             t.Check("mic-held-mute-uid-volume", ok,
                 $"volume-0 mute on id={ReenumeratingVolumeBackend.V1:X} (level {levelMuted}); re-enumerated as " +
-                $"id={ReenumeratingVolumeBackend.V2:X} same uid at level {ReenumeratingVolumeBackend.ComesBackAt} → card on={afterReenum.Muted}/{held.Muted} held={held.VolumeMuted} " +
+                $"id={ReenumeratingVolumeBackend.V2:X} same uid at level {ReenumeratingVolumeBackend.ComesBackAt} → card on={afterReenum.toggleChecked}/{held.toggleChecked} held={held.volumeMuted} " +
                 $"new id level={levelHeld} saved level moved to the new id={moved} (old id={stale}) adoptions={adopted}; " +
                 $"unmute → level {levelAfter:0.##} " +
                 $"(before: the card saw a 'raised elsewhere' level and dropped the mute)");
