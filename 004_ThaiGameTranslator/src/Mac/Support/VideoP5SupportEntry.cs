@@ -3,6 +3,7 @@ using Avalonia.Threading;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Services;
+using ThaiGameTranslator.Mac.Services.Account;
 using ThaiGameTranslator.Mac.Services.Video;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Modes;
@@ -131,12 +132,12 @@ public sealed class VideoP5SupportEntry : ISupportEntry
                 // size and leaves the turn to a transform, so the canvas, the preview and the
                 // burn filter must say the same "up" — and so does *playback*: the rotated
                 // clip goes through the local proxy copy, never the file itself.
-                var coded = await FfmpegTool.ProbeAsync(tools, rotated);
+                var coded = await FfmpegTool.ProbeAsync(tools, rotated, CancellationToken.None);
                 await video.TestLoadAsync(rotated);
                 var src = video.TestSource;
                 await video.TestRenderPreviewAsync(0.5);
                 var (pw, ph) = video.TestPreviewPixels;
-                var streams = await MacPlaybackProxy.ProbeStreamsAsync(tools, rotated);
+                var streams = await MacPlaybackProxy.ProbeStreamsAsync(tools, rotated, CancellationToken.None);
                 // The copy is built asynchronously: wait for it before
                 // reading which route the player actually took.
                 for (var i = 0; i < 100 && !video.TestPlayerReady; i++) await Task.Delay(200);
@@ -182,7 +183,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
     {
         if (!MacForegroundMask.IsSupported) { report("mask-memory", null, "Apple Vision foreground masks need macOS 14"); return; }
         if (clip is null || !File.Exists(clip)) { report("mask-memory", null, "no clip"); return; }
-        var src = await FfmpegTool.ProbeAsync(tools, clip);
+        var src = await FfmpegTool.ProbeAsync(tools, clip, CancellationToken.None);
         // a clip shorter than 50 s is looped to 60 s (`-stream_loop`) for this probe only
         var input = clip;
         // Clips under 50 s are looped to 60 s so the run produces enough masks for a leak to show
@@ -191,7 +192,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
         {
             input = Path.Combine(work, "mask-60s.mp4");
             await RunFfmpegAsync(tools, "-v", "error", "-y", "-stream_loop", "-1", "-i", clip, "-t", "60", "-c", "copy", input);
-            src = await FfmpegTool.ProbeAsync(tools, input);
+            src = await FfmpegTool.ProbeAsync(tools, input, CancellationToken.None);
         }
         var mask = Path.Combine(work, "mask.mkv");
         // Collecting and finalizing first keeps earlier garbage out of the baseline RSS.
@@ -266,7 +267,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
         var older = Make("older-300MB.mp4", 314_572_800L, 5, ref dir);
         var oldest = Make("oldest-200MB.mp4", 209_715_200L, 9, ref dir);
         // The incoming copy is 1 GB and is never pruned itself.
-        MacPlaybackProxy.Prune(Path.Combine(dir, "being-built.mp4"), 1_073_741_824L);
+        MacPlaybackProxy.Prune(Path.Combine(dir, "being-built.mp4"), 1_073_741_824L, null);
         var survivors = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x).ToList();
         report("proxy-cache-bytes", !File.Exists(newest) && File.Exists(older) && File.Exists(oldest),
             $"cache limit 8 GB, incoming 1 GB, newest first 7.5 GB + 0.3 GB + 0.2 GB → kept [{string.Join(", ", survivors)}] " +
@@ -277,7 +278,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
             report("proxy-free-space", null, "no clip");
             return;
         }
-        var info = await FfmpegTool.ProbeAsync(tools, clip);
+        var info = await FfmpegTool.ProbeAsync(tools, clip, CancellationToken.None);
         // Prove the budget itself on 1080p sizes and durations of 10 min, 1 h and 5 h.
         var small = MacPlaybackProxy.Budget(MacPlaybackProxy.Kind.Remux, 9_663_676_416L, 3_600, 1920, 1080);      // ≈ 9 GB, 1 h
         var huge = MacPlaybackProxy.Budget(MacPlaybackProxy.Kind.Remux, 32_212_254_720L, 18_000, 1920, 1080);     // ≈ 30 GB, 5 h
@@ -290,7 +291,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
         MacPlaybackProxy.SourceBytesForTest = _ => 32_212_254_720L;
         try
         {
-            var streams = await MacPlaybackProxy.ProbeStreamsAsync(tools, clip);
+            var streams = await MacPlaybackProxy.ProbeStreamsAsync(tools, clip, CancellationToken.None);
             var r = await MacPlaybackProxy.BuildAsync(tools, clip, info, forceTranscode: false);
             built = $"plan={MacPlaybackProxy.Plan(streams)} built={r.Kind} {new FileInfo(r.Path).Length / 1e6:0.0} MB";
             // Discarding the first copy makes the 5 h build start from an empty slot, so its
@@ -308,12 +309,12 @@ public sealed class VideoP5SupportEntry : ISupportEntry
         finally { MacPlaybackProxy.SourceBytesForTest = null; }
         // The 9 GB, 1 h remux must turn into a transcode smaller than 8 GB that still reports not
         // fitting. The 30 GB, 5 h case reports Fits as true, and the 0.5 GB case stays a remux.
-        report("proxy-cap-single-copy", small.Kind == MacPlaybackProxy.Kind.Transcode && !small.Fits && small.Bytes < 8_589_934_592L
-            && huge.Fits && half.Kind == MacPlaybackProxy.Kind.Remux
+        report("proxy-cap-single-copy", small.Kind == MacPlaybackProxy.Kind.Transcode && !small.OverCap && small.Bytes < 8_589_934_592L
+            && huge.OverCap && half.Kind == MacPlaybackProxy.Kind.Remux
             && built is not null && built.Contains("built=Transcode", StringComparison.Ordinal)
             && skipped is not null && skipped.StartsWith("skipped", StringComparison.Ordinal)
             && !File.Exists(MacPlaybackProxy.ProxyPathFor(clip)),
-            $"9 GB 1 h remux → {small.Kind} ≈{small.Bytes / 1.073741824e9:0.0} GB; 30 GB 5 h → too big={huge.Fits} (≈{huge.Bytes / 1.073741824e9:0.0} GB); " +
+            $"9 GB 1 h remux → {small.Kind} ≈{small.Bytes / 1.073741824e9:0.0} GB; 30 GB 5 h → too big={huge.OverCap} (≈{huge.Bytes / 1.073741824e9:0.0} GB); " +
             $"0.5 GB → {half.Kind}; real clip sized as 30 GB → {built}; 5 h of it → {skipped}");
 
         // 1 GB free with a 2 GB reserve: the build must refuse without writing a byte.

@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using ThaiGameTranslator.Core.Services;
 using ThaiGameTranslator.Core.Services.Video;
 using ThaiGameTranslator.Mac.Services;
+using ThaiGameTranslator.Mac.Services.Account;
 using ThaiGameTranslator.Mac.Services.Video;
 using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Modes;
@@ -128,7 +129,7 @@ public sealed class VideoSupportEntry : ISupportEntry
             {
                 "-y", "-f", "lavfi", "-i", "sine=f=440:d=" + sec.ToString(CultureInfo.InvariantCulture),
                 "-c:a", "aac", same!,
-            }, sec, null);
+            }, sec, null, CancellationToken.None);
         }
 
         var videoArg = ISupportEntry.ValueAfter(args, "--video");
@@ -352,7 +353,7 @@ public sealed class VideoSupportEntry : ISupportEntry
                     "-y", "-f", "lavfi", "-i", "color=c=black:s=1080x1920:r=25:d=3",
                     "-f", "lavfi", "-i", "anullsrc=r=16000:cl=mono", "-t", "3",
                     "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", overlayClip,
-                }, 3, null);
+                }, 3, null, CancellationToken.None);
                 await video.TestLoadAsync(overlayClip, false);
                 // English first, then Thai.
                 var samples = new (string Lang, string Name, string Text)[]
@@ -472,7 +473,7 @@ public sealed class VideoSupportEntry : ISupportEntry
             {
                 var copyPath = MacPlaybackProxy.Existing(clipArg);
                 var copyInfo = copyPath is not null && tools is not null
-                    ? await FfmpegTool.ProbeAsync(tools, copyPath)
+                    ? await FfmpegTool.ProbeAsync(tools, copyPath, CancellationToken.None)
                     : null;
                 Record("player-copy", copyInfo is not null && source is not null
                                       && Math.Abs(copyInfo.DurationSec - source.DurationSec) < 0.6
@@ -696,11 +697,11 @@ public sealed class VideoSupportEntry : ISupportEntry
                 {
                     Directory.CreateDirectory(exportDir);
                     video.TestSetPlatform("youtube");
-                    video.TestSetQuality(ExportQuality.High);
+                    video.TestSetQuality(ExportQuality.FullHd1080);
                     var burnOut = Path.Combine(exportDir, $"selftest-{marker}-burn.mp4");
                     var exportClock = Stopwatch.StartNew();
                     var burned = await video.TestExportAsync(SubtitleDelivery.Burn, burnOut);
-                    var burnInfo = burned.Count > 0 ? await FfmpegTool.ProbeAsync(tools, burned[0]) : null;
+                    var burnInfo = burned.Count > 0 ? await FfmpegTool.ProbeAsync(tools, burned[0], CancellationToken.None) : null;
                     bool owned = video.TestLicenseOwned;
                     // Without a licence the export is capped in length and size.
                     bool burnOk = owned
@@ -720,7 +721,7 @@ public sealed class VideoSupportEntry : ISupportEntry
                         "files=" + string.Join(",", sidecar.Select(Path.GetFileName)));
                     if (sidecar.Count > 0 && source is not null && source.DurationSec <= 40)
                     {
-                        var cleanInfo = await FfmpegTool.ProbeAsync(tools, sidecar[0]);
+                        var cleanInfo = await FfmpegTool.ProbeAsync(tools, sidecar[0], CancellationToken.None);
                         if (cleanInfo is not null)
                             Record("export-sidecar-length", Math.Abs(cleanInfo.DurationSec - source.DurationSec) < 0.2,
                                 $"out={cleanInfo.DurationSec:0.00}s src={source.DurationSec:0.00}s");
