@@ -642,7 +642,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The hint closer is a private MainWindow method, found by reflection.
             hint.close = typeof(MainWindow).GetMethod("CloseHintModal", BindingFlags.Instance | BindingFlags.NonPublic);
             this.run.SetRunningForTest(true);
-            this.lwd.s.CloudVisionMode = CloudVisionMode.AutoBySlowFinal;
+            this.lwd.s.CloudVisionMode = CloudVisionMode.Off;
             // The dismissed flag is cleared so the first slow round is allowed to ask.
             this.lwd.s.CloudVisionSlowHintDismissed = false;
             var modalFound = await hint.lzy(true);
@@ -659,15 +659,15 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             name = "slow-round-already-auto";
             Boolean flag2 = !modalFound2.Item1;
             body.lvu(name, flag2, $"shown={modalFound2.Item1} (Cloud Vision already AutoOnLocalFail)");
-            // The mode is set back to AutoBySlowFinal so the decline path can ask once more.
-            this.lwd.s.CloudVisionMode = CloudVisionMode.AutoBySlowFinal;
+            // The mode is set back to Off so the decline path can ask once more.
+            this.lwd.s.CloudVisionMode = CloudVisionMode.Off;
             var decline = await hint.lzy(false);
-            // After a decline the dismissal is stored, so even with the mode still AutoBySlowFinal
+            // After a decline the dismissal is stored, so even with the mode still Off
             // the next slow round must not ask.
             var modalFound3 = await hint.lzy(true);
             body = this.lwd;
             name = "slow-round-decline-never-again";
-            Boolean boolean = decline.Item1 && this.lwd.s.CloudVisionSlowHintDismissed && this.lwd.s.CloudVisionMode == CloudVisionMode.AutoBySlowFinal && !modalFound3.Item1;
+            Boolean boolean = decline.Item1 && this.lwd.s.CloudVisionSlowHintDismissed && this.lwd.s.CloudVisionMode == CloudVisionMode.Off && !modalFound3.Item1;
             body.lvu(name, boolean, $"shown={decline.Item1} dismissedPersisted={this.lwd.s.CloudVisionSlowHintDismissed} mode={this.lwd.s.CloudVisionMode} askedAgain={modalFound3.Item1}");
             this.run.SetRunningForTest(false);
         }

@@ -21,7 +21,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         /// <summary>One capture round of the real cycle code; returns every forwarded OCR UX event.</summary>
         internal async Task<List<MacRegionOcrUxEvent>> Round(string text, double conf, WindowCategory category, int delayMs)
         {
-            var translation = new MacCaptureTranslation(host, () => TranslationMode.Cloud, host.Logger.Info)
+            var translation = new MacCaptureTranslation(host, () => TranslationMode.CloudFast, host.Logger.Info)
                 { ConfiguredOverrideForTest = () => true };
             var loop = new MacCaptureLoop(host, translation, new TranslationLruCache(), host.Logger.Info) { SlowRoundThresholdMs = 700 };
             var source = new SlowTextSource(text, conf, delayMs);
@@ -36,7 +36,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 IntervalProvider = () => 300,
                 CategoryProvider = () => category,
                 SelectedRegionProvider = () => new SelectedFrameRect { IsEnabled = true, X = 0, Y = 0, Width = 400, Height = 120 },
-                ModeProvider = () => TranslationMode.Cloud,
+                ModeProvider = () => TranslationMode.CloudFast,
                 TextSources = () => [source],
                 UseAppTextProvider = () => false,
                 BackingScale = 2,
@@ -60,7 +60,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         internal async Task RunGatesAsync()
         {
-            var translation = new MacCaptureTranslation(host, () => TranslationMode.Cloud, host.Logger.Info);
+            var translation = new MacCaptureTranslation(host, () => TranslationMode.CloudFast, host.Logger.Info);
             var gates = new List<(string Code, string Message)>();
             translation.GateEvent += (c, m) => { lock (gates) gates.Add((c, m)); };
             int calls = 0;
@@ -136,7 +136,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         internal async Task RunBrowserPreRouteAsync()
         {
             var source = new aoh();
-            var loop = new MacCaptureLoop(host, new MacCaptureTranslation(host, () => TranslationMode.Cloud, host.Logger.Info), new TranslationLruCache(), host.Logger.Info);
+            var loop = new MacCaptureLoop(host, new MacCaptureTranslation(host, () => TranslationMode.CloudFast, host.Logger.Info), new TranslationLruCache(), host.Logger.Info);
             var geometry = new CaptureCycleGeometry(new Rect(200, 300, 400, 100), 2, 800, 200);
             source.asked = 0;
             source.answer = new BrowserRegionTextResult(true, null,
@@ -195,7 +195,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         {
             var mascot = window.Mascot;
             var hook = new MacRenPyHookService(host, host.Logger.Info) { MascotProvider = () => mascot };
-            s.GameplayMascotMode = GameplayMascotMode.CompactOnly;
+            s.GameplayMascotMode = GameplayMascotMode.Compact;
             s.GameplayMascotAlwaysVisible = false;
             s.CompactMascotIdleHideMs = 3000;
             // Starts from Onboarding so the check can show the first success card is shown without
@@ -257,7 +257,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             }
             // 900 ms per read exceeds the 700 ms slow threshold set in Round. No "success" event
             // is expected, yet the slow hint must still appear with zero translated.
-            var events = await scope.Round("The quick brown fox jumps over the lazy dog", 0.95, WindowCategory.CloudOcr, delayMs: 900);
+            var events = await scope.Round("The quick brown fox jumps over the lazy dog", 0.95, WindowCategory.Game, delayMs: 900);
             var hint = events.FirstOrDefault(e => e.Code == "recommend_cloud_vision_slow");
             bool pass = hint is not null && !events.Any(e => e.Code == "success") && hint.TranslatedCount == 0
                 && hint.Message.StartsWith("รอบแปลใช้เวลานาน (", StringComparison.Ordinal)
@@ -276,7 +276,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             }
             // Same slow timing, but the WebsiteUi category must never produce the slow Cloud
             // Vision hint.
-            var events = await scope.Round("The quick brown fox jumps over the lazy dog", 0.95, WindowCategory.WebsiteUi, delayMs: 900);
+            var events = await scope.Round("The quick brown fox jumps over the lazy dog", 0.95, WindowCategory.Browser, delayMs: 900);
             scope.mak("loop-slow-browser-none",
                 events.Count > 0 && events.All(e => e.Code != "recommend_cloud_vision_slow"),
                 $"events=[{string.Join(",", events.Select(e => e.Code))}] (browser_selected_ocr never gets the slow hint)");
@@ -291,7 +291,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             }
             // Confidence 0.70 with a fast read. Translation succeeds, and the low-confidence hint
             // must follow the success event and count at least one translated line.
-            var events = await scope.Round("Sign in", 0.70, WindowCategory.CloudOcr, delayMs: 50);
+            var events = await scope.Round("Sign in", 0.70, WindowCategory.Game, delayMs: 50);
             var codes = events.Select(e => e.Code).ToList();
             int success = codes.IndexOf("success"), hint = codes.IndexOf("recommend_cloud_vision");
             bool pass = success >= 0 && hint > success

@@ -78,7 +78,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         var planRequired = CreditGateErrorDispatcher.Dispatch("PLAN_REQUIRED");
         Check(
             "credit-gate-mapping",
-            outOfCredits.Action == CreditGateErrorAction.SuggestFreeMode
+            outOfCredits.Action == CreditGateErrorAction.ShowTopup
             && planRequired.Action == CreditGateErrorAction.ShowPlanUpgrade,
             $"INSUFFICIENT_CREDITS→{outOfCredits.Action} \"{outOfCredits.Title}\" " +
             $"PLAN_REQUIRED→{planRequired.Action} \"{planRequired.Title}\"");
@@ -311,7 +311,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 StyleProvider = () => null,
                 TargetLangProvider = () => "th",
                 IntervalProvider = () => 1000,
-                CategoryProvider = () => WindowCategory.Application,
+                CategoryProvider = () => WindowCategory.Other,
                 SelectedRegionProvider = () => null,
                 ModeProvider = () => TranslationMode.GeneralFree,
                 TextSources = () => registry.Sources,
@@ -329,24 +329,24 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // Only the UiAutomation stub holds text at this point. Accessibility is not a pre-OCR
             // source, so the expected result is no source and no regions.
             var (uiOnlyRegions, uiOnlySource, _, _) =
-                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Application);
+                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Other);
             // Bumping the change counter together with the text simulates a fresh copy. Poll then
             // picks it up before the next cycle.
             change++; clip = "Hello there, traveller."; clipboard.Poll();
             var (copiedRegions, copiedSource, _, _) =
-                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Application);
+                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Other);
             // This copy is made while the run is still opted in. copiedTextOn then turns off, so
             // the following cycle must ignore a pending copy.
             change++; clip = "Another copied line"; clipboard.Poll();
             copiedTextOn = false;
             var (_, optedOutSource, _, _) =
-                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Application);
+                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Other);
             copiedTextOn = true;
             // Consuming the pending copy here leaves nothing for the next cycle. The clipboard
             // then falls through to the frame gate, capture and OCR.
             await clipboard.ProvideAsync(new TextSourceContext(), CancellationToken.None);
             var (nothingRegions, nothingSource, _, _) =
-                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Application);
+                await loop.TextSourcesOnceForTestAsync(inputs, request, WindowCategory.Other);
             clipboard.Dispose();
 
             var strip = copiedRegions.FirstOrDefault();
@@ -465,7 +465,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         StyleProvider = () => null,
                         TargetLangProvider = () => "th",
                         IntervalProvider = () => 1000,
-                        CategoryProvider = () => WindowCategory.Application,
+                        CategoryProvider = () => WindowCategory.Other,
                         SelectedRegionProvider = () => null,
                         ModeProvider = () => TranslationMode.GeneralFree,
                         TextSources = () => registry.Sources,
@@ -477,7 +477,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         Rect = window.Bounds,
                     };
                     var stopwatch = Stopwatch.StartNew();
-                    var (ocr, rows) = await loop.AppTextOnceForTestAsync(inputs, request, WindowCategory.Application);
+                    var (ocr, rows) = await loop.AppTextOnceForTestAsync(inputs, request, WindowCategory.Other);
                     // A row counts as an app-text row when it is not among the OCR rows. ocrKept
                     // counts the OCR rows that passed through unchanged.
                     var appTextRows = rows.Count(r => !ocr.Contains(r));
@@ -498,7 +498,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         TargetPid = window.Pid,
                         UseAppTextProvider = () => false,
                     };
-                    var (optOutOcr, optOutRows) = await loop.AppTextOnceForTestAsync(optOutInputs, request, WindowCategory.Application);
+                    var (optOutOcr, optOutRows) = await loop.AppTextOnceForTestAsync(optOutInputs, request, WindowCategory.Other);
                     // The same inputs with the Game category must return the OCR list unchanged.
                     var (gameOcr, gameRows) = await loop.AppTextOnceForTestAsync(inputs, request, WindowCategory.Game);
                     // Untouched means the very same list instance came back. A copied list with
@@ -571,7 +571,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 StyleProvider = () => null,
                 TargetLangProvider = () => "th",
                 IntervalProvider = () => 200,
-                CategoryProvider = () => WindowCategory.Application,
+                CategoryProvider = () => WindowCategory.Other,
                 SelectedRegionProvider = () => new SelectedFrameRect { X = 0, Y = 0, Width = 400, Height = 200, IsEnabled = true },
                 ModeProvider = () => TranslationMode.GeneralFree,
                 TextSources = () => registry.Sources,
