@@ -59,13 +59,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             Log($"helper={hello?.Version} pid={hello?.Pid} screenRecording={perms.ScreenRecording} accessibility={perms.Accessibility} responsible={perms.ResponsiblePath}");
 
             var loadTimer = Stopwatch.StartNew();
-            var allTargets = await MacCaptureTargets.LoadAsync(log: host.Logger.Info);
+            var allTargets = await MacCaptureTargets.LoadAsync(showAll: false, log: host.Logger.Info);
 
             Log($"targets default={allTargets.Count} ({loadTimer.ElapsedMilliseconds} ms): " +
                 string.Join(" | ", allTargets.Take(12).Select(r => r.DisplayName)));
             // The show-all list is only counted, so it can be compared with the default filtered
             // list. It is not used for matching.
-            IReadOnlyList<CaptureTarget> allTargetsIncludingShowAll = await MacCaptureTargets.LoadAsync(showAll: true);
+            IReadOnlyList<CaptureTarget> allTargetsIncludingShowAll = await MacCaptureTargets.LoadAsync(showAll: true, log: null);
             Log($"targets show-all={allTargetsIncludingShowAll.Count}");
 
             // The selectors are checked in this order and the first match returns. None of them
@@ -147,12 +147,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             bool sawNoToken = false;
             var inputs = new MacCaptureLoopInputs
             {
-                RequestProvider = () => new NativeCaptureRequest(target.Id, target.Pid, region, 0.35, 0.8),
+                RequestProvider = () => new NativeCaptureRequest { WindowId = target.Id, Rect = new NativeRect(target.Bounds.X + region.X, target.Bounds.Y + region.Y, region.Width, region.Height) },
                 StyleProvider = () => style!,
                 TargetLangProvider = () => targetLang,
                 IntervalProvider = () => 1000,
                 CategoryProvider = () => category,
-                SelectedRegionProvider = () => SelectedFrameRect.FromOverlay(region),
+                SelectedRegionProvider = () => new SelectedFrameRect { X = (int)Math.Round(region.X), Y = (int)Math.Round(region.Y), Width = (int)Math.Round(region.Width), Height = (int)Math.Round(region.Height), IsEnabled = true },
                 ModeProvider = () => runMode,
             };
             var callbacks = new MacCaptureLoopCallbacks

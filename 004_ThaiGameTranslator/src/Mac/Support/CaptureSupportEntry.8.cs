@@ -54,7 +54,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         // The target is brought to the front so the overlay sits over the game window.
         MacCaptureNative.Activate(target.Pid);
         var session = new GameSubtitleSession(translationWindow,
-            host.Logger.Info, suppressSubtitleInJournal: true);
+            host.Logger.Info, verboseLogs: false);
         session.SetTypography("Thonburi", 30d, 22d);
         translationWindow.SetBounds(region);
         session.StartSession("selftest", region);
@@ -92,7 +92,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // should hold no readable text once the overlay is excluded; other text is checked by
             // its key tokens, so unrelated text in the game can still pass.
             var leaked = translated.Any(t =>
-                ThaiGlyphs.Matches(t.TranslatedText)
+                ThaiTextBreaks.ContainsThai(t.TranslatedText)
                     ? probeText.Trim().Length > 0
                     : TextNormalizer.ContainsKeyTokens(probeText, t.TranslatedText));
             log($"{(leaked ? "FAIL" : "PASS")} overlay-not-in-capture "
