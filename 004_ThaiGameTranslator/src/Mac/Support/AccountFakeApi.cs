@@ -32,6 +32,11 @@ internal sealed class AccountFakeApi : IDisposable
 
     public string BaseUrl { get; }
 
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> _hits = new();
+
+    /// <summary>How many requests came in for a "METHOD /path" route.</summary>
+    public int Hits(string route) => _hits.GetValueOrDefault(route);
+
     public static async Task JsonAsync(HttpListenerContext ctx, int status, string json)
     {
         var bytes = Encoding.UTF8.GetBytes(json);
@@ -50,6 +55,7 @@ internal sealed class AccountFakeApi : IDisposable
             try { ctx = await _listener.GetContextAsync(); }
             catch { return; }
             var route = ctx.Request.HttpMethod + " " + ctx.Request.Url!.AbsolutePath;
+            _hits.AddOrUpdate(route, 1, (_, n) => n + 1);
             try
             {
                 if (_handlers.TryGetValue(route, out var handler)) await handler(ctx, _cts.Token);

@@ -227,15 +227,15 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     await System.Threading.Tasks.Task.Delay(100);
                     continue;
                 }
-                object result = new IntegrationsSupportEntry.bc<bool>(true);
+                object result = new { ok = true };
                 if (type.Contains("probe", System.StringComparison.OrdinalIgnoreCase))
                 {
                     System.Threading.Interlocked.Increment(ref probes);
-                    result = new IntegrationsSupportEntry.bn<string, bool, string, string, string>("browser_probe", false, "unsupported_url", "chrome://extensions/", "unknown");
+                    result = new { source = "browser_probe", ok = false, reason = "unsupported_url", url = "chrome://extensions/", page_kind = "unknown" };
                 }
                 try
                 {
-                    await ext.SendAsync(System.Net.Http.HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize<am<string, object>>(new am<string, object>(id, result)), true);
+                    await ext.SendAsync(System.Net.Http.HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = id, payload = result }), true);
                 }
                 catch
                 {
@@ -297,30 +297,30 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     await System.Threading.Tasks.Task.Delay(100);
                     continue;
                 }
-                object result = new IntegrationsSupportEntry.bc<bool>(true);
+                object result = new { ok = true };
                 // Only apply_manga_overlays and extract_text get a shaped result. Any other
                 // command with an id is answered with the plain true payload, so the loop never
                 // stalls on an unknown type.
                 if (type == "apply_manga_overlays")
                 {
                     mangaJson = poll.Item2;
-                    result = new IntegrationsSupportEntry.bo<string, bool, int, string>("browser_manga_overlay_apply", true, 1, "g");
+                    result = new { source = "browser_manga_overlay_apply", ok = true, applied = 1, group_id = "g" };
                 }
                 else if (type == "extract_text" && commandJson != null)
                 {
-                    result = new IntegrationsSupportEntry.bp<string, bool, string, double, string, object[], IntegrationsSupportEntry.bq<double, string[], ay<double, double, double, double>>>("browser_dom", true, "https://manga.example/ch1", 2.0, "screen", System.Array.Empty<object>(), new IntegrationsSupportEntry.bq<double, string[], ay<double, double, double, double>>(1.0, System.Array.Empty<string>(), new ay<double, double, double, double>(120.0, 80.0, 400.0, 100.0)));
+                    result = new { source = "browser_dom", ok = true, url = "https://manga.example/ch1", device_pixel_ratio = 2.0, rect_coordinate_space = "screen", blocks = System.Array.Empty<object>(), coordinate_conversion = new { zoom = 1.0, warnings = System.Array.Empty<string>(), viewport_rect = new { x = 120.0, y = 80.0, width = 400.0, height = 100.0 } } };
                 }
                 else if (type == "extract_text")
                 {
                     commandJson = poll.Item2;
-                    result = new IntegrationsSupportEntry.br<string, bool, string, string, double, string, object[]>("browser_dom", true, "https://novel.example/12", "Chapter 12", 2.0, "screen", new object[1]
+                    result = new { source = "browser_dom", ok = true, url = "https://novel.example/12", title = "Chapter 12", device_pixel_ratio = 2.0, rect_coordinate_space = "screen", blocks = new object[1]
                     {
-                        new IntegrationsSupportEntry.bs<string, string, ay<int, int, int, int>, string, double>("dom_block_00", "Chapter 12: The storm arrives at night.", new ay<int, int, int, int>(420, 620, 600, 60), "paragraph", 1.0)
-                    });
+                        new { id = "dom_block_00", text = "Chapter 12: The storm arrives at night.", rect = new { x = 420, y = 620, width = 600, height = 60 }, kind = "paragraph", confidence = 1.0 }
+                    } };
                 }
                 try
                 {
-                    await ext.SendAsync(System.Net.Http.HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize<am<string, object>>(new am<string, object>(id, result)), true);
+                    await ext.SendAsync(System.Net.Http.HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = id, payload = result }), true);
                 }
                 catch
                 {

@@ -52,9 +52,8 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 "billing.hook-client-identity",
                 $"hookClientSeparate={!ReferenceEquals(hook, _host.Translator)} hookBackendMode={hookBackendMode} userBackendMode={userBackendMode}");
 
-            // This is the only check that starts with game download allowed; the others pass
-            // false.
-            var started = await svc.StartAsync(info, allowGameDownload: true);
+            // This is the only check that starts with billing on; the others pass false.
+            var started = await svc.StartAsync(info, startBilling: true);
             var during = s.TranslationMode;
             var billingActive = svc.Billing.IsActive;
             svc.Stop("selftest_done");
@@ -159,7 +158,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // End is called before any start. It must be a no-op rather than throw, and it is
             // caught so the check can report it.
             try { session.End("mode_change"); } catch { idleEnd = false; }
-            var started = await svc.StartAsync(info, allowGameDownload: false);
+            var started = await svc.StartAsync(info, startBilling: false);
             var running = session.IsRunning;
             session.End("target_change");
             await Task.Delay(150);
@@ -259,8 +258,8 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var pass = read.Windows == 1 && allInside && read.Ms < 1500 && provide.Count == read.Results.Count
                    && quarterSubset && fixed_.Priority == 20;
         Check(pass, "text.ax-source-live",
-            $"app=\"{target.AppName}\" pid={target.Pid} window={target.Id} windows={read.Windows} nodes={read.Nodes} texts={read.Results.Count} outside={read.Outside} " +
-            $"truncated={read.Truncated} ms={read.Ms} quarterTexts={readQ.Results.Count} allInside={allInside} provide={provide.Count} " +
+            $"app=\"{target.AppName}\" pid={target.Pid} window={target.Id} windows={read.Windows} texts={read.Results.Count} " +
+            $"skipped={read.Skipped} ms={read.Ms} quarterTexts={readQ.Results.Count} allInside={allInside} provide={provide.Count} " +
             $"avgChars={(read.Results.Count == 0 ? 0 : read.Results.Average(r => r.Text.Length)):0}");
     }
 
@@ -285,7 +284,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             hotkeys.BindSettings(settings);
             MacIntegrations.WireHookStopHotkey(hotkeys, () => svc, _host!.Logger.Info);
 
-            var started = await svc.StartAsync(info, allowGameDownload: false);
+            var started = await svc.StartAsync(info, startBilling: false);
             var running = svc.IsRunning;
             // The stop key is dispatched with Control+Option, the modifiers the hook stop binding
             // is expected to use.

@@ -55,7 +55,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         active.Enqueue(new GamePatchActiveJobResponse(
             true,
             P6Job("job-a", "translating", 42, 180, "RPGMakerMZ")));
-        await tracker.PollOnceAsync();
+        await tracker.PollOnceAsync(CancellationToken.None);
         var job = tracker.CurrentJob;
         var restartTracks = job is { JobId: "job-a", IsActive: true }
             && job.HeaderPillLine1 == "แปลไฟล์เกม"
@@ -87,10 +87,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
 
             // 2) ความคืบหน้าไม่ขยับ 61 วิ ⇒ pill แสดง "งานค้างอยู่ — คลิกเพื่อจัดการ"
             jobs.Enqueue(P6Live("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             now = now.AddSeconds(61);
             jobs.Enqueue(P6Live("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
             var stuckPill = mz.LastStatus is { } stuckStatus ? MainWindow.PillLine2(stuckStatus) : "(none)";
@@ -101,10 +101,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // 2.5) ค้างที่ขั้น translating นานเกินขอบ stalled (นาฬิกาปลอม)
             // ⇒ ข้อความเดียวกัน
             jobs.Enqueue(P6Live("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             now = now.AddSeconds(181);
             jobs.Enqueue(P6Live("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             var stalled = job is { IsStalledInProgress: true }
                 && job.HeaderPillLine2 == "งานค้างอยู่ — คลิกเพื่อจัดการ";
@@ -115,7 +115,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // 3) `ready_to_install` + manifest ⇒ การ์ด MZ "พร้อมติดตั้ง" และยังไม่ว่าง
             jobs.Enqueue(P6Live("job-a", "ready_to_install", 100, 0, "RPGMakerMZ", 30)
                 with { PatchManifestId = "man-1" });
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
             var readyPill = mz.LastStatus is { } readyStatus ? MainWindow.PillLine2(readyStatus) : "(none)";
@@ -128,7 +128,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // 4) งานล้ม ⇒ หยุด poll, การ์ดว่าง, pill ของการ์ดหาย
             jobs.Enqueue(P6Live("job-a", "failed", 60, 0, "RPGMakerMZ", 30)
                 with { Error = "worker crashed" });
-            var continueFailed = await tracker.PollOnceAsync();
+            var continueFailed = await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
             var failedHidden = !continueFailed && job is { Status: "failed" } && !job.IsActive
@@ -144,7 +144,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
                 P6Job("job-b", "queued", 0, 0, "TyranoScript")));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
             var switched = job is { JobId: "job-b" }
@@ -158,19 +158,19 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
                 P6Job("job-b", "translating", 20, 90, "TyranoScript")));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             var recovered = tracker.CurrentJob;
             Check(recovered is { JobId: "job-b", Status: "translating" }, "patch-tracker.404-recovered-via-active",
                 $"job={tracker.CurrentJob?.JobId} status={tracker.CurrentJob?.Status}");
 
             // 6) installed ⇒ tracker ล้างงาน และไม่รับคำตอบ active ค้างเก่าของ job เดิม
             jobs.Enqueue(P6Live("job-b", "installed", 100, 0, "TyranoScript", 30));
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             var afterInstall = tracker.CurrentJob;
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
                 P6Job("job-b", "ready_to_install", 100, 0, "TyranoScript")));   // active ค้างเก่า
-            await tracker.PollOnceAsync();
+            await tracker.PollOnceAsync(CancellationToken.None);
             MacIntegrations.ProjectTrackedJob(tracker.CurrentJob);
             var installedMemo = afterInstall is null
                 && tracker.CurrentJob is null

@@ -30,7 +30,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
 
         // The marker keeps the source unique per run so an earlier row cannot satisfy the lookup.
         var source = "The lighthouse keeper counted " + _marker + " ships tonight.";
-        memory.Save("general", source, "ผู้ดูแลประภาคารนับเรือคืนนี้", TranslationSource.Manual);
+        memory.Save("general", source, "ผู้ดูแลประภาคารนับเรือคืนนี้", TranslationSource.Memory);
 
         using var ext = new FakeExtension();
         Task? loop = null;
@@ -150,7 +150,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 got[0].text == "ผู้ดูแลประภาคารนับเรือคืนนี้";
             const string memoryId = "dom-memory.cache-hit-injected";
             Check(memoryPass, memoryId,
-                $"extract-more-now={(int)now.status} "
+                $"extract-more-now={(int)now.Status} "
                 + $"applied=[{string.Join(" | ", got.Select(a => a.provider + ":" + a.Item2))}] (no /translate/batch call)");
         }
         finally

@@ -23,17 +23,17 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         // Saves the three settings the checks rely on, so the finally block can put the user's own
         // choices back whether or not a check throws.
         var saved = (s.Debug.BrowserOcrPreprocessMode, s.OcrPerformanceMode, s.Debug.BrowserOcrLocalQuality);
-        s.Debug.BrowserOcrPreprocessMode = BrowserOcrPreprocessMode.Off;
+        s.Debug.BrowserOcrPreprocessMode = BrowserOcrPreprocessMode.None;
         s.OcrPerformanceMode = OcrPerformanceMode.Fast;
         s.Debug.BrowserOcrLocalQuality = BrowserOcrLocalQuality.Fast;
         try
         {
             // ── 1. Profiles + pipeline ────────────────────────────────────────────────────────
-            byte[] raw = RenderTextPng("The rain stopped and we walked to the old harbor.", fontPx: 26);
+            byte[] raw = RenderTextPng("The rain stopped and we walked to the old harbor.", fontSize: 26);
             MacBrowserOcrPreprocessor.TryReadSize(raw, out int cropW, out int cropH);
             var dims = new List<string>();
             bool dimsOk = true;
-            foreach (var (profile, opts) in MacBrowserOcrPreprocessor.Profiles(BrowserOcrPreprocessMode.Off))
+            foreach (var (profile, opts) in MacBrowserOcrPreprocessor.Profiles(BrowserOcrPreprocessMode.None))
             {
                 var cand = MacBrowserOcrPreprocessor.Render(profile, raw, opts);
                 int pad = opts.PaddingPx;
@@ -104,7 +104,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             relay.OcrRunner = (path, _, _) => Task.FromResult(P6Ocr(path, ["Привет мир как дела сегодня", "всё хорошо спасибо"]));
             // This counts translate calls. The rejection path must leave the count at zero.
             relay.TranslateForTest = (_, _, _, _) =>
-            { Interlocked.Increment(ref translates); return Task.FromResult<(AiTranslationResult, MacBrowserRelayHandlers.BoxCache)>((new AiTranslationResult("x", true), MacBrowserRelayHandlers.BoxCache.Miss)); };
+            { Interlocked.Increment(ref translates); return Task.FromResult<(AiTranslationResult, MacBrowserRelayHandlers.BoxCache)>((new AiTranslationResult("x", true, null), MacBrowserRelayHandlers.BoxCache.Miss)); };
             var rejected = await relay.OcrAsync(req with { BoxId = "p5-rej-" + _marker }, CancellationToken.None);
             // The session is keyed by tab and page, not by box. Later lookups with the same key
             // therefore return the most recent box on this page.
@@ -126,7 +126,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // ── 3b. Real Vision under the OFF + Fast settings: the 2x strip passes the gate on
             // the raw read, scored at its CSS size; the same PNG at 1x fails the gate and escalates.
             byte[] retinaPng = RenderTextPng("The rain stopped and we walked to the old harbor.",
-                fontPx: 28, width: 960, height: 80);
+                fontSize: 28, width: 960, height: 80);
             // From here on, reads go through the real Vision helper instead of a stub, so these
             // results depend on the live OCR engine.
             relay.OcrRunner = (path, opts, ct) => MacHelper.Shared.OcrAsync(path, opts, ct);
@@ -157,7 +157,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // raises it once.
             relay.CreditsSpent += () => Interlocked.Increment(ref spent);
             relay.TranslateForTest = (_, text, _, _) => Task.FromResult<(AiTranslationResult, MacBrowserRelayHandlers.BoxCache)>(
-                (new AiTranslationResult("อรุณสวัสดิ์เพื่อน", true), MacBrowserRelayHandlers.BoxCache.Backend));
+                (new AiTranslationResult("อรุณสวัสดิ์เพื่อน", true, null), MacBrowserRelayHandlers.BoxCache.Backend));
             var realReq = retinaReq with { BoxId = "p5-real-" + _marker, TranslationMode = "smart" };
             var real = await relay.OcrAsync(realReq, CancellationToken.None);
             // The count is captured now so that later sections can measure only their own
@@ -177,10 +177,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // This uses a different sentence from the earlier cached one, so the first request is
             // a true miss.
             byte[] paidPng = RenderTextPng("The wind rose and the boats came back to the pier.",
-                fontPx: 28, width: 960, height: 80);
+                fontSize: 28, width: 960, height: 80);
             int stubCalls = 0;
             relay.TranslateForTest = (_, _, _, _) =>
-            { Interlocked.Increment(ref stubCalls); return Task.FromResult<(AiTranslationResult, MacBrowserRelayHandlers.BoxCache)>((new AiTranslationResult("ลมพัดแรงและเรือทุกลำกลับเข้าท่า", true), MacBrowserRelayHandlers.BoxCache.Miss)); };
+            { Interlocked.Increment(ref stubCalls); return Task.FromResult<(AiTranslationResult, MacBrowserRelayHandlers.BoxCache)>((new AiTranslationResult("ลมพัดแรงและเรือทุกลำกลับเข้าท่า", true, null), MacBrowserRelayHandlers.BoxCache.Miss)); };
             var req2 = retinaReq with { ImagePngBase64 = Convert.ToBase64String(paidPng), TranslationMode = "smart" };
             var paid = await relay.OcrAsync(req2 with { BoxId = "p5-paid-" + _marker }, CancellationToken.None);
             int callsAfterPaid = stubCalls;
@@ -216,10 +216,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             var credits = MacBrowserRelayHandlers.MapBatchRow(new CloudTranslationResult("a", "Hello", "Hello", "error:INSUFFICIENT_CREDITS", "none", false), true);
             // A "fallback" provider with no cache is expected to be reported as FAIR_USE_LIMIT.
             var quota = MacBrowserRelayHandlers.MapBatchRow(new CloudTranslationResult("a", "Hello", "Hello", "fallback", "none", false), true);
-            bool batch = hit.Cache == MacBrowserRelayHandlers.BoxCache.Backend && l1.Cache == MacBrowserRelayHandlers.BoxCache.Backend
-                         && miss.Cache == MacBrowserRelayHandlers.BoxCache.Miss && miss.Row.Success && local.Cache == MacBrowserRelayHandlers.BoxCache.Local
-                         && !credits.Row.Success && credits.Row.Error == "INSUFFICIENT_CREDITS" && quota.Row.Error == "FAIR_USE_LIMIT";
-            Check(batch, "p5-ocr.batch-row-map", $"hit={hit.Cache} l1_hit={l1.Cache} none={miss.Cache} dictionary={local.Cache} credits→{credits.Row.Error} quotaHalt→{quota.Row.Error}");
+            bool batch = hit.Item2 == MacBrowserRelayHandlers.BoxCache.Backend && l1.Item2 == MacBrowserRelayHandlers.BoxCache.Backend
+                         && miss.Item2 == MacBrowserRelayHandlers.BoxCache.Miss && miss.Item1.Success && local.Item2 == MacBrowserRelayHandlers.BoxCache.Local
+                         && !credits.Item1.Success && credits.Item1.Error == "INSUFFICIENT_CREDITS" && quota.Item1.Error == "FAIR_USE_LIMIT";
+            Check(batch, "p5-ocr.batch-row-map", $"hit={hit.Item2} l1_hit={l1.Item2} none={miss.Item2} dictionary={local.Item2} credits→{credits.Item1.Error} quotaHalt→{quota.Item1.Error}");
         }
         finally
         {

@@ -39,7 +39,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         // The marker makes the source text unique to this run, so the memory entry saved below is
         // the one the bridge finds for this page.
         var source = "The ferryman waited " + _marker + " hours at the dock.";
-        memory.Save("general", source, "คนแจวเรือรอที่ท่าเรือหลายชั่วโมง", TranslationSource.Api);
+        memory.Save("general", source, "คนแจวเรือรอที่ท่าเรือหลายชั่วโมง", TranslationSource.Ai);
         var settings = _host.Settings;
         var saved = (settings.PostProcessMode, settings.BrowserTextMode, settings.StyleId);
 
@@ -135,7 +135,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // This waits up to about 3 seconds for the paired extension to be seen as connected
             // before a translation is requested.
             while (waited < 30 && !bridge.IsConnected) { await Task.Delay(100); waited++; }
-            var route = await bridge.Dom.TranslateActiveTabAsync("Ferry", "Brave");
+            var route = await bridge.Dom.TranslateActiveTabAsync("Ferry", "Brave", CancellationToken.None);
             waited = 0;
             // Both conditions are needed. The operation can finish before the apply result is
             // recorded, and a recorded apply can come before the mascot's end event. This waits up

@@ -533,14 +533,14 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         // Early in a launch the chip must show "checking" rather than "not installed"; later it
         // may say "not installed", and an extension that was connected before reads as
         // disconnected instead.
-        var fresh = new BrowserExtensionConnectionSnapshot(BrowserExtensionState.NotPaired, DateTime.MinValue, "", null, null, "initial");
+        var fresh = new BrowserExtensionConnectionSnapshot(BrowserExtensionState.Unknown, DateTime.MinValue, "", null, null, "initial");
         // The same not-installed probe must read Checking 2 seconds in with no samples,
         // NotInstalled after 12 seconds and 6 samples, and Disconnected when the extension was
         // paired and discovered before.
-        var early = ExtensionChipPresenter.Resolve(fresh, () => ExtensionUiState.NotInstalled, discovered: false, msSinceStart: 2_000, sampleCount: 0);
-        var late = ExtensionChipPresenter.Resolve(fresh, () => ExtensionUiState.NotInstalled, discovered: false, msSinceStart: 12_000, sampleCount: 6);
-        var reconnect = ExtensionChipPresenter.Resolve(fresh with { State = BrowserExtensionState.Paired },
-            () => ExtensionUiState.NotInstalled, discovered: true, msSinceStart: 12_000, sampleCount: 6);
+        var early = ExtensionChipPresenter.Resolve(fresh, () => ExtensionUiState.NotInstalled, everConnected: false, graceElapsedMs: 2_000, failedAttempts: 0);
+        var late = ExtensionChipPresenter.Resolve(fresh, () => ExtensionUiState.NotInstalled, everConnected: false, graceElapsedMs: 12_000, failedAttempts: 6);
+        var reconnect = ExtensionChipPresenter.Resolve(fresh with { State = BrowserExtensionState.Disconnected },
+            () => ExtensionUiState.NotInstalled, everConnected: true, graceElapsedMs: 12_000, failedAttempts: 6);
         Check(early == ExtensionUiState.Checking && late == ExtensionUiState.NotInstalled && reconnect == ExtensionUiState.Disconnected,
             "chip.grace-gate", $"early={early} late={late} everConnectedNotInstalled={reconnect}");
     }

@@ -110,7 +110,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var parsedOk = parsed is { Item1: "crop-x", Item2: 1.25 };
         // The browser id has never announced a dpr, so the divisor must be the reply's 2.0, not
         // the 1.0 fallback.
-        var fallback = MacBrowserBridgeService.CropDivisor("never-seen", fallback: 1.0, dprFromReply: 2.0);
+        var fallback = MacBrowserBridgeService.CropDivisor("never-seen", modelRatio: 2.0, primaryScale: 1.0);
         Check(parsedOk && fallback == 2.0, "crop.parse", $"parsed={parsed} fallback={fallback}");
 
         // (2) a Chromium-capable browser, with a FakeExtension standing in for the real one.
