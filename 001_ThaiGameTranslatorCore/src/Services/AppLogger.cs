@@ -32,7 +32,7 @@ public sealed class AppLogger
 
     private void Write(string level, string message)
     {
-        var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}";
+        var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) + $" [{level}] {message}";
         lock (_sync)
         {
             Console.WriteLine(line);
