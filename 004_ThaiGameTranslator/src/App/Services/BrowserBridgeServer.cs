@@ -776,6 +776,15 @@ public sealed class BrowserBridgeServer : IDisposable
         return commandId;
     }
 
+    /// <summary>A result delivered in process, as a /result post would, for a command this server queued; false for any other id.</summary>
+    public bool CompleteResult(string commandId, BrowserBridgeResponse response)
+    {
+        if (!_commandTypes.TryRemove(commandId, out _)) return false;
+        if (_waiters.TryRemove(commandId, out var tcs)) tcs.TrySetResult(response);
+        else _resultsByCommandId[commandId] = response;
+        return true;
+    }
+
     public async Task<BrowserBridgeResponse?> WaitForResultAsync(string commandId, TimeSpan timeout, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(commandId)) return null;

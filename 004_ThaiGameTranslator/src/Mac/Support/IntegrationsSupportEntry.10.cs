@@ -218,7 +218,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 // JsonNode.Parse returns null for a literal JSON null, which would throw here. The
                 // manga loop guards this with command?.
                 JsonNode command = JsonNode.Parse(poll.Item2);
-                string id = command["command_id"]?.GetValue<string>();
+                string id = command["commandId"]?.GetValue<string>();
                 string type = command["type"]?.GetValue<string>() ?? string.Empty;
                 // A reply with no command_id can't be answered, because the result post is keyed
                 // by that id, so the loop skips it.
@@ -290,7 +290,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     continue;
                 }
                 System.Text.Json.Nodes.JsonNode command = System.Text.Json.Nodes.JsonNode.Parse(poll.Item2);
-                string id = command?["command_id"]?.GetValue<string>();
+                string id = command?["commandId"]?.GetValue<string>();
                 string type = command?["type"]?.GetValue<string>() ?? string.Empty;
                 if (id == null)
                 {

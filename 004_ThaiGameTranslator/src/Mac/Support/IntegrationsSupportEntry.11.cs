@@ -175,23 +175,23 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         {
             // The fake extension answers region-text commands with one block, completing the
             // pending command by its request id, and returns true to mark the request as handled.
-            if (e.TryGetPropertyValue("kind", out var kind)
-                && kind?.GetValue<string>() == "region_text")
+            if (e.TryGetPropertyValue("type", out var kind)
+                && kind?.GetValue<string>() == "extract_text")
             {
                 commandJson = e.ToJsonString();
                 MacBrowserBridgeService.CompleteRegionTextCommand(
-                    e["request_id"]!.GetValue<string>(),
+                    e["commandId"]!.GetValue<string>(),
                     """{"ok":true,"blocks":[{"id":"p5-block","text":"Chapter 12","box":"line","viewport":{"x":210,"y":310,"width":300,"height":30},"confidence":0.96}]}""");
                 return true;
             }
             // Manga overlay commands are answered with an echo of the expected layout, and the
             // payload that was sent is kept for the checks below.
-            if (e.TryGetPropertyValue("kind", out kind)
-                && kind?.GetValue<string>() == "manga_overlay")
+            if (e.TryGetPropertyValue("type", out kind)
+                && kind?.GetValue<string>() == "apply_manga_overlays")
             {
                 mangaJson = e.ToJsonString();
                 MacBrowserBridgeService.CompleteRegionMangaOverlayCommand(
-                    e["request_id"]!.GetValue<string>(),
+                    e["commandId"]!.GetValue<string>(),
                     """{"ok":true,"version":216,"visible":true,"group_id":"tgt-manga-p5","layout":"grouped_bubble","items":[{"translated_text":"จะไปไหนน่ะ?","bbox_viewport_css":{"x":220,"y":100,"width":100,"height":100},"font_source":46}],"selected_rect_viewport_css":{"x":120,"y":10,"width":100,"height":100}}""");
                 return true;
             }
@@ -215,11 +215,11 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 new Avalonia.Rect(200, 300, 400, 100), 2, "Brave", CancellationToken.None);
             var first = result?.Blocks.FirstOrDefault();
             var command = commandJson is null ? null : JsonNode.Parse(commandJson);
-            var rect = command?["selected_screen_rect"] ?? command?["selection_rect"];
+            var rect = command?["selectionRect"];
             var x = rect?["x"]?.GetValue<int>();
             var width = rect?["width"]?.GetValue<int>();
             // Points × the capture's backing scale.
-            var dpiScale = command?["dpi_scale"]?.GetValue<double>();
+            var dpiScale = command?["extractContext"]?["dpiScale"]?.GetValue<double>();
             // The rect at x=200, width=400 points at scale 2 must be sent as x=400, width=800,
             // while the returned viewport box maps back to global (210,310,300,30).
             Check(first is not null
@@ -238,9 +238,9 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             var injectedNode = mangaJson is null ? null : JsonNode.Parse(mangaJson);
             var item = injectedNode?["items"]?[0];
             var bubble = item?["bbox_viewport_css"];
-            var selected = injectedNode?["selected_rect_viewport_css"];
+            var selected = injectedNode?["selectedRectViewportCss"];
             Check(injected
-                    && injectedNode?["group_id"]?.GetValue<string>() == "tgt-manga-p5"
+                    && injectedNode?["groupId"]?.GetValue<string>() == "tgt-manga-p5"
                     && injectedNode?["layout"]?.GetValue<string>() == "grouped_bubble"
                     && bubble?["x"]?.GetValue<double>() == 220
                     && bubble?["y"]?.GetValue<double>() == 100
@@ -248,7 +248,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     && selected?["x"]?.GetValue<double>() == 120
                     && item?["translated_text"]?.GetValue<string>() == "จะไปไหนน่ะ?",
                 "p5-region-text.manga-inject",
-                $"confirmed={injected} group={injectedNode?["group_id"]}"
+                $"confirmed={injected} group={injectedNode?["groupId"]}"
                 + $" layout={injectedNode?["layout"]} box(viewport css)=({selected?["x"]},{selected?["y"]} {selected?["width"]}x{selected?["height"]})"
                 + $" bubble=({bubble?["x"]},{bubble?["y"]} {bubble?["width"]}x{bubble?["height"]}) \"{item?["translated_text"]}\"");
         }

@@ -117,7 +117,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 // hammering the bridge.
                 if (poll.Status != HttpStatusCode.OK) { await Task.Delay(150); continue; }
                 var msg = JsonNode.Parse(poll.Body)!;
-                var commandId = msg["command_id"]!.GetValue<string>();
+                var commandId = msg["commandId"]!.GetValue<string>();
                 var type = msg["type"]!.GetValue<string>();
                 object result = type switch
                 {
@@ -143,7 +143,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                         lock (applied) applied.Add($"{t!["block_id"]}={t["translated_text"]}");
                 // Every command, including unknown types, is acknowledged with its command_id so
                 // the bridge does not wait for an answer.
-                await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = commandId, result }));
+                await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = commandId, payload = result }));
             }
         });
 
@@ -278,7 +278,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             return response.StatusCode;
         }
 
-        var hb = await RenPyCall(new { type = "heartbeat", version = "renpy 8.5 tgt_text_hook v5", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+        var hb = await RenPyCall(new { kind = "heartbeat", text = "renpy 8.5 tgt_text_hook v5", timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
         // Heartbeat handling may finish after the HTTP reply, so the flag is read only after a
         // short pause.
         await Task.Delay(300);
@@ -287,7 +287,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         unauthorized.Headers.TryAddWithoutValidation("X-TGT-Token", "wrong");
         // A wrong token must be refused with 401, not merely ignored.
         using (var u = await http.SendAsync(unauthorized)) Check(u.StatusCode == HttpStatusCode.Unauthorized, "renpy.rejects-bad-token", $"status={(int)u.StatusCode}");
-        var say = await RenPyCall(new { type = "say", who = "Sylvie", what = "Are you ready to go home?", hash = "h1", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+        var say = await RenPyCall(new { kind = "say", speaker = "Sylvie", text = "Are you ready to go home?", textHash = "h1", timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
         // Waits up to 60 × 250 ms = 15 s. When the translator is not configured, no translated
         // line will ever arrive, so the wait ends as soon as the service has counted the received
         // line.
@@ -318,7 +318,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var before = svc.LinesTranslated;
         // Same hash and text, sent 900 ms after the first say, so it falls inside the dedupe
         // window. If the counter rises, the duplicate was translated.
-        await RenPyCall(new { type = "say", who = "Sylvie", what = "Are you ready to go home?", hash = "h1", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 900 });
+        await RenPyCall(new { kind = "say", speaker = "Sylvie", text = "Are you ready to go home?", textHash = "h1", timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 900 });
         // Gives a wrongly accepted duplicate time to finish translating, so an unchanged count is
         // meaningful.
         await Task.Delay(1500);

@@ -65,7 +65,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     if (polled.status != HttpStatusCode.OK) { await Task.Delay(100); continue; }
 
                     var cmd = JsonNode.Parse(polled.content);
-                    var commandId = cmd!["command_id"]?.GetValue<string>();
+                    var commandId = cmd!["commandId"]?.GetValue<string>();
                     var type = cmd["type"]?.GetValue<string>() ?? string.Empty;
                     // A poll reply without a command id has nothing to answer, so no result is
                     // posted for it.
@@ -115,7 +115,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     try
                     {
                         await ext.SendAsync(HttpMethod.Post, "result",
-                            JsonSerializer.Serialize(new { command_id = commandId, result }), auth: true);
+                            JsonSerializer.Serialize(new { command_id = commandId, payload = result }), auth: true);
                     }
                     catch { break; }
                 }

@@ -71,7 +71,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 // delay keeps the loop from spinning against the bridge.
                 if (polled.status != HttpStatusCode.OK) { await Task.Delay(100); continue; }
                 var node = JsonNode.Parse(polled.body)!;
-                var id = node["command_id"]?.GetValue<string>();
+                var id = node["commandId"]?.GetValue<string>();
                 var type = node["type"]?.GetValue<string>() ?? string.Empty;
                 if (id is null) { await Task.Delay(100); continue; }
                 // summarize_page commands get no reply here, so they stay pending; only the
@@ -107,7 +107,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                     Interlocked.Add(ref applied, node["translations"]!.AsArray().Count);
                 try
                 {
-                    await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = id, result }), auth: true);
+                    await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new { command_id = id, payload = result }), auth: true);
                 }
                 catch { return; }
             }

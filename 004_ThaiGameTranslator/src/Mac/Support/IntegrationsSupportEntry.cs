@@ -453,12 +453,12 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var id = server.QueueClearTranslationsCommand();
         var commandPoll = await ext.SendAsync(HttpMethod.Post, "poll", "{\"type\":\"poll\"}", true);
         var cmdNode = System.Text.Json.Nodes.JsonNode.Parse(commandPoll.Body);
-        var gotId = cmdNode?["command_id"]?.GetValue<string>();
+        var gotId = cmdNode?["commandId"]?.GetValue<string>();
         // The waiter is registered before the result is posted, so the result cannot arrive before
         // anyone is listening for it.
         var waiter = server.WaitForApplyResultAsync(id, TimeSpan.FromSeconds(5));
         var post = await ext.SendAsync(HttpMethod.Post, "result",
-            System.Text.Json.JsonSerializer.Serialize(new { command_id = id, result = new { type = "apply_translations", ok = true, applied = 3, errors = Array.Empty<string>() } }), true);
+            System.Text.Json.JsonSerializer.Serialize(new { command_id = id, payload = new { type = "apply_translations", ok = true, applied = 3, errors = Array.Empty<string>() } }), true);
         var result = await waiter;
         Check(gotId == id && post.Status == HttpStatusCode.OK && result?.Applied == 3,
             "bridge.command-roundtrip",

@@ -136,7 +136,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 if (cmd?["type"]?.GetValue<string>() != "select_crop_region") continue;
                 await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new
                 {
-                    command_id = cmd["command_id"]!.GetValue<string>(),
+                    command_id = cmd["commandId"]!.GetValue<string>(),
                     payload = new { ok = true, dpr = 1.0, crop = new { x = 1800, y = 300, width = 400, height = 120 },
                            preview = new { x = 10, y = 20, width = 400, height = 120 } },
                 }));

@@ -68,7 +68,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
             ((IShell)window).SelectMode("VideoTranslate");
             // Answers only the microphone-permission prompt with yes; every other prompt gets no.
             video.SelfTestAnswer = title => title == "อัดเสียงต้องใช้ไมโครโฟน";
-            await video.TestLoadAsync(clip);
+            await video.TestLoadAsync(clip, false);
             Check("load", video.TestSource is not null,
                 $"src={video.TestSource?.Width}x{video.TestSource?.Height} rotation={video.TestRotation} status=\"{video.TestStatus}\"");
             var project = video.TestProject;
@@ -85,7 +85,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
             }
             foreach (var (name, pass, evidence) in await video.TestCommandsAsync()) Check(name, pass, evidence);
             // The two P5 grid assertions, through the real shell and the real state machine.
-            var (paletteStop, paletteEv) = await video.TestShellStopCancelsJobAsync(window);
+            var (paletteStop, paletteEv) = await video.AutopilotStopActionsAsync(window);
             Check("palette-stop-cancels-job", paletteStop, paletteEv);
             var (busyPicked, busyEv) = await video.TestBusyAfterPickerAsync(clip,
                 Path.Combine(work, "must-not-exist.mp4"));
@@ -100,8 +100,8 @@ public sealed class VideoP5SupportEntry : ISupportEntry
             // The playback assertions.
             if (video.TestPlayerReady)
             {
-                var counter = await video.TestPlaysFramesAsync();
-                var revealed = video.TestPlaySurfaceReveal;
+                var counter = await video.AutopilotPlaybackAsync();
+                var revealed = video.LastPlaySurfaceReveal;
                 Check("play-no-stale-frame", revealed.StartsWith("first-frame", StringComparison.Ordinal),
                     $"surface shown on: {revealed} · {counter}");
             }
@@ -116,14 +116,14 @@ public sealed class VideoP5SupportEntry : ISupportEntry
                 // A stream copy of the first 3 s avoids re-encoding, so the short cutout is ready
                 // quickly.
                 await RunFfmpegAsync(tools, "-v", "error", "-y", "-i", maskPath, "-t", "3", "-c", "copy", shortMask);
-                var (cutCheck, cutEv) = await video.TestCutoutWaitsForFirstFrameAsync(shortMask);
+                var (cutCheck, cutEv) = await ((IModeRunState)video).RunSamMaskNoRevealProofAsync(shortMask);
                 Check("play-cutout-waits-first-frame", cutCheck, cutEv);
             }
             else Check("play-cutout-waits-first-frame", null,
                 video.TestPlayerReady ? "no Vision mask (macOS 14+)" : "clip not playable in AVFoundation directly");
             // The server licence is refreshed before rendering; a read failure never drops the
             // licence already loaded.
-            var (licCheck, licEv) = await video.TestLicenceRefreshBeforeOfferAsync();
+            var (licCheck, licEv) = await video.TestLicenseOfferRefreshAsync();
             Check("licence-refresh-before-offer", licCheck, licEv);
             var rotated = Arg("rotated");
             if (rotated is not null && File.Exists(rotated))
@@ -133,7 +133,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
                 // burn filter must say the same "up" — and so does *playback*: the rotated
                 // clip goes through the local proxy copy, never the file itself.
                 var coded = await FfmpegTool.ProbeAsync(tools, rotated, CancellationToken.None);
-                await video.TestLoadAsync(rotated);
+                await video.TestLoadAsync(rotated, false);
                 var src = video.TestSource;
                 await video.TestRenderPreviewAsync(0.5);
                 var (pw, ph) = video.TestPreviewPixels;
@@ -292,7 +292,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
         try
         {
             var streams = await MacPlaybackProxy.ProbeStreamsAsync(tools, clip, CancellationToken.None);
-            var r = await MacPlaybackProxy.BuildAsync(tools, clip, info, forceTranscode: false);
+            var r = await MacPlaybackProxy.BuildAsync(tools, clip, info, forceTranscode: false, null, null, CancellationToken.None);
             built = $"plan={MacPlaybackProxy.Plan(streams)} built={r.Kind} {new FileInfo(r.Path).Length / 1e6:0.0} MB";
             // Discarding the first copy makes the 5 h build start from an empty slot, so its
             // refusal comes from the budget and not from a copy that already exists.
@@ -301,7 +301,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
             {
                 // With a 5 h duration the estimated transcode no longer fits, so
                 // NotEnoughSpaceException is the expected outcome.
-                await MacPlaybackProxy.BuildAsync(tools, clip, info with { DurationSec = 18_000 } /* 5 h */, forceTranscode: false);
+                await MacPlaybackProxy.BuildAsync(tools, clip, info with { DurationSec = 18_000 } /* 5 h */, forceTranscode: false, null, null, CancellationToken.None);
                 skipped = "built";
             }
             catch (MacPlaybackProxy.NotEnoughSpaceException e) { skipped = "skipped: " + e.Message; }
@@ -322,7 +322,7 @@ public sealed class VideoP5SupportEntry : ISupportEntry
         try
         {
             string? low;
-            try { await MacPlaybackProxy.BuildAsync(tools, clip, info, forceTranscode: true); low = "built"; }
+            try { await MacPlaybackProxy.BuildAsync(tools, clip, info, forceTranscode: true, null, null, CancellationToken.None); low = "built"; }
             catch (MacPlaybackProxy.NotEnoughSpaceException e) { low = "skipped: " + e.Message; }
             var leftover = MacPlaybackProxy.ProxyPathFor(clip);
             report("proxy-free-space", low!.StartsWith("skipped", StringComparison.Ordinal) && !File.Exists(leftover) && !File.Exists(leftover + ".part.mp4"),

@@ -107,9 +107,9 @@ public sealed class VideoP6SupportEntry : ISupportEntry
                 $"cards={breaks.cards} with word breaks={breaks.wordBreaks} cue text untouched={breaks.cueTextUntouched} first=\"{breaks.first}\"");
 
             var busy = video.TestAsrLockedWhileBusy();
-            Check("asr-lane-locked-while-busy", busy.switchLocked && busy.modelLocked && busy.switchAfterClick is false && busy.unlockedAfter,
-                $"busy: switch locked={busy.switchLocked} model locked={busy.modelLocked}; chip click during the job turned the switch on={busy.switchAfterClick} "
-                + "(before: yes); idle again unlocked=" + busy.unlockedAfter);
+            Check("asr-lane-locked-while-busy", busy.AutoWhileBusy && busy.ManualWhileBusy && busy.ManualPlayback is false && busy.ManualUsable,
+                $"busy: switch locked={busy.AutoWhileBusy} model locked={busy.ManualWhileBusy}; chip click during the job turned the switch on={busy.ManualPlayback} "
+                + "(before: yes); idle again unlocked=" + busy.ManualUsable);
 
             (int refused, bool asked, bool kept) busyTts = await video.TestTtsRefusedWhileBusyAsync(pair);
             Check("tts-refused-while-busy", busyTts is { refused: 1, asked: false, kept: true },
@@ -152,10 +152,10 @@ public sealed class VideoP6SupportEntry : ISupportEntry
             Check("retranscribe-asks-first", refused is { asked: true, kept: true, busy: false },
                 $"clip with 2 tracks → ถอดเสียง + แปล asked={refused.asked} declined → tracks kept={refused.kept} busy={refused.busy} status=\"{refused.status}\" "
                 + $"(local ASR ready={video.TestLocalAsrReady})");
-            var undo = await video.TestRetranscribeUndoAsync("hello again from the phase six check");
+            var undo = await video.AutopilotRestoreAsync("hello again from the phase six check");
             // undoDepth must be at least 1, so the re-transcription left an undo step behind.
-            Check("retranscribe-undo", undo is { replaced: true, restored: true } && undo.undoDepth >= 1,
-                $"re-transcribed tracks replaced={undo.replaced} undo depth={undo.undoDepth} ⌘Z restored the old tracks={undo.restored} "
+            Check("retranscribe-undo", undo is { Present: true, Removed: true } && undo.Undo >= 1,
+                $"re-transcribed tracks replaced={undo.Present} undo depth={undo.Undo} ⌘Z restored the old tracks={undo.Removed} "
                 + "(before: the undo history was reset — hand edits gone)");
 
             // a translated batch committing during a timeline drag
@@ -164,9 +164,9 @@ public sealed class VideoP6SupportEntry : ISupportEntry
             // have replaced the tracks.
             var win2 = video.TestTimelineDragDefersRefresh(mid);
             Check("timeline-drag-defers-refresh",
-                win2 is { deferred: true, dragStillOpen: true, flushed: true, losses: 1 },
-                $"translated batch during a drag deferred={win2.deferred} (before: rebuilt the captured block); "
-                + $"capture lost → drag ended={win2.dragStillOpen} refresh flushed={win2.flushed} losses={win2.losses}");
+                win2 is { Deferred: true, DragEnded: true, RefreshRan: true, CaptureLosses: 1 },
+                $"translated batch during a drag deferred={win2.Deferred} (before: rebuilt the captured block); "
+                + $"capture lost → drag ended={win2.DragEnded} refresh flushed={win2.RefreshRan} losses={win2.CaptureLosses}");
         }
         catch (Exception e)
         {

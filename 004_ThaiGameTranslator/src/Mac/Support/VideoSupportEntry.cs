@@ -328,12 +328,12 @@ public sealed class VideoSupportEntry : ISupportEntry
             }
             if (HasFlag("presets"))
             {
-                var (presetPass, presetEvidence) = Verdict(await video.TestPresetSaveDeleteAsync("selftest-" + marker));
+                var (presetPass, presetEvidence) = Verdict(await video.AutopilotPresetUiCheckAsync("selftest-" + marker));
                 Record("preset-save-delete", presetPass, presetEvidence);
             }
             if (HasFlag("colorpanel"))
             {
-                var (colorPass, colorEvidence) = Verdict(await video.TestColorPanelAsync("#22D3EE"));
+                var (colorPass, colorEvidence) = Verdict(await ((IModeRunState)video).RunPickerProofAsync("#22D3EE"));
                 Record("color-panel", colorPass, colorEvidence);
             }
 
@@ -439,7 +439,7 @@ public sealed class VideoSupportEntry : ISupportEntry
 
             if (HasFlag("langreset"))
             {
-                var (resetPass, resetEvidence) = Verdict(await video.TestSpokenLangResetAsync(clipArg));
+                var (resetPass, resetEvidence) = Verdict(await video.AutopilotProbeNoticeAsync(clipArg));
                 Record("spoken-lang-reset", resetPass, resetEvidence);
             }
 
@@ -465,7 +465,7 @@ public sealed class VideoSupportEntry : ISupportEntry
                 $"waited={waitClock.Elapsed.TotalSeconds:0.0}s tip=\"{video.TestPlayTip.Replace("\n", " / ")}\" preview={video.TestHasPreview}");
             if (video.TestPlayingCopy == "none" && ready && HasFlag("frames"))
             {
-                var (framesPass, framesEvidence) = Verdict(await video.TestPlaysFramesAsync());
+                var (framesPass, framesEvidence) = Verdict(await video.AutopilotPlaybackAsync());
                 Record("player-frames", framesPass, framesEvidence);
             }
             // A playback copy must match the source's length and audio, and play frames.
@@ -479,19 +479,19 @@ public sealed class VideoSupportEntry : ISupportEntry
                                       && Math.Abs(copyInfo.DurationSec - source.DurationSec) < 0.6
                                       && copyInfo.HasAudio == source.HasAudio,
                     $"copy={copyPath} {copyInfo?.Width}x{copyInfo?.Height} {copyInfo?.DurationSec:0.00}s audio={copyInfo?.HasAudio} src={source?.DurationSec:0.00}s");
-                var (copyFramesPass, copyFramesEvidence) = Verdict(await video.TestPlaysFramesAsync());
+                var (copyFramesPass, copyFramesEvidence) = Verdict(await video.AutopilotPlaybackAsync());
                 Record("player-copy-frames", copyFramesPass, copyFramesEvidence);
             }
             if (HasFlag("playerfail"))
             {
-                var (failPass, failEvidence) = Verdict(await video.TestPlayerFailureAsync());
+                var (failPass, failEvidence) = Verdict(await video.TestPlaybackProxyFailureAsync());
                 Record("player-failed-fallback", failPass, failEvidence);
             }
             // Re-point the player at another video, press play, then reload the clip.
             var reloadFile = ValueAfter("playreload");
             if (reloadFile is not null && File.Exists(reloadFile))
             {
-                var (reloadPass, reloadEvidence) = Verdict(await video.TestPlayReloadPlayAsync(clipArg, reloadFile));
+                var (reloadPass, reloadEvidence) = Verdict(await video.TestReloadFirstFrameAsync(clipArg, reloadFile));
                 Record("play-reload-play", reloadPass, reloadEvidence);
                 await video.TestLoadAsync(clipArg, false);
             }
@@ -620,14 +620,14 @@ public sealed class VideoSupportEntry : ISupportEntry
 
                 if (HasFlag("editor"))
                 {
-                    foreach (var (opName, opPass, opEvidence) in await video.TestEditorOpsAsync())
+                    foreach (var (opName, opPass, opEvidence) in await video.TestEditorChecksAsync())
                         Record(opName, opPass, opEvidence);
                 }
                 if (HasFlag("guards"))
                 {
                     foreach (var (opName, opPass, opEvidence) in await video.TestPaidWorkGuardsAsync())
                         Record(opName, opPass, opEvidence);
-                    foreach (var (opName, opPass, opEvidence) in await video.TestBusyGuardsAsync(ValueAfter("recordfile")))
+                    foreach (var (opName, opPass, opEvidence) in await ((IModeRunState)video).RunCueRecordingCancelCheckAsync(ValueAfter("recordfile")))
                         Record(opName, opPass, opEvidence);
                     foreach (var (opName, opPass, opEvidence) in await video.TestCommandsAsync())
                         Record(opName, opPass, opEvidence);

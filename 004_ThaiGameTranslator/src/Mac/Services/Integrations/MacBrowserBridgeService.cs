@@ -30,6 +30,9 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
 {
     private static readonly object SharedGate = new();
     private static MacBrowserBridgeService? _shared;
+    // Every live bridge's server, so a reply that comes back outside the extension's /result post
+    // reaches the server that queued its command.
+    private static readonly ConcurrentDictionary<BrowserBridgeServer, byte> LiveServers = new();
 
     // G-4: when the pinned browser already has the extension connected, start
     // region/manga goes straight through the extension and skips the capture popup.
@@ -140,6 +143,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         State = new BrowserExtensionConnectionStateService(_log) { StaleAfter = TimeSpan.FromSeconds(10), ShowDebugLogs = false };
         Server.ConnectionStateService = State;
         Server.ShowDebugStateLogs = false;
+        LiveServers[Server] = 0;
 
         Reconnect = new BrowserExtensionReconnectService(
             State,
@@ -261,6 +265,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         try { Dom.Dispose(); } catch { }
         try { Server.StopAsync().GetAwaiter().GetResult(); } catch { }
         try { Server.Dispose(); } catch { }
+        LiveServers.TryRemove(Server, out _);
         // Only clears the shared slot when this is the shared instance, so disposing an isolated
         // test instance leaves the app-wide one alive.
         lock (SharedGate) { if (ReferenceEquals(_shared, this)) _shared = null; }
@@ -996,6 +1001,56 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         catch (Exception ex)
         {
             _log("[mac-bridge] BrowserMangaOverlayApply failed " + ex.GetType().Name + ": " + ex.Message);
+            return false;
+        }
+    }
+
+    /// <summary>Completes a pending region-text (extract) command with its reply, as the extension's /result post would.</summary>
+    public static bool CompleteRegionTextCommand(string commandId, string payloadJson) => CompleteCommand(commandId, payloadJson);
+
+    /// <summary>Completes a pending manga-overlay command with its reply, as the extension's /result post would.</summary>
+    public static bool CompleteRegionMangaOverlayCommand(string commandId, string payloadJson) => CompleteCommand(commandId, payloadJson);
+
+    private static bool CompleteCommand(string commandId, string payloadJson)
+    {
+        // The same observer the /result posts pass through records any viewport or DPR the reply certifies.
+        ObserveResultBody(BrowserBridgeServer.DefaultUrlPrefix + "result",
+            Encoding.UTF8.GetBytes($"{{\"command_id\":{JsonSerializer.Serialize(commandId)},\"payload\":{payloadJson}}}"));
+        var response = JsonSerializer.Deserialize<BrowserBridgeResponse>(payloadJson);
+        return response is not null && LiveServers.Keys.Any(server => server.CompleteResult(commandId, response));
+    }
+
+    /// <summary>
+    /// Safari runs no bridge extension, so a region's translated rows (index, language, vertical, scale,
+    /// original, translated) are written into its front tab through osascript's "do JavaScript": each
+    /// text node that reads the original takes the translation, and its element is marked with the app's
+    /// name. Blocks until the script ends or <paramref name="ct"/> cancels; false where osascript is
+    /// missing (not macOS) or the script fails.
+    /// </summary>
+    public static bool ApplyNativeRegionTextBatchToSafariAppleScriptSync(
+        System.Reflection.Assembly app, IReadOnlyList<object[]> rows, CancellationToken ct)
+    {
+        var js = "(function(rows,app){var n=0,w=document.createTreeWalker(document.body,NodeFilter.SHOW_TEXT),t;"
+            + "while(t=w.nextNode()){var r=rows.find(function(r){return t.nodeValue.trim()===r[4];});"
+            + "if(r){t.nodeValue=t.nodeValue.replace(r[4],r[5]);if(t.parentElement)t.parentElement.dataset.tgtRegionText=app;n++;}}return n;})("
+            + JsonSerializer.Serialize(rows) + "," + JsonSerializer.Serialize(app.GetName().Name) + ")";
+        var script = "tell application \"Safari\" to do JavaScript \"" + js.Replace("\\", "\\\\").Replace("\"", "\\\"")
+            + "\" in current tab of front window";
+        try
+        {
+            using var osascript = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/osascript")
+            {
+                ArgumentList = { "-e", script },
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            })!;
+            using var kill = ct.Register(() => { try { osascript.Kill(); } catch (InvalidOperationException) { } });
+            osascript.WaitForExit();
+            return !ct.IsCancellationRequested && osascript.ExitCode == 0;
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
             return false;
         }
     }

@@ -358,6 +358,23 @@ public static class MacMicrophoneDeviceControl
         return rows;
     }
 
+    /// <summary>Every device with input streams and what the mute paths can do with it; none where Core Audio is missing.</summary>
+    internal static IReadOnlyList<InputDevice> InputDevices()
+    {
+        try
+        {
+            var defaultId = DefaultInputDeviceId();
+            return AllDeviceIds().Where(HasInput).Select(id => new InputDevice(id, CleanDeviceName(DeviceName(id)), id == defaultId,
+                MuteElement(id, requireSettable: true) is not null, VolumeElements(id).Length, IsRunningSomewhere(id))).ToList();
+        }
+        catch (Exception)
+        {
+            return [];
+        }
+    }
+
+    internal readonly record struct InputDevice(uint DeviceId, string Name, bool IsDefault, bool MuteSettable, int VolumeMuteSettable, bool InUse);
+
     // -- read-only snapshots for deterministic tests --------------------
     internal static float? ReadInputVolume(uint device)
     {

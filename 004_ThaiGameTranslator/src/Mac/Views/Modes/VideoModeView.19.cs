@@ -21,7 +21,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     /// Self-check: plays muted for about 40 ticks of 33 ms (roughly 1.3 s) and passes only when at
     /// least two frames arrived, the clock passed 0.3 s and the middle pixel row is not all zero.
     /// </summary>
-    private async Task<string> AutopilotPlaybackAsync()
+    internal async Task<string> AutopilotPlaybackAsync()
     {
         if (_player == null || !_playerReady)
             return "FAIL player not ready";
@@ -67,7 +67,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     /// Saves a preset by name, deletes it with a simulated right-click on its card, then restores
     /// the preset file byte for byte or removes it if none existed before.
     /// </summary>
-    private async Task<string> AutopilotPresetUiCheckAsync(string name)
+    internal async Task<string> AutopilotPresetUiCheckAsync(string name)
     {
         string path = UserPresetPath;
         byte[]? backup = File.Exists(path) ? File.ReadAllBytes(path) : null;
@@ -154,7 +154,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
                             && before.SequenceEqual(_videoProject.Tracks);
         return (asked, multiPresent, _videoBusy, TestStatus);
     }
-    private async Task<(bool Present, bool Removed, int Undo)> AutopilotRestoreAsync(
+    internal async Task<(bool Present, bool Removed, int Undo)> AutopilotRestoreAsync(
         string newText)
     {
         var before = _videoProject?.Tracks.ToList() ?? new();
@@ -185,7 +185,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
                         && _videoProject.Tracks.Count == before.Count;
         return (present, restored, undoDepth);
     }
-    private async Task<(bool Stopped, string Detail)> AutopilotStopActionsAsync(MainWindow window)
+    internal async Task<(bool Stopped, string Detail)> AutopilotStopActionsAsync(MainWindow window)
     {
         // The tray toggle must leave the running job alone while the palette stop routes to
         // "video.stop" and cancels it.
@@ -217,7 +217,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
     /// Selects a model that is not on disk, sets the spoken language to "th", and expects loading a
     /// clip to switch it to "auto"; it skips when every model is ready.
     /// </summary>
-    private async Task<string> AutopilotProbeNoticeAsync(string clip)
+    internal async Task<string> AutopilotProbeNoticeAsync(string clip)
     {
         var hidden = VideoLocalAsrModelComboBox.SelectedItem;
         var probe = System.Linq.Enumerable.OfType<ComboBoxItem>(
