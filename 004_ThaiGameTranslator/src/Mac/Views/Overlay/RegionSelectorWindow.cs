@@ -73,7 +73,7 @@ public sealed partial class RegionSelectorWindow : OverlayWindowBase
     /// <summary>A selector for one display: it takes the keyboard (Esc) and the mouse, and dims the
     /// screen under a drag rectangle, its size pill and the instruction banner.</summary>
     private RegionSelectorWindow(MacScreenInfo screen, Action<string>? log)
-        : base(MacOverlayStyle.PassiveOverlay with { ClickThrough = false, NonActivating = false }, log, "CyvoVik Region Selector")
+        : base(MacOverlayStyle.PassiveOverlay with { ClickThrough = false, NonActivating = false }, log, "Region Selector")
     {
         _screen = screen;
         Cursor = new Cursor(StandardCursorType.Cross);

@@ -35,7 +35,7 @@ public sealed class TranslationOverlayWindow : OverlayWindowBase, IMacGameSubtit
     private bool _autoFit;
 
     public TranslationOverlayWindow(Action<string>? log = null)
-        : base(MacOverlayStyle.PassiveOverlay, log, "CyvoVik Translation Overlay")
+        : base(MacOverlayStyle.PassiveOverlay, log, "Translation Overlay")
     {
         IsHitTestVisible = false;
         _itemsCanvas = new Canvas { IsHitTestVisible = false };

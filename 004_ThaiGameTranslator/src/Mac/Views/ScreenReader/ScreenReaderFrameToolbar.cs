@@ -38,7 +38,7 @@ namespace ThaiGameTranslator.Mac.Views.ScreenReader
         private readonly List<Button> _buttons = new();
 
         public ScreenReaderFrameToolbar(Action<string>? log = null)
-            : base(MacOverlayStyle.PassiveOverlay with { ClickThrough = false }, log, "CyvoVik Screen Reader Toolbar")
+            : base(MacOverlayStyle.PassiveOverlay with { ClickThrough = false }, log, "Screen Reader Toolbar")
         {
             Height = BarHeight;
             var (_, translate) = MakeButton(GlobeIcon, "แปล: เปิด", OnToggleTranslate, giveFocusBack: true);
