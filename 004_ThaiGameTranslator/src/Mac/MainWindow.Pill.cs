@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
     internal static string PillLine2(PatchFlowStatus status)
     {
         if (status.FromTracker)
-            return status.PillLine1 is { } heading && heading != "แปลไฟล์เกม" ? $"{heading} • {status.Body}" : status.Body;
+            return status.PillLine2 ?? status.Body;
         return status.Progress is > 0 ? $"{status.Progress.Value * 100:0}%" : "กำลังเริ่มแปล...";
     }
 

@@ -46,7 +46,8 @@ public sealed class MacAppHost
         ApiClient = new ThaiTranslatorApiClient(apiOptions, tokens, Logger);
         Session = new SessionService(ApiClient, tokens, Logger);
         License = new LicenseService(ApiClient, DeviceId, Logger);
-        Translator = new CloudTranslator(ApiClient, License, Session, logger: Logger);
+        Translator = new CloudTranslator(ApiClient, License, Session, logger: Logger,
+            backendModeProvider: () => BackendModeFor(Settings.TranslationMode));
         Logger.Info($"[mac-shell] host ready data={DataDirectory} api={apiOptions.BaseUrl} v{Version.Version} ({Version.Channel})");
     }
 

@@ -147,9 +147,9 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var png = RenderTextPng("Good morning friend");
         var (status, body) = await ext.SendAsync(HttpMethod.Post, "ocr-request", JsonSerializer.Serialize(new
         {
-            group_id = "box-vision", selection_mode = "drag", url = "https://example.com/a", quad_count = 3,
-            image_rect = new { x = 10, y = 10, width = 400, height = 80 },
-            png_base64 = Convert.ToBase64String(png),
+            box_id = "box-vision", selection_mode = "drag", page_url = "https://example.com/a", quad_count = 3,
+            viewport_rect = new { x = 10, y = 10, width = 400, height = 80 },
+            image_png_base64 = Convert.ToBase64String(png),
             ocr_model = "general_free",
             source_lang = "en"
         }), true);

@@ -37,8 +37,8 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
 
         var refine = await ext.SendAsync(HttpMethod.Post, "refine", System.Text.Json.JsonSerializer.Serialize(new
         {
-            request_id = "b1",
-            source_text_masked = "Hello there",
+            block_id = "b1",
+            source_text = "Hello there",
             translated_text = "สวัสดี",
             game_title = "general",
             genre = "general",
@@ -64,7 +64,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         var stop = await ext.SendAsync(HttpMethod.Post, "stop-translation", "{}");
         Check(stop.Status == HttpStatusCode.OK, "relays.stop-translation", $"status={(int)stop.Status} body={Short(stop.Body)}");
 
-        var ocrEmpty = await ext.SendAsync(HttpMethod.Post, "ocr-request", System.Text.Json.JsonSerializer.Serialize(new { request_id = "box-empty", source = "browser_region_dom", game_title = "", url = "https://example.com", box = new { x = 0, y = 0, w = 10, h = 10 } }));
+        var ocrEmpty = await ext.SendAsync(HttpMethod.Post, "ocr-request", System.Text.Json.JsonSerializer.Serialize(new { box_id = "box-empty", source_kind = "browser_region_dom", page_title = "", page_url = "https://example.com", viewport_rect = new { x = 0, y = 0, width = 10, height = 10 } }));
         Check(ocrEmpty.Body.Contains("ocr_empty", StringComparison.Ordinal), "relays.ocr-dom-empty", Short(ocrEmpty.Body));
     }
 

@@ -311,7 +311,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
 
             // ครั้งแรก (ยังไม่มี hook): ต้องถามก่อน 1 ครั้ง — ผู้ใช้กดยกเลิก
             var asked = new List<string>();
-            Task<bool> Ask(string title, string primary, string secondary, string message)
+            Task<bool> Ask(string title, string message, string primary, string secondary)
             {
                 asked.Add($"{title}|{primary}|{secondary}");
                 return Task.FromResult(false);

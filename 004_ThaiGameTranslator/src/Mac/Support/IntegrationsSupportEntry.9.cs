@@ -334,14 +334,14 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             if (hs != HttpStatusCode.OK) return false;
             string body = JsonSerializer.Serialize(new
             {
-                extension_id = ExtensionId, version = "1.1.8", browser_family = "Brave",
-                request_source = "auto_bridge", request_label = "CyvoVik Browser Bridge"
+                extension_id = ExtensionId, extension_version = "1.1.8", browser = "Brave",
+                source = "auto_bridge", extension_name = "CyvoVik Browser Bridge"
             });
             var (st, resp) = await SendAsync(HttpMethod.Post, "auto-pair", body, auth: false);
             if (st != HttpStatusCode.OK) return false;
-            // A missing or null session_token becomes empty, which makes the final check return
+            // A missing or null token becomes empty, which makes the final check return
             // false even if status answered OK.
-            Token = JsonNode.Parse(resp)?["session_token"]?.GetValue<string>() ?? string.Empty;
+            Token = JsonNode.Parse(resp)?["token"]?.GetValue<string>() ?? string.Empty;
             var (ss, _) = await SendAsync(HttpMethod.Get, "status");
             return ss == HttpStatusCode.OK && Token.Length > 0;
         }

@@ -410,7 +410,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         using var ext = new FakeExtension();
 
         var hello = await new HttpClient().GetStringAsync(server.BridgeUrl + "/browser-bridge/hello");
-        Check(hello.Contains("\"auto_pair_supported\":true", StringComparison.Ordinal),
+        Check(hello.Contains("\"autoPairEndpoint\":\"/browser-bridge/auto-pair\"", StringComparison.Ordinal),
             "bridge.hello", hello.Length > 160 ? hello[..160] : hello);
 
         // A browser page can reach the loopback port; it must get nothing, least of all the token.

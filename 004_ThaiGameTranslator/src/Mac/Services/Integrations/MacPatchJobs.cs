@@ -41,7 +41,8 @@ public static class MacPatchJobs
         IsBusy: job.IsActive && !IsReadyToInstall(job.Status),
         Progress: job.OverallProgressPercent / 100.0,
         FromTracker: true,
-        PillLine1: job.HeaderPillLine1);
+        PillLine1: job.HeaderPillLine1,
+        PillLine2: job.ShellLine2);
 
     /// <summary>Title and body of the active-job card.</summary>
     public static (string Title, string Body) Describe(GamePatchActiveJobSummary job)

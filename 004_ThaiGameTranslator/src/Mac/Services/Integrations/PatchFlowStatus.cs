@@ -15,6 +15,7 @@ namespace ThaiGameTranslator.Mac.Services.Integrations;
 /// <param name="FromTracker">The patch source is the shared game-tracker rather
 /// than a player's own pick.</param>
 /// <param name="PillLine1">The header pill's line 1, or null when there is none.</param>
+/// <param name="PillLine2">A tracked job's own pill line 2, or null when there is none.</param>
 public sealed record PatchFlowStatus(
     string Title,
     string Body,
@@ -23,4 +24,5 @@ public sealed record PatchFlowStatus(
     double? Progress = null,
     bool IsInstalled = false,
     bool FromTracker = false,
-    string? PillLine1 = null);
+    string? PillLine1 = null,
+    string? PillLine2 = null);
