@@ -372,17 +372,10 @@ public sealed class MacVoiceSession : IDisposable
                     ["live_interpreter_leg"] = "live_interpreter_outbound_mic"
                 }
                 : null);
-        // watched is set only after the controller is built. Until then the watchdog's
-        // HasActiveAudioStream sees null and reports no active stream.
-        RealtimeSubtitleController? watched = null;
         VoiceConnectWatchdog? watchdog = liveInterpreter && billingSvc != null
             ? new VoiceConnectWatchdog(
                 request.ConnectWatchdogTimeout,
                 request.LostWatchdogTimeout,
-                // Withdrawal only applies while captured audio waits on the backend; a live socket
-                // is left to the controller.
-                isCachePlayback: () => watched?.Source is not
-                    (RealtimeSubtitleController.ActiveSource.Microphone or RealtimeSubtitleController.ActiveSource.SystemAudio),
                 preSocketTimeout: request.PreSocketWatchdogTimeout)
             : null;
         var controller = new RealtimeSubtitleController(
@@ -397,7 +390,6 @@ public sealed class MacVoiceSession : IDisposable
                 if (!userVerbose && IsVerboseOnlyServiceLine(msg)) return;
                 _log($"[mac-voice] [speech] {msg}");
             });
-        watched = controller;
         controller.UserFacingError += msg => Post(() => Status(msg));
         controller.StatusChanged += s =>
         {

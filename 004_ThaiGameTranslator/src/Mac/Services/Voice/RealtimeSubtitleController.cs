@@ -112,7 +112,7 @@ public sealed class RealtimeSubtitleController : IAsyncDisposable
 
         var service = new BackendRealtimeSpeechTranslationService(_options.BackendWsUri, _options.AuthToken, _log,
             _options.LogRealtimeSpeechEvents, query);
-        service.Connected += _ => { lock (_gate) _connected = true; };
+        service.Connected += url => { lock (_gate) _connected = true; _log("BackendSpeech: connected " + url); };
         service.Disconnected += reason => { _log("BackendSpeech: disconnected " + reason); OnBackendReady(false); };
         service.UserFacingError += (_, thai) => UserFacingError?.Invoke(thai);
         service.EventReceived += OnEvent;

@@ -81,7 +81,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
             int cardsAfterSave = VideoPresetGallery.Children.Count;
             string status = TestStatus;
             var card = VideoPresetGallery.Children.OfType<Button>()
-                .First(b => (b.Tag as SubtitlePreset)?.Name == name);
+                .First(new PresetNameScope { view = this, name = name }.ButtonIsNamedPreset);
             Visual root = TopLevel.GetTopLevel(this) ?? (Visual)this;
             var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
             // A right-button release is raised directly on the card because that is the gesture

@@ -47,7 +47,7 @@ public sealed partial class VideoModeView
             "rendering" => "กำลังทำภาพตัวอย่าง…",
             "playing" => "กำลังเล่น",
             "fail" => "ทำภาพตัวอย่างไม่สำเร็จ",
-            _ => "ภาพตัวอย่างล่าสุด",
+            _ => "พรีวิวสด",
         };
     }
 
