@@ -353,7 +353,7 @@ public sealed partial class App : Application
     internal static Window? AutoDialogOwner(Window? mainWindow)
         => mainWindow is MainWindow { IsVisible: true } m ? m : null;
 
-    private static async Task RunStartupAsync(
+    internal static async Task RunStartupAsync(
         MacAppHost host, IClassicDesktopStyleApplicationLifetime desktop, MacPreloadWindow firstSplash)
     {
         var splash = firstSplash;
