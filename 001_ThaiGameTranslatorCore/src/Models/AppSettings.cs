@@ -230,4 +230,8 @@ public sealed class AppSettings
 
    [JsonPropertyName("gameplay_mascot_always_visible")]
    public bool GameplayMascotAlwaysVisible { get; set; } = false;
+
+   /// <summary>Switched on by the capture self-test around its verification pass only; never saved.</summary>
+   [JsonIgnore]
+   public bool HeadlessAudioProofEnabled { get; set; }
 }

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ThaiGameTranslator.Translate.Services;
 
@@ -33,5 +34,14 @@ public sealed class TextNormalizer
             }
         }
         return sb.ToString();
+    }
+
+    /// <summary>True when every key token of <paramref name="text"/> (its runs of three or more
+    /// letters or digits) appears in <paramref name="haystack"/>, ignoring case; false when the
+    /// text has none.</summary>
+    public static bool ContainsKeyTokens(string? haystack, string? text)
+    {
+        var tokens = Regex.Matches(text ?? string.Empty, @"[\p{L}\p{N}]{3,}").Select(m => m.Value).ToList();
+        return tokens.Count > 0 && tokens.All(t => (haystack ?? string.Empty).Contains(t, StringComparison.OrdinalIgnoreCase));
     }
 }

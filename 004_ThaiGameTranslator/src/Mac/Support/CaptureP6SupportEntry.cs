@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Reflection;
 using System.Text;
 using Avalonia;
@@ -363,8 +364,8 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
 
         // Recommendation wording matches Windows EmitModeStatus.
         foreach (var (mode, want) in new (TranslationMode, string)[] {
-            (TranslationMode.Ocr, "พบเกม Ren'Py — แนะนำใช้ Hook Text เพื่อแปลแม่นกว่าและประหยัดกว่า OCR"),
-            (TranslationMode.GameOcr, "พบ Hook Text สำหรับเกมนี้ แต่คุณเลือก OCR เกม") })
+            (TranslationMode.GeneralFree, "พบเกม Ren'Py — แนะนำใช้ Hook Text เพื่อแปลแม่นกว่าและประหยัดกว่า OCR"),
+            (TranslationMode.Fast, "พบ Hook Text สำหรับเกมนี้ แต่คุณเลือก OCR เกม") })
         {
             // Both modes are set as a manual pick. The check expects the view to keep that pick
             // (SelectedGameMode stays null) and only show a recommendation.
@@ -393,7 +394,7 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
 
                 // Card checks run once, in the OCR pass, so they are not repeated on a second
                 // window.
-                if (mode == TranslationMode.Ocr)
+                if (mode == TranslationMode.GeneralFree)
                 {
                     await UnityWindowAsync(root, view);
                     await CardChecksAsync(window, view);
@@ -417,7 +418,7 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
         // detected as Unity.
         File.WriteAllText(Path.Combine(app, "Contents", "Frameworks", "UnityPlayer.dylib"), "x");
         var target = new CaptureTarget { Kind = CaptureTargetKind.Window, DisplayName = "Star Unity", Category = WindowCategory.Game };
-        view.TargetsForTest.Add(target);
+        ((ObservableCollection<CaptureTarget>)view.TargetsForTest).Add(target);
         view.SelectTargetForTest(target);
         await Idle(50);
         await view.InspectWindowGameForTestAsync(target, app);
@@ -427,7 +428,7 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
         // the selection stays unchanged.
         Check("unity-window-game-label", view.ModeLabelText == "โหมดแปลเกม" && target.GameModes?.Engine == "Unity" && !ids.Contains("hook_text") && !ids.Contains("game_file_patch") && view.SelectedGameMode == null,
             $"engine={target.GameModes?.Engine} label=\"{view.ModeLabelText}\" options={ids} (Windows relabels for every detected game; no macOS game row)");
-        view.TargetsForTest.Remove(target);
+        ((ObservableCollection<CaptureTarget>)view.TargetsForTest).Remove(target);
     }
 
     private async Task CardChecksAsync(MainWindow window, CaptureModeView view)
@@ -869,7 +870,7 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
         var writeStatus = new Action<string>(l => { lock (lines) { lines.Add(l); } });
         // A fresh cache for each run keeps the two runs from seeing each other's fingerprints.
         var hit = new ThaiGameTranslator.Ocr.Services.TranslationLruCache(5000);
-        var session = new MacCaptureTranslation(_host, () => TranslationMode.Ocr, writeStatus);
+        var session = new MacCaptureTranslation(_host, () => TranslationMode.GeneralFree, writeStatus);
         var loop = new MacCaptureLoop(_host, session, hit, writeStatus);
         var source = new P6TextSource();
         using var cts = new CancellationTokenSource();
@@ -879,9 +880,9 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
             StyleProvider = () => null,
             TargetLangProvider = () => lang(source),
             IntervalProvider = () => 120,
-            CategoryProvider = () => WindowCategory.Native,
+            CategoryProvider = () => WindowCategory.Other,
             SelectedRegionProvider = () => new SelectedFrameRect { IsEnabled = true, X = 0, Y = 0, Width = 400, Height = 120 },
-            ModeProvider = () => TranslationMode.Ocr,
+            ModeProvider = () => TranslationMode.GeneralFree,
             TextSources = () => [source],
             UseAppTextProvider = () => false,
             BackingScale = 2,

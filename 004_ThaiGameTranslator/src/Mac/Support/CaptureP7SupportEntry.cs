@@ -124,7 +124,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         var rows = BubbleRows.Select(r => (region: new OcrTextRegion { Text = r.Text, X = r.X, Y = r.Y, Width = r.W, Height = RowHeight, Confidence = 0.95 },
             key: "k:" + r.Text, text: r.Text)).ToList();
         var langs = new Dictionary<string, LanguageDetectionResult>(StringComparer.Ordinal);
-        var output = MacCaptureLoop.ComposeMangaBubbles(rows, langs, "general", "th", out var groupCount, out var sourceRows);
+        List<(OcrTextRegion group, string cacheKey, string text)> output = MacCaptureLoop.ComposeMangaBubbles(rows, langs, "general", "th", out var groupCount, out var sourceRows);
         var first = output.ElementAtOrDefault(0);
         Check("manga-compose-bubbles",
             output.Count == 3 && groupCount == 3 && sourceRows == 6
@@ -161,8 +161,8 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         var flips = new List<bool>();
         var provider = CaptureRunController.LiveMangaProvider(
             MangaRunSpec(WindowCategory.Browser, "Chapter 12: The storm arrives - Royal Road - Google Chrome"),
-            initial: false, changed: flips.Add,
-            titleForWindow: _ => { reads++; return liveTitle; }, clockMs: () => clock);
+            atStart: false, onChange: flips.Add,
+            readTitle: _ => { reads++; return liveTitle; }, clockMs: () => clock);
         // Step 0 reads the title once at clock 0 and sees a novel title, so it answers false.
         var step0 = provider();
         liveTitle = "The Ultimate Shut-In - Chapter 77 - Mangaclash - Google Chrome";
@@ -183,7 +183,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         // A game window never becomes a manga run, even when its title reads like a manga page.
         var gameWindow = CaptureRunController.LiveMangaProvider(
             MangaRunSpec(WindowCategory.Game, "The Ultimate Shut-In - Chapter 77 - Mangaclash - Google Chrome"),
-            initial: false, changed: null, titleForWindow: _ => "The Ultimate Shut-In - Chapter 77 - Mangaclash - Google Chrome", clockMs: () => 5000)();
+            atStart: false, onChange: null, readTitle: _ => "The Ultimate Shut-In - Chapter 77 - Mangaclash - Google Chrome", clockMs: () => 5000)();
         Check("manga-live-title",
             step0 == false && step1 == true && step2 == true && step3 == true && step4 == false
                 && reads == 3 && flips.SequenceEqual([true, false])
@@ -213,7 +213,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         var batches = new List<IReadOnlyList<CloudTranslationItem>>();
         var overlays = new List<IReadOnlyList<TranslatedRegion>>();
         CaptureCycleGeometry? geometry = null;
-        var translation = new MacCaptureTranslation(_host, () => TranslationMode.Subtitle, _host.Logger.Info)
+        var translation = new MacCaptureTranslation(_host, () => TranslationMode.GeneralFree, _host.Logger.Info)
         {
             ConfiguredOverrideForTest = () => true,
             BatchForTest = (items, _, _, _) =>
@@ -263,7 +263,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             {
                 IsEnabled = true, X = 0, Y = 0, Width = 400, Height = 600,
             },
-            ModeProvider = () => TranslationMode.Subtitle,
+            ModeProvider = () => TranslationMode.GeneralFree,
             UseAppTextProvider = () => false,
             UseClipboardProvider = () => false,
             BackingScale = 2.0,
@@ -370,7 +370,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         var cyclesAtPage2 = -1;
         var skips = 0;
         var batches = new List<IReadOnlyList<CloudTranslationItem>>();
-        var translation = new MacCaptureTranslation(_host, () => TranslationMode.Subtitle, _host.Logger.Info)
+        var translation = new MacCaptureTranslation(_host, () => TranslationMode.GeneralFree, _host.Logger.Info)
         {
             ConfiguredOverrideForTest = () => true,
             BatchForTest = (items, _, _, _) =>
@@ -395,7 +395,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             {
                 Interlocked.Increment(ref skips);
                 return Task.FromResult(new NativeCaptureOcrResult(
-                    FrameUnchanged: true, Digest: digest, Capture: null, Ocr: null, OcrMs: 1.0));
+                    Unchanged: true, Digest: digest, Capture: null, Ocr: null, TotalMs: 1.0));
             }
             var rows = (current == 1 ? BubbleRows : page2)
                 .Select((r, i) => new NativeOcrRegion(r.Text, 1.0,
@@ -423,7 +423,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             {
                 IsEnabled = true, X = 0, Y = 0, Width = 400, Height = 600,
             },
-            ModeProvider = () => TranslationMode.Subtitle,
+            ModeProvider = () => TranslationMode.GeneralFree,
             UseAppTextProvider = () => false,
             UseClipboardProvider = () => false,
             BackingScale = 2.0,
@@ -494,7 +494,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         run.SetRunningForTest(true);
         try
         {
-            run.InjectMangaForTest(overlay, geometry, bubbleSplit: true);
+            run.InjectMangaForTest(overlay, geometry, mangaRun: true);
             // Pump the UI thread until the injected flag lands, then read the call.
             for (var i = 0; i < 40 && !run.MangaInjectedForTest; i++) await Idle(50);
             var calls = bridge.LastRows ?? [];
@@ -768,12 +768,12 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             // granted is Ok, restricted is Restricted, anything else needs access.
             var expectedTapState = accessibility switch
             {
-                MacPermissionState.Granted => MacCapabilityState.Ok,
-                MacPermissionState.Restricted => MacCapabilityState.Restricted,
-                _ => MacCapabilityState.NeedsAccess,
+                MacPermissionState.Granted => MacCapabilityState.Available,
+                MacPermissionState.Restricted => MacCapabilityState.Unsupported,
+                _ => MacCapabilityState.PermissionRequired,
             };
             Check("capability-global-hotkey",
-                onCarbon.State == MacCapabilityState.Ok
+                onCarbon.State == MacCapabilityState.Available
                     && onCarbon.Hint == "ใช้ได้ทันทีโดยไม่ต้องขอสิทธิ์ — ต้องใช้ Accessibility เฉพาะคีย์ลัดที่แอปอื่นจองปุ่มไว้ หรือเป็นปุ่ม ⌥ ล้วน"
                     && onTap.State == expectedTapState
                     && onTap.Hint.Contains("Accessibility", StringComparison.Ordinal),
@@ -796,7 +796,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         // 1. Writable: the probe leaves nothing behind.
         var okRoot = MakeApp(root, "Open Tale", bundle: true);
         var okAsar = MacAsarPatchFlow.FindAppAsar(okRoot)!;
-        var ok = MacAsarWriteCheck.Check(okAsar, okRoot, needsAccess: true);
+        var ok = MacAsarWriteCheck.Check(okAsar, okRoot, checkInUse: true);
         var leftovers = Directory.GetFiles(Path.GetDirectoryName(okAsar)!).Select(Path.GetFileName)
             .Where(n => n != "app.asar").ToList();
         Check("asar-write-ok", ok.Ok && leftovers.Count == 0,
@@ -812,7 +812,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         try
         {
             var lockedAsar = MacAsarPatchFlow.FindAppAsar(lockedRoot)!;
-            var uchg = MacAsarWriteCheck.Check(lockedAsar, lockedRoot, needsAccess: false);
+            var uchg = MacAsarWriteCheck.Check(lockedAsar, lockedRoot, checkInUse: false);
             Check("asar-eperm-app-management",
                 uchg.Problem == AsarWriteProblem.AppManagement
                     && uchg.Body.StartsWith("macOS อาจไม่อนุญาตให้เขียนไฟล์ในแอปเกม: เปิด System Settings ▸ " +
@@ -862,7 +862,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         try
         {
             var readOnlyAsar = MacAsarPatchFlow.FindAppAsar(readOnlyRoot)!;
-            var plain = MacAsarWriteCheck.Check(readOnlyAsar, readOnlyRoot, needsAccess: false);
+            var plain = MacAsarWriteCheck.Check(readOnlyAsar, readOnlyRoot, checkInUse: false);
             Check("asar-eacces-permission",
                 plain.Problem == AsarWriteProblem.NoPermission
                     && plain.Title == "ติดตั้งแพตช์ในตำแหน่งนี้ไม่ได้"
@@ -872,7 +872,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         finally { Chmod("755", readOnlyResources); }
 
         // 4. A read-only volume (/usr/share/dict on the system volume).
-        var volumeCheck = MacAsarWriteCheck.Check("/usr/share/dict/words", "/usr/share/dict", needsAccess: false);
+        var volumeCheck = MacAsarWriteCheck.Check("/usr/share/dict/words", "/usr/share/dict", checkInUse: false);
         Check("asar-read-only-volume",
             volumeCheck.Problem == AsarWriteProblem.ReadOnlyVolume
                 && volumeCheck.Body.Contains("อ่านได้อย่างเดียว", StringComparison.Ordinal),
@@ -896,11 +896,11 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             try
             {
                 var runningAsar = MacAsarPatchFlow.FindAppAsar(runningRoot)!;
-                var inUse = MacAsarWriteCheck.Check(runningAsar, runningRoot, needsAccess: true);
+                var inUse = MacAsarWriteCheck.Check(runningAsar, runningRoot, checkInUse: true);
                 // Without needsAccess the running process is not checked, so the pre-payment check
                 // passes on a folder that is only in use.
-                var prePayment = MacAsarWriteCheck.Check(runningAsar, runningRoot, needsAccess: false);
-                var closedGame = MacAsarWriteCheck.Check(okAsar, okRoot, needsAccess: true); // nothing runs out of it
+                var prePayment = MacAsarWriteCheck.Check(runningAsar, runningRoot, checkInUse: false);
+                var closedGame = MacAsarWriteCheck.Check(okAsar, okRoot, checkInUse: true); // nothing runs out of it
                 Check("asar-in-use-real-process",
                     inUse.Problem == AsarWriteProblem.InUse
                         && inUse.Title == "กรุณาปิดเกมก่อนติดตั้งแพตช์"

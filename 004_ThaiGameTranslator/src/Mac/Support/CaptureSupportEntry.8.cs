@@ -11,7 +11,7 @@ using ThaiGameTranslator.Mac.Shell;
 using ThaiGameTranslator.Mac.Views.Modes;
 using ThaiGameTranslator.Mac.Views.Overlay;
 using ThaiGameTranslator.Overlay.Models;
-using ThaiGameTranslator.Translate;
+using ThaiGameTranslator.Translate.Services;
 
 namespace ThaiGameTranslator.Mac.Support;
 

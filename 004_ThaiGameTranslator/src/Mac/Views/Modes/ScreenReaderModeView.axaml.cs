@@ -18,16 +18,16 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
     /// Fields are assigned in InitializeComponent, not by a XAML loader; null! holds only until
     /// that method runs, so touching any of them earlier throws.
     /// </summary>
-    private TextBlock FrameStatusText = null!;
-    private TextBlock HotkeyHintText = null!;
-    private CheckBox TranslateCheck = null!;
-    private ComboBox TargetLangCombo = null!;
-    private ComboBox StyleCombo = null!;
-    private ComboBox VoiceCombo = null!;
+    internal TextBlock FrameStatusText = null!;
+    internal TextBlock HotkeyHintText = null!;
+    internal CheckBox TranslateCheck = null!;
+    internal ComboBox TargetLangCombo = null!;
+    internal ComboBox StyleCombo = null!;
+    internal ComboBox VoiceCombo = null!;
     private CheckBox DetectGenderCheck = null!;
     private CheckBox ShowFrameCheck = null!;
-    private Border FixCard = null!;
-    private TextBlock FixTitleText = null!;
+    internal Border FixCard = null!;
+    internal TextBlock FixTitleText = null!;
     private TextBlock FixStepsText = null!;
     private Button OpenSpokenContentButton = null!;
     private ScrollViewer PreviewScroll = null!;
@@ -36,8 +36,8 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
     private Border ResultBox = null!;
     private TextBlock ResultText = null!;
     private Button DebugCaptureButton = null!;
-    private Button TranslateButton = null!;
-    private Button StopButton = null!;
+    internal Button TranslateButton = null!;
+    internal Button StopButton = null!;
 
     private static IBrush Solid(uint argb) => new ImmutableSolidColorBrush(argb);
 
