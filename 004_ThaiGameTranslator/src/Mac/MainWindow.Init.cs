@@ -19,11 +19,11 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
     private const string CaptureModeTag = "WindowCapture";
     private const string VideoTag = "VideoTranslate";
     private const string DefaultEngineText = "Cloud";
-    private const string SecureInputAlertKey = "hotkeys.secure_input";
+    private const string SecureInputAlertKey = "hotkeys-secure-input";
     private const int PanelLimit = 500;
     private const double MinPanelHeight = 120;
     private const double DefaultPanelHeight = 220;
-    private const double RailExpandedWidth = 220;
+    private const double RailExpandedWidth = 232;
     private const double RailCollapsedWidth = 68;
     private const string RailChevronLeft = "M 6,0 L 0,5 L 6,10";
     private const string RailChevronRight = "M 0,0 L 6,5 L 0,10";
@@ -83,6 +83,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         _hotkeys = new MacGlobalHotkeys(a => Dispatcher.UIThread.Post(a), host.Logger.Info);
         _mascot = new MacMascotService(this, host);
         _context = new ShellContext(host, this, this, _mascot, _speech, _hotkeys, _platform);
+        _context.Register<IShellNotifier>(this);
         AlertBanner.Attach(_alerts);
 
         AccountPopupView.Attach(_context);
@@ -108,7 +109,6 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         foreach (var (tag, glyph) in RailModes)
             if (_viewByTag.TryGetValue(tag, out var view)) ModeList.Items.Add(RailItem(tag, view.TitleFor(tag), glyph));
 
-        MacIntegrations.Attach(_context);
         WatchGamePatchFlows();
         RegisterShellCommands();
         BindHotkeys();
@@ -155,8 +155,9 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
 
     internal int OpenedStartupRuns { get; private set; }
 
-    /// <summary>First show: the saved maximised state, the hotkeys, App Nap guard, secure-input
-    /// watch, downloads and the start-up permission check begin; later Opened events do nothing.</summary>
+    /// <summary>First show: the integrations mount, then the saved maximised state, the hotkeys, App
+    /// Nap guard, secure-input watch, downloads and the start-up permission check begin; later
+    /// Opened events do nothing.</summary>
     internal void OnWindowOpened()
     {
         if (_openedOnce || _released) return;
@@ -167,6 +168,7 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
             startup();
             return;
         }
+        MacIntegrations.Attach(_context);
         if (_host.Settings.MainWindowMaximized) WindowState = WindowState.Maximized;
         StartHotkeys();
         StartActivityGuard();

@@ -31,7 +31,7 @@ internal static class ShellP5Checks
         // briefs without real pop-ups.
         window.SuppressNoticeWindows = true;
         window.Mascot.SuppressWindows = true;
-        var alerts = window.Context.Get<ShellAlertCenter>();
+        var alerts = window.Alerts;
 
         void Check(string name, bool? pass, string evidence)
         {
