@@ -765,7 +765,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             var onTap = bridge.GetCapabilities().First(c => c.Id == "global-hotkey");
             var accessibility = MacPermissions.AccessibilityState();
             // With the tap in use, the card follows the real Accessibility state of this machine:
-            // granted is Ok, restricted is Restricted, anything else needs access.
+            // granted is Available, restricted is Unsupported, anything else PermissionRequired.
             var expectedTapState = accessibility switch
             {
                 MacPermissionState.Granted => MacCapabilityState.Available,
