@@ -137,7 +137,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 await ext.SendAsync(HttpMethod.Post, "result", System.Text.Json.JsonSerializer.Serialize(new
                 {
                     command_id = cmd["commandId"]!.GetValue<string>(),
-                    payload = new { ok = true, dpr = 1.0, crop = new { x = 1800, y = 300, width = 400, height = 120 },
+                    payload = new { ok = true, dpr = 1.0, selected_screen_rect = new { X = 1800, Y = 300, Width = 400, Height = 120 },
                            preview = new { x = 10, y = 20, width = 400, height = 120 } },
                 }));
                 // Only one reply is sent; the loop then stops so it does not take commands meant
