@@ -3,6 +3,9 @@ using Avalonia.Headless;
 using ThaiGameTranslator.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(AvaloniaTestApp))]
+// Plain tests touch Dispatcher.UIThread too; run in parallel with the UI tests, one could create
+// the UI dispatcher before the headless session does.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ThaiGameTranslator.Tests;
 
