@@ -1,5 +1,7 @@
 using Avalonia;
+using Avalonia.Media;
 using System;
+using ThaiGameTranslator.Mac.Services.Document;
 
 namespace ThaiGameTranslator.Mac;
 
@@ -16,5 +18,6 @@ internal static class Program
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .WithInterFont()
+            .With(new FontManagerOptions { FontFallbacks = [new() { FontFamily = MacDocFonts.SystemThaiDefault }, new() { FontFamily = MacDocFonts.NotoThaiName }] })
             .LogToTrace();
 }
