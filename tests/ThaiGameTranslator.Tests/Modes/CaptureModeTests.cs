@@ -1,7 +1,9 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Mac.Services.Capture;
+using ThaiGameTranslator.Mac.Services.Integrations;
 using ThaiGameTranslator.Mac.Services.Native;
 using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Views.Modes;
@@ -46,5 +48,28 @@ public class CaptureModeTests
             Assert.False(view.RunForTest.IsRunning);
         }
         finally { MacHelper.Shared.Dispose(); }
+    }
+
+    /// <summary>The extension pairs as a browser extension does: hello, auto-pair, then status with its token.</summary>
+    [AvaloniaFact]
+    public async Task The_extension_chip_shows_the_bridge_connected_once_the_extension_pairs()
+    {
+        await using var shell = await ModeShell.StartAsync();
+        shell.Window.SelectMode("WindowCapture");
+        var chip = shell.View<CaptureModeView>().ExtensionChipView;
+        var bridge = MacIntegrations.Bridge!;
+        Assert.True(await ModeShell.WaitAsync(() => bridge.Server.IsRunning));
+        using var http = new HttpClient { BaseAddress = new Uri(bridge.Server.BridgeUrl) };
+        http.DefaultRequestHeaders.Add("Origin", "chrome-extension://abcdefghijklmnopabcdefghijklmnop");
+        (await http.GetAsync("/browser-bridge/hello")).EnsureSuccessStatusCode();
+        var pair = await http.PostAsync("/browser-bridge/auto-pair", new StringContent(
+            """{"extension_id":"abcdefghijklmnopabcdefghijklmnop","browser":"Brave","source":"auto_bridge"}""", System.Text.Encoding.UTF8, "application/json"));
+        var token = System.Text.Json.Nodes.JsonNode.Parse(await pair.Content.ReadAsStringAsync())!["token"]!.GetValue<string>();
+        http.DefaultRequestHeaders.Add("X-TGT-Session", token);
+        http.DefaultRequestHeaders.Add("X-TGT-Extension-Id", "abcdefghijklmnopabcdefghijklmnop");
+        (await http.GetAsync("/browser-bridge/status")).EnsureSuccessStatusCode();
+
+        var connected = ExtensionChipPresenter.Map(ExtensionUiState.Connected).Detail;
+        Assert.True(await ModeShell.WaitAsync(() => ToolTip.GetTip(chip) as string == connected, 10), ToolTip.GetTip(chip) + "\n" + shell.LogTail());
     }
 }

@@ -233,6 +233,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         ClearFrameButton.Click += ClearFrame_Click;
 
         ExtensionChipView = Named(new ExtensionChip { Margin = new Thickness(4, 0, 0, 6) }, "ExtensionChipView");
+        ExtensionChipView.ActionRequested += ExtensionChip_Action;
 
         CropRow = Named(new WrapPanel
         {

@@ -255,8 +255,12 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         RefreshButton.IsEnabled = !running && !_starting;
         BrowseGameButton.IsEnabled = !running;
         CropRegionButton.IsEnabled = !running && !_starting;
+        if (_ctx.Get<IBrowserBridge>() is MacBrowserBridgeService bridge) { ExtensionChipView.RenderForTest(bridge.ResolveUiState()); }
         UpdateOcrLanguageLine();
     }
+
+    private void ExtensionChip_Action(ExtensionChipAction action) => _ = _ctx.Shell.RunCommandAsync(
+        action == ExtensionChipAction.Install ? "integrations.extension-install" : "integrations.extension-reconnect");
 
     // --------------------------------------------------------------- wiring
 

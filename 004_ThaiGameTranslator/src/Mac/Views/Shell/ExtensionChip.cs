@@ -17,6 +17,10 @@ public sealed class ExtensionChip : Border
     private readonly TextBlock _title = new() { FontSize = 12, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
     private readonly Button _action = new() { FontSize = 11, Padding = new Thickness(8, 3) };
     private readonly Button _install = new() { FontSize = 11, Padding = new Thickness(8, 3), Content = "ติดตั้ง" };
+    private ExtensionChipAction _actionKind;
+
+    /// <summary>Raised with the action a button names: the state's action, or Install.</summary>
+    public event Action<ExtensionChipAction>? ActionRequested;
 
     public ExtensionChip()
     {
@@ -32,6 +36,8 @@ public sealed class ExtensionChip : Border
             Spacing = 8,
             Children = { _dot, _title, _action, _install },
         };
+        _action.Click += (_, _) => ActionRequested?.Invoke(_actionKind);
+        _install.Click += (_, _) => ActionRequested?.Invoke(ExtensionChipAction.Install);
         RenderForTest(ExtensionUiState.Checking);
     }
 
@@ -43,6 +49,7 @@ public sealed class ExtensionChip : Border
         _title.Text = copy.Title;
         ToolTip.SetTip(this, copy.Detail);
         _action.Content = copy.ActionLabel;
+        _actionKind = copy.Action;
         _action.IsVisible = copy.ActionLabel is not null;
         _install.IsVisible = copy.ShowInstallButton;
     }
