@@ -74,4 +74,23 @@ public class VoiceSessionTests(StubHost stub) : IClassFixture<StubHost>
         Assert.Equal(1, summary!.BillingStop.CreditsCharged);
         Assert.True(summary.Diagnostic!.BridgeReady);
     }
+
+    /// <summary>An upload cut off after its session was made leaves x.wav and its x.session.json marker;
+    /// the server has since finished that session.</summary>
+    [Fact]
+    public async Task A_left_behind_meeting_recording_is_found_through_its_marker()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-meeting-");
+        try
+        {
+            var wav = Path.Combine(dir.FullName, "meeting-1200.wav");
+            File.WriteAllBytes(wav, new byte[4096]);
+            File.WriteAllText(Path.ChangeExtension(wav, ".session.json"), """{"sessionId":"s1"}""");
+            var api = new FakeApi((path, _) => path.EndsWith("/meeting-sessions/s1") ? new { id = "s1", status = "completed" } : null);
+
+            Assert.Equal(1, await new MacMeetingUploader(await api.ClientAsync(), _ => { }).RecoverOrphansAsync(null, dir.FullName));
+            Assert.True(File.Exists(Path.ChangeExtension(wav, ".th.txt")));
+        }
+        finally { dir.Delete(true); }
+    }
 }

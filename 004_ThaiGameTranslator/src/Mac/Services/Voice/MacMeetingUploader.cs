@@ -277,7 +277,7 @@ public sealed class MacMeetingUploader
             {
                 try
                 {
-                    var audio = Path.ChangeExtension(marker, ".wav");
+                    var audio = marker[..^".session.json".Length] + ".wav";
                     // Ordinal comparison means recordingInProgress must be given in the same form
                     // as the enumerated path or the live recording could be uploaded.
                     if (string.Equals(audio, recordingInProgress, StringComparison.Ordinal)) continue;
