@@ -55,8 +55,8 @@ public static class ScreenReaderRegionWatch
         string? rememberedLang, string targetLang, bool translate)
     {
         var norm = Normalize(text);
-        if (norm.Length == 0) return new(RegionWatchAction.Skip, null, null, rememberedLang, "empty");
-        if (!norm.Any(char.IsLetter)) return new(RegionWatchAction.Skip, null, null, rememberedLang, "no_letters");
+        if (norm.Length == 0) return new(RegionWatchAction.Skip, norm, null, rememberedLang, "empty");
+        if (!norm.Any(char.IsLetter)) return new(RegionWatchAction.Skip, norm, null, rememberedLang, "no_letters");
         if (guard?.IsDuplicate(norm) == true) return new(RegionWatchAction.Skip, norm, null, rememberedLang, "duplicate");
 
         var lang = ScriptLanguage(norm, rememberedLang);
