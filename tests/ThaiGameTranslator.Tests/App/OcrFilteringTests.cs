@@ -1,4 +1,5 @@
 using ThaiGameTranslator.App.Services;
+using ThaiGameTranslator.Mac.Services.Integrations;
 using ThaiGameTranslator.Ocr.Models;
 using ThaiGameTranslator.Ocr.Services;
 
@@ -104,5 +105,22 @@ public class OcrFilteringTests
         Assert.Equal("I remember our work.", r.RepairedText);
         Assert.Equal(2, r.TokensRewritten);
         Assert.False(PostOcrEnglishSpacingRepair.Repair("xyzzyq").RepairApplied);
+    }
+
+    /// <summary>A browser box read locally with its spaces lost, then by the cloud: the English word
+    /// list shipped beside the app lets the pair through the quality gates.</summary>
+    [Fact]
+    public async Task Cloud_reading_of_a_box_teaches_the_local_ocr()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-learn-");
+        try
+        {
+            var learning = new MacAdaptiveOcrLearning(dir.FullName, _ => { });
+            learning.RecordLocalAttempt("box-1", "Ofcourse I willhelp you findthe key.", "en", "https://example-manga.test/chapter-12", 0.61);
+            var learned = await learning.LearnFromCloudAsync("box-1", "https://example-manga.test/chapter-12",
+                "Of course I will help you find the key.", 0.98, CancellationToken.None);
+            Assert.True(learned.Applied, learned.Reason);
+        }
+        finally { dir.Delete(true); }
     }
 }
