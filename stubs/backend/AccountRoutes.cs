@@ -131,7 +131,7 @@ public static class AccountRoutes
                 return Error(400, "PAYMENT_METHOD_UNAVAILABLE", "only PromptPay is offered");
             decimal? price = body.Type switch
             {
-                "plan" => Plans.FirstOrDefault(p => p.Id == body.Id) is { Monthly: > 0 } p
+                "package" => Plans.FirstOrDefault(p => p.Id == body.Id) is { Monthly: > 0 } p
                     ? body.BillingCycle == "yearly" ? p.Monthly * 10 : p.Monthly
                     : null,
                 "addon" => Addons.FirstOrDefault(a => a.Id == body.Id) is { Id: not null } a ? a.Price : null,

@@ -221,8 +221,7 @@ public static class PatchRoutes
 
     /// <summary>
     /// The patch package (manifest.json, patches.json, signature.json with their SHA-256 hashes) of
-    /// the job's patch map and translated segments. Its format name is left unset: the stand-in
-    /// does not carry the product's own package name, so the app's reader rejects it at that check.
+    /// the job's patch map and translated segments, in the package format the app's reader accepts.
     /// </summary>
     private static byte[] Package(Job job)
     {
@@ -244,7 +243,7 @@ public static class PatchRoutes
         }).ToList();
         var manifest = JsonSerializer.SerializeToUtf8Bytes(new TjpManifest
         {
-            FormatVersion = 1, PatchKey = PatchKey(job), Filename = job.ManifestId + ".tjp",
+            Format = "cyvovik-patch", FormatVersion = 1, PatchKey = PatchKey(job), Filename = job.ManifestId + ".tjp",
             Game = new TjpGame
             {
                 Engine = job.Engine ?? "", Runtime = job.Runtime ?? "", SourceAppAsarHash = job.Quote.AppAsarHash ?? "",

@@ -80,7 +80,7 @@ public sealed class StubBackendClientTests : IAsyncLifetime
     public async Task Checkout_stays_unpaid()
     {
         var api = await SignedIn();
-        var checkout = await api.CreateCheckoutAsync("plan", "pro", "monthly", "promptpay", null);
+        var checkout = await api.CreateCheckoutAsync("package", "pro", "monthly", "promptpay", null);
         var order = await api.GetBillingOrderAsync(checkout.OrderId);
         var (png, type) = await api.GetBillingOrderQrAsync(checkout.OrderId);
         Assert.False(order.Paid);

@@ -19,6 +19,8 @@ public class GamePatchTests
             new("data/scenario/first.ks", Encoding.UTF8.GetBytes("#アキ\nこんにちは[p]\n")),
         };
         AsarWriter.WriteToFile(files, path);
+        var head = File.ReadAllBytes(path);
+        Assert.Equal(BitConverter.ToUInt32(head, 4) - 4, BitConverter.ToUInt32(head, 8)); // the header pickle's payload size
 
         using var asar = new AsarInspector(path);
         Assert.Equal(files.Select(f => f.Path).Order(), asar.ListFiles().Select(e => e.Path).Order());

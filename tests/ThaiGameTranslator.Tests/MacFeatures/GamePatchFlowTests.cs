@@ -1,19 +1,17 @@
 using System.Text;
-using System.Text.Json;
 using ThaiGameTranslator.App.Services.GamePatch;
 using ThaiGameTranslator.Core.Services.GamePatch;
-using ThaiGameTranslator.Core.Services.GamePatch.RpgMakerMz;
 using ThaiGameTranslator.Mac.Services.Integrations;
 
 namespace ThaiGameTranslator.Tests.MacFeatures;
 
-// The stand-in's patch package carries no product format name, so the app's package check refuses
-// it: each flow runs scan → quote → job → poll → download and stops at that check, game untouched.
+// Each flow runs scan → quote → job → poll → download → install from the stand-in's patch package,
+// then restores the game from the flow's backup.
 
 public class RpgMakerPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
 {
     [Fact]
-    public async Task An_MZ_game_is_scanned_quoted_sent_as_a_job_and_restored_after_a_patch()
+    public async Task An_MZ_game_is_scanned_quoted_patched_from_the_job_package_and_restored()
     {
         const string actors = "[null,{\"id\":1,\"name\":\"Reid\",\"nickname\":\"\",\"profile\":\"A swordsman.\"}]";
         const string plugins = "var $plugins =\n[\n{\"name\":\"Other\",\"status\":true,\"description\":\"\",\"parameters\":{}}\n];\n";
@@ -32,18 +30,10 @@ public class RpgMakerPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
         Assert.True(await flow.ScanAsync(layout), flow.LastStatus.Body);
         Assert.True(await flow.QuoteAsync("general"), flow.LastStatus.Body);
         Assert.Equal("Reid".Length + "A swordsman.".Length, flow.Quote!.MissingChars);
-        Assert.False(await flow.TranslateAndInstallAsync());
+        Assert.True(await flow.TranslateAndInstallAsync(), flow.LastStatus.Body);
         Assert.Contains(seen, s => s.Progress == 1.0);
-        Assert.Equal("ไฟล์แพตช์ MZ ไม่ผ่านการตรวจสอบ", flow.LastStatus.Title);
-        Assert.Equal(actors, File.ReadAllText(actorsPath));
-
-        // The patch the install step applies from the scan's patch map, then the flow's restore.
-        var map = JsonSerializer.Deserialize<RpgMakerPayloadWriter.PatchMapDocument>(
-            File.ReadAllText(Path.Combine(flow.ScanFolder!, RpgMakerPayloadWriter.PatchMapFileName)))!;
-        var apply = new RpgMakerPatchService().Apply(new RpgMakerPatchService.ApplyOptions(layout.GameRoot, map,
-            map.Entries.ToDictionary(e => e.SegmentId, e => "ไทย " + e.SourceText), RpgMakerFontPluginTemplate.Render(flow.FontFamily, 0, null), flow.FontFamily));
-        Assert.True(apply.Success, apply.FailedMessage);
-        Assert.Contains("ไทย Reid", File.ReadAllText(actorsPath));
+        Assert.Contains("\"name\":\"แปล:Reid\"", File.ReadAllText(actorsPath));
+        Assert.Contains("TGTThaiFontPatch", File.ReadAllText(layout.PluginsFile));
 
         Assert.False(flow.Restore(layout).IsError);
         Assert.Equal(actors, File.ReadAllText(actorsPath));
@@ -54,7 +44,7 @@ public class RpgMakerPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
 public class AsarPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
 {
     [Fact]
-    public async Task A_bundled_asar_game_round_trips_its_lines_through_the_server_cache()
+    public async Task A_bundled_asar_game_is_patched_speaker_lines_too_restored_and_its_lines_cached()
     {
         var asar = Path.Combine(stub.Work, "Tale.app", "Contents", "Resources", "app.asar");
         Directory.CreateDirectory(Path.GetDirectoryName(asar)!);
@@ -75,13 +65,15 @@ public class AsarPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
         Assert.Equal(0, flow.Quote!.CachedChars);
         var missing = flow.Quote.MissingChars;
         Assert.True(missing > 0);
-        Assert.False(await flow.TranslateAndInstallAsync("general"));
-        Assert.Equal("ไฟล์แพตช์ไม่ผ่านการตรวจสอบ", flow.LastStatus!.Title);
+        Assert.True(await flow.TranslateAndInstallAsync("general"), flow.LastStatus?.Body);
+        using (var patched = new AsarInspector(asar))
+            Assert.Equal("#แปล:アキ\nแปล:こんにちは[p]\nแปล:いい天気ですね[p]\n",
+                Encoding.UTF8.GetString(patched.ReadFile("data/scenario/first.ks")));
+        Assert.False(flow.Restore(folder).IsError);
         Assert.Equal(before, File.ReadAllBytes(asar));
 
         // The lines the job sent come back from the server cache on the next scan.
         Assert.True(await flow.ScanAndQuoteAsync(folder, "general"), flow.LastStatus?.Body);
         Assert.Equal((0, missing), (flow.Quote!.MissingChars, flow.Quote.CachedChars));
-        Assert.True(flow.Restore(folder).IsError);
     }
 }

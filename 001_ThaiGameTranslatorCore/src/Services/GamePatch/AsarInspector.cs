@@ -184,7 +184,8 @@ public sealed class AsarInspector : IDisposable
     ///   bytes  0..3   = 4 (LE u32)
     ///   bytes  4..7   = N (LE u32 — total length of the rest of the JSON section,
     ///                      including the string-length prefix and padding)
-    ///   bytes  8..11  = 4 (LE u32)
+    ///   bytes  8..11  = N - 4 (LE u32 — the header pickle's payload size: the string-length
+    ///                      prefix, the JSON and its padding; 4 is accepted too)
     ///   bytes 12..15  = M (LE u32 — byte length of the JSON header string)
     ///   bytes 16..16+M-1 = the JSON header (M bytes, UTF-8)
     ///   bytes 8+N...  = file content blob (referenced by every entry's "offset")
@@ -202,7 +203,7 @@ public sealed class AsarInspector : IDisposable
         uint sizeHeadLen = BitConverter.ToUInt32(head.Slice(8, 4));
         uint jsonLen = BitConverter.ToUInt32(head.Slice(12, 4));
 
-        if (fmtVer != 4 || sizeHeadLen != 4)
+        if (fmtVer != 4 || (sizeHeadLen != 4 && sizeHeadLen != totalSize - 4))
             throw new AsarReadException("malformed_pickle", "asar: malformed pickle size-of-size", null);
 
         // jsonLen is a fundamentally hostile input — check it before allocating.

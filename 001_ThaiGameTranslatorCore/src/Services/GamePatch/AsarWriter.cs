@@ -14,7 +14,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch;
 /// File layout (little-endian):
 ///   bytes [0..3]   = uint32 4
 ///   bytes [4..7]   = uint32 total = 8 + jsonLength + jsonPadding
-///   bytes [8..11]  = uint32 4
+///   bytes [8..11]  = uint32 total - 4 (the header pickle's payload size)
 ///   bytes [12..15] = uint32 json length
 ///   bytes [16..]   = json containing the file tree, zero-padded to 4 bytes
 ///   bytes [..]     = file blobs concatenated at their declared offsets
@@ -77,7 +77,7 @@ public static class AsarWriter
         {
             bw.Write((uint)4);
             bw.Write((uint)total);
-            bw.Write((uint)4);
+            bw.Write((uint)(total - 4));
             bw.Write((uint)json.Length);
             bw.Write(json);
             for (int i = 0; i < padding; i++) bw.Write((byte)0);

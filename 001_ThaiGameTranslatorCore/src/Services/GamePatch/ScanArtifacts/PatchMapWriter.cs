@@ -108,7 +108,7 @@ public static class PatchMapWriter
     /// Several modes collapse to one wire value, so the mapping cannot be reversed exactly. Unknown
     /// values fall back to line_text_preserve_inline_tags instead of throwing.
     /// </summary>
-    internal static string ReplaceModeToWire(SegmentReplaceMode mode) => mode switch
+    public static string ReplaceModeToWire(SegmentReplaceMode mode) => mode switch
     {
         // The legacy whole-line mode is not written; it maps to line_text_preserve_inline_tags.
         SegmentReplaceMode.SpeakerLineAfterHash        => "speaker_line_after_hash",

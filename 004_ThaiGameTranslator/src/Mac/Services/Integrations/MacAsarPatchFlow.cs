@@ -635,7 +635,7 @@ public sealed class MacAsarPatchFlow
                         s => new GamePatchJobPatchMapSegment(
                             s.SegmentId,
                             s.SourceHash,
-                            s.ReplaceMode.ToString(),
+                            PatchMapWriter.ReplaceModeToWire(s.ReplaceMode),
                             s.AnchorBeforeHash,
                             s.AnchorAfterHash)).ToList()));
                 chunkBytes += approx;
