@@ -3,6 +3,8 @@ using ThaiGameTranslator.Api.Tokens;
 using ThaiGameTranslator.Core.Services;
 using MacApp = ThaiGameTranslator.Mac.App;
 using ThaiGameTranslator.Mac.Services;
+using ThaiGameTranslator.Mac.Services.Native;
+using ThaiGameTranslator.Tests.TgtHelper;
 
 namespace ThaiGameTranslator.Tests.Support;
 
@@ -46,6 +48,20 @@ public class SupportEntryTests
         using var docx = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "story_converted.docx"));
         using var body = new StreamReader(docx.GetEntry("word/document.xml")!.Open());
         Assert.Contains("The storm came at night.", body.ReadToEnd());
+    }
+
+    [XvfbFact]
+    public async Task Capture_selftest_with_a_window_title_runs_the_title_capture()
+    {
+        using var x = new XScreen();
+        MacHelper.Shared.Dispose(); // the shared helper restarts on this display
+        try
+        {
+            // The title run stops at its sign-in check (3); the verify run would have taken the title as its folder.
+            var (code, _) = await RunAsync("--capture-selftest", "No Such Window Title").WaitAsync(TimeSpan.FromMinutes(1));
+            Assert.Equal(3, code);
+        }
+        finally { MacHelper.Shared.Dispose(); }
     }
 
     [Fact]

@@ -26,6 +26,8 @@ namespace ThaiGameTranslator.Mac.Support;
 // Native-capture self-checks for builds where stdout cannot be captured but native windows can.
 //   --capture-selftest            unit tests + wiring checks
 //   --capture-selftest <dir>      unit tests + overlay verification, with logs and renders written to <dir>
+//                                 (an existing directory or an absolute path)
+//   --capture-selftest <title>|list|units|modecheck|wiring|p4|p5|hold=…  the window-title run (CaptureSupportEntry.6.cs)
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
     public string Flag => "--capture-selftest";
@@ -38,6 +40,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         var runDir = idx >= 0 && IsCaptureA7Scenario(args)
             ? null
             : (idx >= 0 && args.Length > idx + 1 && !args[idx + 1].StartsWith("--") ? args[idx + 1] : null);
+        // Any other value is a window title or one of the title run's selectors.
+        if (runDir != null && !Directory.Exists(runDir) && !Path.IsPathRooted(runDir)) return await RunAsync(host, args);
         // With no run directory the log goes to <temp>/captureselftest/capture-selftest.log; with
         // one it goes to <dir>/capture-verify.log, so the two modes never overwrite each other's
         // log.

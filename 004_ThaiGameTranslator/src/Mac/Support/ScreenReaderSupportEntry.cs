@@ -72,7 +72,7 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
         _marker = rest.FirstOrDefault(a => a.StartsWith("marker=", StringComparison.OrdinalIgnoreCase))?["marker=".Length..]
                   ?? Guid.NewGuid().ToString("N")[..8];
         // The first argument that parses as a rect wins; any later rect arguments are ignored.
-        var rect = rest.Select(a => ScreenReaderModeView.TryParseRect(a, out var r) ? r : (Avalonia.Rect?)null).FirstOrDefault(r => r.HasValue);
+        var rect = rest.Select(a => ScreenReaderModeView.TryParseRect(a.StartsWith("rect=", StringComparison.OrdinalIgnoreCase) ? a["rect=".Length..] : a, out var r) ? r : (Avalonia.Rect?)null).FirstOrDefault(r => r.HasValue);
 
         Report("start", null, $"args=[{string.Join(" ", rest)}] version={host.Version.Version}");
 

@@ -130,6 +130,7 @@ public sealed class MacCaptureLoop
     internal long SlowRoundThresholdMs { get; set; } = RegionOcrSlowCloudHintThresholdMs;
 
     private string _lastSignature = string.Empty;
+    private string? _cacheScope;
     private string _lastCapDropSignature = string.Empty;
     private string _capUxShownFor = string.Empty;
     private WindowCategory _categoryForClassifier = WindowCategory.Other;
@@ -2112,6 +2113,15 @@ public sealed class MacCaptureLoop
         string targetLang = SafeLang(input.TargetLangProvider);
         StyleProfile? style = input.StyleProvider();
         string styleId = string.IsNullOrEmpty(style?.Id) ? "general" : style.Id;
+        // The session map and the cooldown are keyed by style + text; a new style|language scope clears them.
+        string scope = $"{style?.Id}|{targetLang}";
+        if (_cacheScope is { } was && was != scope)
+        {
+            prev.Clear();
+            _cooldown.Reset();
+            _log($"[mac-capture] cache scope changed {was} -> {scope}: session / cooldown caches cleared");
+        }
+        _cacheScope = scope;
         TranslationModeProfile profile = TranslationModeMap.For(input.ModeProvider());
         long capMs = 0, ocrMs = 0;
         string source;
