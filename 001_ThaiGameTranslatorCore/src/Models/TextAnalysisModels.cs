@@ -114,7 +114,7 @@ namespace ThaiGameTranslator.Core.Models
         {
             TranslationMode.GeneralFree => new(TranslationMode.GeneralFree, "general_free", "ใช้งานฟรี / ทั่วไป", 0.0, 500, false, false, "ใช้งานฟรี 0 เครดิต จำกัด 500 ตัวอักษร และไม่ปรับสำนวน"),
             TranslationMode.Fast => new(TranslationMode.Fast, "fast", "เร็ว (0.5 เครดิต)", 0.5, 4000, false, false, "ใช้ 0.5 เครดิต"),
-            TranslationMode.Smart => new(TranslationMode.CloudFast, "smart", "ฉลาด (1 เครดิต)", 1.0, 4000, false, true, "ใช้ 1 เครดิต"),
+            TranslationMode.Smart => new(TranslationMode.Smart, "smart", "ฉลาด (1 เครดิต)", 1.0, 4000, false, true, "ใช้ 1 เครดิต"),
             TranslationMode.CloudSmart => new(TranslationMode.CloudSmart, "cloud_smart", "เร็ว+แม่นยำ+ฉลาด (2 เครดิต)", 2.0, 4000, true, true, "ใช้ 2 เครดิต"),
             TranslationMode.BepInExFullGame => new(TranslationMode.BepInExFullGame, "bepinex_full_game", "แปลทั้งเกม", 0.0, 0, false, true, "\u0E41\u0E1B\u0E25\u0E17\u0E31\u0E49\u0E07\u0E40\u0E01\u0E21 \u2014 \u0E43\u0E0A\u0E49 BepInEx/Hook \u0E40\u0E1E\u0E37\u0E48\u0E2D\u0E41\u0E1B\u0E25\u0E02\u0E49\u0E2D\u0E04\u0E27\u0E32\u0E21\u0E43\u0E19\u0E40\u0E01\u0E21\u0E42\u0E14\u0E22\u0E15\u0E23\u0E07 \u0E40\u0E2B\u0E21\u0E32\u0E30\u0E01\u0E31\u0E1A\u0E40\u0E01\u0E21 Unity \u0E17\u0E35\u0E48\u0E23\u0E2D\u0E07\u0E23\u0E31\u0E1A (\u0E04\u0E34\u0E14\u0E15\u0E32\u0E21\u0E15\u0E31\u0E27\u0E2D\u0E31\u0E01\u0E29\u0E23)"),
             TranslationMode.GameFilePatch => new(TranslationMode.GameFilePatch, "game_file_patch", "แปลไฟล์เกม", 0.0, 0, false, true, "แปลไฟล์เกม — Patch ข้อความจากไฟล์เกม เหมาะกับเกมที่รองรับ Framework นี้"),
