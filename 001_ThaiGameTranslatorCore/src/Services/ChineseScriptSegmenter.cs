@@ -123,7 +123,7 @@ public static class ChineseScriptSegmenter
     {
         // The capacity text.Length / 3 is only a size hint. An empty or null input returns an
         // empty list.
-        var runs = new System.Collections.Generic.List<ScriptRun>(text.Length / 3);
+        var runs = new System.Collections.Generic.List<ScriptRun>((text?.Length ?? 0) / 3);
         if (string.IsNullOrEmpty(text))
             return runs;
 
