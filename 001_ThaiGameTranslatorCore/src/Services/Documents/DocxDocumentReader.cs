@@ -69,10 +69,12 @@ public static class DocxDocumentReader
                     // Empty cells are dropped before joining, so column positions are not kept,
                     // and each row becomes a Text block, not a Table block.
                     var cells = row.Elements(W + "tc").Select(tc =>
-                        string.Concat(tc.Descendants(W + "t").Select(t => t.Value)).Trim())
+                        SpacedText(tc))
                         .Where(s => s.Length > 0);
                     var line = string.Join(" | ", cells);
                     if (line.Length > 0) result.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = line });
+                    foreach (var blip in row.Descendants(A + "blip"))
+                        AddImage(zip, rels, (string?)blip.Attribute(R + "embed"), result, ref imageIndex);
                 }
             }
         }
@@ -83,6 +85,18 @@ public static class DocxDocumentReader
         var text = sb.ToString().Trim();
         sb.Clear();
         if (text.Length > 0) result.Blocks.Add(new DocBlock { Kind = DocBlockKind.Text, Text = text });
+    }
+
+    /// <summary>The text of an element with a space at each paragraph or line break.</summary>
+    private static string SpacedText(XElement element)
+    {
+        var sb = new StringBuilder();
+        foreach (var node in element.Descendants())
+        {
+            if (node.Name == W + "t") sb.Append(node.Value);
+            else if (node.Name == W + "p" || node.Name == W + "br" || node.Name == W + "cr") sb.Append(' ');
+        }
+        return sb.ToString().Trim();
     }
 
     private static void AddImage(ZipArchive zip, Dictionary<string, string> rels, string? relId, DocScanResult result,
@@ -128,7 +142,7 @@ public static class DocxDocumentReader
                  .OrderBy(e => e.FullName, StringComparer.Ordinal))
         {
             var doc = LoadXml(entry);
-            var content = string.Concat(doc.Descendants(W + "t").Select(t => t.Value)).Trim();
+            var content = doc.Root is null ? string.Empty : SpacedText(doc.Root);
             if (content.Length > 0) yield return content;
         }
     }
