@@ -243,10 +243,10 @@ public static class PdfTextExtractor
             {
                 var lo = Convert.ToInt32(range.Groups["lo"].Value, 16);
                 var hi = Convert.ToInt32(range.Groups["hi"].Value, 16);
-                var dst = Convert.ToInt32(range.Groups["dst"].Value.PadLeft(4, '0')[..4], 16);
+                var dst = HexToUtf16(range.Groups["dst"].Value.PadLeft(4, '0'));
                 for (var code = lo; code <= hi && code - lo < 0x10000; code++)
                 {
-                    map.TryAdd(code, char.ConvertFromUtf32(dst + (code - lo)));
+                    map.TryAdd(code, dst[..^1] + (char)(dst[^1] + (code - lo)));
                 }
             }
         }
