@@ -99,7 +99,7 @@ public static class EnglishLemmatizer
         }
         // The -ing rule does not restore a dropped e or undouble a consonant, so "making" needs
         // its table entry, and an unlisted "hoping" becomes "hop".
-        if (lower.Length > 4 && lower.EndsWith("ing"))
+        if (lower.Length > 4 && lower.EndsWith("ing") && HasVowel(lower.Substring(0, lower.Length - 3)))
         {
             stem = lower;
             return (stem.Substring(0, stem.Length - 3), RuleConfidence);
@@ -116,7 +116,8 @@ public static class EnglishLemmatizer
                 return (adj, HighConfidence);
             }
         }
-        if (lower.Length > 3 && lower.EndsWith("ed"))
+        if (lower.Length > 3 && lower.EndsWith("ed") && !lower.EndsWith("eed") &&
+            HasVowel(lower.Substring(0, lower.Length - 2)))
         {
             stem = lower;
             // Stripping -ed cuts to the bare stem, so "walked" gives "walk" but an unlisted
@@ -147,6 +148,18 @@ public static class EnglishLemmatizer
         // The comparison is ordinal on the lower-cased input, so a word that only loses trailing
         // apostrophes, such as "dogs'", also counts as changed.
         return !string.Equals(lower, word.ToLowerInvariant(), StringComparison.Ordinal);
+    }
+
+    private static bool HasVowel(string s)
+    {
+        foreach (var c in s)
+        {
+            if ("aeiouy".IndexOf(c) >= 0)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     /// <summary>
