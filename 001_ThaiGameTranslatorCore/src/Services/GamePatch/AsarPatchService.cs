@@ -248,7 +248,13 @@ public sealed class AsarPatchService
             {
                 // Map TJP-style relative path -> extracted absolute path.
                 var relUnix = tjpFile.Path.Replace('/', Path.DirectorySeparatorChar);
-                var abs = Path.Combine(ext.ExtractDir!, relUnix);
+                var extractRoot = Path.GetFullPath(ext.ExtractDir!).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var abs = Path.GetFullPath(Path.Combine(ext.ExtractDir!, relUnix));
+                if (!abs.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                {
+                    fileResults.Add(new FileApplyDetail(tjpFile.Path, false, 0, tjpFile.Operations.Count, "path outside extracted asar"));
+                    continue;
+                }
                 if (!File.Exists(abs))
                 {
                     fileResults.Add(new FileApplyDetail(tjpFile.Path, false, 0, tjpFile.Operations.Count, "file not present in extracted asar"));
