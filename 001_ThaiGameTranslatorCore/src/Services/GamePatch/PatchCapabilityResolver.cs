@@ -389,7 +389,7 @@ public static class PatchCapabilityResolver
             var s when s.Equals("PlayStationPortable", System.StringComparison.OrdinalIgnoreCase) => "PSP",
             var s when s.Equals("GameMaker",          System.StringComparison.OrdinalIgnoreCase) => "GameMaker",
             var s when s.Equals("GML",                System.StringComparison.OrdinalIgnoreCase) => "GameMaker",
-            var s when s.Equals("Maybe",              System.StringComparison.OrdinalIgnoreCase) => "GameMaker",
+            var s when s.Equals("Maybe",              System.StringComparison.OrdinalIgnoreCase) => "Unknown",
             var s when s.Equals("NScripter",          System.StringComparison.OrdinalIgnoreCase) => "NScripter",
             var s when s.Equals("YuRis",              System.StringComparison.OrdinalIgnoreCase) => "YuRis",
             var s when s.Equals("YU-RIS",             System.StringComparison.OrdinalIgnoreCase) => "YuRis",
