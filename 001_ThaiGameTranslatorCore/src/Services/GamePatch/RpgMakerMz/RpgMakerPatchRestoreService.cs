@@ -58,6 +58,7 @@ public sealed class RpgMakerPatchRestoreService
         // A null logger turns every log call into a no-op.
         _logger?.Invoke("[rpgmaker-patch-uninstall] restore_start backup=" + manifest.BackupDir);
         int count = 0;
+        bool copyFailed = false;
 
         // 1. Restore data files from per-file backups.
         foreach (RpgMakerInstallManifest.DataFileBackup backup in manifest.DataFileBackups)
@@ -88,6 +89,7 @@ public sealed class RpgMakerPatchRestoreService
                 _logger?.Invoke(
                     $"[rpgmaker-patch-uninstall] restore_failed file={backup.RelativePath} " +
                     $"err={ex.GetType().Name}: {ex.Message}");
+                copyFailed = true;
             }
         }
 
@@ -110,6 +112,7 @@ public sealed class RpgMakerPatchRestoreService
                     _logger?.Invoke(
                         $"[rpgmaker-patch-uninstall] restore_plugins_js_failed " +
                         $"err={ex.GetType().Name}: {ex.Message}");
+                    copyFailed = true;
                 }
             }
         }
@@ -159,12 +162,18 @@ public sealed class RpgMakerPatchRestoreService
             }
         }
 
+        if (copyFailed)
+        {
+            _logger?.Invoke($"[rpgmaker-patch-uninstall] restore_incomplete files={count}");
+            return new RestoreResult(false, "restore incomplete; manifest kept", 0);
+        }
+
         // 4. Delete the install manifest itself — it should reflect the
         //    absence of an installed patch.
         try { File.Delete(manifestPath); } catch { /* best effort */ }
 
         _logger?.Invoke($"[rpgmaker-patch-uninstall] restore_ok files={count}");
-        // Success is reported once the manifest was read, whatever happened to individual files;
+        // Success is reported once the manifest was read and no backup copy failed;
         // FilesRestored counts data files plus plugins.js when it was copied back, and the textual
         // entry removal is not counted.
         return new RestoreResult(true, "restored", count);
