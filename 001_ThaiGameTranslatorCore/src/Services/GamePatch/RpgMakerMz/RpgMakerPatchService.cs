@@ -54,10 +54,12 @@ public sealed class RpgMakerPatchService
         if (string.IsNullOrWhiteSpace(opts.GameRoot) || !Directory.Exists(opts.GameRoot))
             throw new ArgumentException("GameRoot must be an existing directory", nameof(opts));
 
-        // The stamp has one-second resolution. Two applies in the same second share one backup
-        // folder, which is why the copies use overwrite: true.
+        // The stamp has one-second resolution. A later apply in the same second gets a numbered
+        // backup folder of its own.
         var stamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
         var backupDir = Path.Combine(opts.GameRoot, ".thaigamepatch", "backups", stamp);
+        for (var n = 1; Directory.Exists(backupDir); n++)
+            backupDir = Path.Combine(opts.GameRoot, ".thaigamepatch", "backups", stamp + "_" + n);
         Directory.CreateDirectory(backupDir);
         _logger?.Invoke($"[rpgmaker-patch] apply_start root={opts.GameRoot}");
 
@@ -559,6 +561,7 @@ public sealed class RpgMakerPatchService
                         $"stage={failedStage} file={failedFile}");
 
         int rolled = 0;
+        bool rollbackOk = true;
 
         // 1) Roll data files back from backup.
         foreach (var b in dataBackups)
@@ -576,6 +579,7 @@ public sealed class RpgMakerPatchService
             }
             catch (Exception rbEx)
             {
+                rollbackOk = false;
                 _logger?.Invoke($"[rpgmaker-patch] rollback_file_failed file={b.RelativePath} " +
                                 $"err={rbEx.GetType().Name}: {rbEx.Message}");
             }
@@ -593,6 +597,7 @@ public sealed class RpgMakerPatchService
             }
             catch (Exception rbEx)
             {
+                rollbackOk = false;
                 _logger?.Invoke($"[rpgmaker-patch] rollback_file_failed file=js/plugins.js " +
                                 $"err={rbEx.GetType().Name}: {rbEx.Message}");
             }
@@ -623,7 +628,7 @@ public sealed class RpgMakerPatchService
             FailedStage: failedStage,
             FailedFile: failedFile,
             FailedMessage: failedMsg,
-            RollbackOk: true);
+            RollbackOk: rollbackOk);
     }
 
     private sealed record ValidationFailure(
