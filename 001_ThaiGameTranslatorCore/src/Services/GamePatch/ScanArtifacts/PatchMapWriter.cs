@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -92,7 +93,7 @@ public static class PatchMapWriter
         var doc = new PatchMapDocument(
             PatchMapVersion:     PatchMapVersion,
             ScanVersion:         parserVersion,
-            CreatedAt:           DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            CreatedAt:           DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
             AppAsarHash:         appAsarHash,
             FileListHash:        fileListHash,
             SegmentCount:        segments.Count,
