@@ -69,14 +69,11 @@ public static class UnityUnrealHookProducerProbe
         {
             if (!Directory.Exists(gameFolder)) return false;
 
-            // Takes the first match anywhere under the folder; if other copies exist deeper down,
-            // they are never checked.
+            // Takes the first match anywhere under the folder that is a native x64 PE, not a
+            // managed/legacy producer copy; other copies are skipped.
             var producer = Directory.EnumerateFiles(gameFolder, UnrealProducerDllName, SearchOption.AllDirectories)
-                                    .FirstOrDefault();
+                                    .FirstOrDefault(IsNativeX64Dll);
             if (producer is null) return false;
-
-            // Must be a native x64 PE, not a managed/legacy producer copy.
-            if (!IsNativeX64Dll(producer)) return false;
 
             // The native DLL alone cannot inject itself — a loader DLL must also be
             // present somewhere in the game folder.
