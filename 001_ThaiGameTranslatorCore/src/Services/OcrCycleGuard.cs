@@ -22,12 +22,12 @@ namespace ThaiGameTranslator.Core.Services;
 ///   request with a monotonic id and comparing ids is the simplest, most
 ///   deterministic approach.
 ///
-/// Why the guard is mutated under Interlocked:
+/// Why the guard is mutated under a lock:
 ///   At least three different host paths can stamp requests / call
 ///   MarkAccepted concurrently (the OCR continuous timer, the manual trigger
-///   handler, and the WPF dispatcher thread). Interlocked is sufficient
-///   because the guard is purely advisory — racing callers all converge on
-///   the highest cycle, which is the invariant we want to enforce.
+///   handler, and the WPF dispatcher thread). Issuing, accepting and the
+///   generation reset each span several fields, so they share one lock;
+///   otherwise an id could pair one generation with another's cycle.
 ///
 /// Why generations are wiped on StartNewGeneration:
 ///   When the focused process changes the sidecar restarts and the cycle
@@ -42,6 +42,7 @@ public sealed class OcrCycleGuard
     private long _generationId;
     private long _lastIssuedCycleId;
     private long _lastAcceptedCycleId;
+    private readonly object _gate = new();
 
     /// <summary>Current active generation id.</summary>
     public long GenerationId => Interlocked.Read(ref _generationId);
@@ -61,11 +62,14 @@ public sealed class OcrCycleGuard
     /// </summary>
     public OcrRequestId IssueNext()
     {
-        // The counter is bumped before the generation is read, so a StartNewGeneration running
-        // between the two can pair a cycle from the old count with the new generation id.
-        var cycle = Interlocked.Increment(ref _lastIssuedCycleId);
-        var gen = Interlocked.Read(ref _generationId);
-        return new OcrRequestId(gen, cycle);
+        // The counter is bumped and the generation read under the same lock StartNewGeneration
+        // takes, so a cycle is always paired with the generation it was counted in.
+        lock (_gate)
+        {
+            var cycle = Interlocked.Increment(ref _lastIssuedCycleId);
+            var gen = Interlocked.Read(ref _generationId);
+            return new OcrRequestId(gen, cycle);
+        }
     }
 
     /// <summary>
@@ -103,36 +107,39 @@ public sealed class OcrCycleGuard
     /// </summary>
     public void MarkAccepted(OcrRequestId acceptedId)
     {
-        // The generation is read only once; if a new generation starts during the loop below, the
-        // old cycle can still be written into the freshly reset accepted mark.
-        var currentGen = Interlocked.Read(ref _generationId);
-        if (acceptedId.GenerationId != currentGen)
+        // The generation check and the loop below run under the same lock StartNewGeneration
+        // takes, so an old cycle cannot be written into a freshly reset accepted mark.
+        lock (_gate)
         {
-            return;
-        }
-
-        // CAS loop: only raise the high-water mark, never lower it. Under
-        // contention we retry until either we win the swap or the value has
-        // already advanced past our cycle (in which case we return without
-        // writing).
-        while (true)
-        {
-            var current = Interlocked.Read(ref _lastAcceptedCycleId);
-            // Returning when the cycle is less than or equal to the current mark keeps the value
-            // monotonic: accepting 5 and then 3 leaves 5.
-            if (acceptedId.CycleId <= current)
+            var currentGen = Interlocked.Read(ref _generationId);
+            if (acceptedId.GenerationId != currentGen)
             {
                 return;
             }
 
-            // CompareExchange writes only when the value is still the one just read; any other
-            // result means another thread moved it, and the loop tries again.
-            if (Interlocked.CompareExchange(
-                    ref _lastAcceptedCycleId,
-                    acceptedId.CycleId,
-                    current) == current)
+            // CAS loop: only raise the high-water mark, never lower it. Under
+            // contention we retry until either we win the swap or the value has
+            // already advanced past our cycle (in which case we return without
+            // writing).
+            while (true)
             {
-                return;
+                var current = Interlocked.Read(ref _lastAcceptedCycleId);
+                // Returning when the cycle is less than or equal to the current mark keeps the value
+                // monotonic: accepting 5 and then 3 leaves 5.
+                if (acceptedId.CycleId <= current)
+                {
+                    return;
+                }
+
+                // CompareExchange writes only when the value is still the one just read; any other
+                // result means another thread moved it, and the loop tries again.
+                if (Interlocked.CompareExchange(
+                        ref _lastAcceptedCycleId,
+                        acceptedId.CycleId,
+                        current) == current)
+                {
+                    return;
+                }
             }
         }
     }
@@ -146,11 +153,14 @@ public sealed class OcrCycleGuard
     {
         // The generation is bumped before the counters are reset, so a response from the previous
         // generation fails the generation check in IsStale no matter what its cycle is.
-        _ = Interlocked.Increment(ref _generationId);
-        // The three exchanges are not one atomic step; an IssueNext that runs between them can
-        // hand out a new-generation id with an old-generation cycle number.
-        _ = Interlocked.Exchange(ref _lastIssuedCycleId, 0);
-        _ = Interlocked.Exchange(ref _lastAcceptedCycleId, 0);
+        // The three steps run under the lock IssueNext and MarkAccepted take, so no id can pair
+        // a new generation with an old-generation cycle number.
+        lock (_gate)
+        {
+            _ = Interlocked.Increment(ref _generationId);
+            _ = Interlocked.Exchange(ref _lastIssuedCycleId, 0);
+            _ = Interlocked.Exchange(ref _lastAcceptedCycleId, 0);
+        }
     }
 
     /// <summary>
@@ -162,9 +172,12 @@ public sealed class OcrCycleGuard
     {
         // Reset returns the generation to 0, so ids issued before the reset with generation 0 pass
         // the generation check again.
-        _ = Interlocked.Exchange(ref _generationId, 0);
-        _ = Interlocked.Exchange(ref _lastIssuedCycleId, 0);
-        _ = Interlocked.Exchange(ref _lastAcceptedCycleId, 0);
+        lock (_gate)
+        {
+            _ = Interlocked.Exchange(ref _generationId, 0);
+            _ = Interlocked.Exchange(ref _lastIssuedCycleId, 0);
+            _ = Interlocked.Exchange(ref _lastAcceptedCycleId, 0);
+        }
     }
 
     /// <summary>
