@@ -142,14 +142,30 @@ public static class ScreenReaderGenderDetector
     {
         foreach (string needle in needles)
         {
-            // The match is an ordinal substring test with no word boundary, so list order decides
+            // The match is an ordinal substring test with no word boundary (except for the short
+            // particle คะ, which must not run into a following Thai letter), so list order decides
             // which tell is reported when several match.
-            if (text.Contains(needle, StringComparison.Ordinal))
+            if (needle == "คะ" ? ContainsParticle(text, needle) : text.Contains(needle, StringComparison.Ordinal))
             {
                 return needle;
             }
         }
 
         return null;
+    }
+
+    /// <summary>True when the needle occurs without a Thai letter or mark directly after it.</summary>
+    private static bool ContainsParticle(string text, string needle)
+    {
+        for (int i = text.IndexOf(needle, StringComparison.Ordinal); i >= 0; i = text.IndexOf(needle, i + 1, StringComparison.Ordinal))
+        {
+            int end = i + needle.Length;
+            if (end >= text.Length || text[end] < '\u0E01' || text[end] > '\u0E4E')
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 }
