@@ -313,6 +313,7 @@ public static class AssSubtitleWriter
         }
 
         bool wordwise = style.IsWordwise;
+        int kCursorCs = 0; // เวลา karaoke สะสมจากต้น cue (cs)
         for (int li = 0; li < lines.Count; li++)
         {
             if (li > 0) sb.Append("\\N");
@@ -336,6 +337,9 @@ public static class AssSubtitleWriter
                     // Word time is split evenly over its graphemes in centiseconds, e.g. 0.9 s
                     // over 3 graphemes gives 30 each, at least 1.
                     int eachCs = Math.Max(1, (int)Math.Round(word.DurationSec * 100.0 / chars));
+                    int twStartCs = (int)Math.Round(on / 10.0);
+                    if (twStartCs > kCursorCs) sb.Append("{\\k").Append(twStartCs - kCursorCs).Append('}');
+                    kCursorCs = Math.Max(kCursorCs, twStartCs);
                     bool firstChunk = true;
                     foreach (string gr in GraphemeChunks(word.Text))
                     {
@@ -345,6 +349,7 @@ public static class AssSubtitleWriter
                           .Append("\\kf").Append(eachCs).Append('}')
                           .Append(Escape(gr));
                         firstChunk = false;
+                        kCursorCs += eachCs;
                     }
                     continue;
                 }
@@ -353,6 +358,9 @@ public static class AssSubtitleWriter
                 {
                     // \kf = กวาดสี secondary → primary ตลอดช่วงพูดของคำ
                     int kfCs = Math.Max(1, (int)Math.Round(word.DurationSec * 100.0));
+                    int kStartCs = (int)Math.Round(on / 10.0);
+                    if (kStartCs > kCursorCs) sb.Append("{\\k").Append(kStartCs - kCursorCs).Append('}');
+                    kCursorCs = Math.Max(kCursorCs, kStartCs) + kfCs;
                     sb.Append('{').Append(tags).Append("\\kf").Append(kfCs).Append('}')
                       .Append(Escape(word.Text));
                 }
