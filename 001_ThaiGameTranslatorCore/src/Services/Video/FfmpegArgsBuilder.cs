@@ -429,12 +429,12 @@ public static class FfmpegArgsBuilder
             .ToList();
         // Whole-track fade gain shapes the *original* timeline only; voice clips are absolute and unaffected.
         string? fade = AudioFadeEnvelope.FilterExpression(req.OriginalAudioFade, trimStart);
-        if (req.VoiceClips.Count == 0 && regions.Count == 0 && fade == null) return null;
+        if (req.VoiceClips.Count == 0 && regions.Count == 0 && fade == null && Math.Abs(req.OriginalAudioVolume - 1) <= 0.001) return null;
         var parts = new StringBuilder();
         var labels = new System.Collections.Generic.List<string>();
-        // When the source has no audio or its volume is 0, [0:a] is not used at all, so only the
-        // voice clips are mixed.
-        if (req.Source.HasAudio && req.OriginalAudioVolume > 0)
+        // When the source has no audio, or its volume is 0 and voice clips exist, [0:a] is not
+        // used at all, so only the voice clips are mixed.
+        if (req.Source.HasAudio && (req.OriginalAudioVolume > 0 || req.VoiceClips.Count == 0))
         {
             parts.Append($"[0:a]volume={N(req.OriginalAudioVolume)}");
             foreach (var r in regions)
@@ -457,8 +457,10 @@ public static class FfmpegArgsBuilder
             // start gets a zero delay rather than a negative one; the same delay is given for both
             // channels.
             int delayMs = (int)Math.Round(Math.Max(0, c.StartSec - trimStart) * 1000d);
+            double skip = Math.Max(0, trimStart - c.StartSec);
+            string cut = skip > 0 ? "atrim=start=" + N(skip) + ",asetpts=PTS-STARTPTS," : string.Empty;
             string vol = Math.Abs(c.Volume - 1d) > 0.001 ? "volume=" + N(c.Volume) + "," : string.Empty;
-            parts.Append($"[{firstVoiceInput + i}:a]{vol}adelay={delayMs}|{delayMs}[avo{i}];");
+            parts.Append($"[{firstVoiceInput + i}:a]{cut}{vol}adelay={delayMs}|{delayMs}[avo{i}];");
             labels.Add($"[avo{i}]");
         }
         // This happens when only region or fade edits exist but there is no original audio to
@@ -475,14 +477,14 @@ public static class FfmpegArgsBuilder
     // ───────────────────────────────────────────────────────── helpers ───
 
     /// <summary>
-    /// escape พาธไฟล์สำหรับ filter option: backslash → forward slash, ":" → "\\:", "'" → "\\'" แล้วครอบด้วย quote
+    /// escape พาธไฟล์สำหรับ filter option: backslash → forward slash, ":" → "\\:", "'" → "'\\\\\\''" แล้วครอบด้วย quote
     /// (ไม่งั้น colon ของ Windows drive ทำให้ ffmpeg แยก option ผิด)
     /// </summary>
     public static string EscapeFilterPath(string path)
     {
         // Backslashes become forward slashes first so the escape backslashes added next are not
         // turned into slashes too.
-        var s = (path ?? string.Empty).Replace('\\', '/').Replace(":", "\\:").Replace("'", "\\'");
+        var s = (path ?? string.Empty).Replace('\\', '/').Replace(":", "\\:").Replace("'", "'\\\\\\''");
         return "'" + s + "'";
     }
 
