@@ -193,6 +193,8 @@ public static class SubtitleEditor
             Text = SubtitleCueBuilder.JoinWords(left),
             Words = left,
             Speaker = cue.Speaker,
+            FxPresetId = cue.FxPresetId,
+            FxAnimation = cue.FxAnimation,
         };
         var second = new SubtitleCue
         {
@@ -201,6 +203,8 @@ public static class SubtitleEditor
             Text = SubtitleCueBuilder.JoinWords(right),
             Words = right,
             Speaker = cue.Speaker,
+            FxPresetId = cue.FxPresetId,
+            FxAnimation = cue.FxAnimation,
         };
         cues[index] = first;
         cues.Insert(index + 1, second);
