@@ -10,10 +10,9 @@ namespace ThaiGameTranslator.Translate.Services;
 public sealed class AiProviderAvailabilityService
 {
     /// <summary>
-    /// The init accessor discards its value, so DeepLAvailable always reads false, even when an
-    /// object initializer sets it.
+    /// DeepLAvailable reads false unless an object initializer sets it.
     /// </summary>
-    public bool DeepLAvailable { get => false; init { } }
+    public bool DeepLAvailable { get; init; }
 
     public bool GeminiAvailable { get; init; } = true;
 
@@ -69,12 +68,12 @@ public sealed class AiProviderAvailabilityService
     }
 
     /// <summary>
-    /// The deeplAvailable parameter is not used. OpenTyphoonAvailable keeps its default of true.
+    /// OpenTyphoonAvailable keeps its default of true.
     /// </summary>
     public static AiProviderAvailabilityService FromEnvironment(bool deeplAvailable, bool geminiAvailable)
     {
         var openAiConfig = OpenAIProviderConfig.FromEnvironment();
-        return new AiProviderAvailabilityService(openAiConfig) { GeminiAvailable = geminiAvailable };
+        return new AiProviderAvailabilityService(openAiConfig) { DeepLAvailable = deeplAvailable, GeminiAvailable = geminiAvailable };
     }
 
     public string AvailabilityLogLine()
