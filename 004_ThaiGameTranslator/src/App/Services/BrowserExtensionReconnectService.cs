@@ -220,11 +220,30 @@ namespace ThaiGameTranslator.App.Services
                             $"failed_attempt_count={FailedAttemptCount} grace_elapsed_ms={GraceElapsedMs} " +
                             $"hasEverConnectedExtension={(_state.HasEverConnected ? "true" : "false")}");
                         DebugLog("[extension-reconnect] connected; stopping loop");
-                        lock (_lock) { _failedAttemptCount = 0; }
-                        // Stop is queued on another task because it waits on this loop's own task;
-                        // calling it inline would block for the 500 ms timeout.
-                        _ = Task.Run(() => Stop("connected"));
-                        break;
+                        bool stillConnected;
+                        CancellationTokenSource? ownCts = null;
+                        // The fields are released inline, and only while they still belong to this
+                        // loop, so a later loop started by a new drop is never cancelled from here.
+                        lock (_lock)
+                        {
+                            stillConnected = _state.IsConnected;
+                            if (stillConnected)
+                            {
+                                _failedAttemptCount = 0;
+                                if (_cts != null && _cts.Token == ct)
+                                {
+                                    ownCts = _cts;
+                                    _cts = null;
+                                    _loopTask = null;
+                                }
+                            }
+                        }
+                        if (stillConnected)
+                        {
+                            try { ownCts?.Dispose(); } catch { /* ignore */ }
+                            if (ownCts != null) { DebugLog("[extension-reconnect] loop stopped reason=connected"); }
+                            break;
+                        }
                     }
 
                     int failedCount;
