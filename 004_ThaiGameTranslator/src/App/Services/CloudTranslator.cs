@@ -497,8 +497,8 @@ public sealed class CloudTranslator : IAiTranslationProvider
         }
         if (requestItems.Count == 0) return Array.Empty<CloudTranslationLookupResult>();
 
-        // The lookup target is always "th", unlike the batch path, which honours the relay target.
-        var req = new TranslateLookupRequest(styleId, "th", requestItems, PickCommonSourceLang(requestItems), null, deviceId);
+        // The lookup target follows the same rule as the batch path, which honours the relay target.
+        var req = new TranslateLookupRequest(styleId, BatchTargetLang(), requestItems, PickCommonSourceLang(requestItems), null, deviceId);
         try
         {
             var response = await _api.TranslateLookupAsync(req, ct).ConfigureAwait(false);
