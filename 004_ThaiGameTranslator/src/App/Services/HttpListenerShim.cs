@@ -137,7 +137,7 @@ internal sealed class HttpListenerContext
         var target = requestLine[1];
         // Absolute-form targets are used as they are; origin-form targets like "/x" are joined to
         // the host.
-        var uri = Uri.TryCreate(target, UriKind.Absolute, out var absolute) ? absolute : new Uri("http://" + host + target);
+        var uri = !target.StartsWith('/') && Uri.TryCreate(target, UriKind.Absolute, out var absolute) ? absolute : new Uri("http://" + host + target);
         var req = new HttpListenerRequest(requestLine[0], uri, headers, body, (IPEndPoint)client.Client.RemoteEndPoint!);
         var resp = new HttpListenerResponse(client, stream);
         return new HttpListenerContext(req, resp);
