@@ -297,10 +297,13 @@ namespace ThaiGameTranslator.App.Services
                 _cache = loaded ?? new State();
                 return _cache;
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch
             {
-                _cache = new State();
-                return _cache;
+                return new State();
             }
         }
 
