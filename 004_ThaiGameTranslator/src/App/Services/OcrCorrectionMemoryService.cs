@@ -307,13 +307,13 @@ public sealed class OcrCorrectionMemoryService
             _cache = loaded ?? new List<OcrCorrectionRecord>();
             return _cache;
         }
-        catch (Exception)
+        catch (JsonException)
         {
             // Corrupt → preserve broken file under a new name
             // and start fresh; a corrupted file would otherwise
             // prevent all later writes.
             var brokenPath = _filePath + ".corrupt-" + DateTime.UtcNow.Ticks;
-            // Any read or parse failure, including a cancelled read, moves the file aside. The
+            // Only a parse failure moves the file aside. The
             // tick suffix keeps each corrupt copy under a distinct name.
             try { File.Move(_filePath, brokenPath); } catch { /* best effort */ }
             _cache = new List<OcrCorrectionRecord>();
