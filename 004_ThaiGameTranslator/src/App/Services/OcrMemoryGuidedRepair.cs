@@ -199,8 +199,8 @@ public static class OcrMemoryGuidedRepair
                     .ConfigureAwait(false);
 
                 // A record with a HitCount of zero or less counts as a miss and the raw token is
-                // kept. The raw token is replaced by FixedText, so punctuation attached to it,
-                // like the period in "Iremember.", is lost unless FixedText contains it.
+                // kept. The raw token is replaced by FixedText, keeping punctuation attached to
+                // it, like the period in "Iremember.", and the raw letter casing.
                 if (tokenHit is not null && tokenHit.HitCount >= 1)
                 {
                     // The memory's value is a single space-joined split
@@ -208,7 +208,7 @@ public static class OcrMemoryGuidedRepair
                     // glued token. The downstream DP segmenter then has a
                     // smaller, easier line to work with — and the dictionary
                     // layer doesn't need to re-derive the user's preference.
-                    spliced.Append(tokenHit.FixedText);
+                    spliced.Append(ShapeLikeToken(token, tokenHit.FixedText, tokenHit.RawToken));
                     tokenHits++;
                     diagnostics.Add(
                         $"token memory: '{token}' → '{tokenHit.FixedText}' " +
@@ -273,6 +273,47 @@ public static class OcrMemoryGuidedRepair
             TokensUnsegmentable: tokensUnsegmentable,
             Confidence: confidence,
             Diagnostics: diagnostics.Count == 0 ? Array.Empty<string>() : diagnostics);
+    }
+
+    /// <summary>
+    /// Puts the stored split between the raw token's own leading/trailing non-letter characters,
+    /// and keeps the raw letter casing except where the learned fix changed a letter's case.
+    /// </summary>
+    private static string ShapeLikeToken(string token, string fixedText, string learnedRaw)
+    {
+        static bool IsLetter(char c) => c is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z');
+        static (int Start, int End) LetterSpan(string s)
+        {
+            int start = 0;
+            while (start < s.Length && !IsLetter(s[start])) start++;
+            int end = s.Length;
+            while (end > start && !IsLetter(s[end - 1])) end--;
+            return (start, end);
+        }
+        var (start, end) = LetterSpan(token);
+        var (fixedStart, fixedEnd) = LetterSpan(fixedText);
+        string core = fixedText[fixedStart..fixedEnd];
+        var sb = new StringBuilder(token.Length + core.Length);
+        sb.Append(token, 0, start);
+        if (string.Equals(LettersOnlyLower(core), LettersOnlyLower(token), StringComparison.Ordinal)
+            && string.Equals(LettersOnlyLower(learnedRaw), LettersOnlyLower(token), StringComparison.Ordinal))
+        {
+            string tokenLetters = string.Concat(token.Where(IsLetter));
+            string learnedLetters = string.Concat(learnedRaw.Where(IsLetter));
+            int r = 0;
+            foreach (char c in core)
+            {
+                if (!IsLetter(c)) { sb.Append(c); continue; }
+                sb.Append(c == learnedLetters[r] ? tokenLetters[r] : c);
+                r++;
+            }
+        }
+        else
+        {
+            sb.Append(core);
+        }
+        sb.Append(token, end, token.Length - end);
+        return sb.ToString();
     }
 
     private static Result Empty(string raw)
