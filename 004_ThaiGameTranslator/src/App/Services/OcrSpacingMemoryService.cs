@@ -348,7 +348,7 @@ public sealed class OcrSpacingMemoryService
                        .ConfigureAwait(false);
             _cache = data ?? [];
         }
-        catch (Exception)
+        catch (JsonException)
         {
             // Corrupt file — start fresh and leave the broken one as a backup.
             var backup = _filePath + ".corrupt-" + DateTime.UtcNow.Ticks;
