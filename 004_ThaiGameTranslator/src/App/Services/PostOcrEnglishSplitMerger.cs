@@ -341,7 +341,7 @@ public static class PostOcrEnglishSplitMerger
 
             // Pass 3a — try to merge triples first (A + B + C → "ABC") when alpha-only
             // AND the merged token is itself in the dictionary.
-            for (int i = 0; i + 4 < pieces.Count; i += 2)
+            for (int i = FirstTokenIndex(pieces); i + 4 < pieces.Count; i += 2)
             {
                 // Three consecutive alpha tokens (idx i, i+2, i+4) with separators between.
                 if (!pieces[i].IsToken || !pieces[i + 2].IsToken || !pieces[i + 4].IsToken) continue;
@@ -379,7 +379,7 @@ public static class PostOcrEnglishSplitMerger
             if (progress) continue;
 
             // Pass 3b — pairs.
-            for (int i = 0; i + 2 < pieces.Count; i += 2)
+            for (int i = FirstTokenIndex(pieces); i + 2 < pieces.Count; i += 2)
             {
                 if (!pieces[i].IsToken || !pieces[i + 2].IsToken) continue;
                 if (!IsPureSpaceSeparator(pieces[i + 1])) continue;
@@ -460,7 +460,7 @@ public static class PostOcrEnglishSplitMerger
             for (int runLen = 4; runLen >= 2; runLen--)
             {
                 int runTokens = runLen * 2 - 1; // pieces in the run, separators included
-                for (int i = 0; i + runTokens - 1 < pieces.Count; i += 2)
+                for (int i = FirstTokenIndex(pieces); i + runTokens - 1 < pieces.Count; i += 2)
                 {
                     if (TryReDpMerge(pieces, i, runLen, rawNormalized, dict, diagnostics))
                     {
@@ -602,6 +602,9 @@ public static class PostOcrEnglishSplitMerger
     /// </summary>
     private static bool IsPureSpaceSeparator(Piece p) =>
         !p.IsToken && p.Text.Length > 0 && AllSpaces(p.Text);
+
+    private static int FirstTokenIndex(List<Piece> pieces) =>
+        pieces.Count > 0 && !pieces[0].IsToken ? 1 : 0;
 
     private static bool AllSpaces(string s)
     {
