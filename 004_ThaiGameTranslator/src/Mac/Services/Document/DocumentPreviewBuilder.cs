@@ -73,8 +73,9 @@ public static class DocumentPreviewBuilder
 
         if (DocTexts.ImageExtensions.Contains(ext))                      // loose images
         {
-            image = await File.ReadAllBytesAsync(path);
-            if (!SkiaDecodes(image))
+            try { image = await File.ReadAllBytesAsync(path); }
+            catch (Exception ex) { log?.Invoke("[mac-doc] preview: could not read the picture (" + ex.Message + ")"); }
+            if (image != null && !SkiaDecodes(image))
             {
                 // The buffer is copied into a local so the lambda captures a value that the
                 // reassignment of image cannot change.
@@ -99,9 +100,13 @@ public static class DocumentPreviewBuilder
         if (image == null && embeddedPdf != null)                        // page render
         {
             // One parse yields page 1's text.
-            var pages = await Task.Run(() => MacPdfReader.Read(embeddedPdf, false));
-            text = pages?.FirstOrDefault()?.Text ?? "";
-            image = await Task.Run(() => MacImageIO.RenderPdfPage(embeddedPdf, 0, 1600));
+            try
+            {
+                var pages = await Task.Run(() => MacPdfReader.Read(embeddedPdf, false));
+                text = pages?.FirstOrDefault()?.Text ?? "";
+                image = await Task.Run(() => MacImageIO.RenderPdfPage(embeddedPdf, 0, 1600));
+            }
+            catch (Exception ex) { log?.Invoke("[mac-doc] preview: PDF could not be read (" + ex.Message + ")"); }
             // Under 40 characters of extracted text is taken as a scanned page, and OCR of the
             // rendered image replaces it.
             if (text.Length < 40 && image != null && MacVisionOcr.IsSupported)
@@ -113,8 +118,12 @@ public static class DocumentPreviewBuilder
         }
         else if (text.Length == 0)
         {
-            var scan = await Task.Run(() => DocumentScanner.ReadTextLikeDocument(path, new DocReadOptions { TrimHeaderFooter = false }));
-            if (scan != null) text = DocTexts.ExcerptOf(scan);
+            try
+            {
+                var scan = await Task.Run(() => DocumentScanner.ReadTextLikeDocument(path, new DocReadOptions { TrimHeaderFooter = false }));
+                if (scan != null) text = DocTexts.ExcerptOf(scan);
+            }
+            catch (Exception ex) { log?.Invoke("[mac-doc] preview: text could not be read (" + ex.Message + ")"); }
         }
 
         return new DocPreview(image, text, DocTexts.DetectLang(text));
