@@ -199,6 +199,19 @@ internal static partial class MacSvgDocumentWriter
         {
             if (block.Kind == DocBlockKind.Image && block.ImageBytes != null)
             {
+                // An image whose bubbles OCR found gets its own page at pixel size, with the
+                // translation drawn over each bubble.
+                if (block.OcrRegions is { Count: > 0 } && block.BaseImageBytes != null
+                    && MacImageIO.PixelSize(block.BaseImageBytes) is { } full && full.W > 0 && full.H > 0)
+                {
+                    if (y > Margin) NewPage();
+                    svg.Size(full.W, full.H);
+                    svg.Raster(block.BaseImageBytes, full.W, full.H);
+                    foreach (var l in MacMangaOverlayRenderer.Layout(block.BaseImageBytes, block.OcrRegions, fontFamily))
+                        svg.Bubble(l, fontFamily);
+                    y = PageH;   // whatever follows starts on a new page
+                    continue;
+                }
                 var srcBytes = block.BaseImageBytes ?? block.ImageBytes;
                 // Fit to the page; an image whose bubbles OCR found carries no separate text.
                 if (MacImageIO.PixelSize(srcBytes) is { } px && px.W > 0 && px.H > 0)
