@@ -413,7 +413,7 @@ public sealed class MacBrowserRelayHandlers
             if (string.Equals(req.SourceKind, "browser_region_dom", StringComparison.Ordinal))
                 return await RegionDomAsync(req, ct).ConfigureAwait(false);
 
-            var profile = TranslationModeMap.For(TranslationModeMap.FromId(req.TranslationMode));
+            var profile = TranslationModeMap.For(RelayTier(req).Mode);
             // Cloud OCR is used when the request forces it, when the request is a cloud retry, or
             // when the tier uses it. Otherwise Apple Vision runs locally.
             if (req.ForceCloudVision || string.Equals(req.Trigger, "cloud_retry", StringComparison.Ordinal) || profile.UsesCloudOcr)
