@@ -25,12 +25,20 @@ namespace ThaiGameTranslator.Mac.Services.Integrations
             Subscribe();
         }
 
-        public bool IsRunning => _hook() is { IsRunning: true };
+        public bool IsRunning
+        {
+            get
+            {
+                Subscribe();
+                return _hook() is { IsRunning: true };
+            }
+        }
 
         public string HookedGamePath
         {
             get
             {
+                Subscribe();
                 var hook = _hook();
                 if (hook is not { IsRunning: true }) return null;
                 var game = hook.Game;
@@ -54,6 +62,7 @@ namespace ThaiGameTranslator.Mac.Services.Integrations
 
         public bool HideSubtitleForUser()
         {
+            Subscribe();
             var hook = _hook();
             return hook is not null && hook.HideOverlayForUser();
         }
