@@ -136,8 +136,12 @@ public sealed class MacRpgMakerPatchFlow
     private async Task<bool> ScanCoreAsync(RpgMakerMzLayout layout, CancellationToken ct)
     {
         _layout = layout;
-        // The old quote is dropped first so a new scan can never be paired with a stale quote.
+        // The old quote and scan data are dropped first so a new scan can never be paired with
+        // stale data.
         _quote = null;
+        _hashes = null;
+        _payloadPath = null;
+        _patchMapPath = null;
 
         Status("ตรวจสอบ: RPG Maker MZ / NW.js", "พบไฟล์ data JSON สำหรับ Patch เกม", busy: true);
 
@@ -154,8 +158,7 @@ public sealed class MacRpgMakerPatchFlow
             return false;
         }
 
-        // A scan with zero segments is an error. No payload is written and the previous payload
-        // paths are kept.
+        // A scan with zero segments is an error. No payload is written.
         if (scan.Segments.Count == 0)
         {
             Status("ไม่พบข้อความที่แปลได้ในไฟล์เกม MZ",
@@ -313,8 +316,8 @@ public sealed class MacRpgMakerPatchFlow
 
     /// <summary>
     /// A resume is refused when the job's title differs from this game's title, ignoring case and
-    /// outer spaces. Hashes are recomputed only when none are cached, and a failure there is logged
-    /// but not fatal.
+    /// outer spaces. Hashes are recomputed when none are cached or the game root changed, and a
+    /// failure there is logged but not fatal.
     /// </summary>
     public Task<bool> ResumeAsync(string jobId, string? jobGameTitle,
         RpgMakerMzLayout layout, CancellationToken ct = default) => RunBusy(async () =>
@@ -327,9 +330,10 @@ public sealed class MacRpgMakerPatchFlow
                 $"งานนี้เป็นของเกม {jobGameTitle} — เลือกเกมเดิมแล้วลองอีกครั้ง\nเครดิตที่จองไว้ยังอยู่กับงานนี้ — กด ยกเลิกงานนี้ เพื่อคืนเครดิต หรือ ติดตามงานต่อ", error: true);
             return false;
         }
+        var sameGame = string.Equals(_layout?.GameRoot, layout.GameRoot, StringComparison.Ordinal);
         _jobId = jobId;
         _layout = layout;
-        if (_hashes is null)
+        if (_hashes is null || !sameGame)
         {
             try
             {
@@ -338,6 +342,7 @@ public sealed class MacRpgMakerPatchFlow
             catch (Exception ex)
             {
                 _log($"[rpgmaker-scan] build_hashes_failed {ex.Message}");
+                _hashes = null;
             }
         }
         _log($"[active-job] resume engine=RPGMakerMZ jobId={jobId} root={layout.GameRoot}");
