@@ -383,7 +383,7 @@ public sealed class MacMeetingRecorder : IDisposable
     /// Emit one 50 ms mixed frame: mix the microphone with system audio when it
     /// has data; the header is patched at Stop.
     /// </summary>
-    private void Pump()
+    private void Pump(bool final = false)
     {
         lock (_lock)
         {
@@ -393,21 +393,22 @@ public sealed class MacMeetingRecorder : IDisposable
             _pumpBusy = true;
             try
             {
-                // "& ~1" rounds down to a whole sample, for example 1601 queued bytes gives 1600
-                // and 7 gives 6, so an odd trailing byte waits for its partner.
-                var micAvail = Math.Min(FrameBytes, _mic.Count) & ~1;
-                var sysAvail = Math.Min(FrameBytes, _sys.Count) & ~1;
+                // A source contributes only once a whole 1600-byte frame is queued; a shorter
+                // remainder waits for the next tick instead of being padded with zeros. The final
+                // call at Stop takes the remainder too ("& ~1" rounds down to a whole sample).
+                var micAvail = _mic.Count >= FrameBytes ? FrameBytes : final ? _mic.Count & ~1 : 0;
+                var sysAvail = _sys.Count >= FrameBytes ? FrameBytes : final ? _sys.Count & ~1 : 0;
                 _micBytesTotal += micAvail;
                 _sysBytesTotal += sysAvail;
 
                 var nowMs = _clock.ElapsedMilliseconds;
                 // The fallback check runs on every tick, including empty ones, so silence alone
                 // can still trigger opening the own system capture.
-                CheckSystemFallbackLocked(nowMs);
+                if (!final) CheckSystemFallbackLocked(nowMs);
 
-                // Nothing is written when both queues are empty, so file time only advances while
-                // some source delivers; a partly filled frame is padded with zeros up to 1600
-                // bytes.
+                // Nothing is written when neither queue holds a whole frame, so file time only
+                // advances while some source delivers; a partial remainder stays queued for the
+                // next tick.
                 if (micAvail == 0 && sysAvail == 0)
                 {
                     MaybeLogStats(nowMs);
@@ -494,6 +495,9 @@ public sealed class MacMeetingRecorder : IDisposable
 
         lock (_lock)
         {
+            // What is still queued is written before the header patch; the last frame is padded
+            // with zeros.
+            while (_file != null && (_mic.Count > 1 || _sys.Count > 1)) Pump(final: true);
             var f = _file;
             // Clearing _file first makes every callback, Enqueue and Pump return early from now
             // on, so nothing is written behind the header patch or re-queued after the queues are
