@@ -159,7 +159,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             {
                 OnStatus = s => { lastStatus = s; host.Logger.Info($"STATUS {s}"); },
                 OnRegions = (rs, g) => { translated = rs; geometry = g; },
-                OnPostTranslate = _ => { },
+                // A NO_TOKEN answer from the API comes back as the "error:NO_TOKEN" provider tag.
+                OnPostTranslate = rows => { if (rows.Any(r => r.Provider == "error:NO_TOKEN")) sawNoToken = true; },
                 OnUx = host.HandleMacRegionOcrUxEvent,
                 OnCreditGate = host.HandleCreditGateError,
                 OnTargetLost = host.HandleOcrTargetLost,
