@@ -156,26 +156,35 @@ internal static class ShellChromeChecks
             int globalRows = rows.Count(r => r.StartsWith('⌃'));
             var leakedAccountRows = rows.Where(r => r.Contains("คูปอง") || r.Contains("อัปเกรด")).ToList();
 
+            var accountUiBefore = window.Context.Get<IAccountUi>();
             var probe = new FakeAccountUi();
             window.Context.Register<IAccountUi>(probe);
-            window.OpenModeDrawer();
+            bool actionsWired, closedAfterClick;
+            try
+            {
+                window.OpenModeDrawer();
 
-            var redeem = window.ShellDrawerBody.Children.OfType<Button>()
-                .First(b => b.Content as string == "คูปอง / Redeem");
-            var upgrade = window.ShellDrawerBody.Children.OfType<Button>()
-                .First(b => b.Content as string == "อัปเกรดแพ็กเกจ");
-            bool actionsWired = redeem.IsEnabled && upgrade.IsEnabled;
+                var redeem = window.ShellDrawerBody.Children.OfType<Button>()
+                    .First(b => b.Content as string == "คูปอง / Redeem");
+                var upgrade = window.ShellDrawerBody.Children.OfType<Button>()
+                    .First(b => b.Content as string == "อัปเกรดแพ็กเกจ");
+                actionsWired = redeem.IsEnabled && upgrade.IsEnabled;
 
-            redeem.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await FlushUiAsync();
-            bool closedAfterClick = !window.ShellDrawerHost.IsVisible;
+                redeem.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await FlushUiAsync();
+                closedAfterClick = !window.ShellDrawerHost.IsVisible;
 
-            window.OpenModeDrawer();
-            upgrade = window.ShellDrawerBody.Children.OfType<Button>()
-                .First(b => b.Content as string == "อัปเกรดแพ็กเกจ");
-            upgrade.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await FlushUiAsync();
-            window.ShellDrawerHost.IsVisible = false;
+                window.OpenModeDrawer();
+                upgrade = window.ShellDrawerBody.Children.OfType<Button>()
+                    .First(b => b.Content as string == "อัปเกรดแพ็กเกจ");
+                upgrade.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await FlushUiAsync();
+                window.ShellDrawerHost.IsVisible = false;
+            }
+            finally
+            {
+                if (accountUiBefore is not null) window.Context.Register<IAccountUi>(accountUiBefore);
+            }
 
             Check("drawer", missing.Count == 0 && globalRows == 7 && actionsWired
                             && probe.Redeem == 1 && probe.Upgrade == 1 && closedAfterClick,
