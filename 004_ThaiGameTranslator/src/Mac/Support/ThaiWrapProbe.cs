@@ -35,7 +35,7 @@ internal static class ThaiWrapProbe
         var displayMid = displayStarts.Count(i => i <= 0 || i >= display.Length ||
                                                    (display[i - 1] != '\u200B' && display[i - 1] != ' '));
         var rawMid = rawStarts.Count(i => !boundaries.Contains(i) && (i <= 0 || raw[i - 1] != ' '));
-        var rawWidest = whole.TextLines.Select(l => l.WidthIncludingTrailingWhitespace).DefaultIfEmpty(0).Max();
+        var rawWidest = whole.TextLines.Select(l => l.Width).DefaultIfEmpty(0).Max();
 
         // The 0.5 allowance keeps subpixel rounding from counting as overflow.
         return new Result(
