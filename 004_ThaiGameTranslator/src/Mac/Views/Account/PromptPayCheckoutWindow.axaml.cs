@@ -122,8 +122,8 @@ public sealed partial class PromptPayCheckoutWindow : Window
         // Cancelling the previous attempt makes its await throw OperationCanceledException, which
         // returns silently. A stale download therefore cannot overwrite the UI of a newer retry.
         _qrCts?.Cancel();
-        // The 20-second limit applies to the download only. A timeout surfaces as a silent return,
-        // leaving the "loading" placeholder visible and no retry button.
+        // The 20-second limit applies to the download only. A timeout shows the error text and the
+        // retry button.
         _qrCts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var ct = _qrCts.Token;
 
@@ -155,6 +155,13 @@ public sealed partial class PromptPayCheckoutWindow : Window
         }
         catch (OperationCanceledException)
         {
+            // A newer attempt replaced this one; leave the UI to it.
+            if (_closed || ct != _qrCts?.Token) return;
+            QrPlaceholder.Text = "ไม่สามารถโหลด QR ได้ กรุณาลองใหม่อีกครั้ง";
+            ErrorText.Text = "โหลด QR ผิดพลาด: หมดเวลา";
+            ErrorText.IsVisible = true;
+            RetryQrButton.IsVisible = true;
+            _logger?.Warn($"[mac-account] qr download timed out orderId={_orderId}");
             return;
         }
         catch (Exception ex)
