@@ -554,7 +554,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         // Stored before StartAsync, which consumes it once in StartScreenAsync.
         _hotkeySnapshot = snapshot;
         if (snapshot != null) Log($"[mac-capture] ScreenTarget: auto selected reason=hotkey_snapshot_foreground app=\"{snapshot.AppName}\" pid={snapshot.Pid}");
-        await StartAsync(oneShot: true, forceNewRegion: false);
+        await StartAsync(oneShot: true, forceNewRegion: true);
     }
 
     /// <summary>
@@ -604,8 +604,8 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             _reuseScreenRegionOnce = screenRegion;
             reused = "screen " + MacScreens.Format(screenRegion.Value.rect);
         }
-        // Unlike the select hotkey, this run is continuous (oneShot false).
-        await StartAsync(oneShot: false, forceNewRegion: false);
+        // Like the select hotkey, this run is a forced one-shot (oneShot true).
+        await StartAsync(oneShot: true, forceNewRegion: false);
         Log("[mac-capture] HotkeyRetranslate: reusedRect=" + reused);
     }
 
