@@ -27,7 +27,7 @@ public sealed partial class DocumentModeView
     /// </summary>
     private async Task<DocScanResult?> EnsureDocScanAsync(bool rescan = false)
     {
-        if (_docScan != null && !rescan)
+        if (_docScan != null && !rescan && _docScanSig != null)
         {
             return _docScan;
         }
