@@ -71,10 +71,12 @@ public sealed partial class MascotSettingsWindow : Window
     internal void Set(bool enabled, double scale, bool resetPosition)
     {
         EnabledCheckBox.IsChecked = enabled;
-        // Unlike the constructor, this requires an exact match within 0.001 of a listed value. An
-        // off-list scale makes First throw InvalidOperationException.
-        ScaleComboBox.SelectedItem = System.Linq.Enumerable.First(
-            ScaleOptions, o => Math.Abs(o.Value - scale) < 0.001);
+        // Like the constructor, this picks the option closest to the given scale, preferring
+        // 100% on ties or a NaN scale.
+        var best = ScaleOptions[2];
+        foreach (var opt in ScaleOptions)
+            if (Math.Abs(opt.Value - scale) < Math.Abs(best.Value - scale)) best = opt;
+        ScaleComboBox.SelectedItem = best;
         ResetPositionCheckBox.IsChecked = resetPosition;
     }
 
