@@ -347,6 +347,11 @@ public sealed class NaturalEnglishOcrCorrector
                 sb.Append(raw);
                 continue;
             }
+            if (_allowlist.Contains(raw))
+            {
+                sb.Append(raw);
+                continue;
+            }
             // REAL-WORD WALL (applied AFTER the dictionary check): a real
             // English word — bare or possessive-stripped — is never
             // rewritten, whatever the caller's threshold.
