@@ -445,19 +445,27 @@ public sealed class OcrCandidateClassifier
         // Single tokens are excluded; they are handled by the single-token checks earlier.
         if (tokens.Length < 2 || tokens.Length > 6) return false;
         int smallCount = 0;
+        bool ambiguous = false, strong = false;
         foreach (var t in tokens)
         {
             if (t.Length == 1)                  { smallCount++; continue; }
-            if (ShortTechTokens.Contains(t))    { smallCount++; continue; }
-            if (StrippedExtTokenRx.IsMatch(t))  { smallCount++; continue; }
-            if (FileNameRx.IsMatch(t))          { smallCount++; continue; }
+            if (ShortTechTokens.Contains(t))    { smallCount++; strong = true; continue; }
+            if (StrippedExtTokenRx.IsMatch(t))
+            {
+                smallCount++;
+                // A "ts"/"cs" suffix is also an ordinary plural ending, so such a token needs a clearer companion.
+                if (t.EndsWith("ts", StringComparison.OrdinalIgnoreCase) || t.EndsWith("cs", StringComparison.OrdinalIgnoreCase)) ambiguous = true;
+                else strong = true;
+                continue;
+            }
+            if (FileNameRx.IsMatch(t))          { smallCount++; strong = true; continue; }
             // A token is counted once at the first rule it meets; any token meeting none makes the
             // whole string fail.
             if (t.Contains('-') || t.Contains('_')) { smallCount++; continue; }
         }
         // Every token must look like a file fragment; one ordinary word keeps the text
         // translatable.
-        return smallCount == tokens.Length;
+        return smallCount == tokens.Length && (!ambiguous || strong);
     }
 
     private static OcrCandidateDecision Skip(string reason, string normalized, OcrCandidateKind kind)
