@@ -191,8 +191,8 @@ public sealed class OcrGibberishDetector
             }
         }
 
-        // Three vowels in a row flag the token; "y" counts as a vowel throughout.
-        if (HasRunOfChars(t, 3, IsVowel))
+        // Three vowels in a row flag the token; "y" is not counted as a vowel for this run.
+        if (HasRunOfChars(t, 3, c => c != 'y' && IsVowel(c)))
         {
             return true;
         }
