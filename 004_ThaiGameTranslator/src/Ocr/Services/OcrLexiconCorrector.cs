@@ -199,6 +199,8 @@ public sealed class OcrLexiconCorrector
                 var tail = ocrLetters.Length - trim;
                 if (tail <= 0) break;
                 if (Math.Abs(tail - genuineLetters.Length) > distanceBudget) continue;
+                // Untrimmed comparison is held to the same prefix rule as a direct match.
+                if (trim == 0 && !SharedPrefixIsDecent(ocrLetters, genuineLetters)) continue;
 
                 var distance = LevenshteinBounded(ocrLetters.Substring(trim), genuineLetters, distanceBudget);
                 // Strict comparison keeps the smallest trim for a given distance, because trims
