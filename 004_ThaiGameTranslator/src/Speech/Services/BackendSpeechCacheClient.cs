@@ -16,7 +16,7 @@ namespace ThaiGameTranslator.Speech.Services;
 
 /// <summary>
 /// Backend-routed speech-cache HTTP client. Sends requests to the backend
-/// per-cache endpoints; every call ships a Bearer token.
+/// per-cache endpoints; every call to the API's own server ships a Bearer token.
 ///
 /// Methods:
 /// <list type="bullet">
@@ -144,7 +144,9 @@ public sealed class BackendSpeechCacheClient
             ? new Uri(packageUrl, UriKind.Absolute)
             : new Uri(_apiBase, packageUrl);
         using var req = new HttpRequestMessage(HttpMethod.Get, uri);
-        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _authToken);
+        // The token is only sent when the package lives on the API's own scheme, host and port.
+        if (Uri.Compare(uri, _apiBase, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0)
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _authToken);
         // ResponseHeadersRead lets the checksum and version headers be read before the body; the
         // whole body is still buffered before hashing.
         using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
