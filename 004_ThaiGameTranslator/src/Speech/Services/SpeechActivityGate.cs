@@ -361,8 +361,10 @@ public sealed class SpeechActivityGate : IDisposable
                     _hangoverRemainingMs -= frameDurationMs;
                     if (_hangoverRemainingMs <= 0)
                     {
-                        // The pre-roll is not cleared on closing; it keeps collecting, so the next
-                        // onset still has its lead-in.
+                        // The pre-roll is emptied on closing, since its frames were already
+                        // forwarded; it then collects afresh, so the next onset still has its lead-in.
+                        _preRoll.Clear();
+                        _preRollBytes = 0;
                         _maybeSpeechSinceMs = 0;
                         TransitionTo(SpeechGateState.Closed);
                     }
