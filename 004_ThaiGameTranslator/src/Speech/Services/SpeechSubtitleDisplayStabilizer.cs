@@ -198,7 +198,8 @@ public sealed class SpeechSubtitleDisplayStabilizer
         {
             // Guarded so the long.MinValue sentinel never reaches the subtraction, where nowMs -
             // long.MinValue would overflow.
-            var idle = _lastPaintAtMs == long.MinValue ? 0 : nowMs - _lastPaintAtMs;
+            var lastUpdateMs = Math.Max(_lastPaintAtMs, _candidateSetAtMs);
+            var idle = lastUpdateMs == long.MinValue ? 0 : nowMs - lastUpdateMs;
             if (idle >= CommitAfterNoUpdateMs)
             {
                 // Setting _currentIsFinal here stops this branch firing again on later ticks until
