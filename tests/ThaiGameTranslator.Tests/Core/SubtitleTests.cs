@@ -44,6 +44,16 @@ public class SubtitleTests
     }
 
     [Fact]
+    public void Ass_karaoke_waits_through_the_pause_before_a_later_word()
+    {
+        var cue = new SubtitleCue { StartSec = 1, EndSec = 4, Text = "hello world",
+            Words = [new("hello", 1, 1.5), new(" world", 2.5, 3.5)] };
+        var ass = AssSubtitleWriter.Build([Track(cue)], new SubtitleStyle { Animation = SubtitleAnimation.KaraokeSweep }, 1280, 720);
+
+        Assert.Contains("{\\kf50}hello{\\k100}{\\kf100} world", ass);
+    }
+
+    [Fact]
     public void Cue_builder_splits_on_pause_speaker_change_and_sentence_end()
     {
         SubtitleWord W(string t, double s) => new(t, s, s + 0.4);
