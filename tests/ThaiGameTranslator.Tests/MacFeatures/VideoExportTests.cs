@@ -26,6 +26,20 @@ public class VideoExportTests
     }
 
     [Fact]
+    public async Task Ffmpeg_opens_an_ass_file_whose_folder_name_has_an_apostrophe()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("tgt-ass-").FullName, "Bob's clips")).FullName;
+        var ass = Path.Combine(dir, "sub.ass");
+        var cue = new SubtitleCue { StartSec = 0, EndSec = 1, Text = "hi" };
+        File.WriteAllText(ass, AssSubtitleWriter.Build([new SubtitleTrack { Burn = true, Cues = [cue] }], new SubtitleStyle(), 320, 240));
+
+        using var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "color=size=320x240:duration=1",
+            "-vf", "ass=filename=" + FfmpegArgsBuilder.EscapeFilterPath(ass), "-frames:v", "1", "-f", "null", "-"])!;
+        await ffmpeg.WaitForExitAsync();
+        Assert.Equal(0, ffmpeg.ExitCode);
+    }
+
+    [Fact]
     public void A_playback_proxy_copies_what_the_player_decodes_and_transcodes_the_rest_upright()
     {
         var h264 = new MacPlaybackProxy.Streams("h264", "yuv420p", "opus");
