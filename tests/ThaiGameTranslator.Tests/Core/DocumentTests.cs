@@ -86,6 +86,18 @@ public class DocumentTests
     }
 
     [Fact]
+    public void Pdf_extractor_maps_a_tounicode_range_onto_a_surrogate_pair()
+    {
+        var pdf = "%PDF-1.4\n1 0 obj\n<< /Type /Page /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents 2 0 R >>\nendobj\n" +
+                  "2 0 obj\n<< >>\nstream\nBT /F1 12 Tf 72 700 Td <0102> Tj ET\nendstream\nendobj\n" +
+                  "3 0 obj\n<< /Type /Font /Subtype /Type0 /ToUnicode 4 0 R >>\nendobj\n" +
+                  "4 0 obj\n<< >>\nstream\n1 beginbfrange\n<0102> <0103> <D835DC00>\nendbfrange\nendstream\nendobj\n";
+
+        var page = Assert.Single(PdfTextExtractor.Extract(Encoding.Latin1.GetBytes(pdf)).Pages);
+        Assert.Contains("\U0001D400", page.Text);
+    }
+
+    [Fact]
     public void Rtf_epub_and_subtitle_outputs_read_back_as_the_same_blocks()
     {
         var dir = TempDir();
