@@ -39,6 +39,23 @@ public class RpgMakerPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
         Assert.Equal(actors, File.ReadAllText(actorsPath));
         Assert.Equal(plugins, File.ReadAllText(layout.PluginsFile));
     }
+
+    [Fact]
+    public async Task A_failed_scan_of_another_game_cannot_be_quoted_with_the_previous_games_data()
+    {
+        foreach (var (name, actors) in new[] { ("Saga", "[null,{\"id\":1,\"name\":\"Reid\"}]"), ("Blank", "[null]") })
+        {
+            stub.Write(name + "/data/Actors.json", actors);
+            stub.Write(name + "/js/plugins.js", "var $plugins =\n[\n];\n");
+            stub.Write(name + "/js/rmmz_core.js", "");
+        }
+        var inspector = new MacGameInspector(stub.Log.Add);
+        var flow = new MacRpgMakerPatchFlow(stub.Host, stub.Log.Add);
+
+        Assert.True(await flow.ScanAsync(inspector.Inspect(Path.Combine(stub.Work, "Saga"))!.RpgMakerMz!), flow.LastStatus.Body);
+        Assert.False(await flow.ScanAsync(inspector.Inspect(Path.Combine(stub.Work, "Blank"))!.RpgMakerMz!));
+        Assert.False(await flow.QuoteAsync("general"));
+    }
 }
 
 public class AsarPatchFlowTests(StubHost stub) : IClassFixture<StubHost>
