@@ -2,6 +2,7 @@ using System.Text;
 using ThaiGameTranslator.Core.Services.GamePatch;
 using ThaiGameTranslator.Core.Services.GamePatch.Models;
 using ThaiGameTranslator.Core.Services.GamePatch.RpgMakerMz;
+using ThaiGameTranslator.Core.Services.GamePatch.ScanArtifacts;
 
 namespace ThaiGameTranslator.Tests.Core;
 
@@ -106,6 +107,17 @@ public class GamePatchTests
         Assert.Equal(actors, File.ReadAllText(Path.Combine(root, "data", "Actors.json")));
         Assert.Equal(plugins, File.ReadAllText(Path.Combine(root, "js", "plugins.js")));
         Assert.False(File.Exists(Path.Combine(root, "js", "plugins", "TGTThaiFontPatch.js")));
+    }
+
+    [Fact]
+    public void Patch_map_created_at_is_a_gregorian_year_under_the_thai_locale()
+    {
+        var path = Path.Combine(TempDir(), "patch_map.json");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try { PatchMapWriter.Write(path, [], "v2", "sha256:a", "sha256:b"); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.StartsWith(DateTime.UtcNow.Year + "-", System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("createdAt").GetString());
     }
 
     [Fact]
