@@ -75,6 +75,34 @@ public class VoiceSessionTests(StubHost stub) : IClassFixture<StubHost>
         Assert.True(summary.Diagnostic!.BridgeReady);
     }
 
+    /// <summary>Half frames of system audio are joined into whole frames, not padded with silence
+    /// between them, and what is still queued at Stop is written.</summary>
+    [Fact]
+    public async Task A_meeting_recording_joins_half_frames_and_keeps_the_tail_at_stop()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-meeting-");
+        try
+        {
+            var wav = Path.Combine(dir.FullName, "meeting.wav");
+            var audio = new BrowserInboundAudioFrameSource();
+            audio.Start();
+            var recorder = new MacMeetingRecorder();
+            Assert.True(await recorder.StartAsync(wav, audio, includeMicrophone: false));
+            byte[] Half(int bytes) => Enumerable.Repeat(new byte[] { 0xE8, 0x03 }, bytes / 2).SelectMany(b => b).ToArray();
+            audio.PushFrame(Half(800), 800);
+            await Task.Delay(300);
+            audio.PushFrame(Half(800), 800);
+            await Task.Delay(300);
+            audio.PushFrame(Half(400), 400);
+            recorder.Stop();
+
+            var pcm = File.ReadAllBytes(wav)[44..];
+            Assert.Equal(3200, pcm.Length);
+            Assert.Equal(Half(2000), pcm[..2000]);
+        }
+        finally { dir.Delete(true); }
+    }
+
     /// <summary>An upload cut off after its session was made leaves x.wav and its x.session.json marker;
     /// the server has since finished that session.</summary>
     [Fact]
