@@ -4,6 +4,9 @@ using System.Text.Json;
 using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services;
+using ThaiGameTranslator.Mac.Services;
+using ThaiGameTranslator.Mac.Services.Integrations;
+using ThaiGameTranslator.Tests.MacServices;
 
 namespace ThaiGameTranslator.Tests.App;
 
@@ -85,5 +88,23 @@ public class BrowserBridgeServerTests
     {
         public byte[] Protect(byte[] plain) => plain.Select(b => (byte)(b ^ 0x5A)).ToArray();
         public byte[] Unprotect(byte[] ciphertext) => Protect(ciphertext);
+    }
+}
+
+[Collection(MacDataFolders.Name)]
+public class BrowserRelayTierTests
+{
+    /// <summary>A request that names no tier runs at the app's tier, which here reads with Cloud OCR.</summary>
+    [Fact]
+    public async Task A_relay_request_without_a_tier_takes_the_ocr_route_of_the_app_tier()
+    {
+        await MacDataFolders.InTempAsync(async _ =>
+        {
+            var host = new MacAppHost();
+            host.Settings.TranslationMode = TranslationMode.CloudSmart;
+            var relay = new MacBrowserRelayHandlers(host, _ => { });
+            var resp = await relay.OcrAsync(new BrowserOcrRequest { BoxId = "b1" }, default);
+            Assert.Equal("cloud_vision", resp.OcrEngine);
+        });
     }
 }
