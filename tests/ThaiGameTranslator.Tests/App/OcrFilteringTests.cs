@@ -37,6 +37,20 @@ public class OcrFilteringTests
     }
 
     [Fact]
+    public void Classifier_translates_plural_words_ending_like_file_extensions()
+    {
+        var c = new OcrCandidateClassifier();
+        Assert.True(c.Decide(R("Graphics Effects")).ShouldTranslate);
+        Assert.Equal(OcrCandidateKind.DevBreadcrumb, c.Decide(R("src components")).Kind);
+    }
+
+    [Fact]
+    public void Gibberish_does_not_count_y_in_a_vowel_run()
+    {
+        Assert.False(new OcrGibberishDetector().Detect("The players close their eyes").IsGibberish);
+    }
+
+    [Fact]
     public void Script_detection_and_gibberish()
     {
         Assert.Equal(ScriptKind.JapaneseKana, TextScriptDetector.Analyze("日本語のテキスト").DominantScript);

@@ -52,6 +52,44 @@ public class SpeechTests
     }
 
     [Fact]
+    public void Gate_reopening_right_after_closing_does_not_resend_the_hangover()
+    {
+        var options = new SpeechActivityGateOptions { SpeechStartRequiredMs = 60, SpeechEndHangoverMs = 100, PreRollMs = 100 };
+        using var gate = new SpeechActivityGate(options, new EnergyZcrSpeechActivityDetector());
+        var sent = new List<byte[]>();
+        for (int i = 0; i < 5; i++) sent.AddRange(gate.Process(Tone(0.3, frameIndex: i)));
+        for (int i = 0; i < 6; i++) sent.AddRange(gate.Process(new byte[FrameBytes]));
+        Assert.Equal(SpeechGateState.Closed, gate.State);
+        for (int i = 5; i < 10; i++) sent.AddRange(gate.Process(Tone(0.3, frameIndex: i)));
+        Assert.Equal(SpeechGateState.Open, gate.State);
+        Assert.Equal(sent.Count, sent.Distinct().Count());
+    }
+
+    [Fact]
+    public async Task Speech_cache_package_from_another_host_gets_no_bearer_token()
+    {
+        var body = new byte[] { 1, 2, 3 };
+        var auth = new List<string?>();
+        var handler = new StubHandler(req =>
+        {
+            auth.Add(req.Headers.Authorization?.Parameter);
+            var resp = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
+            resp.Headers.Add("X-Checksum-SHA256", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(body)));
+            return resp;
+        });
+        var client = new BackendSpeechCacheClient(new Uri("https://api.example.test/"), "secret", new HttpClient(handler));
+        await client.DownloadPackageAsync("/speech-cache/packages/a.zip");
+        await client.DownloadPackageAsync("https://cdn.example.test/a.zip");
+        Assert.Equal(new[] { "secret", null }, auth);
+    }
+
+    private sealed class StubHandler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(respond(request));
+    }
+
+    [Fact]
     public void Subtitle_buffer_keeps_finals_replaces_pending_and_commits_on_endpoint()
     {
         var b = new SubtitleBuffer(recentCapacity: 2);
