@@ -121,6 +121,13 @@ public class OcrFilteringTests
         Assert.False(PostOcrEnglishSpacingRepair.Repair("xyzzyq").RepairApplied);
     }
 
+    [Fact]
+    public void Split_merger_joins_a_split_word_on_a_line_that_starts_with_a_quote()
+    {
+        var dict = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "hello", "world" };
+        Assert.Equal("\"hello world", PostOcrEnglishSplitMerger.Merge("\"hel lo world", "\"hello world", dict).Output);
+    }
+
     /// <summary>A browser box read locally with its spaces lost, then by the cloud: the English word
     /// list shipped beside the app lets the pair through the quality gates.</summary>
     [Fact]
