@@ -144,4 +144,20 @@ public class OcrFilteringTests
         }
         finally { dir.Delete(true); }
     }
+
+    [Fact]
+    public async Task Token_memory_repair_keeps_the_punctuation_of_the_raw_token()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-learn-");
+        try
+        {
+            var learning = new MacAdaptiveOcrLearning(dir.FullName, _ => { });
+            learning.RecordLocalAttempt("box-1", "Ofcourse I willhelp you findthe key.", "en", "https://example-manga.test/chapter-12", 0.61);
+            await learning.LearnFromCloudAsync("box-1", "https://example-manga.test/chapter-12",
+                "Of course I will help you find the key.", 0.98, CancellationToken.None);
+            var repair = await learning.RepairLocalAsync("Ofcourse, I willhelp.", "en", true, CancellationToken.None);
+            Assert.Equal("Of course, I will help.", repair.ForResponse);
+        }
+        finally { dir.Delete(true); }
+    }
 }
