@@ -56,6 +56,22 @@ public class BrowserBridgeServerTests
     }
 
     [Fact]
+    public async Task Bridge_routes_a_request_that_carries_a_query_string()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-bridge-");
+        try
+        {
+            using var server = new BrowserBridgeServer(new BrowserBridgePairingStore(Path.Combine(dir.FullName, "pairing.json"), new NoopPairingTokenProtector()));
+            await server.StartAsync();
+            using var http = new HttpClient { BaseAddress = new Uri(server.BridgeUrl) };
+            var hello = JsonDocument.Parse(await http.GetStringAsync("/browser-bridge/hello?v=1")).RootElement;
+            Assert.Equal(server.BridgeId, hello.GetProperty("bridgeId").GetString());
+            await server.StopAsync();
+        }
+        finally { dir.Delete(recursive: true); }
+    }
+
+    [Fact]
     public void Pairing_store_keeps_the_token_across_loads_but_never_in_plain_text()
     {
         var dir = Directory.CreateTempSubdirectory("tgt-pairing-");
