@@ -4,6 +4,9 @@ using System.Text.Json;
 using ThaiGameTranslator.App.Services;
 using ThaiGameTranslator.Core.Models;
 using ThaiGameTranslator.Core.Services;
+using ThaiGameTranslator.Mac.Services;
+using ThaiGameTranslator.Mac.Services.Integrations;
+using ThaiGameTranslator.Tests.MacServices;
 
 namespace ThaiGameTranslator.Tests.App;
 
@@ -53,6 +56,22 @@ public class BrowserBridgeServerTests
     }
 
     [Fact]
+    public async Task Bridge_routes_a_request_that_carries_a_query_string()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-bridge-");
+        try
+        {
+            using var server = new BrowserBridgeServer(new BrowserBridgePairingStore(Path.Combine(dir.FullName, "pairing.json"), new NoopPairingTokenProtector()));
+            await server.StartAsync();
+            using var http = new HttpClient { BaseAddress = new Uri(server.BridgeUrl) };
+            var hello = JsonDocument.Parse(await http.GetStringAsync("/browser-bridge/hello?v=1")).RootElement;
+            Assert.Equal(server.BridgeId, hello.GetProperty("bridgeId").GetString());
+            await server.StopAsync();
+        }
+        finally { dir.Delete(recursive: true); }
+    }
+
+    [Fact]
     public void Pairing_store_keeps_the_token_across_loads_but_never_in_plain_text()
     {
         var dir = Directory.CreateTempSubdirectory("tgt-pairing-");
@@ -85,5 +104,23 @@ public class BrowserBridgeServerTests
     {
         public byte[] Protect(byte[] plain) => plain.Select(b => (byte)(b ^ 0x5A)).ToArray();
         public byte[] Unprotect(byte[] ciphertext) => Protect(ciphertext);
+    }
+}
+
+[Collection(MacDataFolders.Name)]
+public class BrowserRelayTierTests
+{
+    /// <summary>A request that names no tier runs at the app's tier, which here reads with Cloud OCR.</summary>
+    [Fact]
+    public async Task A_relay_request_without_a_tier_takes_the_ocr_route_of_the_app_tier()
+    {
+        await MacDataFolders.InTempAsync(async _ =>
+        {
+            var host = new MacAppHost();
+            host.Settings.TranslationMode = TranslationMode.CloudSmart;
+            var relay = new MacBrowserRelayHandlers(host, _ => { });
+            var resp = await relay.OcrAsync(new BrowserOcrRequest { BoxId = "b1" }, default);
+            Assert.Equal("cloud_vision", resp.OcrEngine);
+        });
     }
 }

@@ -37,6 +37,20 @@ public class OcrFilteringTests
     }
 
     [Fact]
+    public void Classifier_translates_plural_words_ending_like_file_extensions()
+    {
+        var c = new OcrCandidateClassifier();
+        Assert.True(c.Decide(R("Graphics Effects")).ShouldTranslate);
+        Assert.Equal(OcrCandidateKind.DevBreadcrumb, c.Decide(R("src components")).Kind);
+    }
+
+    [Fact]
+    public void Gibberish_does_not_count_y_in_a_vowel_run()
+    {
+        Assert.False(new OcrGibberishDetector().Detect("The players close their eyes").IsGibberish);
+    }
+
+    [Fact]
     public void Script_detection_and_gibberish()
     {
         Assert.Equal(ScriptKind.JapaneseKana, TextScriptDetector.Analyze("日本語のテキスト").DominantScript);
@@ -107,6 +121,13 @@ public class OcrFilteringTests
         Assert.False(PostOcrEnglishSpacingRepair.Repair("xyzzyq").RepairApplied);
     }
 
+    [Fact]
+    public void Split_merger_joins_a_split_word_on_a_line_that_starts_with_a_quote()
+    {
+        var dict = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "hello", "world" };
+        Assert.Equal("\"hello world", PostOcrEnglishSplitMerger.Merge("\"hel lo world", "\"hello world", dict).Output);
+    }
+
     /// <summary>A browser box read locally with its spaces lost, then by the cloud: the English word
     /// list shipped beside the app lets the pair through the quality gates.</summary>
     [Fact]
@@ -120,6 +141,22 @@ public class OcrFilteringTests
             var learned = await learning.LearnFromCloudAsync("box-1", "https://example-manga.test/chapter-12",
                 "Of course I will help you find the key.", 0.98, CancellationToken.None);
             Assert.True(learned.Applied, learned.Reason);
+        }
+        finally { dir.Delete(true); }
+    }
+
+    [Fact]
+    public async Task Token_memory_repair_keeps_the_punctuation_of_the_raw_token()
+    {
+        var dir = Directory.CreateTempSubdirectory("tgt-learn-");
+        try
+        {
+            var learning = new MacAdaptiveOcrLearning(dir.FullName, _ => { });
+            learning.RecordLocalAttempt("box-1", "Ofcourse I willhelp you findthe key.", "en", "https://example-manga.test/chapter-12", 0.61);
+            await learning.LearnFromCloudAsync("box-1", "https://example-manga.test/chapter-12",
+                "Of course I will help you find the key.", 0.98, CancellationToken.None);
+            var repair = await learning.RepairLocalAsync("Ofcourse, I willhelp.", "en", true, CancellationToken.None);
+            Assert.Equal("Of course, I will help.", repair.ForResponse);
         }
         finally { dir.Delete(true); }
     }
