@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.Tests.MacServices;
 
 /// <summary>
-/// Tests that move the user's config and local data folders (process-wide environment) run in this
+/// Tests that move the user's config and local data folders or DISPLAY (process-wide environment) run in this
 /// collection, one at a time.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]

@@ -6,8 +6,11 @@ using ThaiGameTranslator.Mac.Services;
 using ThaiGameTranslator.Mac.Services.Native;
 using ThaiGameTranslator.Tests.TgtHelper;
 
+using ThaiGameTranslator.Tests.MacServices;
+
 namespace ThaiGameTranslator.Tests.Support;
 
+[Collection(MacDataFolders.Name)]
 public class SupportEntryTests
 {
     /// <summary>Finds the entry the launch selects through the app's own discovery and runs it on a

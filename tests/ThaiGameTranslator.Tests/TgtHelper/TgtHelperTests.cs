@@ -1,8 +1,11 @@
 using ThaiGameTranslator.Mac.Services.Native;
 
+using ThaiGameTranslator.Tests.MacServices;
+
 namespace ThaiGameTranslator.Tests.TgtHelper;
 
 /// <summary>The app's own MacHelper against the tgt-helper stand-in that the build puts beside it.</summary>
+[Collection(MacDataFolders.Name)]
 public class TgtHelperTests
 {
     [Fact]
