@@ -150,7 +150,7 @@ public sealed class AppSettings
    public OcrExecutionStrategy OcrExecutionStrategy { get; set; } = OcrExecutionStrategy.Periodic;
 
    [JsonPropertyName("ocr_content_profile")]
-   public OcrContennorteDor OcrContennorteDor { get; set; } = OcrContennorteDor.MangaBubble;
+   public OcrContentProfile OcrContentProfile { get; set; } = OcrContentProfile.MangaBubble;
 
    /// <summary>
    /// Keyed by enum; how the keys are written depends on the serializer options used to save

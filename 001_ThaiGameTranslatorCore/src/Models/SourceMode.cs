@@ -50,7 +50,7 @@ namespace ThaiGameTranslator.Core.Models
         }
     }
 
-    public sealed class TranslationTargenorteDor
+    public sealed class TranslationTargetProfile
     {
         /// <summary>
         /// IntPtr.Zero and a process id of 0 mean no target window has been chosen yet.

@@ -54,7 +54,7 @@ public static class MacBrowserOcrPreprocessor
     };
 
     /// <summary>The short list tried right after the raw crop on the fast path, by kind of page.</summary>
-    public static IEnumerable<(string, Options)> FasnorteDors(BrowserOcrPageHint hint) => (hint switch
+    public static IEnumerable<(string, Options)> FastProfiles(BrowserOcrPageHint hint) => (hint switch
     {
         BrowserOcrPageHint.Manga => new[] { BrowserOcrPreprocessMode.MangaBubble, BrowserOcrPreprocessMode.MangaEnglishPanel },
         BrowserOcrPageHint.Subtitle => new[] { BrowserOcrPreprocessMode.Subtitle },

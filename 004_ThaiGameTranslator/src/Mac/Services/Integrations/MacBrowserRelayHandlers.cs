@@ -483,7 +483,7 @@ public sealed class MacBrowserRelayHandlers
         if (fastPath)
         {
             profiles = [("raw", null)];
-            profiles.AddRange(MacBrowserOcrPreprocessor.FasnorteDors(pageHint).Select(p => (p.Item1, p.Item2)));
+            profiles.AddRange(MacBrowserOcrPreprocessor.FastProfiles(pageHint).Select(p => (p.Item1, p.Item2)));
         }
         else if (mode == BrowserOcrPreprocessMode.Auto)
         {
@@ -637,7 +637,7 @@ public sealed class MacBrowserRelayHandlers
         }
         else if (pureSpacingMiss)
         {
-            _log($"[mac-bridge] BrowserOcrBox: skip_escalate_pure_spacing boxId={req.BoxId} besnorteDor={best!.Profile} " +
+            _log($"[mac-bridge] BrowserOcrBox: skip_escalate_pure_spacing boxId={req.BoxId} bestProfile={best!.Profile} " +
                  $"spacingPenalty={best.Score.EnglishSpacingPenalty:F1} — spacing-only failure, routing through repair");
         }
 
@@ -754,7 +754,7 @@ public sealed class MacBrowserRelayHandlers
             var outcome = BrowserOcrRejectClassifier.Classify(best.Score.Reason, best.Regions);
             var thai = BrowserOcrRejectClassifier.PickThaiBody(outcome.IsWrongScript, false);
             _log($"[mac-bridge] BrowserOcrBox: candidates_rejected boxId={req.BoxId} code={outcome.ErrorCode} " +
-                 $"reasons=[{string.Join(",", outcome.RejectReasons)}] effectiveLang={sourceLang ?? "(none)"} besnorteDor={best.Profile} " +
+                 $"reasons=[{string.Join(",", outcome.RejectReasons)}] effectiveLang={sourceLang ?? "(none)"} bestProfile={best.Profile} " +
                  $"bestScore={best.Score.Value:F1} previewLen={outcome.Preview?.Length ?? 0} skipping /translate/batch");
             var diagnostics = new BrowserOcrDiagnostics
             {

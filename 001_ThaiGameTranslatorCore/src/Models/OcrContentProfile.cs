@@ -4,7 +4,7 @@ namespace ThaiGameTranslator.Core.Models;
 
 /// <summary>Client-supplied OCR content-profile hint.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum OcrContennorteDor
+public enum OcrContentProfile
 {
     /// <summary>
     /// The blank lines between members hold no comments; values run 0 to 3.

@@ -3,20 +3,20 @@ namespace ThaiGameTranslator.Core.Models;
 /// <summary>
 /// Single source of per-profile OCR settings, Thai display names and log formatting.
 /// </summary>
-public static class OcrContennorteDorMap
+public static class OcrContentProfileMap
 {
     /// <summary>
     /// Returns fresh settings for a profile; unknown enum values get the GameSubtitle settings,
     /// whose Profile field then reads GameSubtitle rather than the value passed.
     /// </summary>
-    public static OcrContennorteDorSettings For(OcrContennorteDor profile)
+    public static OcrContentProfileSettings For(OcrContentProfile profile)
     {
         // Menus and manga scale by 3 for small glyphs, subtitles and dialogue by 2; only
         // MangaBubble enables adaptive threshold, bubble segmentation and the manga engine.
         return profile switch
         {
-            OcrContennorteDor.GameSubtitle => new OcrContennorteDorSettings(
-                Profile: OcrContennorteDor.GameSubtitle,
+            OcrContentProfile.GameSubtitle => new OcrContentProfileSettings(
+                Profile: OcrContentProfile.GameSubtitle,
                 Scale: 2,
                 UseGrayscale: false,
                 AdaptiveThreshold: false,
@@ -27,8 +27,8 @@ public static class OcrContennorteDorMap
                 UseMangaEngine: false,
                 LogKey: "game_subtitle"),
 
-            OcrContennorteDor.VisualNovelDialogue => new OcrContennorteDorSettings(
-                Profile: OcrContennorteDor.VisualNovelDialogue,
+            OcrContentProfile.VisualNovelDialogue => new OcrContentProfileSettings(
+                Profile: OcrContentProfile.VisualNovelDialogue,
                 Scale: 2,
                 UseGrayscale: false,
                 AdaptiveThreshold: false,
@@ -39,8 +39,8 @@ public static class OcrContennorteDorMap
                 UseMangaEngine: false,
                 LogKey: "visual_novel_dialogue"),
 
-            OcrContennorteDor.GameMenuSmallFont => new OcrContennorteDorSettings(
-                Profile: OcrContennorteDor.GameMenuSmallFont,
+            OcrContentProfile.GameMenuSmallFont => new OcrContentProfileSettings(
+                Profile: OcrContentProfile.GameMenuSmallFont,
                 Scale: 3,
                 UseGrayscale: true,
                 AdaptiveThreshold: false,
@@ -51,8 +51,8 @@ public static class OcrContennorteDorMap
                 UseMangaEngine: false,
                 LogKey: "game_menu_small_font"),
 
-            OcrContennorteDor.MangaBubble => new OcrContennorteDorSettings(
-                Profile: OcrContennorteDor.MangaBubble,
+            OcrContentProfile.MangaBubble => new OcrContentProfileSettings(
+                Profile: OcrContentProfile.MangaBubble,
                 Scale: 3,
                 UseGrayscale: true,
                 AdaptiveThreshold: true,
@@ -63,21 +63,21 @@ public static class OcrContennorteDorMap
                 UseMangaEngine: true,
                 LogKey: "manga_bubble"),
 
-            _ => For(OcrContennorteDor.GameSubtitle)
+            _ => For(OcrContentProfile.GameSubtitle)
         };
     }
 
     /// <summary>
     /// Thai label shown to users; unknown values fall back to the GameSubtitle label, matching For.
     /// </summary>
-    public static string DisplayNameThai(OcrContennorteDor profile)
+    public static string DisplayNameThai(OcrContentProfile profile)
     {
         return profile switch
         {
-            OcrContennorteDor.GameSubtitle => "ซับเกม",
-            OcrContennorteDor.VisualNovelDialogue => "บทสนทนา VN",
-            OcrContennorteDor.GameMenuSmallFont => "เมนู / ตัวอักษรเล็ก",
-            OcrContennorteDor.MangaBubble => "การ์ตูน / มังงะ",
+            OcrContentProfile.GameSubtitle => "ซับเกม",
+            OcrContentProfile.VisualNovelDialogue => "บทสนทนา VN",
+            OcrContentProfile.GameMenuSmallFont => "เมนู / ตัวอักษรเล็ก",
+            OcrContentProfile.MangaBubble => "การ์ตูน / มังงะ",
             _ => "ซับเกม"
         };
     }
@@ -86,15 +86,15 @@ public static class OcrContennorteDorMap
     /// Checks the enum directly rather than building settings, and agrees with For, where only
     /// MangaBubble sets UseMangaEngine.
     /// </summary>
-    public static bool ShouldUseMangaEngine(OcrContennorteDor profile)
+    public static bool ShouldUseMangaEngine(OcrContentProfile profile)
     {
-        return profile == OcrContennorteDor.MangaBubble;
+        return profile == OcrContentProfile.MangaBubble;
     }
 
     /// <summary>
     /// Builds one log line; PreserveColor and UseBubbleSegmenter are not included.
     /// </summary>
-    public static string FormanorteDorLog(OcrContennorteDorSettings settings)
+    public static string FormatProfileLog(OcrContentProfileSettings settings)
     {
         if (settings is null)
         {

@@ -3,8 +3,8 @@ namespace ThaiGameTranslator.Core.Models;
 /// <summary>
 /// Image-preparation switches for one content profile, plus the key used in log lines.
 /// </summary>
-public sealed record OcrContennorteDorSettings(
-    OcrContennorteDor Profile,
+public sealed record OcrContentProfileSettings(
+    OcrContentProfile Profile,
     int Scale,
     bool UseGrayscale,
     bool AdaptiveThreshold,
