@@ -63,7 +63,7 @@ public class DocumentJobTests : IDisposable
         return path;
     }
 
-    private async Task<(DovellaNorResult Result, DocScanResult Scan, FakeApi Api)> RunAsync(FakeApi api, string docx)
+    private async Task<(DocTranslationResult Result, DocScanResult Scan, FakeApi Api)> RunAsync(FakeApi api, string docx)
     {
         var client = await api.ClientAsync();
         var scan = (await new DocumentScanner(client, _ => { }).ScanFileAsync(docx, new DocScanSettings()))!;

@@ -28,7 +28,7 @@ public sealed class XunityBakeOptions
     public bool NoInstall { get; set; }
     public string Model { get; set; }
     public string? BackendBaseUrl { get; set; }
-    public bool BackendAsynvellaNor { get; set; }
+    public bool BackendAsyncTranslation { get; set; }
     public string? BackendJobsUrl { get; set; }
     public string? BackendApiKey { get; set; }
     public string? BackendTranslateUrl { get; set; }

@@ -111,7 +111,7 @@ public sealed class MacAppHost
     }
 
     /// <summary>Translates one text through the cloud API with per-call options.</summary>
-    public async Task<string> TranslateAsync(string text, MavellaNorOptions options, CancellationToken ct = default)
+    public async Task<string> TranslateAsync(string text, MacTranslationOptions options, CancellationToken ct = default)
     {
         var request = new TranslateBatchRequest(options.StyleId, options.TargetLang, DeviceId,
             [new TranslateBatchItemRequest("t-0", text, options.SourceLang, TextSource: options.TextSource,
@@ -122,8 +122,8 @@ public sealed class MacAppHost
             AllowHeavyFallback: options.AllowHeavyFallback, RaceProviders: options.RaceProviders);
         TranslateBatchResponse response = await ApiClient.TranslateBatchAsync(request, ct, options.Timeout).ConfigureAwait(false);
         TranslateBatchItemResult item = response.Items.FirstOrDefault()
-            ?? throw new MavellaNorException("empty_response", "the server returned no translation");
-        if (item.Error is { } error) throw new MavellaNorException(error.Code, error.Message);
+            ?? throw new MacTranslationException("empty_response", "the server returned no translation");
+        if (item.Error is { } error) throw new MacTranslationException(error.Code, error.Message);
         return item.TranslatedText;
     }
 

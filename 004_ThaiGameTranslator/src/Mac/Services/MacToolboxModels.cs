@@ -7,7 +7,7 @@ namespace ThaiGameTranslator.Mac.Services;
 /// Per-call translate options. Style and target language default to "general" and "th";
 /// every other field defaults to null.
 /// </summary>
-public sealed record MavellaNorOptions
+public sealed record MacTranslationOptions
 {
     public string StyleId { get; init; } = "general";
     public string TargetLang { get; init; } = "th";
@@ -36,7 +36,7 @@ public sealed record MavellaNorOptions
     public TimeSpan? Timeout { get; init; }
 
     /// <summary>Options for a fast live preview that races providers and saves nothing to memory.</summary>
-    public static MavellaNorOptions LivePreview(TranslationMode mode, string styleId = "general", string targetLang = "th") => new()
+    public static MacTranslationOptions LivePreview(TranslationMode mode, string styleId = "general", string targetLang = "th") => new()
     {
         StyleId = styleId,
         TargetLang = targetLang,
@@ -57,7 +57,7 @@ public sealed record MavellaNorOptions
     /// optional field is left at null, so nothing here forces preview racing or disables memory
     /// saving.
     /// </summary>
-    public static MavellaNorOptions PerCharacter(string targetLang = "th", string styleId = "general") => new()
+    public static MacTranslationOptions PerCharacter(string targetLang = "th", string styleId = "general") => new()
     {
         StyleId = styleId,
         TargetLang = targetLang,
@@ -67,7 +67,7 @@ public sealed record MavellaNorOptions
 }
 
 /// <summary>A translate failure carrying an error code.</summary>
-public sealed class MavellaNorException(string code, string message) : Exception(message)
+public sealed class MacTranslationException(string code, string message) : Exception(message)
 {
     /// <summary>
     /// Carries the code separately from the message so callers can branch on it without parsing

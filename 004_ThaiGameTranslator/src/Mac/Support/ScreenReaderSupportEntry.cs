@@ -414,7 +414,7 @@ public sealed class ScreenReaderSupportEntry : ISupportEntry
         try
         {
             var psw = Stopwatch.StartNew();
-            var mini = await _host.TranslateAsync("Hi, how are you?", MavellaNorOptions.LivePreview(_host.Settings.TranslationMode, "general", "th"));
+            var mini = await _host.TranslateAsync("Hi, how are you?", MacTranslationOptions.LivePreview(_host.Settings.TranslationMode, "general", "th"));
             Report("preview-translate", ScreenReaderVoicePicker.PickCulture(mini) == "th", $"ms={psw.ElapsedMilliseconds} text=\"{mini}\"");
         }
         catch (Exception ex) { Report("preview-translate", false, ex.GetType().Name + ": " + ex.Message); }

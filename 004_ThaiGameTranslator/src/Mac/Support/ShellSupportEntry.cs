@@ -98,7 +98,7 @@ public sealed class ShellSupportEntry : ISupportEntry
         // The cheap translation: LivePreview + a short utterance + General mode.
         try
         {
-            var translated = await host.TranslateAsync("Hello", MavellaNorOptions.LivePreview(TranslationMode.GeneralFree, "general", "th"), budget.Token);
+            var translated = await host.TranslateAsync("Hello", MacTranslationOptions.LivePreview(TranslationMode.GeneralFree, "general", "th"), budget.Token);
             log.Info($"[mac-shell] host.TranslateAsync(LivePreview general) -> \"{translated}\"");
         }
         catch (Exception ex) { failures++; log.Info($"[mac-shell] host.TranslateAsync failed: {ex.GetType().Name}: {ex.Message}"); }

@@ -5,7 +5,7 @@ using ThaiGameTranslator.Core.Services.Documents;
 
 namespace ThaiGameTranslator.Mac.Services.Document;
 
-public sealed record DovellaNorResult(
+public sealed record DocTranslationResult(
     bool Declined,
     bool NoUnits,
     int TranslatedLines,
@@ -42,7 +42,7 @@ public sealed class DocumentTranslationJob
     /// <summary>ขอราคาอย่างเดียว — ไม่เปิดงาน</summary>
     public bool QuoteOnly { get; init; }
 
-    public async Task<DovellaNorResult> RunAsync(
+    public async Task<DocTranslationResult> RunAsync(
         DocScanResult scan,
         string sourcePath,
         string sourceLang,
@@ -55,7 +55,7 @@ public sealed class DocumentTranslationJob
         // used for both the quote and the start request.
         int estimatedChars = units.Sum(u => u.Get().Length);
         if (units.Count == 0)
-            return new DovellaNorResult(false, true, 0, 0, 0, 0, null);
+            return new DocTranslationResult(false, true, 0, 0, 0, 0, null);
 
         Step?.Invoke("กำลังขอราคา…");
         var startBody = new LocalPatchStartRequest(
@@ -72,9 +72,9 @@ public sealed class DocumentTranslationJob
         // Declining returns before a job is opened, so nothing is reserved or charged. QuoteOnly
         // is checked after Confirm, so the quote is still shown.
         if (Confirm is not null && !await Confirm(quote, docNote))
-            return new DovellaNorResult(true, false, 0, units.Count, 0, 0, null);
+            return new DocTranslationResult(true, false, 0, units.Count, 0, 0, null);
         if (QuoteOnly)
-            return new DovellaNorResult(true, false, 0, units.Count, 0, 0, null);
+            return new DocTranslationResult(true, false, 0, units.Count, 0, 0, null);
 
         // Reclaiming runs before start because start can fail while an old job is still open.
         await ReclaimAbandonedJobAsync(ct);
@@ -193,7 +193,7 @@ public sealed class DocumentTranslationJob
             jobId = null;
             ClearMarker();
             _log?.Invoke($"[mac-doc] job complete id={completedId} lines={translatedLines}/{units.Count} used={done.UsedCredits} refunded={done.RefundedCredits}");
-            return new DovellaNorResult(false, false, translatedLines, units.Count, done.UsedCredits, done.RefundedCredits, completedId);
+            return new DocTranslationResult(false, false, translatedLines, units.Count, done.UsedCredits, done.RefundedCredits, completedId);
         }
         catch (Exception ex)
         {

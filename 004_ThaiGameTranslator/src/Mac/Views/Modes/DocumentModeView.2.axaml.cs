@@ -26,7 +26,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         string Font,
         decimal TotalCredits,
         bool OverlaysApplied,
-        DovellaNorResult Result);
+        DocTranslationResult Result);
 
     // Rounded dark card around a centred content presenter (the format-kind chips).
     internal static readonly FuncControlTemplate<ContentControl> KindChipTemplate = new((_, scope) =>

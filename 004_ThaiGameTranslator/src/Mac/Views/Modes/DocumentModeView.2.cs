@@ -63,7 +63,7 @@ public sealed partial class DocumentModeView
             DocWantTranslateCheckBox.IsChecked = false;
             // Applied after the checkbox reset so the target panel follows the unchecked state.
             // Before _ready it does nothing.
-            ApplyDovellaNorOptIn();
+            ApplyDocTranslationOptIn();
             ShowDocFolderMode(_docFolderPath);
             SetDocProgress("เลือกไฟล์ทางขวา (≥2 ไฟล์) แล้วกด \"จัดการเอกสาร\" เพื่อรวมเป็นไฟล์เดียว (ฟรี) — ถ้าต้องการแปล ติ๊ก \"ต้องการแปลเอกสาร\" ก่อนกด ระบบจะสแกนและแปลต่อให้อัตโนมัติ");
             Log($"[mac-doc] select folder {_docFolderPath}");
@@ -246,7 +246,7 @@ public sealed partial class DocumentModeView
             PopulateDocStyles();
         }
         // Runs in both cases, so hiding the group for Thai also hides the target panel.
-        ApplyDovellaNorOptIn();
+        ApplyDocTranslationOptIn();
     }
 
     private void PopulateDocTargetLangs(string? sourceLang)
@@ -281,13 +281,13 @@ public sealed partial class DocumentModeView
 
     private string SelectedDocStyleId() => (DocStyleComboBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "general";
 
-    private void DocWantTranslateCheckBox_Toggled(object? sender, RoutedEventArgs e) => ApplyDovellaNorOptIn();
+    private void DocWantTranslateCheckBox_Toggled(object? sender, RoutedEventArgs e) => ApplyDocTranslationOptIn();
 
     /// <summary>Target-language + style options reveal only when the file is
     /// non-Thai (the whole language group is otherwise hidden) AND the explicit
     /// "ต้องการแปลเอกสาร" opt-in is on — default OFF means no surprise credits
     /// and a plain free convert by default.</summary>
-    private void ApplyDovellaNorOptIn()
+    private void ApplyDocTranslationOptIn()
     {
         if (!_ready) return;
         // Both conditions must hold, so a Thai document never shows target options even when the
@@ -487,7 +487,7 @@ public sealed partial class DocumentModeView
     /// <summary>Combined "จัดการเอกสาร" action. A folder selection merges its
     /// files. A single file is scanned (reusing a still-valid scan via
     /// <see cref="EnsureDocScanAsync"/>); then, when translation is wanted,
-    /// the paid flow (<see cref="RunDovellaNorFlowAsync"/>) takes over,
+    /// the paid flow (<see cref="RunDocTranslationFlowAsync"/>) takes over,
     /// otherwise the scan is converted to the picked output format for free
     /// after an explicit confirm (<see cref="WriteDocOutputAsync"/>).
     /// Decline anywhere → no writes.</summary>
@@ -536,7 +536,7 @@ public sealed partial class DocumentModeView
                 // Paid translate pipeline — it runs its own confirm and writes
                 // the translated outputs.
                 _docBusy = false; // the pipeline helper owns its own busy flag
-                await RunDovellaNorFlowAsync();
+                await RunDocTranslationFlowAsync();
                 return;
             }
 

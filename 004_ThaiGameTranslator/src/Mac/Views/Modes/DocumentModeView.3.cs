@@ -195,7 +195,7 @@ public sealed partial class DocumentModeView
         }
     }
 
-    private async Task RunDovellaNorFlowAsync()
+    private async Task RunDocTranslationFlowAsync()
     {
         if (_docBusy)
         {
@@ -378,7 +378,7 @@ public sealed partial class DocumentModeView
         var pristine = DocScanSnapshot.Capture(scan);
         // This stays null until the job has finished and was neither declined nor empty. The catch
         // filters below use it to tell a failure before charging from a failure after charging.
-        DovellaNorResult? billed = null;
+        DocTranslationResult? billed = null;
         var overlaysApplied = false;
         try
         {

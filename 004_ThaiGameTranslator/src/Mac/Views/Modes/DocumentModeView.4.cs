@@ -267,7 +267,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
 
     private async Task RunMergedTranslateAsync()
     {
-        await RunDovellaNorFlowAsync();
+        await RunDocTranslationFlowAsync();
     }
 
     // ---------------------------------------------------------------
@@ -606,7 +606,7 @@ public sealed partial class DocumentModeView : UserControl, IModeView, IModeRunS
         _docScan = paidScan;
         _docScanSig = DocTexts.ScanSignature(files, settings);
         _docPaidPendingWrite = withHeld ? new PaidPendingWrite(paidScan, paidPristine, "th", "Noto Sans Thai", 1m, true,
-            new DovellaNorResult(Declined: false, NoUnits: false, TranslatedLines: 1, Units: 1,
+            new DocTranslationResult(Declined: false, NoUnits: false, TranslatedLines: 1, Units: 1,
                 UsedCredits: 1, RefundedCredits: 0, JobId: "selftest-job")) : null;
 
         var translateCalls = 0;

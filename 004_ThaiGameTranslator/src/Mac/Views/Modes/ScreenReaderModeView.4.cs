@@ -56,7 +56,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
         try
         {
             AppSettings s0 = _ctx.Host.Settings;
-            MavellaNorOptions opts = MavellaNorOptions.LivePreview(
+            MacTranslationOptions opts = MacTranslationOptions.LivePreview(
                 s0.TranslationMode,
                 string.IsNullOrWhiteSpace(s0.ScreenReaderStyleId) ? "general" : s0.ScreenReaderStyleId,
                 ScreenReaderRegionWatch.NormalizeTarget(s0.ScreenReaderTargetLang));
