@@ -241,9 +241,9 @@ public sealed class MacRenPyHookService : IDisposable
                              || (mtimeAfter is { } a
                                  && mtimeBefore is { } b
                                  && a > b);
-        // Despite its name, this is true when the game process started before the hook file's new
-        // mtime, meaning the running game could not have loaded this file.
-        var gameStartedAfterHook = gameStart is { } gs
+        // True when the game process started before the hook file's new mtime, meaning the running
+        // game could not have loaded this file.
+        var gameStartedBeforeHook = gameStart is { } gs
                                    && mtimeAfter is { } ma
                                    && gs < ma;
 
@@ -254,7 +254,7 @@ public sealed class MacRenPyHookService : IDisposable
 
         // Restart-required when the game is running AND either the file was
         // freshly written or the game started before the hook file's mtime.
-        if (gamePid.HasValue && (freshlyWritten || gameStartedAfterHook))
+        if (gamePid.HasValue && (freshlyWritten || gameStartedBeforeHook))
         {
             coord.MarkRestartRequired(freshlyWritten
                 ? "file_freshly_written"
