@@ -322,7 +322,7 @@ public sealed partial class VideoModeView
         return (LocalAsrModels.IsReady(model), model, onDisk, MediaTools.LocateWhisper() != null);
     }
 
-    private static string Gb(long bytes)
+    private static string FormatSize(long bytes)
     {
         // Below 1e9 bytes show whole MB (e.g. 734,000,000 gives "734 MB"); above, one decimal GB
         // (1,550,000,000 gives "1.6 GB"). Decimal units, not binary.
@@ -367,7 +367,7 @@ public sealed partial class VideoModeView
             $"โมเดล: {model.Label} ({model.Id})",
             $"ที่เก็บ: {LocalAsrModels.PathFor(model)}",
             onDisk > 0
-                ? $"ไฟล์บนเครื่อง: {Gb(onDisk)} / ต้องการ ~{model.ApproxSizeThai}"
+                ? $"ไฟล์บนเครื่อง: {FormatSize(onDisk)} / ต้องการ ~{model.ApproxSizeThai}"
                 : "ไฟล์บนเครื่อง: ยังไม่มี",
             localReady
                 ? $"ตัวถอดเสียง (whisper.cpp): พบแล้ว — {paths.Exe}"
