@@ -201,10 +201,10 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         // A fresh busy period gives a new token; it is cleared before "video.stop" runs, so a stop
         // with nothing running must not cancel that token and must leave busy off.
         SetVideoBusy(true);
-        var jobs2 = _videoCts!;
+        var videoCts = _videoCts!;
         SetVideoBusy(false);
         _ = await _ctx.Shell.RunCommandAsync("video.stop");
-        bool realCancel = !jobs2.IsCancellationRequested && !_videoBusy;
+        bool realCancel = !videoCts.IsCancellationRequested && !_videoBusy;
         bool ok = (hasBoth && !trayCancelled && paletteRoute == "video.stop")
                   & paletteCancelled & realCancel;
         return (ok, $"video.stop registered={hasBoth}; ⌃⇧T/tray toggle cancelled_job="
