@@ -302,17 +302,17 @@ public sealed partial class MainWindow : Window, IShell, IShellNotifier
         var modeCmds = SafeViewCommands();
         // Takes the first view row whose title starts with "เริ่ม"; the "จัดการเอกสาร" row is a
         // fallback for the document lane only.
-        var start2 = modeCmds.FirstOrDefault(c => c.Title.StartsWith("เริ่ม", StringComparison.Ordinal))
+        var viewStartRow = modeCmds.FirstOrDefault(c => c.Title.StartsWith("เริ่ม", StringComparison.Ordinal))
             ?? (lane == "document" ? modeCmds.FirstOrDefault(c => c.Title == "จัดการเอกสาร") : null);
-        if (start2 != null)
+        if (viewStartRow != null)
         {
-            _host.Logger.Info($"[mac-shell] {source}: start → view row \"{start2.Title}\" (mode {_activeTag}; {start} not registered)");
+            _host.Logger.Info($"[mac-shell] {source}: start → view row \"{viewStartRow.Title}\" (mode {_activeTag}; {start} not registered)");
             Task run;
             // A synchronous throw from the row is wrapped into a faulted task so callers see the
             // failure when awaiting, not while the route is chosen.
-            try { run = start2.Run(); }
+            try { run = viewStartRow.Run(); }
             catch (Exception ex) { run = Task.FromException(ex); }
-            return ("view:" + start2.Title, run);
+            return ("view:" + viewStartRow.Title, run);
         }
         _host.Logger.Info($"[mac-shell] {source}: mode {_activeTag} has no start command ({start ?? "no lane"} not registered)");
         SetStatus(ModeTitle(_activeTag) + " — ยังเริ่มจากคำสั่งนี้ไม่ได้ กดปุ่มเริ่มในหน้าโหมดนี้แทน");
