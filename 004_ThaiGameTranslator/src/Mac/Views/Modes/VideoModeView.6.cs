@@ -423,10 +423,10 @@ public sealed partial class VideoModeView
         {
             // Each entry carries the billing sequence it was taken at, so translations billed
             // after that point can be put back over the restored text.
-            var (track, cues, snahSeq) = snap[i];
+            var (track, cues, billedSeq) = snap[i];
             track.Cues = cues.Select(CloneCue).ToList();
             // The snapshot may predate translations that landed since: keep them.
-            kept_translated += ReapplyBilledTranslations(track, snahSeq);
+            kept_translated += ReapplyBilledTranslations(track, billedSeq);
             // Clamping the index to the current count lets a track from a three-track snapshot be
             // reinserted even when fewer tracks remain, so the order stays close to the
             // snapshot's.
