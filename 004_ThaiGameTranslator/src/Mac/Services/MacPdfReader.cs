@@ -70,12 +70,12 @@ public static class MacPdfReader
                     // Box 0 is the media box; its origin may be non-zero, so line bounds are
                     // shifted by it below.
                     var media = SendRectLong(page, MacObjc.Sel("boundsForBox:"), 0); // kPDFDisplayBoxMediaBox
-                    var (paras, lnes) = PageParagraphs(page, media);
+                    var (paras, lineBoxes) = PageParagraphs(page, media);
                     // Falls back to the raw page text when no paragraphs were built.
                     var cleaned = paras is { Count: > 0 }
                         ? string.Join("\n", paras.Select(p => p.Text))
                         : NormalizeText(text);
-                    pages.Add(new MacPdfPage((int)i, cleaned, media.Width, media.Height, paras, garbled, lnes));
+                    pages.Add(new MacPdfPage((int)i, cleaned, media.Width, media.Height, paras, garbled, lineBoxes));
                 }
             }
             finally { MacObjc.CFRelease(doc); }
@@ -149,7 +149,7 @@ public static class MacPdfReader
         // right.
         var sorted = raw.OrderBy(l => Math.Round(l.Top / 2)).ThenBy(l => l.X).ToList();
         // Line boxes are kept separately from paragraphs for callers that need per-line layout.
-        var lnes = sorted.Select(l => new PdfTextExtractor.TextBox(l.Text, l.X, l.Top, Math.Max(0, l.Right - l.X), Math.Max(0, l.Bottom - l.Top), l.Fs)).ToList();
+        var lineBoxes = sorted.Select(l => new PdfTextExtractor.TextBox(l.Text, l.X, l.Top, Math.Max(0, l.Right - l.X), Math.Max(0, l.Bottom - l.Top), l.Fs)).ToList();
 
         var result = new List<PdfTextExtractor.TextBox>();
         var para = new List<Line>();
@@ -196,7 +196,7 @@ public static class MacPdfReader
         }
         // Emits the last pending paragraph.
         Flush();
-        return (result, lnes);
+        return (result, lineBoxes);
     }
 
     private static bool IsThaiOrCjk(char c) => c is >= '\u0E00' and <= '\u0E7F' or >= '\u2E80' and <= '\u9FFF' or >= '\uAC00' and <= '\uD7AF' or >= '\uFF00' and <= '\uFFEF';
