@@ -127,7 +127,7 @@ public static class SubtitleEffectEvaluator
             : 0;
         activeK = Clamp01(activeK);
 
-        var scure = 1 + (style.HighlightScale - 1) * activeK;
+        var highlightScale = 1 + (style.HighlightScale - 1) * activeK;
         var box = style.HighlightBox ? activeK : 0;
         var glow = style.Animation == SubtitleAnimation.Glow ? activeK : 0;
 
@@ -140,12 +140,12 @@ public static class SubtitleEffectEvaluator
                 // Only Typewriter hides words that haven't started, and KaraokeSweep shows them
                 // unfilled.
                 var visible = !(style.Animation == SubtitleAnimation.Typewriter && tSec < activeStart);
-                return new(visible ? 1 : 0, scure, fill, active, box, glow);
+                return new(visible ? 1 : 0, highlightScale, fill, active, box, glow);
             }
             case SubtitleAnimation.WordHighlight:
-                return new(1, scure, active ? 1 : 0, active, box, glow);
+                return new(1, highlightScale, active ? 1 : 0, active, box, glow);
             case SubtitleAnimation.Glow:
-                return new(1, scure, style.HighlightBox && active ? 1 : 0, active, box, glow);
+                return new(1, highlightScale, style.HighlightBox && active ? 1 : 0, active, box, glow);
             case SubtitleAnimation.WordPop:
             {
                 var popMs = SubtitleEffectTiming.AnimMs(style.Speed) / 1000.0;
@@ -169,7 +169,7 @@ public static class SubtitleEffectEvaluator
                 // The scale defaults to the tail value 1.0 and is used once all phases have
                 // elapsed. SpringScales must hold one more entry than SpringPhases, because phase
                 // i reads SpringScales[i + 1].
-                var scure2 = SubtitleEffectTiming.SpringScales[^1];
+                var springScale = SubtitleEffectTiming.SpringScales[^1];
                 double cursor = 0;
                 for (var i = 0; i < SubtitleEffectTiming.SpringPhases.Length; i++)
                 {
@@ -178,12 +178,12 @@ public static class SubtitleEffectEvaluator
                     var phaseLen = punchS * SubtitleEffectTiming.SpringPhases[i];
                     if (t < cursor + phaseLen)
                     {
-                        scure2 = Lerp(SubtitleEffectTiming.SpringScales[i], SubtitleEffectTiming.SpringScales[i + 1], (t - cursor) / phaseLen);
+                        springScale = Lerp(SubtitleEffectTiming.SpringScales[i], SubtitleEffectTiming.SpringScales[i + 1], (t - cursor) / phaseLen);
                         break;
                     }
                     cursor += phaseLen;
                 }
-                return new(1, scure2, active ? 1 : 0, active, box, glow);
+                return new(1, springScale, active ? 1 : 0, active, box, glow);
             }
             default:
                 return WordVisual.Plain;
