@@ -28,7 +28,7 @@ public sealed class SubtitleOverlayScene
     private readonly Canvas _canvas;
     private double _boxW;
     private double _boxH;
-    private double _k;
+    private double _scale;
     private double _refH;
     private int _playResX;
 
@@ -37,9 +37,9 @@ public sealed class SubtitleOverlayScene
 
     public SubtitleOverlayScene(Canvas canvas) { _canvas = canvas; }
 
-    public void Configure(double boxW, double boxH, double k, int playResX, double refH)
+    public void Configure(double boxW, double boxH, double scale, int playResX, double refH)
     {
-        _boxW = boxW; _boxH = boxH; _k = k; _playResX = playResX; _refH = refH;
+        _boxW = boxW; _boxH = boxH; _scale = scale; _playResX = playResX; _refH = refH;
         // _builtKey is cleared because the cached geometry was laid out at the old scale and must
         // be rebuilt.
         _builtKey = string.Empty; // scale changed, force rebuild
@@ -92,7 +92,7 @@ public sealed class SubtitleOverlayScene
             var s = cs.Style;
             var cv = SubtitleEffectEvaluator.EvaluateCue(s, cs.Cue, tSec);
             cs.Group.Opacity = cv.Alpha;
-            cs.Offset.Y = cv.OffsetY * _k;
+            cs.Offset.Y = cv.OffsetY * _scale;
             cs.Squash.ScaleX = cv.ScaleX; cs.Squash.ScaleY = cv.ScaleY;
             foreach (var ws in cs.Words)
             {
@@ -119,12 +119,12 @@ public sealed class SubtitleOverlayScene
                         : new SolidColorBrush(Parse(s.OutlineColor));
                     // Stroke is centered on the glyph edge, so twice the outline width leaves one
                     // full outline width outside the fill.
-                    ws.Stroke.StrokeThickness = (s.OutlineWidthPx + 5.0 * wv.Glow) * _k * 2.0;
+                    ws.Stroke.StrokeThickness = (s.OutlineWidthPx + 5.0 * wv.Glow) * _scale * 2.0;
                     ws.Stroke.Effect = wv.Glow > 0.01
                         ? new DropShadowEffect
                           {
                               Color = Parse(s.HighlightColor),
-                              BlurRadius = 5.0 * _k * 3,
+                              BlurRadius = 5.0 * _scale * 3,
                               OffsetX = 0, OffsetY = 0,
                               Opacity = wv.Glow,
                           }
@@ -177,9 +177,9 @@ public sealed class SubtitleOverlayScene
             // libass per-font spacing — อ่านจาก OS/2 table (cached)
             var (NatHScale, BaselineInNatRatio) = LibassFit(typeface);
             // Dividing by NatHScale shrinks the em size so the font's natural line height equals
-            // FontSizePx*_k; e.g. 40 px at _k 1 with NatHScale 1.25 gives a 32 px em.
-            var fitPx = style.FontSizePx * _k / NatHScale;
-            var lineH = style.FontSizePx * _k;
+            // FontSizePx*_scale; e.g. 40 px at _scale 1 with NatHScale 1.25 gives a 32 px em.
+            var fitPx = style.FontSizePx * _scale / NatHScale;
+            var lineH = style.FontSizePx * _scale;
             // Each track gets a vertical band of MaxLines × 1.25 × font size in reference pixels,
             // and tracks stack by index so they do not overlap; MaxLines below 1 counts as 1.
             var blockH = style.FontSizePx * 1.25 * Math.Max(1, style.MaxLines);
@@ -218,13 +218,13 @@ public sealed class SubtitleOverlayScene
             {
                 (cx, cy) = SubtitleLineWrapper.ClampCenter(style, _playResX, (int)Math.Round(_refH),
                     style.PosX!.Value * _playResX,
-                    style.PosY!.Value * _refH + trackIdx * blockH, maxW / _k, totalH / _k);
+                    style.PosY!.Value * _refH + trackIdx * blockH, maxW / _scale, totalH / _scale);
             }
             else { cx = 0; cy = 0; }
-            var blockTop = style.HasFreePosition ? cy * _k - totalH / 2.0
+            var blockTop = style.HasFreePosition ? cy * _scale - totalH / 2.0
                 : style.VerticalPosition == SubtitleVerticalPosition.Bottom
-                    ? _boxH - computedY * _k - totalH
-                    : computedY * _k;
+                    ? _boxH - computedY * _scale - totalH
+                    : computedY * _scale;
 
             // cs.Offset และ cs.Squash ถูก set ทุก frame ใน Render — ตั้ง 0/1 เป็น initial
             var ground = new Canvas
@@ -248,12 +248,12 @@ public sealed class SubtitleOverlayScene
                 var line = rawLines[li];
                 var fmts = lineFmts[li];
                 var lSum = fmts.Sum(f => f.WidthIncludingTrailingWhitespace);
-                var lx = style.HasFreePosition ? cx * _k - lSum / 2.0
+                var lx = style.HasFreePosition ? cx * _scale - lSum / 2.0
                     : style.Alignment switch
                     {
-                        SubtitleAlignment.Left => mlLeft * _k,
-                        SubtitleAlignment.Right => _boxW - mlRight * _k - lSum,
-                        _ => (mlLeft * _k + (_boxW - mlRight * _k) - lSum) / 2.0,
+                        SubtitleAlignment.Left => mlLeft * _scale,
+                        SubtitleAlignment.Right => _boxW - mlRight * _scale - lSum,
+                        _ => (mlLeft * _scale + (_boxW - mlRight * _scale) - lSum) / 2.0,
                     };
                 var ly = blockTop + li * lineH;
 
@@ -261,7 +261,7 @@ public sealed class SubtitleOverlayScene
                 {
                     // Background padding follows the outline width so the outline stays inside the
                     // box, with at least 2 px.
-                    var pad = Math.Max(2, style.OutlineWidthPx * _k);
+                    var pad = Math.Max(2, style.OutlineWidthPx * _scale);
                     var bg = new Rectangle
                     {
                         Width = lSum + pad * 2,
@@ -307,13 +307,13 @@ public sealed class SubtitleOverlayScene
                     {
                         // The word box is padded 12 reference px on each side but only half as
                         // much above and below, since its height grows by one pad.
-                        var pad = 12.0 * _k;
+                        var pad = 12.0 * _scale;
                         boxRect = new Rectangle
                         {
                             Width = bounds.Width + pad * 2,
                             Height = bounds.Height + pad,
-                            RadiusX = 3.0 * _k,
-                            RadiusY = 3.0 * _k,
+                            RadiusX = 3.0 * _scale,
+                            RadiusY = 3.0 * _scale,
                             Fill = boxFill,
                             Opacity = 0,
                         };
@@ -325,10 +325,10 @@ public sealed class SubtitleOverlayScene
                     Path? shadow = null;
                     if (style.ShadowDepthPx > 0 && geom != null)
                     {
-                        shadow = new Path { Data = geom, Fill = shadowBrush, RenderTransform = new TranslateTransform(style.ShadowDepthPx * _k, style.ShadowDepthPx * _k) };
+                        shadow = new Path { Data = geom, Fill = shadowBrush, RenderTransform = new TranslateTransform(style.ShadowDepthPx * _scale, style.ShadowDepthPx * _scale) };
                         wordGround.Children.Add(shadow);
                     }
-                    var strokePath = new Path { Data = geom, Stroke = outlineBrush, StrokeThickness = style.OutlineWidthPx * _k * 2, StrokeJoin = PenLineJoin.Round };
+                    var strokePath = new Path { Data = geom, Stroke = outlineBrush, StrokeThickness = style.OutlineWidthPx * _scale * 2, StrokeJoin = PenLineJoin.Round };
                     wordGround.Children.Add(strokePath);
                     var fillPath = new Path { Data = geom, Fill = new SolidColorBrush(Parse(style.TextColor)) };
                     wordGround.Children.Add(fillPath);
@@ -453,7 +453,7 @@ public sealed class SubtitleOverlayScene
 
     /// <summary>
     /// Cue-level scene node — aggregates per-cue Group transform + child WordScenes.
-    /// `Squash` (ScaleX/ScaleY) และ `Offset.Y` (px in _k logical scale) อัพเดททุก frame
+    /// `Squash` (ScaleX/ScaleY) และ `Offset.Y` (px in _scale logical scale) อัพเดททุก frame
     /// จากค่า cue-level ของ effect evaluator.
     /// </summary>
     private sealed class CueScene
