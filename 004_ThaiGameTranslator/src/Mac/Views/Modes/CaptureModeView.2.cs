@@ -272,11 +272,11 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         // The remembered mode may not be in this list, so fall back to the always-present capture
         // mode.
         if (!items.Contains(pick)) pick = _captureMode;
-        var item2 = ModeCombo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag is TranslationMode m && m == pick)
+        var pickedItem = ModeCombo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag is TranslationMode m && m == pick)
                     ?? ModeCombo.Items.OfType<ComboBoxItem>().First();
-        bool wasInit2 = _initialized;
+        bool wasInitialized = _initialized;
         _initialized = false;
-        try { ModeCombo.SelectedItem = item2; } finally { _initialized = wasInit2; }
+        try { ModeCombo.SelectedItem = pickedItem; } finally { _initialized = wasInitialized; }
 
         // เก็บเฉพาะโหมดเกม (FilePatch/HookText); โหมดจับภาพทั่วไป = null
         _selectedGameMode = pick is TranslationMode.GameFilePatch or TranslationMode.HookText ? pick : null;
