@@ -17,7 +17,7 @@ public class CaptureLoopTests(StubHost stub) : IClassFixture<StubHost>
         public bool CanProvide(TextSourceContext context) => true;
         public Task<IReadOnlyList<TextSourceResult>> ProvideAsync(TextSourceContext context, CancellationToken ct)
             => Task.FromResult<IReadOnlyList<TextSourceResult>>([new TextSourceResult { SourceType = TextSourceType.Clipboard,
-                Text = "Open the north gate", Confidence = 0.95, BoundingBox = new TextBox(120, 120, 300, 40), CanOverlay = true }]);
+                Text = "Open the north gate", Confidence = 0.95, BoundingBox = new TextBounds(120, 120, 300, 40), CanOverlay = true }]);
     }
 
     /// <summary>Text already translated stays on the overlay in the language the run now asks for,

@@ -5,7 +5,7 @@ namespace ThaiGameTranslator.App.TextSources;
 /// <summary>
 /// A 2D bounding box in screen coordinates.
 /// </summary>
-public readonly record struct TextBox(int X, int Y, int Width, int Height);
+public readonly record struct TextBounds(int X, int Y, int Width, int Height);
 
 /// <summary>
 /// Output from a single <see cref="ITextSource.ProvideAsync"/> call.
@@ -29,7 +29,7 @@ public sealed class TextSourceResult
     /// Screen-space location for overlay placement. <c>null</c> for
     /// sources that don't know their screen location.
     /// </summary>
-    public TextBox? BoundingBox { get; init; }
+    public TextBounds? BoundingBox { get; init; }
 
     /// <summary>
     /// Confidence in the 0..1 range.

@@ -22,7 +22,6 @@ using ThaiGameTranslator.Mac.Services.Overlay;
 using ThaiGameTranslator.Mac.Views.Integrations;
 using ThaiGameTranslator.Mac.Views.Modes;
 using ThaiGameTranslator.Mac.Views.Overlay;
-using TextBox = ThaiGameTranslator.App.TextSources.TextBox;
 
 namespace ThaiGameTranslator.Mac.Support;
 
@@ -924,7 +923,7 @@ public sealed class CaptureP6SupportEntry : ISupportEntry
             var n = Interlocked.Increment(ref _calls);
             return Task.FromResult<IReadOnlyList<TextSourceResult>>([
                 new TextSourceResult { SourceType = TextSourceType.Clipboard, Text = n % 2 == 0 ? "Sign in" : "Continue",
-                    Confidence = 0.95, BoundingBox = new TextBox(120, 120, 300, 40), CanOverlay = true }]);
+                    Confidence = 0.95, BoundingBox = new TextBounds(120, 120, 300, 40), CanOverlay = true }]);
         }
     }
 

@@ -15,7 +15,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using TextBox = ThaiGameTranslator.App.TextSources.TextBox;
 
 namespace ThaiGameTranslator.Mac.Support;
 
@@ -226,7 +225,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         {
             SourceType = TextSourceType.UiAutomation,
             Text = t,
-            BoundingBox = new TextBox(x, y, w, h),
+            BoundingBox = new TextBounds(x, y, w, h),
             Confidence = 1.0,
             CanOverlay = true
         };
@@ -235,9 +234,9 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     {
         private readonly TextSourceType _type;
         private readonly string _text;
-        private readonly TextBox? _box;
+        private readonly TextBounds? _box;
 
-        public FixedTextSource(TextSourceType type, string text, TextBox? box)
+        public FixedTextSource(TextSourceType type, string text, TextBounds? box)
         {
             _type = type;
             _text = text;
@@ -430,7 +429,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     SourceType = TextSourceType.Clipboard,
                     Text = _text,
                     Confidence = _confidence,
-                    BoundingBox = new TextBox(120, 120, 300, 40),
+                    BoundingBox = new TextBounds(120, 120, 300, 40),
                     CanOverlay = true
                 }
             };

@@ -173,10 +173,10 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         {
             var geometry = new CaptureCycleGeometry(new Rect(100, 100, 400, 200), 2, 800, 400);
             var supplied = MacCaptureLoop.SupplyFromAppText([
-                new TextSourceResult { SourceType = TextSourceType.UiAutomation, Text = "Second line of the note", BoundingBox = new TextBox(110, 160, 200, 20) },
-                new TextSourceResult { SourceType = TextSourceType.UiAutomation, Text = "First line of the note", BoundingBox = new TextBox(110, 120, 200, 20) },
+                new TextSourceResult { SourceType = TextSourceType.UiAutomation, Text = "Second line of the note", BoundingBox = new TextBounds(110, 160, 200, 20) },
+                new TextSourceResult { SourceType = TextSourceType.UiAutomation, Text = "First line of the note", BoundingBox = new TextBounds(110, 120, 200, 20) },
                 // half outside the capture box → dropped
-                new TextSourceResult { SourceType = TextSourceType.UiAutomation, Text = "Half outside the box", BoundingBox = new TextBox(450, 120, 200, 20) },
+                new TextSourceResult { SourceType = TextSourceType.UiAutomation, Text = "Half outside the box", BoundingBox = new TextBounds(450, 120, 200, 20) },
             ], geometry);
             // Input is given in reverse vertical order. Output must come sorted by Y, and the
             // element past the right edge (450+200 > 500) is excluded. First row: (110−100,

@@ -292,7 +292,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
             // The stub's box lies inside the capture rect. It must still import nothing, because
             // UiAutomation is not read before OCR.
-            var uiStub = new FixedTextSource(TextSourceType.UiAutomation, syntheticSource, new TextBox(150, 150, 100, 20));
+            var uiStub = new FixedTextSource(TextSourceType.UiAutomation, syntheticSource, new TextBounds(150, 150, 100, 20));
             registry.Register(uiStub);
             registry.Register(clipboard);
             var order = string.Join(",", registry.Sources.Select(src => src.Type));

@@ -121,7 +121,7 @@ public sealed class MacAccessibilityTextSource : ITextSource
             {
                 SourceType = TextSourceType.UiAutomation,
                 Text = text.Trim(),
-                BoundingBox = new TextBox((int)Math.Round(box.X), (int)Math.Round(box.Y), (int)Math.Round(box.Width), (int)Math.Round(box.Height)),
+                BoundingBox = new TextBounds((int)Math.Round(box.X), (int)Math.Round(box.Y), (int)Math.Round(box.Width), (int)Math.Round(box.Height)),
                 Confidence = 0.95,
                 CanOverlay = true,
             });
