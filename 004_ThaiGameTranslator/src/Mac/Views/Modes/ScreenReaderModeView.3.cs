@@ -323,7 +323,7 @@ public sealed partial class ScreenReaderModeView : UserControl, IModeView, IMode
 
     private DispatcherTimer CreateDebounce()
     {
-        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
+        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(PreviewDebounceMs) };
         t.Tick += async (_, _) =>
         {
             // The timer is stopped first so it fires once per pause. Otherwise it would repeat
