@@ -24,11 +24,10 @@ public static class AssSubtitleWriter
         IReadOnlyList<SubtitlePreset>? presets = null)
     {
         // PlayResY คงที่ 1080 → ขนาด/ระยะใน .ass สเกลตามความละเอียดจริง
-        const int playResY = 1080;
         // PlayResX follows the output aspect ratio at a fixed height of 1080, e.g. 1280x720 gives
         // round(1080*1280/720) = 1920; a zero or negative height falls back to 1920.
         int playResX = outputHeight > 0
-            ? (int)Math.Round(playResY * (double)outputWidth / outputHeight)
+            ? (int)Math.Round(PlayResY * (double)outputWidth / outputHeight)
             : 1920;
 
         var sb = new StringBuilder();
@@ -36,7 +35,7 @@ public static class AssSubtitleWriter
         sb.Append("; สร้างโดยตุ๊กจ้อไทย — โหมดแปลวีดีโอ (VIDEO-TRANSLATE-1)\n");
         sb.Append("ScriptType: v4.00+\n");
         sb.Append($"PlayResX: {playResX}\n");
-        sb.Append($"PlayResY: {playResY}\n");
+        sb.Append($"PlayResY: {PlayResY}\n");
         sb.Append("WrapStyle: 2\n"); // ไม่ตัดบรรทัดเอง — บรรทัดถูกตัดไว้แล้วด้วย \N
         sb.Append("ScaledBorderAndShadow: yes\n");
         sb.Append("YCbCr Matrix: TV.709\n\n");
@@ -60,7 +59,7 @@ public static class AssSubtitleWriter
             double? freeX = style.HasFreePosition ? style.PosX!.Value * playResX : null;
             // In free-position mode later tracks move down by one slot each, so stacked languages
             // do not overlap.
-            double? freeY = style.HasFreePosition ? style.PosY!.Value * playResY + trackIndex * slot : null;
+            double? freeY = style.HasFreePosition ? style.PosY!.Value * PlayResY + trackIndex * slot : null;
             var fxStyles = new Dictionary<string, string>();
 
             styleLines.Append(StyleLine(styleName, style, marginV, playResX));
@@ -87,8 +86,8 @@ public static class AssSubtitleWriter
                     evStyle = fxName;
                 }
 
-                var (cueX, cueY) = ClampedFree(eff, cue, playResX, playResY, freeX, freeY);
-                string text = CueToAssText(cue, eff, playResX, playResY, marginV, cueX, cueY);
+                var (cueX, cueY) = ClampedFree(eff, cue, playResX, PlayResY, freeX, freeY);
+                string text = CueToAssText(cue, eff, playResX, PlayResY, marginV, cueX, cueY);
                 // Cues that wrap to no lines emit no Dialogue at all, not even the box layer.
                 if (text.Length == 0) continue;
                 bool box = UseWordBox(eff);
