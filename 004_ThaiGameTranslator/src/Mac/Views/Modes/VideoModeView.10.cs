@@ -560,7 +560,8 @@ public sealed partial class VideoModeView
             SetVideoProgress("กำลังตรวจภาษาที่พูดในคลิป…");
             ShowStageBusy("กำลังตรวจภาษาที่พูดในคลิป…\n(ในเครื่อง ไม่คิดเครดิต)");
             // Extracts only the opening audio (from 0, length 30) to keep detection short.
-            await FfmpegTool.RunWithProgressAsync(tools, FfmpegArgsBuilder.ExtractAudioArgs(path, wav, 0d, 30), TimelineRowHeight, null, ct);
+            const int probeSec = 30;
+            await FfmpegTool.RunWithProgressAsync(tools, FfmpegArgsBuilder.ExtractAudioArgs(path, wav, 0d, probeSec), probeSec, null, ct);
             var (lang, confidence) = await MacLanguageProbe.DetectAsync(whisper, LocalAsrModels.PathFor(selected), wav, ct);
             Log($"lang-detect lang={lang ?? "(none)"} p={confidence:0.00}");
             // Detections below 0.5 confidence, or languages with no matching picker item (compared
