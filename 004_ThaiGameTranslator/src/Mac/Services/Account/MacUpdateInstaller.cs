@@ -39,14 +39,7 @@ public sealed class MacUpdateInstaller
     /// <summary>
     /// Downloads directory under the app's data folder.
     /// </summary>
-    public string UpdatesDirectory
-    {
-        get
-        {
-            var path = Path.Combine(_host.DataDirectory, "updates");
-            return path;
-        }
-    }
+    public string UpdatesDirectory => Path.Combine(_host.DataDirectory, "updates");
 
     /// <summary>
     /// Installer log written by the detached in-place-install script.
