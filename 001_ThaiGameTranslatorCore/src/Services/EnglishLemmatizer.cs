@@ -4,7 +4,7 @@ namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
 /// v2.4.0-beta.6 — heuristic English lemmatizer for the analyzer
-/// (Phase 6) stage of TGT's translation pipeline.
+/// stage of TGT's translation pipeline.
 ///
 /// Public result kept identical to v2.4.0-beta.5 (Item1 = lemma).
 /// v2.4.0-beta.6 added <see cref="LemmaWithConfidence"/> which:

@@ -3,11 +3,11 @@ using System;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Phase 29 — pure decision helper for whether the orchestrator should
+/// Pure decision helper for whether the orchestrator should
 /// attempt a secondary OCR pass on the user-picked <c>RecLanguage</c>
 /// when the primary detector path looks unhealthy.
 ///
-/// <para><b>Why this helper exists</b>: pre-Phase-29 the orchestrator
+/// <para><b>Why this helper exists</b>: without it the orchestrator
 /// only considered secondary OCR retries <b>inside</b> language-group
 /// fallbacks declared in <c>OcrLanguageMap.GetLanguageFallbacks</c>.
 /// When a user picks a specific <c>RecLanguage</c> (e.g.
@@ -16,7 +16,7 @@ namespace ThaiGameTranslator.Core.Services;
 /// <c>GetLanguageFallbacks("eslav")</c> is silently ignored because
 /// <c>_rec</c> user overrides bypass the language-group path entirely.
 ///
-/// <para><b>Real-world trigger</b>: Phase 28 王国的恩赐 probe rerun
+/// <para><b>Real-world trigger</b>: a 王国的恩赐 probe rerun
 /// (2026-05-19 JST) replayed the user's actual eslav-group fallback and
 /// observed conf=0.569 / net-score=52 / meaningful=0
 /// on the eslav result while japan_rec on the same image produced
@@ -40,7 +40,7 @@ namespace ThaiGameTranslator.Core.Services;
 ///   </item>
 ///   <item>
 ///     <term><c>false</c> AND (avg_confidence &lt; <see cref="LowOcrConfidence"/> OR best_score &lt; <see cref="LowScore"/>)</term>
-///     <description>SHOULD_ATTEMPT — primary recommended model emitted garbage (low PaddleOCR confidence) or the post-prune net score collapsed below the safe-zone floor. Phase 28 log shows both markers fire on the queen / rabbit case.</description>
+///     <description>SHOULD_ATTEMPT — primary recommended model emitted garbage (low PaddleOCR confidence) or the post-prune net score collapsed below the safe-zone floor. The probe log shows both markers fire on the queen / rabbit case.</description>
 ///   </item>
 ///   <item>
 ///     <term><c>false</c> AND primary is healthy (conf ≥ 0.65 AND score ≥ 50)</term>
@@ -52,11 +52,11 @@ namespace ThaiGameTranslator.Core.Services;
 ///   </item>
 /// </list>
 ///
-/// <para><b>Phase 28.1 empirical refinement (2026-05-19 JST)</b>: the
+/// <para><b>Empirical refinement (2026-05-19 JST)</b>: the
 /// first revision of this helper used a similar-script-family relation
 /// ("only attempt when fallback is in a DIFFERENT script family than
 /// primary") on the hypothesis that the broader-alphabet model would
-/// catch alphabets mixed-up by a narrow primary. The Phase 28.1 log
+/// catch alphabets mixed-up by a narrow primary. A later log
 /// replay (rate_shimmerymagiscripts_2_1) on 49 OCR blocks refuted
 /// that: the Latin-script classifier (en_PP-OCRv4_mobile_rec) misrouted
 /// EVERY Cyrillic block (33/49) AND every Greek block (10/49). Gating
@@ -65,7 +65,7 @@ namespace ThaiGameTranslator.Core.Services;
 /// trigger is the ONLY way to catch the dominant
 /// <c>user_pick=latin → primary=latin → garbage</c> failure mode
 /// observed in real-world logs; the empirical micro-bench added in
-/// 28.1 confirms the second attempt produces balanced kHash output on
+/// that refinement confirms the second attempt produces balanced kHash output on
 /// every sub-model — see real_rec_callnt_script_micro_bench_fixture_construction
 /// and real_rec_callnt_script_micro_bench_findings.azu.
 ///
@@ -79,7 +79,7 @@ namespace ThaiGameTranslator.Core.Services;
 public static class LangRoutingConfidence
 {
     /// <summary>
-    /// PaddleOCR per-block average confidence floor (0..1). Phase 28
+    /// PaddleOCR per-block average confidence floor (0..1). The probe
     /// log replay observed conf=0.569 (queen panel) and 0.569 (rabbit
     /// page) on the primary recommend eslav_PP-OCRv5_mobile_rec which
     /// produced 94-97% OtherLang output in both cases. Cards that
@@ -93,7 +93,7 @@ public static class LangRoutingConfidence
     /// keeps the "low-confidence" semantics consistent across both
     /// layers.
     /// </summary>
-    // public needed: Phase 33 unit tests in ThaiGameTranslator.Tests/LangRoutingConfidenceTests.cs
+    // public needed: unit tests in ThaiGameTranslator.Tests/LangRoutingConfidenceTests.cs
     // reference LowOcrConfidence / LowScore directly as boundary anchors.
     public const double LowOcrConfidence = 0.65;
 
@@ -104,7 +104,7 @@ public static class LangRoutingConfidence
     /// the routing decision is self-contained for unit testing without
     /// requiring the full retry config graph to construct.
     /// </summary>
-    // public needed: Phase 33 unit tests use LowScore as the ≥-boundary anchor.
+    // public needed: unit tests use LowScore as the ≥-boundary anchor.
     public const double LowScore = 50.0;
 
     /// <summary>
@@ -167,7 +167,7 @@ public static class LangRoutingConfidence
 
         // Need at least one signal AND the primary signal must look
         // unhealthy. If the caller has no signals to evaluate, prefer
-        // to be conservative (no fallback) — pre-Phase-29 behaviour.
+        // to be conservative (no fallback) — the behaviour without this helper.
         if (!bestAvgConfidence.HasValue || !bestScore.HasValue)
         {
             // Both signals are required, not just one. A caller that supplies only confidence, or

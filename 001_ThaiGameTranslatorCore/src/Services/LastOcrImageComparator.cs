@@ -4,7 +4,7 @@ using ThaiGameTranslator.Core.Models;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Phase 32 brief — owns the last-OCR-descriptor baseline for the
+/// Owns the last-OCR-descriptor baseline for the
 /// per-event image-consistency gate and exposes a single
 /// <see cref="Evaluate(byte[], double)"/> entry that compares an
 /// incoming grayscale descriptor against the recorded baseline.
@@ -12,7 +12,7 @@ namespace ThaiGameTranslator.Core.Services;
 /// <para><b>Why a stateful wrapper, not a free function</b>:
 /// <list type="bullet">
 ///   <item><see cref="ImageStabilityDetector.ComputeSimilarity"/> is the
-///         reusable pure math primitive (Phase 19) — descriptor pair
+///         reusable pure math primitive — descriptor pair
 ///         in, similarity out, no state.</item>
 ///   <item>The orchestrator's event pipeline needs MEMORY across
 ///         consecutive OCR triggers: "did this trigger paint a
@@ -54,8 +54,7 @@ namespace ThaiGameTranslator.Core.Services;
 /// component changes the descriptor layout (e.g. switches to Gray32
 /// for the stability check), every gate call must move with it in
 /// lockstep or the similarity comparison silently returns
-/// "mismatch" → fail-open OCR. The orchestrator-side wiring +
-/// contract assertions land in Phase 32 batch 1 review.
+/// "mismatch" → fail-open OCR.
 /// </summary>
 public sealed class LastOcrImageComparator
 {

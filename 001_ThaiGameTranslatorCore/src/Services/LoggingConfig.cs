@@ -5,11 +5,11 @@ using System.Text.Json;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Phase 36 (Track B) — logging-config resolver. Mirrors the
+/// Logging-config resolver. Mirrors the
 /// Python host's <c>logging_setup.should_write_log_file()</c> ladder
 /// <c>APP_IS_PRODUCTION</c> env var → <c>app_settings.json isProduction</c>
 /// key → default. Dev parity (<c>isProduction=false</c>) keeps disk logging
-/// exactly as it was pre-Phase-36.
+/// exactly as it was before this resolver.
 ///
 /// <para>Hosts call <see cref="LoadFromEnvAndDisk"/> once at startup to
 /// resolve the effective value, then gate their <c>File.AppendAllText</c>
@@ -89,7 +89,7 @@ public sealed record LoggingConfig(bool IsProduction)
     }
 
     /// <summary>
-    /// Phase 39 (Track B) — diagnostic-aware sibling of
+    /// Diagnostic-aware sibling of
     /// <see cref="Resolve(string?, string?)"/>. Returns the effective
     /// <see cref="LoggingConfigDiagnostic"/> with full provenance info
     /// (source bucket + raw env value + settings path + existence flag +
@@ -110,9 +110,9 @@ public sealed record LoggingConfig(bool IsProduction)
             // IsProduction true means file logging is off. Example: APP_IS_PRODUCTION=1 yields
             // ShouldWriteLogFile=false, and the log path is dropped.
             var config = new LoggingConfig(envResult);
-            // Phase 40 — logFilePath is null when file logging is OFF
+            // logFilePath is null when file logging is OFF
             // (shouldWriteLogFile=false). Surfacing a resolved path
-            // would repeat the Phase 39 bug where the console
+            // would repeat an earlier bug where the console
             // advertised a log file the orchestrator was no longer
             // writing. The orphan-cleanup message in the host already
             // tells the user the file was moved to .converted; the
@@ -188,7 +188,7 @@ public sealed record LoggingConfig(bool IsProduction)
     }
 
     /// <summary>
-    /// Phase 39 (Track B) — diagnostic-aware sibling of
+    /// Diagnostic-aware sibling of
     /// <see cref="LoadFromEnvAndDisk(string?)"/>. Same I/O contract
     /// (filesystem hit per call) but returns the full
     /// <see cref="LoggingConfigDiagnostic"/> with provenance info

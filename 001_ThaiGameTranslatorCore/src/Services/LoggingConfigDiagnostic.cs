@@ -3,7 +3,7 @@ using System;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Phase 39 (Track B) — identifies which precedence-ladder bucket of
+/// Identifies which precedence-ladder bucket of
 /// <see cref="LoggingConfig.Resolve(string?, string?)"/> supplied the
 /// effective <see cref="LoggingConfig.IsProduction"/> value. Used by
 /// the host startup console line so operators see WHICH input set the
@@ -22,7 +22,7 @@ public enum LoggingConfigSource
 }
 
 /// <summary>
-/// Phase 39 (Track B) — diagnostic view of a resolved
+/// Diagnostic view of a resolved
 /// <see cref="LoggingConfig"/>. Carries the effective config PLUS the
 /// path/source/raw-value provenance the host startup console should
 /// surface so operators see BOTH which fallback rung hit AND which
@@ -126,7 +126,7 @@ public sealed record LoggingConfigDiagnostic(
         sb.AppendLine($"settings file exists : {SettingsFileExists}");
         sb.AppendLine($"resolved isProduction: {IsProduction}");
         sb.AppendLine($"shouldWriteLogFile   : {ShouldWriteLogFile}");
-        // Phase 40 — ShouldWriteLogFile=false explicitly suppresses the
+        // ShouldWriteLogFile=false explicitly suppresses the
         // log file path and prints a note instead, so the diagnostic never
         // names a file the orchestrator is not writing.
         sb.Append($"log file path        : {(ShouldWriteLogFile ? FormatNullable(LogFilePath) : "(file logging disabled)")}");

@@ -6,7 +6,7 @@ using System.Text;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Issue #218 — recognition-layer pre-translation corrector for OCR'd
+/// Recognition-layer pre-translation corrector for OCR'd
 /// text. Operates in-display — the result is what the overlay renders
 /// AND what the codex adapter (and glossary layer, when available) sees
 /// on its way downstream.
@@ -15,13 +15,13 @@ namespace ThaiGameTranslator.Core.Services;
 /// hint/table inputs always produces the same output ordering and same
 /// reason list. Every correction is recorded as an
 /// <see cref="OcrCorrectionReason"/> with the originating + replacement
-/// strings, so the future overlay diagnostic surface (#214 Slice 3) can
+/// strings, so the future overlay diagnostic surface can
 /// render "applied: -> , via OCR confusion table" without re-computing
 /// the diff. The optional <see cref="GlossaryMatch"/> hints are stored on
 /// the result as a placeholder so glossary-driven corrections can land
-/// in a follow-up slice without an API break.
+/// in a follow-up change without an API break.
 ///
-/// What this slice DOES apply
+/// What this service DOES apply
 /// --------------------------
 ///   • Per-line trailing whitespace trim (touches only whitespace at the
 ///     end of a line; internal spacing — including the spaces that
@@ -42,13 +42,13 @@ namespace ThaiGameTranslator.Core.Services;
 ///     Non-word characters (whitespace, punctuation) are never replaced
 ///     — the table is keyed on whole OCR tokens, not regex over the blob.
 ///
-/// What this slice does NOT touch
+/// What this service does NOT touch
 /// ------------------------------
 ///   • Romaji / English game UI handling is handled by the future
-///     glossary path, not by this slice's static rules. The optional
+///     glossary path, not by this service's static rules. The optional
 ///     <paramref name="glossaryHints"/> parameter is forwarded null-safely
 ///     but does not currently influence the output.
-///   • Adaptive thresholds and confusion-pattern learning (Slice 3).
+///   • Adaptive thresholds and confusion-pattern learning.
 /// </summary>
 public static class OcrCorrectionService
 {

@@ -11,14 +11,14 @@ namespace ThaiGameTranslator.Core.Services;
 /// current generation, or an entirely older generation) and should be
 /// discarded before the overlay redraws.
 ///
-/// Issue #214 Slice 2 — sidecar / overlay execution model.
+/// Part of the sidecar / overlay execution model.
 ///
 /// Why this lives in Core (not WPF):
 ///   The classic sidecar runner occasionally flushes an older OCR response
 ///   after a newer one has already been dispatched (the "後勝ち" pattern).
 ///   Without a shared cycle counter, the overlay would have to re-compare
-///   text strings, which breaks down once Slice 1's RecognitionCorrection
-///   layer (#218) starts rewriting the text on-the-fly. Stamping each
+///   text strings, which breaks down once the RecognitionCorrection
+///   layer starts rewriting the text on-the-fly. Stamping each
 ///   request with a monotonic id and comparing ids is the simplest, most
 ///   deterministic approach.
 ///
@@ -185,7 +185,7 @@ public sealed class OcrCycleGuard
     /// <c>[sidecar-timing]</c> log line so both the classic runner and the
     /// persistent runner share an identical wire format. This is what
     /// <c>gameOCR\verify\verify-phase1-sidecar.ps1</c> parses to find the new
-    /// per-phase markers surfaced by Issue #214 Slice 2.
+    /// per-phase timing markers.
     ///
     /// The caller is responsible for actually emitting the line (the Core
     /// assembly stays free of WPF + <c>System.Diagnostics.Trace</c>
@@ -198,7 +198,7 @@ public sealed class OcrCycleGuard
     /// <param name="id">The cycle id the request was stamped with.</param>
     /// <param name="timing">
     /// Timing returned by the sidecar. May carry the <c>-1</c> sentinel
-    /// when the sidecar predates #214 Slice 2 (back-compat path).
+    /// when the sidecar predates these timing fields (back-compat path).
     /// </param>
     /// <param name="outcome">
     /// One of <c>fresh_fire</c>, <c>trigger_fire</c>, <c>stale_dropped</c>,

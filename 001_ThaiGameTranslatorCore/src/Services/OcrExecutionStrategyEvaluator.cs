@@ -4,7 +4,7 @@ using Models = ThaiGameTranslator.Core.Models;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Issue #217 Slice 1 — OCR Execution Strategy Core (scope 3).
+/// OCR Execution Strategy Core.
 /// Pure-function evaluator computing whether the host should Fire, Wait,
 /// or Skip the next OCR cycle given the current strategy options + a
 /// snapshot of the runtime signals. Side-effect free, deterministic,
@@ -22,7 +22,7 @@ namespace ThaiGameTranslator.Core.Services;
 ///   • The evaluator does NOT poll the clock itself; the caller is
 ///     responsible for supplying monotonic tick values via
 ///     <see cref="Models.OcrExecutionInput"/>.
-///   • Issue #214's <see cref="OcrCycleGuard"/> continues to own
+///   • The <see cref="OcrCycleGuard"/> continues to own
 ///     per-cycle monotonic ids; this evaluator only decides WHEN to
 ///     stamp the next cycle, never which id to attach.
 /// </remarks>
@@ -35,7 +35,7 @@ public static class OcrExecutionStrategyEvaluator
     /// </summary>
     /// <param name="options">
     /// Strategy options (use <see cref="OcrExecutionStrategyDefaults.For"/>
-    /// to seed values consistent with the #217 RFC).
+    /// to seed values consistent with the recommended defaults).
     /// </param>
     /// <param name="input">
     /// Runtime snapshot. Nullable fields represent "not yet known" — the
@@ -283,14 +283,14 @@ public static class OcrExecutionStrategyEvaluator
 
 /// <summary>
 /// Convenience factory for the per-strategy default tuning recommended
-/// by the #217 RFC. Hosts seed the registry once at boot with the value
+/// for each strategy. Hosts seed the registry once at boot with the value
 /// returned by <see cref="For"/> for the plan-active strategy, and
 /// overwrite individual fields if they want a non-default interval.
 /// </summary>
 public static class OcrExecutionStrategyDefaults
 {
     /// <summary>
-    /// Return the RFC-recommended defaults for the given strategy. The
+    /// Return the recommended defaults for the given strategy. The
     /// caller is free to start from this baseline and tweak fields.
     /// </summary>
     public static Models.OcrExecutionStrategyOptions For(Models.OcrExecutionStrategy strategy)

@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// Pure decision helper for Phase TGT-OCR2-Fix — Issue 1 (Self-UI text
-/// filtering before OCR). Given the recognised OCR text, decide whether
+/// Pure decision helper for self-UI text
+/// filtering before OCR. Given the recognised OCR text, decide whether
 /// the text is most likely TGT's own UI (status messages, action labels)
 /// or real in-game text. Lives in Core (no UI deps) so unit tests can
 /// drive it without spinning up WPF.

@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.Core.Services;
 
 /// <summary>
-/// <para><b>TGT-DT-Timeout-History-And-Issue2-Doc — Issue 1</b> pure-logic
+/// <para>Pure-logic
 /// guard helper. Keeps the guard logic testable outside WPF entirely: the
 /// orchestrator passes a structured input and reads back a structured
 /// decision; no UI types, no logger I/O, no timing.</para>

@@ -4,10 +4,10 @@ using System.Text.RegularExpressions;
 namespace ThaiGameTranslator.Translate.Services;
 
 /// <summary>
-/// M6.R3.3 — Decides which blocks should skip the M6 Translate Stage-2 polish step.
+/// Decides which blocks should skip the Translate Stage-2 polish step.
 ///
-/// M6.R3 had every block going through Stage 2 (or skipped when Stage-2 was off).
-/// On large pages that was slow. R3.3 adds a tiny deterministic
+/// Without it every block went through Stage 2 (or skipped when Stage-2 was off).
+/// On large pages that was slow. This adds a tiny deterministic
 /// guardrail so that predictable no-op blocks (numbers, prices, dates, URLs, file paths,
 /// single ID tokens, very short blocks, already-Thai blocks) never touch the LLM.
 ///

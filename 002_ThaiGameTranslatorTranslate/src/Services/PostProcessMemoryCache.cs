@@ -7,7 +7,7 @@ using System.Text;
 namespace ThaiGameTranslator.Translate.Services;
 
 /// <summary>
-/// M6.R3.3 — In-memory response cache for Translate Stage-2 polish.
+/// In-memory response cache for Translate Stage-2 polish.
 ///
 /// The cache is process-scoped and zero-IO, so cache hits cost effectively nothing.
 ///

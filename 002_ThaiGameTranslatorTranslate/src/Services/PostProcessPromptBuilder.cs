@@ -4,7 +4,7 @@ using ThaiGameTranslator.Translate.Models;
 namespace ThaiGameTranslator.Translate.Services;
 
 /// <summary>
-/// R2.8c — encapsulates the post-process LLM prompt assembly so it is testable
+/// Encapsulates the post-process LLM prompt assembly so it is testable
 /// without spinning up the full TranslateService. Produces (system, user) pair
 /// suitable for both Anthropic's Messages API and OpenAI-compatible /chat/completions.
 /// </summary>

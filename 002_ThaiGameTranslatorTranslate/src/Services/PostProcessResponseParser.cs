@@ -7,7 +7,7 @@ using ThaiGameTranslator.Translate.Models;
 namespace ThaiGameTranslator.Translate.Services;
 
 /// <summary>
-/// R2.8c — strict schema validator for Stage-2 post-process responses.
+/// Strict schema validator for Stage-2 post-process responses.
 /// Extracts the first JSON object from the model's freeform text (which may include
 /// markdown fences or prose despite our prompt), then enforces a schema check
 /// before the parsed result is used.

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace ThaiGameTranslator.Translate.Services;
 
 /// <summary>
-/// R2.8 — whitespace-only normalization for post-process source/draft text.
+/// Whitespace-only normalization for post-process source/draft text.
 /// Trims the text and collapses every run of whitespace into a single space.
 /// Does NOT decode HTML entities.
 /// </summary>

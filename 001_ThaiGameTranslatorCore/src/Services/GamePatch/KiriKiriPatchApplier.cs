@@ -13,7 +13,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch;
 ///
 /// This is the writer that actually mutates game `.ks` / `.tjs` scripts;
 /// every caller (the Approved-to-Apply UI gate, the upcoming
-/// S4-B1-server "Apply now" endpoint) ultimately routes through here.
+/// server "Apply now" endpoint) ultimately routes through here.
 ///
 /// Design principles:
 ///   1. SegmentId is the primary key for replacement. Line numbers
@@ -176,7 +176,7 @@ public sealed class KiriKiriPatchApplier
                 continue;
             }
 
-            // S4-B1-server-rpgmaker-guard-2: defensive containment
+            // Defensive containment
             // against a malformed export line with a traversal
             // `relative_path` (e.g. "../../../etc/passwd" or an
             // absolute path). `Path.Combine` does NOT collapse either

@@ -84,7 +84,7 @@ public sealed class BrowserBridgeServer : IDisposable
     private Task? _acceptLoop;
     private int _port;
     private bool _disposed;
-    // Stop+Reset Phase LD0 — persisted pairing identity. When the
+    // Persisted pairing identity. When the
     // pairing store is null (legacy direct ctor), the session token
     // stays auto-generated and bridgeId stays empty.
     private readonly ThaiGameTranslator.Core.Services.BrowserBridgePairingStore? _pairingStore;
@@ -105,7 +105,7 @@ public sealed class BrowserBridgeServer : IDisposable
         CancellationToken,
         Task<Core.Models.BrowserBridgeRefineResult>>? RefineHandler { get; set; }
 
-    // Phase A8 — optional hook for the side menu "⟳ Extract more" button.
+    // Optional hook for the side menu "⟳ Extract more" button.
     // The bridge route POST /browser-bridge/extract-more-now invokes it and
     // responds with `{ ok, new_blocks }`.
     // Body parsed at the route if present; defaults are used when the
@@ -179,7 +179,7 @@ public sealed class BrowserBridgeServer : IDisposable
     /// <summary>The latest extension id accepted via auto-pair (or null if this session is still unpaired).</summary>
     public string? LastPairedExtensionId => _lastPairedExtensionId;
 
-    /// <summary>Stop+Reset Phase LD0 — persisted UUID for this
+    /// <summary>Persisted UUID for this
     /// install. Empty when the bridge was constructed via the
     /// legacy direct ctor (no pairing store).</summary>
     public string BridgeId => _bridgeId;
@@ -193,7 +193,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     /// <summary>
-    /// Stop+Reset Phase LD0 — preferred entry point. Loads (or
+    /// Preferred entry point. Loads (or
     /// creates) the pairing file, uses the persisted PlainToken
     /// as the session token, and surfaces the persisted bridgeId
     /// via /hello. The store is owned by the caller.
@@ -212,7 +212,7 @@ public sealed class BrowserBridgeServer : IDisposable
         lock (_lock)
         {
             if (IsRunning) return Task.CompletedTask;
-            // Stop+Reset Phase LD0 — when a pairing store is wired,
+            // When a pairing store is wired,
             // use the persisted PlainToken as the session token and
             // surface the persisted bridgeId. Legacy direct-ctor callers
             // get an auto-generated session token; bridgeId stays empty.
@@ -390,7 +390,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     /// <summary>
-    /// Stop+Reset Phase LR1 — queue a `live_interpreter_set_state`
+    /// Queue a `live_interpreter_set_state`
     /// command for the extension, drained by the extension poll loop.
     /// </summary>
     public string QueueLiveInterpreterStateCommand(
@@ -420,7 +420,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     /// <summary>
-    /// Stop+Reset Phase LR1 — queue a `live_interpreter_audio` command
+    /// Queue a `live_interpreter_audio` command
     /// carrying synthesized audio for the browser to play.
     /// </summary>
     public string QueueLiveInterpreterAudioCommand(
@@ -550,7 +550,7 @@ public sealed class BrowserBridgeServer : IDisposable
         return commandId;
     }
 
-    // ----- Stop+Reset Phase LD0 — state snapshot + Ensure Ready -----
+    // ----- State snapshot + Ensure Ready -----
 
     /// <summary>
     /// Build a snapshot from the in-memory pairing state + last
@@ -565,7 +565,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     /// <summary>
-    /// Stop+Reset Phase LD0 — "Ensure Ready" handshake. Order:
+    /// "Ensure Ready" handshake. Order:
     ///
     ///   1. If the bridge isn't running, or there is no pairing record
     ///      and no recent contact → decide as "not_installed".
@@ -964,8 +964,8 @@ public sealed class BrowserBridgeServer : IDisposable
                 return;
             }
 
-            // Phase A8 — Extract more now.
-            // Phase A8.5a — optional body parse for {StyleId, ForceRender, Origin}.
+            // Extract more now.
+            // Optional body parse for {StyleId, ForceRender, Origin}.
             // Older extension builds POST with no body; the parse keeps
             // the defaults.
             if (path.EndsWith("/extract-more-now", StringComparison.OrdinalIgnoreCase))
@@ -1438,7 +1438,7 @@ public sealed class BrowserBridgeServer : IDisposable
     }
 
     /// <summary>
-    /// B3 — receives bounded overlay-crop requests from the extension,
+    /// Receives bounded overlay-crop requests from the extension,
     /// dispatches to the registered OCR/translate hook, and returns the
     /// result. Auth is the same session token required by /poll and
     /// /result.
@@ -1534,7 +1534,7 @@ public sealed class BrowserBridgeServer : IDisposable
             return;
         }
 
-        // B3 — JSON deserialization into BrowserOcrRequest. Body
+        // JSON deserialization into BrowserOcrRequest. Body
         // contents stay in memory only.
 
         using var reader = new StreamReader(ctx.Request.InputStream, ctx.Request.ContentEncoding ?? Encoding.UTF8);
@@ -1688,7 +1688,7 @@ public sealed class BrowserBridgeServer : IDisposable
             return;
         }
 
-        // Phase A8.5a — optional JSON body. Extension builds may send
+        // Optional JSON body. Extension builds may send
         // {style_id, force_render, origin, ...}; all fields are optional
         // and the defaults below are kept when no body is sent.
         var opts = new ExtractMoreRequestOptions(
@@ -2133,7 +2133,7 @@ public sealed class BrowserBridgeServer : IDisposable
         // Accept
         _autoPairedAtUtc = DateTime.UtcNow;
         _lastPairedExtensionId = req.ExtensionId;
-        // Stop+Reset Phase LD0 / LC1 — when a pairing store is wired,
+        // When a pairing store is wired,
         // record the extension from this request so the pairing file's
         // PairedExtensions list reflects reality.
         if (this._pairingStore is not null)

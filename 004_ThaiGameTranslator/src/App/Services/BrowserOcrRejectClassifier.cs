@@ -11,7 +11,7 @@ namespace ThaiGameTranslator.App.Services;
 /// the user-facing reason codes. Pure function (no I/O) so it can be
 /// unit-tested deterministically without spinning up the OCR pipeline.
 ///
-/// Phase 95-2 wire: the caller builds the inputs from an actual
+/// The caller builds the inputs from an actual
 /// <c>OcrResult</c> +
 /// <c>OcrResult.BestAttemptRegions</c>. Centralising the decision rule
 /// keeps the wire diff small and lets the tests pin every edge.
@@ -31,12 +31,12 @@ public static class BrowserOcrRejectClassifier
     /// (~80 chars ≈ a single normal subtitle line / short message)
     /// while staying well under the extension's <c>MAX_TEXT_LENGTH</c>
     /// guard so the same string is safe to surface via
-    /// <c>status.lastError</c> in Phase 95-3.
+    /// <c>status.lastError</c>.
     /// </summary>
     public const int PreviewMaxChars = 80;
 
     /// <summary>
-    /// Item 28 (BUG): when the user has manually picked a specific
+    /// When the user has manually picked a specific
     /// language (English / Korean / Thai / etc.) the recognizer should
     /// be that model. If the per-language model can't be loaded and the
     /// English Latin‑multilingual fallback also can't be loaded
@@ -146,7 +146,7 @@ public static class BrowserOcrRejectClassifier
     }
 
     /// <summary>
-    /// Item 28 (follow‑up): the recognizer ran on the wrong script (or
+    /// Detects the case where the recognizer ran on the wrong script (or
     /// produced no script‑matching text) AND the loaded model was almost
     /// certainly <b>correct</b> for the requested language — i.e. the
     /// most likely cause is a per‑model dictionary misconfiguration
@@ -279,7 +279,7 @@ public static class BrowserOcrRejectClassifier
     }
 
     /// <summary>
-    /// Phase 95-2 entry point. Splits the OCR-result-side test out so
+    /// Entry point. Splits the OCR-result-side test out so
     /// the wire caller is one short switch and the unit tests can drive
     /// the rule deterministically.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 namespace ThaiGameTranslator.App.Services;
 
 /// <summary>
-/// Phase 95-L (language-watcher hardening): one user chip is one
+/// Language-watcher hardening: one user chip is one
 /// translation session. The session ties the browser extension's
 /// /active-region beacon to the translation pipeline so that a
 /// <c>stopped</c>, <c>target_lost</c>, or <c>target_hidden</c> beacon
@@ -78,7 +78,7 @@ public sealed record BrowserRegionSession(
 }
 
 /// <summary>
-/// Phase 95-L session tracker. Owns the <c>_bySourceKey</c> map that
+/// Session tracker. Owns the <c>_bySourceKey</c> map that
 /// is consulted when applying a browser-sourced result to decide
 /// (a) whether the source-key is still "ours" or has gone stale, and
 /// (b) whether the snapshot language is foreign or can be applied

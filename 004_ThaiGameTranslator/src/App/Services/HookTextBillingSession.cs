@@ -3,7 +3,7 @@ using System;
 namespace ThaiGameTranslator.App.Services;
 
 /// <summary>
-/// Patch #10 — Per-session character-block billing model for Hook Text, with
+/// Per-session character-block billing model for Hook Text, with
 /// the user-facing semantics:
 ///
 /// HOOK TEXT = ถอดรหัส เก็บเครดิตไว้ครั้งเดียว

@@ -3,7 +3,7 @@ using System.Text;
 namespace ThaiGameTranslator.App.Services;
 
 /// <summary>
-/// OCR-010S — Post-OCR split merger.
+/// Post-OCR split merger.
 ///
 /// Repairs OCR output where Tesseract misinserted spaces in the middle of words
 /// or where a faint apostrophe swallowed an earlier letter. This is distinct from

@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.App.TextSources;
 
 /// <summary>
-/// Phase E-13: scores Thai-translatable candidate texts and decides
+/// Scores Thai-translatable candidate texts and decides
 /// whether to auto-translate, log-only, or skip. A single auditable
 /// decision layer so any source plugs in through the same scoring.
 ///

@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.App.TextSources;
 
 /// <summary>
-/// Phase E-13.2: diagnostic snapshot of which source the cross-source
+/// Diagnostic snapshot of which source the cross-source
 /// coordinator (or a pre-route bypass like the selected-region bypass)
 /// chose for the current cycle.
 /// </summary>
@@ -102,7 +102,7 @@ public static class SourceRouteDecisionBuilder
             Reason: "no_coordinator");
 
     /// <summary>
-    /// Pre-route decision (Module 3B-WIRE-4) for the browser sources.
+    /// Pre-route decision for the browser sources.
     /// </summary>
     public static SourceRouteDecision BrowserPreRoute(string sourceName, int items, double confidence = 1.0) =>
         new(
@@ -155,9 +155,9 @@ public static class SourceRouteDecisionBuilder
         public const string NoCoordinator = "no_coordinator";
         /// <summary>Non-OCR text existed but failed the auto-select threshold.</summary>
         public const string BelowThreshold = "below_threshold";
-        /// <summary>Module 3B-WIRE-4: BrowserDomTextSource pre-routed the cycle.</summary>
+        /// <summary>BrowserDomTextSource pre-routed the cycle.</summary>
         public const string BrowserDomPreroute = "browser_dom_preroute";
-        /// <summary>Module 3B-WIRE-4: BrowserUiaTextSource pre-routed the cycle.</summary>
+        /// <summary>BrowserUiaTextSource pre-routed the cycle.</summary>
         public const string BrowserUiaPreroute = "browser_uia_preroute";
     }
 

@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.App.TextSources;
 
 /// <summary>
-/// Phase E-13: placeholder for a future speech-to-text source. Idle
+/// Placeholder for a future speech-to-text source. Idle
 /// priority and zero capability so the coordinator never picks it.
 /// Reserved a slot in the priority space so the rank table is stable
 /// when the real implementation lands.

@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.App.TextSources;
 
 /// <summary>
-/// Phase E-13: orchestrates one round of "ask all text sources, rank
+/// Orchestrates one round of "ask all text sources, rank
 /// candidates, decide what to translate next". The router asks the
 /// registered sources, the ranker scores what they returned, and the
 /// outcome is packaged as a <see cref="TextSourceCycleResult"/>.

@@ -1,7 +1,7 @@
 namespace ThaiGameTranslator.App.TextSources;
 
 /// <summary>
-/// Phase E-13: lifts the BepInEx WholeGamePatch displayer into the
+/// Lifts the BepInEx WholeGamePatch displayer into the
 /// unified per-source layer. When <c>context.IsWholeGamePatchMode</c> is
 /// true, this source claims the cycle and tells the caller "the patch
 /// already replaced your screen, do not run OCR".

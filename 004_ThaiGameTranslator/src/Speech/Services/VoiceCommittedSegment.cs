@@ -4,7 +4,7 @@ namespace ThaiGameTranslator.Speech.Services;
 
 /// <summary>
 /// One committed source utterance and its completed translation captured when
-/// the Realtime API reported the translated output item as done (issue #46).
+/// the Realtime API reported the translated output item as done.
 /// </summary>
 public sealed record VoiceCommittedSegment(
     DateTime CommittedAt,

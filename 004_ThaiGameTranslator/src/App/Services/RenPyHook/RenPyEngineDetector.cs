@@ -4,7 +4,7 @@ using System;
 using System.IO;
 
 /// <summary>
-/// Phase 8.a — สแกน folder ของเกมเพื่อตรวจว่าเป็น Ren'Py game หรือไม่.
+/// สแกน folder ของเกมเพื่อตรวจว่าเป็น Ren'Py game หรือไม่.
 ///
 /// ใช้ heuristic นับ marker:
 ///   game/ — folder ของเกม

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace ThaiGameTranslator.App.Services.RenPyHook;
 
 /// <summary>
-/// PR 2 (#75) — main-process coordinator binding the Ren'Py hook installer
+/// Main-process coordinator binding the Ren'Py hook installer
 /// and listener service. Lifecycle:
 ///
 ///   1. <see cref="Start"/> — start listener, install hook file with the
@@ -32,7 +32,7 @@ public sealed class RenPyHookCoordinator : IDisposable
     public const int FreshWindowMs = 1500;
 
     /// <summary>
-    /// Q1 philosophy — GameTextWorkerBridge sends
+    /// GameTextWorkerBridge sends
     /// <c>restart { useOcr: false }</c> at startup grace expiry, before the
     /// first hook line lands, so it cannot rely on the normal
     /// <see cref="FreshWindowMs"/> rule. Extend freshness to the first capture
@@ -122,7 +122,7 @@ public sealed class RenPyHookCoordinator : IDisposable
     public string? LastBlockReason { get; private set; }
 
     /// <summary>
-    /// v6.0 (issue #133) — true after the hook was rewritten in a way the
+    /// v6.0 — true after the hook was rewritten in a way the
     /// running game process won't pick up (a <c>renpy_hook</c> worker
     /// command, or a script version change detected at <see cref="Start"/>).
     /// The listener stays alive and accepts heartbeats, but text posts keep
@@ -262,7 +262,7 @@ public sealed class RenPyHookCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Q1 hardening — minimal listener self-test. Issues an unauthenticated
+    /// Minimal listener self-test. Issues an unauthenticated
     /// GET /hook/ping against our own loopback port and checks the listener
     /// responds with a success status. This only verifies listener liveness.
     /// </summary>

@@ -3,7 +3,7 @@ using System.Text;
 namespace ThaiGameTranslator.App.Services.RenPyHook;
 
 /// <summary>
-/// PR 2 (#75) — Install / Uninstall the Ren'Py hook file into a selected
+/// Install / Uninstall the Ren'Py hook file into a selected
 /// game folder. The hook is built by interpolating the loopback port and
 /// session token into `tgt_text_hook.rpy`. After substitution the hook
 /// script body is identical across sessions; only the two literals
@@ -14,7 +14,6 @@ namespace ThaiGameTranslator.App.Services.RenPyHook;
 /// Reason="install_skip already_current_version_same_session". Calling
 /// Install with a stale token (e.g. the user restarted the app between
 /// sessions) rewrites the file via a same-name temp file + move.
-/// PR 2 plan item 7.
 /// </summary>
 public static class RenPyHookInstaller
 {

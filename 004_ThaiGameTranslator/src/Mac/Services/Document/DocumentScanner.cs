@@ -15,7 +15,7 @@ public sealed class DocumentScanner
 {
     private readonly ThaiTranslatorApiClient _api;
     private readonly Action<string> _log;
-    // ง+48 — OCR reads (image bytes, block) the later deep pass can re-OCR with the cloud.
+    // OCR reads (image bytes, block) the later deep pass can re-OCR with the cloud.
     public List<(byte[] ImageBytes, DocBlock Block)> UncertainTargets { get; } = new();
 
     public DocumentScanner(ThaiTranslatorApiClient api, Action<string> log)
@@ -488,7 +488,7 @@ public sealed class DocumentScanner
                     FromOcr = pageWasOcr[i],
                 };
                 scan.Blocks.Add(block);
-                // ง+48: flag OCR'd pages for the deep pass; the first chunk carries the page image.
+                // Flag OCR'd pages for the deep pass; the first chunk carries the page image.
                 if (first && pageWasOcr[i] && rendered.TryGetValue(i, out var blockImg) && !s.UseCloudOcr)
                     UncertainTargets.Add((blockImg, block));
                 first = false;
@@ -746,7 +746,7 @@ public sealed class DocumentScanner
     }
 
     /// <summary>
-    /// ง+48 — the opt-in deep pass. Re-OCR every block the previous scans flagged as uncertain with the
+    /// The opt-in deep pass. Re-OCR every block the previous scans flagged as uncertain with the
     /// paid cloud model, replacing its text. Returns how many paid calls that cost and how many came
     /// back empty (no readable text), so the UI can say what the extra credit bought.
     /// </summary>

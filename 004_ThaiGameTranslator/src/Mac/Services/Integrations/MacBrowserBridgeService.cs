@@ -24,7 +24,7 @@ namespace ThaiGameTranslator.Mac.Services.Integrations;
 /// token (via <see cref="MacPairingTokenProtector"/> instead of DPAPI), exposes the
 /// extension connection state the macOS Extension chip renders, and relays OCR / page-
 /// language requests from the connected extension to the macOS translation + cloud OCR
-/// services. No WebSocket/host browser bridging on macOS in Phase 1.
+/// services. No WebSocket/host browser bridging on macOS.
 /// </summary>
 public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
 {
@@ -34,7 +34,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
     // reaches the server that queued its command.
     private static readonly ConcurrentDictionary<BrowserBridgeServer, byte> LiveServers = new();
 
-    // G-4: when the pinned browser already has the extension connected, start
+    // When the pinned browser already has the extension connected, start
     // region/manga goes straight through the extension and skips the capture popup.
     // One decision per (browser kind, session) so concurrent Starts cannot stack
     // two modal prompts; repeat Starts reuse the answer without re-asking.
@@ -153,8 +153,8 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
             interval: TimeSpan.FromMilliseconds(2000));
 
         Relays = new MacBrowserRelayHandlers(host, _log);
-        // Browser batches snapshot the page target language at schedule time
-        // (US-007 AC6), not at native-language mutation time.
+        // Browser batches snapshot the page target language at schedule
+        // time, not at native-language mutation time.
         Dom = new MacBrowserDomTranslator(host, Server, _log)
         {
             PageLanguageFor = url => string.IsNullOrWhiteSpace(url)
@@ -183,7 +183,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         Dom.ActiveChanged += RaiseStateChanged;
         Relays.CreditsSpent += OnCreditsSpent;
 
-        // Wire relay handlers onto the bridge server (AC7/AC8).
+        // Wire relay handlers onto the bridge server.
         Server.RefineHandler = Relays.RefineAsync;
         Server.TtsSynthesizeHandler = Relays.SynthesizeTtsAsync;
         Server.PageLanguageHandler = Relays.PageLanguageAsync;
@@ -193,7 +193,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
         Server.ResolveTargetLang = MacBrowserRelayHandlers.RelayTargetLang;
         // The token is not passed to StopAsync, so a stop once requested runs to completion.
         Server.StopTranslationHandler = ct => Dom.StopAsync("user_stop_extension");
-        // US-LI-06: the bridged page feeds inbound audio for Live 2-Sided; on a
+        // The bridged page feeds inbound audio for Live 2-Sided; on a
         // desktop host it has no Live Interpreter consumer, so refuse cleanly.
         Server.LiveInterpreterInboundAudioHandler = LiveInterpreterInboundAudioAsync;
 
@@ -499,7 +499,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
     public bool IsConnected => Server.IsRunning && Server.IsExtensionConnected;
 
     /// <summary>
-    /// Try to drive DOM translation for the active browser tab (AC6). On macOS the
+    /// Try to drive DOM translation for the active browser tab. On macOS the
     /// Chrome/Edge tab is described by its (bundle id, app name) or window title.
     /// </summary>
     public async Task<bool> TryTranslateTabAsync(object? target, CancellationToken ct)
@@ -544,7 +544,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
     }
 
     /// <summary>
-    /// Text Source Expert bridged fetch (US-026 AC8/§13.7): ask the connected
+    /// Text Source Expert bridged fetch: ask the connected
     /// extension for the real DOM text inside the picked region and map every
     /// block rect into global points. Returns null when the extension is not
     /// connected; a timeout or query error yields an empty, timed-out result.
@@ -623,7 +623,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
     }
 
     /// <summary>
-    /// Map a BrowserDomText response to global points (US-026 AC8/§13.7). The
+    /// Map a BrowserDomText response to global points. The
     /// extension tags the block coordinate space; an untagged response counts as
     /// "screen". Screen rects are divided by the reply's devicePixelRatio (or the
     /// fallback scale when it carries none); any other space, or an empty rect,
@@ -702,10 +702,10 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
     /// <summary>True when the last TryTranslateTabAsync call was cancelled deliberately (e.g. user cancelled the connect prompt).</summary>
     public bool LastStartCancelled { get; private set; }
 
-    /// <summary>True while a bridged-page translation has any work, overlay or queue state (stop-API-1/2).</summary>
+    /// <summary>True while a bridged-page translation has any work, overlay or queue state.</summary>
     public bool HasActivePageTranslation => Dom.HasActiveOperation;
 
-    /// <summary>Stop every piece of bridged-page work: observer, queues, rows and the extension-overlay DOM (stop-API-1/2).</summary>
+    /// <summary>Stop every piece of bridged-page work: observer, queues, rows and the extension-overlay DOM.</summary>
     public async Task<bool> StopPageTranslationAsync(string reason)
     {
         try
@@ -1210,7 +1210,7 @@ public sealed class MacBrowserBridgeService : IBrowserBridge, IDisposable
                 return false;
         }
 
-        // G-4 Auto: the prompt is suppressed, but the live bridge may still hold
+        // Auto preference: the prompt is suppressed, but the live bridge may still hold
         // paired sockets that simply have not re-announced. Give client-nudged
         // reconnect one bounded window (~8 s) before proceeding via OCR — the
         // prompt stays reserved for a genuinely absent extension.

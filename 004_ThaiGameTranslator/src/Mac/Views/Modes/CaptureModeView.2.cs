@@ -176,7 +176,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     private static bool IsCaptureMode(TranslationMode m) => m is TranslationMode.GeneralFree or TranslationMode.Fast or TranslationMode.Smart
         or TranslationMode.CloudFast or TranslationMode.CloudSmart;
 
-    // CTA-2: โหมดจับภาพ มีแค่ GeneralFree/Fast/Smart/CloudFast/CloudSmart — อื่น ๆ ห้ามปนการ์ดนี้.
+    // โหมดจับภาพ มีแค่ GeneralFree/Fast/Smart/CloudFast/CloudSmart — อื่น ๆ ห้ามปนการ์ดนี้.
     // 1 source of truth — UI ตัวเลือก + _captureMode init ใช้ตัวเดียว (ห้าม if-else แยก)
     internal static TranslationMode CardModeFor(TranslationMode saved) => saved switch
     {

@@ -35,8 +35,8 @@ namespace ThaiGameTranslator.Mac.Views.Modes;
 public sealed partial class CaptureModeView : UserControl, IModeView, IDisposable, IModeRunState
 {
     /// <summary>
-    /// Command-palette entries — the current mode's primary actions (Mac parity Phase 5,
-    /// Chunk 9). Mirrors the Windows palette's sub-page-driven entries for this mode.
+    /// Command-palette entries — the current mode's primary actions. Mirrors the
+    /// Windows palette's sub-page-driven entries for this mode.
     /// </summary>
     public IEnumerable<PaletteCommand> PaletteCommands =>
     [
@@ -60,8 +60,8 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     ];
 
     /// <summary>
-    /// Debug Capture is gated to the CEO / developer role (Mac parity Phase 5, Chunk 8 — not
-    /// Chunk 9's palette, which only reuses the same gate). A <see cref="TestShowDebugCapture"/>
+    /// Debug Capture is gated to the CEO / developer role (the palette only
+    /// reuses the same gate). A <see cref="TestShowDebugCapture"/>
     /// hook lets a test show it without that role.
     /// </summary>
     internal bool DebugCaptureAllowed =>
@@ -69,7 +69,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         || TestShowDebugCapture;
 
     /// <summary>
-    /// Palette entry (Mac parity Phase 5, Chunk 10) — toggle "แปลข้อความที่คัดลอกระหว่างแปล" and
+    /// Palette entry — toggle "แปลข้อความที่คัดลอกระหว่างแปล" and
     /// persist it. Takes effect at the next capture start (it's read right before the per-round
     /// reader is created).
     /// </summary>
@@ -85,7 +85,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     }
 
     /// <summary>
-    /// Palette entry (Mac parity Phase 5, Chunk 10b) — toggle "อ่านข้อความของแอป Mac (Accessibility)".
+    /// Palette entry — toggle "อ่านข้อความของแอป Mac (Accessibility)".
     /// When on, the capture reader layers the app's own rendered text (via
     /// <c>IAppTextReader</c> over the AX-first <c>IFrontWindowQuery</c>) over the OCR to fix
     /// misreads against a known dictionary. Takes effect at the next capture start (read right
@@ -100,11 +100,11 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
         Log($"[mac-capture] text-source pref read_app_text={_prefs.ReadAppText}");
     }
 
-    /// <summary>Live text-source toggle state — the Capture debug panel polls it (Mac parity Phase 5, Chunk 10).</summary>
+    /// <summary>Live text-source toggle state — the Capture debug panel polls it.</summary>
     internal (bool CopiedText, bool AppText) TextSourcePrefs => (_prefs.TranslateCopiedText, _prefs.ReadAppText);
 
     /// <summary>
-    /// Mode-scoped global keyboard shortcuts (Mac parity Phase 5, Chunk 4), registered into the
+    /// Mode-scoped global keyboard shortcuts, registered into the
     /// shared <c>IShellCommands</c> dispatcher and bound by the app. This mode's one global
     /// binding is also the always-present "restart hotkeys" recovery action; the other commands
     /// just give the palette (and future per-mode bindable hotkeys) a stable id to dispatch to.
@@ -414,8 +414,8 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     internal string FrameStatusForTest => FrameStatusText.Text ?? string.Empty;
 
     /// <summary>
-    /// Test-only entry point for <see cref="CropViaExtensionAsync"/> (Mac parity Phase 5, Chunk
-    /// 6b) — lets the build-verified cross-app-crop test drive it with a fake bridge and a
+    /// Test-only entry point for <see cref="CropViaExtensionAsync"/> — lets the
+    /// build-verified cross-app-crop test drive it with a fake bridge and a
     /// synthetic browser window without a live capture or a real frontmost browser.
     /// </summary>
     internal Task CropViaExtensionForTestAsync(
@@ -485,7 +485,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
     }
 
     /// <summary>
-    /// Target-change housekeeping (Mac parity Phase 5, Chunk 8a): keep or end a running text
+    /// Target-change housekeeping: keep or end a running text
     /// hook depending on whether the newly picked window belongs to the hooked game, then
     /// inspect and apply the game modes for the new target.
     /// </summary>
@@ -497,7 +497,7 @@ public sealed partial class CaptureModeView : UserControl, IModeView, IDisposabl
             ? MacCaptureNative.AppPaths(target.Pid)
             : default;
 
-        // Already-running hook (Mac parity Phase 5, Chunk 8b): overlapping gameDir/bundleId
+        // Already-running hook: overlapping gameDir/bundleId
         // → the picked window IS the hooked game, so the hook stays; otherwise end it.
         if (_initialized)
         {

@@ -58,7 +58,7 @@ public sealed partial class VideoModeView : UserControl, IModeView, IModeRunStat
         };
     }
 
-    // ---------------------------------------------------------------- text-behind mask (Phase B6 v1)
+    // ---------------------------------------------------------------- text-behind mask
 
     private double TextBehindFeather() => VideoMaskFeatherSlider?.Value ?? 2;
 
