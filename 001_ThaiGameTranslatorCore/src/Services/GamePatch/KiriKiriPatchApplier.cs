@@ -514,7 +514,7 @@ public sealed class KiriKiriPatchApplier
     public bool RestoreOverlayBackup(string gameFolder, string relativePath)
     {
         var safeRelative = SanitizeRelativePath(relativePath);
-        if (safeRelative is null) return false; // S4-B1-server-rpgmaker-guard-2
+        if (safeRelative is null) return false;
         // Uses the same sanitized join as Apply, so restore addresses exactly the file Apply
         // wrote.
         var overlayPath = Path.Combine(gameFolder, _overlayFolder, safeRelative);
