@@ -289,16 +289,16 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         }
     }
 
-    private sealed class amu
+    private sealed class OverlayItemMapper
     {
         public CaptureCycleGeometry geometry;
 
         public MacScreenInfo screen;
 
-        public amu()
+        public OverlayItemMapper()
         {
         }
-        internal OverlayItem lvs(TranslatedRegion t)
+        internal OverlayItem ToOverlayItem(TranslatedRegion t)
         {
             // Region coordinates are mapped to global space, then offset by the screen frame so
             // the overlay sits relative to its own screen.
@@ -332,7 +332,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         }
     }
 
-    private sealed class amw
+    private sealed class ScreenCheckContext
     {
         public Int32 failures;
 
@@ -354,10 +354,10 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         public String renderDir;
 
-        public amw()
+        public ScreenCheckContext()
         {
         }
-        internal void lvu(String name, Boolean ok, String evidence)
+        internal void Check(String name, Boolean ok, String evidence)
         {
             // Only failures raise the count; passes are still logged.
             if (!ok)
@@ -379,26 +379,26 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             {
                 // An exception is reported as a FAIL under the probe's name, so one throwing probe
                 // does not stop the ones after it.
-                this.lvu(name, false, "threw " + ex.GetType().Name + ": " + ex.Message);
+                this.Check(name, false, "threw " + ex.GetType().Name + ": " + ex.Message);
             }
             return;
         }
 
-        internal String lvw(MacHotkeyAction a)
+        internal String HotkeyLabel(MacHotkeyAction a)
         {
             // First throws when no hotkey spec exists for the action.
             return MacGlobalHotkeys.SpecsFrom(this.s.Hotkeys).Where(x => x.Action == a).First().Display;
         }
-        internal Task lvx()
+        internal Task CloudFastCardModeAsync()
         {
             var a = CaptureModeView.CardModeFor(TranslationMode.CloudFast);
             // CloudFast must show as the General card, since it is billed free; HookText must also
             // fall back to General.
-            this.lvu("cloudfast-card-mode", a == TranslationMode.GeneralFree && CaptureModeView.CardModeFor(TranslationMode.Smart) == TranslationMode.Smart && CaptureModeView.CardModeFor(TranslationMode.CloudSmart) == TranslationMode.CloudSmart && CaptureModeView.CardModeFor(TranslationMode.HookText) == TranslationMode.GeneralFree, $"CloudFast→{a} (shown and billed free, never 'ฟรี' over a 0.5-credit request) Smart→Smart CloudSmart→CloudSmart " + $"HookText→GeneralFree");
+            this.Check("cloudfast-card-mode", a == TranslationMode.GeneralFree && CaptureModeView.CardModeFor(TranslationMode.Smart) == TranslationMode.Smart && CaptureModeView.CardModeFor(TranslationMode.CloudSmart) == TranslationMode.CloudSmart && CaptureModeView.CardModeFor(TranslationMode.HookText) == TranslationMode.GeneralFree, $"CloudFast→{a} (shown and billed free, never 'ฟรี' over a 0.5-credit request) Smart→Smart CloudSmart→CloudSmart " + $"HookText→GeneralFree");
             return Task.CompletedTask;
         }
 
-        internal Task lvy()
+        internal Task PrefsLegacyClipboardIgnoredAsync()
         {
             Directory.CreateDirectory(this.tempRoot);
             var text = Path.Combine(this.tempRoot, "capture_prefs.json");
@@ -416,12 +416,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // proves the new value persisted.
             prefs.TranslateCopiedText = true;
             var macCapturePrefs = new MacCapturePrefs(text, this.log);
-            this.lvu("prefs-legacy-clipboard-ignored", !flag && flag2 && rewrittenClean && macCapturePrefs.TranslateCopiedText, $"old file translate_copied_text=true → clipboard source={flag} (other prefs kept={flag2}); " + $"legacy key dropped from the file={rewrittenClean}; a real opt-in afterwards persists={macCapturePrefs.TranslateCopiedText}");
+            this.Check("prefs-legacy-clipboard-ignored", !flag && flag2 && rewrittenClean && macCapturePrefs.TranslateCopiedText, $"old file translate_copied_text=true → clipboard source={flag} (other prefs kept={flag2}); " + $"legacy key dropped from the file={rewrittenClean}; a real opt-in afterwards persists={macCapturePrefs.TranslateCopiedText}");
             return Task.CompletedTask;
         }
     }
 
-    private sealed partial class amy
+    private sealed partial class ScreenProbes
     {
         public IShell shell;
 
@@ -431,21 +431,21 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
         public CaptureRunController run;
 
-        public amw lwd;
+        public ScreenCheckContext context;
 
-        public amy()
+        public ScreenProbes()
         {
         }
-        internal Task lwe()
+        internal Task CommandsAsync()
         {
             var hashSet = shell.Commands.Select(c => c.Item1).ToHashSet<string>(StringComparer.Ordinal);
-            this.lwd.lvu("commands", hashSet.Contains("capture.start") && hashSet.Contains("capture.stop") && hashSet.Contains("capture.toggle-start-stop") && hashSet.Contains("capture.debug-capture"), $"start={hashSet.Contains("capture.start")} stop={hashSet.Contains("capture.stop")} toggle={hashSet.Contains("capture.toggle-start-stop")} " + $"debugCapture={hashSet.Contains("capture.debug-capture")} (the voice / document Debug Capture buttons run it)");
+            this.context.Check("commands", hashSet.Contains("capture.start") && hashSet.Contains("capture.stop") && hashSet.Contains("capture.toggle-start-stop") && hashSet.Contains("capture.debug-capture"), $"start={hashSet.Contains("capture.start")} stop={hashSet.Contains("capture.stop")} toggle={hashSet.Contains("capture.toggle-start-stop")} " + $"debugCapture={hashSet.Contains("capture.debug-capture")} (the voice / document Debug Capture buttons run it)");
             return Task.CompletedTask;
         }
 
-        internal async Task lwf()
+        internal async Task DebugCaptureRefusedAsync()
         {
-            var w = this.lwd;
+            var w = this.context;
             // A CEO session is skipped because the command would run a real capture and
             // translation instead of being refused.
             if (string.Equals(w.host.Session.CurrentUser?.Role, "ceo", StringComparison.OrdinalIgnoreCase))
@@ -463,13 +463,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 // Refusal is detected by the exact Thai status suffix in the Log panel, so any
                 // change to that message wording must be mirrored here.
                 var refused = this.shell.PanelEntries(ShellPanelTab.Log).Any((string e) => e.EndsWith("Debug Capture ใช้ได้เฉพาะบัญชี CEO", StringComparison.Ordinal));
-                this.lwd.lvu("debug-capture-refused", ran && refused, $"commandRan={ran} refusedStatus={refused} role={w.host.Session.CurrentUser?.Role ?? "(none)"}");
+                this.context.Check("debug-capture-refused", ran && refused, $"commandRan={ran} refusedStatus={refused} role={w.host.Session.CurrentUser?.Role ?? "(none)"}");
             }
         }
 
-        internal Task lwg()
+        internal Task DebugCaptureGatedAsync()
         {
-            var role = this.lwd.host.Session.CurrentUser?.Role;
+            var role = this.context.host.Session.CurrentUser?.Role;
             var isCeo = string.Equals(role, "ceo", StringComparison.OrdinalIgnoreCase);
             CaptureModeView.TestShowDebugCapture = false;
             // Despite its name this is true when the row is present while the test flag is off, so
@@ -477,20 +477,20 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var hiddenForNonCeo = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
             CaptureModeView.TestShowDebugCapture = true;
             var visibleForCeo = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
-            CaptureModeView.TestShowDebugCapture = this.lwd.showDebug;
-            var w = this.lwd;
+            CaptureModeView.TestShowDebugCapture = this.context.showDebug;
+            var w = this.context;
             string name = "debug-capture-gated";
             // The check passes only when the palette row presence with the flag off matches
             // whether the session role is CEO, and the row is listed with the flag on; a non-CEO
             // expects no row, a CEO expects one.
             var flag = hiddenForNonCeo == isCeo & visibleForCeo;
-            w.lvu(name, flag, $"role={role ?? "(none)"} paletteRowWithoutCeo={hiddenForNonCeo} paletteRowWhenAllowed={visibleForCeo}");
+            w.Check(name, flag, $"role={role ?? "(none)"} paletteRowWithoutCeo={hiddenForNonCeo} paletteRowWhenAllowed={visibleForCeo}");
             return Task.CompletedTask;
         }
 
-        internal async Task lwh()
+        internal async Task DebugCapturePaletteAsync()
         {
-            var w = this.lwd;
+            var w = this.context;
             if (string.Equals(w.host.Session.CurrentUser?.Role, "ceo", StringComparison.OrdinalIgnoreCase))
             {
                 w.log("SKIP p4.debug-capture-palette: signed in as CEO (the row is meant to be listed)");
@@ -502,11 +502,11 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 await CaptureSupportEntry.FlushUiAsync();
                 // An empty list stands in when the method is absent or returns null, so the
                 // palette check then fails on a row count of zero.
-                var enumerable = CaptureSupportEntry.InvokeIfPresent(this.lwd.window, "BuildShellCommands", new object[0]) as IEnumerable;
+                var enumerable = CaptureSupportEntry.InvokeIfPresent(this.context.window, "BuildShellCommands", new object[0]) as IEnumerable;
                 var items = enumerable?.Cast<object>().ToList() ?? new List<object>();
                 // The flag is put back right after the palette rows are built, before the rows are
                 // inspected.
-                CaptureModeView.TestShowDebugCapture = this.lwd.showDebug;
+                CaptureModeView.TestShowDebugCapture = this.context.showDebug;
                 // A row counts as the debug command if either its Id or its Title matches, read by
                 // reflection because the row type is not referenced here.
                 var present = items.Any((object r) => CaptureSupportEntry.CardGame(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.CardGame(r, "Title") == "Debug Capture");
@@ -515,36 +515,36 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 // is logged as INFO and the failure count is left untouched.
                 if (CaptureModeView.ShellGatesStopProbe)
                 {
-                    this.lwd.lvu("debug-capture-palette", items.Count > 0 && !present, evidence + " (Phase-4 shell: capture.debug-capture listed for the CEO only)");
+                    this.context.Check("debug-capture-palette", items.Count > 0 && !present, evidence + " (Phase-4 shell: capture.debug-capture listed for the CEO only)");
                 }
                 else
                 {
-                    this.lwd.log("INFO p4.debug-capture-palette: " + evidence + " — the Phase-3 shell lists every registered command; hiding it needs p4-shell's MainWindow palette filter (the action itself refuses: p4.debug-capture-refused)");
+                    this.context.log("INFO p4.debug-capture-palette: " + evidence + " — the Phase-3 shell lists every registered command; hiding it needs p4-shell's MainWindow palette filter (the action itself refuses: p4.debug-capture-refused)");
                 }
             }
         }
 
-        internal Task lwi()
+        internal Task HintHotkeysFollowRebindingAsync()
         {
-            CaptureSupportEntry.amw amw = this.lwd;
+            CaptureSupportEntry.ScreenCheckContext ScreenCheckContext = this.context;
             var body = this.view.HintBodyFor("WindowCapture");
-            var specificAction = this.lwd.lvw(MacHotkeyAction.SelectRegion);
+            var specificAction = this.context.HotkeyLabel(MacHotkeyAction.SelectRegion);
             // The default binding is checked first; the expected label comes from the same spec
             // list the hint uses, so it tracks the profile's own bindings.
             var ok = body.Contains(specificAction + " ลากกรอบแล้วแปล", StringComparison.Ordinal);
-            this.lwd.s.Hotkeys.SelectRegion = "Y";
-            this.lwd.s.Hotkeys.Stop = "K";
+            this.context.s.Hotkeys.SelectRegion = "Y";
+            this.context.s.Hotkeys.Stop = "K";
             // Only the last line of the hint is checked, which is where the hotkey row sits.
             var line = this.view.HintBodyFor("WindowCapture").Split('\n').Last<string>();
-            amw.lvu("hint-hotkeys-follow-rebinding", ok && line.Contains("Y ลากกรอบแล้วแปล", StringComparison.Ordinal) && line.Contains("K หยุด", StringComparison.Ordinal) && line.Contains(this.lwd.lvw(MacHotkeyAction.SelectRegion) + " ลากกรอบแล้วแปล", StringComparison.Ordinal), $"defaultLineOk={ok} rebound=\"{line}\"");
+            ScreenCheckContext.Check("hint-hotkeys-follow-rebinding", ok && line.Contains("Y ลากกรอบแล้วแปล", StringComparison.Ordinal) && line.Contains("K หยุด", StringComparison.Ordinal) && line.Contains(this.context.HotkeyLabel(MacHotkeyAction.SelectRegion) + " ลากกรอบแล้วแปล", StringComparison.Ordinal), $"defaultLineOk={ok} rebound=\"{line}\"");
             // The profile's saved SelectRegion and Stop bindings are written back so later probes
             // and the stored settings keep the user's keys.
-            this.lwd.s.Hotkeys.SelectRegion = this.lwd.saved.Item3;
-            this.lwd.s.Hotkeys.Stop = this.lwd.saved.Item4;
+            this.context.s.Hotkeys.SelectRegion = this.context.saved.Item3;
+            this.context.s.Hotkeys.Stop = this.context.saved.Item4;
             return Task.CompletedTask;
         }
 
-        internal Task lwj()
+        internal Task TextSourceDefaultsAsync()
         {
             // A prefs object built with no path and no logger gives the built-in defaults:
             // clipboard translation off, app text reading on.
@@ -556,7 +556,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The expected hint wording depends on whether this profile has clipboard translation
             // on, so the check holds for either setting.
             Boolean flag = (item ? body.Contains("(Clipboard) ถูกแปลแทน OCR รอบนั้น — ปิดได้ที่ ⌘K", StringComparison.Ordinal) : body.Contains("(Clipboard) แทน OCR — ปิดอยู่ (เหมือน Windows) เปิดได้ที่ ⌘K", StringComparison.Ordinal));
-            this.lwd.lvu("text-source-defaults", !macCapturePrefs.TranslateCopiedText && macCapturePrefs.ReadAppText && flag, $"fresh prefs: clipboard={macCapturePrefs.TranslateCopiedText} (opt-in, Windows skips it while a box is drawn) " + $"accessibility={macCapturePrefs.ReadAppText}; " + $"this profile clipboard={item} appText={value} hintMatches={flag}");
+            this.context.Check("text-source-defaults", !macCapturePrefs.TranslateCopiedText && macCapturePrefs.ReadAppText && flag, $"fresh prefs: clipboard={macCapturePrefs.TranslateCopiedText} (opt-in, Windows skips it while a box is drawn) " + $"accessibility={macCapturePrefs.ReadAppText}; " + $"this profile clipboard={item} appText={value} hintMatches={flag}");
             HotkeySettings settings = new HotkeySettings
             {
                 Stop = "K",
@@ -566,11 +566,11 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var text2 = MacCaptureHotkeyLabels.For(settings, MacHotkeyAction.ToggleOverlay);
             // Null settings must fall back to the default Stop key, giving ⌃⌥S.
             var text3 = MacCaptureHotkeyLabels.For(null!, MacHotkeyAction.Stop);
-            this.lwd.lvu("key-labels-follow-rebinding", text == "⌃⌥K" && text2 == "⌃⌥J" && text3 == "⌃⌥S", $"stop={text} toggleOverlay={text2} default stop={text3} " + "(overlay-hidden status, Hook Text footer / chip tooltip)");
+            this.context.Check("key-labels-follow-rebinding", text == "⌃⌥K" && text2 == "⌃⌥J" && text3 == "⌃⌥S", $"stop={text} toggleOverlay={text2} default stop={text3} " + "(overlay-hidden status, Hook Text footer / chip tooltip)");
             return Task.CompletedTask;
         }
 
-        internal async Task lwk()
+        internal async Task MascotBriefAsync()
         {
             var mascot = this.ctx.Mascot;
             // Counts are compared with the starting value, not zero, so another active mascot
@@ -588,7 +588,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var stillAt15 = mascot.ActiveCount;
             await Task.Delay(millisecondsDelay: 1300);
             var at30 = mascot.ActiveCount;
-            this.lwd.lvu("mascot-brief-start", startCount == before + 1 && startStatus == "กำลังเริ่ม OCR Region..." && stillAt15 == before + 1 && at30 == before, $"count before={before} atBegin={startCount} at1.5s={stillAt15} at2.8s={at30} status=\"{startStatus}\"");
+            this.context.Check("mascot-brief-start", startCount == before + 1 && startStatus == "กำลังเริ่ม OCR Region..." && stillAt15 == before + 1 && at30 == before, $"count before={before} atBegin={startCount} at1.5s={stillAt15} at2.8s={at30} status=\"{startStatus}\"");
             this.run.OnUxForTest(new MacRegionOcrUxEvent("success", "แปลสำเร็จ 2 ข้อความ", 0, 0, 0, 0, 0));
             await Task.Delay(millisecondsDelay: 300);
             // A second success inside the hold must replace the text without adding another
@@ -602,15 +602,15 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var at13 = mascot.ActiveCount;
             await Task.Delay(millisecondsDelay: 1200);
             var at25 = mascot.ActiveCount;
-            this.lwd.lvu("mascot-brief-success", twice == before + 1 && successStatus == "แปลสำเร็จ 3 ข้อความ" && at13 == before + 1 && at25 == before, $"count afterTwoSuccesses={twice} at1.3s={at13} at2.5s={at25} status=\"{successStatus}\" (1.8 s hold, Begin/End balanced)");
+            this.context.Check("mascot-brief-success", twice == before + 1 && successStatus == "แปลสำเร็จ 3 ข้อความ" && at13 == before + 1 && at25 == before, $"count afterTwoSuccesses={twice} at1.3s={at13} at2.5s={at25} status=\"{successStatus}\" (1.8 s hold, Begin/End balanced)");
             // After the run is stopped a late success event must not raise the count.
             this.run.SetRunningForTest(false);
             this.run.OnUxForTest(new MacRegionOcrUxEvent("success", "แปลสำเร็จ", 0, 0, 0, 0, 0));
             var idleCount = mascot.ActiveCount;
-            this.lwd.lvu("mascot-brief-not-when-idle", idleCount == before, $"count={idleCount} (a stray success after Stop never shows the mascot)");
+            this.context.Check("mascot-brief-not-when-idle", idleCount == before, $"count={idleCount} (a stray success after Stop never shows the mascot)");
         }
 
-        internal async Task lwl()
+        internal async Task TranslatorGateAsync()
         {
             var errorsBefore = this.shell.PanelEntries(ShellPanelTab.Error).Count;
             // With no run active, a rate-limit gate counts as a preview: it must only write a
@@ -618,61 +618,61 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             this.run.SetRunningForTest(false);
             // The marker makes the message unique, so the Log match cannot hit an entry from an
             // earlier round.
-            var previewMsg = "Rate limited (retry in 00:00:05) preview-" + this.lwd.marker;
+            var previewMsg = "Rate limited (retry in 00:00:05) preview-" + this.context.marker;
             this.view.TranslationForTest.RaiseGateForTest("RATE_LIMITED", previewMsg);
             await CaptureSupportEntry.FlushUiAsync();
             var errorsIdle = this.shell.PanelEntries(ShellPanelTab.Error).Count;
             var logIdle = this.shell.PanelEntries(ShellPanelTab.Log).Any((string e) => e.EndsWith(previewMsg, StringComparison.Ordinal));
             // During a run the same gate must add exactly one Error entry.
             this.run.SetRunningForTest(true);
-            var runMsg = "Rate limited (retry in 00:00:05) run-" + this.lwd.marker;
+            var runMsg = "Rate limited (retry in 00:00:05) run-" + this.context.marker;
             this.view.TranslationForTest.RaiseGateForTest("RATE_LIMITED", runMsg);
             await CaptureSupportEntry.FlushUiAsync();
             var errorsAfterRun = this.shell.PanelEntries(ShellPanelTab.Error).Count;
             this.run.SetRunningForTest(false);
-            this.lwd.lvu("translator-gate-preview-no-error-tab", errorsIdle == errorsBefore && logIdle && errorsAfterRun == errorsBefore + 1, $"errors before={errorsBefore} afterPreviewGate={errorsIdle} statusLogged={logIdle} afterRunGate={errorsAfterRun}");
+            this.context.Check("translator-gate-preview-no-error-tab", errorsIdle == errorsBefore && logIdle && errorsAfterRun == errorsBefore + 1, $"errors before={errorsBefore} afterPreviewGate={errorsIdle} statusLogged={logIdle} afterRunGate={errorsAfterRun}");
             // Only the licence-lapse codes refresh the licence; rate and fair-use limits must not.
-            this.lwd.lvu("translator-gate-license-codes", MacCaptureTranslation.IsLicenseLapseCode("FORBIDDEN") && MacCaptureTranslation.IsLicenseLapseCode("LICENSE_EXPIRED") && !MacCaptureTranslation.IsLicenseLapseCode("RATE_LIMITED") && !MacCaptureTranslation.IsLicenseLapseCode("FAIR_USE_LIMIT"), "FORBIDDEN / LICENSE_EXPIRED refresh the licence; RATE_LIMITED / FAIR_USE_LIMIT do not");
+            this.context.Check("translator-gate-license-codes", MacCaptureTranslation.IsLicenseLapseCode("FORBIDDEN") && MacCaptureTranslation.IsLicenseLapseCode("LICENSE_EXPIRED") && !MacCaptureTranslation.IsLicenseLapseCode("RATE_LIMITED") && !MacCaptureTranslation.IsLicenseLapseCode("FAIR_USE_LIMIT"), "FORBIDDEN / LICENSE_EXPIRED refresh the licence; RATE_LIMITED / FAIR_USE_LIMIT do not");
         }
 
-        internal async Task lwm()
+        internal async Task SlowRoundModalAsync()
         {
-            var hint = new CaptureSupportEntry.anl();
-            hint.lzx = this;
+            var hint = new CaptureSupportEntry.SlowRoundHintDriver();
+            hint.probes = this;
             // The hint closer is a private MainWindow method, found by reflection.
             hint.close = typeof(MainWindow).GetMethod("CloseHintModal", BindingFlags.Instance | BindingFlags.NonPublic);
             this.run.SetRunningForTest(true);
-            this.lwd.s.CloudVisionMode = CloudVisionMode.Off;
+            this.context.s.CloudVisionMode = CloudVisionMode.Off;
             // The dismissed flag is cleared so the first slow round is allowed to ask.
-            this.lwd.s.CloudVisionSlowHintDismissed = false;
-            var modalFound = await hint.lzy(true);
+            this.context.s.CloudVisionSlowHintDismissed = false;
+            var modalFound = await hint.RaiseAndAnswerAsync(true);
             var combo = this.view.FindControl<ComboBox>("CloudVisionModeCombo");
-            var body = this.lwd;
+            var body = this.context;
             string name = "slow-round-accept";
             // Accepting must move the mode to AutoOnLocalFail and the Advanced combo must show the
             // same value.
-            var flag = modalFound.Item1 && modalFound.Item2 == "รอบแปลช้า — แนะนำ Cloud Vision" && modalFound.Item3 == "เปิด Cloud Vision" && modalFound.Item4 == "ใช้แบบฟรีต่อไป" && this.lwd.s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail && combo?.SelectedItem as string == "AutoOnLocalFail";
-            body.lvu(name, flag, $"shown={modalFound.Item1} title=\"{modalFound.Item2}\" buttons=\"{modalFound.Item3}\"/\"{modalFound.Item4}\" mode={this.lwd.s.CloudVisionMode} advancedCombo={combo?.SelectedItem}");
+            var flag = modalFound.Item1 && modalFound.Item2 == "รอบแปลช้า — แนะนำ Cloud Vision" && modalFound.Item3 == "เปิด Cloud Vision" && modalFound.Item4 == "ใช้แบบฟรีต่อไป" && this.context.s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail && combo?.SelectedItem as string == "AutoOnLocalFail";
+            body.Check(name, flag, $"shown={modalFound.Item1} title=\"{modalFound.Item2}\" buttons=\"{modalFound.Item3}\"/\"{modalFound.Item4}\" mode={this.context.s.CloudVisionMode} advancedCombo={combo?.SelectedItem}");
             // Once the mode is already AutoOnLocalFail, another slow round must not ask again.
-            var modalFound2 = await hint.lzy(true);
-            body = this.lwd;
+            var modalFound2 = await hint.RaiseAndAnswerAsync(true);
+            body = this.context;
             name = "slow-round-already-auto";
             Boolean flag2 = !modalFound2.Item1;
-            body.lvu(name, flag2, $"shown={modalFound2.Item1} (Cloud Vision already AutoOnLocalFail)");
+            body.Check(name, flag2, $"shown={modalFound2.Item1} (Cloud Vision already AutoOnLocalFail)");
             // The mode is set back to Off so the decline path can ask once more.
-            this.lwd.s.CloudVisionMode = CloudVisionMode.Off;
-            var decline = await hint.lzy(false);
+            this.context.s.CloudVisionMode = CloudVisionMode.Off;
+            var decline = await hint.RaiseAndAnswerAsync(false);
             // After a decline the dismissal is stored, so even with the mode still Off
             // the next slow round must not ask.
-            var modalFound3 = await hint.lzy(true);
-            body = this.lwd;
+            var modalFound3 = await hint.RaiseAndAnswerAsync(true);
+            body = this.context;
             name = "slow-round-decline-never-again";
-            Boolean boolean = decline.Item1 && this.lwd.s.CloudVisionSlowHintDismissed && this.lwd.s.CloudVisionMode == CloudVisionMode.Off && !modalFound3.Item1;
-            body.lvu(name, boolean, $"shown={decline.Item1} dismissedPersisted={this.lwd.s.CloudVisionSlowHintDismissed} mode={this.lwd.s.CloudVisionMode} askedAgain={modalFound3.Item1}");
+            Boolean boolean = decline.Item1 && this.context.s.CloudVisionSlowHintDismissed && this.context.s.CloudVisionMode == CloudVisionMode.Off && !modalFound3.Item1;
+            body.Check(name, boolean, $"shown={decline.Item1} dismissedPersisted={this.context.s.CloudVisionSlowHintDismissed} mode={this.context.s.CloudVisionMode} askedAgain={modalFound3.Item1}");
             this.run.SetRunningForTest(false);
         }
 
-        internal async Task lwn()
+        internal async Task DomStopAsync()
         {
             this.shell.SelectMode("WindowCapture");
             var fakeBridge = new CaptureSupportEntry.FakeBridge();
@@ -702,7 +702,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await CaptureSupportEntry.FlushUiAsync();
             // Hotkey, StopAllAsync and the capture.stop command must each send one stop, and all
             // three must carry the reason user_stop_desktop.
-            this.lwd.lvu("dom-stop", (!idleEnabled & activeEnabled & handled && tuple.Item1.Length == 1 && tuple.Item1[0] == "user_stop_desktop" && !tuple.Item2) & viaCommand && fakeBridge.Stops.Count == 3 && fakeBridge.Stops.All((string r) => r == "user_stop_desktop"), $"stopEnabled idle={idleEnabled} whilePageTranslates={activeEnabled} afterStop={tuple.Item2} " + $"hotkeyHandled={handled} capture.stop={viaCommand} stops=[{string.Join(",", fakeBridge.Stops)}] (⌃⌥S, " + "หยุด, capture.stop)");
+            this.context.Check("dom-stop", (!idleEnabled & activeEnabled & handled && tuple.Item1.Length == 1 && tuple.Item1[0] == "user_stop_desktop" && !tuple.Item2) & viaCommand && fakeBridge.Stops.Count == 3 && fakeBridge.Stops.All((string r) => r == "user_stop_desktop"), $"stopEnabled idle={idleEnabled} whilePageTranslates={activeEnabled} afterStop={tuple.Item2} " + $"hotkeyHandled={handled} capture.stop={viaCommand} stops=[{string.Join(",", fakeBridge.Stops)}] (⌃⌥S, " + "หยุด, capture.stop)");
         }
     }
 }

@@ -44,13 +44,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         // The slice keeps the prefix plus the first 15 hex digits of the GUID: "tgt-p5cap-" is 10
         // characters and the "N" format adds 32, so [..24] trims 42 down to 24.
         var tempRoot = Path.Combine(Path.GetTempPath(), $"tgt-p5cap-{Guid.NewGuid():N}"[..24]);
-        var scope = new anq { log = log, host = host, s = s, tempRoot = tempRoot };
-        var cycle = new anx { scope = scope };
-        Task Step(string name, Func<Task> body) => scope.mal(name, body);
+        var scope = new WorkflowCheckContext { log = log, host = host, s = s, tempRoot = tempRoot };
+        var cycle = new LoopHintChecks { scope = scope };
+        Task Step(string name, Func<Task> body) => scope.RunStepAsync(name, body);
         try
         {
-            await Step("cv-hint-eval", scope.mam);
-            await Step("slow-round-rule", scope.man);
+            await Step("cv-hint-eval", scope.CloudVisionHintEvalAsync);
+            await Step("slow-round-rule", scope.SlowRoundRuleAsync);
             // Read after the non-window steps, so later steps can branch on whether a session was
             // already signed in.
             var signedIn = host.Session.IsAuthenticated;
@@ -90,7 +90,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 var args = (Application.Current?.ApplicationLifetime
                     as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Args ?? [];
                 var support = CaptureModeView.IsSupportEntryProcess(args);
-                scope.mak("dock-reopen-headless", support && !view.DockReopenHooked,
+                scope.Check("dock-reopen-headless", support && !view.DockReopenHooked,
                     $"supportProcess={support} hooked={view.DockReopenHooked}");
                 return Task.CompletedTask;
             }
@@ -101,7 +101,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 var modes = view.ModeOptionIds.Select(TranslationModeMap.FromId)
                     .Where(m => m is not (TranslationMode.HookText or TranslationMode.GameFilePatch)).ToList();
                 var missing = modes.Where(m => view.ModeTooltipForTest(m) != TranslationModeMap.For(m).HintTextThai).ToList();
-                scope.mak("mode-tooltip", modes.Count > 0 && missing.Count == 0,
+                scope.Check("mode-tooltip", modes.Count > 0 && missing.Count == 0,
                     $"modes=[{string.Join(",", view.ModeOptionIds)}] without their hint=[{string.Join(",", missing)}]");
                 return Task.CompletedTask;
             }
@@ -123,7 +123,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     s.CloudVisionSlowHintDismissed = false;
                     s.CloudVisionMode = CloudVisionMode.AutoOnLocalFail;
                     var auto = await Suppressed();
-                    scope.mak("cv-hint-gate", declined && auto && s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail,
+                    scope.Check("cv-hint-gate", declined && auto && s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail,
                         $"declined-before suppressed={declined} cloud-vision-auto suppressed={auto}");
                 }
                 finally { run.SetRunningForTest(false); }
@@ -142,7 +142,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 s.Debug.ShowAdvancedOcrSettings = false;
                 Environment.SetEnvironmentVariable("TGT_DEBUG_UI", "1");
                 var byEnv = CaptureModeView.AdvancedUiVisible(s);
-                scope.mak("chip-advanced-gate", built && !off && bySetting && byEnv,
+                scope.Check("chip-advanced-gate", built && !off && bySetting && byEnv,
                     $"built={view.AdvancedOcrSection.IsVisible} off={off} setting={bySetting} TGT_DEBUG_UI={byEnv}");
                 return Task.CompletedTask;
             }
@@ -168,7 +168,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         await Task.Delay(50);
                         await FlushUiAsync();
                     }
-                    scope.mak("manga-inject-complete",
+                    scope.Check("manga-inject-complete",
                         bridge.Calls == 1 && run.MangaInjectedForTest && bridge.LastRows?.Count == 2
                         && bridge.LastBox == geometry.SourceGlobal,
                         $"calls={bridge.Calls} rows={bridge.LastRows?.Count} group={bridge.LastGroup} box={bridge.LastBox} injected={run.MangaInjectedForTest}");

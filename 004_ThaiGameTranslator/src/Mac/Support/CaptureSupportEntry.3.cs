@@ -19,13 +19,13 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
-    private sealed partial class amy
+    private sealed partial class ScreenProbes
     {
         /// <summary>The ⌃⇧T toggle and the ⌃⌥S stop must never end a page translation that
         /// is running behind the document or voice screen; only the capture screen stops it.</summary>
-        internal async Task lwo()
+        internal async Task ToggleBehindDomAsync()
         {
-            SetIfPresent(lwd.window, "SuppressNoticeWindows", true);
+            SetIfPresent(context.window, "SuppressNoticeWindows", true);
             var bridge = new FakeBridge();
             ctx.Register<IBrowserBridge>(bridge);
             var starts = new List<string>();
@@ -42,7 +42,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             shell.SelectMode("DocumentTranslate");
             await FlushUiAsync();
             var runActive = view.CaptureRunActive;
-            var docRoute = await ToggleViaShellAsync(lwd.window, "selftest ⌃⇧T");
+            var docRoute = await ToggleViaShellAsync(context.window, "selftest ⌃⇧T");
             // The toggle may schedule work that has not run yet; the delay and the following flush
             // let any stop or start land before counts are read.
             await Task.Delay(100);
@@ -73,14 +73,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 // With the lane-aware shell, ⌃⇧T on the document screen must start a command with
                 // the "document." prefix rather than nothing or a voice command.
                 ok &= afterDoc.ran.Length > 0 && afterDoc.ran.StartsWith("document.", StringComparison.Ordinal);
-                var laneRunning = InvokeIfPresent(lwd.window, "LaneRunning", new object[] { "capture" });
+                var laneRunning = InvokeIfPresent(context.window, "LaneRunning", new object[] { "capture" });
 
                 shell.SelectMode("Audio");
                 await FlushUiAsync();
                 // Cleared so the voice check sees only what this toggle started, not the earlier
                 // document start.
                 starts.Clear();
-                var voiceRoute = await ToggleViaShellAsync(lwd.window, "selftest ⌃⇧T");
+                var voiceRoute = await ToggleViaShellAsync(context.window, "selftest ⌃⇧T");
                 await Task.Delay(100);
                 await FlushUiAsync();
                 var afterVoice = (stops: bridge.Stops.Count, stillTranslating: bridge.HasActivePageTranslation, ran: string.Join("+", starts));
@@ -140,14 +140,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             bridge.SetActive(false);
             shell.SelectMode("WindowCapture");
             await FlushUiAsync();
-            lwd.lvu("toggle-behind-dom", ok, evidence);
+            context.Check("toggle-behind-dom", ok, evidence);
         }
 
         /// <summary>A window whose app bundle holds a Ren'Py game offers the game modes; picking
         /// a non-game app afterwards forgets the remembered game.</summary>
-        internal async Task lwp()
+        internal async Task WindowGameModesAsync()
         {
-            var app = Path.Combine(lwd.tempRoot, "Harbor Tales.app");
+            var app = Path.Combine(context.tempRoot, "Harbor Tales.app");
             Directory.CreateDirectory(Path.Combine(app, "Contents", "MacOS"));
             Directory.CreateDirectory(Path.Combine(app, "Contents", "Resources", "autorun", "game"));
             Directory.CreateDirectory(Path.Combine(app, "Contents", "Resources", "autorun", "renpy"));
@@ -158,7 +158,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             File.WriteAllText(Path.Combine(app, "Contents", "Resources", "autorun", "game", "script.rpyc"), "x");
             File.WriteAllText(Path.Combine(app, "Contents", "Resources", "autorun", "renpy", "__init__.py"), "x");
 
-            ctx.Register<IGameTargetInspector>(new MacGameInspector(lwd.host.Logger.Info));
+            ctx.Register<IGameTargetInspector>(new MacGameInspector(context.host.Logger.Info));
             var target = new CaptureTarget { Kind = CaptureTargetKind.Window, DisplayName = "Harbor Tales", Category = WindowCategory.Game };
             ((ObservableCollection<CaptureTarget>)view.TargetsForTest).Add(target);
             view.SelectTargetForTest(target);
@@ -173,10 +173,10 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 && options.StartsWith("hook_text", StringComparison.Ordinal)
                 && target.GameModes is { HookText: true }
                 && view.SelectedGameMode == TranslationMode.HookText;
-            lwd.lvu("window-game-modes", gameModesOk,
+            context.Check("window-game-modes", gameModesOk,
                 $"label=\"{view.ModeLabelText}\" options={options} engine={target.GameModes?.Engine} selected={view.SelectedGameMode?.ToString() ?? "(ocr)"}");
 
-            lwd.lvu("hook-kept-for-own-window",
+            context.Check("hook-kept-for-own-window",
                 CaptureModeView.BelongsToGame("/Games/Harbor Tales.app/Contents/MacOS/Harbor Tales", "/Games/Harbor Tales.app", "/Games/Harbor Tales.app")
                 && CaptureModeView.BelongsToGame("/Games/Harbor Tales.app/Contents/Resources/lib/python", null, "/Games/Harbor Tales.app/")
                 && !CaptureModeView.BelongsToGame("/Applications/Safari.app/Contents/MacOS/Safari", "/Applications/Safari.app", "/Games/Harbor Tales.app")
@@ -185,7 +185,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 "the hooked game's own window keeps the session; another app / a look-alike path / no hook ends it");
 
             var inspector = (MacGameInspector)ctx.Get<IGameTargetInspector>();
-            var chat = Path.Combine(lwd.tempRoot, "Chatter.app");
+            var chat = Path.Combine(context.tempRoot, "Chatter.app");
             Directory.CreateDirectory(Path.Combine(chat, "Contents", "MacOS"));
             Directory.CreateDirectory(Path.Combine(chat, "Contents", "Resources"));
             File.WriteAllText(Path.Combine(chat, "Contents", "MacOS", "Chatter"), "#!");
@@ -208,17 +208,17 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await FlushUiAsync();
 
             var forgotten = gameBefore == "Ren'Py" && inspector.Last is null && view.ModeLabelText != "โหมดแปลเกม";
-            lwd.lvu("window-non-game-forgotten", forgotten,
+            context.Check("window-non-game-forgotten", forgotten,
                 $"remembered before=\"{gameBefore}\" after picking an Electron app engine={chatTarget.GameModes?.Engine ?? "(none)"} " +
                 $"→ remembered={inspector.Last?.Engine ?? "(none)"} label=\"{view.ModeLabelText}\"");
         }
 
         /// <summary>The advanced rows write their settings and leave Cloud Vision alone.</summary>
-        internal async Task lwq()
+        internal async Task AdvancedRowsAsync()
         {
             // Read before the rows change, so the check can show that none of them wrote Cloud
             // Vision.
-            var cloudVision = lwd.s.CloudVisionMode;
+            var cloudVision = context.s.CloudVisionMode;
             view.SetAdvancedFieldForTest("quality", "AiPolished");
             view.SetAdvancedFieldForTest("polish", "Off");
             // The "3x" text is expected to be stored as the integer 3 in Debug.OcrScale.
@@ -229,41 +229,41 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var qualityCombo = view.FindControl<ComboBox>("TranslationQualityCombo");
             var polishCombo = view.FindControl<ComboBox>("PostProcessModeCombo");
             // Each combo is expected to offer exactly three items.
-            var ok = lwd.s.TranslationQuality == TranslationQuality.AiPolished
-                && lwd.s.PostProcessMode == PostProcessMode.Off
-                && lwd.s.Debug.OcrScale == 3
-                && !lwd.s.Debug.IgnoreBrowserToolbar
-                && lwd.s.CloudVisionMode == cloudVision
+            var ok = context.s.TranslationQuality == TranslationQuality.AiPolished
+                && context.s.PostProcessMode == PostProcessMode.Off
+                && context.s.Debug.OcrScale == 3
+                && !context.s.Debug.IgnoreBrowserToolbar
+                && context.s.CloudVisionMode == cloudVision
                 && qualityCombo?.ItemCount == 3
                 && polishCombo?.ItemCount == 3;
-            lwd.lvu("advanced-rows", ok,
-                $"quality={lwd.s.TranslationQuality} polish={lwd.s.PostProcessMode} ocrScale={lwd.s.Debug.OcrScale} ignoreToolbar={lwd.s.Debug.IgnoreBrowserToolbar} " +
-                $"cloudVisionUntouched={lwd.s.CloudVisionMode == cloudVision} items={qualityCombo?.ItemCount}/{polishCombo?.ItemCount}");
+            context.Check("advanced-rows", ok,
+                $"quality={context.s.TranslationQuality} polish={context.s.PostProcessMode} ocrScale={context.s.Debug.OcrScale} ignoreToolbar={context.s.Debug.IgnoreBrowserToolbar} " +
+                $"cloudVisionUntouched={context.s.CloudVisionMode == cloudVision} items={qualityCombo?.ItemCount}/{polishCombo?.ItemCount}");
         }
 
-        internal Task lwr()
+        internal Task ChipNotClippedAsync()
         {
-            RenderCard(lwd.window, view, lwd.renderDir, lwd.lvu, lwd.log);
+            RenderCard(context.window, view, context.renderDir, context.Check, context.log);
             return Task.CompletedTask;
         }
     }
 
-    private sealed class anl
+    private sealed class SlowRoundHintDriver
     {
         public MethodInfo close = null!;
-        public amy lzx = null!;
+        public ScreenProbes probes = null!;
 
         /// <summary>Raise the slow-round hint the way a real round would, read the modal's
         /// open state and texts, answer it, then wait for the hint to finish.</summary>
-        internal async Task<(bool wasOpen, string title, string confirm, string cancel)> lzy(bool answer)
+        internal async Task<(bool wasOpen, string title, string confirm, string cancel)> RaiseAndAnswerAsync(bool answer)
         {
             // Not awaited here: the hint waits for the modal, so the modal is read while the task
             // is still pending and answered before waiting on it.
-            var hint = lzx.run.SimulateSlowRoundHintForTestAsync("รอบนี้ใช้เวลานานเกิน 20 วินาที");
+            var hint = probes.run.SimulateSlowRoundHintForTestAsync("รอบนี้ใช้เวลานานเกิน 20 วินาที");
             // 250 ms gives the modal time to show; if it has not opened, wasOpen is false and
             // close is not invoked.
             await Task.Delay(250);
-            var window = lzx.lwd.window;
+            var window = probes.context.window;
             var wasOpen = window.HintModalHost.IsVisible;
             var title = window.HintModalTitle.Text ?? string.Empty;
             var confirm = window.HintModalConfirmButton.Content as string ?? string.Empty;
@@ -277,7 +277,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         }
     }
 
-    private sealed partial class anq
+    private sealed partial class WorkflowCheckContext
     {
         public int failures;
         public Action<string> log = null!;
@@ -286,7 +286,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         public string tempRoot = null!;
         public MainWindow window = null!;
 
-        internal void mak(string name, bool ok, string evidence)
+        internal void Check(string name, bool ok, string evidence)
         {
             // Every failed check adds one to the failure count, and each result is logged with the
             // "p5." prefix.
@@ -294,15 +294,15 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             log($"{(ok ? "PASS" : "FAIL")} p5.{name}: {evidence}");
         }
 
-        internal async Task mal(string name, Func<Task> body)
+        internal async Task RunStepAsync(string name, Func<Task> body)
         {
             try { await body(); }
-            catch (Exception ex) { mak(name, false, "threw " + ex.GetType().Name + ": " + ex.Message); }
+            catch (Exception ex) { Check(name, false, "threw " + ex.GetType().Name + ": " + ex.Message); }
         }
 
         /// <summary>The region OCR Cloud Vision hint: a garbled or gibberish read warns, a clean
         /// read, a calibrated medium Vision read and a Thai read do not.</summary>
-        internal Task mam()
+        internal Task CloudVisionHintEvalAsync()
         {
             // Confidences 0.68/0.80 should warn with reason low_avg_conf; clean English at 0.95
             // must not warn.
@@ -317,7 +317,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 [Line("Welcome back home", MacCaptureLoop.CalibrateVisionConfidence(0.50), MacCaptureLoop.CalibrateVisionConfidence(0.50))]);
             // Thai text at high confidence must never suggest Cloud Vision.
             var (thaiWarn, _, _, _, _) = MacCaptureLoop.EvaluateRegionOcrCloudVisionHint([Line("ยินดีต้อนรับ", 0.95, 0.95)]);
-            mak("cv-hint-eval",
+            Check("cv-hint-eval",
                 garbledWarn && garbledReason.Contains("low_avg_conf") && !cleanWarn && gibberishWarn && gibberishReason.Contains("high_gibberish") && !visionMediumWarn && !thaiWarn,
                 $"garbled(0.68/0.80)={garbledWarn}:{garbledReason} clean(0.95)={cleanWarn}:{cleanReason} " +
                 $"gibberish={gibberishWarn}:{gibberishReason}({gibberishScore:F2}) visionMedium(0.80)={visionMediumWarn} thai={thaiWarn}");
@@ -325,14 +325,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         }
 
         /// <summary>The slow-round hint fires from a 20,000 ms round on the game path only.</summary>
-        internal Task man()
+        internal Task SlowRoundRuleAsync()
         {
             // Selected-region path: Game and Other both map to game_selected_ocr; only Browser
             // gets its own path.
             var game = MacCaptureLoop.SelectedRegionPathMode(true, WindowCategory.Game, false);
             var other = MacCaptureLoop.SelectedRegionPathMode(true, WindowCategory.Other, false);
             var browser = MacCaptureLoop.SelectedRegionPathMode(true, WindowCategory.Browser, false);
-            mak("slow-round-rule",
+            Check("slow-round-rule",
                 game == "game_selected_ocr" && other == "game_selected_ocr" && browser == "browser_selected_ocr"
                 && MacCaptureLoop.ShouldRecommendCloudVisionForSlowRound(20_000, game)
                 && !MacCaptureLoop.ShouldRecommendCloudVisionForSlowRound(19_999, game)

@@ -16,7 +16,7 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
-    private sealed partial class anq
+    private sealed partial class WorkflowCheckContext
     {
         /// <summary>One capture round of the real cycle code; returns every forwarded OCR UX event.</summary>
         internal async Task<List<MacRegionOcrUxEvent>> Round(string text, double conf, WindowCategory category, int delayMs)
@@ -103,7 +103,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         && observed[1].Code == "LICENSE_EXPIRED" && observed[1].Message == "⚠ License: LICENSE_EXPIRED — refreshing..."
                         && MacCaptureTranslation.IsLicenseLapseCode(observed[1].Code)
                         && observed[2].Code == "FAIR_USE_LIMIT" && observed[2].Message.StartsWith("⚠ Cloud quota: FAIR_USE_LIMIT", StringComparison.Ordinal);
-            mak("other-target-gates", pass,
+            Check("other-target-gates", pass,
                 $"tags=[{rate[0].Provider},{lic[0].Provider},{quota[0].Provider},{afterQuota[0].Provider}] requests={calls} (none after the quota halt) " +
                 $"gates=[{string.Join(" | ", observed.Select(x => x.Code + ":" + x.Message))}]");
         }
@@ -127,7 +127,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             bool hookBillsCard = lastBefore == windowGame && resolved?.Path == cardGame
                                  && inspector.Last?.Path == cardGame
                                  && CaptureModeView.CardGamePath(card) == cardGame;
-            mak(hookName, hookBillsCard,
+            Check(hookName, hookBillsCard,
                 $"inspectorLastBefore={Path.GetFileName(lastBefore)} cardStartGame={Path.GetFileName(resolved?.Path)} " +
                 $"inspectorLastAfter={Path.GetFileName(inspector.Last?.Path)} (Hook Text installs/bills on the card's target)");
         }
@@ -135,27 +135,27 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         // Browser text source: the extension's DOM blocks replace a browser_selected_ocr cycle.
         internal async Task RunBrowserPreRouteAsync()
         {
-            var source = new aoh();
+            var source = new RegionTextStub();
             var loop = new MacCaptureLoop(host, new MacCaptureTranslation(host, () => TranslationMode.CloudFast, host.Logger.Info), new TranslationLruCache(), host.Logger.Info);
             var geometry = new CaptureCycleGeometry(new Rect(200, 300, 400, 100), 2, 800, 200);
             source.asked = 0;
             source.answer = new BrowserRegionTextResult(true, null,
                 [new BrowserRegionTextBlock("Chapter 12: The storm arrives at night.", new Rect(210, 310, 300, 30), 1)],
                 "https://novel.example/12", false);
-            var dom = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Auto), geometry);
+            var dom = await loop.BrowserPreRouteForTestAsync(source.InputsFor(BrowserTextMode.Auto), geometry);
             int askedAuto = source.asked;
             // OcrOnly must not even query the extension, so the asked counter has to stay
             // unchanged.
-            var ocrOnly = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.OcrOnly), geometry);
+            var ocrOnly = await loop.BrowserPreRouteForTestAsync(source.InputsFor(BrowserTextMode.OcrOnly), geometry);
             int askedOcrOnly = source.asked - askedAuto;
             // A null answer stands for no extension connected, and pre-routing must then fall back
             // to OCR (null result).
             source.answer = null;
-            var disconnected = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Auto), geometry);
+            var disconnected = await loop.BrowserPreRouteForTestAsync(source.InputsFor(BrowserTextMode.Auto), geometry);
             // A connected extension with zero blocks also falls back to OCR instead of yielding an
             // empty DOM result.
             source.answer = new BrowserRegionTextResult(true, null, Array.Empty<BrowserRegionTextBlock>(), null, false); // connected but no blocks
-            var none = await loop.BrowserPreRouteForTestAsync(source.mfj(BrowserTextMode.Auto), geometry);
+            var none = await loop.BrowserPreRouteForTestAsync(source.InputsFor(BrowserTextMode.Auto), geometry);
 
             var row = dom?.FirstOrDefault();
             // Block (210,310) lies 10,10 inside capture box (200,300). At backing scale 2 that is
@@ -163,7 +163,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             bool pass = dom is { Count: 1 } && row!.Text == "Chapter 12: The storm arrives at night."
                         && row.X == 20 && row.Y == 20 && row.Width == 600 && row.Height == 60 && row.Confidence == 1
                         && ocrOnly is null && askedOcrOnly == 0 && disconnected is null && none is null;
-            mak("browser-preroute", pass,
+            Check("browser-preroute", pass,
                 $"auto → {dom?.Count} row \"{row?.Text}\" px=({row?.X},{row?.Y} {row?.Width}x{row?.Height}) conf={row?.Confidence} | " +
                 $"OcrOnly → {(ocrOnly is null ? "OCR" : "DOM")} (asked={askedOcrOnly}) | no extension → {(disconnected is null ? "OCR" : "DOM")} | " +
                 $"no blocks → {(none is null ? "OCR" : "DOM")}");
@@ -185,7 +185,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         && supplied[0].Text == "First line of the note" && supplied[1].Text == "Second line of the note"
                         && supplied[0].X == 20 && supplied[0].Y == 40 && supplied[0].Width == 400
                         && supplied[0].Confidence >= 0.95;
-            mak("ax-supply-empty", pass,
+            Check("ax-supply-empty", pass,
                 "rows=[" + string.Join(" | ", supplied.Select(r => $"{r.Text}@({r.X},{r.Y} {r.Width}x{r.Height})")) + "] (only elements fully inside the box supply an empty OCR cycle, reading order kept)");
             return Task.CompletedTask;
         }
@@ -231,20 +231,20 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
             bool pass = firstCard && modeDuringCard == MacMascotMode.Onboarding && compactAfter && countAfterCard == 0
                         && second && reset && hidden;
-            mak("hook-mascot", pass,
+            Check("hook-mascot", pass,
                 $"firstSuccessCard={firstCard} (mode={modeDuringCard}) → after hold compact={compactAfter} count={countAfterCard} | " +
                 $"2nd line status=\"{mascot.Status}\" noNewCard={second} | Stop → reset={reset} | GameplayMascotMode=Hidden → nothing={hidden}");
         }
     }
 
-    private sealed partial class anx
+    private sealed partial class LoopHintChecks
     {
         public bool signedIn;
         public CaptureModeView view;
         public CaptureRunController run;
         public IShell shell;
         public ShellContext ctx;
-        public anq scope;
+        public WorkflowCheckContext scope;
 
         internal async Task RunLoopSlowZeroTranslatedAsync()
         {
@@ -262,7 +262,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             bool pass = hint is not null && !events.Any(e => e.Code == "success") && hint.TranslatedCount == 0
                 && hint.Message.StartsWith("รอบแปลใช้เวลานาน (", StringComparison.Ordinal)
                 && hint.Message.EndsWith("— ลองเปลี่ยนไปใช้ Cloud Vision เพื่อความเร็วที่ดีขึ้น", StringComparison.Ordinal);
-            scope.mak("loop-slow-zero-translated", pass,
+            scope.Check("loop-slow-zero-translated", pass,
                 $"events=[{string.Join(",", events.Select(e => e.Code))}] slowTranslated={hint?.TranslatedCount} message=\"{hint?.Message}\" " +
                 "(a slow round that translated nothing still recommends Cloud Vision, like Windows)");
         }
@@ -277,7 +277,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // Same slow timing, but the WebsiteUi category must never produce the slow Cloud
             // Vision hint.
             var events = await scope.Round("The quick brown fox jumps over the lazy dog", 0.95, WindowCategory.Browser, delayMs: 900);
-            scope.mak("loop-slow-browser-none",
+            scope.Check("loop-slow-browser-none",
                 events.Count > 0 && events.All(e => e.Code != "recommend_cloud_vision_slow"),
                 $"events=[{string.Join(",", events.Select(e => e.Code))}] (browser_selected_ocr never gets the slow hint)");
         }
@@ -297,7 +297,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             bool pass = success >= 0 && hint > success
                 && events[hint].Message == "OCR อาจอ่านไม่แม่น — ลองใช้ Cloud Vision เพื่อความแม่นยำที่สูงขึ้น"
                 && events[hint].TranslatedCount >= 1;
-            scope.mak("loop-quality-hint", pass,
+            scope.Check("loop-quality-hint", pass,
                 $"events=[{string.Join(",", codes)}] hintAfterSuccess={hint > success} message=\"{(hint >= 0 ? events[hint].Message : "-")}\" " +
                 "(conf 0.70 read translated by the built-in dictionary — free, no request)");
         }
@@ -305,12 +305,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
     /// <summary>The extension's region-text answer for the browser pre-route check; counts how often
     /// the loop asked for it.</summary>
-    private sealed class aoh
+    private sealed class RegionTextStub
     {
         public int asked;
         public BrowserRegionTextResult? answer;
 
-        internal MacCaptureLoopInputs mfj(BrowserTextMode mode) => new()
+        internal MacCaptureLoopInputs InputsFor(BrowserTextMode mode) => new()
         {
             RequestProvider = () => new NativeCaptureRequest(),
             StyleProvider = () => null!,

@@ -24,7 +24,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         bool showDebug = CaptureModeView.TestShowDebugCapture;
         string root = Path.Combine(Path.GetTempPath(), $"tgt-p4cap-{marker}");
         MainWindow? window = null;
-        var w = new amw { log = log, host = host, s = s, saved = saved, showDebug = showDebug, marker = marker, tempRoot = root, renderDir = renderDir! };
+        var w = new ScreenCheckContext { log = log, host = host, s = s, saved = saved, showDebug = showDebug, marker = marker, tempRoot = root, renderDir = renderDir! };
         try
         {
             window = new MainWindow(host) { Mascot = { SuppressWindows = true } };
@@ -33,32 +33,32 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             CaptureModeView view = window.Views.OfType<CaptureModeView>().Single();
             CaptureRunController run = view.RunForTest;
             w.window = window;
-            var c = new amy { lwd = w, shell = shell, view = view, ctx = ctx, run = run };
+            var c = new ScreenProbes { context = w, shell = shell, view = view, ctx = ctx, run = run };
             await FlushUiAsync();
-            await TestStep("commands", c.lwe);
-            await TestStep("debug-capture-refused", c.lwf);
-            await TestStep("debug-capture-gated", c.lwg);
-            await TestStep("debug-capture-palette", c.lwh);
-            await TestStep("hint-hotkeys-follow-rebinding", c.lwi);
-            await TestStep("text-source-defaults", c.lwj);
-            await TestStep("mascot-brief", c.lwk);
-            await TestStep("translator-gate", c.lwl);
-            await TestStep("slow-round-modal", c.lwm);
-            await TestStep("cloudfast-card-mode", w.lvx);
+            await TestStep("commands", c.CommandsAsync);
+            await TestStep("debug-capture-refused", c.DebugCaptureRefusedAsync);
+            await TestStep("debug-capture-gated", c.DebugCaptureGatedAsync);
+            await TestStep("debug-capture-palette", c.DebugCapturePaletteAsync);
+            await TestStep("hint-hotkeys-follow-rebinding", c.HintHotkeysFollowRebindingAsync);
+            await TestStep("text-source-defaults", c.TextSourceDefaultsAsync);
+            await TestStep("mascot-brief", c.MascotBriefAsync);
+            await TestStep("translator-gate", c.TranslatorGateAsync);
+            await TestStep("slow-round-modal", c.SlowRoundModalAsync);
+            await TestStep("cloudfast-card-mode", w.CloudFastCardModeAsync);
             // Fake hook and voice sessions are registered only after the capture steps, so those
             // earlier steps run against the real registrations.
             FakeHookSession hook = new();
             ctx.Register<IHookTextSession>(hook);
             ctx.Register<IVoiceSessionState>(new FakeVoiceState());
-            await TestStep("dom-stop", c.lwn);
-            await TestStep("toggle-behind-dom", c.lwo);
-            await TestStep("prefs-legacy-clipboard-ignored", w.lvy);
-            await TestStep("window-game-modes", c.lwp);
-            await TestStep("advanced-rows", c.lwq);
+            await TestStep("dom-stop", c.DomStopAsync);
+            await TestStep("toggle-behind-dom", c.ToggleBehindDomAsync);
+            await TestStep("prefs-legacy-clipboard-ignored", w.PrefsLegacyClipboardIgnoredAsync);
+            await TestStep("window-game-modes", c.WindowGameModesAsync);
+            await TestStep("advanced-rows", c.AdvancedRowsAsync);
             // The render check runs only when an output directory is given.
             if (!string.IsNullOrWhiteSpace(renderDir))
             {
-                await TestStep("chip-not-clipped", c.lwr);
+                await TestStep("chip-not-clipped", c.ChipNotClippedAsync);
             }
         }
         finally

@@ -117,7 +117,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var screen = MacScreens.ScreenFor(region) ?? MacScreens.Primary();
             if (screen is not null)
             {
-                var items = translated.Select(new amu { geometry = geometry, screen = screen }.lvs).ToList();
+                var items = translated.Select(new OverlayItemMapper { geometry = geometry, screen = screen }.ToOverlayItem).ToList();
                 translationWindow.Font = new OverlayFontSettings("Thonburi", 24d);
                 translationWindow.SetItems(items);
                 translationWindow.ShowOver(screen.Frame);
