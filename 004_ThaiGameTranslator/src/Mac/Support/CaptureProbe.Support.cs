@@ -472,9 +472,9 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var role = this.context.host.Session.CurrentUser?.Role;
             var isCeo = string.Equals(role, "ceo", StringComparison.OrdinalIgnoreCase);
             CaptureModeView.TestShowDebugCapture = false;
-            // Despite its name this is true when the row is present while the test flag is off, so
-            // for a non-CEO it must come out false.
-            var hiddenForNonCeo = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
+            // True when the row is present while the test flag is off, so for a non-CEO it must come
+            // out false.
+            var rowListedWithFlagOff = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
             CaptureModeView.TestShowDebugCapture = true;
             var visibleForCeo = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
             CaptureModeView.TestShowDebugCapture = this.context.showDebug;
@@ -483,8 +483,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The check passes only when the palette row presence with the flag off matches
             // whether the session role is CEO, and the row is listed with the flag on; a non-CEO
             // expects no row, a CEO expects one.
-            var flag = hiddenForNonCeo == isCeo & visibleForCeo;
-            w.Check(name, flag, $"role={role ?? "(none)"} paletteRowWithoutCeo={hiddenForNonCeo} paletteRowWhenAllowed={visibleForCeo}");
+            var flag = rowListedWithFlagOff == isCeo & visibleForCeo;
+            w.Check(name, flag, $"role={role ?? "(none)"} paletteRowWithoutCeo={rowListedWithFlagOff} paletteRowWhenAllowed={visibleForCeo}");
             return Task.CompletedTask;
         }
 
@@ -509,7 +509,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 CaptureModeView.TestShowDebugCapture = this.context.showDebug;
                 // A row counts as the debug command if either its Id or its Title matches, read by
                 // reflection because the row type is not referenced here.
-                var present = items.Any((object r) => CaptureSupportEntry.CardGame(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.CardGame(r, "Title") == "Debug Capture");
+                var present = items.Any((object r) => CaptureSupportEntry.ReadStringProperty(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.ReadStringProperty(r, "Title") == "Debug Capture");
                 var evidence = $"non-CEO ⌘K rows={items.Count} debugCaptureListed={present}";
                 // Only a shell that filters the palette is asserted against; otherwise the result
                 // is logged as INFO and the failure count is left untouched.

@@ -11,7 +11,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
     /// <summary>The A7 review: the unit checks and the verification pass, rendering into a fresh
     /// temp run directory; 0 when both pass.</summary>
-    private static class CaptureA7ReviewSupportEntry
+    private static class CaptureA7Review
     {
         internal static async Task<int> RunIfRequestedAsync(MacAppHost host, string[] args, Action<string> log)
         {

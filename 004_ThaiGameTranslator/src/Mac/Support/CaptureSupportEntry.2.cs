@@ -159,8 +159,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     var geometry = new CaptureCycleGeometry(new Rect(100, 100, 800, 600), 2, 1600, 1200);
                     var regions = new List<TranslatedRegion>
                     {
-                        new(R("WHERE ARE YOU GOING?", 200, 120, 300, 80), "จะไปไหนน่ะ?"),
-                        new(R("WAIT FOR ME!", 900, 700, 260, 70), "รอด้วย!")
+                        new(TextRegion("WHERE ARE YOU GOING?", 200, 120, 300, 80), "จะไปไหนน่ะ?"),
+                        new(TextRegion("WAIT FOR ME!", 900, 700, 260, 70), "รอด้วย!")
                     };
                     run.InjectMangaForTest(regions, geometry);
                     for (var i = 0; i < 40 && !run.MangaInjectedForTest; i++)
@@ -211,7 +211,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         log($"{(ok ? "PASS" : "FAIL")} {name}: {evidence}");
     }
 
-    internal static OcrTextRegion R(string t, int x, int y, int w, int h) => new()
+    internal static OcrTextRegion TextRegion(string t, int x, int y, int w, int h) => new()
     {
         Text = t,
         X = x,
@@ -451,7 +451,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     /// Reads a string property by name through reflection; returns null when the property is
     /// missing or isn't a string.
     /// </summary>
-    internal static string? CardGame(object o, string name)
+    internal static string? ReadStringProperty(object o, string name)
         => o.GetType().GetProperty(name)?.GetValue(o) as string;
 
     /// <summary>

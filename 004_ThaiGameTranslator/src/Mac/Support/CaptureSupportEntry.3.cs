@@ -55,7 +55,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // bridge, and the page translation is still active.
             var ok = !runActive && docRoute != null && docRoute != "stop-capture-behind" && afterDoc.stops == 0 && afterDoc.stillTranslating;
 
-            var phase4Shell = typeof(MainWindow).GetMethod(
+            var laneAwareShell = typeof(MainWindow).GetMethod(
                 "LaneRunning",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                 new[] { typeof(string) }) != null;
@@ -63,12 +63,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The probe flag and the presence of MainWindow.LaneRunning(string) must agree; if
             // they differ, the mode half of the check cannot be trusted, so it fails and the voice
             // half is skipped.
-            if (CaptureModeView.ShellGatesStopProbe != phase4Shell)
+            if (CaptureModeView.ShellGatesStopProbe != laneAwareShell)
             {
                 ok = false;
-                evidence += $" | BUILD MISMATCH: ShellGatesStopProbe={CaptureModeView.ShellGatesStopProbe} but phase4Shell={phase4Shell} (voice half skipped)";
+                evidence += $" | BUILD MISMATCH: ShellGatesStopProbe={CaptureModeView.ShellGatesStopProbe} but phase4Shell={laneAwareShell} (voice half skipped)";
             }
-            else if (phase4Shell)
+            else if (laneAwareShell)
             {
                 // With the lane-aware shell, ⌃⇧T on the document screen must start a command with
                 // the "document." prefix rather than nothing or a voice command.

@@ -377,11 +377,11 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var cycleGeometry = new CaptureCycleGeometry(new Rect(100, 100, 400, 200), 2, 800, 400);
             var ocr = new[]
             {
-                R("Contlnue your journey?", 100, 100, 200, 40), // agreed slip
-                R("DRAGON SLAYER", 100, 250, 300, 50),          // no element
-                R("Welcome back", 500, 100, 200, 40),           // no agreeing element
-                R("The quick brown fox", 40, 320, 300, 30),     // paragraph, row 1 of 2
-                R("jumps over the lazy dog", 40, 355, 330, 30), // paragraph, row 2 of 2
+                TextRegion("Contlnue your journey?", 100, 100, 200, 40), // agreed slip
+                TextRegion("DRAGON SLAYER", 100, 250, 300, 50),          // no element
+                TextRegion("Welcome back", 500, 100, 200, 40),           // no agreeing element
+                TextRegion("The quick brown fox", 40, 320, 300, 30),     // paragraph, row 1 of 2
+                TextRegion("jumps over the lazy dog", 40, 355, 330, 30), // paragraph, row 2 of 2
             };
             var appText = new[]
             {

@@ -56,7 +56,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         {
             try
             {
-                return await CaptureA7ReviewSupportEntry.RunIfRequestedAsync(host, args, Log);
+                return await CaptureA7Review.RunIfRequestedAsync(host, args, Log);
             }
             catch (Exception ex)
             {

@@ -450,15 +450,15 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     internal static double ScriptShare(string s, string script)
     {
         var r = OcrScriptLanguageGuard.ComputeRatios(s);
-        int script2 = r.ThaiChars + r.KanaChars + r.CjkChars + r.HangulChars;
-        int all = script2 + r.LatinChars;
+        int nonLatinChars = r.ThaiChars + r.KanaChars + r.CjkChars + r.HangulChars;
+        int all = nonLatinChars + r.LatinChars;
         return script switch
         {
-            "th" => script2 == 0 ? 0 : (double)r.ThaiChars / script2,
-            "ko" => script2 == 0 ? 0 : (double)r.HangulChars / script2,
-            "ja" => (script2 == 0 || r.KanaChars == 0) ? 0
-                : (double)(r.KanaChars + r.CjkChars) / script2,
-            "zh" => (script2 == 0 || r.KanaChars > 0) ? 0 : (double)r.CjkChars / script2,
+            "th" => nonLatinChars == 0 ? 0 : (double)r.ThaiChars / nonLatinChars,
+            "ko" => nonLatinChars == 0 ? 0 : (double)r.HangulChars / nonLatinChars,
+            "ja" => (nonLatinChars == 0 || r.KanaChars == 0) ? 0
+                : (double)(r.KanaChars + r.CjkChars) / nonLatinChars,
+            "zh" => (nonLatinChars == 0 || r.KanaChars > 0) ? 0 : (double)r.CjkChars / nonLatinChars,
             "en" => all == 0 ? 0 : (double)r.LatinChars / all,
             _ => 0
         };
