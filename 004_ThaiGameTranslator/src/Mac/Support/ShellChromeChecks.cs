@@ -1089,7 +1089,7 @@ internal static class ShellChromeChecks
             var targetBefore = window.Context.Get<Services.Voice.ICaptureTargetInfo>();
             // A fake capture target is registered so start and stop do not need a real window
             // picked. The previous target is put back afterwards, but only when one existed.
-            window.Context.Register<Services.Voice.ICaptureTargetInfo>(new ShellP4Checks.FakeTarget { Name = "[อัตโนมัติ] หน้าจอที่กำลังใช้งาน" });
+            window.Context.Register<Services.Voice.ICaptureTargetInfo>(new ShellRoutingAndNoticeChecks.FakeTarget { Name = "[อัตโนมัติ] หน้าจอที่กำลังใช้งาน" });
             shell.SelectMode("WindowCapture");
             // The bitwise & makes all three dispatches run even when one fails.
             bool dispatched = hk.DispatchForTest("T", MacHotkeyModifiers.ControlOptionShift)

@@ -47,9 +47,9 @@ public sealed class ShellSupportEntry : ISupportEntry
             // 3) Chrome checks.
             failures += await ShellChromeChecks.RunAsync(host, window, marker);
             // 4) P4 checks.
-            failures += await ShellP4Checks.RunAsync(host, window, marker);
+            failures += await ShellRoutingAndNoticeChecks.RunAsync(host, window, marker);
             // 5) P5 checks.
-            failures += await ShellP5Checks.RunAsync(host, window, marker);
+            failures += await ShellAlertAndGuardChecks.RunAsync(host, window, marker);
             // Only the first "layout=" argument is used, and the text after the prefix is passed
             // through unchanged, so "layout=" alone passes an empty string.
             if (args.FirstOrDefault(a => a.StartsWith("layout=", StringComparison.OrdinalIgnoreCase)) is { } layoutArg)

@@ -17,7 +17,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// break opportunities the renderer inserts, and that the clean-copy handler
 /// marked every copy event as handled.
 /// </summary>
-public sealed class DocumentP7SupportEntry : ISupportEntry
+public sealed class DocumentCopySupportEntry : ISupportEntry
 {
     /// <summary>
     /// Command-line flag that selects this self-test entry.

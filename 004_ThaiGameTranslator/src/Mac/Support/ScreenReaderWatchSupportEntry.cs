@@ -26,7 +26,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// <item><b>clip-player-stop-race</b>: 120 clips stopped from another thread mid-poll without a crash.</item>
 /// </list>
 /// </summary>
-public sealed class ScreenReaderP5SupportEntry : ISupportEntry
+public sealed class ScreenReaderWatchSupportEntry : ISupportEntry
 {
     private int _failures;
     private MacAppHost? _host;

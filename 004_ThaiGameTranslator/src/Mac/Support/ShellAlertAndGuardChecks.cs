@@ -19,7 +19,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// <c>--selftest-shell-p5</c> — shell self-checks: account banners, startup
 /// permission policy, activity guard, secure input, mascot and update prompts.
 /// </summary>
-internal static class ShellP5Checks
+internal static class ShellAlertAndGuardChecks
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
@@ -144,7 +144,7 @@ internal static class ShellP5Checks
                 return MacProcessActivity.Begin(options, reason, host.Logger.Info);
             });
             var voice = window.Context.Get<IVoiceSessionState>();
-            var fake = new ShellP4Checks.FakeVoiceState();
+            var fake = new ShellRoutingAndNoticeChecks.FakeVoiceState();
             var document = window.Views.OfType<DocumentModeView>().FirstOrDefault();
             var gateField = document?.GetType().GetField("_docBusy", Any);
             var steps = new List<string>();

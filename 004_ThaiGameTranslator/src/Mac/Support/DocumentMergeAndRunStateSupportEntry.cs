@@ -22,7 +22,7 @@ namespace ThaiGameTranslator.Mac.Support;
 ///   original text is written and the held translation is dropped.
 /// • A merge cache hit with nothing held re-writes the conversion and continues to Translate.
 /// • A failed new scan keeps the deep-rescan targets of the scan on screen.</summary>
-public sealed class DocumentP6SupportEntry : ISupportEntry
+public sealed class DocumentMergeAndRunStateSupportEntry : ISupportEntry
 {
     /// <summary>
     /// The command-line switch that selects this selftest.

@@ -24,7 +24,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// driven through the real app objects. Only the WebSocket backend and the raw device
 /// levels are faked.
 /// </summary>
-public sealed class VoiceP7SupportEntry : ISupportEntry
+public sealed class VoiceBridgeReadySupportEntry : ISupportEntry
 {
     public string Flag => "--voice-p7-selftest";
 
@@ -241,7 +241,7 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
             ? "watchdog-socket-hello-no-bridge"
             : "watchdog-socket-hello-late-bridge";
 
-        var port = VoiceP5SupportEntry.FreePort();
+        var port = VoiceConnectWatchdogSupportEntry.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         // If a local listener cannot start, the check is skipped instead of failed.
@@ -289,11 +289,11 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
                         });
 
                         // hello with bridge_ready:false, then optionally a late bridge_ready.
-                        await VoiceP5SupportEntry.SendJsonAsync(ws, HelloFalse);
+                        await VoiceConnectWatchdogSupportEntry.SendJsonAsync(ws, HelloFalse);
                         if (readyAfterMs is { } ready)
                         {
                             await Task.Delay(ready);
-                            await VoiceP5SupportEntry.SendJsonAsync(ws,
+                            await VoiceConnectWatchdogSupportEntry.SendJsonAsync(ws,
                                 "{\"type\":\"bridge_ready\",\"session_id\":\"s\"}");
                         }
                     }
@@ -304,14 +304,14 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
             }
         });
 
-        var (session, billing, lines, statuses) = VoiceP5SupportEntry.NewSession(host, 30);
+        var (session, billing, lines, statuses) = VoiceConnectWatchdogSupportEntry.NewSession(host, 30);
         VoiceSessionSummary? finished = null;
         session.Finished += s => finished = s;
         var mic = new FakeAudioSource("mic", 1000, 0);
         var sw = Stopwatch.StartNew();
         // Raw backend event lines may reach the log only under the user's own verbose flag.
         var userVerbose = host.Settings.RealtimeSpeech.DebugLogRealtimeSpeechEvents;
-        var started = await session.StartAsync(VoiceP5SupportEntry.Request(VoiceSessionKind.Audio, mic,
+        var started = await session.StartAsync(VoiceConnectWatchdogSupportEntry.Request(VoiceSessionKind.Audio, mic,
             new Uri($"ws://127.0.0.1:{port}/speech/realtime")) with
         {
             ConnectWatchdogTimeout = TimeSpan.FromSeconds(4),
@@ -323,13 +323,13 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
             {
                 // hello(bridge_ready:false) and nothing after it: the 4 s connect watchdog
                 // stops the session.
-                var hello = await VoiceP5SupportEntry.WaitUntilAsync(
+                var hello = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(
                     () => lines.Any(l => l.Contains("BackendSpeech: hello")), timeoutMs: 5000);
                 // At 3.5 s the 4 s connect timeout has not yet passed, so the session must still
                 // be running.
                 await Task.Delay(3500);
                 var stillRunningAt35 = session.IsRunning && finished == null;
-                var stopped = await VoiceP5SupportEntry.WaitUntilAsync(
+                var stopped = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(
                     () => finished != null, timeoutMs: 12000);
                 var startsN = billing.Started.ToArray();
                 var stops = billing.Stopped.ToArray();
@@ -340,19 +340,19 @@ public sealed class VoiceP7SupportEntry : ISupportEntry
                     && finished!.Reason == "ws_connect_timeout"
                     && session.WatchdogStops == 1 && Volatile.Read(ref accepted) == 1
                     && startsN.Length == 1 && stops.SequenceEqual(startsN)
-                    && VoiceP5SupportEntry.Last(statuses) ==
+                    && VoiceConnectWatchdogSupportEntry.Last(statuses) ==
                        "เชื่อมต่อระบบแปลเสียงไม่สำเร็จ — หยุดแปลเพื่อไม่ให้เสียเครดิต"
                     && (userVerbose || !lines.Any(l => l.Contains("BackendSpeech event: "))),
                     $"hello(bridge_ready:false), socket open, no bridge_ready: stopped={stopped} reason={finished?.Reason ?? "-"} after {sw.ElapsedMilliseconds} ms " +
                     $"(connect 4 s; before: kept running and billed, promoted at 5 s); one socket (accepted={Volatile.Read(ref accepted)}); " +
-                    $"billing started=[{string.Join(",", startsN)}] stopped=[{string.Join(",", stops)}] status=\"{VoiceP5SupportEntry.Last(statuses)}\"; " +
+                    $"billing started=[{string.Join(",", startsN)}] stopped=[{string.Join(",", stops)}] status=\"{VoiceConnectWatchdogSupportEntry.Last(statuses)}\"; " +
                     $"raw event lines in the log={lines.Any(l => l.Contains("BackendSpeech event: "))} (user verbose={userVerbose}); log=\"{BillingLine()}\"");
             }
             else
             {
                 // hello(bridge_ready:false), then bridge_ready 1.5 s later: the session
                 // stays running past both watchdog timeouts.
-                var stillRunningAt35 = await VoiceP5SupportEntry.WaitUntilAsync(
+                var stillRunningAt35 = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(
                     () => lines.Any(l => l.Contains("BackendSpeech: bridge_ready")), timeoutMs: 6000);
                 // 7 s is beyond both the 4 s connect timeout and the 2 s loss timeout.
                 await Task.Delay(7000); // connect 4 s + loss 2 s both long past

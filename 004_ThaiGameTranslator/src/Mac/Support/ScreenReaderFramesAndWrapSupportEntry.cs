@@ -19,7 +19,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// mid-word, while the raw result text stays unchanged.</item>
 /// </list>
 /// </summary>
-public sealed class ScreenReaderP6SupportEntry : ISupportEntry
+public sealed class ScreenReaderFramesAndWrapSupportEntry : ISupportEntry
 {
     private int _failures;
     private MacAppHost? _host;
@@ -83,7 +83,7 @@ public sealed class ScreenReaderP6SupportEntry : ISupportEntry
         controller.EnsureCachesLoaded();
         var launchOk = leftovers.All(p => !File.Exists(p)) && !File.Exists(oldOnce)
             && File.Exists(freshBallot) && File.Exists(unrelated);
-        var still = ScreenReaderP5SupportEntry.Png(Path.Combine(dir, "watch.png"), 600, 120, false);
+        var still = ScreenReaderWatchSupportEntry.Png(Path.Combine(dir, "watch.png"), 600, 120, false);
         Task<ScreenReaderFrame> CopyStillFrame(NativeRect rect, string outPath, CancellationToken _)
         {
             File.Copy(still, outPath, true);

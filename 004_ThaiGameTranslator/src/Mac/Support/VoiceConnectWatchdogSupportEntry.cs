@@ -22,7 +22,7 @@ namespace ThaiGameTranslator.Mac.Support;
 // Self-test for the voice/meeting P5 fixes — the connect watchdog, insufficient-credit alert,
 // close without revealing the folder, orphan scan vs. server cache and the microphone volume
 // fallback. Temporary files live in a scratch folder that is removed afterwards.
-public sealed class VoiceP5SupportEntry : ISupportEntry
+public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
 {
     /// <summary>
     /// Command-line switch that selects this entry; the host matches it against the launch

@@ -13,7 +13,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// Self-test for the video tab's mask-engine labels, the process PATH handling for the bundled tools,
 /// and the speech recogniser's refusal when permission is missing.
 /// </summary>
-public sealed class VideoP7SupportEntry : ISupportEntry
+public sealed class VideoMaskEngineSupportEntry : ISupportEntry
 {
     public string Flag => "--video-p7-selftest";
 

@@ -12,7 +12,7 @@ namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>Phase 5 self-tests, run against the real app with an optional <c>clip=</c> argument;
 /// each check logs its evidence.</summary>
-public sealed class VideoP5SupportEntry : ISupportEntry
+public sealed class VideoWorkflowSupportEntry : ISupportEntry
 {
     public string Flag => "--video-p5-selftest";
 

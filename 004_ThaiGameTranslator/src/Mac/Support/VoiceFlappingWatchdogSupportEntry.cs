@@ -18,7 +18,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// while a capture translation runs, the microphone card following a default-input change,
 /// and zero-width break opportunities in translated history.
 /// </summary>
-public sealed class VoiceP6SupportEntry : ISupportEntry
+public sealed class VoiceFlappingWatchdogSupportEntry : ISupportEntry
 {
     public string Flag => "--voice-p6-selftest";
 
@@ -197,7 +197,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
     {
         var check = $"watchdog-{scenario}";
         // Each scenario runs its own listener on a free port and stops it in the finally block.
-        var port = VoiceP5SupportEntry.FreePort();
+        var port = VoiceConnectWatchdogSupportEntry.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         try { server.Start(); }
@@ -233,14 +233,14 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
                             try { while (ws.State == WebSocketState.Open) await ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None); }
                             catch { }
                         });
-                        await VoiceP5SupportEntry.SendJsonAsync(ws,
+                        await VoiceConnectWatchdogSupportEntry.SendJsonAsync(ws,
                             "{\"type\":\"hello\",\"session_id\":\"selftest\",\"target_lang\":\"th\",\"bridge_ready\":false}");
                         // A healthy connection gets hello then bridge_ready and stays open. Its
                         // socket is kept in sockets so the test can close it later to cause the
                         // drop.
                         if (!Volatile.Read(ref flapping))
                         {
-                            await VoiceP5SupportEntry.SendJsonAsync(ws,
+                            await VoiceConnectWatchdogSupportEntry.SendJsonAsync(ws,
                                 "{\"type\":\"bridge_ready\",\"session_id\":\"selftest\"}");
                             return;
                         }
@@ -260,7 +260,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
             }
         });
 
-        var (session, billing, lines, statuses) = VoiceP5SupportEntry.NewSession(host);
+        var (session, billing, lines, statuses) = VoiceConnectWatchdogSupportEntry.NewSession(host);
         VoiceSessionSummary? finished = null;
         session.Finished += summary => finished = summary;
         int Connects() => lines.Count(l => l.Contains("BackendSpeech: connected", StringComparison.Ordinal));
@@ -268,7 +268,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
 
         var src = new FakeAudioSource("mic", amplitude: 1000, startDelayMs: 0);
         var sw = Stopwatch.StartNew();
-        var started = await session.StartAsync(VoiceP5SupportEntry.Request(VoiceSessionKind.Audio, src,
+        var started = await session.StartAsync(VoiceConnectWatchdogSupportEntry.Request(VoiceSessionKind.Audio, src,
             new Uri($"ws://127.0.0.1:{port}/speech/realtime")) with
         {
             ConnectWatchdogTimeout = TimeSpan.FromSeconds(4), LostWatchdogTimeout = TimeSpan.FromSeconds(2),
@@ -281,7 +281,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
                 // --- healthy first, then every reconnect is accepted and closed ---
                 case "flap-after-ready":
                 {
-                    var bridgeReady = await VoiceP5SupportEntry.WaitUntilAsync(() => lines.Any(l => l.Contains("BackendSpeech: bridge_ready")), 5000);
+                    var bridgeReady = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(() => lines.Any(l => l.Contains("BackendSpeech: bridge_ready")), 5000);
                     await Task.Delay(2500);
                     var healthy = session.IsRunning && finished is null;
                     var connectsBefore = Connects();
@@ -294,16 +294,16 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
                         try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "completed", CancellationToken.None); }
                         catch { try { ws.Abort(); } catch { } }
                     }
-                    var stopped = await VoiceP5SupportEntry.WaitUntilAsync(() => finished is not null, 12_000);
+                    var stopped = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(() => finished is not null, 12_000);
                     var reconnects = Connects() - connectsBefore;
                     var startedSrc = billing.Started.ToArray(); var stoppedSrc = billing.Stopped.ToArray();
                     t.Check(check,
                         started && bridgeReady && healthy && stopped && finished!.Reason == "ws_lost" && reconnects >= 2 && session.WatchdogStops == 1 &&
                             startedSrc.Length == 1 && stoppedSrc.SequenceEqual(startedSrc) &&
-                            VoiceP5SupportEntry.Last(statuses) == "การเชื่อมต่อระบบแปลเสียงหลุด — หยุดแปลเพื่อไม่ให้เสียเครดิต",
+                            VoiceConnectWatchdogSupportEntry.Last(statuses) == "การเชื่อมต่อระบบแปลเสียงหลุด — หยุดแปลเพื่อไม่ให้เสียเครดิต",
                         $"bridge_ready={bridgeReady} healthy_after_2.5s={healthy}; upstream down → accepted-then-closed reconnects={reconnects} " +
                         $"stopped={stopped} reason={finished?.Reason ?? "-"} {dropAt.ElapsedMilliseconds} ms after the first drop (lost timeout 2 s); " +
-                        $"billing started=[{string.Join(",", startedSrc)}] stopped=[{string.Join(",", stoppedSrc)}] status=\"{VoiceP5SupportEntry.Last(statuses)}\" " +
+                        $"billing started=[{string.Join(",", startedSrc)}] stopped=[{string.Join(",", stoppedSrc)}] status=\"{VoiceConnectWatchdogSupportEntry.Last(statuses)}\" " +
                         $"log=\"{WatchdogLog()}\"");
                     break;
                 }
@@ -311,7 +311,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
                 // --- every connection accepted then closed: never healthy ---
                 case "flap-from-start":
                 {
-                    var stopped = await VoiceP5SupportEntry.WaitUntilAsync(() => finished is not null, 15_000);
+                    var stopped = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(() => finished is not null, 15_000);
                     var startedSrc = billing.Started.ToArray(); var stoppedSrc = billing.Stopped.ToArray();
                     t.Check(check,
                         started && stopped && (finished!.Reason == "ws_lost" || finished.Reason == "ws_connect_timeout") &&
@@ -326,14 +326,14 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
                 // --- reconnect-recovers (a healthy reconnect must not be cut) ---
                 default:
                 {
-                    var bridgeReady = await VoiceP5SupportEntry.WaitUntilAsync(() => lines.Any(l => l.Contains("BackendSpeech: bridge_ready")), 5000);
+                    var bridgeReady = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(() => lines.Any(l => l.Contains("BackendSpeech: bridge_ready")), 5000);
                     await Task.Delay(1000);
                     foreach (var ws in sockets)
                     {
                         try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "completed", CancellationToken.None); }
                         catch { try { ws.Abort(); } catch { } }
                     }
-                    var reconnected = await VoiceP5SupportEntry.WaitUntilAsync(
+                    var reconnected = await VoiceConnectWatchdogSupportEntry.WaitUntilAsync(
                         () => lines.Count(l => l.Contains("BackendSpeech: bridge_ready")) >= 2, 6000);
                     // The 5 s wait is longer than both the 4 s connect timeout and the 2 s lost
                     // timeout, so a stale drop time would have fired by now.
@@ -470,7 +470,7 @@ public sealed class VoiceP6SupportEntry : ISupportEntry
         if (view.TestMicPermissionDenied) { t.Skip("mic-card-default-input-change", "microphone permission denied for this app"); return; }
         // Fake device IDs, used only by the fake volume backend.
         const uint micA = 2147420673u, micB = 2147420684u, micD = 2147420685u, micE = 2147420686u;
-        var backend = new VoiceP5SupportEntry.FakeVolumeBackend();
+        var backend = new VoiceConnectWatchdogSupportEntry.FakeVolumeBackend();
         var now = new DateTime(2026, 9, 26, 12, 0, 0, DateTimeKind.Utc);
         // The restore-file path is saved here so the finally block can put it back after the test
         // points it at the temporary folder.

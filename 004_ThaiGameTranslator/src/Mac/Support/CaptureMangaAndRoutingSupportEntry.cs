@@ -24,7 +24,7 @@ namespace ThaiGameTranslator.Mac.Support;
 // Phase-07 self-test for the capture loop, manga injection, stop-hotkey
 // routing, permissions and the patch-folder write checks. Runs with
 // `--p7a-selftest`; settings and capture prefs are restored afterwards.
-public sealed class CaptureP7SupportEntry : ISupportEntry
+public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
 {
     public string Flag => "--p7a-selftest";
     private MacAppHost _host = null!;
@@ -558,7 +558,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
                 // The log length before the route is remembered so only the lines written by this
                 // press are read back; 0 when there is no log file.
                 var before = logPath is not null && File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
-                var handled = CaptureP6SupportEntry.RouteStop(window);
+                var handled = CaptureHotkeysAndLoopSupportEntry.RouteStop(window);
                 await Idle(20);
                 run.SetRunningForTest(false);
                 var logged = ReadFrom(logPath, before);
@@ -579,7 +579,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
                 window.SelectMode(tag); await Idle(50);
                 bridge.SetActive(true);
                 var stopsBefore = bridge.Stops.Count;
-                var handled = CaptureP6SupportEntry.RouteStop(window);
+                var handled = CaptureHotkeysAndLoopSupportEntry.RouteStop(window);
                 await Idle(80);
                 // The page translation counts as kept only if the bridge saw no new stop and still
                 // reports it active.
@@ -608,7 +608,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             // 4. On the capture tab the hotkey stops a running page translation.
             window.SelectMode("WindowCapture"); await Idle(50);
             bridge.SetActive(true);
-            var onCapture = CaptureP6SupportEntry.RouteStop(window);
+            var onCapture = CaptureHotkeysAndLoopSupportEntry.RouteStop(window);
             await Idle(80);
             // Only on the capture tab does the hotkey stop the page translation, and it does so
             // with the reason "user_stop_desktop".

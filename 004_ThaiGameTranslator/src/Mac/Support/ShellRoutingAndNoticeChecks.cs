@@ -24,7 +24,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// PASS / FAIL / SKIP line per check. <see cref="RunAsync"/> returns the number of
 /// failed checks.
 /// </summary>
-internal static partial class ShellP4Checks
+internal static partial class ShellRoutingAndNoticeChecks
 {
     private const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance
         | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;

@@ -23,7 +23,7 @@ namespace ThaiGameTranslator.Mac.Support;
 //   • a translated batch during a timeline drag defers the list refresh.
 //
 // Every confirm is answered "no".
-public sealed class VideoP6SupportEntry : ISupportEntry
+public sealed class VideoWorkspaceSupportEntry : ISupportEntry
 {
     public string Flag => "--video-p6-selftest";
 
@@ -51,7 +51,7 @@ public sealed class VideoP6SupportEntry : ISupportEntry
             // A zero-length file stands in for a proxy frame written but not yet filled; loading
             // it must return null with a reason.
             File.WriteAllBytes(zero, []);
-            var good = ScreenReaderP5SupportEntry.Png(Path.Combine(scratch, "00002.png"), 64, 36, true);
+            var good = ScreenReaderWatchSupportEntry.Png(Path.Combine(scratch, "00002.png"), 64, 36, true);
             var fromZero = VideoModeView.TryLoadProxyFrame(zero, out var zeroReason);        // used to throw
             // Only the good frame is disposed; the zero-byte load is expected to return null, so
             // there is nothing to free.

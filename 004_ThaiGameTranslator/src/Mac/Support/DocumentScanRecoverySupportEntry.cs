@@ -23,7 +23,7 @@ namespace ThaiGameTranslator.Mac.Support;
 ///   the SVG; a picture typeset with regions gets no second .txt.
 /// • A TIFF scan is shown from the PNG the preview builder decodes it to.
 /// • Selecting another file while a job runs is refused and leaves the selection as it was.</summary>
-public sealed class DocumentP5SupportEntry : ISupportEntry
+public sealed class DocumentScanRecoverySupportEntry : ISupportEntry
 {
     /// <summary>
     /// The command-line switch that selects this selftest; it must not collide with any other

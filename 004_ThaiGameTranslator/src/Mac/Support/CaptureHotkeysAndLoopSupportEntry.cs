@@ -32,7 +32,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// detection and recovery, the loopback body idle timeout, extension evidence reads and the
 /// capture loop's caches and debug output. Settings and capture prefs are restored afterwards.
 /// </summary>
-public sealed class CaptureP6SupportEntry : ISupportEntry
+public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
 {
     public string Flag => "--p6a-selftest";
 

@@ -11,7 +11,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// `appnap[=seconds]` argument is given, the App Nap timing probe runs last, with a settle time
 /// that defaults to 40 s.
 /// </summary>
-public sealed class ShellP5SupportEntry : ISupportEntry
+public sealed class ShellAlertAndGuardSupportEntry : ISupportEntry
 {
     public string Flag => "--shell-p5-selftest";
 
@@ -24,7 +24,7 @@ public sealed class ShellP5SupportEntry : ISupportEntry
         var window = new MainWindow(host) { SuppressNoticeWindows = true };
         try
         {
-            failures += await ShellP5Checks.RunAsync(host, window, marker);
+            failures += await ShellAlertAndGuardChecks.RunAsync(host, window, marker);
 
             var appNap = args.FirstOrDefault(a => a.StartsWith("appnap", StringComparison.OrdinalIgnoreCase));
             if (appNap is not null)
@@ -64,7 +64,7 @@ public sealed class ShellP5SupportEntry : ISupportEntry
 
         // Non-diagnostic activity source so the guard holds its own activity.
         var before = window.Context.Get<IVoiceSessionState>();
-        var voice = new ShellP4Checks.FakeVoiceState();
+        var voice = new ShellRoutingAndNoticeChecks.FakeVoiceState();
         window.Context.Register<IVoiceSessionState>(voice);
         voice.Set(true);
         var guard = window.CreateActivityGuardForTest(null);
