@@ -433,7 +433,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
 
     private async Task CardChecksAsync(MainWindow window, CaptureModeView view)
     {
-        var hook = new P6Hook { Running = true };
+        var hook = new CountingHookSession { Running = true };
         window.Context.Register<IHookTextSession>(hook);
         // The hotkey is toggled twice. The first press must hide the hook subtitle while no
         // capture run exists, and the second press clears suppression again.
@@ -472,7 +472,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
         overlay.Close();
         // A non-running stub replaces the running hook, so later checks do not see an active hook
         // session.
-        window.Context.Register<IHookTextSession>(new P6Hook());
+        window.Context.Register<IHookTextSession>(new CountingHookSession());
 
         // IShellNotifier + game-picker guide (⌃⌥F): MainWindow registers itself, the notice is
         // the Windows balloon's text.
@@ -500,7 +500,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
         Check("panel-entries-raw", window.Context.Shell.PanelEntries(ShellPanelTab.Log).All(e => !e.Contains('\u200B')), "PanelEntries (what the video tabs / copies read) carry no zero-width space");
 
         // Voice button gating: with a voice session running the Start button cannot open a capture run.
-        var voice = new P6Voice { Running = true };
+        var voice = new FakeVoiceSession { Running = true };
         window.Context.Register<IVoiceSessionState>(voice);
         await Idle(50);
         // Both the disabled button and a direct StartAsync call are checked, so the gate cannot be
@@ -864,7 +864,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
     /// <summary>Runs the real MacCaptureLoop against a scripted text source until the source has
     /// been asked four times (or about 8 s pass), then cancels and hands back the status lines
     /// written by this run.</summary>
-    private async Task<(List<string> Lines, int Calls)> RunLoop(Func<P6TextSource, string> lang, bool saveCapture, bool saveJson, string dir)
+    private async Task<(List<string> Lines, int Calls)> RunLoop(Func<AlternatingTextSource, string> lang, bool saveCapture, bool saveJson, string dir)
     {
         var lines = new List<string>();
         var writeStatus = new Action<string>(l => { lock (lines) { lines.Add(l); } });
@@ -872,7 +872,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
         var hit = new ThaiGameTranslator.Ocr.Services.TranslationLruCache(5000);
         var session = new MacCaptureTranslation(_host, () => TranslationMode.GeneralFree, writeStatus);
         var loop = new MacCaptureLoop(_host, session, hit, writeStatus);
-        var source = new P6TextSource();
+        var source = new AlternatingTextSource();
         using var cts = new CancellationTokenSource();
         var inputs = new MacCaptureLoopInputs
         {
@@ -908,7 +908,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
         lock (lines) return ([.. lines], source.Calls);
     }
 
-    private sealed class P6TextSource : ITextSource
+    private sealed class AlternatingTextSource : ITextSource
     {
         private int _calls;
         public int Calls => Volatile.Read(ref _calls);
@@ -929,7 +929,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
     }
 
     /// <summary>A stand-in hook-text session that counts HideSubtitleForUser calls.</summary>
-    private sealed class P6Hook : IHookTextSession
+    private sealed class CountingHookSession : IHookTextSession
     {
         public bool Running;
         public int HideCalls;
@@ -943,7 +943,7 @@ public sealed class CaptureHotkeysAndLoopSupportEntry : ISupportEntry
     }
 
     /// <summary>A stand-in voice session; setting Running raises Changed.</summary>
-    private sealed class P6Voice : IVoiceSessionState
+    private sealed class FakeVoiceSession : IVoiceSessionState
     {
         private bool _running;
         /// <summary>

@@ -487,7 +487,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
         var ctx = window.Context;
         var capture = window.Views.OfType<CaptureModeView>().Single();
         var run = capture.RunForTest;
-        var bridge = new P7Bridge();
+        var bridge = new RecordingBridge();
         ctx.Register<IBrowserBridge>(bridge);
         // Marks the run as running so the injection path behaves as it does during a real capture;
         // the finally block always clears it again.
@@ -516,7 +516,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
             run.SetRunningForTest(false);
             // A disconnected bridge replaces the test bridge so later steps do not reach this
             // instance.
-            ctx.Register<IBrowserBridge>(new P7Bridge { Connected = false });
+            ctx.Register<IBrowserBridge>(new RecordingBridge { Connected = false });
         }
     }
 
@@ -529,7 +529,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
         var capture = window.Views.OfType<CaptureModeView>().Single();
         var voice = window.Views.OfType<VoiceModeView>().Single();
         var run = capture.RunForTest;
-        var bridge = new P7Bridge();
+        var bridge = new RecordingBridge();
         ctx.Register<IBrowserBridge>(bridge);
         var stops = new List<string>();
         // Stop requests are recorded here instead of stopping the real run, so the checks can
@@ -625,7 +625,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
             // the bridge reset, so later steps start from the usual state.
             window.SelectMode("WindowCapture");
             await Idle(20);
-            ctx.Register<IBrowserBridge>(new P7Bridge { Connected = false });
+            ctx.Register<IBrowserBridge>(new RecordingBridge { Connected = false });
         }
     }
 
@@ -970,7 +970,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
         try { Directory.Delete(root, recursive: true); } catch { }
     }
 
-    private sealed class P7Bridge : IBrowserBridge
+    private sealed class RecordingBridge : IBrowserBridge
     {
         public bool IsConnected => Connected;
         public bool Connected { get; set; } = true;
