@@ -19,7 +19,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             Directory.CreateDirectory(runDir);
             log($"captureA7 review run={runDir}");
             var failures = await RunUnitsAsync(host, Environment.GetEnvironmentVariable("TGT_BROWSE_PATH") ?? "", log);
-            failures += await P4Async(host, runDir, log);
+            failures += await ScreenChecksAsync(host, runDir, log);
             log($"=== captureA7 finished failures={failures} ===");
             return failures == 0 ? 0 : 1;
         }

@@ -27,7 +27,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     /// passed. User settings, the debug UI environment variable and the settings file are put back
     /// in the finally block, even when a step throws.
     /// </summary>
-    private static async Task<int> P5Async(MacAppHost host, Action<string> log)
+    private static async Task<int> WorkflowChecksAsync(MacAppHost host, Action<string> log)
     {
         var failures = 0;
         // Snapshot the raw settings file before any step runs, so steps that save settings can't

@@ -10,7 +10,7 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
-    private static async Task<int> P4Async(MacAppHost host, string? renderDir, Action<string> log)
+    private static async Task<int> ScreenChecksAsync(MacAppHost host, string? renderDir, Action<string> log)
     {
         int failures = 0;
         string marker = Guid.NewGuid().ToString("N")[..6];

@@ -79,9 +79,9 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             if (args.Any(a => a.Equals("wiring", StringComparison.OrdinalIgnoreCase)))
                 return await WiringAsync(host, Log);
             if (args.Any(a => a.Equals("p4", StringComparison.OrdinalIgnoreCase)))
-                return await P4Async(host, Option("render"), Log);
+                return await ScreenChecksAsync(host, Option("render"), Log);
             if (args.Any(a => a.Equals("p5", StringComparison.OrdinalIgnoreCase)))
-                return await P5Async(host, Log);
+                return await WorkflowChecksAsync(host, Log);
             if (string.IsNullOrWhiteSpace(query))
             {
                 Log("FAIL no window title given: --capture-selftest <windowTitleSubstring>");

@@ -79,7 +79,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 host.Settings.HeadlessAudioProofEnabled = true;
                 try
                 {
-                    failures += await P4Async(host, runDir, Log);
+                    failures += await ScreenChecksAsync(host, runDir, Log);
                 }
                 finally
                 {

@@ -160,7 +160,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             "ocr.local-vision-translate", $"engine={node?["engine"]} original=\"{native}\" thai=\"{translation}\"");
     }
 
-    private async Task P5RegionTextAsync(MacBrowserBridgeService bridge)
+    private async Task RegionTextAsync(MacBrowserBridgeService bridge)
     {
         using var ext = new FakeExtension();
         if (!await ext.PairAsync(bridge.Server.Port))

@@ -17,7 +17,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     /// escalates to the enhanced profiles only on a miss, a wrong-script reject that makes no
     /// translate call, CSS crop sizing, credit accounting and batch row mapping.
     /// </summary>
-    private async Task P5OcrAsync()
+    private async Task BrowserOcrPipelineAsync()
     {
         var s = _host.Settings;
         // Saves the three settings the checks rely on, so the finally block can put the user's own

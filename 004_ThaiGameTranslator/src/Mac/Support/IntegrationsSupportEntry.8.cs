@@ -28,7 +28,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// </summary>
 public sealed partial class IntegrationsSupportEntry : ISupportEntry
 {
-    async Task P5DomMascotAsync(MacBrowserBridgeService bridge)
+    async Task DomMascotAsync(MacBrowserBridgeService bridge)
     {
         var memory = bridge.Dom.Memory;
         if (memory is null)
@@ -186,7 +186,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         }
     }
 
-    async Task P5RecoveryAsync()
+    async Task PatchRecoveryAsync()
     {
         // All-local checks on the declared activeJob fields: the button fires exactly when an
         // ACTIVE remote job is unfinished, and the recovery card copy matches the spec.

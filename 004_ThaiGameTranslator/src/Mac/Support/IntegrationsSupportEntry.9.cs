@@ -26,7 +26,7 @@ namespace ThaiGameTranslator.Mac.Support;
 
 public sealed partial class IntegrationsSupportEntry : ISupportEntry
 {
-    private async System.Threading.Tasks.Task P8RelayCapAsync()
+    private async System.Threading.Tasks.Task RelayCapAsync()
     {
         // Stub cloud: each call is recorded and answered with a line naming how much it was sent.
         var relay = new MacBrowserRelayHandlers(_host, _host.Logger.Info);
@@ -56,9 +56,9 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 "p8.relay-cap-old-extension", $"text=\"{Short(old.TranslatedText)}\"");
         }
         finally { relay.TranslateForTest = null; }
-        await P8TargetLangAsync(relay);
+        await RelayTargetLangAsync(relay);
     }
-    private async System.Threading.Tasks.Task P8TargetLangAsync(ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers relay)
+    private async System.Threading.Tasks.Task RelayTargetLangAsync(ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers relay)
     {
         var settings = _host.Settings;
         // Target normalization: a primary language code, Thai by default and for unsupported codes;
@@ -179,7 +179,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     private string P8Text(string tag) =>
         string.Concat(Enumerable.Range(1, 12).Select(i =>
             $"Sentence {i} of the {tag} check {_marker} describes the old lighthouse keeper by the harbor. ")).Trim();
-    private async System.Threading.Tasks.Task P9RelayLiveAsync()
+    private async System.Threading.Tasks.Task RelayLiveAsync()
     {
         // Real cloud through the relay handlers
         var relay = new ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers(_host,

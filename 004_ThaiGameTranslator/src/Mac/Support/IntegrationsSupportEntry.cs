@@ -160,31 +160,31 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                             await OpenOffThreadAsync();
                             break;
                         case "p5-ocr":
-                            await P5OcrAsync();
+                            await BrowserOcrPipelineAsync();
                             break;
                         case "p5-region-text":
-                            await P5RegionTextAsync(bridge);
+                            await RegionTextAsync(bridge);
                             break;
                         case "p5-dom-mascot":
-                            await P5DomMascotAsync(bridge);
+                            await DomMascotAsync(bridge);
                             break;
                         case "p5-recovery":
-                            await P5RecoveryAsync();
+                            await PatchRecoveryAsync();
                             break;
                         // The p5 step is shorthand for the four p5 checks in this fixed order.
                         case "p5":
-                            await P5OcrAsync();
-                            await P5RegionTextAsync(bridge);
-                            await P5DomMascotAsync(bridge);
-                            await P5RecoveryAsync();
+                            await BrowserOcrPipelineAsync();
+                            await RegionTextAsync(bridge);
+                            await DomMascotAsync(bridge);
+                            await PatchRecoveryAsync();
                             break;
                         case "p8-relay-cap":
                         case "p8":
-                            await P8RelayCapAsync();
+                            await RelayCapAsync();
                             break;
                         case "p9-relay-live":
                         case "p9":
-                            await P9RelayLiveAsync();
+                            await RelayLiveAsync();
                             break;
                         case "process-match":
                             await ProcessMatchAsync();
