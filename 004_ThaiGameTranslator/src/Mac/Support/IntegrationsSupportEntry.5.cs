@@ -54,7 +54,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         // และ tracker สร้างข้อความ pill ได้ทันที
         active.Enqueue(new GamePatchActiveJobResponse(
             true,
-            P6Job("job-a", "translating", 42, 180, "RPGMakerMZ")));
+            ActiveJobSummary("job-a", "translating", 42, 180, "RPGMakerMZ")));
         await tracker.PollOnceAsync(CancellationToken.None);
         var job = tracker.CurrentJob;
         var restartTracks = job is { JobId: "job-a", IsActive: true }
@@ -86,10 +86,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"events={mzEvents.Count} runningLocally={MacIntegrations.PatchRunningLocally}");
 
             // 2) ความคืบหน้าไม่ขยับ 61 วิ ⇒ pill แสดง "งานค้างอยู่ — คลิกเพื่อจัดการ"
-            jobs.Enqueue(P6Live("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
+            jobs.Enqueue(LiveJobStatus("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync(CancellationToken.None);
             now = now.AddSeconds(61);
-            jobs.Enqueue(P6Live("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
+            jobs.Enqueue(LiveJobStatus("job-a", "uploading", 5, 0, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
@@ -100,10 +100,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
 
             // 2.5) ค้างที่ขั้น translating นานเกินขอบ stalled (นาฬิกาปลอม)
             // ⇒ ข้อความเดียวกัน
-            jobs.Enqueue(P6Live("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
+            jobs.Enqueue(LiveJobStatus("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync(CancellationToken.None);
             now = now.AddSeconds(181);
-            jobs.Enqueue(P6Live("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
+            jobs.Enqueue(LiveJobStatus("job-a", "translating", 50, 60, "RPGMakerMZ", 30));
             await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             var stalled = job is { IsStalledInProgress: true }
@@ -113,7 +113,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"line2=\"{job?.HeaderPillLine2}\"");
 
             // 3) `ready_to_install` + manifest ⇒ การ์ด MZ "พร้อมติดตั้ง" และยังไม่ว่าง
-            jobs.Enqueue(P6Live("job-a", "ready_to_install", 100, 0, "RPGMakerMZ", 30)
+            jobs.Enqueue(LiveJobStatus("job-a", "ready_to_install", 100, 0, "RPGMakerMZ", 30)
                 with { PatchManifestId = "man-1" });
             await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
@@ -126,7 +126,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"pill=\"แปลไฟล์เกม\" / \"{readyPill}\" manifest={job?.PatchManifestId} busy={mz.IsBusy}");
 
             // 4) งานล้ม ⇒ หยุด poll, การ์ดว่าง, pill ของการ์ดหาย
-            jobs.Enqueue(P6Live("job-a", "failed", 60, 0, "RPGMakerMZ", 30)
+            jobs.Enqueue(LiveJobStatus("job-a", "failed", 60, 0, "RPGMakerMZ", 30)
                 with { Error = "worker crashed" });
             var continueFailed = await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
@@ -143,7 +143,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             var callsBeforeStale = jobCalls;
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
-                P6Job("job-b", "queued", 0, 0, "TyranoScript")));
+                ActiveJobSummary("job-b", "queued", 0, 0, "TyranoScript")));
             await tracker.PollOnceAsync(CancellationToken.None);
             job = tracker.CurrentJob;
             MacIntegrations.ProjectTrackedJob(job);
@@ -157,19 +157,19 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             jobs.Enqueue(new ApiException("NOT_FOUND", "not found", 404, null, null));
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
-                P6Job("job-b", "translating", 20, 90, "TyranoScript")));
+                ActiveJobSummary("job-b", "translating", 20, 90, "TyranoScript")));
             await tracker.PollOnceAsync(CancellationToken.None);
             var recovered = tracker.CurrentJob;
             Check(recovered is { JobId: "job-b", Status: "translating" }, "patch-tracker.404-recovered-via-active",
                 $"job={tracker.CurrentJob?.JobId} status={tracker.CurrentJob?.Status}");
 
             // 6) installed ⇒ tracker ล้างงาน และไม่รับคำตอบ active ค้างเก่าของ job เดิม
-            jobs.Enqueue(P6Live("job-b", "installed", 100, 0, "TyranoScript", 30));
+            jobs.Enqueue(LiveJobStatus("job-b", "installed", 100, 0, "TyranoScript", 30));
             await tracker.PollOnceAsync(CancellationToken.None);
             var afterInstall = tracker.CurrentJob;
             active.Enqueue(new GamePatchActiveJobResponse(
                 true,
-                P6Job("job-b", "ready_to_install", 100, 0, "TyranoScript")));   // active ค้างเก่า
+                ActiveJobSummary("job-b", "ready_to_install", 100, 0, "TyranoScript")));   // active ค้างเก่า
             await tracker.PollOnceAsync(CancellationToken.None);
             MacIntegrations.ProjectTrackedJob(tracker.CurrentJob);
             var installedMemo = afterInstall is null

@@ -79,8 +79,8 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // later read returns two full lines, so only the escalated profiles can win.
             relay.OcrRunner = (path, _, _) => Task.FromResult(
                 Interlocked.Increment(ref calls) <= 3
-                    ? P6Ocr(path, ["Hi"])
-                    : P6Ocr(path, ["The lighthouse keeper counted all of the", "ships that came home to the harbor tonight."]));
+                    ? OcrResultFor(path, ["Hi"])
+                    : OcrResultFor(path, ["The lighthouse keeper counted all of the", "ships that came home to the harbor tonight."]));
             var req = new BrowserOcrRequest
             {
                 BoxId = "p5-" + _marker, PageUrl = "https://example.com/p5",
@@ -101,7 +101,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             int translates = 0;
             // Every candidate now reads Cyrillic while the expected language is "en", so all of
             // them should be rejected.
-            relay.OcrRunner = (path, _, _) => Task.FromResult(P6Ocr(path, ["Привет мир как дела сегодня", "всё хорошо спасибо"]));
+            relay.OcrRunner = (path, _, _) => Task.FromResult(OcrResultFor(path, ["Привет мир как дела сегодня", "всё хорошо спасибо"]));
             // This counts translate calls. The rejection path must leave the count at zero.
             relay.TranslateForTest = (_, _, _, _) =>
             { Interlocked.Increment(ref translates); return Task.FromResult<(AiTranslationResult, MacBrowserRelayHandlers.BoxCache)>((new AiTranslationResult("x", true, null), MacBrowserRelayHandlers.BoxCache.Miss)); };

@@ -40,8 +40,8 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         {
             // The free tier sends at most its cap; the rest comes back untranslated with a notice.
             int cap = TranslationModeMap.For(TranslationMode.GeneralFree).CharCap;
-            string text = P8Text("cap");
-            var free = await relay.OcrAsync(P8Req("cap-free", text, "general_free", true), CancellationToken.None);
+            string text = LongRelayText("cap");
+            var free = await relay.OcrAsync(RelayRequest("cap-free", text, "general_free", true), CancellationToken.None);
             string head = sent.LastOrDefault() ?? "";
             Check(free.Ok && sent.Count == 1 && head.Length <= cap && free.PartialTranslation
                   && free.CharLimit == cap && free.UntranslatedCharCount == text.Length - free.TranslatedCharCount
@@ -50,7 +50,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 "p8.relay-cap-free", $"sourceLen={text.Length} cap={cap} sent={head.Length} translated={free.TranslatedCharCount} untranslated={free.UntranslatedCharCount} notice=\"{Short(free.PartialNotice ?? "")}\"");
 
             // An extension that can't show the notice gets it as a tail of the translated text.
-            var old = await relay.OcrAsync(P8Req("cap-old", text + " Again.", "general_free", false), CancellationToken.None);
+            var old = await relay.OcrAsync(RelayRequest("cap-old", text + " Again.", "general_free", false), CancellationToken.None);
             Check(old.Ok && old.PartialTranslation && old.TranslatedText.StartsWith("คำแปล ", StringComparison.Ordinal)
                   && old.TranslatedText.Contains("⚠\uFE0F", StringComparison.Ordinal),
                 "p8.relay-cap-old-extension", $"text=\"{Short(old.TranslatedText)}\"");
@@ -135,12 +135,12 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             };
             string enText = "The lighthouse keeper " + _marker + " walked along the harbor at dawn.";
             // English text + target en → echo back with notice, 0 credits, no request made
-            var same = await relay.OcrAsync(P8TargetReq("en-same", enText, "en", "en", true), CancellationToken.None);
+            var same = await relay.OcrAsync(TargetLangRequest("en-same", enText, "en", "en", true), CancellationToken.None);
             // SupportsPartialNotice is false here, so the reply takes the form used for older
             // extensions. The text must start with the source and the notice marker must be
             // embedded in it. The extra " Again." keeps its box text distinct from the first
             // request.
-            var oldClient = await relay.OcrAsync(P8TargetReq("en-same-old", enText + " Again.", "en", "en", false), CancellationToken.None);
+            var oldClient = await relay.OcrAsync(TargetLangRequest("en-same-old", enText + " Again.", "en", "en", false), CancellationToken.None);
             Check(same.Ok && same.TranslatedText == enText && same.CreditsUsed == 0 && same.TargetLang == "en"
                   && (same.Notice ?? "").Contains("ภาษาอังกฤษอยู่แล้ว", StringComparison.Ordinal)
                   // 1.1.9: the text on the page is not replaced — the notice goes under it
@@ -151,10 +151,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 $"1.1.9: notice under the text={oldClient.TranslatedText.Contains("ℹ\uFE0F", StringComparison.Ordinal)} · requests={calls.Count}");
 
             // Japanese target goes out with the general style; no target → Thai with the user's style
-            var ja = await relay.OcrAsync(P8TargetReq("zh-ja", "封琛蹲在废墟前屏住呼吸" + _marker + "。", "zh", "ja"), CancellationToken.None);
+            var ja = await relay.OcrAsync(TargetLangRequest("zh-ja", "封琛蹲在废墟前屏住呼吸" + _marker + "。", "zh", "ja"), CancellationToken.None);
             // The order matters: SequenceEqual expects the ja request (general style) before this
             // one (user style).
-            var th = await relay.OcrAsync(P8TargetReq("zh-th", "封琛蹲在废墟前屏住呼吸" + _marker + "。", "zh", null), CancellationToken.None);
+            var th = await relay.OcrAsync(TargetLangRequest("zh-th", "封琛蹲在废墟前屏住呼吸" + _marker + "。", "zh", null), CancellationToken.None);
             Check(ja.Ok && ja.TargetLang == "ja" && th.Ok && th.TargetLang == "th"
                   && calls.SequenceEqual(new[] { "general:zh", "wuxia:zh" }),
                 "p8.target-style", $"calls=[{string.Join(" ", calls)}] ja.target={ja.TargetLang} th.target={th.TargetLang}");
@@ -163,7 +163,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // no credit consumed → the text stays as it is, NOT "failed"
             relay.TranslateForTest = (_, _, _, _) => Task.FromResult((new ThaiGameTranslator.Translate.Services.AiTranslationResult(string.Empty, false, "TRANSLATION_UNCHANGED"), ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache.Miss));
             // Latin text on a zh page to en → a normal reply with a notice
-            var latin = await relay.OcrAsync(P8TargetReq("latin-zh",
+            var latin = await relay.OcrAsync(TargetLangRequest("latin-zh",
                 "Copyright " + _marker + " Example Books Ltd.", "zh", "en"), CancellationToken.None);
             // TRANSLATION_UNCHANGED must still give Ok with zero credits and a notice, so the text
             // stays as it is rather than being reported as failed.
@@ -176,7 +176,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     /// <summary>
     /// Twelve numbered sentences, each ending in a space. Trim removes only the final space.
     /// </summary>
-    private string P8Text(string tag) =>
+    private string LongRelayText(string tag) =>
         string.Concat(Enumerable.Range(1, 12).Select(i =>
             $"Sentence {i} of the {tag} check {_marker} describes the old lighthouse keeper by the harbor. ")).Trim();
     private async System.Threading.Tasks.Task RelayLiveAsync()
@@ -391,15 +391,15 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                        as IClassicDesktopStyleApplicationLifetime;
         return lifetime?.Windows ?? [];
     }
-    internal static ThaiGameTranslator.Api.Models.GamePatchActiveJobSummary P6Job(string id, string status, int pct,
+    internal static ThaiGameTranslator.Api.Models.GamePatchActiveJobSummary ActiveJobSummary(string id, string status, int pct,
         int eta = 0, string engine = "RPGMakerMZ") => new(
         id, "Harbor Tales", engine, "general", status, pct, 3, 10, 30, 100, eta, "กำลังแปล");
-    internal static ThaiGameTranslator.Api.Models.GamePatchJobStatus P6Live(string id, string status, int pct,
+    internal static ThaiGameTranslator.Api.Models.GamePatchJobStatus LiveJobStatus(string id, string status, int pct,
         int eta = 0, string engine = "RPGMakerMZ", int translated = 30) => new(
         id, status, "patch", pct, 122, 122, 0, 0, 100, 0, 100,
         null, translated, null, null, null, "Harbor Tales", engine, null, pct,
         null, null, null, null, null, 10, null, 3, translated, null, null, eta);
-    internal static NativeOcrResult P6Ocr(string path, string[] lines)
+    internal static NativeOcrResult OcrResultFor(string path, string[] lines)
     {
         MacBrowserOcrPreprocessor.TryReadSize(File.ReadAllBytes(path), out var w, out var h);
         // Lines share the image height evenly. Math.Max keeps an empty array from dividing by
@@ -412,7 +412,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         return new NativeOcrResult(regions, 12, "accurate", null,
             ["en-US"], [], w, h);
     }
-    private BrowserOcrRequest P8Req(string tag, string text, string mode, bool newExtension) => new()
+    private BrowserOcrRequest RelayRequest(string tag, string text, string mode, bool newExtension) => new()
     {
         BoxId = "p8-" + tag + "-" + _marker,
         SourceKind = "browser_region_dom",
@@ -429,7 +429,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     /// TargetLang may be null to stand for a request with no target. newExtension defaults to true,
     /// the notice-capable client.
     /// </summary>
-    private BrowserOcrRequest P8TargetReq(string tag, string text, string pageLang, string? target,
+    private BrowserOcrRequest TargetLangRequest(string tag, string text, string pageLang, string? target,
         bool newExtension = true) => new()
     {
         BoxId = "p8-t-" + tag + "-" + _marker,
