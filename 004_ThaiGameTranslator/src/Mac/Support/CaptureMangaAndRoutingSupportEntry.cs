@@ -21,7 +21,7 @@ using ThaiGameTranslator.Ocr.Services;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-// Phase-07 self-test for the capture loop, manga injection, stop-hotkey
+// Self-test for the capture loop, manga injection, stop-hotkey
 // routing, permissions and the patch-folder write checks. Runs with
 // `--p7a-selftest`; settings and capture prefs are restored afterwards.
 public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry

@@ -19,7 +19,7 @@ using TextBox = ThaiGameTranslator.App.TextSources.TextBox;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>P5 smoke: CaptureModeView capture workflow.</summary>
+/// <summary>Smoke checks of the CaptureModeView capture workflow.</summary>
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
     /// <summary>

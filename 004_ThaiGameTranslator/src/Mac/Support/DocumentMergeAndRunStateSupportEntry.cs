@@ -12,7 +12,7 @@ using ThaiGameTranslator.Translate;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>Runtime proof of the document checks' step P6, one case at a time, independent of
+/// <summary>Runtime proof of these document checks, one case at a time, independent of
 /// every other selftest.
 /// • The Document mode's run state reaches the App Nap guard: the view reports itself running
 ///   through IModeRunState, the window's lane and busy-lane list follow it on and off, and the

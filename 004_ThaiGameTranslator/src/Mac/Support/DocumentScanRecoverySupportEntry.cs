@@ -13,7 +13,7 @@ using ThaiGameTranslator.Translate;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>Runtime proof of the document checks' step P5, one case at a time, independent of
+/// <summary>Runtime proof of these document checks, one case at a time, independent of
 /// every other selftest.
 /// • A billed translation whose output write fails keeps the translated scan, so the next run
 ///   writes it without starting (and paying for) a second job.

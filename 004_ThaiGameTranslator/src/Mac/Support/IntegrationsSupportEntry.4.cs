@@ -27,7 +27,7 @@ using ThaiGameTranslator.Mac.Views.Shell;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// Live checks of the step-2 integrations: a REAL browser extension over the bridge, the MZ patch
+/// Live checks of the integrations: a REAL browser extension over the bridge, the MZ patch
 /// pipeline against a mock `.app`, and the game-integration windows rendered headless.
 /// </summary>
 public sealed partial class IntegrationsSupportEntry : ISupportEntry

@@ -24,7 +24,7 @@ using ThaiGameTranslator.Translate.Models;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// Phase 5 hardening self-test entries: the DOM mascot lifecycle and patch recovery.
+/// Self-test entries for the DOM mascot lifecycle and patch recovery.
 /// </summary>
 public sealed partial class IntegrationsSupportEntry : ISupportEntry
 {

@@ -93,7 +93,7 @@ public sealed class ScreenReaderWatchSupportEntry : ISupportEntry
     }
 
     /// <summary>
-    /// Also used by the P6 self-test. With colour false the frame is one flat fill; with colour
+    /// Also used by the frame-purge and video self-tests. With colour false the frame is one flat fill; with colour
     /// true two extra rectangles give it distinct hues.
     /// </summary>
     internal static string Png(string path, int w, int h, bool colour)

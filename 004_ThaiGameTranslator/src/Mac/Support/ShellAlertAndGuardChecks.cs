@@ -16,7 +16,7 @@ using ThaiGameTranslator.Mac.Views.Modes;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// <c>--selftest-shell-p5</c> — shell self-checks: account banners, startup
+/// <c>--shell-p5-selftest</c> — shell self-checks: account banners, startup
 /// permission policy, activity guard, secure input, mascot and update prompts.
 /// </summary>
 internal static class ShellAlertAndGuardChecks

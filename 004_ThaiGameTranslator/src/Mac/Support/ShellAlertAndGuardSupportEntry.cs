@@ -7,7 +7,7 @@ using ThaiGameTranslator.Mac.Shell;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// Runs the shell P5 checks against a main window with notice windows suppressed. When an
+/// Runs the shell alert and guard checks against a main window with notice windows suppressed. When an
 /// `appnap[=seconds]` argument is given, the App Nap timing probe runs last, with a settle time
 /// that defaults to 40 s.
 /// </summary>

@@ -46,9 +46,9 @@ public sealed class ShellSupportEntry : ISupportEntry
             failures += await ShellSelfTestChecks.RunAsync(host, window, marker);
             // 3) Chrome checks.
             failures += await ShellChromeChecks.RunAsync(host, window, marker);
-            // 4) P4 checks.
+            // 4) Routing and notice checks.
             failures += await ShellRoutingAndNoticeChecks.RunAsync(host, window, marker);
-            // 5) P5 checks.
+            // 5) Alert and guard checks.
             failures += await ShellAlertAndGuardChecks.RunAsync(host, window, marker);
             // Only the first "layout=" argument is used, and the text after the prefix is passed
             // through unchanged, so "layout=" alone passes an empty string.

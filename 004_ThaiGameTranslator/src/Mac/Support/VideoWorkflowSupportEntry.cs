@@ -10,7 +10,7 @@ using ThaiGameTranslator.Mac.Views.Modes;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>Phase 5 self-tests, run against the real app with an optional <c>clip=</c> argument;
+/// <summary>Video workflow self-tests, run against the real app with an optional <c>clip=</c> argument;
 /// each check logs its evidence.</summary>
 public sealed class VideoWorkflowSupportEntry : ISupportEntry
 {
@@ -84,13 +84,13 @@ public sealed class VideoWorkflowSupportEntry : ISupportEntry
                 video.TestRefreshTracks();
             }
             foreach (var (name, pass, evidence) in await video.TestCommandsAsync()) Check(name, pass, evidence);
-            // The two P5 grid assertions, through the real shell and the real state machine.
+            // The stop and picker assertions, through the real shell and the real state machine.
             var (paletteStop, paletteEv) = await video.AutopilotStopActionsAsync(window);
             Check("palette-stop-cancels-job", paletteStop, paletteEv);
             var (busyPicked, busyEv) = await video.TestBusyAfterPickerAsync(clip,
                 Path.Combine(work, "must-not-exist.mp4"));
             Check("busy-after-picker", busyPicked, busyEv);
-            // The two P5.1 grid assertions, against the same states the UI guards act on.
+            // The undo and refresh assertions, against the same states the UI guards act on.
             var (undoCheck, undoEv) = video.TestUndoKeepsBilledTranslation();
             Check("undo-keeps-billed-translation", undoCheck, undoEv);
             var (trRefreshCheck, trRefreshEv) = video.TestTranslationRefreshWaitsForEdit();

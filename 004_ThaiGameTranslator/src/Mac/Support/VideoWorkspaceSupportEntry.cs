@@ -11,7 +11,7 @@ using ThaiGameTranslator.Mac.Views.Modes;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-// `--video-p6-selftest`: guards the Phase 6 video workspace fixes, against a real clip when
+// `--video-p6-selftest`: guards the video workspace fixes, against a real clip when
 // `clip=` is given.
 //
 //   • a 0-byte proxy frame must yield no bitmap instead of throwing, and a real frame still loads;

@@ -19,7 +19,7 @@ using HttpListenerContext = System.Net.HttpListenerContext;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-// Self-test for the voice/meeting P5 fixes — the connect watchdog, insufficient-credit alert,
+// Self-test for the voice/meeting fixes — the connect watchdog, insufficient-credit alert,
 // close without revealing the folder, orphan scan vs. server cache and the microphone volume
 // fallback. Temporary files live in a scratch folder that is removed afterwards.
 public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
@@ -166,7 +166,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
     /// </summary>
     internal static string Last(List<string> statuses) { lock (statuses) return statuses.Count == 0 ? "-" : statuses[statuses.Count - 1]; }
 
-    // --- P5-06/07: pure watchdog rules --------------------------------
+    // --- pure watchdog rules --------------------------------
 
     private static void WatchdogRules(VoiceSelfTestLog t)
     {
@@ -270,7 +270,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
             $"(defaults connect={VoiceConnectWatchdog.DefaultConnectTimeout.TotalSeconds:0}s pre-socket={VoiceConnectWatchdog.DefaultPreSocketTimeout.TotalSeconds:0}s lost={VoiceConnectWatchdog.DefaultLostTimeout.TotalSeconds:0}s)");
     }
 
-    // --- P5-06: the session stops itself with ws_connect_timeout ------
+    // --- the session stops itself with ws_connect_timeout ------
 
     private static async Task WatchdogNeverConnectsAsync(MacAppHost host, VoiceSelfTestLog t)
     {
@@ -326,7 +326,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         session.Dispose();
     }
 
-    // --- P5-07: a connection lost mid-session stops with one sentence --
+    // --- a connection lost mid-session stops with one sentence --
 
     // A local server accepts the socket and sends hello and bridge_ready; then either the
     // capture fails or the server closes every socket. Either way the session must stop itself
@@ -451,7 +451,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         return port;
     }
 
-    // --- P5-09: out of credits while running → final status + alert ---
+    // --- out of credits while running → final status + alert ---
 
     private static async Task InsufficientCreditsStatusAsync(MacAppHost host, VoiceSelfTestLog t)
     {
@@ -481,7 +481,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         session.Dispose();
     }
 
-    // --- P5-11: app close is no-Finder; user 'หยุด&บันทึก' still reveals ---
+    // --- app close is no-Finder; user 'หยุด&บันทึก' still reveals ---
 
     private static async Task AppCloseNoFinderAsync(MacAppHost host, VoiceSelfTestLog t, string tmp)
     {
@@ -558,7 +558,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         await Task.Delay(300);
     }
 
-    // --- P5-14: a start failure after the session ended is not shown --
+    // --- a start failure after the session ended is not shown --
 
     private static async Task StaleStartFailureAsync(MacAppHost host, VoiceSelfTestLog t)
     {
@@ -587,7 +587,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         session.Dispose();
     }
 
-    // --- P5-08: the orphan scan and the server cache never mix ---------
+    // --- the orphan scan and the server cache never mix ---------
 
     internal static void WriteFakeWav(string path)
     {
@@ -645,7 +645,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         }
     }
 
-    // --- P5-12: file-level fallback when no input volume can mute ------
+    // --- file-level fallback when no input volume can mute ------
 
     private static void MicrophoneVolumeFallback(VoiceSelfTestLog t, string tmp, bool exercise)
     {
@@ -737,7 +737,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         }
     }
 
-    // --- P5-12 core: the mute holds for the device's real route ---------
+    // --- the mute holds for the device's real route ---------
     //
     // Driven through a fake volume backend whose writes only take hold after one more read:
     // the mute must hold while the route still reports the old level, the restore file must
@@ -896,7 +896,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         }
     }
 
-    // --- P5-12 on the card: the UI uses the same file-volume fallback --
+    // --- the mic card uses the same file-volume fallback --
 
     private static void MicCardVolumeMuteUi(ThaiGameTranslator.Mac.Views.Modes.VoiceModeView view, VoiceSelfTestLog t, string tmp)
     {
@@ -960,7 +960,7 @@ public sealed class VoiceConnectWatchdogSupportEntry : ISupportEntry
         }
     }
 
-    // --- P5-13: switching tab while a session is starting -------------
+    // --- switching tab while a session is starting -------------
 
     private static async Task TabSwitchWhileStartingAsync(MacAppHost host, VoiceSelfTestLog t, string tmp)
     {

@@ -12,7 +12,7 @@ using ThaiGameTranslator.Speech.Services;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// Phase-6 self-test (<c>--voice-p6-selftest</c>): the cancel watchdog under a flapping
+/// Self-test (<c>--voice-p6-selftest</c>): the cancel watchdog under a flapping
 /// reconnect sequence (deterministic rules and a live session against a local HttpListener
 /// backend), ⌃⌥S routing with nothing running in each window-shaped mode, voice start refused
 /// while a capture translation runs, the microphone card following a default-input change,
