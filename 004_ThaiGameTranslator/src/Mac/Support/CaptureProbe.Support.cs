@@ -68,7 +68,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
-        internal void lsi(String a)
+        internal void lsi(string a)
         {
         }
         internal ThaiGameTranslator.Mac.Services.Native.NativeCaptureRequest lsj()
@@ -81,12 +81,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return null;
         }
 
-        internal String lsl()
+        internal string lsl()
         {
             return "th";
         }
 
-        internal Int32 lsm()
+        internal int lsm()
         {
             return 1000;
         }
@@ -106,22 +106,22 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
-        internal Boolean lsq(String l)
+        internal bool lsq(string l)
         {
             return l.Contains("AppText cycle=", StringComparison.Ordinal);
         }
 
-        internal Boolean lsr()
+        internal bool lsr()
         {
             return false;
         }
 
-        internal IReadOnlyList<String> lss()
+        internal IReadOnlyList<string> lss()
         {
             return ["public.utf8-plain-text"];
         }
 
-        internal Int32 lst()
+        internal int lst()
         {
             return 4242;
         }
@@ -131,7 +131,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
-        internal void lsv(String a)
+        internal void lsv(string a)
         {
         }
         internal ThaiGameTranslator.Mac.Services.Native.NativeCaptureRequest lsw()
@@ -148,12 +148,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return null;
         }
 
-        internal String lsy()
+        internal string lsy()
         {
             return "th";
         }
 
-        internal Int32 lsz()
+        internal int lsz()
         {
             return 200;
         }
@@ -180,41 +180,41 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return ThaiGameTranslator.Core.Models.TranslationMode.GeneralFree;
         }
 
-        internal void ltd(String a)
+        internal void ltd(string a)
         {
         }
         internal void lte(IReadOnlyList<TranslatedRegion> a, CaptureCycleGeometry b)
         {
         }
-        internal Boolean ltf(String a)
+        internal bool ltf(string a)
         {
             return false;
         }
         internal void ltg()
         {
         }
-        internal Boolean lth(String l)
+        internal bool lth(string l)
         {
             return l.Contains("Zq7marker", StringComparison.Ordinal);
         }
 
-        internal Boolean lti(String l)
+        internal bool lti(string l)
         {
             return l.Contains("<clipboard ", StringComparison.Ordinal) || l.Contains(" text=<", StringComparison.Ordinal);
         }
 
-        internal Boolean ltj(String l)
+        internal bool ltj(string l)
         {
             return l.Contains("source=Clipboard", StringComparison.Ordinal);
         }
 
-        internal void ltk(String a)
+        internal void ltk(string a)
         {
         }
         internal void ltl(IReadOnlyList<TranslatedRegion> a, CaptureCycleGeometry b)
         {
         }
-        internal Boolean ltm(String a)
+        internal bool ltm(string a)
         {
             return false;
         }
@@ -226,12 +226,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             return src.Type;
         }
 
-        internal String ltp(ITextSource src)
+        internal string ltp(ITextSource src)
         {
             return src.Type.ToString();
         }
 
-        internal Boolean ltq(CaptureTarget t)
+        internal bool ltq(CaptureTarget t)
         {
             return t.Kind == CaptureTargetKind.AutoScreen;
         }
@@ -241,7 +241,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         internal void lts()
         {
         }
-        internal Boolean ltt(CaptureTarget t)
+        internal bool ltt(CaptureTarget t)
         {
             return t.Kind == CaptureTargetKind.AutoScreen;
         }
@@ -263,27 +263,27 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         internal void ltz()
         {
         }
-        internal Boolean lua(String a)
+        internal bool lua(string a)
         {
             return a.Equals("capturable", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal String lub(TranslatedRegion t)
+        internal string lub(TranslatedRegion t)
         {
             return t.TranslatedText;
         }
 
-        internal Boolean luk(Border b)
+        internal bool luk(Border b)
         {
             return b.Classes.Contains("card");
         }
 
-        internal Boolean lul(Button b)
+        internal bool lul(Button b)
         {
-            return ((Visual)b).IsVisible;
+            return b.IsVisible;
         }
 
-        internal String lvr(BrowserMangaOverlayRow r)
+        internal string lvr(BrowserMangaOverlayRow r)
         {
             return $"{r.TranslatedText}@{r.Global}";
         }
@@ -318,12 +318,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
     private sealed class amv
     {
-        public String probeText;
+        public string probeText;
 
         public amv()
         {
         }
-        internal Boolean lvt(TranslatedRegion t)
+        internal bool lvt(TranslatedRegion t)
         {
             // A translation matches only if it has at least 4 characters and its first up to 8
             // characters occur in the probe text; for "สวัสดีครับผม" the prefix "สวัสดีคร" is
@@ -334,42 +334,40 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
     private sealed class ScreenCheckContext
     {
-        public Int32 failures;
+        public int failures;
 
-        public Action<String> log;
+        public Action<string> log;
 
         public MacAppHost host;
 
-        public Boolean showDebug;
+        public bool showDebug;
 
         public MainWindow window;
 
         public AppSettings s;
 
-        public (CloudVisionMode, Boolean, String, String, TranslationQuality, PostProcessMode, Int32, Boolean, String, String, TranslationMode, Boolean) saved;
+        public (CloudVisionMode, bool, string, string, TranslationQuality, PostProcessMode, int, bool, string, string, TranslationMode, bool) saved;
 
-        public String marker;
+        public string marker;
 
-        public String tempRoot;
+        public string tempRoot;
 
-        public String renderDir;
+        public string renderDir;
 
         public ScreenCheckContext()
         {
         }
-        internal void Check(String name, Boolean ok, String evidence)
+        internal void Check(string name, bool ok, string evidence)
         {
             // Only failures raise the count; passes are still logged.
             if (!ok)
             {
-                var i = this.failures;
-                this.failures = i + 1;
+                failures++;
             }
-            Action<String> log = this.log;
             log($"{(ok ? "PASS" : "FAIL")} p4.{name}: {evidence}");
         }
 
-        internal async Task lvv(String name, Func<Task> body)
+        internal async Task lvv(string name, Func<Task> body)
         {
             try
             {
@@ -379,12 +377,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             {
                 // An exception is reported as a FAIL under the probe's name, so one throwing probe
                 // does not stop the ones after it.
-                this.Check(name, false, "threw " + ex.GetType().Name + ": " + ex.Message);
+                Check(name, false, "threw " + ex.GetType().Name + ": " + ex.Message);
             }
             return;
         }
 
-        internal String HotkeyLabel(MacHotkeyAction a)
+        internal string HotkeyLabel(MacHotkeyAction a)
         {
             // First throws when no hotkey spec exists for the action.
             return MacGlobalHotkeys.SpecsFrom(this.s.Hotkeys).Where(x => x.Action == a).First().Display;
@@ -394,7 +392,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var a = CaptureModeView.CardModeFor(TranslationMode.CloudFast);
             // CloudFast must show as the General card, since it is billed free; HookText must also
             // fall back to General.
-            this.Check("cloudfast-card-mode", a == TranslationMode.GeneralFree && CaptureModeView.CardModeFor(TranslationMode.Smart) == TranslationMode.Smart && CaptureModeView.CardModeFor(TranslationMode.CloudSmart) == TranslationMode.CloudSmart && CaptureModeView.CardModeFor(TranslationMode.HookText) == TranslationMode.GeneralFree, $"CloudFast→{a} (shown and billed free, never 'ฟรี' over a 0.5-credit request) Smart→Smart CloudSmart→CloudSmart " + $"HookText→GeneralFree");
+            Check("cloudfast-card-mode", a == TranslationMode.GeneralFree && CaptureModeView.CardModeFor(TranslationMode.Smart) == TranslationMode.Smart && CaptureModeView.CardModeFor(TranslationMode.CloudSmart) == TranslationMode.CloudSmart && CaptureModeView.CardModeFor(TranslationMode.HookText) == TranslationMode.GeneralFree, $"CloudFast→{a} (shown and billed free, never 'ฟรี' over a 0.5-credit request) Smart→Smart CloudSmart→CloudSmart " + $"HookText→GeneralFree");
             return Task.CompletedTask;
         }
 
@@ -410,13 +408,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // Loading must rewrite the file, dropping the legacy key and writing the opt-in key as
             // false.
             var rewrittenClean = !text2.Contains("\"translate_copied_text\"", StringComparison.Ordinal) && text2.Contains("\"translate_copied_text_optin\": false", StringComparison.Ordinal);
-            Boolean flag = prefs.TranslateCopiedText;
-            Boolean flag2 = !prefs.ReadAppText && prefs.LastManualGameMode == TranslationMode.HookText;
+            bool flag = prefs.TranslateCopiedText;
+            bool flag2 = !prefs.ReadAppText && prefs.LastManualGameMode == TranslationMode.HookText;
             // The opt-in is set and then a second instance reads the same file, so the check
             // proves the new value persisted.
             prefs.TranslateCopiedText = true;
             var macCapturePrefs = new MacCapturePrefs(text, this.log);
-            this.Check("prefs-legacy-clipboard-ignored", !flag && flag2 && rewrittenClean && macCapturePrefs.TranslateCopiedText, $"old file translate_copied_text=true → clipboard source={flag} (other prefs kept={flag2}); " + $"legacy key dropped from the file={rewrittenClean}; a real opt-in afterwards persists={macCapturePrefs.TranslateCopiedText}");
+            Check("prefs-legacy-clipboard-ignored", !flag && flag2 && rewrittenClean && macCapturePrefs.TranslateCopiedText, $"old file translate_copied_text=true → clipboard source={flag} (other prefs kept={flag2}); " + $"legacy key dropped from the file={rewrittenClean}; a real opt-in afterwards persists={macCapturePrefs.TranslateCopiedText}");
             return Task.CompletedTask;
         }
     }
@@ -438,14 +436,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         }
         internal Task CommandsAsync()
         {
-            var hashSet = shell.Commands.Select(c => c.Item1).ToHashSet<string>(StringComparer.Ordinal);
-            this.context.Check("commands", hashSet.Contains("capture.start") && hashSet.Contains("capture.stop") && hashSet.Contains("capture.toggle-start-stop") && hashSet.Contains("capture.debug-capture"), $"start={hashSet.Contains("capture.start")} stop={hashSet.Contains("capture.stop")} toggle={hashSet.Contains("capture.toggle-start-stop")} " + $"debugCapture={hashSet.Contains("capture.debug-capture")} (the voice / document Debug Capture buttons run it)");
+            var hashSet = shell.Commands.Select(c => c.Item1).ToHashSet(StringComparer.Ordinal);
+            context.Check("commands", hashSet.Contains("capture.start") && hashSet.Contains("capture.stop") && hashSet.Contains("capture.toggle-start-stop") && hashSet.Contains("capture.debug-capture"), $"start={hashSet.Contains("capture.start")} stop={hashSet.Contains("capture.stop")} toggle={hashSet.Contains("capture.toggle-start-stop")} " + $"debugCapture={hashSet.Contains("capture.debug-capture")} (the voice / document Debug Capture buttons run it)");
             return Task.CompletedTask;
         }
 
         internal async Task DebugCaptureRefusedAsync()
         {
-            var w = this.context;
+            var w = context;
             // A CEO session is skipped because the command would run a real capture and
             // translation instead of being refused.
             if (string.Equals(w.host.Session.CurrentUser?.Role, "ceo", StringComparison.OrdinalIgnoreCase))
@@ -462,14 +460,14 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 CaptureModeView.TestShowDebugCapture = w.showDebug;
                 // Refusal is detected by the exact Thai status suffix in the Log panel, so any
                 // change to that message wording must be mirrored here.
-                var refused = this.shell.PanelEntries(ShellPanelTab.Log).Any((string e) => e.EndsWith("Debug Capture ใช้ได้เฉพาะบัญชี CEO", StringComparison.Ordinal));
-                this.context.Check("debug-capture-refused", ran && refused, $"commandRan={ran} refusedStatus={refused} role={w.host.Session.CurrentUser?.Role ?? "(none)"}");
+                var refused = shell.PanelEntries(ShellPanelTab.Log).Any(e => e.EndsWith("Debug Capture ใช้ได้เฉพาะบัญชี CEO", StringComparison.Ordinal));
+                context.Check("debug-capture-refused", ran && refused, $"commandRan={ran} refusedStatus={refused} role={w.host.Session.CurrentUser?.Role ?? "(none)"}");
             }
         }
 
         internal Task DebugCaptureGatedAsync()
         {
-            var role = this.context.host.Session.CurrentUser?.Role;
+            var role = context.host.Session.CurrentUser?.Role;
             var isCeo = string.Equals(role, "ceo", StringComparison.OrdinalIgnoreCase);
             CaptureModeView.TestShowDebugCapture = false;
             // True when the row is present while the test flag is off, so for a non-CEO it must come
@@ -477,20 +475,17 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var rowListedWithFlagOff = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
             CaptureModeView.TestShowDebugCapture = true;
             var visibleForCeo = view.PaletteCommands.Any(c => c.Title == "Debug Capture");
-            CaptureModeView.TestShowDebugCapture = this.context.showDebug;
-            var w = this.context;
-            string name = "debug-capture-gated";
+            CaptureModeView.TestShowDebugCapture = context.showDebug;
             // The check passes only when the palette row presence with the flag off matches
             // whether the session role is CEO, and the row is listed with the flag on; a non-CEO
             // expects no row, a CEO expects one.
-            var flag = rowListedWithFlagOff == isCeo & visibleForCeo;
-            w.Check(name, flag, $"role={role ?? "(none)"} paletteRowWithoutCeo={rowListedWithFlagOff} paletteRowWhenAllowed={visibleForCeo}");
+            context.Check("debug-capture-gated", rowListedWithFlagOff == isCeo & visibleForCeo, $"role={role ?? "(none)"} paletteRowWithoutCeo={rowListedWithFlagOff} paletteRowWhenAllowed={visibleForCeo}");
             return Task.CompletedTask;
         }
 
         internal async Task DebugCapturePaletteAsync()
         {
-            var w = this.context;
+            var w = context;
             if (string.Equals(w.host.Session.CurrentUser?.Role, "ceo", StringComparison.OrdinalIgnoreCase))
             {
                 w.log("SKIP p4.debug-capture-palette: signed in as CEO (the row is meant to be listed)");
@@ -502,45 +497,44 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 await CaptureSupportEntry.FlushUiAsync();
                 // An empty list stands in when the method is absent or returns null, so the
                 // palette check then fails on a row count of zero.
-                var enumerable = CaptureSupportEntry.InvokeIfPresent(this.context.window, "BuildShellCommands", new object[0]) as IEnumerable;
+                var enumerable = CaptureSupportEntry.InvokeIfPresent(context.window, "BuildShellCommands", []) as IEnumerable;
                 var items = enumerable?.Cast<object>().ToList() ?? new List<object>();
                 // The flag is put back right after the palette rows are built, before the rows are
                 // inspected.
-                CaptureModeView.TestShowDebugCapture = this.context.showDebug;
+                CaptureModeView.TestShowDebugCapture = context.showDebug;
                 // A row counts as the debug command if either its Id or its Title matches, read by
                 // reflection because the row type is not referenced here.
-                var present = items.Any((object r) => CaptureSupportEntry.ReadStringProperty(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.ReadStringProperty(r, "Title") == "Debug Capture");
+                var present = items.Any(r => CaptureSupportEntry.ReadStringProperty(r, "Id") == "capture.debug-capture" || CaptureSupportEntry.ReadStringProperty(r, "Title") == "Debug Capture");
                 var evidence = $"non-CEO ⌘K rows={items.Count} debugCaptureListed={present}";
                 // Only a shell that filters the palette is asserted against; otherwise the result
                 // is logged as INFO and the failure count is left untouched.
                 if (CaptureModeView.ShellGatesStopProbe)
                 {
-                    this.context.Check("debug-capture-palette", items.Count > 0 && !present, evidence + " (Phase-4 shell: capture.debug-capture listed for the CEO only)");
+                    context.Check("debug-capture-palette", items.Count > 0 && !present, evidence + " (Phase-4 shell: capture.debug-capture listed for the CEO only)");
                 }
                 else
                 {
-                    this.context.log("INFO p4.debug-capture-palette: " + evidence + " — the Phase-3 shell lists every registered command; hiding it needs p4-shell's MainWindow palette filter (the action itself refuses: p4.debug-capture-refused)");
+                    context.log("INFO p4.debug-capture-palette: " + evidence + " — the Phase-3 shell lists every registered command; hiding it needs p4-shell's MainWindow palette filter (the action itself refuses: p4.debug-capture-refused)");
                 }
             }
         }
 
         internal Task HintHotkeysFollowRebindingAsync()
         {
-            CaptureSupportEntry.ScreenCheckContext ScreenCheckContext = this.context;
             var body = this.view.HintBodyFor("WindowCapture");
-            var specificAction = this.context.HotkeyLabel(MacHotkeyAction.SelectRegion);
+            var specificAction = context.HotkeyLabel(MacHotkeyAction.SelectRegion);
             // The default binding is checked first; the expected label comes from the same spec
             // list the hint uses, so it tracks the profile's own bindings.
             var ok = body.Contains(specificAction + " ลากกรอบแล้วแปล", StringComparison.Ordinal);
-            this.context.s.Hotkeys.SelectRegion = "Y";
-            this.context.s.Hotkeys.Stop = "K";
+            context.s.Hotkeys.SelectRegion = "Y";
+            context.s.Hotkeys.Stop = "K";
             // Only the last line of the hint is checked, which is where the hotkey row sits.
-            var line = this.view.HintBodyFor("WindowCapture").Split('\n').Last<string>();
-            ScreenCheckContext.Check("hint-hotkeys-follow-rebinding", ok && line.Contains("Y ลากกรอบแล้วแปล", StringComparison.Ordinal) && line.Contains("K หยุด", StringComparison.Ordinal) && line.Contains(this.context.HotkeyLabel(MacHotkeyAction.SelectRegion) + " ลากกรอบแล้วแปล", StringComparison.Ordinal), $"defaultLineOk={ok} rebound=\"{line}\"");
+            var line = view.HintBodyFor("WindowCapture").Split('\n').Last();
+            context.Check("hint-hotkeys-follow-rebinding", ok && line.Contains("Y ลากกรอบแล้วแปล", StringComparison.Ordinal) && line.Contains("K หยุด", StringComparison.Ordinal) && line.Contains(context.HotkeyLabel(MacHotkeyAction.SelectRegion) + " ลากกรอบแล้วแปล", StringComparison.Ordinal), $"defaultLineOk={ok} rebound=\"{line}\"");
             // The profile's saved SelectRegion and Stop bindings are written back so later probes
             // and the stored settings keep the user's keys.
-            this.context.s.Hotkeys.SelectRegion = this.context.saved.Item3;
-            this.context.s.Hotkeys.Stop = this.context.saved.Item4;
+            context.s.Hotkeys.SelectRegion = context.saved.Item3;
+            context.s.Hotkeys.Stop = context.saved.Item4;
             return Task.CompletedTask;
         }
 
@@ -552,11 +546,11 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var body = this.view.HintBodyFor("WindowCapture");
             var textSourcePrefs = this.view.TextSourcePrefs;
             var item = textSourcePrefs.Item1;
-            Boolean value = textSourcePrefs.Item2;
+            bool value = textSourcePrefs.Item2;
             // The expected hint wording depends on whether this profile has clipboard translation
             // on, so the check holds for either setting.
-            Boolean flag = (item ? body.Contains("(Clipboard) ถูกแปลแทน OCR รอบนั้น — ปิดได้ที่ ⌘K", StringComparison.Ordinal) : body.Contains("(Clipboard) แทน OCR — ปิดอยู่ (เหมือน Windows) เปิดได้ที่ ⌘K", StringComparison.Ordinal));
-            this.context.Check("text-source-defaults", !macCapturePrefs.TranslateCopiedText && macCapturePrefs.ReadAppText && flag, $"fresh prefs: clipboard={macCapturePrefs.TranslateCopiedText} (opt-in, Windows skips it while a box is drawn) " + $"accessibility={macCapturePrefs.ReadAppText}; " + $"this profile clipboard={item} appText={value} hintMatches={flag}");
+            bool flag = (item ? body.Contains("(Clipboard) ถูกแปลแทน OCR รอบนั้น — ปิดได้ที่ ⌘K", StringComparison.Ordinal) : body.Contains("(Clipboard) แทน OCR — ปิดอยู่ (เหมือน Windows) เปิดได้ที่ ⌘K", StringComparison.Ordinal));
+            context.Check("text-source-defaults", !macCapturePrefs.TranslateCopiedText && macCapturePrefs.ReadAppText && flag, $"fresh prefs: clipboard={macCapturePrefs.TranslateCopiedText} (opt-in, Windows skips it while a box is drawn) " + $"accessibility={macCapturePrefs.ReadAppText}; " + $"this profile clipboard={item} appText={value} hintMatches={flag}");
             HotkeySettings settings = new HotkeySettings
             {
                 Stop = "K",
@@ -566,7 +560,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var text2 = MacCaptureHotkeyLabels.For(settings, MacHotkeyAction.ToggleOverlay);
             // Null settings must fall back to the default Stop key, giving ⌃⌥S.
             var text3 = MacCaptureHotkeyLabels.For(null!, MacHotkeyAction.Stop);
-            this.context.Check("key-labels-follow-rebinding", text == "⌃⌥K" && text2 == "⌃⌥J" && text3 == "⌃⌥S", $"stop={text} toggleOverlay={text2} default stop={text3} " + "(overlay-hidden status, Hook Text footer / chip tooltip)");
+            context.Check("key-labels-follow-rebinding", text == "⌃⌥K" && text2 == "⌃⌥J" && text3 == "⌃⌥S", $"stop={text} toggleOverlay={text2} default stop={text3} " + "(overlay-hidden status, Hook Text footer / chip tooltip)");
             return Task.CompletedTask;
         }
 
@@ -588,7 +582,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var stillAt15 = mascot.ActiveCount;
             await Task.Delay(millisecondsDelay: 1300);
             var at30 = mascot.ActiveCount;
-            this.context.Check("mascot-brief-start", startCount == before + 1 && startStatus == "กำลังเริ่ม OCR Region..." && stillAt15 == before + 1 && at30 == before, $"count before={before} atBegin={startCount} at1.5s={stillAt15} at2.8s={at30} status=\"{startStatus}\"");
+            context.Check("mascot-brief-start", startCount == before + 1 && startStatus == "กำลังเริ่ม OCR Region..." && stillAt15 == before + 1 && at30 == before, $"count before={before} atBegin={startCount} at1.5s={stillAt15} at2.8s={at30} status=\"{startStatus}\"");
             this.run.OnUxForTest(new MacRegionOcrUxEvent("success", "แปลสำเร็จ 2 ข้อความ", 0, 0, 0, 0, 0));
             await Task.Delay(millisecondsDelay: 300);
             // A second success inside the hold must replace the text without adding another
@@ -602,12 +596,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             var at13 = mascot.ActiveCount;
             await Task.Delay(millisecondsDelay: 1200);
             var at25 = mascot.ActiveCount;
-            this.context.Check("mascot-brief-success", twice == before + 1 && successStatus == "แปลสำเร็จ 3 ข้อความ" && at13 == before + 1 && at25 == before, $"count afterTwoSuccesses={twice} at1.3s={at13} at2.5s={at25} status=\"{successStatus}\" (1.8 s hold, Begin/End balanced)");
+            context.Check("mascot-brief-success", twice == before + 1 && successStatus == "แปลสำเร็จ 3 ข้อความ" && at13 == before + 1 && at25 == before, $"count afterTwoSuccesses={twice} at1.3s={at13} at2.5s={at25} status=\"{successStatus}\" (1.8 s hold, Begin/End balanced)");
             // After the run is stopped a late success event must not raise the count.
             this.run.SetRunningForTest(false);
             this.run.OnUxForTest(new MacRegionOcrUxEvent("success", "แปลสำเร็จ", 0, 0, 0, 0, 0));
             var idleCount = mascot.ActiveCount;
-            this.context.Check("mascot-brief-not-when-idle", idleCount == before, $"count={idleCount} (a stray success after Stop never shows the mascot)");
+            context.Check("mascot-brief-not-when-idle", idleCount == before, $"count={idleCount} (a stray success after Stop never shows the mascot)");
         }
 
         internal async Task TranslatorGateAsync()
@@ -618,21 +612,21 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             this.run.SetRunningForTest(false);
             // The marker makes the message unique, so the Log match cannot hit an entry from an
             // earlier round.
-            var previewMsg = "Rate limited (retry in 00:00:05) preview-" + this.context.marker;
+            var previewMsg = "Rate limited (retry in 00:00:05) preview-" + context.marker;
             this.view.TranslationForTest.RaiseGateForTest("RATE_LIMITED", previewMsg);
             await CaptureSupportEntry.FlushUiAsync();
             var errorsIdle = this.shell.PanelEntries(ShellPanelTab.Error).Count;
-            var logIdle = this.shell.PanelEntries(ShellPanelTab.Log).Any((string e) => e.EndsWith(previewMsg, StringComparison.Ordinal));
+            var logIdle = shell.PanelEntries(ShellPanelTab.Log).Any(e => e.EndsWith(previewMsg, StringComparison.Ordinal));
             // During a run the same gate must add exactly one Error entry.
             this.run.SetRunningForTest(true);
-            var runMsg = "Rate limited (retry in 00:00:05) run-" + this.context.marker;
+            var runMsg = "Rate limited (retry in 00:00:05) run-" + context.marker;
             this.view.TranslationForTest.RaiseGateForTest("RATE_LIMITED", runMsg);
             await CaptureSupportEntry.FlushUiAsync();
             var errorsAfterRun = this.shell.PanelEntries(ShellPanelTab.Error).Count;
             this.run.SetRunningForTest(false);
-            this.context.Check("translator-gate-preview-no-error-tab", errorsIdle == errorsBefore && logIdle && errorsAfterRun == errorsBefore + 1, $"errors before={errorsBefore} afterPreviewGate={errorsIdle} statusLogged={logIdle} afterRunGate={errorsAfterRun}");
+            context.Check("translator-gate-preview-no-error-tab", errorsIdle == errorsBefore && logIdle && errorsAfterRun == errorsBefore + 1, $"errors before={errorsBefore} afterPreviewGate={errorsIdle} statusLogged={logIdle} afterRunGate={errorsAfterRun}");
             // Only the licence-lapse codes refresh the licence; rate and fair-use limits must not.
-            this.context.Check("translator-gate-license-codes", MacCaptureTranslation.IsLicenseLapseCode("FORBIDDEN") && MacCaptureTranslation.IsLicenseLapseCode("LICENSE_EXPIRED") && !MacCaptureTranslation.IsLicenseLapseCode("RATE_LIMITED") && !MacCaptureTranslation.IsLicenseLapseCode("FAIR_USE_LIMIT"), "FORBIDDEN / LICENSE_EXPIRED refresh the licence; RATE_LIMITED / FAIR_USE_LIMIT do not");
+            context.Check("translator-gate-license-codes", MacCaptureTranslation.IsLicenseLapseCode("FORBIDDEN") && MacCaptureTranslation.IsLicenseLapseCode("LICENSE_EXPIRED") && !MacCaptureTranslation.IsLicenseLapseCode("RATE_LIMITED") && !MacCaptureTranslation.IsLicenseLapseCode("FAIR_USE_LIMIT"), "FORBIDDEN / LICENSE_EXPIRED refresh the licence; RATE_LIMITED / FAIR_USE_LIMIT do not");
         }
 
         internal async Task SlowRoundModalAsync()
@@ -642,33 +636,24 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             // The hint closer is a private MainWindow method, found by reflection.
             hint.close = typeof(MainWindow).GetMethod("CloseHintModal", BindingFlags.Instance | BindingFlags.NonPublic);
             this.run.SetRunningForTest(true);
-            this.context.s.CloudVisionMode = CloudVisionMode.Off;
+            context.s.CloudVisionMode = CloudVisionMode.Off;
             // The dismissed flag is cleared so the first slow round is allowed to ask.
-            this.context.s.CloudVisionSlowHintDismissed = false;
+            context.s.CloudVisionSlowHintDismissed = false;
             var modalFound = await hint.RaiseAndAnswerAsync(true);
             var combo = this.view.FindControl<ComboBox>("CloudVisionModeCombo");
-            var body = this.context;
-            string name = "slow-round-accept";
             // Accepting must move the mode to AutoOnLocalFail and the Advanced combo must show the
             // same value.
-            var flag = modalFound.Item1 && modalFound.Item2 == "รอบแปลช้า — แนะนำ Cloud Vision" && modalFound.Item3 == "เปิด Cloud Vision" && modalFound.Item4 == "ใช้แบบฟรีต่อไป" && this.context.s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail && combo?.SelectedItem as string == "AutoOnLocalFail";
-            body.Check(name, flag, $"shown={modalFound.Item1} title=\"{modalFound.Item2}\" buttons=\"{modalFound.Item3}\"/\"{modalFound.Item4}\" mode={this.context.s.CloudVisionMode} advancedCombo={combo?.SelectedItem}");
+            context.Check("slow-round-accept", modalFound.Item1 && modalFound.Item2 == "รอบแปลช้า — แนะนำ Cloud Vision" && modalFound.Item3 == "เปิด Cloud Vision" && modalFound.Item4 == "ใช้แบบฟรีต่อไป" && context.s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail && combo?.SelectedItem as string == "AutoOnLocalFail", $"shown={modalFound.Item1} title=\"{modalFound.Item2}\" buttons=\"{modalFound.Item3}\"/\"{modalFound.Item4}\" mode={context.s.CloudVisionMode} advancedCombo={combo?.SelectedItem}");
             // Once the mode is already AutoOnLocalFail, another slow round must not ask again.
             var modalFound2 = await hint.RaiseAndAnswerAsync(true);
-            body = this.context;
-            name = "slow-round-already-auto";
-            Boolean flag2 = !modalFound2.Item1;
-            body.Check(name, flag2, $"shown={modalFound2.Item1} (Cloud Vision already AutoOnLocalFail)");
+            context.Check("slow-round-already-auto", !modalFound2.Item1, $"shown={modalFound2.Item1} (Cloud Vision already AutoOnLocalFail)");
             // The mode is set back to Off so the decline path can ask once more.
-            this.context.s.CloudVisionMode = CloudVisionMode.Off;
+            context.s.CloudVisionMode = CloudVisionMode.Off;
             var decline = await hint.RaiseAndAnswerAsync(false);
             // After a decline the dismissal is stored, so even with the mode still Off
             // the next slow round must not ask.
             var modalFound3 = await hint.RaiseAndAnswerAsync(true);
-            body = this.context;
-            name = "slow-round-decline-never-again";
-            Boolean boolean = decline.Item1 && this.context.s.CloudVisionSlowHintDismissed && this.context.s.CloudVisionMode == CloudVisionMode.Off && !modalFound3.Item1;
-            body.Check(name, boolean, $"shown={decline.Item1} dismissedPersisted={this.context.s.CloudVisionSlowHintDismissed} mode={this.context.s.CloudVisionMode} askedAgain={modalFound3.Item1}");
+            context.Check("slow-round-decline-never-again", decline.Item1 && context.s.CloudVisionSlowHintDismissed && context.s.CloudVisionMode == CloudVisionMode.Off && !modalFound3.Item1, $"shown={decline.Item1} dismissedPersisted={context.s.CloudVisionSlowHintDismissed} mode={context.s.CloudVisionMode} askedAgain={modalFound3.Item1}");
             this.run.SetRunningForTest(false);
         }
 
@@ -681,16 +666,16 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             this.ctx.Register<IBrowserBridge>(fakeBridge);
             await CaptureSupportEntry.FlushUiAsync();
             // Stop must be disabled while idle and enabled while the page translates.
-            Boolean idleEnabled = this.view.StopEnabledForTest;
+            bool idleEnabled = view.StopEnabledForTest;
             fakeBridge.SetActive(true);
             await CaptureSupportEntry.FlushUiAsync();
-            Boolean activeEnabled = this.view.StopEnabledForTest;
+            bool activeEnabled = view.StopEnabledForTest;
             var handled = this.view.HandleHotkey(HotkeyAction.Stop);
             // The short delay lets the hotkey's asynchronous stop reach the bridge before the
             // stops are read.
             await Task.Delay(millisecondsDelay: 100);
             await CaptureSupportEntry.FlushUiAsync();
-            (string[], Boolean) tuple = (fakeBridge.Stops.ToArray(), this.view.StopEnabledForTest);
+            (string[], bool) tuple = (fakeBridge.Stops.ToArray(), view.StopEnabledForTest);
             // The page is marked active again before each further stop path, so each of the three
             // paths has to send its own stop.
             fakeBridge.SetActive(true);
@@ -702,7 +687,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             await CaptureSupportEntry.FlushUiAsync();
             // Hotkey, StopAllAsync and the capture.stop command must each send one stop, and all
             // three must carry the reason user_stop_desktop.
-            this.context.Check("dom-stop", (!idleEnabled & activeEnabled & handled && tuple.Item1.Length == 1 && tuple.Item1[0] == "user_stop_desktop" && !tuple.Item2) & viaCommand && fakeBridge.Stops.Count == 3 && fakeBridge.Stops.All((string r) => r == "user_stop_desktop"), $"stopEnabled idle={idleEnabled} whilePageTranslates={activeEnabled} afterStop={tuple.Item2} " + $"hotkeyHandled={handled} capture.stop={viaCommand} stops=[{string.Join(",", fakeBridge.Stops)}] (⌃⌥S, " + "หยุด, capture.stop)");
+            context.Check("dom-stop", (!idleEnabled & activeEnabled & handled && tuple.Item1.Length == 1 && tuple.Item1[0] == "user_stop_desktop" && !tuple.Item2) & viaCommand && fakeBridge.Stops.Count == 3 && fakeBridge.Stops.All(r => r == "user_stop_desktop"), $"stopEnabled idle={idleEnabled} whilePageTranslates={activeEnabled} afterStop={tuple.Item2} " + $"hotkeyHandled={handled} capture.stop={viaCommand} stops=[{string.Join(",", fakeBridge.Stops)}] (⌃⌥S, " + "หยุด, capture.stop)");
         }
     }
 }
