@@ -25,9 +25,9 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
     private sealed partial class RenPyHookCapture {
         internal async System.Threading.Tasks.Task<System.Net.HttpStatusCode> PostAsync(object body)
         {
-            System.Net.Http.HttpRequestMessage request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, (string)$"http://127.0.0.1:{svc.Port}/hook/renpy")
+            System.Net.Http.HttpRequestMessage request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, $"http://127.0.0.1:{svc.Port}/hook/renpy")
             {
-                Content = (System.Net.Http.HttpContent)new System.Net.Http.StringContent(System.Text.Json.JsonSerializer.Serialize<object>(body, (System.Text.Json.JsonSerializerOptions)null), System.Text.Encoding.UTF8, "application/json")
+                Content = new System.Net.Http.StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json")
             };
             // The header is always sent. With no session it is sent with an empty value, so the
             // hook sees a present but empty token rather than a missing one.
@@ -100,14 +100,14 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
                 // no Connection: close, so ReadToEndAsync only returns once the server closes the
                 // connection.
                 byte[] request = System.Text.Encoding.ASCII.GetBytes("GET /browser-bridge/hello HTTP/1.1\r\nHost: " + host + "\r\n\r\n");
-                await stream.WriteAsync((System.ReadOnlyMemory<byte>)request, default(System.Threading.CancellationToken));
-                return await new System.IO.StreamReader((System.IO.Stream)stream).ReadToEndAsync();
+                await stream.WriteAsync(request, default(System.Threading.CancellationToken));
+                return await new System.IO.StreamReader(stream).ReadToEndAsync();
             }
             finally
             {
                 if (tcp != null)
                 {
-                    ((System.IDisposable)tcp).Dispose();
+                    tcp.Dispose();
                 }
             }
         }
@@ -178,10 +178,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         }
         internal System.Threading.Tasks.Task<bool> ConfirmAsync(string title, string body, string ok, string cancel)
         {
-            asked.Add((string)(title + "|" + ok + "|" + cancel));
+            asked.Add(title + "|" + ok + "|" + cancel);
             // This always declines, so a flow that needs confirmation takes its cancel path. Each
             // prompt is recorded as title|ok|cancel, and the body is left out.
-            return System.Threading.Tasks.Task.FromResult<bool>(false);
+            return System.Threading.Tasks.Task.FromResult(false);
         }
     }
 
@@ -248,14 +248,14 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         {
             // The mode is written on the UI thread, since settings are shared with the Avalonia
             // UI. It is awaited so the new mode is in place before the route starts.
-            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync<ThaiGameTranslator.Core.Models.BrowserTextMode>(() => settings.BrowserTextMode = mode);
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => settings.BrowserTextMode = mode);
             // The probe count is reset before the timed call, so the returned count covers this
             // one translate only. Interlocked and Volatile are used because the extension loop
             // bumps it from another task.
             System.Threading.Interlocked.Exchange(ref probes, 0);
             System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
             ThaiGameTranslator.Mac.Services.Integrations.DomRouteResult route = await bridge.Dom.TranslateActiveTabAsync("Story", "Brave", cts.Token);
-            return new System.ValueTuple<ThaiGameTranslator.Mac.Services.Integrations.DomRouteResult, int, long>(route, System.Threading.Volatile.Read(ref probes), stopwatch.ElapsedMilliseconds);
+            return (route, System.Threading.Volatile.Read(ref probes), stopwatch.ElapsedMilliseconds);
         }
         internal ThaiGameTranslator.Core.Models.BrowserTextMode RestoreMode()
         {
@@ -343,44 +343,31 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         {
             // Calls a non-public member through reflection on the host's translator. It takes no
             // arguments and its result is cast to string.
-            return (string)resolve.Invoke((object)owner._host.Translator, null);
+            return (string)resolve.Invoke(owner._host.Translator, null);
         }
         internal System.Threading.Tasks.Task<System.ValueTuple<ThaiGameTranslator.Translate.Services.AiTranslationResult, ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache>> TranslateFirstPartAsync(ThaiGameTranslator.Core.Models.StyleProfile _, string text, string __, System.Threading.CancellationToken ___)
         {
             sent = text;
             // The canned result is marked as a cache miss, so the relay treats it as a fresh
             // translation.
-            return System.Threading.Tasks.Task.FromResult<System.ValueTuple<ThaiGameTranslator.Translate.Services.AiTranslationResult, ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache>>(new System.ValueTuple<ThaiGameTranslator.Translate.Services.AiTranslationResult, ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache>(new ThaiGameTranslator.Translate.Services.AiTranslationResult("คำแปลส่วนแรก", true, null), ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache.Miss));
+            return System.Threading.Tasks.Task.FromResult((new ThaiGameTranslator.Translate.Services.AiTranslationResult("คำแปลส่วนแรก", true, null), ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache.Miss));
         }
         internal string BuildOrigin(string textSource)
         {
             System.Collections.Generic.List<ThaiGameTranslator.App.Services.CloudTranslationItem> items = new System.Collections.Generic.List<ThaiGameTranslator.App.Services.CloudTranslationItem>();
-            System.Collections.Generic.List<ThaiGameTranslator.App.Services.CloudTranslationItem> list = items;
-            string id = "p8-0";
-            string jp = "Hello there.";
-            string session = "Hello there.";
-            string from = "en";
-            double? length = null;
-            bool? translatable = null;
-            string textSource2 = textSource;
-            double? confidence = null;
-            bool? bold = null;
-            string credits = null;
-            string label = null;
             // A single item whose textSource is the caller's value. The test reads back only the
             // request Origin that this produces.
-            list.Add(new ThaiGameTranslator.App.Services.CloudTranslationItem(id, jp, session, from, length, translatable, textSource2, confidence, bold, credits, label));
-            System.Collections.Generic.List<ThaiGameTranslator.App.Services.CloudTranslationItem> items2 = items;
+            items.Add(new ThaiGameTranslator.App.Services.CloudTranslationItem("p8-0", "Hello there.", "Hello there.", "en", null, null, textSource, null, null, null, null));
             // The four arguments must match the reflected method's signature in order: items,
             // mode, source language, flag. A mismatch throws TargetParameterCountException or
             // ArgumentException at run time.
-            TranslateBatchRequest request = (TranslateBatchRequest)build.Invoke((object)owner._host.Translator, new object[4] { items2, "general", "en", false });
+            TranslateBatchRequest request = (TranslateBatchRequest)build.Invoke(owner._host.Translator, new object[4] { items, "general", "en", false });
             return request.Origin;
         }
         internal System.Threading.Tasks.Task<System.ValueTuple<ThaiGameTranslator.Translate.Services.AiTranslationResult, ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache>> TranslateOcrAsync(ThaiGameTranslator.Core.Models.StyleProfile _, string text, string __, System.Threading.CancellationToken ___)
         {
             sent = text;
-            return System.Threading.Tasks.Task.FromResult<System.ValueTuple<ThaiGameTranslator.Translate.Services.AiTranslationResult, ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache>>(new System.ValueTuple<ThaiGameTranslator.Translate.Services.AiTranslationResult, ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache>(new ThaiGameTranslator.Translate.Services.AiTranslationResult("คำแปล OCR", true, null), ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache.Miss));
+            return System.Threading.Tasks.Task.FromResult((new ThaiGameTranslator.Translate.Services.AiTranslationResult("คำแปล OCR", true, null), ThaiGameTranslator.Mac.Services.Integrations.MacBrowserRelayHandlers.BoxCache.Miss));
         }
         internal System.Threading.Tasks.Task<ThaiGameTranslator.Mac.Services.Native.NativeOcrResult> RecognizeAsync(string path, ThaiGameTranslator.Mac.Services.Native.NativeOcrOptions _, System.Threading.CancellationToken __)
         {
@@ -394,11 +381,10 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // Example: height 400 with 4 lines gives lineHeight 100, so line 2 sits at y = 2*100 +
             // 10 = 210 with height 80. Integer division drops the remainder, and an empty wiki
             // array divides by zero.
-            return System.Threading.Tasks.Task.FromResult<ThaiGameTranslator.Mac.Services.Native.NativeOcrResult>(new ThaiGameTranslator.Mac.Services.Native.NativeOcrResult((System.Collections.Generic.IReadOnlyList<ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>)System.Linq.Enumerable.ToList<ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>(System.Linq.Enumerable.Select<string, ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>((System.Collections.Generic.IEnumerable<string>)wiki, (System.Func<string, int, ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion>)delegate(string line, int index)
+            return System.Threading.Tasks.Task.FromResult(new ThaiGameTranslator.Mac.Services.Native.NativeOcrResult(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(wiki, delegate(string line, int index)
             {
-                ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion result = new ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion(line, 1.0, new ThaiGameTranslator.Mac.Services.Native.NativeRect((double)width * 0.02, (double)index * (double)lineHeight + (double)lineHeight * 0.1, (double)width * 0.95, (double)lineHeight * 0.8)) { Line = index };
-                return result;
-            })), 12.0, "accurate", null, (System.Collections.Generic.IReadOnlyList<string>)new[] { "en-US" }, (System.Collections.Generic.IReadOnlyList<string>)System.Array.Empty<string>(), width, height));
+                return new ThaiGameTranslator.Mac.Services.Native.NativeOcrRegion(line, 1.0, new ThaiGameTranslator.Mac.Services.Native.NativeRect(width * 0.02, index * lineHeight + lineHeight * 0.1, width * 0.95, lineHeight * 0.8)) { Line = index };
+            })), 12.0, "accurate", null, new[] { "en-US" }, System.Array.Empty<string>(), width, height));
         }
     }
 
@@ -427,7 +413,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
             // seconds match and don't include the time spent logging.
             stopwatch.Stop();
             owner.Log($"p9 box {tag}: {stopwatch.Elapsed.TotalSeconds:F1}s ok={response.Ok} code={response.ErrorCode} target={response.TargetLang} " + $"credits={response.CreditsUsed} cacheHit={response.CacheHit} notice=\"{response.Notice}\" text=\"{IntegrationsSupportEntry.Short(response.TranslatedText ?? string.Empty)}\"");
-            return new System.ValueTuple<ThaiGameTranslator.Core.Models.BrowserOcrResponse, double>(response, stopwatch.Elapsed.TotalSeconds);
+            return (response, stopwatch.Elapsed.TotalSeconds);
         }
     }
 }
