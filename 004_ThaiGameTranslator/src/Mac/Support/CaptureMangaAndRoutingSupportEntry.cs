@@ -236,7 +236,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
             var cycle = Interlocked.Increment(ref cycles);
             var rows = BubbleRows
                 .Select((r, i) => new NativeOcrRegion(r.Text, 1.0,
-                    new NativeRect(r.X, r.Y, r.W, 30)) { Line = i }).ToList();
+                    new NativeRect(r.X, r.Y, r.W, RowHeight)) { Line = i }).ToList();
             // Each cycle gets a new digest, so the frame gate never treats two cycles as the same
             // frame and every cycle reaches OCR.
             var capture = new NativeCaptureResult(null, 800, 1200, 2.0, 2.0,
@@ -399,7 +399,7 @@ public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
             }
             var rows = (current == 1 ? BubbleRows : page2)
                 .Select((r, i) => new NativeOcrRegion(r.Text, 1.0,
-                    new NativeRect(r.X, r.Y, r.W, 30)) { Line = i }).ToList();
+                    new NativeRect(r.X, r.Y, r.W, RowHeight)) { Line = i }).ToList();
             var capture = new NativeCaptureResult(null, 800, 1200, 2.0, 2.0,
                 new NativeRect(box.X, box.Y, box.Width, box.Height),
                 digest, "0", false, null, request.WindowId, 1.0, 0, 1.0);
