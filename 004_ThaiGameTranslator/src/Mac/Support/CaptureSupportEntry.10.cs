@@ -11,7 +11,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
 
     /// <summary>The A7 review: the unit checks and the verification pass, rendering into a fresh
     /// temp run directory; 0 when both pass.</summary>
-    private static class CaptureA7ReviewSupportEntry
+    private static class CaptureA7Review
     {
         internal static async Task<int> RunIfRequestedAsync(MacAppHost host, string[] args, Action<string> log)
         {
@@ -19,7 +19,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
             Directory.CreateDirectory(runDir);
             log($"captureA7 review run={runDir}");
             var failures = await RunUnitsAsync(host, Environment.GetEnvironmentVariable("TGT_BROWSE_PATH") ?? "", log);
-            failures += await P4Async(host, runDir, log);
+            failures += await ScreenChecksAsync(host, runDir, log);
             log($"=== captureA7 finished failures={failures} ===");
             return failures == 0 ? 0 : 1;
         }

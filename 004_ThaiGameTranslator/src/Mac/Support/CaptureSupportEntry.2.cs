@@ -18,7 +18,7 @@ using Avalonia.VisualTree;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>P5 smoke: CaptureModeView capture workflow.</summary>
+/// <summary>Smoke checks of the CaptureModeView capture workflow.</summary>
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
     /// <summary>
@@ -26,7 +26,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     /// passed. User settings, the debug UI environment variable and the settings file are put back
     /// in the finally block, even when a step throws.
     /// </summary>
-    private static async Task<int> P5Async(MacAppHost host, Action<string> log)
+    private static async Task<int> WorkflowChecksAsync(MacAppHost host, Action<string> log)
     {
         var failures = 0;
         // Snapshot the raw settings file before any step runs, so steps that save settings can't
@@ -43,13 +43,13 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         // The slice keeps the prefix plus the first 15 hex digits of the GUID: "tgt-p5cap-" is 10
         // characters and the "N" format adds 32, so [..24] trims 42 down to 24.
         var tempRoot = Path.Combine(Path.GetTempPath(), $"tgt-p5cap-{Guid.NewGuid():N}"[..24]);
-        var scope = new anq { log = log, host = host, s = s, tempRoot = tempRoot };
-        var cycle = new anx { scope = scope };
-        Task Step(string name, Func<Task> body) => scope.mal(name, body);
+        var scope = new WorkflowCheckContext { log = log, host = host, s = s, tempRoot = tempRoot };
+        var cycle = new LoopHintChecks { scope = scope };
+        Task Step(string name, Func<Task> body) => scope.RunStepAsync(name, body);
         try
         {
-            await Step("cv-hint-eval", scope.mam);
-            await Step("slow-round-rule", scope.man);
+            await Step("cv-hint-eval", scope.CloudVisionHintEvalAsync);
+            await Step("slow-round-rule", scope.SlowRoundRuleAsync);
             // Read after the non-window steps, so later steps can branch on whether a session was
             // already signed in.
             var signedIn = host.Session.IsAuthenticated;
@@ -89,7 +89,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 var args = (Application.Current?.ApplicationLifetime
                     as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Args ?? [];
                 var support = CaptureModeView.IsSupportEntryProcess(args);
-                scope.mak("dock-reopen-headless", support && !view.DockReopenHooked,
+                scope.Check("dock-reopen-headless", support && !view.DockReopenHooked,
                     $"supportProcess={support} hooked={view.DockReopenHooked}");
                 return Task.CompletedTask;
             }
@@ -100,7 +100,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 var modes = view.ModeOptionIds.Select(TranslationModeMap.FromId)
                     .Where(m => m is not (TranslationMode.HookText or TranslationMode.GameFilePatch)).ToList();
                 var missing = modes.Where(m => view.ModeTooltipForTest(m) != TranslationModeMap.For(m).HintTextThai).ToList();
-                scope.mak("mode-tooltip", modes.Count > 0 && missing.Count == 0,
+                scope.Check("mode-tooltip", modes.Count > 0 && missing.Count == 0,
                     $"modes=[{string.Join(",", view.ModeOptionIds)}] without their hint=[{string.Join(",", missing)}]");
                 return Task.CompletedTask;
             }
@@ -122,7 +122,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     s.CloudVisionSlowHintDismissed = false;
                     s.CloudVisionMode = CloudVisionMode.AutoOnLocalFail;
                     var auto = await Suppressed();
-                    scope.mak("cv-hint-gate", declined && auto && s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail,
+                    scope.Check("cv-hint-gate", declined && auto && s.CloudVisionMode == CloudVisionMode.AutoOnLocalFail,
                         $"declined-before suppressed={declined} cloud-vision-auto suppressed={auto}");
                 }
                 finally { run.SetRunningForTest(false); }
@@ -141,7 +141,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                 s.Debug.ShowAdvancedOcrSettings = false;
                 Environment.SetEnvironmentVariable("TGT_DEBUG_UI", "1");
                 var byEnv = CaptureModeView.AdvancedUiVisible(s);
-                scope.mak("chip-advanced-gate", built && !off && bySetting && byEnv,
+                scope.Check("chip-advanced-gate", built && !off && bySetting && byEnv,
                     $"built={view.AdvancedOcrSection.IsVisible} off={off} setting={bySetting} TGT_DEBUG_UI={byEnv}");
                 return Task.CompletedTask;
             }
@@ -158,8 +158,8 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     var geometry = new CaptureCycleGeometry(new Rect(100, 100, 800, 600), 2, 1600, 1200);
                     var regions = new List<TranslatedRegion>
                     {
-                        new(R("WHERE ARE YOU GOING?", 200, 120, 300, 80), "จะไปไหนน่ะ?"),
-                        new(R("WAIT FOR ME!", 900, 700, 260, 70), "รอด้วย!")
+                        new(TextRegion("WHERE ARE YOU GOING?", 200, 120, 300, 80), "จะไปไหนน่ะ?"),
+                        new(TextRegion("WAIT FOR ME!", 900, 700, 260, 70), "รอด้วย!")
                     };
                     run.InjectMangaForTest(regions, geometry);
                     for (var i = 0; i < 40 && !run.MangaInjectedForTest; i++)
@@ -167,7 +167,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                         await Task.Delay(50);
                         await FlushUiAsync();
                     }
-                    scope.mak("manga-inject-complete",
+                    scope.Check("manga-inject-complete",
                         bridge.Calls == 1 && run.MangaInjectedForTest && bridge.LastRows?.Count == 2
                         && bridge.LastBox == geometry.SourceGlobal,
                         $"calls={bridge.Calls} rows={bridge.LastRows?.Count} group={bridge.LastGroup} box={bridge.LastBox} injected={run.MangaInjectedForTest}");
@@ -210,7 +210,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
         log($"{(ok ? "PASS" : "FAIL")} {name}: {evidence}");
     }
 
-    internal static OcrTextRegion R(string t, int x, int y, int w, int h) => new()
+    internal static OcrTextRegion TextRegion(string t, int x, int y, int w, int h) => new()
     {
         Text = t,
         X = x,
@@ -450,7 +450,7 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
     /// Reads a string property by name through reflection; returns null when the property is
     /// missing or isn't a string.
     /// </summary>
-    internal static string? CardGame(object o, string name)
+    internal static string? ReadStringProperty(object o, string name)
         => o.GetType().GetProperty(name)?.GetValue(o) as string;
 
     /// <summary>

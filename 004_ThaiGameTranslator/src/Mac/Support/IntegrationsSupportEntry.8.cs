@@ -24,11 +24,11 @@ using ThaiGameTranslator.Translate.Models;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// Phase 5 hardening self-test entries: the DOM mascot lifecycle and patch recovery.
+/// Self-test entries for the DOM mascot lifecycle and patch recovery.
 /// </summary>
 public sealed partial class IntegrationsSupportEntry : ISupportEntry
 {
-    async Task P5DomMascotAsync(MacBrowserBridgeService bridge)
+    async Task DomMascotAsync(MacBrowserBridgeService bridge)
     {
         var memory = bridge.Dom.Memory;
         if (memory is null)
@@ -186,7 +186,7 @@ public sealed partial class IntegrationsSupportEntry : ISupportEntry
         }
     }
 
-    async Task P5RecoveryAsync()
+    async Task PatchRecoveryAsync()
     {
         // All-local checks on the declared activeJob fields: the button fires exactly when an
         // ACTIVE remote job is unfinished, and the recovery card copy matches the spec.

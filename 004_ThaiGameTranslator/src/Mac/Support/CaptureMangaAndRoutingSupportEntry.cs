@@ -21,10 +21,10 @@ using ThaiGameTranslator.Ocr.Services;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-// Phase-07 self-test for the capture loop, manga injection, stop-hotkey
+// Self-test for the capture loop, manga injection, stop-hotkey
 // routing, permissions and the patch-folder write checks. Runs with
 // `--p7a-selftest`; settings and capture prefs are restored afterwards.
-public sealed class CaptureP7SupportEntry : ISupportEntry
+public sealed class CaptureMangaAndRoutingSupportEntry : ISupportEntry
 {
     public string Flag => "--p7a-selftest";
     private MacAppHost _host = null!;
@@ -236,7 +236,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             var cycle = Interlocked.Increment(ref cycles);
             var rows = BubbleRows
                 .Select((r, i) => new NativeOcrRegion(r.Text, 1.0,
-                    new NativeRect(r.X, r.Y, r.W, 30)) { Line = i }).ToList();
+                    new NativeRect(r.X, r.Y, r.W, RowHeight)) { Line = i }).ToList();
             // Each cycle gets a new digest, so the frame gate never treats two cycles as the same
             // frame and every cycle reaches OCR.
             var capture = new NativeCaptureResult(null, 800, 1200, 2.0, 2.0,
@@ -399,7 +399,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             }
             var rows = (current == 1 ? BubbleRows : page2)
                 .Select((r, i) => new NativeOcrRegion(r.Text, 1.0,
-                    new NativeRect(r.X, r.Y, r.W, 30)) { Line = i }).ToList();
+                    new NativeRect(r.X, r.Y, r.W, RowHeight)) { Line = i }).ToList();
             var capture = new NativeCaptureResult(null, 800, 1200, 2.0, 2.0,
                 new NativeRect(box.X, box.Y, box.Width, box.Height),
                 digest, "0", false, null, request.WindowId, 1.0, 0, 1.0);
@@ -487,7 +487,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         var ctx = window.Context;
         var capture = window.Views.OfType<CaptureModeView>().Single();
         var run = capture.RunForTest;
-        var bridge = new P7Bridge();
+        var bridge = new RecordingBridge();
         ctx.Register<IBrowserBridge>(bridge);
         // Marks the run as running so the injection path behaves as it does during a real capture;
         // the finally block always clears it again.
@@ -516,7 +516,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             run.SetRunningForTest(false);
             // A disconnected bridge replaces the test bridge so later steps do not reach this
             // instance.
-            ctx.Register<IBrowserBridge>(new P7Bridge { Connected = false });
+            ctx.Register<IBrowserBridge>(new RecordingBridge { Connected = false });
         }
     }
 
@@ -529,7 +529,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         var capture = window.Views.OfType<CaptureModeView>().Single();
         var voice = window.Views.OfType<VoiceModeView>().Single();
         var run = capture.RunForTest;
-        var bridge = new P7Bridge();
+        var bridge = new RecordingBridge();
         ctx.Register<IBrowserBridge>(bridge);
         var stops = new List<string>();
         // Stop requests are recorded here instead of stopping the real run, so the checks can
@@ -558,7 +558,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
                 // The log length before the route is remembered so only the lines written by this
                 // press are read back; 0 when there is no log file.
                 var before = logPath is not null && File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
-                var handled = CaptureP6SupportEntry.RouteStop(window);
+                var handled = CaptureHotkeysAndLoopSupportEntry.RouteStop(window);
                 await Idle(20);
                 run.SetRunningForTest(false);
                 var logged = ReadFrom(logPath, before);
@@ -579,7 +579,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
                 window.SelectMode(tag); await Idle(50);
                 bridge.SetActive(true);
                 var stopsBefore = bridge.Stops.Count;
-                var handled = CaptureP6SupportEntry.RouteStop(window);
+                var handled = CaptureHotkeysAndLoopSupportEntry.RouteStop(window);
                 await Idle(80);
                 // The page translation counts as kept only if the bridge saw no new stop and still
                 // reports it active.
@@ -608,7 +608,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             // 4. On the capture tab the hotkey stops a running page translation.
             window.SelectMode("WindowCapture"); await Idle(50);
             bridge.SetActive(true);
-            var onCapture = CaptureP6SupportEntry.RouteStop(window);
+            var onCapture = CaptureHotkeysAndLoopSupportEntry.RouteStop(window);
             await Idle(80);
             // Only on the capture tab does the hotkey stop the page translation, and it does so
             // with the reason "user_stop_desktop".
@@ -625,7 +625,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
             // the bridge reset, so later steps start from the usual state.
             window.SelectMode("WindowCapture");
             await Idle(20);
-            ctx.Register<IBrowserBridge>(new P7Bridge { Connected = false });
+            ctx.Register<IBrowserBridge>(new RecordingBridge { Connected = false });
         }
     }
 
@@ -970,7 +970,7 @@ public sealed class CaptureP7SupportEntry : ISupportEntry
         try { Directory.Delete(root, recursive: true); } catch { }
     }
 
-    private sealed class P7Bridge : IBrowserBridge
+    private sealed class RecordingBridge : IBrowserBridge
     {
         public bool IsConnected => Connected;
         public bool Connected { get; set; } = true;

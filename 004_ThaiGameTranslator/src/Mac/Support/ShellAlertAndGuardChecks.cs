@@ -16,10 +16,10 @@ using ThaiGameTranslator.Mac.Views.Modes;
 namespace ThaiGameTranslator.Mac.Support;
 
 /// <summary>
-/// <c>--selftest-shell-p5</c> — shell self-checks: account banners, startup
+/// <c>--shell-p5-selftest</c> — shell self-checks: account banners, startup
 /// permission policy, activity guard, secure input, mascot and update prompts.
 /// </summary>
-internal static class ShellP5Checks
+internal static class ShellAlertAndGuardChecks
 {
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
@@ -144,7 +144,7 @@ internal static class ShellP5Checks
                 return MacProcessActivity.Begin(options, reason, host.Logger.Info);
             });
             var voice = window.Context.Get<IVoiceSessionState>();
-            var fake = new ShellP4Checks.FakeVoiceState();
+            var fake = new ShellRoutingAndNoticeChecks.FakeVoiceState();
             var document = window.Views.OfType<DocumentModeView>().FirstOrDefault();
             var gateField = document?.GetType().GetField("_docBusy", Any);
             var steps = new List<string>();

@@ -13,7 +13,7 @@ using ThaiGameTranslator.Translate;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>Runtime proof of the document checks' step P5, one case at a time, independent of
+/// <summary>Runtime proof of these document checks, one case at a time, independent of
 /// every other selftest.
 /// • A billed translation whose output write fails keeps the translated scan, so the next run
 ///   writes it without starting (and paying for) a second job.
@@ -23,7 +23,7 @@ namespace ThaiGameTranslator.Mac.Support;
 ///   the SVG; a picture typeset with regions gets no second .txt.
 /// • A TIFF scan is shown from the PNG the preview builder decodes it to.
 /// • Selecting another file while a job runs is refused and leaves the selection as it was.</summary>
-public sealed class DocumentP5SupportEntry : ISupportEntry
+public sealed class DocumentScanRecoverySupportEntry : ISupportEntry
 {
     /// <summary>
     /// The command-line switch that selects this selftest; it must not collide with any other

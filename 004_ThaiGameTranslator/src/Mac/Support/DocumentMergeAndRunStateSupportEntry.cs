@@ -12,7 +12,7 @@ using ThaiGameTranslator.Translate;
 
 namespace ThaiGameTranslator.Mac.Support;
 
-/// <summary>Runtime proof of the document checks' step P6, one case at a time, independent of
+/// <summary>Runtime proof of these document checks, one case at a time, independent of
 /// every other selftest.
 /// • The Document mode's run state reaches the App Nap guard: the view reports itself running
 ///   through IModeRunState, the window's lane and busy-lane list follow it on and off, and the
@@ -22,7 +22,7 @@ namespace ThaiGameTranslator.Mac.Support;
 ///   original text is written and the held translation is dropped.
 /// • A merge cache hit with nothing held re-writes the conversion and continues to Translate.
 /// • A failed new scan keeps the deep-rescan targets of the scan on screen.</summary>
-public sealed class DocumentP6SupportEntry : ISupportEntry
+public sealed class DocumentMergeAndRunStateSupportEntry : ISupportEntry
 {
     /// <summary>
     /// The command-line switch that selects this selftest.

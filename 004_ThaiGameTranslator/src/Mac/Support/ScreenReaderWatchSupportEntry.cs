@@ -26,7 +26,7 @@ namespace ThaiGameTranslator.Mac.Support;
 /// <item><b>clip-player-stop-race</b>: 120 clips stopped from another thread mid-poll without a crash.</item>
 /// </list>
 /// </summary>
-public sealed class ScreenReaderP5SupportEntry : ISupportEntry
+public sealed class ScreenReaderWatchSupportEntry : ISupportEntry
 {
     private int _failures;
     private MacAppHost? _host;
@@ -93,7 +93,7 @@ public sealed class ScreenReaderP5SupportEntry : ISupportEntry
     }
 
     /// <summary>
-    /// Also used by the P6 self-test. With colour false the frame is one flat fill; with colour
+    /// Also used by the frame-purge and video self-tests. With colour false the frame is one flat fill; with colour
     /// true two extra rectangles give it distinct hues.
     /// </summary>
     internal static string Png(string path, int w, int h, bool colour)
