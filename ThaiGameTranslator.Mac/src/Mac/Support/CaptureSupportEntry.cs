@@ -27,7 +27,7 @@ namespace ThaiGameTranslator.Mac.Support;
 //   --capture-selftest            unit tests + wiring checks
 //   --capture-selftest <dir>      unit tests + overlay verification, with logs and renders written to <dir>
 //                                 (an existing directory or an absolute path)
-//   --capture-selftest <title>|list|units|modecheck|wiring|p4|p5|hold=…  the window-title run (CaptureSupportEntry.6.cs)
+//   --capture-selftest <title>|list|units|modecheck|wiring|p4|p5|hold=…  the window-title run (CaptureSupportEntry.TitleRun.cs)
 public sealed partial class CaptureSupportEntry : ISupportEntry
 {
     public string Flag => "--capture-selftest";
