@@ -150,17 +150,7 @@ public static class EnglishLemmatizer
         return !string.Equals(lower, word.ToLowerInvariant(), StringComparison.Ordinal);
     }
 
-    private static bool HasVowel(string s)
-    {
-        foreach (var c in s)
-        {
-            if ("aeiouy".IndexOf(c) >= 0)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
+    private static bool HasVowel(string s) => s.AsSpan().IndexOfAny("aeiouy") >= 0;
 
     /// <summary>
     /// Keys must be lower case because lookups use the lower-cased word with ordinal comparison; a

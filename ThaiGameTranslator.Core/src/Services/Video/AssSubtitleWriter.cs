@@ -313,6 +313,12 @@ public static class AssSubtitleWriter
 
         bool wordwise = style.IsWordwise;
         int kCursorCs = 0; // เวลา karaoke สะสมจากต้น cue (cs)
+        // A word that starts after the karaoke time reached so far waits behind a plain \k gap.
+        void WaitUntil(int startCs)
+        {
+            if (startCs > kCursorCs) sb.Append("{\\k").Append(startCs - kCursorCs).Append('}');
+            kCursorCs = Math.Max(kCursorCs, startCs);
+        }
         for (int li = 0; li < lines.Count; li++)
         {
             if (li > 0) sb.Append("\\N");
@@ -336,9 +342,7 @@ public static class AssSubtitleWriter
                     // Word time is split evenly over its graphemes in centiseconds, e.g. 0.9 s
                     // over 3 graphemes gives 30 each, at least 1.
                     int eachCs = Math.Max(1, (int)Math.Round(word.DurationSec * 100.0 / chars));
-                    int twStartCs = (int)Math.Round(on / 10.0);
-                    if (twStartCs > kCursorCs) sb.Append("{\\k").Append(twStartCs - kCursorCs).Append('}');
-                    kCursorCs = Math.Max(kCursorCs, twStartCs);
+                    WaitUntil((int)Math.Round(on / 10.0));
                     bool firstChunk = true;
                     foreach (string gr in GraphemeChunks(word.Text))
                     {
@@ -357,9 +361,8 @@ public static class AssSubtitleWriter
                 {
                     // \kf = กวาดสี secondary → primary ตลอดช่วงพูดของคำ
                     int kfCs = Math.Max(1, (int)Math.Round(word.DurationSec * 100.0));
-                    int kStartCs = (int)Math.Round(on / 10.0);
-                    if (kStartCs > kCursorCs) sb.Append("{\\k").Append(kStartCs - kCursorCs).Append('}');
-                    kCursorCs = Math.Max(kCursorCs, kStartCs) + kfCs;
+                    WaitUntil((int)Math.Round(on / 10.0));
+                    kCursorCs += kfCs;
                     sb.Append('{').Append(tags).Append("\\kf").Append(kfCs).Append('}')
                       .Append(Escape(word.Text));
                 }

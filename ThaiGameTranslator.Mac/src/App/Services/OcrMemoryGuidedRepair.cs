@@ -281,13 +281,12 @@ public static class OcrMemoryGuidedRepair
     /// </summary>
     private static string ShapeLikeToken(string token, string fixedText, string learnedRaw)
     {
-        static bool IsLetter(char c) => c is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z');
         static (int Start, int End) LetterSpan(string s)
         {
             int start = 0;
-            while (start < s.Length && !IsLetter(s[start])) start++;
+            while (start < s.Length && !char.IsAsciiLetter(s[start])) start++;
             int end = s.Length;
-            while (end > start && !IsLetter(s[end - 1])) end--;
+            while (end > start && !char.IsAsciiLetter(s[end - 1])) end--;
             return (start, end);
         }
         var (start, end) = LetterSpan(token);
@@ -298,12 +297,12 @@ public static class OcrMemoryGuidedRepair
         if (string.Equals(LettersOnlyLower(core), LettersOnlyLower(token), StringComparison.Ordinal)
             && string.Equals(LettersOnlyLower(learnedRaw), LettersOnlyLower(token), StringComparison.Ordinal))
         {
-            string tokenLetters = string.Concat(token.Where(IsLetter));
-            string learnedLetters = string.Concat(learnedRaw.Where(IsLetter));
+            string tokenLetters = string.Concat(token.Where(char.IsAsciiLetter));
+            string learnedLetters = string.Concat(learnedRaw.Where(char.IsAsciiLetter));
             int r = 0;
             foreach (char c in core)
             {
-                if (!IsLetter(c)) { sb.Append(c); continue; }
+                if (!char.IsAsciiLetter(c)) { sb.Append(c); continue; }
                 sb.Append(c == learnedLetters[r] ? tokenLetters[r] : c);
                 r++;
             }
