@@ -128,6 +128,14 @@ public class OcrFilteringTests
         Assert.Equal("\"hello world", PostOcrEnglishSplitMerger.Merge("\"hel lo world", "\"hello world", dict).Output);
     }
 
+    [Fact]
+    public void Split_merger_keeps_two_words_the_raw_text_held_apart()
+    {
+        var dict = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "see", "you", "every", "day", "everyday" };
+        Assert.Equal("See you every day", PostOcrEnglishSplitMerger.Merge("See you every day", "See you every day", dict).Output);
+        Assert.Equal("See you everyday", PostOcrEnglishSplitMerger.Merge("See you every day", "See you everyday", dict).Output);
+    }
+
     /// <summary>A browser box read locally with its spaces lost, then by the cloud: the English word
     /// list shipped beside the app lets the pair through the quality gates.</summary>
     [Fact]

@@ -116,11 +116,12 @@ public static class PostOcrEnglishSplitMerger
         // together.
         phraseFixCount += splitCount;
 
-        // Pass 3: adjacent split merge with raw-aligned dictionary guard.
+        // Pass 3: adjacent split merge with raw-aligned dictionary guard. Its raw form keeps the
+        // spaces, so two words the raw text held apart never count as raw-aligned.
         var rawNormalized = NormalizeForAlignment(raw ?? string.Empty);
         var afterMerge = MergeAdjacentSplits(
             afterPhrase,
-            rawNormalized,
+            NormalizeForAlignment(raw ?? string.Empty, keepSpaces: true),
             dict,
             diagnostics,
             out var mergeCount);
@@ -631,9 +632,10 @@ public static class PostOcrEnglishSplitMerger
 
     /// <summary>
     /// Keep only lowercased letters of a raw OCR string for substring alignment
-    /// comparison (apostrophes or whitespace runs cannot break a word).
+    /// comparison (apostrophes or whitespace runs cannot break a word). With
+    /// <paramref name="keepSpaces"/> each whitespace character stays as a space.
     /// </summary>
-    private static string NormalizeForAlignment(string raw)
+    private static string NormalizeForAlignment(string raw, bool keepSpaces = false)
     {
         if (string.IsNullOrEmpty(raw)) return string.Empty;
         var sb = new StringBuilder(raw.Length);
@@ -641,6 +643,8 @@ public static class PostOcrEnglishSplitMerger
         {
             if (IsLetter(ch))
                 sb.Append(char.ToLowerInvariant(ch));
+            else if (keepSpaces && char.IsWhiteSpace(ch))
+                sb.Append(' ');
         }
         return sb.ToString();
     }
