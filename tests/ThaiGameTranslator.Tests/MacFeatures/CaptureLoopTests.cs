@@ -58,4 +58,16 @@ public class CaptureLoopTests(StubHost stub) : IClassFixture<StubHost>
         await run;
         Assert.True(Shown("en"), string.Join("\n", stub.Log));
     }
+
+    /// <summary>A low-quality OCR row with no translation yet stays in the history for diagnostics;
+    /// only an unchanged restatement from the OCR tracker is retired.</summary>
+    [Fact]
+    public void Capture_history_keeps_skipped_diagnostic_rows()
+    {
+        var history = new MacCaptureHistory();
+        Assert.NotNull(history.Append(new TranslatedOcrRegion { SourceText = "Open the north gate", IsSkipped = true,
+            SkipReason = "ocr_quality_low", ProviderLabel = "LowQualityOcr" }, false));
+        Assert.Null(history.Append(new TranslatedOcrRegion { SourceText = "Open the north gate", IsSkipped = true,
+            SkipReason = "translation_unchanged", ProviderLabel = "OCR tracker", TranslatedText = "Open the north gate" }, false));
+    }
 }

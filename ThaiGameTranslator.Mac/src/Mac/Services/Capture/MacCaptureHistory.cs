@@ -40,9 +40,9 @@ public sealed class MacCaptureHistory
         // and keep that OCR tracker diagnostic row.
         bool unchangedRestatement = string.Equals(
             r.SkipReason, "translation_unchanged", StringComparison.Ordinal);
-        // Skipped rows are dropped when they carry no translation or come from the OCR tracker,
-        // unless the skip is an unchanged restatement.
-        if (r.IsSkipped && !unchangedRestatement &&
+        // Only an unchanged restatement is dropped, and only when it carries no translation or
+        // comes from the OCR tracker; every other skipped row is kept.
+        if (r.IsSkipped && unchangedRestatement &&
             (string.IsNullOrWhiteSpace(r.TranslatedText) ||
              string.Equals(r.ProviderLabel, "OCR tracker", StringComparison.Ordinal)))
             return null;
