@@ -124,8 +124,10 @@ public sealed partial class MacSpeechRecognizer
 
         // Continuations run asynchronously so that setting the result from the native callback or
         // the cancellation registration does not run the awaiting caller's code on that thread.
-        var pending = new TaskCompletionSource<MacTranscription>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // Only one transcription can be outstanding because the native result block reports into a
+        // Each request carries its own result block as the task's state, so a late callback from
+        // an earlier request cannot settle this one.
+        var pending = new TaskCompletionSource<MacTranscription>(NewResultBlock(), TaskCreationOptions.RunContinuationsAsynchronously);
+        // Only one transcription can be outstanding because the native result blocks report into a
         // single static slot; a newer call takes the slot and the displaced caller gets a failure
         // result instead of waiting forever.
         var displaced = Interlocked.Exchange(ref _pending, pending);
@@ -161,7 +163,7 @@ public sealed partial class MacSpeechRecognizer
 
             // The result arrives later on the native callback; the method returns only when the
             // pending task completes, not when this send returns.
-            MacObjc.SendPtrPtr(recognizer, MacObjc.Sel("recognitionTaskWithRequest:resultHandler:"), request, ResultBlock);
+            MacObjc.SendPtrPtr(recognizer, MacObjc.Sel("recognitionTaskWithRequest:resultHandler:"), request, (nint)pending.Task.AsyncState!);
         }
         catch (Exception ex)
         {
@@ -236,16 +238,16 @@ public sealed partial class MacSpeechRecognizer
 
     // ---------- callback จาก block native ----------
     private static TaskCompletionSource<MacTranscription>? _pending;
-    private static nint _resultBlock;
 
-    private static unsafe nint ResultBlock => _resultBlock != 0 ? _resultBlock
-        : _resultBlock = MacObjc.GlobalBlock((nint)(delegate* unmanaged<nint, nint, nint, void>)&OnResult);
+    private static unsafe nint NewResultBlock()
+        => MacObjc.GlobalBlock((nint)(delegate* unmanaged<nint, nint, nint, void>)&OnResult);
 
     [UnmanagedCallersOnly]
     private static unsafe void OnResult(nint block, nint result, nint error)
     {
-        // ไม่มีงานรออยู่แล้ว — ผลที่มาทีหลังไม่ต้องทำอะไร
-        if (Volatile.Read(ref _pending) is null) return;
+        // ไม่มีงานรออยู่แล้ว หรือเป็นผลของงานก่อนหน้า (block คนละตัว) — ผลที่มาทีหลังไม่ต้องทำอะไร
+        var mine = Volatile.Read(ref _pending);
+        if (mine is null || (nint)mine.Task.AsyncState! != block) return;
         try
         {
             if (error != nint.Zero)
@@ -253,10 +255,8 @@ public sealed partial class MacSpeechRecognizer
                 var msg = MacObjc.ToManaged(MacObjc.Send(error, MacObjc.Sel("localizedDescription")));
                 var domain = MacObjc.ToManaged(MacObjc.Send(error, MacObjc.Sel("domain")));
                 var code = MacObjc.SendLong(error, MacObjc.Sel("code"));
-                // Clearing the slot with Exchange means only one path, this one or another
-                // callback, completes the waiting task.
-                var pend = Interlocked.Exchange(ref _pending, null);
-                pend?.TrySetResult(new MacTranscription(false, "", Explain(msg), null, $"{domain} {code}: {msg}"));
+                // Settle clears the slot only while it still holds this request's task.
+                Settle(mine, new MacTranscription(false, "", Explain(msg), null, $"{domain} {code}: {msg}"));
                 return;
             }
             // A null result with no error carries nothing to report, so the task keeps waiting for
@@ -268,14 +268,13 @@ public sealed partial class MacSpeechRecognizer
             var transcription = MacObjc.Send(result, MacObjc.Sel("bestTranscription"));
             var text = MacObjc.ToManaged(MacObjc.Send(transcription, MacObjc.Sel("formattedString")));
             var segs = ReadSegments(transcription);
-            var pendingFinal = Interlocked.Exchange(ref _pending, null);
-            pendingFinal?.TrySetResult(string.IsNullOrWhiteSpace(text)
+            Settle(mine, string.IsNullOrWhiteSpace(text)
                 ? new MacTranscription(false, "", "ไม่พบคำพูดในไฟล์เสียง")
                 : new MacTranscription(true, text, "ถอดเสียงด้วยตัวถอดเสียงของ macOS", segs));
         }
         catch (Exception ex)
         {
-            Interlocked.Exchange(ref _pending, null)?.TrySetResult(new MacTranscription(false, "", "ถอดเสียงไม่สำเร็จ: " + ex.Message));
+            Settle(mine, new MacTranscription(false, "", "ถอดเสียงไม่สำเร็จ: " + ex.Message));
         }
     }
 }
