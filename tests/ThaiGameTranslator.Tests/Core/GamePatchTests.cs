@@ -75,6 +75,14 @@ public class GamePatchTests
     }
 
     [Fact]
+    public void Script_and_macro_blocks_opened_by_at_commands_yield_no_segments()
+    {
+        var ks = Encoding.UTF8.GetBytes("@iscript\nvar x = 1;\n@endscript\n@macro name=x\nbody\n@endmacro\nhello\n");
+        Assert.Equal(new[] { "hello" }, KiriKiriKagLineParser.Parse("a.ks", ks).Select(s => s.SourceText));
+        Assert.Equal(new[] { "hello" }, KsScenarioParser.Parse("a.ks", ks).Select(s => s.SourceText));
+    }
+
+    [Fact]
     public void RpgMaker_project_is_scanned_patched_and_restored()
     {
         var root = TempDir();

@@ -299,16 +299,17 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
 
         internal static bool StartsWithTagName(string trimmed, string tagName)
         {
-            // [tag ...] or [tag] - require the next char to be whitespace or ']' so
-            // [macro_extra ...] doesn't match [macro.
-            if (trimmed.Length < tagName.Length + 2) return false;
-            if (trimmed[0] != '[') return false;
+            // [tag ...], [tag], @tag ... or @tag - require the next char to be whitespace or ']'
+            // (or, for @tag, the line end) so [macro_extra ...] doesn't match [macro.
+            if (trimmed.Length < tagName.Length + 1) return false;
+            if (trimmed[0] != '[' && trimmed[0] != '@') return false;
             for (int i = 0; i < tagName.Length; i++)
             {
                 char a = char.ToLowerInvariant(trimmed[1 + i]);
                 char b = char.ToLowerInvariant(tagName[i]);
                 if (a != b) return false;
             }
+            if (trimmed.Length == tagName.Length + 1) return trimmed[0] == '@';
             char next = trimmed[1 + tagName.Length];
             return next == ']' || next == ' ' || next == '\t';
         }
