@@ -118,6 +118,24 @@ public class GamePatchTests
     }
 
     [Fact]
+    public void RpgMaker_restore_without_a_plugins_js_backup_still_removes_the_plugin_entry()
+    {
+        var root = TempDir();
+        var js = Directory.CreateDirectory(Path.Combine(root, "www", "js", "plugins")).Parent!.FullName;
+        var plugins = "var $plugins =\n[\n{\"name\":\"Other\",\"status\":true,\"description\":\"\",\"parameters\":{}}\n];\n";
+        File.WriteAllText(Path.Combine(js, "plugins.js"), PluginsJsEditor.InsertPluginEntry(plugins).PatchedText);
+        var pluginFile = Path.Combine(js, "plugins", "TGTThaiFontPatch.js");
+        File.WriteAllText(pluginFile, "");
+        Directory.CreateDirectory(Path.Combine(root, ".thaigamepatch"));
+        File.WriteAllText(Path.Combine(root, ".thaigamepatch", "install.json"), System.Text.Json.JsonSerializer.Serialize(
+            new RpgMakerInstallManifest { GameRoot = root, BackupDir = Path.Combine(root, "backup"), PluginFile = pluginFile }));
+
+        Assert.True(new RpgMakerPatchRestoreService().RestoreFromGameRoot(root).Success);
+        Assert.DoesNotContain(PluginsJsEditor.PluginName, File.ReadAllText(Path.Combine(js, "plugins.js")));
+        Assert.False(File.Exists(pluginFile));
+    }
+
+    [Fact]
     public void Patch_map_created_at_is_a_gregorian_year_under_the_thai_locale()
     {
         var path = Path.Combine(TempDir(), "patch_map.json");

@@ -182,13 +182,15 @@ public sealed class RpgMakerPatchRestoreService
     /// <summary>
     /// Resolve the live <c>plugins.js</c> path from the manifest's
     /// recorded game root + the backup file's path relative to the
-    /// backup directory.
+    /// backup directory; without a backup path, from the plugin file,
+    /// whose plugins folder sits next to plugins.js.
     /// </summary>
     private static string? ResolveLivePluginsJs(RpgMakerInstallManifest manifest)
     {
         if (string.IsNullOrEmpty(manifest.PluginsJsBackup))
         {
-            return null;
+            string? jsDir = Path.GetDirectoryName(Path.GetDirectoryName(manifest.PluginFile));
+            return string.IsNullOrEmpty(jsDir) ? null : Path.Combine(jsDir, "plugins.js");
         }
         try
         {
