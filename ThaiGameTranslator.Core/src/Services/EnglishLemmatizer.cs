@@ -124,8 +124,8 @@ public static class EnglishLemmatizer
             // "hoped" gives "hop", hence the lower confidence.
             return (stem.Substring(0, stem.Length - 2), RuleConfidence);
         }
-        // Words ending in "ss" are left alone so "class" stays "class"; "is" and "has" never reach
-        // here because they are in the table.
+        // Words ending in "ss" are left alone so "class" stays "class"; "is", "has" and non-plural
+        // words such as "this" or "always" never reach here because they are in the table.
         if (lower.Length > 2 && lower.EndsWith("s") && !lower.EndsWith("ss"))
         {
             stem = lower;
@@ -437,5 +437,14 @@ public static class EnglishLemmatizer
             ["oxen"] = "ox",
             ["data"] = "datum",
             ["criteria"] = "criterion",
+
+            // closed-class words ending in a single s, kept whole instead of losing the -s
+            ["this"] = "this",
+            ["his"] = "his",
+            ["its"] = "its",
+            ["yes"] = "yes",
+            ["thus"] = "thus",
+            ["always"] = "always",
+            ["perhaps"] = "perhaps",
         };
 }

@@ -85,6 +85,13 @@ public class SubtitleTests
     }
 
     [Fact]
+    public void English_lemmatizer_keeps_closed_class_words_ending_in_s_whole()
+    {
+        Assert.Equal(new[] { "this", "always", "its", "dog" },
+            new[] { "This", "always", "its", "dogs" }.Select(ThaiGameTranslator.Core.Services.EnglishLemmatizer.LemmaOf));
+    }
+
+    [Fact]
     public void Project_file_carries_cues_and_voice_clips_to_the_voice_folder()
     {
         var dir = Directory.CreateTempSubdirectory("tgt-project-").FullName;
