@@ -83,6 +83,14 @@ public class GamePatchTests
     }
 
     [Fact]
+    public void KiriKiri_non_utf8_scenario_falls_back_to_utf8_without_a_code_page_provider()
+    {
+        var segs = KiriKiriKagLineParser.Parse("a.ks", [0x82, 0xA0, 0x0A, 0x68, 0x69, 0x0A]);
+        Assert.Equal("hi", segs[^1].SourceText);
+        Assert.Equal("hi"u8.ToArray(), KiriKiriKagLineParser.Encode("hi", KiriKiriKagLineParser.SourceEncoding.ShiftJis));
+    }
+
+    [Fact]
     public void RpgMaker_project_is_scanned_patched_and_restored()
     {
         var root = TempDir();

@@ -92,7 +92,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
                 {
                     return new DecodedSource(Encoding.GetEncoding(932).GetString(fileBytes), SourceEncoding.ShiftJis);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException or NotSupportedException)
                 {
                     return new DecodedSource(Encoding.UTF8.GetString(fileBytes), SourceEncoding.Utf8);
                 }
@@ -141,7 +141,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
                         {
                             return Encoding.GetEncoding(932).GetBytes(text);
                         }
-                        catch (ArgumentException)
+                        catch (Exception e) when (e is ArgumentException or NotSupportedException)
                         {
                             return Encoding.UTF8.GetBytes(text);
                         }
