@@ -75,6 +75,22 @@ public class GamePatchTests
     }
 
     [Fact]
+    public void Script_and_macro_blocks_opened_by_at_commands_yield_no_segments()
+    {
+        var ks = Encoding.UTF8.GetBytes("@iscript\nvar x = 1;\n@endscript\n@macro name=x\nbody\n@endmacro\nhello\n");
+        Assert.Equal(new[] { "hello" }, KiriKiriKagLineParser.Parse("a.ks", ks).Select(s => s.SourceText));
+        Assert.Equal(new[] { "hello" }, KsScenarioParser.Parse("a.ks", ks).Select(s => s.SourceText));
+    }
+
+    [Fact]
+    public void KiriKiri_non_utf8_scenario_falls_back_to_utf8_without_a_code_page_provider()
+    {
+        var segs = KiriKiriKagLineParser.Parse("a.ks", [0x82, 0xA0, 0x0A, 0x68, 0x69, 0x0A]);
+        Assert.Equal("hi", segs[^1].SourceText);
+        Assert.Equal("hi"u8.ToArray(), KiriKiriKagLineParser.Encode("hi", KiriKiriKagLineParser.SourceEncoding.ShiftJis));
+    }
+
+    [Fact]
     public void RpgMaker_project_is_scanned_patched_and_restored()
     {
         var root = TempDir();
@@ -107,6 +123,24 @@ public class GamePatchTests
         Assert.Equal(actors, File.ReadAllText(Path.Combine(root, "data", "Actors.json")));
         Assert.Equal(plugins, File.ReadAllText(Path.Combine(root, "js", "plugins.js")));
         Assert.False(File.Exists(Path.Combine(root, "js", "plugins", "TGTThaiFontPatch.js")));
+    }
+
+    [Fact]
+    public void RpgMaker_restore_without_a_plugins_js_backup_still_removes_the_plugin_entry()
+    {
+        var root = TempDir();
+        var js = Directory.CreateDirectory(Path.Combine(root, "www", "js", "plugins")).Parent!.FullName;
+        var plugins = "var $plugins =\n[\n{\"name\":\"Other\",\"status\":true,\"description\":\"\",\"parameters\":{}}\n];\n";
+        File.WriteAllText(Path.Combine(js, "plugins.js"), PluginsJsEditor.InsertPluginEntry(plugins).PatchedText);
+        var pluginFile = Path.Combine(js, "plugins", "TGTThaiFontPatch.js");
+        File.WriteAllText(pluginFile, "");
+        Directory.CreateDirectory(Path.Combine(root, ".thaigamepatch"));
+        File.WriteAllText(Path.Combine(root, ".thaigamepatch", "install.json"), System.Text.Json.JsonSerializer.Serialize(
+            new RpgMakerInstallManifest { GameRoot = root, BackupDir = Path.Combine(root, "backup"), PluginFile = pluginFile }));
+
+        Assert.True(new RpgMakerPatchRestoreService().RestoreFromGameRoot(root).Success);
+        Assert.DoesNotContain(PluginsJsEditor.PluginName, File.ReadAllText(Path.Combine(js, "plugins.js")));
+        Assert.False(File.Exists(pluginFile));
     }
 
     [Fact]

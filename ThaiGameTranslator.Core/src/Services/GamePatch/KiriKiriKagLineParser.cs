@@ -92,7 +92,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
                 {
                     return new DecodedSource(Encoding.GetEncoding(932).GetString(fileBytes), SourceEncoding.ShiftJis);
                 }
-                catch (ArgumentException)
+                catch (Exception e) when (e is ArgumentException or NotSupportedException)
                 {
                     return new DecodedSource(Encoding.UTF8.GetString(fileBytes), SourceEncoding.Utf8);
                 }
@@ -141,7 +141,7 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
                         {
                             return Encoding.GetEncoding(932).GetBytes(text);
                         }
-                        catch (ArgumentException)
+                        catch (Exception e) when (e is ArgumentException or NotSupportedException)
                         {
                             return Encoding.UTF8.GetBytes(text);
                         }
@@ -299,16 +299,17 @@ namespace ThaiGameTranslator.Core.Services.GamePatch
 
         internal static bool StartsWithTagName(string trimmed, string tagName)
         {
-            // [tag ...] or [tag] - require the next char to be whitespace or ']' so
-            // [macro_extra ...] doesn't match [macro.
-            if (trimmed.Length < tagName.Length + 2) return false;
-            if (trimmed[0] != '[') return false;
+            // [tag ...], [tag], @tag ... or @tag - require the next char to be whitespace or ']'
+            // (or, for @tag, the line end) so [macro_extra ...] doesn't match [macro.
+            if (trimmed.Length < tagName.Length + 1) return false;
+            if (trimmed[0] != '[' && trimmed[0] != '@') return false;
             for (int i = 0; i < tagName.Length; i++)
             {
                 char a = char.ToLowerInvariant(trimmed[1 + i]);
                 char b = char.ToLowerInvariant(tagName[i]);
                 if (a != b) return false;
             }
+            if (trimmed.Length == tagName.Length + 1) return trimmed[0] == '@';
             char next = trimmed[1 + tagName.Length];
             return next == ']' || next == ' ' || next == '\t';
         }
