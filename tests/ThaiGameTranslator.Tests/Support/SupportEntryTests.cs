@@ -1,9 +1,13 @@
+using System.Reflection;
+using Avalonia.Headless.XUnit;
 using ThaiGameTranslator.Api.Configuration;
 using ThaiGameTranslator.Api.Tokens;
 using ThaiGameTranslator.Core.Services;
 using MacApp = ThaiGameTranslator.Mac.App;
 using ThaiGameTranslator.Mac.Services;
+using ThaiGameTranslator.Mac;
 using ThaiGameTranslator.Mac.Services.Native;
+using ThaiGameTranslator.Mac.Support;
 using ThaiGameTranslator.Tests.TgtHelper;
 
 using ThaiGameTranslator.Tests.MacServices;
@@ -73,4 +77,22 @@ public class SupportEntryTests
         var (code, _) = await RunAsync("--document-scan", "/nonexistent/missing.pdf");
         Assert.Equal(2, code);
     }
+
+    [AvaloniaFact]
+    public Task Shell_checks_put_the_real_commands_back() => MacDataFolders.InTempAsync(async config =>
+    {
+        var host = new MacAppHost(Path.Combine(config, "data"), new ApiOptions { BaseUrl = "http://127.0.0.1:9/api/v1" },
+            new InMemoryTokenStore(), null);
+        var window = new MainWindow(host);
+        var commands = (List<(string Id, string Title, Func<Task> Run)>)typeof(MainWindow)
+            .GetField("_commands", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        var before = commands.ToList();
+
+        await ShellChromeChecks.RunAsync(host, window, "test");
+        await ShellRoutingAndNoticeChecks.RunAsync(host, window, "test");
+        window.ReleaseServices();
+
+        Assert.All(before, c => Assert.Same(c.Run, commands.Single(n => n.Id == c.Id).Run));
+        return 0;
+    });
 }

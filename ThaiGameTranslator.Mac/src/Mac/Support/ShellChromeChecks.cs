@@ -1080,7 +1080,8 @@ internal static class ShellChromeChecks
             string LaneRun(string id) => $"{id}={Runs(id)}";
 
             // Each command is replaced by a counter under the same id, so the dispatch below
-            // counts runs instead of starting real capture.
+            // counts runs instead of starting real capture; the real ones are put back at the end.
+            var real = ((List<(string Id, string Title, Func<Task> Run)>)typeof(MainWindow).GetField("_commands", Any)!.GetValue(window)!).ToList();
             foreach (string id in captureCmds) { string captured = id;
                 shell.RegisterCommand(captured, captured, () => { ran[captured]++; return Task.CompletedTask; }); }
 
@@ -1151,6 +1152,7 @@ internal static class ShellChromeChecks
                 $"sr_key_on_T→set-region_yields={yielded} restored={restored} capture_mode_dispatch→[{inCapture}] " +
                 $"⌃⇧T(document)→{docRoute} tray(video)→{trayRoute} tray(capture)→{trayRouteCtrlO} capture_toggle_runs={startStopRuns} (want 2) " +
                 $"lane_runs=[{string.Join(",", laneIds.Select(LaneRun))}]");
+            foreach (var c in real.Where(c => ran.ContainsKey(c.Id))) shell.RegisterCommand(c.Id, c.Title, c.Run);
         });
 
         return failures;

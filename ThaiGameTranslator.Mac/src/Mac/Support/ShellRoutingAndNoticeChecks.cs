@@ -56,6 +56,9 @@ internal static partial class ShellRoutingAndNoticeChecks
         // Any open hint modal is closed first, so a leftover modal cannot change what the checks
         // find.
         Invoke(window, "CloseHintModal", false);
+        // The routing checks swap lane, voice and hook commands for counters; the real ones are
+        // put back once the checks are done.
+        var real = ((List<(string Id, string Title, Func<Task> Run)>)typeof(MainWindow).GetField("_commands", Any)!.GetValue(window)!).ToList();
         await run.RunCheckAsync("opened-once", run.OpenedOnceAsync);
         await run.RunCheckAsync("palette-lanes", run.PaletteLanesAsync);
         await run.RunCheckAsync("start-routing", run.StartRoutingAsync);
@@ -72,6 +75,7 @@ internal static partial class ShellRoutingAndNoticeChecks
         await run.RunCheckAsync("ui-font", run.UiFontAsync);
         await run.RunCheckAsync("mascot-sprite", run.MascotSpriteAsync);
         await run.RunCheckAsync("mascot-compact", run.MascotCompactAsync);
+        foreach (var c in real) ((IShell)window).RegisterCommand(c.Id, c.Title, c.Run);
         // The result is the number of FAIL lines; SKIP lines are not counted.
         return run.failures;
     }
