@@ -541,7 +541,7 @@ public sealed class VoiceBridgeReadySupportEntry : ISupportEntry
             var ok = muted is { toggleChecked: false, volumeMuted: true }
                 && levelMuted == 0f
                 && afterReenum is { toggleChecked: false, volumeMuted: true }
-                && held is { toggleChecked: false, muted: true }
+                && held is { toggleChecked: false, volumeMuted: true }
                 && levelHeld == 0f
                 && moved && !stale && adopted == 1
                 && levelAfter is { } restored && Math.Abs(restored - ReenumeratingVolumeBackend.Original) < 0.001f;
