@@ -88,12 +88,12 @@ public sealed partial class CaptureSupportEntry : ISupportEntry
                     Level = NativeOcrLevel.Accurate,
                 });
             var probeText = grab.Ocr?.Text ?? string.Empty;
-            // Thai text is checked by any non-blank OCR output at all, since the grabbed region
-            // should hold no readable text once the overlay is excluded; other text is checked by
-            // its key tokens, so unrelated text in the game can still pass.
+            // Thai text is checked by any Thai in the OCR output, since the game's own source text
+            // is not Thai and only the overlay can bring Thai into the grab; other text is checked
+            // by its key tokens, so unrelated text in the game can still pass.
             var leaked = translated.Any(t =>
                 ThaiTextBreaks.ContainsThai(t.TranslatedText)
-                    ? probeText.Trim().Length > 0
+                    ? ThaiTextBreaks.ContainsThai(probeText)
                     : TextNormalizer.ContainsKeyTokens(probeText, t.TranslatedText));
             log($"{(leaked ? "FAIL" : "PASS")} overlay-not-in-capture "
                 + $"display-capture chars={probeText.Length} leaked={leaked}");
