@@ -13,7 +13,11 @@ public sealed class XvfbFactAttribute : FactAttribute
     }
 }
 
-/// <summary>An Xvfb screen on a free display; DISPLAY points at it (helpers started meanwhile inherit it).</summary>
+/// <summary>
+/// An Xvfb screen on a free display; DISPLAY points at it (helpers started meanwhile inherit it). It does not
+/// reset when its last client leaves: a client that connects during a reset is refused, and the helper's
+/// xwininfo and xprop calls come and go all the time.
+/// </summary>
 public sealed class XScreen : IDisposable
 {
     private readonly Process _xvfb;
@@ -23,7 +27,7 @@ public sealed class XScreen : IDisposable
 
     public XScreen()
     {
-        _xvfb = Start("Xvfb", "-displayfd", "1", "-screen", "0", "800x600x24", "-nolisten", "tcp");
+        _xvfb = Start("Xvfb", "-displayfd", "1", "-screen", "0", "800x600x24", "-nolisten", "tcp", "-noreset");
         Environment.SetEnvironmentVariable("DISPLAY", ":" + _xvfb.StandardOutput.ReadLine());
     }
 
